@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeFile="PelvotoLiveStreamHandler.aspx.cs" Inherits="PelvotoLiveStreamHandler" %>

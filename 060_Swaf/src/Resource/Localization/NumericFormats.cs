@@ -1,0 +1,12 @@
+using System;
+
+namespace Swaf.Resource.Localization
+{
+	/// <summary>
+	/// Numeric output styles.
+	/// </summary>
+	public enum NumericFormats
+	{
+		Currency, Decimal, Scientific, FixedPoint, General, Number, Percent, RoundTrip, Hexadecimal
+	}
+}

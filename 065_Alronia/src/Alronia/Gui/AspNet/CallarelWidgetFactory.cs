@@ -1,0 +1,45 @@
+using System;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+
+using Swaf;
+using Swaf.Gui;
+using Swaf.BizRules;
+using Swaf.BizObj;
+using Swaf.Container;
+
+using Alronia;
+
+namespace Alronia.Gui.AspNet
+{
+	//----------------------------------------------------------------------------
+	internal class CallarelWidgetFactory : IWidgetFactory
+	{
+		/// <summary>
+		/// Matching ignores case because the name is lowered first; an unknown type name yields
+		/// null rather than throwing.
+		/// </summary>
+		public object createWidget(string typeName, string optionInfo, IBizObj context)
+		{
+			Control ctrl = null;
+
+			typeName = typeName.ToLower();
+
+			if (string.Compare(typeName, "editableimage", false) == 0)
+			{
+				EditableImage immy = new EditableImage();
+				// Gives the editable image the standard skin so it picks up theme settings.
+				immy.SkinID = "StandardEditableImage";
+				ctrl = immy;
+			}
+			else if (string.Compare(typeName, "ratingcontrol", false) == 0)
+			{
+				RatingControl r = new RatingControl();
+				ctrl = r;
+			}
+			
+			return ctrl;
+		}
+	}
+}

@@ -1,0 +1,80 @@
+using System;
+using System.Web;
+
+using Swaf;
+using Swaf.Container;
+using Swaf.Exception;
+using Swaf.BizObj;
+using Swaf.BizRule;
+using Swaf.Gui;
+using Swaf.Gui.AspNet2;
+using Swaf.Logging;
+
+namespace Alronia.Gui.AspNet.Pelvoto2
+{
+  public partial class ActionButtonItem : Pelvoto.ButtonItem, IActionTrigger
+  {
+    public string Actions
+    {
+      get
+      {
+        string actions = (string)((INameAddressSupport)State.State).get("actions");
+        return actions != null ? actions : m_bizprocActions;
+      }
+      set
+      {
+        m_bizprocActions = value;
+        if(BPC != null)
+          ((INameAddressSupport)State.State).put("actions", value);
+      }
+    }
+
+    protected string m_actions;
+    protected string m_bizprocActions;
+
+    protected WidgetOfflineState State
+    {
+      get
+      {
+        WidgetOfflineState state = BPC.getWidgetOfflineState(WidgetId);
+        if(state == null)
+        {
+          BPC.addWidgetOfflineState(state = new WidgetOfflineState(WidgetId, this.GetType().AssemblyQualifiedName));
+          state.BizProcWidgetType = BizProcWidgetType;
+          ((INameAddressSupport)state.State).get("boolSwitch");
+          setupParentBizProcs();
+        }
+        return state;
+      }
+    }
+
+    protected void setupParentBizProcs()
+    {
+      if(m_bizprocActions != null)
+      {
+        State.ParentBizProcIds.Clear();
+        string[] plist = m_bizprocActions.Split(new char[] { ',' });
+        foreach(string gp in plist)
+        {
+          string[] gp_list = gp.Split(new char[] { '.' });
+          if (gp_list.Length == 2)
+            State.ParentBizProcIds.Add(gp_list[0]);
+          else // Error
+            throw new BaseException(string.Format("Invalid ActionButton.Actions property format: {0}", m_bizprocActions));
+        }
+      }
+    }
+
+    public BizProcCoordinator BPC
+    {
+      get
+      {
+        object cfg = null;
+        if (!(cfg is IPage))
+          return null;
+
+        return ((IPage)cfg).BPC;
+      }
+    }
+  }
+}

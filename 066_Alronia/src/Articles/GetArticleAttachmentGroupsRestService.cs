@@ -1,0 +1,26 @@
+using Swaf;
+using Swaf.Util;
+using Swaf.BGuid;
+using Swaf.Logging;
+using Swaf.BizObj;
+using Swaf.Container;
+using Swaf.RestServices;
+using Swaf.RoadRunner;
+using Articles;
+using Attachments;
+using Alronia;
+
+namespace Articles
+{
+    public class GetArticleAttachmentGroupsRestService : BaseArticleAttachmentGroupRestService
+    {
+        public override RestServiceCallResponse getResponse(RestServiceCallRequest req) {
+            ArticleListOptions opts = buildOptions(req);
+            // The id of the current item, taken from the request options, selects the article
+            // whose attachment groups are returned, without files.
+            IResults rc = Swaf.Application.currentApp.ruleMgr.execute("getArticleAttachmentGroups", opts.CurrentItemId);
+            IBizObjList objList = rc.CallResults as IBizObjList;
+            return new RestServiceCallResponse(objList);
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using Swaf;
+using Swaf.Container;
+using Swaf.BizRule;
+using Swaf.BizObj;
+using Swaf.IO;
+using Swaf.Json;
+using Alronia;
+
+namespace BackupRestoreDeploy
+{
+    public abstract class BaseDataSyncJsonService : BaseJsonWebServiceHandler
+    {
+    }
+}

@@ -1,0 +1,39 @@
+using Swaf;
+using Swaf.Container;
+using Swaf.DocObj;
+using Swaf.Gui;
+using Swaf.Security;
+using Swaf.BizObj;
+using Swaf.Cmn;
+using Swaf.DataStore;
+using Swaf.BizRule;
+using Swaf.Gui.Web;
+using Swaf.ParameterizedExpression;
+using Swaf.Db;
+using Swaf.BGuid;
+using Swaf.Composite;
+
+namespace Contacts.Gui
+{
+    /// <summary>
+    /// Business process for submitting a contact inquiry. Only the update rule is mapped.
+    /// </summary>
+    public class ContactInquiry : Swaf.Gui.BaseBusinessProcess
+    {
+        #region constructors
+        public ContactInquiry(ActiveBizProc procState) : base(procState) { }
+        #endregion
+
+        public override Privileges CurrentEditPrivilege
+        {
+            // Every privilege level is returned, so any user can submit an inquiry.
+            get { return (Privileges.ReadWrite | Privileges.WriteOnly | Privileges.ReadOnly); }
+        }
+
+        protected override void setupRuleNames()
+        {
+            this.m_updateBizObjRule = "addContactInquiry";
+        }
+
+    }
+}

@@ -1,0 +1,10 @@
+using Swaf.Gui;
+using Swaf.Ioc;
+
+namespace UserManagement.Gui
+{
+    /// <summary>
+    /// Raised with the company business object the event concerns.
+    /// </summary>
+    public delegate void CompanyManagementHandler(Swaf.BizObj.IBizObj company);
+}

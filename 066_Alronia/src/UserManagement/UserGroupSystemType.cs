@@ -1,0 +1,12 @@
+namespace UserManagement
+{
+    /// <summary>
+    /// Marks a group as generic, admin or anonymous.
+    /// </summary>
+    public enum UserGroupSystemType
+    {
+        Generic,
+        Admin,
+        Anon
+    }
+}

@@ -1,0 +1,55 @@
+#define DEBUG
+using System.Web;
+using Swaf;
+using Swaf.BizObj;
+using Swaf.BizRule;
+using Swaf.Container;
+using Swaf.Security;
+using Swaf.BGuid;
+using Swaf.Menus;
+using Swaf.Url;
+using Swaf.Collections;
+using Swaf.File;
+using Alronia;
+
+namespace eComPayment
+{
+    public class GenericCCInfoPaymentProcessor : BasePaymentProcessor
+    {
+        public GenericCCInfoPaymentProcessor(IApplication app)
+            : base(app)
+        {
+        }
+
+        public override IBizObj processSalesOrderPayment(IBizObj salesOrder, IBizObj paymentInfo)
+        {
+            m_salesOrder = salesOrder;
+            m_settings = (IBizObj)paymentInfo["companyConfiguration"];
+            m_paymentInfo = paymentInfo;
+
+            string paymentId;
+
+            IBizObj paymentData = setupPaymentProcessing(out paymentId);
+
+            paymentData["paymentSuccessful"] = true;
+
+            return paymentData;
+        }
+
+        protected override string SandboxPaymentProcessingUrl
+        {
+            get
+            {
+                return null;
+            }
+        }
+
+        protected override string MainPaymentProcessingUrl
+        {
+            get
+            {
+                return null;
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Swaf.Container
+{
+    /// <summary>
+    /// Adds no members to LinkedList.
+    /// </summary>
+    public class MuliThreadedLinkedList: LinkedList
+    {
+        public MuliThreadedLinkedList()
+        {
+        }
+    }
+}

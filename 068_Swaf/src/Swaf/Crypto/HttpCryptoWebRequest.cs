@@ -1,0 +1,17 @@
+using System.Net;
+
+namespace Swaf.Crypto
+{
+      /// <summary>
+      /// Adds no members, so every WebRequest operation keeps its base behaviour.
+      /// </summary>
+      public class HttpCryptoWebRequest : WebRequest
+      {
+
+            public HttpCryptoWebRequest()
+            {
+            }
+
+
+      }
+}

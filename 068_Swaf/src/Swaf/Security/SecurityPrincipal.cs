@@ -1,0 +1,63 @@
+using System;
+using System.Xml;
+using System.Collections;
+using System.Runtime.Serialization;
+
+using Swaf.Call;
+using Swaf.Util;
+using Swaf.Container;
+using Swaf.BizObj;
+using Swaf.BizObj.basic;
+
+namespace Swaf.Security
+{
+	[Serializable]
+	public class SecurityPrincipal : SecurityPrincipalBase
+	{
+		public SecurityPrincipal(string UserName, INameAddressSupport additionalInfo, ICall rolesCall) : base(UserName, additionalInfo, rolesCall)
+		{
+			m_cache = new ThreadSafeHashtable();
+		}
+
+		public SecurityPrincipal(XmlElement ele) : base(ele)
+		{
+			m_cache = new ThreadSafeHashtable();
+		}
+
+		public SecurityPrincipal(SerializationInfo info, StreamingContext context) : base(info, context)
+		{
+			m_cache = new ThreadSafeHashtable();
+		}
+
+		public override Privileges getPrivilege(string resourceName)
+		{
+			return this.getPrivilege(resourceName, true);
+		}
+
+		/// <summary>
+		/// Results are cached per resource name for the principal's lifetime, so later changes to
+		/// its resource sets are not seen.
+		/// </summary>
+		public override Privileges getPrivilege(string resourceName, bool useDefaultIfNeeded)
+		{
+			Privileges p = Privileges.None;
+
+			// Contains followed by Add is not atomic; two threads can miss at once and the second
+			// Add may throw on the duplicate key.
+			if (m_cache.Contains(resourceName))
+			{
+				p = (Privileges)m_cache[resourceName];
+			}
+			else
+			{
+				// The cache key ignores useDefaultIfNeeded, so the first call's flag decides the
+				// cached result for both.
+				p = (Privileges)m_resourceSets.get(resourceName, useDefaultIfNeeded);
+				m_cache.Add(resourceName, p);
+			}
+			return p;
+		}
+
+		protected IDictionary m_cache;
+	}
+}

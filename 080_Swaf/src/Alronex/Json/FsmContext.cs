@@ -1,0 +1,9 @@
+using System;
+namespace Alronex.Json {
+	internal class FsmContext {
+		public Boolean Return;
+		public Int32 NextState;
+		public Lexer L;
+		public Int32 StateStack;
+	}
+}

@@ -1,0 +1,7 @@
+namespace Swaf.BizObj
+{
+    /// <summary>
+    /// Creates a blank IBizObj.
+    /// </summary>
+    public delegate IBizObj CreateBlankBase();
+}

@@ -1,0 +1,7 @@
+namespace Swaf.BizRule
+{
+	/// <summary>
+	/// Callback function type for asynchronous tasks.
+	/// </summary>
+	public delegate void AsyncRuleCallComplete(AsyncRuleCall source);
+}

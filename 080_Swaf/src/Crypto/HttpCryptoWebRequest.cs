@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace Swaf.Crypto
+{
+    public class HttpCryptoWebRequest : WebRequest {
+        public HttpCryptoWebRequest() {
+        }
+    }
+}

@@ -1,0 +1,5 @@
+namespace Swaf.Gui
+{
+    ///<summary>The action callback that takes no optional variables.</summary>
+    public delegate void ActionTrigger();
+}

@@ -1,0 +1,32 @@
+using Swaf.BizRule;
+using Swaf.BizObj;
+using Swaf.BizProc;
+
+namespace Swaf.Gui
+{
+    public interface IActionParameter
+    {
+        string DisplayName { get; }
+        object Value { get; }
+    }
+
+    public interface IWidgetFactory
+    {
+        object createWidget(string typeName, string optionInfo, IBizObj context);
+    }
+
+	public interface IGuiWidgetLocalizer
+	{
+		string calcPageName(IGuiWidget widget);
+	}
+
+    public enum ParentBizProcDependency
+    {
+        /// <summary>
+        /// Explicit values keep stored or configured numbers stable if members are reordered.
+        /// </summary>
+        none = 0,
+        forParent = 1,
+        fullData = 2
+    }
+}

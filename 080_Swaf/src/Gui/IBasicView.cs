@@ -1,0 +1,31 @@
+namespace Swaf.Gui
+{
+    ///<summary>A view hosting active business processes and widgets.</summary>
+    public interface IBasicView
+    {
+        /// <summary>
+        /// Called when a business process is created in the view.
+        /// </summary>
+        void BizProcCreated( ActiveBizProc bizProc );
+
+        /// <summary>
+        /// Called when a widget is created in the view.
+        /// </summary>
+        void WidgetCreated( ActiveWidget widget );
+
+        /// <summary>
+        /// Moves to the named view.
+        /// </summary>
+        void gotoView( string viewName );
+
+        /// <summary>
+        /// Name of the view.
+        /// </summary>
+        string ViewName { get; }
+
+        /// <summary>
+        /// Finds a widget by id.
+        /// </summary>
+        IWidget findWidget( string widgetId );
+    }
+}
