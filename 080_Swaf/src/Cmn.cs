@@ -504,7 +504,7 @@ namespace Swaf {
 			return callCtor(classname,new Type[] { }, new object[] { });
 		}
 
-		public static object callCtor(string classname, Type[] paramTypes, object[] paramValues) {
+		public static object callCtor(string classname, Type[] paramTypes, params object[] paramValues) {
 			object retVal = null ;
 			Type cl = findType(classname); 
 
@@ -713,7 +713,7 @@ namespace Swaf {
 		}
 
 		public static Assembly findAssembly(string assName) {
-			Application.currentApp.Log.println(LoggingLevel.DEBUG,"Will look for assembly {0}",assName) ;
+			Application.currentApp.Log.println(LoggingLevels.DEBUG,"Will look for assembly {0}",assName) ;
 			String assEnd = ".dll";
 			if(assName.EndsWith(".exe",System.StringComparison.CurrentCultureIgnoreCase)) assEnd = ".exe" ; 
 			Assembly result = null ;
@@ -726,16 +726,16 @@ namespace Swaf {
 				assNameShort =  assNameShort.Substring(0,assNameShort.IndexOf(',')) + assEnd;
 				if(assName.StartsWith(assNameShort)) return ass ;
 			}
-			Application.currentApp.Log.println(LoggingLevel.DEBUG,"Couldnt find assembly {0} loaded already",assName) ;
+			Application.currentApp.Log.println(LoggingLevels.DEBUG,"Couldnt find assembly {0} loaded already",assName) ;
 			// Removes a four-character extension, assuming assName has one.
 			assName = assName.Substring(0,assName.Length-4) ;
-			Application.currentApp.Log.println(LoggingLevel.DEBUG,"Will try to load assembly {0} by load",assName) ;
-			Application.currentApp.Log.println(LoggingLevel.DEBUG,"Current directory is {0}",System.IO.Directory.GetCurrentDirectory()) ;
+			Application.currentApp.Log.println(LoggingLevels.DEBUG,"Will try to load assembly {0} by load",assName) ;
+			Application.currentApp.Log.println(LoggingLevels.DEBUG,"Current directory is {0}",System.IO.Directory.GetCurrentDirectory()) ;
 			try {
 				result = System.Reflection.Assembly.Load(assName) ;
 			}
 			catch(Exception e){
-				Application.currentApp.Log.println(LoggingLevel.DEBUG,"Could not load assembly due to: {0}",e) ;
+				Application.currentApp.Log.println(LoggingLevels.DEBUG,"Could not load assembly due to: {0}",e) ;
 			}
 			if(result == null){
 				try {
@@ -745,7 +745,7 @@ namespace Swaf {
 				catch(Exception ){}
 			}
 			if(result == null){
-				Application.currentApp.Log.println(LoggingLevel.DEBUG,"Never could load assembly needed: {0}",assName) ;
+				Application.currentApp.Log.println(LoggingLevels.DEBUG,"Never could load assembly needed: {0}",assName) ;
 			}
 			return result ;
 		}
@@ -832,7 +832,7 @@ namespace Swaf {
 			string classname,
 			string methodname,
 			Type[] paramTypes,
-			object[] paramValues
+			params object[] paramValues
 			)
 		{
 			object retVal = null;

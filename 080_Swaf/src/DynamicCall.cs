@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using System.Security;
 using System.Xml;
-using Cmn=Swaf.Container.Cmn;
 
 namespace Swaf
 {

@@ -7,18 +7,11 @@ using System.Security;
 using Swaf;
 using Swaf.Container;
 using Swaf.Config;
-using Swaf.Database;
 using Swaf.DataAccess;
 using Swaf.Call;
-using Swaf.Extend;
 using Swaf.BizRule;
 using Swaf.BizRule.ThreadedQueue;
 using Swaf.BizObj;
-using Swaf.BizObj.Validation;
-using Swaf.BizObj.Formatting;
-using Swaf.User;
-using Swaf.Wire;
-using Swaf.DataAccess.SysCommon;
 
 
 namespace Swaf {

@@ -2,7 +2,6 @@ using System;
 using System.Xml;
 using Swaf.BizObj; 
 using Swaf.Container;
-using Swaf.Util;
 
 namespace Swaf {
 	public class Serialization {

@@ -2,10 +2,7 @@ using System;
 using System.Text;
 using Swaf.Resource;
 using Swaf.Security;
-using Swaf.JobSpawner;
 using Swaf.BizObj;
-using Swaf.Database;
-using Swaf.Session;
 
 namespace Swaf
 {
@@ -78,7 +75,7 @@ namespace Swaf
 			// written. When both are null the output is just the empty root element.
 			if (CallResults != null)
 			{
-				SerializationInfo serInfo = Serialization.serialize(CallResults);
+				Serialization.SerializationInfo serInfo = Serialization.serialize(CallResults);
 				// The serialized type name goes into a single-quoted attribute without escaping;
 				// the body is escaped with fixupForXml.
 				buff.Append("<CallResult type='").Append(serInfo.TypeName).Append("'>");

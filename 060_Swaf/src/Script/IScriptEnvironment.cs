@@ -12,5 +12,6 @@ namespace Swaf.Script
 		void loadScript(string name, string script);
 		object createObject(string factory);
 		object invokeScriptFunction(string functionName, params object[] functionParams);
+		bool isScriptFunctionDefined(string functionName);
 	}
 }

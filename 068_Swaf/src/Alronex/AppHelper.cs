@@ -1,6 +1,6 @@
 using System;
 
-namespace Alronex
+namespace Swaf
 {
 	/// <summary>
 	/// Holds one child application; deriving from MarshalByRefObject lets it be reached across an

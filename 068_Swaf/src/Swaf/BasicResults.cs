@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using Swaf.Debug;
 using Swaf.Resource;
 using Swaf.Call;
 using System.Xml;
@@ -185,7 +184,7 @@ namespace Swaf
 			{
 				if (call.CallResults != null)
 				{
-					Swaf.SerializationInfo info = Swaf.Serialization.serialize(call.CallResults);
+					Swaf.Serialization.SerializationInfo info = Swaf.Serialization.serialize(call.CallResults);
 					buff.Append("<CallResult type='").Append(info.TypeName).Append("'>");
 					buff.Append(resMgr.fixupForXml(info.SerialObject));
 					buff.Append("</CallResult>\n");

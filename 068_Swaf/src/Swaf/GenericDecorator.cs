@@ -1,5 +1,4 @@
 using System;
-using SwafInterfaces.DataAccess;
 using Swaf.BizRule;
 using Swaf.Container;
 using Swaf.DataAccess;

@@ -7,23 +7,23 @@ using Swaf.Container;
 
 namespace Swaf
 {
-	/// <summary>
-	/// Summary description for Serialization.
-	/// </summary>
-	public class SerializationInfo
-	{
-		public string TypeName;
-		public string SerialObject;
-
-		public SerializationInfo(string typeName, string serialObject)
-		{
-			TypeName = typeName;
-			SerialObject = serialObject;
-		}
-	}
-
 	public class Serialization
 	{
+		/// <summary>
+		/// Summary description for Serialization.
+		/// </summary>
+		public class SerializationInfo
+		{
+			public string TypeName;
+			public string SerialObject;
+
+			public SerializationInfo(string typeName, string serialObject)
+			{
+				TypeName = typeName;
+				SerialObject = serialObject;
+			}
+		}
+
 		public static SerializationInfo serialize(object obj)
 		{
 			if (obj == null)

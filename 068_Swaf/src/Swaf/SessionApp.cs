@@ -114,6 +114,14 @@ namespace Swaf
             get { return m_sessionData; }
         }
 
+        /// <summary>
+        /// Replaces the session data with state restored from an earlier session.
+        /// </summary>
+        public void setSessionData(IMap data)
+        {
+            m_sessionData = data;
+        }
+
         public IBizObjManager bizObjMgr
         {
             get { return m_mainApp.bizObjMgr; }

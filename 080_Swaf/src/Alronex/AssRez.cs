@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.IO;
-using Alronex;
+using Swaf;
 
-namespace Alronex
+namespace Swaf
 {
     /// <summary>
     /// Registry of embedded resources from added assemblies, keyed by the possibly shortened name.

@@ -31,6 +31,10 @@ namespace Swaf.BizObj
     public interface IBizObj : INameAddressSupport, IEnumerable, ICloneable
     {
         IBizObjDefinition type { get; }
+        /// <summary>
+        /// The value of a field by name or address, as get and put give it.
+        /// </summary>
+        object this[string name] { get; set; }
         bool isKindOf(string typeName);
         bool isFieldSet(string name);
         void unsetField(string name);

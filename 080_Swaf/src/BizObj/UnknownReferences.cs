@@ -2,7 +2,6 @@ using System.Text;
 using System.Collections;
 using Swaf.Config;
 using Swaf.Resource.Localization;
-using Swaf.XPath;
 using Swaf.Resource;
 
 namespace Swaf.BizObj

@@ -4,7 +4,6 @@ using Swaf.Config;
 using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.BizRule.ThreadedQueue;
-using Swaf.DataAccess.SysCommon;
 
 namespace Swaf.Call {
     public class CallInfoBizRules {

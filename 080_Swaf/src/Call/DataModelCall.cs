@@ -3,7 +3,6 @@ using System.Xml;
 using System.Collections;
 
 using Swaf.Config;
-using Swaf.Common;
 using Swaf.Container;
 
 namespace Swaf.Call {

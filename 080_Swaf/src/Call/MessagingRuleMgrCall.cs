@@ -92,7 +92,7 @@ namespace Swaf.Call
             IApplication a = Application.currentApp;
             //Calculate the call parameter.
             object o = calcCallParams(p);
-            SerializationInfo si;
+            Serialization.SerializationInfo si;
             Swaf.BizRule.IRunningRule rule = ((Swaf.BizRule.IRuleManagerEx)a.ruleMgr).CurrentThreadRunningRule;
             Swaf.BizRule.IRuleInfo ruleInfo = rule.Info;
             string encryptionAlgorithm = "none";

@@ -57,7 +57,7 @@ namespace Swaf.Call
 
       webRequest.ContentType = "application/x-www-form-urlencoded";
 
-      SerializationInfo si = Serialization.serialize(calcCallParams(p)[0]);
+      Serialization.SerializationInfo si = Serialization.serialize(calcCallParams(p)[0]);
       string fixup;
       fixup = app.resMgr.fixupForHttp(Id);
 

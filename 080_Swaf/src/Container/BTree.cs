@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
-using Cmn = Swaf.Reflection.CommonReflectionRoutines;
 
 namespace Swaf.Container
 {

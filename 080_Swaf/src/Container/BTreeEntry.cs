@@ -1,5 +1,4 @@
 using System;
-using Cmn = Swaf.Reflection.CommonReflectionRoutines;
 
 namespace Swaf.Container
 {

@@ -6,8 +6,6 @@ namespace Swaf.Container
     using System.Runtime.Remoting;
     using System.Text.RegularExpressions;
     using System.Xml;
-    using Swaf.ClassFactory;
-    using Swaf.Interfaces;
     using Swaf.Versioning;
 
     public class VersioningXmlCatalogContainerNode : XmlCatalogContainerNode

@@ -3,7 +3,6 @@ using System.Collections;
 
 using Swaf;
 using Swaf.Call;
-using Swaf.Exceptions;
 using Swaf.Config;
 using Swaf.Container;
 

@@ -5,8 +5,6 @@ using System.Security.Cryptography;
 
 using Swaf.Container;
 using Swaf.Config;
-using Swaf.Util;
-using Swaf.Service;
 using Swaf.Logging;
 
 

@@ -10,9 +10,7 @@ namespace Swaf.DataAccess
 	using Swaf.Container;
 	using Swaf.BGuid;
 	using Swaf.BizObj;
-	using Swaf.Cache;
 	using Swaf.Logging;
-	using Swaf.Exceptions;
 
 	/// <summary>
 	/// 

@@ -92,11 +92,11 @@ namespace Swaf.DataAccess
 			Interlocked.Increment( ref m_refCount );
 		}
 
-		public object Connection
+		public System.Data.IDbConnection Connection
 		{
 			get
 			{
-				return m_connection;
+				return m_connection as System.Data.IDbConnection;
 			}
 		}
 	

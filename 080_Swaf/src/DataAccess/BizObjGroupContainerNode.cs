@@ -6,7 +6,6 @@ using Swaf;
 using Swaf.Config;
 using Swaf.Messaging;
 using Swaf.Container;
-using Swaf.DataAccess.ReturnSpec;
 
 namespace Swaf.DataAccess {
     /// <summary>

@@ -4,7 +4,6 @@ using System.Data;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using System.Xml;
-using Cmn = Swaf.Reflection.CommonReflectionRoutines;
 
 namespace Swaf.DataAccess
 {

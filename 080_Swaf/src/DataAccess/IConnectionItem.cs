@@ -12,7 +12,7 @@ namespace Swaf.DataAccess
         void release();
 
         ///<summary>Gets the connection instance for this provider.</summary>
-        object Connection { get; }
+        System.Data.IDbConnection Connection { get; }
 
         ///<summary>Gets the current transaction instance for this connection.</summary>
         object ConnectionTrans { get; }

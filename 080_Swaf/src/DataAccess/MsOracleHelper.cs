@@ -4,8 +4,6 @@ using System.Data.OracleClient;
 
 using Swaf.Call;
 using Swaf.Container;
-using Swaf.Format;
-using Swaf.Util;
 using Swaf.BGuid;
 
 namespace Swaf.DataAccess

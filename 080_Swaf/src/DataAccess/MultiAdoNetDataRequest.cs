@@ -5,10 +5,8 @@ using System.Diagnostics;
 using System.Text;
 using System.Runtime.Remoting.Metadata.W3cXsd2001;	// SoapTime
 
-using Swaf.Interface;
 using Swaf.Container;
 using Swaf.Call;
-using Swaf.Util;
 
 namespace Swaf.DataAccess
 {
@@ -82,7 +80,7 @@ namespace Swaf.DataAccess
 		public IDataResponse execute(IDictionary info)
 		{
 			// The dictionary is wrapped so both overloads share one execution path.
-			return execute(new FlexiMap(info, true));
+			return execute((INameAddressSupport)new FlexiMap(info, true));
 		}
 		/// <summary>
 		/// Invoke this data request as a function call

@@ -4,12 +4,7 @@ using System.Web.UI.WebControls;
 using Swaf;
 using Swaf.Resource;
 using Swaf.BizObj;
-using Swaf.BizObj.ObjExpr;
-using Swaf.EventHandler;
 using Swaf.Security;
-using Swaf.WebUtil;
-using Swaf.Database;
-using Swaf.State;
 
 namespace Swaf.Gui
 {

@@ -3,7 +3,6 @@ using System.Web.UI;
 using Swaf.Container;
 using Swaf.BizObj;
 using Swaf.BGuid;
-using Swaf.Cache;
 using Swaf.Security;
 
 namespace Swaf.Gui {

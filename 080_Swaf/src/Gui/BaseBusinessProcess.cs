@@ -372,7 +372,7 @@ namespace Swaf.Gui
         {
             if (listDisp.DrivenByBizProc)
                 listDisp.SelectedBizObjKeyValue = CurrentBizObjKeyValue;
-            listDisp.showBizObjs(this, cur);
+            listDisp.showBizObjs(this, cur, false);
         }
 
         protected virtual void showBizObjInDisplay(IBizObjDisplay disp, IBizObj obj)
@@ -1203,8 +1203,8 @@ namespace Swaf.Gui
                 {
                     foreach (IBizObjListDisplay listDisp in listDisps)
                     {
-                        listDisp.showBizObjs(this, cur);
-                        listDisp.updateBizObjs();
+                        listDisp.showBizObjs(this, cur, false);
+                        listDisp.updateBizObjs(cur);
                     }
                 }
             }

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 
 using Swaf.Xml;
-using Swaf.Lang;
 using System.Xml;
 
 namespace Swaf.Gui

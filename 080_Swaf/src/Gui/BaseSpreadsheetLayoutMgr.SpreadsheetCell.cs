@@ -1,4 +1,3 @@
-using Swaf.Lang;
 using Swaf.Xml;
 
 namespace Swaf.Gui

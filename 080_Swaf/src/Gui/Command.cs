@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using Swaf.Container;
-using Swaf.BizProc;
 
 namespace Swaf.Gui
 {

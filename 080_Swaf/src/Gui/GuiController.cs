@@ -1,6 +1,5 @@
 using Swaf.BizRule;
 using Swaf.BizObj;
-using Swaf.BizProc;
 
 namespace Swaf.Gui
 {

@@ -9,7 +9,7 @@ namespace Swaf.Gui
         /// <summary>
         /// Shows the cursor's items for the process.
         /// </summary>
-        void showBizObjs( IBusinessProcess bizProc, IBizObjCursor list );
+        void showBizObjs( IBusinessProcess bizProc, IBizObjCursor list, bool inContextOfOwnSelect );
 
         /// <summary>
         /// The object currently selected.
@@ -34,7 +34,7 @@ namespace Swaf.Gui
         /// <summary>
         /// Copies edits back into the objects.
         /// </summary>
-        void updateBizObjs();
+        void updateBizObjs( IBizObjCursor cur );
 
         /// <summary>
         /// Redraws the display.

@@ -33,7 +33,7 @@ namespace Swaf.Gui
         /// <summary>
         /// Returns the actions for the given ids.
         /// </summary>
-        List<IAction> getBizProcActions( string actionIds );
+        List<IAction> getBizProcActions( string actionIds, bool isTriggerEvent = false );
 
         /// <summary>
         /// Saved state of a process.

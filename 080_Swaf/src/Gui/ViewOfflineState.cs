@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Swaf.Container;
-using Swaf.BizProc;
-using Swaf.Desktop;
 using Swaf.Gui;
 
 namespace Swaf.Gui

@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using System.Collections.Generic;
-using Swaf.BizProc;
 using Swaf.Container;
 
 namespace Swaf.Gui

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Diagnostics;
 using System.Web;
 using Swaf.Container;
-using Swaf.Exceptions;
 
 namespace Swaf.Logging
 {

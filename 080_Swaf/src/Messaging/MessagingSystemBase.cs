@@ -11,7 +11,6 @@ using Swaf.DataAccess;
 using Swaf.DataAccess.Messaging;
 using Swaf.Resource;
 using Swaf.Security;
-using Swaf.Task;
 using NameAddress = Swaf.Container.INameAddressSupport;
 
 namespace Swaf.Messaging

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Xml;
 
-using Cmn = Swaf.Reflection.CommonReflectionRoutines;
 
 namespace Swaf.Messaging
 {

@@ -6,7 +6,6 @@ using Swaf;
 using Swaf.Messaging;
 using Swaf.Container;
 using Swaf.DataAccess;
-using Swaf.Task;
 using Swaf.Call;
 using NamedAddress = Swaf.Container.INameAddressSupport;
 using Swaf.Crypto;

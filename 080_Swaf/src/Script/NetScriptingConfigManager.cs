@@ -1,8 +1,6 @@
 using System.Collections;
 
-using Swaf.Util;
 using Swaf.Logging;
-using Swaf.Exceptions;
 using Swaf.Config;
 
 

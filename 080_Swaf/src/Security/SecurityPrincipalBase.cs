@@ -3,8 +3,6 @@ using System.Collections;
 using System.Text;
 using Swaf;
 using Swaf.BizObj;
-using Swaf.BizObj.bizMap;
-using Swaf.BizObj.reflect;
 using Swaf.Container;
 using Swaf.Call;
 using System.Runtime.Serialization;
@@ -32,6 +30,11 @@ namespace Swaf.Security
 		/// used when none is found for the resource.
 		/// </summary>
 		public abstract Privileges getPrivilege( string resourceName, bool useDefaultIfNeeded );
+
+		/// <summary>
+		/// The highest privilege, which a principal with full rights has on every resource.
+		/// </summary>
+		public const Privileges TOTAL_PRIV = Privileges.Delete;
 
 		//== Additional fields
 		protected INameAddressSupport m_resourceSets = new FlexiMap();

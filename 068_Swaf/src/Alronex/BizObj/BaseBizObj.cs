@@ -4,15 +4,15 @@ using System.Xml;
 using System.Text;
 using System.ComponentModel;
 using System.IO;
-using Alronex;
-using Alronex.Logging;
-using Alronex.Container;
-using Alronex.BizObj.fieldValidator;
+using Swaf;
+using Swaf.Logging;
+using Swaf.Container;
+using Swaf.BizObj.fieldValidator;
 using System.Xml.Serialization;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
-namespace Alronex.BizObj
+namespace Swaf.BizObj
 {
 	/// <summary>
 	/// Base for field-addressed business objects; storage and per-field bit flags come from
@@ -220,6 +220,12 @@ namespace Alronex.BizObj
 		return get (name, p);
 		}
 
+	public object this[string name]
+	{
+		get { return get(name); }
+		set { put(name, value); }
+	}
+
 	public void put(string name, object val)
 		{
 		string f = NameAddress.getFirstAddress (name);
@@ -322,7 +328,7 @@ namespace Alronex.BizObj
                     {
                     ((IBizObj)o).putValidated(NameAddress.getLastAddress(name), newValue);
                     }
-                else if (o is Alronex.Container.INameAddressSupport)
+                else if (o is Swaf.Container.INameAddressSupport)
                     {
                     // For a non-IBizObj container the value is put through the parent path name2
                     // rather than the last segment.
@@ -1099,7 +1105,7 @@ namespace Alronex.BizObj
 		{
 		get {return false;}
 		}
-	public Alronex.Container.XmlSerializationSupport SerializationSupport
+	public Swaf.Container.XmlSerializationSupport SerializationSupport
 	    {
 	    get { return XmlSerializationSupport.Special; }
 	    }

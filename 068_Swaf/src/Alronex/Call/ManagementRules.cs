@@ -1,6 +1,6 @@
 using System;
 
-namespace Alronex.Call
+namespace Swaf.Call
 {	
 	/// <summary>
 	/// Implements "management" rules, so we dont have the "management" code all over the place
@@ -12,7 +12,7 @@ namespace Alronex.Call
 		/// <summary>
 		/// Returns null when the rule exists but its call is not a composite.
 		/// </summary>
-		public Alronex.BizObj.IBizObjList getRuleWorkerList(Alronex.IApplication app, Alronex.BizRule.IRuleContext context, string ruleName)
+		public Swaf.BizObj.IBizObjList getRuleWorkerList(Swaf.IApplication app, Swaf.BizRule.IRuleContext context, string ruleName)
 		{
 			BaseCompositeCall call = getCompositeRuleInfo(ruleName);
 			if (call != null)
@@ -24,7 +24,7 @@ namespace Alronex.Call
 		/// The add and remove operations throw when the rule's call is not a composite, unlike the
 		/// list operation, which returns null.
 		/// </summary>
-		public void addCall(Alronex.IApplication app, Alronex.BizRule.IRuleContext context, string ruleName, ICall newCall)
+		public void addCall(Swaf.IApplication app, Swaf.BizRule.IRuleContext context, string ruleName, ICall newCall)
 		{
 			BaseCompositeCall call = getCompositeRuleInfo(ruleName);
 			if (call != null)
@@ -32,11 +32,11 @@ namespace Alronex.Call
 				call.addCall(newCall);
 				return;
 			}
-			throw new Alronex.BaseException(
+			throw new Swaf.BaseException(
 				string.Format("Rule {0} is not defined", ruleName));
 		}
 
-		public void addRemoteRuleCall(Alronex.IApplication app, Alronex.BizRule.IRuleContext context, string ruleName, Alronex.BizObj.IBizObj ruleDef)
+		public void addRemoteRuleCall(Swaf.IApplication app, Swaf.BizRule.IRuleContext context, string ruleName, Swaf.BizObj.IBizObj ruleDef)
 		{
 			BaseCompositeCall call = getCompositeRuleInfo(ruleName);
 			if (call != null)
@@ -47,11 +47,11 @@ namespace Alronex.Call
 				call.addCall(newCall);
 				return;
 			}
-			throw new Alronex.BaseException(
+			throw new Swaf.BaseException(
 				string.Format("Rule {0} is not defined", ruleName));
 		}
 
-		public void removeCall(Alronex.IApplication app, Alronex.BizRule.IRuleContext context, string ruleName, Alronex.BGuid.Guid id)
+		public void removeCall(Swaf.IApplication app, Swaf.BizRule.IRuleContext context, string ruleName, Swaf.BGuid.Guid id)
 		{
 			BaseCompositeCall call = getCompositeRuleInfo(ruleName);
 			if (call != null)
@@ -59,7 +59,7 @@ namespace Alronex.Call
 				call.removeCall(id);
 				return;
 			}
-			throw new Alronex.BaseException(
+			throw new Swaf.BaseException(
 				string.Format("Rule {0} is not defined", ruleName));
 		}
 
@@ -69,7 +69,7 @@ namespace Alronex.Call
 		private BaseCompositeCall getCompositeRuleInfo(string ruleName)
 		{
 			// Assumes the rule manager returns BasicRuleInfo; another info type fails the cast.
-			Alronex.BizRule.BasicRuleInfo info = (Alronex.BizRule.BasicRuleInfo)((Alronex.BizRule.IRuleManagerEx)Alronex.Application.currentApp.ruleMgr).getRuleInfo(ruleName);
+			Swaf.BizRule.BasicRuleInfo info = (Swaf.BizRule.BasicRuleInfo)((Swaf.BizRule.IRuleManagerEx)Swaf.Application.currentApp.ruleMgr).getRuleInfo(ruleName);
 			if (info.CallInfo is BaseCompositeCall)
 				return (BaseCompositeCall)info.CallInfo;
 			return null;

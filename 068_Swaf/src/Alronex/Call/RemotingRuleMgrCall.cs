@@ -5,14 +5,14 @@ using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Runtime.Remoting.Channels.Http;
 
-using Alronex.Container;
-using Alronex.BizRule;
-using Alronex.Config;
-using Alronex.BizObj;
-using Alronex.Logging;
-using Alronex.Security;
+using Swaf.Container;
+using Swaf.BizRule;
+using Swaf.Config;
+using Swaf.BizObj;
+using Swaf.Logging;
+using Swaf.Security;
 
-namespace Alronex.Call
+namespace Swaf.Call
 {
 	/// <summary>
 	/// Represents a remote "rule" method call, to a SAF app
@@ -31,9 +31,15 @@ namespace Alronex.Call
 
         public RemotingRuleMgrCall(string id, XmlElement initInfo) : base(id, initInfo)
 		{
-			IApplication app = Alronex.Application.currentApp;
+			IApplication app = Swaf.Application.currentApp;
 			m_url = app.resMgr.resolve(initInfo.GetAttribute("url"));
 		}
+
+        public RemotingRuleMgrCall(string url, string ruleName, bool worksWithMultiCall) : base(ruleName)
+        {
+            m_url = Application.currentApp.resMgr.resolve(url);
+            m_worksWithMultiCall = worksWithMultiCall;
+        }
 
         public RemotingRuleMgrCall(IBizObj workerInfo) : base(workerInfo)
         {

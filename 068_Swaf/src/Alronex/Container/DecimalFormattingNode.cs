@@ -2,9 +2,9 @@ using System;
 using System.Collections;
 using System.Globalization;
 
-namespace Alronex.Container
+namespace Swaf.Container
 {
-	public class DecimalFormattingNode : Alronex.Container.INameAddressSupport
+	public class DecimalFormattingNode : Swaf.Container.INameAddressSupport
 	{
 		protected decimal m_innerVal;
 
@@ -41,10 +41,10 @@ namespace Alronex.Container
 			else if(string.Compare(name,"scmpcur",true)==0)
 				name = "$CmpSetting(priceCurrencyPrefix)$#,###,###.##";
 			
-			string culture = ((INameAddressSupport)Alronex.Application.currentApp.resMgr.CurrentCulture).get("dotNetBaseCulture").ToString();
+			string culture = ((INameAddressSupport)Swaf.Application.currentApp.resMgr.CurrentCulture).get("dotNetBaseCulture").ToString();
 
-			if(Alronex.Cmn.IsEmpty(culture))
-				culture = ((INameAddressSupport)Alronex.Application.currentApp.resMgr.BuiltInCulture).get("dotNetBaseCulture").ToString();
+			if(Swaf.Cmn.IsEmpty(culture))
+				culture = ((INameAddressSupport)Swaf.Application.currentApp.resMgr.BuiltInCulture).get("dotNetBaseCulture").ToString();
 
 			// A bare "ko" is widened to ko-KR because formatting needs a specific culture.
 			if(culture=="ko")
@@ -58,7 +58,7 @@ namespace Alronex.Container
 
 			// Resolution turns the "$CmpSetting(...)$" token into its value before the string is
 			// used as a number format.
-			name = Alronex.Application.globalApp.resMgr.resolve(name);
+			name = Swaf.Application.globalApp.resMgr.resolve(name);
 
 			if(ci!=null)
 				return m_innerVal.ToString(name,ci);
@@ -80,7 +80,7 @@ namespace Alronex.Container
 
 		public void put(string name, object newValue)
 		{
-			if(Alronex.Cmn.IsEmpty(newValue))
+			if(Swaf.Cmn.IsEmpty(newValue))
 			{
 				this.m_innerVal = 0;
 			}

@@ -1,12 +1,12 @@
 using System;
 using System.Collections;
 
-using Alronex;
-using Alronex.DataAccess;
-using Alronex.Container;
-using Alronex.BGuid;
+using Swaf;
+using Swaf.DataAccess;
+using Swaf.Container;
+using Swaf.BGuid;
 
-namespace Alronex.Container
+namespace Swaf.Container
 {
 	/// <summary>
 	/// Adapts the interface into an IDictionary for get, put and contains only; enumeration sizes

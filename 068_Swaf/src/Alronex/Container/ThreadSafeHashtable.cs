@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Collections;
-namespace Alronex.Container
+namespace Swaf.Container
 {
 	/// <summary>
 	/// The lock and the live key and value views are not serialized; the lock is created again on

@@ -3,15 +3,14 @@ using System.Xml;
 using System.Collections;
 using System.Text;
 using System.Text.RegularExpressions;
-using Alronex;
-using Alronex.Text;
-using Alronex.Xml;
+using Swaf;
+using Swaf.Xml;
 using System.Reflection;
 using System.IO;
-using Alronex.Call;
-using Alronex.Logging;
+using Swaf.Call;
+using Swaf.Logging;
 
-namespace Alronex.Container
+namespace Swaf.Container
 {
 	/// <summary>
 	///  A class to hold the contents of a catalog on
@@ -159,7 +158,7 @@ namespace Alronex.Container
             {
                 if (sm_catalogEvents == null)
                 {
-                    sm_catalogEvents = ((INameAddressSupport)Alronex.Application.currentApp.appData).get("sysObjs-CatalogEvents") as CatalogEvents;
+                    sm_catalogEvents = ((INameAddressSupport)Swaf.Application.currentApp.appData).get("sysObjs-CatalogEvents") as CatalogEvents;
                 }
 
                 if (sm_catalogEvents != null)
@@ -251,7 +250,7 @@ namespace Alronex.Container
         /// <param name="infoArgs">Optional arguments passed to the class constructors
         /// if this address is the specification to a class.</param>
         /// <returns>The object referenced by 'nameAddress'</returns>
-        /// <exception cref="Alronex.Container.CatalogException">
+        /// <exception cref="Swaf.Container.CatalogException">
         /// An error occured within the catalog file system catalog.
         /// </exception>
         /// <exception cref="System.Exception">Some other error occurred in the OS.</exception>
@@ -311,7 +310,7 @@ namespace Alronex.Container
 			{
 				// go through the resolver here, so no one else needs to, its
 				// faster to do here.
-				IApplication app = Alronex.Application.currentApp;
+				IApplication app = Swaf.Application.currentApp;
 				string newVal = app.resMgr.resolve(nameAddress);
 
 				nameInfo = calculateNameInfo(newVal);
@@ -346,7 +345,7 @@ namespace Alronex.Container
         public virtual object find(XmlCatalogContainerNode.NameInfo nameInfo, bool throwException, bool returnXmlContentOnly)
 		{
 			object retVal = null;
-            IApplication currentApp = Alronex.Application.currentApp;
+            IApplication currentApp = Swaf.Application.currentApp;
             string catalogEntryNameWithLocation = nameInfo.CatalogLocationName + nameInfo.CatalogEntryName;
 
 			if (nameInfo.CatalogEntryName != null)

@@ -1,9 +1,9 @@
 using System;
 using System.Data;
-using Alronex;
+using Swaf;
 using db=System.Data.SqlClient;
 
-namespace Alronex.DataAccess
+namespace Swaf.DataAccess
 {
 	public class SqlServerHelper : IAdoNetHelper
 	{
@@ -53,7 +53,7 @@ namespace Alronex.DataAccess
 			// Throws when the value is null; a GUID is wrapped in the framework Guid type.
 			if(val.GetType() == typeof(System.Guid)) 
 			{
-				val = new Alronex.BGuid.Guid((System.Guid) val);
+				val = new Swaf.BGuid.Guid((System.Guid) val);
 			}
 			return val;
 		}

@@ -9,11 +9,10 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
-using Alronex;
-using Alronex.BizRule;
-using Alronex.JobPool;
+using Swaf;
+using Swaf.BizRule;
 
-namespace Alronex.Messaging
+namespace Swaf.Messaging
 {
 	public class MessagingRules
 	{
@@ -60,7 +59,7 @@ namespace Alronex.Messaging
 						mainTask.MaxWorkers = info.MaxThreads;
 						// Starts a single reader; every reader that gets a message starts more
 						// readers itself.
-						IRuleGroup ruleGrp= app.ruleMgr.execute(context, "CsfMessagingProcessSingleMessage", null, "", info, observer);
+						IRuleGroup ruleGrp= app.ruleMgr.executeAsync(context, "CsfMessagingProcessSingleMessage", null, "", new object[] { info, observer });
 						// wait for completion so we know if we should reschedule
 						ruleGrp.waitForCompletion(true);
 					}
@@ -111,13 +110,13 @@ namespace Alronex.Messaging
 
 		private void scheduleMonitoring(IApplication app, string baseTime, QueueConnectionInfo info, Call.ICall observer)
 		{
-			Alronex.Scheduler.IScheduleManager sm = 
-				(Alronex.Scheduler.IScheduleManager)app.appData["sysObjs-Scheduler"];
+			Swaf.Scheduler.IScheduleManager sm = 
+				(Swaf.Scheduler.IScheduleManager)app.appData["sysObjs-Scheduler"];
 			string schedInterval = "in "+baseTime;
 			sm.createScheduledTask(
 				info.QueueName,
 				schedInterval,
-				new Alronex.Call.RuleMgrCall(info.UniqueId,
+				new Swaf.Call.RuleMgrCall(info.UniqueId,
 				"CsfMessagingMonitorQueue",
 				new object[]{info,observer,string.Empty}));
 			string uniqueKeyForThisInstance = info.QueueName.Replace('.','-');

@@ -65,6 +65,14 @@ namespace Swaf.BizObj
 
         public virtual IBizObjDefinition objectType { get { return m_bizObjType; } }
 
+        /// <summary>
+        /// Called after an object is added to this list. The indexes are fetched from the source by
+        /// getIndex each time, so this list holds none to refresh; lists that keep their own override it.
+        /// </summary>
+        public virtual void refreshIndexesFromBizObj(IBizObj insertedObj)
+        {
+        }
+
 		/// <summary>
 		/// Options are matched as substrings. For example, "public deco(Internal)" chooses the
 		/// public preset and sets the decoration to "Internal".

@@ -2,7 +2,6 @@ using System;
 using System.Xml;
 using System.Text;
 
-using SwafInterfaces.DataAccess;
 
 using Swaf;
 using Swaf.BizObj;

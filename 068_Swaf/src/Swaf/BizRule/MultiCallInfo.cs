@@ -56,7 +56,7 @@ namespace Swaf.BizRule
 			foreach(object theParam in m_ruleParams)
 			{
 				xtw.WriteStartElement("Element");
-				Swaf.SerializationInfo ser = Swaf.Serialization.serialize(theParam);
+				Swaf.Serialization.SerializationInfo ser = Swaf.Serialization.serialize(theParam);
 				xtw.WriteAttributeString("type", ser.TypeName);				
 				xtw.WriteString(ser.SerialObject);
 				xtw.WriteEndElement();

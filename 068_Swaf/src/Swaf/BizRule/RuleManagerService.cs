@@ -54,6 +54,21 @@ namespace Swaf.BizRule
 		{
 			return ((ISimpleRuleExecutor)m_ruleMgr).execute(ruleName, callParams);
 		}
+
+		public Swaf.IResults simpleExecute(string ruleName, params object[] callParams)
+		{
+			return ((ISimpleRuleExecutor)m_ruleMgr).simpleExecute(ruleName, callParams);
+		}
+
+		public Swaf.IResults remoteExecute(string ruleName, string remoteUrl, params object[] callParams)
+		{
+			return ((ISimpleRuleExecutor)m_ruleMgr).remoteExecute(ruleName, remoteUrl, callParams);
+		}
+
+		public Swaf.IResults remoteExecute(string[] ruleNames, string remoteUrl, params object[][] callParams)
+		{
+			return ((ISimpleRuleExecutor)m_ruleMgr).remoteExecute(ruleNames, remoteUrl, callParams);
+		}
 		
 	}
 

@@ -432,7 +432,7 @@ namespace Swaf.Container {
             m_fields = (IDictionary)info.GetValue("fields", typeof(ThreadSafeHashtable));
         }
 
-        public void GetObjectData(SerializationInfo info, StreamingContext context) {
+        public virtual void GetObjectData(SerializationInfo info, StreamingContext context) {
             info.AddValue("fields", m_fields);
         }
 

@@ -44,6 +44,19 @@ namespace Swaf.Gui
 		/// </summary>
 		public ActiveWidget(IBizProcCoordinator bpc, WidgetOfflineState offlineState) 
 		{
+			completeSetup(bpc, offlineState);
+		}
+
+		/// <summary>
+		/// For a coordinator that registers the ActiveWidget before its widget is created, then
+		/// calls completeSetup.
+		/// </summary>
+		public ActiveWidget()
+		{
+		}
+
+		public void completeSetup(IBizProcCoordinator bpc, WidgetOfflineState offlineState)
+		{
 			setup(bpc, offlineState);
 			//Only allocate a widget when ready to be presented again
 			Widget = Cmn.callCtor(offlineState.FullyQualifiedClassName, new Type[] {typeof(ActiveWidget)}, new object[] {this}) as IWidget;

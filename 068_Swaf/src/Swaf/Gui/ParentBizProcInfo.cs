@@ -18,6 +18,19 @@ namespace Swaf.Gui
 		/// <summary>
 		/// Use this method egarly to tell when to expire your contents.
 		/// </summary>
+		/// <summary>
+		/// From a &lt;ParentBizProc dataId id fieldName fullDependency cacheValue&gt; element of a
+		/// business process's offline state; genDataId is the dataId when the element has none.
+		/// </summary>
+		public ParentBizProcInfo(System.Xml.XmlElement info, string genDataId)
+			: this(info.HasAttribute("dataId") ? info.GetAttribute("dataId") : genDataId,
+				info.HasAttribute("id") ? info.GetAttribute("id") : null,
+				info.HasAttribute("fieldName") ? info.GetAttribute("fieldName") : null,
+				info.HasAttribute("fullDependency") && bool.Parse(info.GetAttribute("fullDependency")),
+				!info.HasAttribute("cacheValue") || bool.Parse(info.GetAttribute("cacheValue")))
+		{
+		}
+
 		public void parentChanged()
 		{
 			ParentSelectedBizObjFieldValueCache = null;

@@ -3,9 +3,7 @@ using System.Xml;
 using Swaf;
 using Swaf.BizObj;
 using Swaf.Crypto;
-using Swaf.Db;
 using Swaf.Container;
-using Swaf.Db.Sql;
 using Swaf.Resource;
 using Swaf.Security;
 

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Runtime.Serialization;
 
 using Swaf.Call;
-using Swaf.Util;
 using Swaf.Container;
 using Swaf.BizObj;
 using Swaf.BizObj.basic;

@@ -9,18 +9,16 @@ using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Caching;
 using System.Xml;
-using Alronex.BizObj.basic;
-using Alronex.BizObj.fieldValidator;
-using Alronex.BizObj.xml;
-using Alronex.Call;
-using Alronex.Config;
-using Alronex.Container;
-using Alronex.DAO;
-using Alronex.Logging;
-using Alronex.Script;
-using Alronex.Utility;
+using Swaf.BizObj.basic;
+using Swaf.BizObj.fieldValidator;
+using Swaf.BizObj.xml;
+using Swaf.Call;
+using Swaf.Config;
+using Swaf.Container;
+using Swaf.Logging;
+using Swaf.Script;
 
-namespace Alronex.BizObj {
+namespace Swaf.BizObj {
     #region class BizObjManager
     public class BizObjManager : MarshalByRefObject, IBizObjManager, IConfigPartner {
 

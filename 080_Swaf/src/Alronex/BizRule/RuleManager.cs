@@ -7,13 +7,13 @@ using System.Xml;
 using System.Diagnostics;
 using System.Text;
 
-using Alronex.Config;
-using Alronex.Container;
-using Alronex.DataAccess;
-using Alronex.Call;
-using Alronex.Logging;
+using Swaf.Config;
+using Swaf.Container;
+using Swaf.DataAccess;
+using Swaf.Call;
+using Swaf.Logging;
 
-namespace Alronex.BizRule{
+namespace Swaf.BizRule{
 /// <summary>
 /// A rule manager provide management and control of business rules.
 /// </summary>
@@ -103,7 +103,7 @@ public class RuleManager : BasicExecutor, IRuleManager, IConfigPartner, IRuleMan
         // Defines the built-in executeBizRules rule after the configured rules, so it always
         // exists with an in-domain distance regardless of configuration.
         XmlDocument doc = new XmlDocument();
-        doc.LoadXml("<LocalClass name='Alronex.BizRule.CallRulesBizRule,FenteLio' />");
+        doc.LoadXml("<LocalClass name='Swaf.BizRule.CallRulesBizRule,FenteLio' />");
         ICall call = (ICall)callfact.createFromNickName("LocalClass", s_executeRuleName, doc.DocumentElement);
         BasicRuleInfo info = new BasicRuleInfo(call, s_executeRuleName, CallDistanceType.inDomain);
         addRuleDef(s_executeRuleName, info, rules);

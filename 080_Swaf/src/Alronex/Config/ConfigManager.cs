@@ -2,9 +2,9 @@ using System;
 using System.Xml;
 using System.Collections;
 using System.Xml.XPath;
-using Alronex.Xml;
+using Swaf.Xml;
 
-namespace Alronex.Config
+namespace Swaf.Config
 {
     /// <summary>
     /// Manages reading xml configuration files.
@@ -275,8 +275,8 @@ namespace Alronex.Config
                     // failure is logged, so the message is not lost.
                     if (app.Log.Observers.Count == 0 && app.factories["CallTypes"] != null)
                     {
-                        Alronex.Call.ICall call = app.factories["CallTypes"].createFromNickName
-                            ("LocalClass", new object[] { new Alronex.Logging.SimpleLogObserver(), "writeEntry", null }) as Alronex.Call.ICall;
+                        Swaf.Call.ICall call = app.factories["CallTypes"].createFromNickName
+                            ("LocalClass", new object[] { new Swaf.Logging.SimpleLogObserver(), "writeEntry", null }) as Swaf.Call.ICall;
                         if (call != null)
                             app.Log.addObserver(call);
                     }

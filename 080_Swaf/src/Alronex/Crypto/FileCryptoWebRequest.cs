@@ -3,9 +3,9 @@ using System.Text;
 using System.Net;
 using System.IO;
 
-using Alronex.Crypto;
+using Swaf.Crypto;
 
-namespace Alronex.Crypto
+namespace Swaf.Crypto
 {
 	/// <summary>
 	/// Serves a local or UNC file as a web response; files ending in ".enc" are decrypted,

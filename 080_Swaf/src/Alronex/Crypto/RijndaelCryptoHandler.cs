@@ -3,7 +3,7 @@ using System.IO;
 using System.Text;
 using System.Security.Cryptography;
 
-namespace Alronex.Crypto
+namespace Swaf.Crypto
 {
 	public class RijndaelCryptoHandler : ICryptoHandler 
 	{ 

@@ -5,11 +5,11 @@ using System.IO;
 using System.Collections;
 using System.Threading;
 
-using Alronex.Logging;
-using Alronex.Resource;
-using Alronex.Container;
+using Swaf.Logging;
+using Swaf.Resource;
+using Swaf.Container;
 
-namespace Alronex.Crypto
+namespace Swaf.Crypto
 {
 	/// <summary>
 	/// This class keeps encryption keys in a key file at the location

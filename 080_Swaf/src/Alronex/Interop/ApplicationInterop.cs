@@ -1,4 +1,4 @@
-namespace Alronex.Interop
+namespace Swaf.Interop
 {
 		/// <summary>
 		/// Implementation of the IApplicationInterop interface, is what this App expects as a plugin to be

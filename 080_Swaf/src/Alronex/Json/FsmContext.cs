@@ -1,5 +1,5 @@
 using System;
-namespace Alronex.Json {
+namespace Swaf.Json {
 	internal class FsmContext {
 		public Boolean Return;
 		public Int32 NextState;

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-namespace Alronex.Messaging
+namespace Swaf.Messaging
 {
 	 [Serializable]
 	public class MessageResolverException : BaseException

@@ -1,4 +1,4 @@
-namespace Alronex.Resource
+namespace Swaf.Resource
 {
 	
 	// Simple macro that contains contents, and just returns it

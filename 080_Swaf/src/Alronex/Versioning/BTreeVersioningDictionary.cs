@@ -1,9 +1,9 @@
 using System;
 using System.Collections;
 
-using Alronex.Container;
+using Swaf.Container;
 
-namespace Alronex.Versioning
+namespace Swaf.Versioning
 {
 	/// <summary>
 	/// BTreeDictionary based Versioning Dictioary

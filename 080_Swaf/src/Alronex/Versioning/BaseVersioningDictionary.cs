@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 
-namespace Alronex.Versioning
+namespace Swaf.Versioning
 {
 	/// <summary>
 	/// the Base Class For a Versioning Dictionary

@@ -45,7 +45,7 @@ namespace Swaf.BizObj.Virtual
 
         protected override IBizObjList getBasicGroupList(object id)
         {
-            IApplication app = Swaf.BizObj.Application.currentApp;
+            IApplication app = Swaf.Application.currentApp;
             FlexiMap parms = new FlexiMap();
             parms["id"] = id; 
             IBizObjList groups  = (IBizObjList)((INameAddressSupport)app.appData).get("Data."+m_darBaseName+"GetGroups",parms);
@@ -61,7 +61,7 @@ namespace Swaf.BizObj.Virtual
             {
                 if(!group.isFieldSet("children")) 
                 {
-                    IApplication app = Swaf.BizObj.Application.currentApp;
+                    IApplication app = Swaf.Application.currentApp;
                     FlexiMap parms = new FlexiMap();
                     parms.put("id", group["id"]);
 
@@ -89,7 +89,7 @@ namespace Swaf.BizObj.Virtual
 
         protected override void updateGroup(IBizObj group)
         {
-            IApplication app = Swaf.BizObj.Application.currentApp;
+            IApplication app = Swaf.Application.currentApp;
             IDictionary parms = new Hashtable();
 			parms["source"] = group;
             // The request name depends on whether the group was never stored: InsertNewGroup for

@@ -30,7 +30,7 @@ namespace Swaf.BizObj.Virtual
             m_targetGroupSize = targetGroupSize;
             if(groupBizObjType!=null&&groupBizObjType.Length>0)
                 m_groupBizObjType = groupBizObjType;
-            m_objType = Swaf.BizObj.Application.currentApp.bizObjMgr.getDefinition(bizObjType);
+            m_objType = Swaf.Application.currentApp.bizObjMgr.getDefinition(bizObjType);
 		}
 
         /// <summary>

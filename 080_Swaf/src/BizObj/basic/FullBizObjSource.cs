@@ -181,7 +181,7 @@ namespace Swaf.BizObj.basic
                     IBizObjList lstParent = (IBizObjList)m_lists[listName];
                     // The view is cached under the combined key, so later calls with the same sort
                     // and filter reuse it instead of building it again.
-                    list = new BizObjLists.IndexedFullBizObjList (lstParent, sortInfo, filterInfo, false);
+                    list = new IndexedFullBizObjList (lstParent, sortInfo, filterInfo, false);
                     m_lists[listKey] = list;
                 }
 			}

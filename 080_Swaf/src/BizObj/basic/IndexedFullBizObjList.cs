@@ -8,7 +8,6 @@ using System.Text;
 
 
 using Swaf.Container;
-using Swaf.Resources;
 
 
 namespace Swaf.BizObj.basic

@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using Swaf;
 using Swaf.Call;
 using Swaf.BizObj;
-using Swaf.BizObj.Validation;
 using Swaf.Config;
 
 namespace Swaf.DataAccess.Messaging {

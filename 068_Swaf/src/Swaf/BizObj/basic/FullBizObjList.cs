@@ -10,7 +10,6 @@ using Swaf.BizRule;
 using Swaf.Config;
 using Swaf.Container;
 using Swaf.DataAccess;
-using Swaf.IO;
 
 namespace Swaf.BizObj.basic
 {

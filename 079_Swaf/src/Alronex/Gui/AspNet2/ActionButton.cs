@@ -4,9 +4,9 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
-using Alronex.Container;
+using Swaf.Container;
 
-namespace Alronex.Gui.AspNet2
+namespace Swaf.Gui.AspNet2
 {
 	/// <summary>
 	/// Button whose click runs a comma-separated list of business-process actions. Settings are
@@ -196,7 +196,7 @@ namespace Alronex.Gui.AspNet2
 			// click always yields true.
 			if (SessionBoolSwitch != null)
 			{
-				System.Collections.IDictionary sessionData = Alronex.Application.currentApp.sessionData;
+				System.Collections.IDictionary sessionData = Swaf.Application.currentApp.sessionData;
 				if (sessionData[SessionBoolSwitch] is bool)
 					sessionData[SessionBoolSwitch] = ! (bool) sessionData[SessionBoolSwitch];
 				else
@@ -208,8 +208,8 @@ namespace Alronex.Gui.AspNet2
 			{
 				// A popup page hands its result back through this session entry. It is cleared so
 				// a later click cannot reuse it.
-				param = Alronex.Application.currentApp.sessionData["AjaxPopupActionState"];
-				Alronex.Application.currentApp.sessionData["AjaxPopupActionState"] = null;
+				param = Swaf.Application.currentApp.sessionData["AjaxPopupActionState"];
+				Swaf.Application.currentApp.sessionData["AjaxPopupActionState"] = null;
 			}
 
 
@@ -364,13 +364,13 @@ namespace Alronex.Gui.AspNet2
 			}
 		}
 		
-		protected Alronex.Container.WidgetOfflineState State
+		protected Swaf.Gui.WidgetOfflineState State
 		{
 			get
 			{
 				// Keyed by ClientID. On first access it seeds the state from the fields as they
 				// stand at that moment.
-				Alronex.Container.WidgetOfflineState state = BPC.getWidgetOfflineState(WidgetId); 
+				Swaf.Gui.WidgetOfflineState state = BPC.getWidgetOfflineState(WidgetId); 
 				if (null == state)
 				{
 					BPC.addWidgetOfflineState(state = new WidgetOfflineState(WidgetId, GetType().AssemblyQualifiedName));

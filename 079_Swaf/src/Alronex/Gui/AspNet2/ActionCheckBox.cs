@@ -4,11 +4,11 @@ using System.ComponentModel;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 
-using Alronex;
-using Alronex.BizObj;
+using Swaf;
+using Swaf.BizObj;
 
 
-namespace Alronex.Gui.AspNet2
+namespace Swaf.Gui.AspNet2
 {
 	[ToolboxData("<{0}:ActionCheckBox runat=server></{0}:ActionButton>"),
 	 Themeable(true)]

@@ -3,22 +3,14 @@ using System.IO;
 using System.Web.UI;
 using System.Collections.Generic ;
 
-using Alronex.Security;
-using Alronex.BizRuleSet;
-using Alronex.BizObj;
-using Alronex.BizView;
-using Alronex.BizProc;
-using BizDefs = Alronex.BizDefs;
-using Alronex.Coder;
-using Alronex.DB;
-using Alronex.DB.PersistQry;
-using Alronex.DB.ResultProc;
+using Swaf.Security;
+using Swaf.BizObj;
 
-namespace Alronex.Gui.AspNet2
+namespace Swaf.Gui.AspNet2
 {
 	/// <summary>
 	/// BaseBizObjDisplay is the most basic form of displaying.  It knows how to read html from either a string or
-    ///   a <see cref="Alronex.BizObj.IBizObj"/> field.  It does NOT know how to display itself -- instead it takes 
+    ///   a <see cref="Swaf.BizObj.IBizObj"/> field.  It does NOT know how to display itself -- instead it takes 
     ///  all data available to it and expects the class that inherits from it to push its content to the class.
 	/// </summary>
 	public class BaseBizObjDisplay : BaseBizObjUserControl,  IBizObjDisplay , IWidget 

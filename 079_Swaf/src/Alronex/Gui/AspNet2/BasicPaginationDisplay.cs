@@ -5,12 +5,12 @@ using System.Text;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 
-namespace Alronex.Gui.AspNet2
+namespace Swaf.Gui.AspNet2
 {
     using System.IO;
     using System.Web.UI.HtmlControls;
     using System.Security.Policy;
-    using Alronex;
+    using Swaf;
     using System.Security.Permissions;
 
     [AspNetHostingPermission(SecurityAction.Demand, Level = AspNetHostingPermissionLevel.Minimal)]

@@ -1,4 +1,4 @@
-namespace Alronex.Gui.AspNet2
+namespace Swaf.Gui.AspNet2
 {
     using System;
     using System.Web.UI;
@@ -7,7 +7,7 @@ namespace Alronex.Gui.AspNet2
     using System.Text.RegularExpressions;
     using System.CodeDom;
 
-    using Alronex.Container;
+    using Swaf.Container;
 
     public class ConditionalContent : IHtmlControlParentContent, IHtmlControlContent
     {
@@ -55,7 +55,7 @@ namespace Alronex.Gui.AspNet2
             m_content.Add(content);
         }
 
-        public void createControls(Alronex.IApplication app, IHtmlControlHost parent, string postFixId, Alronex.Gui.AspNet2.HtmlBlockInfo parentBlock, IList controlsCreated)
+        public void createControls(Swaf.IApplication app, IHtmlControlHost parent, string postFixId, Swaf.Gui.AspNet2.HtmlBlockInfo parentBlock, IList controlsCreated)
         {
             object valueToCheck = null;
 
@@ -114,7 +114,7 @@ namespace Alronex.Gui.AspNet2
             }
         }
 
-        public void renderContent(Alronex.IApplication app, Alronex.Gui.AspNet2.IHtmlControlHost parent, TextWriter output, string postFixId, Alronex.Gui.AspNet2.HtmlBlock parentBlock)
+        public void renderContent(Swaf.IApplication app, Swaf.Gui.AspNet2.IHtmlControlHost parent, TextWriter output, string postFixId, Swaf.Gui.AspNet2.HtmlBlock parentBlock)
         {
             if (Cmn.IsTrue(parentBlock.BlockContext[this]))
                 foreach (IHtmlControlContent content in m_content)

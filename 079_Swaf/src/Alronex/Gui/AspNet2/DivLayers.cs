@@ -4,10 +4,10 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Web.UI;
 
-using Alronex;
-using Alronex.Json ;
+using Swaf;
+using LitJson;
 
-namespace Alronex.Gui.AspNet2
+namespace Swaf.Gui.AspNet2
 {
     [ParseChildren(false), Themeable(true)]
     public class DivLayers : Control
@@ -201,9 +201,9 @@ namespace Alronex.Gui.AspNet2
         protected virtual void renderAsDivs(HtmlTextWriter writer)
         {
             int numLayers = 0;
-            int.TryParse(Alronex.Application.currentApp.resMgr.resolve(NumLayers), out numLayers);
+            int.TryParse(Swaf.Application.currentApp.resMgr.resolve(NumLayers), out numLayers);
             int totalLayers = numLayers;
-            string cssClass = Cmn.IsEmpty(m_cssClass) ? null : Alronex.Application.currentApp.resMgr.resolve(m_cssClass);
+            string cssClass = Cmn.IsEmpty(m_cssClass) ? null : Swaf.Application.currentApp.resMgr.resolve(m_cssClass);
 
             // The outer wrapper div adds one more tag to close, so totalLayers counts what the
             // closing half must emit.

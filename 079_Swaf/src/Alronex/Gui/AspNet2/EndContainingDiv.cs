@@ -1,13 +1,12 @@
 using System.Web;
 using System.Web.UI;
 using System.IO;
-using Alronex.BizObj;
-using Alronex.Registry;
-using Alronex.Container;
+using Swaf.BizObj;
+using Swaf.Container;
 using System.Collections.Generic;
 using System.Collections;
 
-namespace Alronex.Gui.AspNet2 {
+namespace Swaf.Gui.AspNet2 {
 	/// <summary>
 	/// Closes the &lt;div&gt; elements of the nesting levels being left and renders the
 	/// template once for each bizobj taken from the parent stack.

@@ -1,4 +1,4 @@
-namespace Alronex.Gui.AspNet2
+namespace Swaf.Gui.AspNet2
 {
     using System.Collections;
 

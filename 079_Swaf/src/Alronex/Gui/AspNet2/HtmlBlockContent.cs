@@ -1,4 +1,4 @@
-namespace Alronex.Gui.AspNet2
+namespace Swaf.Gui.AspNet2
 {
     using System;
     using System.Web.UI;
@@ -91,7 +91,7 @@ namespace Alronex.Gui.AspNet2
             m_content.Add(content);
         }
 
-        public void createControls(Alronex.IApplication app, Alronex.Gui.AspNet2.IHtmlControlHost parent, string postFixId, HtmlBlockInfo parentBlock, IList controlsCreated)
+        public void createControls(Swaf.IApplication app, Swaf.Gui.AspNet2.IHtmlControlHost parent, string postFixId, HtmlBlockInfo parentBlock, IList controlsCreated)
         {
             // In design mode the children are created once with a fresh postfix, without calling
             // the page method.
@@ -111,7 +111,7 @@ namespace Alronex.Gui.AspNet2
             }
         }
 
-        public void renderContent(Alronex.IApplication app, Alronex.Gui.AspNet2.IHtmlControlHost parent, TextWriter output, string postFixId, HtmlBlock parentBlock)
+        public void renderContent(Swaf.IApplication app, Swaf.Gui.AspNet2.IHtmlControlHost parent, TextWriter output, string postFixId, HtmlBlock parentBlock)
         {
             IList blocks = null;
 

@@ -1,4 +1,4 @@
-namespace Alronex.Gui.AspNet2
+namespace Swaf.Gui.AspNet2
 {
     using System.Collections;
 
@@ -58,7 +58,7 @@ namespace Alronex.Gui.AspNet2
             // so sibling blocks attach to the right parent.
             Context["_currentBlock"] = block;
 
-            Alronex.IApplication app = Alronex.Application.currentApp;
+            Swaf.IApplication app = Swaf.Application.currentApp;
             // The block id is passed as the postfix, so each generated instance gives its controls
             // unique ids.
             foreach (IHtmlControlContent content in m_content.Content)

@@ -4,11 +4,11 @@ using System.Collections;
 using System.Web.UI;
 using System.Text.RegularExpressions;
 using System.Text;
-using Alronex.Container;
-using Alronex.BizObj;
+using Swaf.Container;
+using Swaf.BizObj;
 using System.Collections.Generic;
 
-namespace Alronex.Gui.AspNet2 {
+namespace Swaf.Gui.AspNet2 {
 	/// <summary>
 	/// HtmlControlHelper is a class that content aware controls can use to parse the html
 	/// they render. The html is read character by character and split into page contents:

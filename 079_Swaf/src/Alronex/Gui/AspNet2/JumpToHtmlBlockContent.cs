@@ -1,4 +1,4 @@
-namespace Alronex.Gui.AspNet2
+namespace Swaf.Gui.AspNet2
 {
     using System.Text.RegularExpressions;
     using System.IO;
@@ -24,8 +24,8 @@ namespace Alronex.Gui.AspNet2
 
         public int ChildCount { get { return 1; } }
 
-        public void createControls(Alronex.IApplication app, Alronex.Gui.AspNet2.IHtmlControlHost parent,
-                                    string postFixId, Alronex.Gui.AspNet2.HtmlBlockInfo parentBlock, IList controlsCreated)
+        public void createControls(Swaf.IApplication app, Swaf.Gui.AspNet2.IHtmlControlHost parent,
+                                    string postFixId, Swaf.Gui.AspNet2.HtmlBlockInfo parentBlock, IList controlsCreated)
         {
             // Jumps are looked up by name at both creation and render time; an unknown name
             // produces nothing.
@@ -38,7 +38,7 @@ namespace Alronex.Gui.AspNet2
             }
         }
 
-        public void renderContent(Alronex.IApplication app, Alronex.Gui.AspNet2.IHtmlControlHost parent, TextWriter output, string postFixId, Alronex.Gui.AspNet2.HtmlBlock parentBlock)
+        public void renderContent(Swaf.IApplication app, Swaf.Gui.AspNet2.IHtmlControlHost parent, TextWriter output, string postFixId, Swaf.Gui.AspNet2.HtmlBlock parentBlock)
         {
             if (m_jumpBlockId != null)
             {

@@ -1,4 +1,4 @@
-namespace Alronex.Gui.AspNet2
+namespace Swaf.Gui.AspNet2
 {
     using System;
     using System.Web.UI;
@@ -30,7 +30,7 @@ namespace Alronex.Gui.AspNet2
         /// Only nested blocks call the method during creation, storing the result on the current
         /// block so rendering can reuse it; root content calls it at render time instead.
         /// </summary>
-        public void createControls(Alronex.IApplication app, Alronex.Gui.AspNet2.IHtmlControlHost parent, string postFixId, HtmlBlockInfo parentBlock, IList controlsCreated)
+        public void createControls(Swaf.IApplication app, Swaf.Gui.AspNet2.IHtmlControlHost parent, string postFixId, HtmlBlockInfo parentBlock, IList controlsCreated)
         {
             if (!parentBlock.IsRootContent)
             {
@@ -39,7 +39,7 @@ namespace Alronex.Gui.AspNet2
             }
         }
 
-        public void renderContent(Alronex.IApplication app, Alronex.Gui.AspNet2.IHtmlControlHost parent, TextWriter output, string postFixId, HtmlBlock parentBlock)
+        public void renderContent(Swaf.IApplication app, Swaf.Gui.AspNet2.IHtmlControlHost parent, TextWriter output, string postFixId, HtmlBlock parentBlock)
         {
             object result = parentBlock.BlockContext[this];
             // A null stored result also covers root content, which never ran the call during

@@ -1,10 +1,10 @@
-using Alronex;
+using Swaf;
 
 using System;
 using System.ComponentModel;
 using System.Collections.Generic;
 
-namespace Alronex.Gui.AspNet2
+namespace Swaf.Gui.AspNet2
 {
     
     /// <summary>
@@ -111,7 +111,7 @@ namespace Alronex.Gui.AspNet2
                 return currentState;
             }
         }
-        public static IApplication App { get { return Alronex.Application.currentApp; } }
+        public static IApplication App { get { return Swaf.Application.currentApp; } }
     }
     [Serializable]
     public class StateInfo : IDescriptive

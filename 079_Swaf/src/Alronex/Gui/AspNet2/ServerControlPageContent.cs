@@ -1,4 +1,4 @@
-namespace Alronex.Gui.AspNet2
+namespace Swaf.Gui.AspNet2
 {
     using System;
     using System.Web.UI;
@@ -9,7 +9,7 @@ namespace Alronex.Gui.AspNet2
     using System.Text.RegularExpressions;
     using System.Diagnostics;
 
-    using Alronex;
+    using Swaf;
     using Container;
 
     /// <summary>
@@ -68,7 +68,7 @@ namespace Alronex.Gui.AspNet2
             return false;
         }
 
-        public void createControls(Alronex.IApplication app, IHtmlControlHost parent, string postFixId, HtmlBlockInfo parentBlock, IList controlsCreated)
+        public void createControls(Swaf.IApplication app, IHtmlControlHost parent, string postFixId, HtmlBlockInfo parentBlock, IList controlsCreated)
         {
             UserControl userControl = (UserControl)parent;
             bool isContainedTemplate = IsContainedTemplateControl(m_controlInfo[1]);
@@ -212,7 +212,7 @@ namespace Alronex.Gui.AspNet2
                 processControl(children, controlsCreated, postFixId, parent);
         }
 
-        public void renderContent(Alronex.IApplication app, Alronex.Gui.AspNet2.IHtmlControlHost parent, TextWriter output, string postFixId, HtmlBlock parentBlock)
+        public void renderContent(Swaf.IApplication app, Swaf.Gui.AspNet2.IHtmlControlHost parent, TextWriter output, string postFixId, HtmlBlock parentBlock)
         {
             UserControl userControl = (UserControl)parent;
             string ctlId = m_controlInfo[2];

@@ -5,13 +5,13 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
-using Alronex;
-using Alronex.BizRule;
-using Alronex.Container;
+using Swaf;
+using Swaf.BizRule;
+using Swaf.Container;
 using System.Text;
 using System.ComponentModel.Design;
 
-namespace Alronex.Gui.AspNet2
+namespace Swaf.Gui.AspNet2
 {
 	/// <summary>
 	/// Div container whose children come from an HTML template. Parsed templates are shared in a

@@ -15,7 +15,6 @@ using Swaf.BizObj;
 using Swaf.Security;
 using Swaf.Xml;
 using Swaf.Container;
-using Swaf.Threading;
 using Swaf.Logging;
 
 namespace Swaf.Gui.AspNet2 {

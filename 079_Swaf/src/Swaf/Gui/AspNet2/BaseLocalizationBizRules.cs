@@ -4,10 +4,8 @@ using Swaf;
 using Swaf.BizRule;
 using Swaf.Container;
 using Swaf.BizObj;
-using Swaf.Gui.AspNet;
 using Swaf.Logging;
-using Swaf.Data;
-using ServerControlLocalizer;
+using static Swaf.Gui.AspNet2.ServerControlLocalizer;
 
 namespace Swaf.Gui.AspNet2
 {

@@ -2,16 +2,12 @@ using System;
 using System.Security;
 using System.Xml;
 using System.Web.UI.WebControls;
-using Swaf.Cfg;
 using Swaf;
 using Swaf.Logging;
 using Swaf.BizRule;
-using Swaf.XmlTag;
 using Swaf.BizObj;
 using Swaf.Container;
-using Swaf.Callback;
 using Swaf.Gui;
-using Swaf.Data;
 using System.Web.UI;
 
 namespace Swaf.Gui.AspNet2

@@ -1,11 +1,9 @@
 using System;
 using System.Collections;
 using Swaf;
-using Swaf.Gui.AspNet;
 using System.Web;
+using Swaf.BizObj;
 using Swaf.Container;
-using Swaf.Data;
-using Swaf.Cfg;
 using Swaf.Logging;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;

@@ -2,18 +2,15 @@ using System;
 using System.Web;
 using System.Collections;
 using System.Collections.Generic;
-using Swaf.Cfg;
 using Swaf;
 using Swaf.Logging;
 using Swaf.BizRule;
 using System.IO;
 using Swaf.BizObj;
 using Swaf.Container;
-using Swaf.Callback;
 using Swaf.Gui;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using Swaf.Gui.AspNet;
 
 namespace Swaf.Gui.AspNet2
 {

@@ -3,8 +3,6 @@ using System.Web.UI;
 using System.ComponentModel.Design;
 using System.Web.UI.WebControls;
 using Swaf.Container;
-using Swaf.Gui.AspNet;
-using Swaf.Data;
 using Swaf.Logging;
 using Swaf.BizRule;
 using Swaf.BizObj;

@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using System.Web.UI;
-using Swaf.Debugging;
 using Swaf;
 
 

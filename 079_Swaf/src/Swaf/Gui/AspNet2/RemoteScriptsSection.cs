@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Configuration;
 using System.Web.Configuration;
-using Swaf.Debugging;
 
 namespace Swaf.Gui.AspNet2 {
     /// <summary>

@@ -1,6 +1,4 @@
 using System.Web.UI;
-using Swaf.Debugging;
-using Swaf.Utility;
 using Swaf.Container;
 using Swaf;
 

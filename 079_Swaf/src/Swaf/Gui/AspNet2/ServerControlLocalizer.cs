@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using Swaf.BizObj;
 using Swaf.BizRule;
-using Swaf.BizProcess.Server;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Reflection;
 using System.Collections;
-using Swaf.Debugging;
 using Swaf;
 using Swaf.Container;
-using Swaf.Exceptions;
 
 namespace Swaf.Gui.AspNet2 {
     /// <summary>

@@ -10,7 +10,7 @@ using System;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 
-namespace Alronex.BizObj.fieldValidator
+namespace Swaf.BizObj.fieldValidator
 {
   /// <summary>
   /// Base class for user code to implement validation rules.

@@ -1,11 +1,11 @@
 using System;
 using System.Collections;
 using System.Xml;
-using Alronex.Logging;
-using Alronex.Container;
+using Swaf.Logging;
+using Swaf.Container;
 
 
-namespace Alronex.BizObj.xml
+namespace Swaf.BizObj.xml
 {
 /// <summary>
 /// Represents a child of a dotnet-based .NET business object.
@@ -128,9 +128,9 @@ public class XmlDotNetNode : INameAddressSupport
 
 
     //********************************************************
-    public virtual Alronex.Container.XmlSerializationSupport SerializationSupport
+    public virtual Swaf.Container.XmlSerializationSupport SerializationSupport
     {
-        get { return Alronex.Container.XmlSerializationSupport.AsAttribute; }
+        get { return Swaf.Container.XmlSerializationSupport.AsAttribute; }
     }
 
 

@@ -1,14 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Alronex;
-using Alronex.BizRule;
-using Alronex.Cmn;
-using Alronex.Logging;
-using Alronex.Container;
-using Alronex.BizRule.Rez;
+using Swaf;
+using Swaf.BizRule;
 
-namespace Alronex.BizRule.ThreadedQueue
+using Swaf.Logging;
+using Swaf.Container;
+
+namespace Swaf.BizRule.ThreadedQueue
 {
     public class Worker
     {
@@ -42,7 +41,7 @@ namespace Alronex.BizRule.ThreadedQueue
         /// item no longer in the cache is still disposed. A failure is traced at Verbose level and
         /// the loop moves on, and the list is cleared either way.
         /// </summary>
-        protected void processExpiredList(Alronex.Container.FlexiMap cache)
+        protected void processExpiredList(Swaf.Container.FlexiMap cache)
         {
             object key;
             lock (m_expiredCache)

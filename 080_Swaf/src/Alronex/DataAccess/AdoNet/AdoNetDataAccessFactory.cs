@@ -13,13 +13,13 @@ using System.CodeDom.Compiler;
 using System.Security;
 using System.Text;
 
-using Alronex.Logging;
-using Alronex.Container;
-using Alronex.Resource;
-using Alronex.CodeGen;
+using Swaf.Logging;
+using Swaf.Container;
+using Swaf.Resource;
+using Swaf.CodeGen;
 
 
-namespace Alronex.DataAccess.AdoNet
+namespace Swaf.DataAccess.AdoNet
 {
 
 	#region AdoNetDataAccessFactory
@@ -80,15 +80,15 @@ namespace Alronex.DataAccess.AdoNet
             //  process of creating it (with reason of lastexpiredate string)
             if (s_createDllsInDir)
             {
-                string genBinLocation = Alronex.CodeGen.CodeClass.GenBinLocation;
+                string genBinLocation = Swaf.CodeGen.CodeClass.GenBinLocation;
 
                 DirectoryInfo di = new DirectoryInfo(genBinLocation);
                 // Create does nothing if the directory already exists, so this just ensures the
                 // cache location is there.
                 di.Create();
                 // Dll file name is the generated namespace plus the catalog entry name, e.g. entry
-                // "Orders" gives Alronex.DataAccess.OrdersDataAccess.dll.
-                string className = String.Format("Alronex.DataAccess.{0}DataAccess.dll", catalogName.CatalogEntryName);
+                // "Orders" gives Swaf.DataAccess.OrdersDataAccess.dll.
+                string className = String.Format("Swaf.DataAccess.{0}DataAccess.dll", catalogName.CatalogEntryName);
                 FileInfo fi = new FileInfo(Cmn.pathCombine(new string[] { di.FullName, className }));
                 if (fi.Exists)
                 {
@@ -123,7 +123,7 @@ namespace Alronex.DataAccess.AdoNet
                     // macros do not reach it until the dll is rebuilt.
                     if (checkForReload)
                     {
-                        string loadString = String.Format("Alronex.DataAccess.{0}DataAccess", catalogName.CatalogEntryName);
+                        string loadString = String.Format("Swaf.DataAccess.{0}DataAccess", catalogName.CatalogEntryName);
                         // LoadFrom keeps the assembly loaded for the life of the app domain, so
                         // the file stays in use.
                         Assembly ass = Assembly.LoadFrom(fi.FullName);
@@ -132,14 +132,14 @@ namespace Alronex.DataAccess.AdoNet
                         object obj = ass.CreateInstance(loadString);
 
                         m_dataAccessType = obj.GetType();
-                        app.Trace.write(Alronex.Logging.TraceLevels.Normal4, "<AdoNetDataAccessReloadDll catalogName='{0}' />", catalogName.CatalogEntryName);
+                        app.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<AdoNetDataAccessReloadDll catalogName='{0}' />", catalogName.CatalogEntryName);
                         return;
                     }
                 }
                 else
                     reason = String.Format("dar dll {0} doesnt exist", fi.FullName);
             }
-            app.Trace.write(Alronex.Logging.TraceLevels.Normal4, "<AdoNetDataAccessCreate catalogName='{0}' reason='{1}' />", catalogName.CatalogEntryName, reason);
+            app.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<AdoNetDataAccessCreate catalogName='{0}' reason='{1}' />", catalogName.CatalogEntryName, reason);
 
 			
 			// Now try to find the db type, look it up in the db collection content
@@ -169,7 +169,7 @@ namespace Alronex.DataAccess.AdoNet
 			if (sCommandTimeout == null || sCommandTimeout == "")
 					sCommandTimeout = connectProps.get("DefaultQueryTimeOut") as string;
 
-			CodeClass codeClass = new CodeClass("Alronex.DataAccess.CodeTemplates.DataAccessTemplate", s_createDllsInDir, s_includeDebug);
+			CodeClass codeClass = new CodeClass("Swaf.DataAccess.CodeTemplates.DataAccessTemplate", s_createDllsInDir, s_includeDebug);
 			codeClass.addReference("System.dll");
 			codeClass.addReference("System.Data.dll");
 			codeClass.addReference("System.Xml.dll");
@@ -358,15 +358,15 @@ namespace Alronex.DataAccess.AdoNet
 					// one self-closing line.
 					bool outputOK = ts.TotalMilliseconds > 30.0;
 					if (!outputOK)
-						Application.globalApp.Trace.write(Alronex.Logging.TraceLevels.Normal4, "<AdoNetDataAccessGet name='{0}' time='{1}' />", m_dataAccessType.Name, ts);
+						Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<AdoNetDataAccessGet name='{0}' time='{1}' />", m_dataAccessType.Name, ts);
 					
 					if (outputOK)
 					{
-						Application.globalApp.Trace.write(Alronex.Logging.TraceLevels.Normal4, "<AdoNetDataAccessGet name='{0}' time='{1}'>", m_dataAccessType.Name, ts);
-						Application.globalApp.Trace.write(Alronex.Logging.TraceLevels.Normal4, "<Sql>{0}</Sql>", sql);
+						Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<AdoNetDataAccessGet name='{0}' time='{1}'>", m_dataAccessType.Name, ts);
+						Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<Sql>{0}</Sql>", sql);
 						foreach (IDbDataParameter param in command.Parameters)
-							Application.globalApp.Trace.write(Alronex.Logging.TraceLevels.Normal4, "<Param name='{1}'>{0}</Param>", param.Value, param.ParameterName);
-						Application.globalApp.Trace.write(Alronex.Logging.TraceLevels.Normal, "</AdoNetDataAccessGet>");
+							Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<Param name='{1}'>{0}</Param>", param.Value, param.ParameterName);
+						Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal, "</AdoNetDataAccessGet>");
 					}
 					return ret;
 				}
@@ -403,15 +403,15 @@ namespace Alronex.DataAccess.AdoNet
 				// get.
 				bool outputOK = ts.TotalMilliseconds > 800.0;
 				if (!outputOK)
-					Application.globalApp.Trace.write(Alronex.Logging.TraceLevels.Normal4, "<AdoNetDataAccessPut name='{0}' time='{1}' />", m_dataAccessType.Name, ts);
+					Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<AdoNetDataAccessPut name='{0}' time='{1}' />", m_dataAccessType.Name, ts);
 				
 				if (outputOK)
 				{
-					Application.globalApp.Trace.write(Alronex.Logging.TraceLevels.Normal4, "<AdoNetDataAccessPut name='{0}' time='{1}'>", m_dataAccessType.Name, ts);
-					Application.globalApp.Trace.write(Alronex.Logging.TraceLevels.Normal4, "<Sql>{0}</Sql>", sql);
+					Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<AdoNetDataAccessPut name='{0}' time='{1}'>", m_dataAccessType.Name, ts);
+					Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<Sql>{0}</Sql>", sql);
 					foreach (IDbDataParameter param in command.Parameters)
-						Application.globalApp.Trace.write(Alronex.Logging.TraceLevels.Normal4, "<Param name='{1}'>{0}</Param>", param.Value, param.ParameterName);
-					Application.globalApp.Trace.write(Alronex.Logging.TraceLevels.Normal, "</AdoNetDataAccessPut>");
+						Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<Param name='{1}'>{0}</Param>", param.Value, param.ParameterName);
+					Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal, "</AdoNetDataAccessPut>");
 				}
 			}
 

@@ -3,15 +3,13 @@ using System.Xml;
 using System.Diagnostics;
 using System.Collections;
 
-using Alronex.Container;
-using Alronex.Resource;
-using Alronex.Logging;
-using Alronex.Signal;
-using Alronex.Parsing;
-using Alronex.DataAccess.Messaging;
-using Alronex.Messaging;
+using Swaf.Container;
+using Swaf.Resource;
+using Swaf.Logging;
+using Swaf.DataAccess.Messaging;
+using Swaf.Messaging;
 
-namespace Alronex.DataAccess.Messaging
+namespace Swaf.DataAccess.Messaging
 {
 	/// <summary>
 	/// Data request that publishes a message to one or more messaging destinations.

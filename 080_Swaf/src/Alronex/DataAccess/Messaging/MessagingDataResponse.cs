@@ -1,9 +1,8 @@
-using Alronex.DataAccess;
-using Alronex.Logging;
-using Alronex.BizObj.markupformat;
-using Alronex.Logging;
+using Swaf.DataAccess;
+using Swaf.Logging;
+using Swaf.Logging;
 
-namespace Alronex.DataAccess.Messaging
+namespace Swaf.DataAccess.Messaging
 {
 /// <summary>
 /// Provides access to the data stored in a message.
