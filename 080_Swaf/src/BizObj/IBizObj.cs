@@ -22,7 +22,9 @@ namespace Swaf.BizObj
         /// <summary>
         /// default alias.
         /// </summary>
-        Default
+        Default,
+        fmt = Default,
+        raw = Element
     }
 
     /// <summary>

@@ -8,6 +8,8 @@ namespace Swaf.BizObj
     {
         mlOnly,
         blOnly,
-        blended
+        blended,
+        masterOnly = mlOnly,
+        baseOnly = blOnly
     }
 }

@@ -15,5 +15,8 @@ namespace Swaf.Call
         /// The farthest distance.
         /// </summary>
         wan,
+        Local = inDomain,
+        local = inDomain,
+        LocalThread = inDomain,
     };
 }

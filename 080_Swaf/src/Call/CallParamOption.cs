@@ -14,6 +14,11 @@ namespace Swaf.Call
         /// <summary>
         /// Passed parameters may replace stored ones.
         /// </summary>
-        overridable
+        overridable,
+        DEFAULT_ONLY = specifiedOnly,
+        PassArrayAsProvided = passedOnly,
+        // LogCall ignores stored parameters and logs what it is passed.
+        nameAddress = passedOnly,
+        PASSED_OR_DEFAULT = overridable
     }
 }

@@ -18,6 +18,25 @@ namespace Swaf.Container
         /// <summary>
         /// Written as a child element of the parent.
         /// </summary>
-        AsElement
+        AsElement,
+        none = None,
+        Nothing = None,
+        NoSupport = None,
+        noSupport = None,
+        notSupported = None,
+        SupportsNoSerialization = None,
+        SerializeAsValue = AsAttribute,
+        BuilderAndVisitor = AsAttribute,
+        SerializeAsElement = AsElement,
+        Elements = AsElement,
+        Nodes = AsElement,
+        NodeSupport = AsElement,
+        SaveNode = AsElement,
+        Full = AsElement,
+        CompleteSupport = AsElement,
+        SupportsFullSerialization = AsElement,
+        readWrite = AsElement,
+        Special = AsElement,
+        Set = AsElement
     }
 }

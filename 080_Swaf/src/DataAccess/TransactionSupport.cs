@@ -18,6 +18,7 @@ namespace Swaf.DataAccess
         /// <summary>
         /// A new transaction is always started.
         /// </summary>
-        requiresNew
+        requiresNew,
+        doesNotUse = none
     }
 }

@@ -11,5 +11,7 @@ namespace Swaf.Gui
         /// Text or image changed.
         /// </summary>
         DisplayInfo,
+        Status = Enabled,
+        Children = DisplayInfo,
     }
 }

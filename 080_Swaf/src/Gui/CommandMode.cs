@@ -12,5 +12,7 @@ namespace Swaf.Gui
         /// The selected mode.
         /// </summary>
         Selected,
+        highlight = Highlighted,
+        select = Selected,
     }
 }

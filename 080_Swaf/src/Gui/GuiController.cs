@@ -26,6 +26,8 @@ namespace Swaf.Gui
         /// </summary>
         none = 0,
         forParent = 1,
-        fullData = 2
+        fullData = 2,
+        // The parent bizproc is created when it is missing; none of the above says that.
+        Create = 3
     }
 }

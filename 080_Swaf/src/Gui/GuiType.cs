@@ -24,5 +24,6 @@ namespace Swaf.Gui
         /// ASP.NET.
         /// </summary>
         AspNet,
+        DataDisplay = Unknown,
     }
 }

@@ -25,6 +25,7 @@ namespace Swaf.Gui
 		/// The list comes from a rule.
 		/// </summary>
 		listFromRule,
+		useCombined = listFromRule,
 	}
 
     /// <summary>

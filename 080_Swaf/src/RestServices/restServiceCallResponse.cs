@@ -13,7 +13,11 @@ namespace Swaf.RestServices
             success,
             securityFailure,
             generalFailure,
-            unknownService            
+            unknownService,
+            Success = success,
+            SUCCESS = success,
+            OK = success,
+            Failed = generalFailure
         }
 
         /// <summary>

@@ -15,5 +15,7 @@ namespace Swaf.DataAccess.AdoNet
         /// Merge that matches existing rows.
         /// </summary>
         matchMerge,
+        appendMerge = merge,
+        nonMatchMerge = merge,
     }
 }
