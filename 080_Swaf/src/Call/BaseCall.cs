@@ -200,12 +200,12 @@ namespace Swaf.Call
         }
 
         /// <summary>
-        /// Example: with handling "all", call(5) uses {5}, but call() still uses the defaults. With
-        /// overridable handling, the defaults are always used and the arguments are ignored.
+        /// Example: with overridable handling, call(5) uses {5}, but call() still uses the defaults. With
+        /// specifiedOnly handling, the defaults are always used and the arguments are ignored.
         /// </summary>
         protected virtual object[] calcCallParams(object[] p)
         {
-            if (this.m_paramHandling != CallParamOption.overridable && p != null && p.Length != 0)
+            if (this.m_paramHandling != CallParamOption.specifiedOnly && p != null && p.Length != 0)
                 return p;
 
             return this.m_baseParams;

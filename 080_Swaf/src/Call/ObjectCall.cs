@@ -74,8 +74,7 @@ namespace Swaf.Call
         {
             System.Diagnostics.Debug.Assert(m_call != null, "m_call should never be null");
 
-            // Arguments are first filtered through calcCallParams, so with overridable handling
-            // the caller's arguments never reach the target.
+            // Arguments are first filtered through calcCallParams.
             return m_call.call(this.calcCallParams(p));
         }
 

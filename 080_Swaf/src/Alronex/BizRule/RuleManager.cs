@@ -103,7 +103,7 @@ public class RuleManager : BasicExecutor, IRuleManager, IConfigPartner, IRuleMan
         // Defines the built-in executeBizRules rule after the configured rules, so it always
         // exists with an in-domain distance regardless of configuration.
         XmlDocument doc = new XmlDocument();
-        doc.LoadXml("<LocalClass name='Swaf.BizRule.CallRulesBizRule,FenteLio' />");
+        doc.LoadXml("<LocalClass name='Swaf.BizRule.CallRulesBizRule,SwafCore' />");
         ICall call = (ICall)callfact.createFromNickName("LocalClass", s_executeRuleName, doc.DocumentElement);
         BasicRuleInfo info = new BasicRuleInfo(call, s_executeRuleName, CallDistanceType.inDomain);
         addRuleDef(s_executeRuleName, info, rules);

@@ -174,10 +174,10 @@ namespace Swaf.DataAccess.AdoNet
 			codeClass.addReference("System.Data.dll");
 			codeClass.addReference("System.Xml.dll");
             // Generated code must reference the assembly holding the framework types, either
-            // FenteLio.dll or the host exe named by RootLoadAssembly.
+            // SwafCore.dll or the host exe named by RootLoadAssembly.
             if (Cmn.IsEmpty(app.resMgr.getMacro("RootLoadAssembly")))
             {
-                codeClass.addReference("$BaseBinLocation$FenteLio.dll");
+                codeClass.addReference("$BaseBinLocation$SwafCore.dll");
             }
 			else
 			{

@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using Swaf;
+
+namespace Alronia.Tests
+{
+	/// <summary>
+	/// Starts the application once per test run the way AspNetGlobal.Application_Start does,
+	/// from the site root 001_std/src and its configFiles/LDCWebApplication.xml.
+	/// </summary>
+	public static class TestSite
+	{
+		static readonly object s_lock = new object();
+		static IApplication s_app;
+
+		public static string RepoRoot
+		{
+			get
+			{
+				string dir = AppDomain.CurrentDomain.BaseDirectory;
+				while (!File.Exists(Path.Combine(dir, "Alronia.slnx")))
+					dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+				return dir;
+			}
+		}
+
+		public static string SiteRoot
+		{
+			get { return Path.Combine(RepoRoot, "001_std", "src") + "/"; }
+		}
+
+		public static IApplication App
+		{
+			get
+			{
+				lock (s_lock)
+				{
+					if (s_app == null)
+					{
+						string baseDir = "file://" + SiteRoot;
+						s_app = Application.create(baseDir + @"\configFiles\LDCWebApplication.xml", baseDir, SiteRoot);
+					}
+					return s_app;
+				}
+			}
+		}
+	}
+}
