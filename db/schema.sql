@@ -1,0 +1,637 @@
+-- Database schema for the site (SQL Server / T-SQL).
+-- One CREATE TABLE per table named in the project's SQL (55 tables).
+-- Columns and types come from the SQL text and @parameter types in the generated
+-- *DataAccess classes and from the fields the business rules in 066_Alronia read and write.
+-- See db/NOTES-columns.txt for where each column came from and which ones are guesses.
+-- Plain style on purpose: no GO, no IF EXISTS, no schema prefix, no foreign keys.
+
+-- ===== Companies, users, groups, logins =====
+
+CREATE TABLE [Companies] (
+  [id] uniqueidentifier NOT NULL,
+  [parentId] uniqueidentifier NULL,
+  [name] nvarchar(255) NULL,
+  [shortName] nvarchar(100) NULL,
+  [anonymousId] uniqueidentifier NULL,
+  [enable] bit NULL,
+  [themeName] nvarchar(100) NULL,
+  [dbConnectionInfo] nvarchar(1000) NULL,
+  [autoCreateUser] bit NULL DEFAULT 0,
+  [autoCreateCompany] bit NULL DEFAULT 0,
+  [canCreateChildCompanies] bit NULL DEFAULT 0,
+  [maxUser] int NULL,
+  [maxChildCompany] int NULL,
+  [hasApproval] bit NULL DEFAULT 0,
+  [approvalState] int NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [CompanyBasicSettings] (
+  [companyId] uniqueidentifier NOT NULL,
+  [domainNames] nvarchar(1000) NULL,
+  [sitePath] nvarchar(255) NULL,
+  [defaultMediaCatalogName] nvarchar(100) NULL,
+  [defaultMediaCache] nvarchar(100) NULL,
+  [defaultCompanyEmail] nvarchar(255) NULL,
+  [canUserSelectTheme] bit NULL DEFAULT 0,
+  [blogEnabled] bit NULL,
+  [rememberMeTimoutInDays] int NULL DEFAULT 0,
+  [defaultCreateNewUser] nvarchar(100) NULL,
+  [defaultUserRegistrationUserGroup] uniqueidentifier NULL,
+  [defaultUserRegistrationContactType] uniqueidentifier NULL,
+  [defaultUserMembershipProductPartId] nvarchar(100) NULL,
+  [hasPaymentTerms] bit NULL DEFAULT 0,
+  [numPaymentTerms] int NULL DEFAULT 0,
+  [requireAuthenticatedUserToCheckout] bit NULL,
+  [checkoutOnAddToCart] bit NULL,
+  [eComMaxNumProducts] int NULL DEFAULT 0,
+  [soProcessingCompleteArticleId] uniqueidentifier NULL,
+  [translationId] uniqueidentifier NULL,
+  [defaultTimeZone] varchar(100) NULL,
+  [showBuiltInTranslation] bit NULL,
+  [googleMapKey] nvarchar(255) NULL,
+  [googleAnalyticsCode] nvarchar(255) NULL,
+  [salesForceUserId] nvarchar(255) NULL,
+  [salesForcePassword] nvarchar(255) NULL,
+  PRIMARY KEY ([companyId])
+);
+
+CREATE TABLE [Users] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [userName] nvarchar(255) NULL,
+  [password] nvarchar(255) NULL,
+  [enable] bit NULL DEFAULT 1,
+  [membershipExpires] datetime NULL,
+  [firstName] nvarchar(255) NULL,
+  [lastName] nvarchar(255) NULL,
+  [dateCreated] datetime NULL,
+  [dateUpdated] datetime NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [UserBasicSettings] (
+  [userId] uniqueidentifier NOT NULL,
+  [defaultTranslation] uniqueidentifier NULL,
+  [defaultTimeZone] varchar(100) NULL,
+  [themeName] nvarchar(100) NULL,
+  [blogEnabled] bit NULL,
+  PRIMARY KEY ([userId])
+);
+
+CREATE TABLE [UserGroup] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [name] nvarchar(255) NULL,
+  [description] nvarchar(1000) NULL,
+  [dateCreated] datetime NULL,
+  [dateUpdated] datetime NULL,
+  [createdBy] uniqueidentifier NULL,
+  [lastUpdateBy] uniqueidentifier NULL,
+  [autoNotify] bit NULL,
+  [systemType] int NULL DEFAULT 0,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [UserGroupLink] (
+  [userId] uniqueidentifier NOT NULL,
+  [groupId] uniqueidentifier NOT NULL,
+  [id] uniqueidentifier NULL,
+  PRIMARY KEY ([userId], [groupId])
+);
+
+CREATE TABLE [PrivilegeLevel] (
+  [userGroupId] uniqueidentifier NOT NULL,
+  [id] nvarchar(255) NOT NULL,
+  [privilegeLevel] int NULL,
+  PRIMARY KEY ([userGroupId], [id])
+);
+
+CREATE TABLE [UserLogins] (
+  [sessionId] nvarchar(100) NOT NULL,
+  [userId] uniqueidentifier NULL,
+  [anonUser] bit NULL,
+  [loginTime] datetime NULL,
+  [lastAccessTime] datetime NULL,
+  [browserInfo] nvarchar(1000) NULL,
+  [referrer] nvarchar(2000) NULL,
+  [userIPAddresses] nvarchar(255) NULL,
+  PRIMARY KEY ([sessionId])
+);
+
+CREATE TABLE [SessionState] (
+  [sessionId] nvarchar(100) NOT NULL,
+  [userName] nvarchar(255) NULL,
+  [lastUpdated] datetime NULL,
+  [sessionState] varbinary(max) NULL,
+  PRIMARY KEY ([sessionId])
+);
+
+CREATE TABLE [SecurePages] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [pageName] nvarchar(255) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [SiteSyncSettings] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [name] nvarchar(255) NULL,
+  [serverUrl] nvarchar(1000) NULL,
+  [remoteCompanyId] uniqueidentifier NULL,
+  [localCompanyId] uniqueidentifier NULL,
+  [syncMode] nvarchar(50) NULL,
+  [conflictMode] nvarchar(50) NULL,
+  [direction] nvarchar(50) NULL,
+  [lastGoodSync] datetime NULL,
+  [dataOptions] nvarchar(max) NULL,
+  [isPrimarySync] bit NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [EventNotifications] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [eventId] varchar(255) NULL,
+  [emailFrom] varchar(255) NULL,
+  [emailTo] varchar(1000) NULL,
+  [articleId] uniqueidentifier NULL,
+  PRIMARY KEY ([id])
+);
+
+-- ===== Localization =====
+
+CREATE TABLE [Languages] (
+  [id] uniqueidentifier NOT NULL,
+  [iso6392] nvarchar(10) NULL,
+  [iso6391] nvarchar(10) NULL,
+  [regionCode] nvarchar(10) NULL,
+  [englishName] nvarchar(100) NULL,
+  [nativeName] nvarchar(100) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [Translations] (
+  [id] uniqueidentifier NOT NULL,
+  [languageId] uniqueidentifier NULL,
+  [name] nvarchar(255) NULL,
+  [dateCreated] datetime NULL,
+  [lastUpdated] datetime NULL,
+  [autoTranslate] bit NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [CompanyTranslations] (
+  [companyId] uniqueidentifier NOT NULL,
+  [translationId] uniqueidentifier NOT NULL,
+  [visibleToChildCompanies] bit NULL,
+  PRIMARY KEY ([companyId], [translationId])
+);
+
+CREATE TABLE [TranslationTexts] (
+  [textId] uniqueidentifier NOT NULL,
+  [translationId] uniqueidentifier NOT NULL,
+  [text] nvarchar(max) NULL,
+  PRIMARY KEY ([textId], [translationId])
+);
+
+CREATE TABLE [UiControlFields] (
+  [viewName] nvarchar(255) NOT NULL,
+  [fieldName] nvarchar(255) NOT NULL,
+  [textId] uniqueidentifier NULL,
+  PRIMARY KEY ([viewName], [fieldName])
+);
+
+-- ===== Countries, contacts, addresses =====
+
+CREATE TABLE [Countries] (
+  [code] nvarchar(10) NOT NULL,
+  [englishName] nvarchar(100) NULL,
+  PRIMARY KEY ([code])
+);
+
+CREATE TABLE [CountryStates] (
+  [countryCode] nvarchar(10) NOT NULL,
+  [shortName] nvarchar(10) NOT NULL,
+  [name] nvarchar(100) NULL,
+  PRIMARY KEY ([countryCode], [shortName])
+);
+
+CREATE TABLE [ContactType] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [name] nvarchar(255) NULL,
+  [mapImageName] nvarchar(255) NULL,
+  [cacheName] nvarchar(100) NULL,
+  [dateUpdated] datetime NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [Contacts] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [typeId] uniqueidentifier NULL,
+  [lastName] nvarchar(255) NULL,
+  [firstName] nvarchar(255) NULL,
+  [middleName] nvarchar(255) NULL,
+  [phone] nvarchar(50) NULL,
+  [mobile] nvarchar(50) NULL,
+  [email] nvarchar(255) NULL,
+  [isUser] bit NULL,
+  [avitarImage] nvarchar(255) NULL,
+  [location] nvarchar(255) NULL,
+  [companyName] nvarchar(255) NULL,
+  [fileAs] nvarchar(255) NULL,
+  [uniqueTitle] nvarchar(400) NULL,
+  [extId] nvarchar(255) NULL,
+  [salesForceId] nvarchar(50) NULL,
+  [dateCreated] datetime NULL,
+  [dateUpdated] datetime NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [AddressTypes] (
+  [id] uniqueidentifier NOT NULL,
+  [mapImageName] nvarchar(255) NULL,
+  [currentMapImageName] nvarchar(255) NULL,
+  [cacheName] nvarchar(100) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [Addresses] (
+  [id] uniqueidentifier NOT NULL,
+  [contactId] uniqueidentifier NULL,
+  [typeId] uniqueidentifier NULL,
+  [street1] nvarchar(255) NULL,
+  [street2] nvarchar(255) NULL,
+  [street3] nvarchar(255) NULL,
+  [city] nvarchar(100) NULL,
+  [stateProvince] nvarchar(100) NULL,
+  [zipCode] nvarchar(20) NULL,
+  [countryCode] nvarchar(10) NULL,
+  [longitude] nvarchar(50) NULL,
+  [latitude] nvarchar(50) NULL,
+  [isPrimary] bit NULL,
+  PRIMARY KEY ([id])
+);
+
+-- ===== Object tree (articles, companies, ... are nodes) =====
+
+CREATE TABLE [ObjectTreeNodes] (
+  [id] uniqueidentifier NOT NULL,
+  [parentId] uniqueidentifier NULL,
+  [parentHostId] uniqueidentifier NULL,
+  [objectId] uniqueidentifier NULL
+);
+
+CREATE TABLE [ObjectTreeCounts] (
+  [objectId] uniqueidentifier NOT NULL,
+  [treeName] nvarchar(255) NULL,
+  [keyName] nvarchar(1000) NULL,
+  [name] nvarchar(255) NULL,
+  [rootId] uniqueidentifier NULL,
+  [depth] int NULL,
+  [totalL1] int NULL DEFAULT 0,
+  [totalL2] int NULL DEFAULT 0,
+  [totalL3] int NULL DEFAULT 0,
+  [totalL4] int NULL DEFAULT 0,
+  [totalViews] int NULL DEFAULT 0,
+  [lastViewed] datetime NULL,
+  [lastChildUpdated] datetime NULL,
+  [lastChildUpdatedByUserId] uniqueidentifier NULL,
+  [dateUpdated] datetime NULL,
+  [dateCreated] datetime NULL,
+  [authorId] uniqueidentifier NULL,
+  PRIMARY KEY ([objectId])
+);
+
+-- ===== Articles and their extension tables =====
+
+CREATE TABLE [Articles] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [baseTitle] nvarchar(500) NULL,
+  [uniqueTitle] nvarchar(400) NULL,
+  [summary] nvarchar(max) NULL,
+  [body] nvarchar(max) NULL,
+  [publishAuthorName] nvarchar(255) NULL,
+  [publishDate] datetime NULL,
+  [primaryMediaName] nvarchar(500) NULL,
+  [caption] nvarchar(1000) NULL,
+  [metaType] nvarchar(100) NULL,
+  [keyword] nvarchar(1000) NULL,
+  [isSystem] bit NULL,
+  [readMoreJump] nvarchar(500) NULL,
+  [translatedTitles] nvarchar(max) NULL,
+  [translatedSummaries] nvarchar(max) NULL,
+  [translatedBodies] nvarchar(max) NULL,
+  [translatedCaptions] nvarchar(max) NULL,
+  [translationDetails] nvarchar(max) NULL,
+  [dateCreated] datetime NULL,
+  [dateUpdated] datetime NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [ArticleAssociations] (
+  [articleId] uniqueidentifier NOT NULL,
+  [relatedItemId] uniqueidentifier NOT NULL,
+  [associationName] nvarchar(255) NULL
+);
+
+CREATE TABLE [ArticleContentFilters] (
+  [id] uniqueidentifier NOT NULL,
+  [userGroupId] uniqueidentifier NULL,
+  [articleType] varchar(100) NULL,
+  [stripDisallowedAndSave] bit NULL,
+  [wordReplacementFile] nvarchar(500) NULL,
+  [allowNothingButSpecified] bit NULL,
+  [allowClientScripts] bit NULL,
+  [allowIFrames] bit NULL,
+  [allowFlashObjects] bit NULL,
+  [allowYouTubeFlashObjects] bit NULL,
+  [allowOtherObjects] bit NULL,
+  [allowTables] bit NULL,
+  [allowExternalAnchors] bit NULL,
+  [allowExternalImages] bit NULL,
+  [allowPBUIH] bit NULL,
+  [allowLists] bit NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [ArticleFileGroups] (
+  [id] uniqueidentifier NOT NULL,
+  [articleId] uniqueidentifier NULL,
+  [authorizedArticleId] uniqueidentifier NULL,
+  [unauthorizedArticleId] uniqueidentifier NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [ArticleFileAttachments] (
+  [id] uniqueidentifier NOT NULL,
+  [fileGroupId] uniqueidentifier NULL,
+  [filePathName] nvarchar(1000) NULL,
+  [fileCacheName] nvarchar(255) NULL,
+  [description] nvarchar(1000) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [ArticleFormUserResponses] (
+  [id] uniqueidentifier NOT NULL,
+  [articleId] uniqueidentifier NULL,
+  [userId] uniqueidentifier NULL,
+  [lastUpdated] datetime NULL,
+  [formData] nvarchar(max) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [ArticleKeywords] (
+  [id] uniqueidentifier NOT NULL,
+  [keywordSetId] uniqueidentifier NULL,
+  [keyword] nvarchar(255) NULL,
+  [displayName] nvarchar(255) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [ArticleKeywordMatches] (
+  [keywordId] uniqueidentifier NOT NULL,
+  [articleId] uniqueidentifier NOT NULL,
+  PRIMARY KEY ([keywordId], [articleId])
+);
+
+CREATE TABLE [Pictures] (
+  [id] uniqueidentifier NOT NULL,
+  [name] nvarchar(500) NULL,
+  [fileName] nvarchar(500) NULL,
+  [caption] nvarchar(1000) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [CompanyRssFeeds] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [articleId] uniqueidentifier NULL,
+  [includePodCastAttribs] bit NULL,
+  [useBodyAsDescription] bit NULL,
+  [useLastUpdateAsFeedDate] bit NULL,
+  [entireTree] bit NULL,
+  [leafNodes] bit NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [CompanyMediaLibraries] (
+  [id] nvarchar(100) NOT NULL,
+  [companyId] uniqueidentifier NOT NULL,
+  [libraryName] nvarchar(255) NULL,
+  PRIMARY KEY ([companyId], [id])
+);
+
+-- ===== Calendars (rows share the id of their Articles row) =====
+
+CREATE TABLE [Calendars] (
+  [id] uniqueidentifier NOT NULL,
+  [calendarType] nvarchar(50) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [CalendarEventTypes] (
+  [id] uniqueidentifier NOT NULL,
+  [calendarId] uniqueidentifier NULL,
+  [backColor] nvarchar(50) NULL,
+  [foreColor] nvarchar(50) NULL,
+  [useColorForDateArea] bit NULL,
+  [allowEnrollment] bit NULL,
+  [mapImageName] nvarchar(255) NULL,
+  [cacheName] nvarchar(100) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [CalendarEvents] (
+  [id] uniqueidentifier NOT NULL,
+  [eventTypeId] uniqueidentifier NULL,
+  [extraContentId] uniqueidentifier NULL,
+  [locationId] uniqueidentifier NULL,
+  [startTime] datetime NULL,
+  [endTime] datetime NULL,
+  [allDayEvent] bit NULL,
+  [maxCapacity] int NULL DEFAULT 0,
+  PRIMARY KEY ([id])
+);
+
+-- ===== eCommerce =====
+
+CREATE TABLE [eComProducts] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [partId] nvarchar(100) NULL,
+  [supplierPartId] nvarchar(100) NULL,
+  [supplierId] uniqueidentifier NULL,
+  [manufacturerId] uniqueidentifier NULL,
+  [manufacturerPartId] nvarchar(100) NULL,
+  [specialSearchTerms] nvarchar(255) NULL,
+  [avgCostPrice] money NULL,
+  [listPrice] money NULL,
+  [sellPrice] money NULL,
+  [sellPriceDescription] nvarchar(255) NULL,
+  [weight] decimal(18,4) NULL,
+  [weightUnit] nvarchar(20) NULL,
+  [width] decimal(18,4) NULL,
+  [widthUnit] nvarchar(20) NULL,
+  [length] decimal(18,4) NULL,
+  [lengthUnit] nvarchar(20) NULL,
+  [depth] decimal(18,4) NULL,
+  [depthUnit] nvarchar(20) NULL,
+  [pricingId] char(36) NULL,
+  [checkoutWizard] nvarchar(255) NULL,
+  [shippingBoxOption] int NULL DEFAULT 0,
+  [userFormId] uniqueidentifier NULL,
+  [quantityAvailable] int NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComQuantityDiscounts] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [name] nvarchar(255) NULL,
+  [quantity] int NULL,
+  [baseDiscount] money NULL,
+  [percentCost] decimal(18,4) NULL,
+  [bizRuleCalculator] nvarchar(255) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComProductQuantityDiscounts] (
+  [productId] uniqueidentifier NOT NULL,
+  [pricingId] uniqueidentifier NOT NULL,
+  PRIMARY KEY ([productId], [pricingId])
+);
+
+CREATE TABLE [eComTaxes] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [name] nvarchar(255) NULL,
+  [baseAddOn] money NULL,
+  [percentCost] decimal(18,4) NULL,
+  [bizRuleCalculator] nvarchar(255) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComProductTaxes] (
+  [productId] uniqueidentifier NOT NULL,
+  [taxId] uniqueidentifier NOT NULL,
+  PRIMARY KEY ([productId], [taxId])
+);
+
+CREATE TABLE [eComDiscountsCoded] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [name] nvarchar(255) NULL,
+  [code] nvarchar(100) NULL,
+  [baseDiscount] money NULL,
+  [percentCost] decimal(18,4) NULL,
+  [bizRuleCalculator] nvarchar(255) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComPaymentTerms] (
+  [id] uniqueidentifier NOT NULL,
+  [name] nvarchar(255) NULL,
+  [bizObjType] nvarchar(255) NULL,
+  [mustPayAtCheckOut] bit NULL,
+  [externalProcessing] bit NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComCompanyPaymentTerms] (
+  [companyId] uniqueidentifier NOT NULL,
+  [id] uniqueidentifier NOT NULL,
+  PRIMARY KEY ([companyId], [id])
+);
+
+CREATE TABLE [eComDeliveryProviders] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [name] nvarchar(255) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComCompanyHandlingFees] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [shippingProviderId] uniqueidentifier NULL,
+  [deliveryMethodName] nvarchar(255) NULL,
+  [baseFee] money NULL,
+  [percentCost] decimal(18,4) NULL,
+  [bizRuleCalculator] nvarchar(255) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComSalesOrders] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [userId] uniqueidentifier NULL,
+  [contactId] uniqueidentifier NULL,
+  [statusId] uniqueidentifier NULL,
+  [paymentTermsId] uniqueidentifier NULL,
+  [seqNumber] nvarchar(50) NULL,
+  [discountCode] nvarchar(100) NULL,
+  [createdDate] datetime NULL,
+  [updatedDate] datetime NULL,
+  [lastItemChangeDate] datetime NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComSalesOrderItems] (
+  [id] uniqueidentifier NOT NULL,
+  [orderId] uniqueidentifier NULL,
+  [idx] int NULL,
+  [productId] uniqueidentifier NULL,
+  [statusId] uniqueidentifier NULL,
+  [quantity] int NULL,
+  [price] decimal(18,4) NULL,
+  [description] nvarchar(1000) NULL,
+  [calculatedProductPartId] varchar(255) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComSalesOrderItemTaxes] (
+  [orderItemId] uniqueidentifier NOT NULL,
+  [taxId] uniqueidentifier NOT NULL,
+  [orderId] uniqueidentifier NULL,
+  [total] money NULL,
+  PRIMARY KEY ([orderItemId], [taxId])
+);
+
+CREATE TABLE [eComOrderDeliveries] (
+  [id] uniqueidentifier NOT NULL,
+  [orderId] uniqueidentifier NULL,
+  [deliveryProviderId] uniqueidentifier NULL,
+  [deliveryMethodName] nvarchar(255) NULL,
+  [trackingNumber] nvarchar(255) NULL,
+  [pickupDate] datetime NULL,
+  [calculatedDate] datetime NULL,
+  [shippingTotal] decimal(18,4) NULL,
+  [handlingTotal] decimal(18,4) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComPaymentInfo_CreditCard] (
+  [id] uniqueidentifier NOT NULL,
+  [cardType] varchar(50) NULL,
+  [cardNumber] varchar(50) NULL,
+  [nameOnCard] varchar(255) NULL,
+  [securityCode] varchar(10) NULL,
+  [expireDate] datetime NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComPaymentInfo_PayPal] (
+  [id] uniqueidentifier NOT NULL,
+  [paymentStatus] nvarchar(50) NULL,
+  [paymentType] nvarchar(50) NULL,
+  [orderTime] nvarchar(50) NULL,
+  [transactionId] nvarchar(100) NULL,
+  [transactionType] nvarchar(50) NULL,
+  [pendingReason] nvarchar(100) NULL,
+  PRIMARY KEY ([id])
+);
