@@ -11,7 +11,6 @@ namespace Swaf.DataAccess
 	using Swaf;
 	using Swaf.BizObj;
 	using Swaf.Container;
-	using Swaf.Container.Objects;
 	using Swaf.DataAccess;
 	using Swaf.DataAccess.AdoNet;
 

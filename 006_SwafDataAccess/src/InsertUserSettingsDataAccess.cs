@@ -6,11 +6,8 @@ using System.Xml;
 using System.Data.SqlClient;
 using Swaf;
 using Swaf.Container;
-using Swaf.Processor;
 using Swaf.BizObj;
 using Swaf.DataAccess.AdoNet;
-using Swaf.Cache;
-using Swaf.Tracer;
 
 
 namespace Swaf.DataAccess
@@ -44,7 +41,7 @@ namespace Swaf.DataAccess
             {
 			   // Get the DB Conn.
                connItem = (IConnectionItem)App.appData[App.resMgr.resolve("DB.$UserLoginDBConnection$"),
-				  (info.containsField("_transaction") ? info["_transaction"] : info)];
+				  (info.containsField("_transaction") ? info.get("_transaction") : info)];
 
               if (connItem == null) throw new DataRequestException("Unable to retrieve IConnectionItem DB.$UserLoginDBConnection$.", null);
               retryCount = connItem.retryCount;
@@ -66,7 +63,7 @@ namespace Swaf.DataAccess
 			   
                 paramType = (SqlDbType)App.factories["System.Data.SqlDbType"].createFromNickName("UniqueIdentifier");
                 paramx = cmd.Parameters.Add("@id", paramType, 0);
-                val = info[ "id", "externalTrusted" ];
+                val = info.get( "id", "externalTrusted" );
 		        // Business objects and lists are sent as their XML text.
 		        if (val is IBizObj) val = ((IBizObj)val).Xml;
 		        else if (val is IBizObjList) val = ((IBizObjList)val).Xml;
@@ -121,7 +118,7 @@ namespace Swaf.DataAccess
 		
             paramx = cmd.Parameters.Add("@" + dbName, paramType);
 
-            val = info[name, "externalTrusted"];
+            val = info.get(name, "externalTrusted");
 
 		    if (val is IBizObj) val = ((IBizObj)val).Xml;
 		    else if (val is IBizObjList) val = ((IBizObjList)val).Xml;
@@ -135,7 +132,7 @@ namespace Swaf.DataAccess
             IBizObj criteria = null;
 			IBizObjList userSettings;
 
-			if (info.containsField("criteria")) criteria = info["criteria"] as IBizObj;
+			if (info.containsField("criteria")) criteria = info.get("criteria") as IBizObj;
 
 			saa.Append(@"
 		INSERT INTO UserBasicSettings 		

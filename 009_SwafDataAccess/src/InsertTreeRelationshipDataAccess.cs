@@ -6,7 +6,6 @@ using System.Text;
 using Swaf;
 using Swaf.BizObj;
 using Swaf.Container;
-using Swaf.ResourceManager;
 using Swaf.DataAccess.AdoNet;
 
 namespace Swaf.DataAccess

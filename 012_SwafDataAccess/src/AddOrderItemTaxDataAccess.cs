@@ -3,7 +3,6 @@ using System.Data;
 using System.Data.SqlClient;
 using BizObj=Swaf.BizObj;
 using Container=Swaf.Container;
-using Factory=Swaf.Factory;
 using DataAccess=Swaf.DataAccess;
 using AdoNet=Swaf.DataAccess.AdoNet;
 using Text=System.Text;

@@ -3,15 +3,12 @@ using System.Text;
 using System.Data;
 using System.Data.SqlClient;
 
-using Alronex.Container;
-using Alronex.BizObj;
-using Alronex.Factory;
-using Alronex.DataAccess.Command;
-using Alronex.DataAccess.AdoNet;
-using Alronex.DataAccess.AdoNet.CommandAdapters;
+using Swaf.Container;
+using Swaf.BizObj;
+using Swaf.DataAccess.AdoNet;
 
 
-namespace Alronex.DataAccess
+namespace Swaf.DataAccess
 {
 	/// <summary>
 	/// Sets the customer and company of a sales order by executing an update

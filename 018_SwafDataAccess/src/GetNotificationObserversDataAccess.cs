@@ -47,8 +47,8 @@ namespace Swaf.DataAccess
 
 					// The connection is looked up by the resolved name, keyed by "_transaction"
 					// when present, so the command runs inside that transaction.
-					connectionItem = (IConnectionItem) ((INameAddressSupport) App.appData)[App.resMgr.resolve( "DB.$NotificationDBConnection$" ),
-						info.containsField( "_transaction" ) ? info[ "_transaction" ] : info];
+					connectionItem = (IConnectionItem) ((INameAddressSupport) App.appData).get(App.resMgr.resolve( "DB.$NotificationDBConnection$" ),
+						info.containsField( "_transaction" ) ? info.get( "_transaction" ) : info);
 
 					if( connectionItem == null )
 						throw new DataRequestException( "Unable to retrieve IConnectionItem DB.$NotificationDBConnection$." , null );
@@ -66,21 +66,21 @@ namespace Swaf.DataAccess
 					cmd.CommandText = sqql;
 
 					// The final SQL is copied back only when the caller already defined "_sqql".
-					if( info.containsField( "_sqql" ) ) info[ "_sqql" ] = sqql;
+					if( info.containsField( "_sqql" ) ) info.put("_sqql", sqql);
 
 					System.Data.SqlDbType paramType = (System.Data.SqlDbType) App.factories[ "System.Data.SqlDbType" ].createFromNickName( "VarChar" );
 					param = cmd.Parameters.Add("@" + "eventId", paramType, 0 );
 
 					// Business objects and lists are sent as their XML, and null is sent as
 					// DBNull.
-					val = info[ "eventId" , "externalTrusted" ];
+					val = info.get( "eventId" , "externalTrusted" );
 					if( val is IBizObj ) val = ((IBizObj) val).Xml;
 					else if( val is IBizObjList ) val = ((IBizObjList) val).Xml;
 
 					param.Value = (val == null ) ? System.DBNull.Value : val;
 					paramType = (System.Data.SqlDbType) App.factories[ "System.Data.SqlDbType" ].createFromNickName( "UniqueIdentifier" );
 					param = cmd.Parameters.Add("@" + "companyId", paramType, 0 );
-					val = info[ "companyId", "externalTrusted" ];
+					val = info.get( "companyId", "externalTrusted" );
 					if( val is IBizObj ) val = ((IBizObj) val).Xml;
 					else if( val is IBizObjList ) val = ((IBizObjList) val).Xml;
 
@@ -127,7 +127,7 @@ namespace Swaf.DataAccess
 			
 				System.Data.SqlDbType paramType = (System.Data.SqlDbType) App.factories[ "System.Data.SqlDbType" ].createFromNickName( paramTypeStr );
 				System.Data.IDbDataParameter param = cmd.Parameters.Add( "@" +dbName, paramType );
-				object val = info[ name, "externalTrusted" ];
+				object val = info.get( name, "externalTrusted" );
 				if( val is IBizObj ) val = ((IBizObj) val).Xml;
 				else if( val is IBizObjList ) val = ((IBizObjList) val).Xml;
 
@@ -140,7 +140,7 @@ namespace Swaf.DataAccess
 				
 			IBizObj c = null;
 
-			if( info.containsField( "criteria" ) ) c = info[ "criteria" ] as IBizObj;
+			if( info.containsField( "criteria" ) ) c = info.get( "criteria" ) as IBizObj;
 
 			sqql.Append(@"
 		SELECT
@@ -177,7 +177,7 @@ namespace Swaf.DataAccess
 				// The default of -1, or any value of zero or less, means no cap. With _maxRows 5,
 				// reading stops after the fifth row.
 				int maxRows = -1;
-				if( info.containsField( "_maxRows" ) ) maxRows = (int) info[ "_maxRows" ];
+				if( info.containsField( "_maxRows" ) ) maxRows = (int) info.get( "_maxRows" );
 				
 				bool firstRow = false;
 

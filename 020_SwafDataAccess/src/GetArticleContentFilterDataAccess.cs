@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using Swaf;
 using Swaf.BizObj;
-using Swaf.BizRules;
 using Swaf.Container;
 using Swaf.DataAccess.AdoNet;
 using System.Data;

@@ -4,11 +4,8 @@ using System.Data.SqlClient;
 using System.Text;
 
 using Swaf;
-using Swaf.App;
 using Swaf.Container;
-using Swaf.Container.Factory;
 using Swaf.BizObj;
-using Swaf.Data;
 using Swaf.DataAccess.AdoNet;
 
 namespace Swaf.DataAccess

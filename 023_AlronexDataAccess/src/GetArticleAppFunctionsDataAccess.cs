@@ -4,12 +4,12 @@ using System.Text;
 using System.Data.SqlClient;
 using System.Xml;
 
-using Alronex;
-using Alronex.BizObj;
-using Alronex.DataAccess.AdoNet;
-using Alronex.Container;
+using Swaf;
+using Swaf.BizObj;
+using Swaf.DataAccess.AdoNet;
+using Swaf.Container;
 
-namespace Alronex.DataAccess
+namespace Swaf.DataAccess
 {
   public class GetArticleAppFunctionsDataAccess : AdoNetDataAccess
   {

@@ -4,12 +4,12 @@ using System.Data.SqlClient;
 using System.Xml;
 using System.Text;
 
-using Alronex;
-using Alronex.BizObj;
-using Alronex.DataAccess.AdoNet;
-using Alronex.Container;
+using Swaf;
+using Swaf.BizObj;
+using Swaf.DataAccess.AdoNet;
+using Swaf.Container;
 
-namespace Alronex.DataAccess
+namespace Swaf.DataAccess
 {
 	public class GetUserLocalizationSettingsDataAccess : AdoNetDataAccess
 	{
@@ -36,7 +36,7 @@ namespace Alronex.DataAccess
 				{
 					// When the info object carries a "_transaction" field, it is passed as the
 					// lookup context so the query can join that transaction.
-					conn = (IConnectionItem) ((INameAddressSupport)App.appData)[App.resMgr.resolve("DB.$LocalizationDBConnection$"), info.containsField("_transaction") ? info["_transaction"] : info];
+					conn = (IConnectionItem) ((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB.$LocalizationDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info);
 					if (conn == null)
 						throw new DataRequestException("Unable to retrieve IConnectionItem DB.$LocalizationDBConnection$.", null);
 					numRetries = conn.retryCount;
@@ -51,13 +51,13 @@ namespace Alronex.DataAccess
 					sqql = createSql(info, cmd);
 					cmd.CommandText = sqql;
                     if (info.containsField("_sqql"))
-                        info["_sqql"] = sqql;
+                        info.put("_sqql", sqql);
 	
 					IDbDataParameter __id = cmd.Parameters.Add("@id", (SqlDbType)App.factories["System.Data.SqlDbType"].createFromNickName("UniqueIdentifier"));
 					// The id is read with the "externalTrusted" qualifier. A business object or
 					// list is sent as its XML, and a missing id is sent as DBNull, which matches
 					// no row.
-					object idFromSetup = (info["id", "externalTrusted"]);
+					object idFromSetup = (info.get("id", "externalTrusted"));
 					if (idFromSetup is IBizObj)
 						idFromSetup = ((IBizObj)idFromSetup).Xml;
 					else
@@ -118,7 +118,7 @@ namespace Alronex.DataAccess
 			// The parameter name gets "@" prepended. Pass dbName without it.
 			IDbDataParameter __db = cmd.Parameters.Add("@" + dbName, paramType);
 			// As with the id, business objects are sent as XML and null is sent as DBNull.
-			object value = info[name, "externalTrusted"];
+			object value = info.get(name, "externalTrusted");
 			if (value is IBizObj)
 				value = ((IBizObj)value).Xml;
 			else 
@@ -137,7 +137,7 @@ namespace Alronex.DataAccess
 			StringBuilder retVal = new StringBuilder(512);
 			IBizObj criteria = null;
 			if (info.containsField("criteria"))
-				criteria = info["criteria"] as IBizObj;
+				criteria = info.get("criteria") as IBizObj;
 		
 			// The left joins keep the user row even when the translation or its language is
 			// missing. In that case ISO6392 comes back null.
@@ -185,7 +185,7 @@ namespace Alronex.DataAccess
 				// the first row that is populated.
 				int maxRows = -1;
 				if (info.containsField("_maxRows"))
-					maxRows = (int) info["_maxRows"];
+					maxRows = (int) info.get("_maxRows");
 
 				bool firstTime = false;
 				int numRows = 0;
@@ -329,7 +329,7 @@ namespace Alronex.DataAccess
 				{
 					int maxRows = -1;
 					if (info.containsField("_maxRows"))
-						maxRows = (int) info["_maxRows"];
+						maxRows = (int) info.get("_maxRows");
 
 					bool firstTime = false;
 					int numRows = 0;

@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using Swaf;
 using Swaf.BizObj;
 using Swaf.Container;
-using Swaf.Session;
 using Swaf.DataAccess.AdoNet;
 
 namespace Swaf.DataAccess {

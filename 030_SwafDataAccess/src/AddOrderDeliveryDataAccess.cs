@@ -4,9 +4,7 @@ using System.Data.SqlClient;
 using System.Text;
 using Swaf;
 using Swaf.Container;
-using Swaf.Format;
 using Swaf.BizObj;
-using Swaf.Expressions;
 using Swaf.DataAccess.AdoNet;
 
 namespace Swaf.DataAccess {

@@ -5,11 +5,8 @@ using System.Data.SqlClient;
 
 using Swaf;
 using Swaf.Container;
-using Swaf.ClassLoader;
 using Swaf.BizObj;
 using Swaf.Config;
-using Swaf.DOMUtils;
-using Swaf.DataAccess.CommonDataAccess;
 using Swaf.DataAccess.AdoNet;
 
 namespace Swaf.DataAccess

@@ -8,7 +8,6 @@ using System.Data;
 using System.Text;
 using Swaf.BizObj;
 using System.Data.SqlClient;
-using Swaf.Api;
 
 using Swaf.DataAccess;
 

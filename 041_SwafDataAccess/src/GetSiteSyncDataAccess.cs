@@ -29,7 +29,7 @@ namespace Swaf.DataAccess {
 				try {
 					// The connection is looked up by the resolved name, keyed by the caller's
 					// "_transaction" entry when present so the query joins that transaction.
-					conn = (IConnectionItem)((INameAddressSupport)App.appData)[App.resMgr.resolve("DB.$BackupRestoreDBConnection$"), info.containsField("_transaction")?info["_transaction"]:info];
+					conn = (IConnectionItem)((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB.$BackupRestoreDBConnection$"), info.containsField("_transaction")?info.get("_transaction"):info);
 					if (conn == null)
 						throw new DataRequestException("Unable to retrieve IConnectionItem " + "DB.$BackupRestoreDBConnection$.", null);
 					maxRetries = conn.retryCount;
@@ -128,7 +128,7 @@ namespace Swaf.DataAccess {
 				// Set maxRows
 				int maxRows = -1;
 				if (info.containsField("_maxRows"))
-					maxRows = (int) info["_maxRows"];
+					maxRows = (int) info.get("_maxRows");
 				bool schemaRead = false;
 				int rowsLoaded = 0;
 

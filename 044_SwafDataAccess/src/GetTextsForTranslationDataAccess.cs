@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using Swaf.Core;
 using Swaf.Container;
 using Swaf.DataAccess.AdoNet;
 using System.Data;

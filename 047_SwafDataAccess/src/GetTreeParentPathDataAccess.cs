@@ -1,8 +1,6 @@
 using System;
 using System.Text;
-using Swaf.Transform;
 using Swaf.BizObj;
-using Swaf.BizRules;
 using Swaf.Container;
 using Swaf.DataAccess.AdoNet;
 using System.Data;

@@ -2,16 +2,14 @@ using System;
 using System.Data;
 using System.Text;
 
-using Alronex.BizObj;
-using Alronex.Container;
-using Alronex.DataAccess;
-using Alronex.DataAccess.AdoNet;
+using Swaf.BizObj;
+using Swaf.Container;
+using Swaf.DataAccess;
+using Swaf.DataAccess.AdoNet;
 
-using Alronex;
-using Alronex.runtime;
-using Alronex.BizObj.Item;
+using Swaf;
 
-namespace Alronex.DataAccess
+namespace Swaf.DataAccess
 {
 	/// <summary>
 	/// Sets themeName on the single Companies row whose id matches the "id" field of info.

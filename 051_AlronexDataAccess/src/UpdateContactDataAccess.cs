@@ -1,13 +1,11 @@
 using System.Data;
 using System.Text;
 using System;
-using Alronex.BizObj;
-using Alronex.Container;
-using Alronex.State;
-using Alronex.Excel;
-using Alronex.DataAccess.AdoNet;
+using Swaf.BizObj;
+using Swaf.Container;
+using Swaf.DataAccess.AdoNet;
 
-namespace Alronex.DataAccess
+namespace Swaf.DataAccess
 {
 	public class UpdateContactDataAccess : AdoNetDataAccess
 	{

@@ -8,11 +8,8 @@ using System.Data.SqlTypes;
 using Swaf;
 using Swaf.Container;
 using Swaf.BizObj;
-using Swaf.BaseModules;
 using Swaf.DataAccess;
 using Swaf.DataAccess.AdoNet;
-using Swaf.Rules;
-using Swaf.Services;
 
 namespace Swaf.DataAccess
 {

@@ -1,21 +1,21 @@
 using System;
 using System.Data.SqlClient;
-using Alronex.BizObj;
-using Alronex.Container;
-using Alronex.DataAccess.AdoNet;
+using Swaf.BizObj;
+using Swaf.Container;
+using Swaf.DataAccess.AdoNet;
 using System.Text;
 using System.Data;
-using Alronex.DataAccess;
+using Swaf.DataAccess;
 
-namespace Alronex.DataAccess {
+namespace Swaf.DataAccess {
 
 	/// <summary>
 	/// ALRONEX Codegen comment: Custom DataAccess
 	/// </summary>
-	public class GetPaymentTermDataAccess : Alronex.DataAccess.AdoNet.AdoNetDataAccess
+	public class GetPaymentTermDataAccess : Swaf.DataAccess.AdoNet.AdoNetDataAccess
 	{
 
-		protected override Alronex.DataAccess.AdoNet.AdoNetFormatter Formatter {
+		protected override Swaf.DataAccess.AdoNet.AdoNetFormatter Formatter {
 			get {
 				return m_formatter;
 			}

@@ -1,13 +1,13 @@
-namespace Alronex.DataAccess {
-    using Alronex;
+namespace Swaf.DataAccess {
+    using Swaf;
     using System;
-    using Alronex.BizObj;
-    using Alronex.Container;
-    using Alronex.DataAccess;
+    using Swaf.BizObj;
+    using Swaf.Container;
+    using Swaf.DataAccess;
     using System.Data;
     using System.Data.SqlClient;
     using System.Text;
-    using Alronex.DataAccess.AdoNet;
+    using Swaf.DataAccess.AdoNet;
 
     /// <summary>
     /// Loads the UiControlField rows for one view name from the localization database and returns

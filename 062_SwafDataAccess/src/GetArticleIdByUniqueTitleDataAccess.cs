@@ -6,11 +6,7 @@ using System.Security;
 
 using Swaf.BizObj;
 using Swaf.Container;
-using Swaf.Cryptography;
 using Swaf.DataAccess.AdoNet;
-using Swaf.FileStorage;
-using Swaf.InstanceUtility;
-using Swaf.Reflection;
 
 namespace Swaf.DataAccess
 {

@@ -1,12 +1,12 @@
-namespace Alronex.DataAccess
+namespace Swaf.DataAccess
 {
 	using System;
 	using System.Data;
 	using System.Text;
 	using System.Data.SqlClient;
-	using Alronex.DataAccess.AdoNet;
-	using Alronex.Container;
-    using Alronex.BizObj;
+	using Swaf.DataAccess.AdoNet;
+	using Swaf.Container;
+    using Swaf.BizObj;
 	
 	/// <summary>Implements the doing of updates against DBs for the SessionState</summary> 
 	public class UpdateSessionStateDataAccess : AdoNetDataAccess

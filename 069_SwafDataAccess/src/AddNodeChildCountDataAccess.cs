@@ -54,7 +54,7 @@ namespace Swaf.DataAccess
 					// When the request carries "_transaction", that value keys the connection
 					// lookup so the insert joins that transaction's connection; otherwise the
 					// request itself is the key.
-					conn = (IConnectionItem) App.appData[App.resMgr.resolve("DB.$AlroniaDBConnection$"), (info.containsField("_transaction") ? info["_transaction"] : info)];
+					conn = (IConnectionItem) App.appData[App.resMgr.resolve("DB.$AlroniaDBConnection$"), (info.containsField("_transaction") ? info.get("_transaction") : info)];
 					// A missing connection is thrown here and then wrapped again by the outer
 					// handler.
 					if(conn == null)
@@ -82,7 +82,7 @@ namespace Swaf.DataAccess
 					// business object or list is sent as its Xml, and null becomes DBNull so the
 					// column is stored as NULL.
 					dbParam  = cmd.Parameters.Add("@objectId", dbType, 0);
-					valueObj = info["objectId", "externalTrusted"];
+					valueObj = info.get("objectId", "externalTrusted");
 					if(valueObj is IBizObj)
 						valueObj = ((IBizObj) valueObj).Xml;
 					else if(valueObj is IBizObjList)
@@ -91,7 +91,7 @@ namespace Swaf.DataAccess
 	
 					dbType   = (SqlDbType) App.factories["System.Data.SqlDbType"].createFromNickName("Guid");
 					dbParam  = cmd.Parameters.Add("@rootId", dbType, 0);
-					valueObj = info["rootId", "externalTrusted"];
+					valueObj = info.get("rootId", "externalTrusted");
 					if(valueObj is IBizObj)
 						valueObj = ((IBizObj) valueObj).Xml;
 					else if(valueObj is IBizObjList)
@@ -101,7 +101,7 @@ namespace Swaf.DataAccess
 					
 					dbType   = (SqlDbType) App.factories["System.Data.SqlDbType"].createFromNickName("String");
 					dbParam  = cmd.Parameters.Add("@treeName", dbType, 0);
-					valueObj = info["treeName", "externalTrusted"];
+					valueObj = info.get("treeName", "externalTrusted");
 					if(valueObj is IBizObj)
 						valueObj = ((IBizObj) valueObj).Xml;
 					else if(valueObj is IBizObjList)
@@ -110,7 +110,7 @@ namespace Swaf.DataAccess
 									
 					dbType   = (SqlDbType) App.factories["System.Data.SqlDbType"].createFromNickName("String");
 					dbParam  = cmd.Parameters.Add("@keyName", dbType, 0);
-					valueObj = info["keyName", "externalTrusted"];
+					valueObj = info.get("keyName", "externalTrusted");
 					if(valueObj is IBizObj)
 						valueObj = ((IBizObj) valueObj).Xml;
 					else if(valueObj is IBizObjList)
@@ -119,7 +119,7 @@ namespace Swaf.DataAccess
 					
 					dbType   = (SqlDbType) App.factories["System.Data.SqlDbType"].createFromNickName("String");
 					dbParam  = cmd.Parameters.Add("@name", dbType, 0);
-					valueObj = info["name", "externalTrusted"];
+					valueObj = info.get("name", "externalTrusted");
 					if(valueObj is IBizObj)
 						valueObj = ((IBizObj) valueObj).Xml;
 					else if(valueObj is IBizObjList)
@@ -128,7 +128,7 @@ namespace Swaf.DataAccess
 					
 					dbType   = (SqlDbType) App.factories["System.Data.SqlDbType"].createFromNickName("Int");
 					dbParam  = cmd.Parameters.Add("@depth", dbType, 0);
-					valueObj = info["depth", "externalTrusted"];
+					valueObj = info.get("depth", "externalTrusted");
 					if(valueObj is IBizObj)
 						valueObj = ((IBizObj) valueObj).Xml;
 					else if(valueObj is IBizObjList)
@@ -139,7 +139,7 @@ namespace Swaf.DataAccess
 					// The count fields are read from the nested "counts" object by dotted path, so
 					// one request can carry the node's keys alongside its statistics.
 					dbParam  = cmd.Parameters.Add("@totalL1", dbType, 0);
-					valueObj = info["counts.totalL1", "externalTrusted"];
+					valueObj = info.get("counts.totalL1", "externalTrusted");
 					if(valueObj is IBizObj)
 						valueObj = ((IBizObj) valueObj).Xml;
 					else if(valueObj is IBizObjList)
@@ -148,7 +148,7 @@ namespace Swaf.DataAccess
 	
 					dbType   = (SqlDbType) App.factories["System.Data.SqlDbType"].createFromNickName("Int");
 					dbParam  = cmd.Parameters.Add("@totalL2", dbType, 0);
-					valueObj = info["counts.totalL2", "externalTrusted"];
+					valueObj = info.get("counts.totalL2", "externalTrusted");
 					if(valueObj is IBizObj)
 						valueObj = ((IBizObj) valueObj).Xml;
 					else if(valueObj is IBizObjList)
@@ -157,7 +157,7 @@ namespace Swaf.DataAccess
 	
 					dbType   = (SqlDbType) App.factories["System.Data.SqlDbType"].createFromNickName("Int");
 					dbParam  = cmd.Parameters.Add("@totalL3", dbType, 0);
-					valueObj = info["counts.totalL3", "externalTrusted"];
+					valueObj = info.get("counts.totalL3", "externalTrusted");
 					if(valueObj is IBizObj)
 						valueObj = ((IBizObj) valueObj).Xml;
 					else if(valueObj is IBizObjList)
@@ -166,7 +166,7 @@ namespace Swaf.DataAccess
 					
 					dbType   = (SqlDbType) App.factories["System.Data.SqlDbType"].createFromNickName("Int");
 					dbParam  = cmd.Parameters.Add("@totalL4", dbType, 0);
-					valueObj = info["counts.totalL4", "externalTrusted"];
+					valueObj = info.get("counts.totalL4", "externalTrusted");
 					if(valueObj is IBizObj)
 						valueObj = ((IBizObj) valueObj).Xml;
 					else if(valueObj is IBizObjList)
@@ -175,7 +175,7 @@ namespace Swaf.DataAccess
 					
 					dbType   = (SqlDbType) App.factories["System.Data.SqlDbType"].createFromNickName("Int");
 					dbParam  = cmd.Parameters.Add("@totalViews", dbType, 0);
-					valueObj = info["counts.totalViews", "externalTrusted"];
+					valueObj = info.get("counts.totalViews", "externalTrusted");
 					if(valueObj is IBizObj)
 						valueObj = ((IBizObj) valueObj).Xml;
 					else if(valueObj is IBizObjList)
@@ -184,7 +184,7 @@ namespace Swaf.DataAccess
 					
 					dbType   = (SqlDbType) App.factories["System.Data.SqlDbType"].createFromNickName("Date");
 					dbParam  = cmd.Parameters.Add("@lastChildUpdated", dbType, 0);
-					valueObj = info["counts.lastChildUpdated", "externalTrusted"];
+					valueObj = info.get("counts.lastChildUpdated", "externalTrusted");
 					if(valueObj is IBizObj)
 						valueObj = ((IBizObj) valueObj).Xml;
 					else if(valueObj is IBizObjList)
@@ -195,7 +195,7 @@ namespace Swaf.DataAccess
 					// The parameter name @luById is what the SQL text refers to; it fills the
 					// lastChildUpdatedByUserId column.
 					dbParam  = cmd.Parameters.Add("@luById", dbType, 0);
-					valueObj = info["counts.lastChildUpdatedBy.id", "externalTrusted"];
+					valueObj = info.get("counts.lastChildUpdatedBy.id", "externalTrusted");
 					if(valueObj is IBizObj)
 						valueObj = ((IBizObj) valueObj).Xml;
 					else if(valueObj is IBizObjList)
@@ -204,7 +204,7 @@ namespace Swaf.DataAccess
 	
 					dbType   = (SqlDbType) App.factories["System.Data.SqlDbType"].createFromNickName("Date");
 					dbParam  = cmd.Parameters.Add("@dateUpdated", dbType, 0);
-					valueObj = info["counts.dateUpdated", "externalTrusted"];
+					valueObj = info.get("counts.dateUpdated", "externalTrusted");
 					if(valueObj is IBizObj)
 						valueObj = ((IBizObj) valueObj).Xml;
 					else if(valueObj is IBizObjList)
@@ -213,7 +213,7 @@ namespace Swaf.DataAccess
 					
 					dbType   = (SqlDbType) App.factories["System.Data.SqlDbType"].createFromNickName("Date");
 					dbParam  = cmd.Parameters.Add("@dateCreated", dbType, 0);
-					valueObj = info["counts.dateCreated", "externalTrusted"];
+					valueObj = info.get("counts.dateCreated", "externalTrusted");
 					if(valueObj is IBizObj)
 						valueObj = ((IBizObj) valueObj).Xml;
 					else if(valueObj is IBizObjList)
@@ -223,7 +223,7 @@ namespace Swaf.DataAccess
 	
 					dbType   = (SqlDbType) App.factories["System.Data.SqlDbType"].createFromNickName("Guid");
 					dbParam  = cmd.Parameters.Add("@authorId", dbType, 0);
-					valueObj = info["counts.author.id", "externalTrusted"];
+					valueObj = info.get("counts.author.id", "externalTrusted");
 					if(valueObj is IBizObj)
 						valueObj = ((IBizObj) valueObj).Xml;
 					else if(valueObj is IBizObjList)
@@ -305,7 +305,7 @@ namespace Swaf.DataAccess
 			// Unlike the inline parameters in execute, no size argument is passed here. The name
 			// is given "@" as a prefix to match the placeholders in the SQL.
 			IDbDataParameter dbParam  = cmd.Parameters.Add("@" + dbName, dbType);
-			object   value = info[name, "externalTrusted"];
+			object   value = info.get(name, "externalTrusted");
 			if(value is IBizObj)
 				value = ((IBizObj) value).Xml;
 			else if(value is IBizObjList)
@@ -332,7 +332,7 @@ namespace Swaf.DataAccess
 			// The criteria object is read when present but plays no part in building the
 			// statement.
 			if(info.containsField("criteria"))
-				criteria = info["criteria"] as IBizObj;
+				criteria = info.get("criteria") as IBizObj;
 			// lastViewed is filled by GetDate() on the server rather than from a parameter, so it
 			// takes the database's clock at insert time. The column list and the VALUES list must
 			// stay in the same order.

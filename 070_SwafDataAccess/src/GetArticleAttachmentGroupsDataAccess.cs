@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SqlClient;
 
 using Swaf;
-using Swaf.Util;
 using Swaf.BizObj;
 using Swaf.Container;
 using Swaf.DataAccess.AdoNet;

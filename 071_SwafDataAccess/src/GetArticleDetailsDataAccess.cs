@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Text;
 
-using Swaf.Utility;
 using Swaf.BizObj;
 using Swaf.Container;
 

@@ -78,16 +78,16 @@ namespace Swaf.DataAccess
                         // A retryCount of 0 means the first network error throws. A retryCount of
                         // 2 allows up to three attempts in total.
                         ++tries;
-                        if (tries > maxRetries) throw new Swaf.DataAccess.AdoNet.DataRequestException(this.GetType().Name, "General network error executing data command" + sqql, ex);
+                        if (tries > maxRetries) throw new Swaf.DataAccess.DataRequestException(this.GetType().Name, "General network error executing data command" + sqql, ex);
                         continue;
                     }
                     else
-                        throw new Swaf.DataAccess.AdoNet.DataRequestException(this.GetType().Name, "Error executing data command" + sqql, ex);
+                        throw new Swaf.DataAccess.DataRequestException(this.GetType().Name, "Error executing data command" + sqql, ex);
                 }
             }
             catch (Exception ex)
             {
-                throw new Swaf.DataAccess.AdoNet.DataRequestException(this.GetType().Name, "Failure setting up parameters for query: " + sqql, ex);
+                throw new Swaf.DataAccess.DataRequestException(this.GetType().Name, "Failure setting up parameters for query: " + sqql, ex);
             }
             finally
             {

@@ -9,7 +9,6 @@ namespace Swaf.DataAccess{
 	using Swaf.DataAccess;
 	using Swaf.DataAccess.AdoNet;
 	using Swaf.BizObj;
-	using Swaf.Configuration;
 	
 	using System.Data.SqlClient;
 	
@@ -176,7 +175,7 @@ namespace Swaf.DataAccess{
 		");
 			
 			//Restrict to the customer's own orders
-			if(info["personalOnly"] is bool && (bool)info["personalOnly"])
+			if(info.get("personalOnly") is bool && (bool)info.get("personalOnly"))
 			{
 				sqlBuilder.Append(" AND eComSalesOrders.userId = @customerid ");
 				addParameter(cmd, "customer.id", "customerid", "UniqueIdentifier", info);

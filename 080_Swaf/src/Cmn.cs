@@ -13,6 +13,8 @@ namespace Swaf {
 	using Swaf.Instrumentation;
 
 	public  class Cmn {
+		public static readonly object[] EmptyObjectArray = new object[0];
+
 		/// <summary>
 		/// Counters are used only after s_instrMgr has been set; the increment and decrement
 		/// methods return early while it is null, so they never load it themselves.
@@ -186,6 +188,17 @@ namespace Swaf {
 			return (v == null) || (v.Length == 0)  ;
 		}
 
+		// When v is not empty, its text is put in val.
+		public static bool IsEmpty(object v, ref string val){
+			bool empty = IsEmpty(v);
+			if(!empty) val = v.ToString();
+			return empty;
+		}
+
+		public static void padBuffer(StringBuilder buff, string pad, int count){
+			for(int i = 0; i < count; i++) buff.Append(pad);
+		}
+
 		/// <summary>
 		/// Only a bool true or a string parsing as "true" (case-insensitive) counts; anything else,
 		/// including null, is false.
@@ -351,6 +364,13 @@ namespace Swaf {
 			)
 		{
 			callPropertySet(onThis,name,val,false) ;
+		}
+
+		// With throwOnError false, a value that cannot be converted or set is skipped.
+		public static void callPropertySet(object onThis, string name, object val, bool convertValue, bool throwOnError)
+		{
+			try { callPropertySet(onThis,name,val,convertValue) ; }
+			catch(Exception) { if(throwOnError) throw ; }
 		}
 
 		public static void callPropertySet(
@@ -868,5 +888,10 @@ namespace Swaf {
 			catch(Exception ){}
 			return false ;
 		}
+	}
+
+	public static class CmnExtensions {
+		public static bool IsEmpty(this string v) { return Cmn.IsEmpty(v); }
+		public static bool IsFalse(this object v) { return Cmn.IsFalse(v); }
 	}
 }

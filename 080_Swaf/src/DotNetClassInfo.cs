@@ -249,5 +249,14 @@ namespace Swaf
         return m_mutable;
       }
     }
+    /// <summary>The "displayName" custom property of the item, or its nickname when it has none.</summary>
+    public string DisplayName
+    {
+      get
+      {
+        object name = CustomProperties["displayName"];
+        return name == null ? nickName : name.ToString();
+      }
+    }
   }
 }

@@ -273,6 +273,13 @@ namespace Swaf.Scheduler
 			// before the timer is disposed here.
 			if (m_tasks.Count == 0) stop();			
 		}
+		public IScheduledTask getTask(string taskId)
+		{
+			lock(m_tasks)
+			{
+				return m_tasks[taskId] as IScheduledTask;
+			}
+		}
 		public void stop()
 		{
 			m_scheduleTImer.Dispose();

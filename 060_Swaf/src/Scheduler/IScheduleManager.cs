@@ -38,6 +38,11 @@ namespace Swaf.Scheduler
 		void removeTask(string taskId);
 
 		/// <summary>
+		/// The scheduled task with the given task id, or null.
+		/// </summary>
+		IScheduledTask getTask(string taskId);
+
+		/// <summary>
 		/// This method clears all the currently registered tasks in
 		/// this schedule manager.
 		/// </summary>

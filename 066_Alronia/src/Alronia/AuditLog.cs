@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using Swaf;
+using Swaf.BizObj;
 using Swaf.Container;
 using System.Diagnostics;
 

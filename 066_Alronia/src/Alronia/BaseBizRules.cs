@@ -6,7 +6,6 @@ using Swaf.BizRule;
 using Swaf.Container;
 
 using UserLogin;
-using ScsSecurity;
 using Guid = Swaf.BGuid.Guid;
 
 namespace Alronia

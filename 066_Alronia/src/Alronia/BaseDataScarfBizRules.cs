@@ -5,18 +5,12 @@ using System.Text;
 using Swaf;
 using System.Net;
 using System.Diagnostics;
-using Jalmera.Alronia.Harvester;
 using System.IO;
-using Swaf.Cxt;
 using Swaf.BizObj;
 using System.Text.RegularExpressions;
 using Swaf.Container;
-using Swaf.DalEntity;
 using Swaf.Config;
 using Swaf.Logging;
-using Swaf.Extensibility;
-using Swaf.Dal;
-using Swaf.Dal.Connections;
 using Swaf.BizRule;
 
 namespace Alronia {
@@ -189,6 +183,10 @@ namespace Alronia {
 
       protected string getPageText(string url, IBizObj scarfInfo) {
          return getPageText(url, scarfInfo, false, null);
+      }
+
+      protected string getPageText(IBizObj siteUrl, IBizObj scarfInfo, IDictionary ns, out string finalUrl) {
+         return getPageText(siteUrl, scarfInfo, ns, out finalUrl, null);
       }
 
       protected string getPageText(IBizObj siteUrl, IBizObj scarfInfo, IDictionary ns, out string finalUrl, string parentUrl) {

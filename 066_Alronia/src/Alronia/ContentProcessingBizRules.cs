@@ -4,13 +4,8 @@ using System.Text.RegularExpressions;
 using System.Text;
 using Swaf;
 using Swaf.Container;
-using Swaf.Cmn.Db;
-using Swaf.Db.Sql;
-using Swaf.Db;
-using Swaf.Exceptions;
 using Swaf.BGuid;
 using Swaf.BizObj;
-using Swaf.BLO;
 using Swaf.BizRule;
 
 namespace Alronia
@@ -61,7 +56,7 @@ namespace Alronia
             }
           }
           else
-            lst = ns[m.Groups["iname"].Value] as IBizObjList;
+            lst = ns.get(m.Groups["iname"].Value) as IBizObjList;
 
           // With no list, no section is added and the directive text stays in the body as written.
           if (lst != null)

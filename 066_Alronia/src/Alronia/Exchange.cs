@@ -5,16 +5,11 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using Swaf;
-using Swaf.Cache;
-using Swaf.Util;
-using Swaf.Text;
 using Swaf.Logging;
-using Swaf.For;
 using Swaf.BizObj;
 using Swaf.Container;
 using Swaf.BizRule;
 using Swaf.BGuid;
-using Swaf.Exceptions;
 using Swaf.Security;
 using Alronia;
 

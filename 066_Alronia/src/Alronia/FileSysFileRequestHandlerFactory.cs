@@ -3,7 +3,6 @@ using Swaf;
 using Swaf.Xml;
 using Swaf.Resource;
 using Swaf.Container;
-using Swaf.Exceptions;
 
 
 namespace Alronia

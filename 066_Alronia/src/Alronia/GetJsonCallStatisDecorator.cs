@@ -1,5 +1,5 @@
 using System;
-using Swaf.Json;
+using LitJson;
 
 namespace Alronia
 {
@@ -44,7 +44,8 @@ namespace Alronia
                 writer.WriteObjectStart();
                 // Elapsed time is measured from construction, not from the request, so it grows
                 // across calls; TimeSpan text like "00:01:30.5000000".
-                writer.WriteProperty("elapsedTime", (utc - m_startTime).ToString());
+                writer.WritePropertyName("elapsedTime");
+                writer.Write((utc - m_startTime).ToString());
                 writer.WriteObjectEnd();
                 return writer.ToString();
             }

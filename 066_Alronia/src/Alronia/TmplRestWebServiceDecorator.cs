@@ -1,6 +1,5 @@
 using System;
 using Swaf;
-using Swaf.Cmn;
 using Swaf.RestServices;
 
 namespace Alronia
@@ -26,7 +25,7 @@ namespace Alronia
         try
         {
           tmplName = app.resMgr.resolve(Cmn.pathCombine("$JqueryTmplLocation$", tmplName + ".htm"));
-          string content = Cmn.ReadFileAsString(tmplName);
+          string content = System.IO.File.ReadAllText(tmplName);
           // this tags this with the type, so the script doesnt get executed
           content = new System.Text.StringBuilder("<script  type='text/x-jquery-tmpl'>").Append(content).Append("</script>").ToString();
 

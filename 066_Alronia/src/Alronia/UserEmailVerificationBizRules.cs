@@ -3,7 +3,6 @@ using System;
 using Swaf;
 using Swaf.BizObj;
 using Swaf.BizRule;
-using Swaf.Cmn;
 using Swaf.Container;
 
 namespace Alronia

@@ -7,15 +7,12 @@ using System.Collections.Generic;
 using Swaf;
 using Swaf.BizObj;
 using Swaf.BGuid;
-using Swaf.Data;
 using Swaf.Container;
 using Swaf.BizRule;
-using sd = Swaf.Data;
 using Alronia;
 using swcmn = Swaf.Cmn;
 
 using System.Xml.XPath;
-using Swaf.FileSupport;
 using Guid = Swaf.BGuid.Guid;
 
 namespace Articles

@@ -9,23 +9,16 @@ namespace Articles
 	using Swaf;
 	using Swaf.Container;
 	using Swaf.BizObj;
-	using Swaf.Session;
 	using Swaf.BGuid;
+	using Guid = Swaf.BGuid.Guid;
 	using Swaf.BizRule;
-	using Swaf.Dataaccess;
-	using Swaf.Principals;
 	using Swaf.Logging;
-	using Swaf.Processing;
-	using Security;
 	using Alronia;
-	using Dorromex;
 	using System.IO;
 	using System.Web;
 	using System.Xml;
 	using ICSharpCode.SharpZipLib.Zip;
-	using Mailer;
 	using MediaCache;
-    using SpaceCraft.AspNet.HtmlControls;
 	/// <summary>
 	/// This class contains methods that add articles to an object tree.
 	/// </summary>
@@ -983,8 +976,8 @@ namespace Articles
 				ZipOutputStream zOut = inputParams[ 3 ] as ZipOutputStream;
 
 				BackupArticleTypes articleTypes = BackupArticleTypes.all;
-				bool fullCompanyBackup = (bool)setOptions[ "fullCompanyBackup" ];
-				string backupLevel = ( string )setOptions[ "articleLevel" ];
+				bool fullCompanyBackup = (bool)setOptions.get( "fullCompanyBackup" );
+				string backupLevel = ( string )setOptions.get( "articleLevel" );
 
 				// nothing to do
 				if( ! fullCompanyBackup && String.Compare( 
@@ -995,19 +988,19 @@ namespace Articles
 					articleTypes = (BackupArticleTypes)Enum.Parse( typeof(BackupArticleTypes),
 						backupLevel );
 
-				bool useBackupSince = setOptions[ "backupSince" ] != null ;
+				bool useBackupSince = setOptions.get( "backupSince" ) != null ;
 
 				DateTime backupSince = DateTime.MinValue;
 					
 				if ( useBackupSince )
-					backupSince = (DateTime)setOptions[ "backupSince" ];
+					backupSince = (DateTime)setOptions.get( "backupSince" );
 
 				IResults results = app.ruleMgr.execute( context, "backupCompanyArticles", "Articles",
-					articleTypes, backupSince, setOptions[ "backupCompanies" ] as IBizObjList, zOut );
+					articleTypes, backupSince, setOptions.get( "backupCompanies" ) as IBizObjList, zOut );
 				
 				// do the deleted article setups
 				results = app.ruleMgr.execute( context, "backupCompanyArticles", "DeletedArticles",
-					articleTypes, backupSince, setOptions[ "backupCompanies" ] as IBizObjList, zOut );
+					articleTypes, backupSince, setOptions.get( "backupCompanies" ) as IBizObjList, zOut );
 			}
 			catch ( Exception e ) 
 			{
@@ -1019,8 +1012,8 @@ namespace Articles
 			object[] inputParams )
 		{
 			INameAddressSupport restoreOptions = inputParams[ 2 ] as INameAddressSupport;
-			bool fullCompanyBackup = Cmn.IsTrue( restoreOptions[ "fullCompanyBackup" ] );
-			string backupLevel = ( string )restoreOptions[ "articleLevel" ];
+			bool fullCompanyBackup = Cmn.IsTrue( restoreOptions.get( "fullCompanyBackup" ) );
+			string backupLevel = ( string )restoreOptions.get( "articleLevel" );
 
 			if( ! fullCompanyBackup && String.Compare 
 			( backupLevel , "none", true ) == 0 )

@@ -1,4 +1,5 @@
 using System;
+using Swaf;
 using Swaf.Container;
 using Swaf.BizRule;
 

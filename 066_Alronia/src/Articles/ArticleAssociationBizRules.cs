@@ -4,13 +4,10 @@ using System.Runtime.InteropServices;
 
 using Array = System.Array;
 using Swaf;
-using Swaf.Data;
-using Swaf.Data.BizSql;
 using Swaf.BizRule;
 using Alronia;
 using Swaf.Container;
 using Swaf.BizObj;
-using sd = Swaf.Data;
 using Swaf.BGuid;
 using Guid = Swaf.BGuid.Guid;
 

@@ -5,7 +5,6 @@ using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Container;
 using Alronia;
-using Swaf.Collections;
 
 namespace Articles
 {

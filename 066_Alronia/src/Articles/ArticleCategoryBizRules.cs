@@ -5,7 +5,6 @@ using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.BGuid;
 using Swaf.Container;
-using Swaf.Db;
 using Alronia;
 using Guid = Swaf.BGuid.Guid;
 

@@ -5,9 +5,7 @@ using Swaf.BGuid;
 using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Container;
-using Swaf.Rss;
 using Swaf.RestServices;
-using Swaf.Syndication;
 using Guid = Swaf.BGuid.Guid;
 
 namespace Articles

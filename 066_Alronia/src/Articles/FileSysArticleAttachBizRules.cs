@@ -1,10 +1,10 @@
 using System;
 using System.Text;
 using Swaf;
+using Swaf.Container;
 
 namespace Articles
 {
-    using Swaf.Db;
     using Swaf.BGuid;
     using Swaf.BizObj;
     using Swaf.BizRule;
@@ -46,7 +46,7 @@ namespace Articles
                     {
                         // The privilege name is "AppFunctions.FileSysCache-" followed by the
                         // company id and the file's cache name.
-                        if (!((Swaf.Security.IPrincipal)CurrentPrincipal).hasPrivilege(
+                        if (!((Swaf.Security.ISecurityPrincipal)CurrentPrincipal).hasPrivilege(
                             new StringBuilder(100).Append("AppFunctions.FileSysCache-").Append(
                             (Swaf.BGuid.Guid)ActiveCompanyId).Append((string)file.get("fileCacheName")).ToString()))
                             authorized = false;

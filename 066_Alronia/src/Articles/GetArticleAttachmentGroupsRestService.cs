@@ -1,13 +1,10 @@
 using Swaf;
-using Swaf.Util;
 using Swaf.BGuid;
 using Swaf.Logging;
 using Swaf.BizObj;
 using Swaf.Container;
 using Swaf.RestServices;
-using Swaf.RoadRunner;
 using Articles;
-using Attachments;
 using Alronia;
 
 namespace Articles

@@ -2,12 +2,10 @@ using System;
 
 using Swaf;
 using Swaf.BGuid;
-using Swaf.Data;
 using Swaf.Logging;
 using Swaf.Container;
 using Swaf.BizObj;
 using Swaf.BizRule;
-using Swaf.Localization;
 using Swaf.Gui;
 using System.Net;
 using System.Xml;

@@ -4,13 +4,7 @@ using Swaf;
 using Swaf.Container;
 using Swaf.BizObj;
 using Swaf.BGuid;
-using Swaf.Query;
-using Swaf.Persistence;
-using Swaf.DAO;
 using Swaf.BizRule;
-using Swaf.application;
-using Swaf.Serialize;
-using Swaf.Util;
 using eComPayment;
 
 namespace AuthorizeNet

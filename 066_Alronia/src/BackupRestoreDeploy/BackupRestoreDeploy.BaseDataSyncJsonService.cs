@@ -2,8 +2,6 @@ using Swaf;
 using Swaf.Container;
 using Swaf.BizRule;
 using Swaf.BizObj;
-using Swaf.IO;
-using Swaf.Json;
 using Alronia;
 
 namespace BackupRestoreDeploy

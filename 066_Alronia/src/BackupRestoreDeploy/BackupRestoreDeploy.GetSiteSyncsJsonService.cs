@@ -1,9 +1,9 @@
 using Swaf;
 using Swaf.Container;
-using Swaf.Json;
 using Swaf.BizObj;
 using Swaf.BizRule;
 using Alronia;
+using LitJson;
 
 namespace BackupRestoreDeploy
 {
@@ -17,15 +17,18 @@ namespace BackupRestoreDeploy
 
             string primarySiteUrl = Application.currentApp.resMgr.resolve("$PrimarySiteUrl$");
 
-            Swaf.Json.JsonWriter writer = new JsonWriter();
+            LitJson.JsonWriter writer = new JsonWriter();
             writer.WriteObjectStart();
 
-            writer.WriteProperty("resourceUrl", primarySiteUrl);
-            writer.WriteProperty("total", syncs.numElements.ToString());
-            writer.WriteProperty("bizObjType", syncs.objectType.Name);
+            writer.WritePropertyName("resourceUrl");
+            writer.Write(primarySiteUrl);
+            writer.WritePropertyName("total");
+            writer.Write(syncs.numElements.ToString());
+            writer.WritePropertyName("bizObjType");
+            writer.Write(syncs.objectType.Name);
 
             writer.WritePropertyName("bizObjs");
-            syncs.getJson(true, false, false, true, true, true, false, -1, -1, writer);
+            writeList(writer, syncs);
 
             writer.WriteObjectEnd();
 

@@ -7,7 +7,6 @@ using Swaf.Xml;
 using Swaf.BizRule;
 using Swaf.BizObj;
 using Swaf.Security;
-using Swaf.Rd.Rem;
 using Alronia;
 using UserManagement;
 using Guid = Swaf.BGuid.Guid;
@@ -138,7 +137,7 @@ namespace BackupRestoreDeploy {
             // before the root company is read.
             ActiveCompanyDbNameMacro.setActionCompanyDbName(dbInfo);
 
-            Container.FlexiMap qm = new Container.FlexiMap();
+            Swaf.Container.FlexiMap qm = new Swaf.Container.FlexiMap();
             qm["companyId"] = app.appData["userLoginOptions.rootCompanyId"];
             // need to read the root company from the new db
             IBizObj company = app.appData["DA.UserLogin.GetCompany", qm] as IBizObj;

@@ -5,7 +5,6 @@ using Alronia;
 using Swaf.Container;
 using Swaf.BizObj;
 using Swaf.BGuid;
-using Swaf.Data;
 
 namespace Calendars
 {

@@ -1,6 +1,7 @@
 using System;
 using Swaf;
 using Swaf.BGuid;
+using Guid = Swaf.BGuid.Guid;
 using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Container;

@@ -5,11 +5,9 @@ using Swaf.BGuid;
 using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Container;
-using Swaf.Cache;
 using Swaf.Security;
 
 using Alronia;
-using Alronia.Security;
 
 using Guid = Swaf.BGuid.Guid;
 

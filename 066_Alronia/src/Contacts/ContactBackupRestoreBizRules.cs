@@ -10,9 +10,6 @@ using Swaf.BizRule;
 using Swaf.Container;
 using BackupRestoreDeploy;
 using ICSharpCode.SharpZipLib.Zip;
-using Swaf.IO;
-using Swaf.Exception;
-using Swaf.Data;
 using Guid = Swaf.BGuid.Guid;
 
 namespace Contacts
@@ -188,7 +185,7 @@ namespace Contacts
                             {
                                 contactsText = reader.ReadToEnd();
                             }
-                            IBizObjList contacts = app.bizObjMgr.createList(SourceType.Xml, contactsText, "Contact");
+                            IBizObjList contacts = app.bizObjMgr.createList(SourceType.Xml, contactsText, "Contact", null);
                             foreach (IBizObj contact in contacts)
                             {
                                 if (!sameCompanyRestore)
@@ -214,7 +211,7 @@ namespace Contacts
                             {
                                 contactTypeText = reader.ReadToEnd();
                             }
-                            IBizObjList types = app.bizObjMgr.createList(SourceType.Xml, contactTypeText, "ContactType");
+                            IBizObjList types = app.bizObjMgr.createList(SourceType.Xml, contactTypeText, "ContactType", null);
                             foreach (IBizObj type in types)
                             {
                                 if (!sameCompanyRestore)

@@ -1,14 +1,10 @@
 using System;
 using Swaf;
-using Swaf.Util;
 using Swaf.BGuid;
 using Swaf.Xml;
-using Swaf.BData;
-using Swaf.BRequest;
 using Swaf.BizRule;
 using Swaf.Container;
 using Swaf.BizObj;
-using Swaf.Exceptions;
 using Swaf.Security;
 
 namespace Contacts {

@@ -15,7 +15,7 @@ namespace Contacts
         /// Sends one e-mail per contact matched by info["criteria"] within the active company, with
         /// the subject and body resolved against that contact's own fields.
         /// </summary>
-        public void processMailMerge(IApplication app, IRuleContext context, INameAddressSupport info)
+        public void processMailMerge(IApplication app, IRuleContext context, IMap info)
         {
             if (info.containsField("mail") && info["mail"] is IBizObj)
             {

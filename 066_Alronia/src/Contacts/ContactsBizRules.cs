@@ -9,9 +9,9 @@ using Swaf.BizObj;
 using Swaf.BizObj.Virtual;
 using Swaf.BizRule;
 using Swaf.Container;
-using Swaf.DA;
 using Swaf.Security;
 using Alronia;
+using Guid = Swaf.BGuid.Guid;
 
 namespace Contacts
 {
@@ -445,7 +445,7 @@ namespace Contacts
 
                     // The geocoding rule is optional. Without it, the address is saved with empty
                     // coordinates.
-                    if (app.ruleMgr.getRuleInfo("getLatLongForAddress") != null)
+                    if (((IRuleManagerEx)app.ruleMgr).getRuleInfo("getLatLongForAddress", false) != null)
                     {
                         IResults locResults = app.ruleMgr.execute("getLatLongForAddress", address);
                         LatLong loc = locResults.CallResults as LatLong;

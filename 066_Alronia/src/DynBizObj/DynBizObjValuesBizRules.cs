@@ -1,7 +1,6 @@
 using System;
 using Alronia;
 using Swaf;
-using Swaf.Json;
 using Swaf.Mapping;
 using Swaf.BizRule;
 using Swaf.BizObj;

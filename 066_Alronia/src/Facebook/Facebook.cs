@@ -5,8 +5,8 @@ using System.Text;
 using System.Net;
 using System.Text.RegularExpressions;
 using Swaf;
-using Swaf.Json;
 using Swaf.Logging;
+using LitJson;
 
 namespace Facebook
 {

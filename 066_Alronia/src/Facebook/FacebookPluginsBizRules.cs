@@ -4,7 +4,6 @@ using Alronia;
 using Swaf;
 using Swaf.BizObj;
 using Swaf.BizRule;
-using Swaf.BecComponents;
 using Swaf.Container;
 using Guid = Swaf.BGuid.Guid;
 
@@ -93,7 +92,7 @@ namespace Facebook
 
                     // This setting must exist for the given option type, since CompareTo on a null
                     // value throws.
-                    string likeStyle = ActiveCompany["settings.facebook." + optionType + ".likeStyle"];
+                    string likeStyle = (string)ActiveCompany["settings.facebook." + optionType + ".likeStyle"];
 
                     if (likeStyle.CompareTo("standardNoPic") == 0)
                         fbOptions["showFaces"] = false;
@@ -152,7 +151,7 @@ namespace Facebook
 
             if (fbOptions != null)
             {
-                showLikeButtonSetting = fbOptions["showLikeButton"];
+                showLikeButtonSetting = Convert.ToInt32(fbOptions["showLikeButton"]);
 
                 if (showLikeButtonSetting != 0)
                 {
@@ -174,7 +173,7 @@ namespace Facebook
 
                 if (fbOptions != null)
                 {
-                    showLikeButtonSetting = fbOptions["showLikeButton"];
+                    showLikeButtonSetting = Convert.ToInt32(fbOptions["showLikeButton"]);
 
                     if (showLikeButtonSetting != 0)
                     {
@@ -182,7 +181,7 @@ namespace Facebook
                         bizObjId = associated.KeyValue;
                     }
 
-                    if ((fbOptions != null) && (fbOptions["showLikeButton"] == -1))  // Explicitly hide
+                    if ((fbOptions != null) && (Convert.ToInt32(fbOptions["showLikeButton"]) == -1))  // Explicitly hide
                         return false;
 
                     if (showLikeButtonSetting == 1)   // Explicitly show
@@ -197,7 +196,7 @@ namespace Facebook
 
                 // The company setting is only consulted when the last options read were missing or
                 // 0; a 0 there with the company flag off hides the button.
-                if ((fbOptions == null || fbOptions["showLikeButton"] == 0) && !companyShowLikeIt)
+                if ((fbOptions == null || Convert.ToInt32(fbOptions["showLikeButton"]) == 0) && !companyShowLikeIt)
                     return false;
             }
 

@@ -8,7 +8,6 @@ using Swaf.BGuid;
 using Alronia;
 using Swaf.BizRule;
 using GarnoRio.FedexRates;
-using Swaf.Providers;
 using Guid = Swaf.BGuid.Guid;
 
 namespace Fedex

@@ -1,15 +1,11 @@
 using System;
 using System.Text;
 using Swaf;
-using Swaf.Util;
 using Swaf.BGuid;
 using Swaf.Xml;
-using Swaf.BData;
-using Swaf.BRequest;
 using Swaf.BizRule;
 using Swaf.Container;
 using Swaf.BizObj;
-using Swaf.Exceptions;
 using Swaf.Security;
 using ICSharpCode.SharpZipLib.Zip;
 

@@ -4,10 +4,8 @@ using System.Text.RegularExpressions;
 using Swaf;
 using Swaf.BGuid;
 using Swaf.BizObj;
-using Swaf.BizObj.Classify;
 using Swaf.BizRule;
 using Swaf.Container;
-using Swaf.Data;
 using Alronia;
 using Guid = Swaf.BGuid.Guid;
 

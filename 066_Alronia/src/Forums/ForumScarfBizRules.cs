@@ -1,11 +1,11 @@
 using System;
 using Swaf;
 using Swaf.BGuid;
+using Guid = Swaf.BGuid.Guid;
 using Swaf.Call;
 using Swaf.BizRule;
 using Swaf.BizObj;
 using Swaf.Container;
-using Swaf.Error;
 using Swaf.Scheduler;
 using Swaf.Xml;
 using Alronia;
@@ -42,7 +42,7 @@ namespace Forums
             IBizObjList lfp = null;
             if (!Cmn.IsEmpty(scarfInfo["saveRuntimeLocation"]))
             {
-                FileInfo fi = new FileInfo(app.resMgr.resolve(scarfInfo["saveRuntimeLocation"]));
+                FileInfo fi = new FileInfo(app.resMgr.resolve((string)scarfInfo["saveRuntimeLocation"]));
                 DirectoryInfo di = fi.Directory;
 
                 lfpfile = Cmn.pathCombine(di.FullName, "LastForumPosts.xml");
@@ -77,18 +77,18 @@ namespace Forums
                 }
 
                 //grab the url to the 'forum'
-                string pageHtml = getPageText(scarfInfo["forumGroupsUrl"], scarfInfo);
+                string pageHtml = getPageText((string)scarfInfo["forumGroupsUrl"], scarfInfo);
 
                 //make sure for root forum set exists in our system, if not add it
                 IBizObjList forums = app.bizObjMgr.createList("Article");
-                string forumUniqueTitle = scarfInfo["id"];
+                string forumUniqueTitle = (string)scarfInfo["id"];
                 Guid forumId = context.RuleGroup.execute(context, "getArticleIdFromUniqueTitle", forumUniqueTitle, "Forum").CallResults as Guid;
                 if (forumId == null)
                 {
                     writeTrace(app, scarfInfo, "<ForumScarf id='{0}' event='createNewForumSet' forumRootUniqueId='{1}' />",
                                 scarfInfo["id"], forumUniqueTitle);
                     IBizObj forum = setupForumBizObj(context, app.bizObjMgr.create("Article"), scarfInfo,
-                                        ""/*extId*/, null/*parentId will be filled in later*/, 0/*depth*/, scarfInfo["id"],
+                                        ""/*extId*/, null/*parentId will be filled in later*/, 0/*depth*/, (string)scarfInfo["id"],
                                         null/*summary*/, null/*body*/, null/*updatedDate*/,
                                         false, null/*userId*/, (bool)Cmn.IsTrue(scarfInfo["localizeContent"]));					
                     forumId = (Guid)forum["id"];
@@ -99,11 +99,11 @@ namespace Forums
 
                 //build regexs used in parsing posts
                 bool fullForumScan = (bool)scarfInfo["fullForumScan"];
-                string ignoreForumGroups = scarfInfo["ignoreForumGroups"];
-                string ignoreForums = scarfInfo["ignoreForums"];
+                string ignoreForumGroups = (string)scarfInfo["ignoreForumGroups"];
+                string ignoreForums = (string)scarfInfo["ignoreForums"];
                 IRuleGroup ruleGroup = null;
-                Regex forumGroupRegex = new Regex(scarfInfo["groupRegex"], RegexOptions.Singleline);
-                Regex forumRegex = new Regex(scarfInfo["forumRegex"], RegexOptions.Singleline);
+                Regex forumGroupRegex = new Regex((string)scarfInfo["groupRegex"], RegexOptions.Singleline);
+                Regex forumRegex = new Regex((string)scarfInfo["forumRegex"], RegexOptions.Singleline);
                 MatchCollection groupMatches = forumGroupRegex.Matches(pageHtml);
                 writeTrace(app, scarfInfo, "<ForumScarf id='{0}' event='forumGroupsFound' count='{1}' />",
                             scarfInfo["id"], groupMatches.Count);
@@ -205,7 +205,7 @@ namespace Forums
                     File.WriteAllText(lfpfile, lfp.Xml);
 
                 //try a final save of the runtime data in case some failure above was in one of the tasks
-                string fileToSaveTo = scarfInfo["saveRuntimeLocation"];
+                string fileToSaveTo = (string)scarfInfo["saveRuntimeLocation"];
                 File.WriteAllText(app.resMgr.resolve(fileToSaveTo),
                         ((IBizObj)scarfInfo["runtime"]).Xml);
             }
@@ -318,12 +318,12 @@ namespace Forums
         public void fullyScarfForumThreads(IApplication app, IRuleContext context,
                                         IBizObj scarfInfo, IBizObj forumBizObj, string extId)
         {
-            string forumPageUrl = scarfInfo["forumPageUrl"];
+            string forumPageUrl = (string)scarfInfo["forumPageUrl"];
             forumPageUrl = forumPageUrl.Replace("$extId$", extId);
             string pageHtml = getPageText(forumPageUrl, scarfInfo);
            
             //figure out total pages
-            Regex forumPagesRegex = new Regex(scarfInfo["forumPagesRegex"], RegexOptions.Singleline);
+            Regex forumPagesRegex = new Regex((string)scarfInfo["forumPagesRegex"], RegexOptions.Singleline);
             Match match = forumPagesRegex.Match(pageHtml);
             int totalPages = 1;
             if (match.Success)
@@ -365,7 +365,7 @@ namespace Forums
                 IBizObj forum = lfp.search("forumId", forumId, false);
                 if (forum != null)
                 {
-                    lastPostTime = forum["lastPostTime"];
+                    lastPostTime = (string)forum["lastPostTime"];
                     if (DateTime.TryParse(lastPostTime, out lpt))
                         lpt = lpt.AddHours((int)scarfInfo["timeDiffFromUTC"]);//local time!
                     //if we didn't find the forum, we have to process EVERYTHING
@@ -373,7 +373,7 @@ namespace Forums
             }
 
             IBizObjList threadList = app.bizObjMgr.createList("Article");
-            Regex threadRegex = new Regex(scarfInfo["threadRegex"], RegexOptions.Singleline);
+            Regex threadRegex = new Regex((string)scarfInfo["threadRegex"], RegexOptions.Singleline);
             MatchCollection threadMatches = threadRegex.Matches(html);
             bool doNextPage = true;
 
@@ -467,7 +467,7 @@ namespace Forums
             if (pageMult > 1)
                 pi = pageMult * (pageIndex - 1);
            
-            string forumPageUrl = scarfInfo["forumPageUrl"];
+            string forumPageUrl = (string)scarfInfo["forumPageUrl"];
             forumPageUrl = forumPageUrl.Replace("$extId$", extId);
             string pageUrl = forumPageUrl +
                              ((string)scarfInfo["forumPagePageIndexInfo"]).Replace("$pageIndex$", pi.ToString());
@@ -504,16 +504,16 @@ namespace Forums
         public void scarfForumThreadPosts(IApplication app, IRuleContext context,
                                 IBizObj scarfInfo, IBizObj threadBizObj, int expectedPosts)
         {
-            string threadId = threadBizObj["keyName"];
-            string threadUniqueExtId = threadBizObj["uniqueTitle"];
+            string threadId = (string)threadBizObj["keyName"];
+            string threadUniqueExtId = (string)threadBizObj["uniqueTitle"];
             threadUniqueExtId = threadUniqueExtId.Substring(threadUniqueExtId.LastIndexOf('_') + 1);
-            string threadPageUrl = scarfInfo["threadPageUrl"];
+            string threadPageUrl = (string)scarfInfo["threadPageUrl"];
             threadPageUrl = threadPageUrl.Replace("$extId$", threadUniqueExtId);
             string pageHtml = getPageText(threadPageUrl, scarfInfo);
             string ignoreUsers = (string)scarfInfo["ignoreUsers"];
 
             //figure out total pages
-            Regex threadPagesRegex = new Regex(scarfInfo["threadPagesRegex"], RegexOptions.Singleline);
+            Regex threadPagesRegex = new Regex((string)scarfInfo["threadPagesRegex"], RegexOptions.Singleline);
             Match match = threadPagesRegex.Match(pageHtml);
             int totalPages = 1;
             if (match.Success)
@@ -541,7 +541,7 @@ namespace Forums
                 }
 
                 //match text blobs
-                Regex postRegex = new Regex(scarfInfo["postRegex"], RegexOptions.Singleline);
+                Regex postRegex = new Regex((string)scarfInfo["postRegex"], RegexOptions.Singleline);
                 MatchCollection postMatches = postRegex.Matches(localPageHtml);
                 int postMatchCount = postMatches.Count;
                 lock (scarfInfo)
@@ -576,7 +576,7 @@ namespace Forums
                     string location = post.Groups["location"].Value;
                     string title = post.Groups["title"].Value.Trim();//for comments only
                     string content = filterBodyContent(app, context, scarfInfo, post.Groups["body"].Value,
-                                            threadBizObj["uniqueTitle"], userName);
+                                            (string)threadBizObj["uniqueTitle"], userName);
 
                     //setup new post object
                     IBizObj postBizObj = null;
@@ -648,10 +648,10 @@ namespace Forums
 
             //process site images as needed
             string ourImageWebPath = "/" + scarfInfo["imageCache"] + "/";
-            string imgRegexStr = scarfInfo["postSiteImageRegex"];
+            string imgRegexStr = (string)scarfInfo["postSiteImageRegex"];
             if (!Cmn.IsEmpty(imgRegexStr))
             {
-                Regex imageRegexSite = new Regex(scarfInfo["postSiteImageRegex"], RegexOptions.Singleline);
+                Regex imageRegexSite = new Regex((string)scarfInfo["postSiteImageRegex"], RegexOptions.Singleline);
                 matches = imageRegexSite.Matches(body);
                 if (matches.Count != 0)
                 {
@@ -681,10 +681,10 @@ namespace Forums
                             string siteUserName = cacheNameSegment(userName.Replace(".", ""));//for new image structure we want the dots removed
                             foreach (IBizObj siteUrlInfo in (IBizObjList)scarfInfo["imageLocations"])
                             {
-                                Regex r = new Regex(siteUrlInfo["regex"]);
+                                Regex r = new Regex((string)siteUrlInfo["regex"]);
                                 if (r.Match(imageUrl).Success)
                                 {
-                                    siteUserName = siteUrlInfo["dir"];
+                                    siteUserName = (string)siteUrlInfo["dir"];
                                     break;//stop at first success
                                 }
                             }
@@ -766,10 +766,10 @@ namespace Forums
                         string siteUserName = cacheNameSegment(userName);//for user thread image
                         foreach (IBizObj siteUrlInfo in (IBizObjList)scarfInfo["imageLocations"])
                         {
-                            Regex r = new Regex(siteUrlInfo["regex"]);
+                            Regex r = new Regex((string)siteUrlInfo["regex"]);
                             if (r.Match(imageUrl).Success)
                             {
-                                siteUserName = siteUrlInfo["dir"];
+                                siteUserName = (string)siteUrlInfo["dir"];
                                 break;//stop at first success
                             }
                         }
@@ -876,9 +876,9 @@ namespace Forums
             int count = 0;
             foreach (IBizObj art in arts)
             {
-                string origBody = art["body"];
+                string origBody = (string)art["body"];
                 string newBody = filterBodyContent(app, context, scarfInfo,
-                                    origBody, art["uniqueTitle"], art["counts.author.userName"].ToString());
+                                    origBody, (string)art["uniqueTitle"], art["counts.author.userName"].ToString());
                 if (newBody.CompareTo(origBody) != 0)
                 {
                     IBizObj fullart = context.RuleGroup.execute(context, "getArticleDetail",

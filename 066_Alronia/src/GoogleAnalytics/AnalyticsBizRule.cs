@@ -1,8 +1,6 @@
 using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Container;
-using Swaf.Cmn;
-using Swaf.Log;
 
 namespace GoogleAnalytics
 {

@@ -7,7 +7,7 @@ using Swaf.Container;
 using Alronia;
 using System.Net;
 using System.IO;
-using Swaf.Json;
+using LitJson;
 
 
 namespace GoogleMap

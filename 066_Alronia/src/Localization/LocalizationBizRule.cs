@@ -2,14 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Swaf.BizObj;
-using Swaf.BizObj.Storage;
 using Swaf.BGuid;
 using Swaf.Container;
 using Swaf;
-using Swaf.Json;
-using Swaf.ForTesting;
 using Swaf.BizRule;
-using Swaf.Otql;
 using Alronia;
 using Guid = Swaf.BGuid.Guid;
 
@@ -232,19 +228,19 @@ namespace Localization
             if (translationInfo.isNew)
             {
                 FlexiMap maps = new FlexiMap();
-                IResults results = app.appData.put("DA.Localization.InsertTranslation", translationInfo);
+                app.appData.put("DA.Localization.InsertTranslation", translationInfo);
 
                 maps.put("companyId", BaseBizRules.ActiveCompanyId);
                 // Uses the id already set on the object, so it must be assigned before this rule
                 // runs.
                 maps.put("translationId", translationInfo["id"]);
                 maps.put("visibleToChildCompanies", translationInfo["visibleToChildCompanies"]);
-                results = app.appData.put("DA.Localization.AssociateTranslationToCompany", maps);
+                app.appData.put("DA.Localization.AssociateTranslationToCompany", maps);
 
             }
             else
             {
-                IResults results = app.appData.put("DA.Localization.UpdateCompanyTranslation", translationInfo);
+                app.appData.put("DA.Localization.UpdateCompanyTranslation", translationInfo);
             }
            
         }
@@ -259,7 +255,7 @@ namespace Localization
             companyId.put("translationId", translationId);
             // Only removes the active company's link to the translation, keyed by company and
             // translation id.
-            IResults rs = app.appData.put("DA.Localization.DeleteCompanyTranslation", companyId);
+            app.appData.put("DA.Localization.DeleteCompanyTranslation", companyId);
 		}
 
 

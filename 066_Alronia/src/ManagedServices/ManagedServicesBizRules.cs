@@ -4,7 +4,6 @@ using Alronia;
 using Swaf;
 using Swaf.BizObj;
 using Swaf.BizRule;
-using Swaf.BecComponents;
 using Swaf.Container;
 using Guid = Swaf.BGuid.Guid;
 
@@ -34,7 +33,7 @@ namespace ManagedServices
 
             // The service type nickname picks a type-specific handler whose rule fills in the
             // remaining details.
-            IManagedServiceDetails svc = (IManagedServiceDetails)app.factories["ManagedServiceTypes"].createFromNickName(service["type"]);
+            IManagedServiceDetails svc = (IManagedServiceDetails)app.factories["ManagedServiceTypes"].createFromNickName((string)service["type"]);
             IResults results = context.RuleGroup.execute(context, svc.GetDetailsBizRule, service);
             service = results.CallResults as IBizObj;
 
@@ -43,7 +42,7 @@ namespace ManagedServices
 
         public void updateManagedService(IApplication app, IRuleContext context, IBizObj managedService)
         {
-            IManagedServiceDetails svc = (IManagedServiceDetails)app.factories["ManagedServiceTypes"].createFromNickName(managedService["type"]);
+            IManagedServiceDetails svc = (IManagedServiceDetails)app.factories["ManagedServiceTypes"].createFromNickName((string)managedService["type"]);
             IResults results = context.RuleGroup.execute(context, svc.UpdateBizRule, managedService);
             // If the type rule returns no business object, nothing is written to the data store.
             managedService = results.CallResults as IBizObj;
@@ -66,12 +65,12 @@ namespace ManagedServices
 
             // Basic details are read before the delete because the type handler still needs the
             // service record after the row is gone.
-            IBizObj service = (IBizObj)app.appData["DA.ManagedService.GetManagedServiceBasicDetails", macros];
+            IBizObj service = (IBizObj)app.appData["DA.ManagedServices.GetManagedServiceBasicDetails", macros];
 
             // Delete is synchronous - need to know errors
             int nRows = (int)app.appData["DA.ManagedServices.DeleteManagedService", serviceId];
 
-            IManagedServiceDetails svc = (IManagedServiceDetails)app.factories["ManagedServiceTypes"].createFromNickName(service["type"]);
+            IManagedServiceDetails svc = (IManagedServiceDetails)app.factories["ManagedServiceTypes"].createFromNickName((string)service["type"]);
             // The type-specific delete rule runs only after the stored row has been removed.
             IResults results = context.RuleGroup.execute(context, svc.DeleteBizRule, service);
         }

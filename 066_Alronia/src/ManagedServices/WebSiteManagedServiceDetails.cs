@@ -4,10 +4,8 @@ using Swaf.BizRule;
 using Swaf.Gui;
 using Swaf.BizObj;
 using Swaf.BGuid;
-using Swaf.Data;
 using Swaf.Security;
 using Alronia;
-using Swaf.Data.BizSql;
 
 namespace ManagedServices
 {

@@ -10,7 +10,6 @@ using Swaf.BGuid;
 using Swaf.BizObj;
 using Swaf.Container;
 using Swaf.Xml;
-using Swaf.Meta;
 using Swaf.Security;
 using Alronia;
 

@@ -36,7 +36,7 @@ namespace MediaCache
             IHttpHandler ret = m_handlers[catalogName] as IHttpHandler;
 
             if (ret == null)
-                ret = m_handlers[catalogName] = new ImageRequestHandler(catalogName);
+                m_handlers[catalogName] = ret = new ImageRequestHandler(catalogName);
 
             return ret;
         }

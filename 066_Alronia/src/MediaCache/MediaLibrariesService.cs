@@ -1,11 +1,8 @@
 using System.Web.Security;
 using Swaf;
-using Swaf.Log;
 using Swaf.BGuid;
-using Swaf.Cmn;
 using Swaf.BizObj;
 using Swaf.BizRule;
-using Swaf.IO;  
 using Swaf.Container;
 using Alronia;
 

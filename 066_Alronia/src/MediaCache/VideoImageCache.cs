@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Swaf;
-using Swaf.Exceptions;
 using Swaf.Container;
 using Swaf.Xml;
 using Swaf.BizObj;

@@ -4,7 +4,6 @@ using Swaf.BizObj;
 using MediaCache;
 using Alronia;
 using Swaf.Xml;
-using Swaf.Generator;
 
 namespace MediaCacheAdmin {
 	/// <summary>

@@ -1,13 +1,9 @@
 using Swaf;
-using Swaf.Util;
 using Swaf.BGuid;
 using Swaf.Xml;
-using Swaf.BData;
-using Swaf.BRequest;
 using Swaf.BizRule;
 using Swaf.Container;
 using Swaf.BizObj;
-using Swaf.Exceptions;
 using Swaf.Security;
 using System.IO;
 using Splicer.Timeline;

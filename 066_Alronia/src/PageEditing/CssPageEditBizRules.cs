@@ -5,10 +5,7 @@ using System.Text.RegularExpressions;
 using Swaf;
 using Swaf.BizObj;
 using Swaf.BizRule;
-using Swaf.Data;
-using Swaf.Schema;
 using Swaf.Xml;
-using Swaf.Cmn;
 using Swaf.Container;
 
 using Alronia;

@@ -56,7 +56,7 @@ namespace PayPal
 
         protected override IBizObj completeExternalPayment(IBizObj paymentControlInfo)
         {
-            IBizObj paymentResults = m_app.bizObjMgr.create(m_paymentInfo["resultsBizObjType"]);
+            IBizObj paymentResults = m_app.bizObjMgr.create((string)m_paymentInfo["resultsBizObjType"]);
 
             string url = (UsingSandbox) ? SandboxPaymentProcessingUrl : MainPaymentProcessingUrl;
 

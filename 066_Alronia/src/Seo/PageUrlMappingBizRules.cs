@@ -1,13 +1,8 @@
 using System;
 using Swaf;
 using Swaf.Container;
-using Swaf.Cmn.Db;
-using Swaf.Db.Sql;
-using Swaf.Db;
-using Swaf.Exceptions;
 using Swaf.BGuid;
 using Swaf.BizObj;
-using Swaf.BLO;
 using Swaf.BizRule;
 using System.Web;
 

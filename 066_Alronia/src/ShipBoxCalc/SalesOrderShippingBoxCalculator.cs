@@ -4,6 +4,7 @@ using Swaf;
 using Swaf.Container;
 using Swaf.BizObj;
 using Swaf.BGuid;
+using eCom;
 
 namespace ShipBoxCalc
 {

@@ -3,7 +3,6 @@ using Swaf;
 using Swaf.BGuid;
 using Swaf.BizObj;
 using Swaf.BizRule;
-using Swaf.Cmn;
 using Swaf.Container;
 using Alronia;
 using System;

@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Swaf;
 using Swaf.BizObj;
-using Swaf.Cmn;
 using Swaf.Container;
 
 namespace SlideShow

@@ -3,6 +3,7 @@ using System.Net;
 using System.Text;
 using Swaf;
 using Swaf.BGuid;
+using Guid = Swaf.BGuid.Guid;
 using Swaf.BizObj;
 using Swaf.Container;
 

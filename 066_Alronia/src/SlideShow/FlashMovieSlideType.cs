@@ -1,6 +1,5 @@
 using System;
 using Swaf.BizObj;
-using Swaf.Cmn;
 using Swaf.Container;
 
 namespace SlideShow

@@ -2,7 +2,6 @@ using Swaf.RestServices;
 using Swaf;
 using Swaf.Container;
 using Swaf.BizObj;
-using Swaf.Exceptions;
 using Articles;
 
 namespace SlideShow {

@@ -1,5 +1,4 @@
 using Swaf.BizObj;
-using Swaf.Cmn;
 using Swaf.Container;
 
 namespace SlideShow

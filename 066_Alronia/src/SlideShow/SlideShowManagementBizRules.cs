@@ -6,7 +6,6 @@ using Swaf.BizRule;
 using Swaf.Container;
 using Swaf.Gui;
 using Swaf.Security;
-using Swaf.WebMediaUtility;
 using System;
 using System.Text;
 using System.Text.RegularExpressions;

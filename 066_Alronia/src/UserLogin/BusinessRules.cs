@@ -12,8 +12,7 @@ using Swaf.Container;
 using Swaf.Gui;
 using Swaf.Logging;
 using Swaf.Security;
-using Swaf.XmlConfig;
-using Swaf.BGuid;
+using BGuid = Swaf.BGuid;
 
 using Alronia;
 
@@ -253,7 +252,7 @@ namespace UserLogin
                             app.ruleMgr.execute("updateUserActivity");
 
                             // Only invoke this biz rule if creating a new session.
-                            if (!restablishSession && ((IRuleManagerEx)app.ruleMgr).BizRules.Contains("updateSessionState"))
+                            if (!restablishSession && ((IRuleManagerEx)app.ruleMgr).getRuleInfo("updateSessionState", false) != null)
                             {
                                 app.ruleMgr.execute("updateSessionState",
                                     false);
@@ -893,7 +892,7 @@ namespace UserLogin
 
             Application.currentApp.securityMgr.currentPrincipal = userPrincipal;
             // Populate resources for each resource group
-            foreach (IResourceSet resourceSet in userPrincipal.resourceSets.Values)
+            foreach (IResourceSet resourceSet in ((SC.IDictionary)userPrincipal.resourceSets).Values)
                 if (!resourceSet.isPopulated)
                     resourceSet.populateResources();
 

@@ -26,7 +26,7 @@ namespace UserLogin
             if( macroParams != null && macroParams.IndexOf('$') == -1 && 
                 app.securityMgr.currentPrincipal.additionalInfo != null )
             {
-                Guid companyId = app.securityMgr.currentPrincipal.additionalInfo["activeCompanyId"] as Guid;
+                Guid companyId = app.securityMgr.currentPrincipal.additionalInfo.get("activeCompanyId") as Guid;
 
                 bool force = false;
                 // A ",force" suffix (6 characters) is cut off and makes the setting apply even

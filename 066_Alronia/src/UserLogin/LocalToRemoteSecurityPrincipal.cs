@@ -4,10 +4,10 @@ using Swaf;
 using Swaf.Security;
 using Swaf.BizRule;
 using Swaf.Container;
+using LitJson;
 using Swaf.Call;
 using System.Xml;
 using System.Collections;
-using Swaf.Json;
 
 namespace UserLogin
 {
@@ -154,7 +154,7 @@ namespace UserLogin
 
         public bool canUseField(string nameAddress)
         {
-            return Principal.canUseField(nameAddress);
+            return Principal.containsField(nameAddress);
         }
 
         public object get(string nameAddress)

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Swaf.Container;
+using LitJson;
 using System.Collections;
 using Swaf;
 using Swaf.Security;
 using Swaf.Call;
 using Swaf.BizRule;
-using Swaf.Json;
 
 namespace UserLogin
 {
@@ -57,7 +57,7 @@ namespace UserLogin
 
         public bool canUseField(string nameAddress)
         {
-            return m_local.canUseField(nameAddress);
+            return m_local.containsField(nameAddress);
         }
 
         public object get(string nameAddress)

@@ -4,9 +4,9 @@ using Swaf;
 using Swaf.Security;
 using Swaf.Call;
 using Swaf.Container;
+using LitJson;
 using Swaf.BizRule;
 using System.Collections;
-using Swaf.Json;
 
 namespace UserLogin
 {
@@ -124,7 +124,7 @@ namespace UserLogin
 
         public bool canUseField(string nameAddress)
         {
-            return m_localPrincipal.canUseField(nameAddress);
+            return m_localPrincipal.containsField(nameAddress);
         }
 
         public object get(string nameAddress)

@@ -17,12 +17,9 @@ using Articles;
 using Swaf;
 using Swaf.BGuid;
 using Swaf.BizObj;
-using Swaf.BizMapper;
 using Swaf.BizRule;
 using Swaf.Container;
-using Swaf.DbDAL;
 using Swaf.Gui;
-using Swaf.Log;
 using Alronia;
 
 using Guid = Swaf.BGuid.Guid;

@@ -4,7 +4,6 @@ using Swaf;
 using Swaf.BizRule;
 using Swaf.BizObj;
 using Swaf.BGuid;
-using Swaf.Debug;
 using Swaf.Resource;
 using Alronia;
 using Guid = Swaf.BGuid.Guid;

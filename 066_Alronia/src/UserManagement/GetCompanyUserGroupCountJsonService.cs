@@ -1,6 +1,5 @@
 using Articles;
 using Swaf;
-using Swaf.Rendering;
 using Swaf.DataAccess;
 using Swaf.RestServices;
 using Swaf.BizRule;

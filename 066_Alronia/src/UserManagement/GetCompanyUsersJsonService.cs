@@ -1,7 +1,6 @@
 using System;
 using Articles;
 using Swaf;
-using Swaf.Rendering;
 using Swaf.DataAccess;
 using Swaf.RestServices;
 using Swaf.BizRule;

@@ -1,20 +1,13 @@
 using System;
 using System.Web.Services;
 using Swaf;
-using Swaf.Cache;
-using Swaf.Util;
-using Swaf.Text;
 using Swaf.Logging;
-using Swaf.For;
 using Swaf.BizObj;
 using Swaf.Container;
 using Swaf.BizRule;
 using Swaf.BGuid;
-using Swaf.Exceptions;
 using Swaf.Security;
 using Alronia;
-using Alronia.BGuid;
-using Alronia.DA.UserManagement;
 
 namespace UserManagement
 {

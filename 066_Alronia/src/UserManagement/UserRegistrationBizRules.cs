@@ -4,7 +4,6 @@ using Swaf;
 using Swaf.BGuid;
 using Swaf.BizObj;
 using Swaf.Container;
-using UserManagement.CompanyMembership;
 using Guid = Swaf.BGuid.Guid;
 
 namespace UserManagement

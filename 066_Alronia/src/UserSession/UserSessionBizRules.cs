@@ -4,11 +4,7 @@ using Swaf;
 using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Container;
-using Swaf.Persistence;
 using Swaf.Security;
-using Swaf.Util;
-using Swaf.Util.Logging;
-using Swaf.Util.Module;
 using Alronia;
 
 namespace UserSession

@@ -1,14 +1,9 @@
 using Swaf;
-using Swaf.BRules;
 using Swaf.BizRule;
 using Swaf.BGuid;
 using Swaf.Container;
-using Swaf.BizBuilder;
 using Swaf.BizObj;
-using Swaf.DA;
 using Swaf.Resource;
-using Swaf.Exceptions;
-using Swaf.Tracer;
 
 namespace ZenneMex
 {

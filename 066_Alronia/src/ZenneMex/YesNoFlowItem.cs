@@ -3,9 +3,7 @@ using Swaf;
 using Swaf.Container;
 using Swaf.BizObj;
 using Swaf.BizRule;
-using Swaf.Compiling;
 using Swaf.DataAccess;
-using Swaf.Generator;
 using Swaf.Xml;
 using ZenneMex;
 

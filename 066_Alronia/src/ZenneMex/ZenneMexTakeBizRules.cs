@@ -1,15 +1,10 @@
 using System;
 using Swaf;
-using Swaf.Cache;
-using Swaf.Util;
-using Swaf.Text;
 using Swaf.Logging;
-using Swaf.For;
 using Swaf.BizObj;
 using Swaf.Container;
 using Swaf.BizRule;
 using Swaf.BGuid;
-using Swaf.Exceptions;
 using Guid = Swaf.BGuid.Guid;
 
 namespace ZenneMex

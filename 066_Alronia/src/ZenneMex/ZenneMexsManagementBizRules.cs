@@ -3,17 +3,13 @@ using System.Management;
 
 using Swaf;
 using Swaf.BGuid;
+using Guid = Swaf.BGuid.Guid;
 using Swaf.BizObj;
-using Swaf.Cache;
 using Swaf.Container;
-using Swaf.Util;
 using Swaf.BizRule;
-using Swaf.Result;
-using Swaf.ConfigurationService;
 using Swaf.Security;
 using Swaf.Gui;
 
-using Commerce.BizRules;
 
 using Alronia;
 using Articles;

@@ -11,7 +11,7 @@ namespace eCom
     /// <summary>
     /// Ordered from no editing to full editing.
     /// </summary>
-    public enum SalesOrderEditLevel { none, veryLimited, basic, full }
+    public enum SalesOrderEditLevel { none, veryLimited, basic, full, None = none, CompleteEdit = full }
 
     public enum ShippingBoxOption
     {
@@ -20,6 +20,12 @@ namespace eCom
         ProductIsShippingBox,
         CustomShippingBoxes
     }
+
+    /// <summary>
+    /// Values of the company setting numPaymentTerms below which the checkout needs no payment step
+    /// or no choice of payment option.
+    /// </summary>
+    public enum CompanysNumPaymentTerms { NoPaymentTerms, OnePaymentTerm }
 
     public enum WizStepOptions
     {

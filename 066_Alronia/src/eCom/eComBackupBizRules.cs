@@ -292,22 +292,22 @@ namespace eCom
                 IResults result = null;
                 // The three flags read below are unboxed directly, so they must be present as
                 // bools unless a full backup short-circuits them.
-                bool performFullBackup = (bool)deployInfo["fullCompanyBackup"];
+                bool performFullBackup = (bool)deployInfo.get("fullCompanyBackup");
 
                 // Product backup always uses the "eComProd" tree here.
-                if (performFullBackup || (bool)deployInfo["backupCompanyProducts"])
+                if (performFullBackup || (bool)deployInfo.get("backupCompanyProducts"))
                     result = context.RuleGroup.execute(context, "backupCompanyProducts",
                         "eComProd", deployInfo, zOut);
 
-                if (performFullBackup || (bool)deployInfo["backupCheckoutWizards"])
+                if (performFullBackup || (bool)deployInfo.get("backupCheckoutWizards"))
                     result = context.RuleGroup.execute(context, "backupCheckoutWizards",
                         deployInfo, zOut);
 
-                if (performFullBackup || (bool)deployInfo["backupTaxesDiscounts"])
+                if (performFullBackup || (bool)deployInfo.get("backupTaxesDiscounts"))
                     result = context.RuleGroup.execute(context, "backupTaxesDiscounts",
                         deployInfo, zOut);
 
-                if (performFullBackup || (bool)deployInfo["backupSalesOrders"])
+                if (performFullBackup || (bool)deployInfo.get("backupSalesOrders"))
                     result = context.RuleGroup.execute(context, "backupSalesOrders",
                         deployInfo, zOut);
 

@@ -5,20 +5,15 @@ using System.IO;
 using System.Text.RegularExpressions;
 
 using Swaf;
-using Swaf.BaseDA;
-using Swaf.Sql;
 using Swaf.BizRule;
 using Swaf.Container;
 using Swaf.BizObj;
 using Swaf.Gui;
 using Swaf.Logging;
 using Swaf.Resource;
-using Swaf.Cache;
-using Swaf.Management;
 
 using System.IO;
 using Swaf.BGuid;
-using Swaf.Service;
 using System.Collections.Generic;
 using Alronia;
 using Swaf.Config;
@@ -197,29 +192,29 @@ namespace eCom
             IResults results = null;
       try
       {
-         if (!Cmn.IsEmpty( info["filterSortId"] ))
+         if (!Cmn.IsEmpty( info.get("filterSortId") ))
          {
-        results = context.RuleGroup.execute(context, "getFilterSortFromId", info["filterSortId"]);
+        results = context.RuleGroup.execute(context, "getFilterSortFromId", info.get("filterSortId"));
         if (results.CallResults is IBizObj)
           criteria = (IBizObj)results.CallResults;
          }
 
          info.put("includeECom", true);
          info.put("BizObjType","eComProduct");
-         if (Cmn.IsEmpty(info["objectTreeName"]))
+         if (Cmn.IsEmpty(info.get("objectTreeName")))
          {
             info.put("objectTreeName", "eComProd");
          }
 
-         if (info["listDetailLevel"] is string)
+         if (info.get("listDetailLevel") is string)
          {
-            info.put("listDetailLevel", System.Enum.Parse(typeof(DetailLevel), (string)info["listDetailLevel"]));
+            info.put("listDetailLevel", System.Enum.Parse(typeof(DetailLevel), (string)info.get("listDetailLevel")));
          }
          info.put("companyId", ActiveCompanyId );
 
             // parentId
-            Guid parentGuid = info["parentId"] as Guid;
-            string parentString = info["parentId"] as string;
+            Guid parentGuid = info.get("parentId") as Guid;
+            string parentString = info.get("parentId") as string;
             if (parentGuid == null)
                 parentGuid = Guid.TryParse(parentString);
 
@@ -234,10 +229,10 @@ namespace eCom
 			       return app.bizObjMgr.createList("Article");
             }
 
-            object keyword = info["keyword"];
+            object keyword = info.get("keyword");
          if ( !Cmn.IsEmpty(keyword))
          {
-            results = context.RuleGroup.execute(context, "getBizObjCategoryIdFromName", info["parentId"],
+            results = context.RuleGroup.execute(context, "getBizObjCategoryIdFromName", info.get("parentId"),
                      "eComProd", keyword);
             if (!(results.CallResults is Guid))
                 info.put("categoryId", Guid.Empty);
@@ -249,18 +244,18 @@ namespace eCom
                 int pageSize = 25;
                 if (info.containsField("pageSize"))
                 {
-                    int.TryParse(info["pageSize"].ToString(), out pageSize);
+                    int.TryParse(info.get("pageSize").ToString(), out pageSize);
                 }
                 bool isPaging = false;
-                if (Cmn.IsTrue(info["isPaging"]))
+                if (Cmn.IsTrue(info.get("isPaging")))
                     info.put("isPaging", isPaging = true);
 
-                string fullTextSearch = info["fullTextSearch"] as string;
+                string fullTextSearch = info.get("fullTextSearch") as string;
                 if (!Cmn.IsEmpty(fullTextSearch))
                     info.put("fullTextSearch", FullTextSearchHelper.checkForProperSearch(fullTextSearch));
 
                 IBizObjList resultList = new Swaf.BizObj.Virtual.SimpleVirtualBizObjList(BizObjType,
-                    "getChunkOfProducts", "getArticleCount", pageSize, info, criteria);
+                    "getChunkOfProducts", "getArticleCount", pageSize, new object[] { info, criteria });
                 int count = resultList.numElements;
 
             return resultList;
@@ -1134,7 +1129,7 @@ namespace eCom
 
             IBizObj incomingArticle = inputParams[2] as IBizObj;
             if (incomingArticle != null
-                && incomingArticle.canUseField("partId"))
+                && incomingArticle.containsField("partId"))
             {
                 string partId = (string)incomingArticle["partId"];
                 result += s_nonAlphaNumeric.Replace(partId, "");
@@ -1254,7 +1249,7 @@ namespace eCom
             {
                 FlexiMap input = new FlexiMap();
                 input["id"] = id;
-                IBizObjList orderDelivery = app.appData["Da.eCom.GetOrderDelivery", input] as IBizObjList;
+                IBizObjList orderDelivery = app.appData["DA.eCom.GetOrderDelivery", input] as IBizObjList;
                 return orderDelivery.numElements > 0 ? orderDelivery[0] : orderDelivery.insertNew();
             }
             catch (Exception ex)

@@ -3,20 +3,15 @@
 using System;
 
 using Swaf;
-using Swaf.BaseDA;
-using Swaf.Sql;
 using Swaf.BizRule;
 using Swaf.Container;
 using Swaf.BizObj;
 using Swaf.Gui;
 using Swaf.Logging;
 using Swaf.Resource;
-using Swaf.Cache;
-using Swaf.Management;
 
 using System.IO;
 using Swaf.BGuid;
-using Swaf.Service;
 using System.Collections.Generic;
 using Alronia;
 using Swaf.Config;
@@ -79,7 +74,7 @@ namespace eCom
             foreach (IBizObj itm in salesOrderItems)
             {
                 if ((decimal)itm["total"] > 0) product_has_cost = true;
-                if ((int)itm["product.shippingBoxOption"] != (int)ShippingBoxOptions.DoNotShip) pickup_from_office = true;
+                if ((int)itm["product.shippingBoxOption"] != (int)ShippingBoxOption.NotShippable) pickup_from_office = true;
                 if (product_has_cost && pickup_from_office) break;
             }
 

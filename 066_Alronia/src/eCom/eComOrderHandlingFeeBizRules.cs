@@ -5,7 +5,6 @@ using Swaf.BGuid;
 using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Container;
-using Swaf.Cache;
 
 using Guid = Swaf.BGuid.Guid;
 

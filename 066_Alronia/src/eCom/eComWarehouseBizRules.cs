@@ -7,8 +7,6 @@ using Swaf.Container;
 using Swaf.BGuid;
 using Alronia;
 using Swaf.BizRule;
-using GarnoRio.FedexRates;
-using Swaf.Providers;
 using Guid = Swaf.BGuid.Guid;
 
 namespace eCom

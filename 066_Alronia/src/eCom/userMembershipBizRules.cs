@@ -8,7 +8,6 @@ using Alronia;
 using Swaf.Security;
 using System.IO;
 using System.Text.RegularExpressions;
-using AlroniaUserMembership;
 using Guid = Swaf.BGuid.Guid;
 
 namespace eCom {
@@ -192,7 +191,7 @@ namespace eCom {
 					companyInfo["limits.canCreateChildCompanies"] = (childCanCreateCommunities > 0) ? 1 : 0;
 					companyInfo["autoCreateUser"] = (childAutoCreateUsers > 0) ? 1 : 0;
 					companyInfo["autoCreateCompany"] = (childAutoCreateCompanies > 0) ? 1 : 0;
-					companyInfo["parentId"] = this.ActiveCompanyId;
+					companyInfo["parentId"] = ActiveCompanyId;
 					companyInfo["settings.themeName"] = childCompanyTheme;
 					companyInfo["settings.sitePath"] = companyInfo["shortName"];
 					companyInfo["limits.maxUser"] = childAutoCreateUsers;

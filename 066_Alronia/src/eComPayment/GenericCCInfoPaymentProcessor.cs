@@ -6,10 +6,6 @@ using Swaf.BizRule;
 using Swaf.Container;
 using Swaf.Security;
 using Swaf.BGuid;
-using Swaf.Menus;
-using Swaf.Url;
-using Swaf.Collections;
-using Swaf.File;
 using Alronia;
 
 namespace eComPayment
@@ -34,6 +30,13 @@ namespace eComPayment
             paymentData["paymentSuccessful"] = true;
 
             return paymentData;
+        }
+
+        protected override IBizObj handlePaymentProcessingResponse(IBizObj paymentControlInfo, string paymentCallInfo)
+        {
+            IBizObj results = m_app.bizObjMgr.create((string)m_paymentInfo.get("resultsBizObjType"));
+            setupStandardCCInfoIntoResults(results, false);
+            return results;
         }
 
         protected override string SandboxPaymentProcessingUrl

@@ -1,5 +1,4 @@
 using Swaf.BizObj;
-using Swaf.Ioc;
 
 namespace eComPayment
 {

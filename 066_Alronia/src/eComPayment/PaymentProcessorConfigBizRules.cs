@@ -3,7 +3,6 @@ using System.Collections;
 using System.Linq;
 using Swaf;
 using Swaf.BGuid;
-using Swaf.Data;
 using Swaf.Container;
 using Swaf.BizObj;
 using Swaf.BizRule;

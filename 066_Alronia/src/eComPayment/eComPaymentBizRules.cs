@@ -130,7 +130,7 @@ namespace eComPayment
         IBizObjList methods = null;
         {
           // Load the methods that we use to figure out which methods are enabled.
-          INameAddress criteria = new FlexiMap();
+          INameAddressSupport criteria = new FlexiMap();
           criteria.put( "parentId", "sys_eComPaymentMethods" );
           criteria.put( "listDetailLevel", DetailLevel.IdTitleDescImageThumb );
 

@@ -5,17 +5,23 @@ using System.Collections;
 using System.Collections.Generic;
 using Alronia;
 using Swaf;
-using Swaf.Json;
 using Swaf.Mapping;
 using Swaf.BizRule;
 using Swaf.BizObj;
 using Swaf.Container;
 using ShipBoxCalc;
 using BGuid = Swaf.BGuid;
+using LitJson;
 
 
 namespace eComShipping
 {
+	/// <summary>
+	/// How a rate table option picks its facet: by the delivery country or by distance from the
+	/// warehouse.
+	/// </summary>
+	public enum RateType { Location, Radius }
+
 	public class ShippingRateTableBizRules : BaseBizRules
 	{
 		public IBizObjList getRateTableDeliveryOptions(IApplication app, IRuleContext context)

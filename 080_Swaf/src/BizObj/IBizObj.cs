@@ -38,6 +38,10 @@ namespace Swaf.BizObj
         /// </summary>
         object this[string name] { get; set; }
         bool isKindOf(string typeName);
+        /// <summary>True when the type has a field of this name that can be set.</summary>
+        bool canUseField(string name);
+        /// <summary>Makes the object one of the given type, keeping the values of its fields.</summary>
+        void changeType(string typeName);
         bool isFieldSet(string name);
         void unsetField(string name);
         bool containsField(string name);

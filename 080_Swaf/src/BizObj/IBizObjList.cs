@@ -41,6 +41,8 @@ namespace Swaf.BizObj
 
         string Xml { get; }
         string getXml(string options);
+        /// <summary>getXml(options), also written to the writer.</summary>
+        string getXml(string options, System.IO.TextWriter writer);
 
         string getXml(string name, bool setOnly, bool dirtyOnly, bool newOnly, bool getBasic, bool getObjs, bool getILists, bool getSysVals, XmlTextWriter xmlOut);
         string getXml(string name, string decoInfo, bool setOnly, bool dirtyOnly, bool newOnly, bool getBasic, bool getObjs, bool getILists, bool getSysVals, XmlTextWriter xmlOut);

@@ -81,6 +81,14 @@ namespace Swaf.BizRule {
 			return executeAsync(createNewContext(), ruleName, callback, callbackMethod, callParams);
 		}
 
+		public IRuleGroup executeAsync(string ruleName, object callback, string callbackMethod, params object[] callParams) {
+			return executeAsync(ruleName, callback, callbackMethod, (object)callParams);
+		}
+
+		public IRuleGroup executeAsync(IRuleContext context, string ruleName, object callback, string callbackMethod, params object[] callParams) {
+			return executeAsync(context, ruleName, callback, callbackMethod, (object)callParams);
+		}
+
 		/// <summary>
 		/// Start execution of a rule.  Rule execution is scheduled and executed asynchronously.  Results are returned
 		/// via callback method.

@@ -141,6 +141,12 @@ namespace Swaf.BizRule
             return get(nameAddress, new object[] { });
         }
 
+        public object this[string nameAddress]
+        {
+            get { return get(nameAddress); }
+            set { put(nameAddress, value); }
+        }
+
         /// <summary>
         /// Wrap the call to get the value from the context
         /// If the context does not contain the value then call the parent and

@@ -18,6 +18,9 @@ namespace Swaf.BizRule
         /// </summary>
         IRuleContext ParentContext { get; }
 
+        /// <summary>get(nameAddress); setting it is put(nameAddress, value).</summary>
+        object this[string nameAddress] { get; set; }
+
         /// <summary>Creates a subcontext sharing all non-public variables with 'this'.</summary>
         IRuleContext createSubContext();
 

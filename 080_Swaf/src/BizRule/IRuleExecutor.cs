@@ -6,6 +6,8 @@ namespace Swaf.BizRule
     {
         //by name
         IRuleGroup executeAsync(string ruleName, object callback, string callbackMethod, object callParams);
+        /// <summary>The input values are passed as one object array.</summary>
+        IRuleGroup executeAsync(string ruleName, object callback, string callbackMethod, params object[] callParams);
         /// <summary>
         /// Runs the rule at the given remote address and reports through the named callback method.
         /// </summary>
@@ -15,6 +17,8 @@ namespace Swaf.BizRule
         /// transaction.
         /// </summary>
         IRuleGroup executeAsync(IRuleContext context, string ruleName, object callback, string callbackMethod, object callParams);
+        /// <summary>The input values are passed as one object array.</summary>
+        IRuleGroup executeAsync(IRuleContext context, string ruleName, object callback, string callbackMethod, params object[] callParams);
 
         //by synatx
         IRuleGroup executeAsync(string ruleCallInfo, object callback, string callbackMethod);

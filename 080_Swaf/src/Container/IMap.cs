@@ -8,5 +8,12 @@ namespace Swaf.Container
 	/// </summary>
 	public interface IMap : INameAddressSupport, IDictionary
 	{
+		/// <summary>get(nameAddress, oneArg); setting it is put(nameAddress, value).</summary>
+		object this[string nameAddress, object oneArg] { get; set; }
+	}
+
+	/// <summary>The map type FlexiMap implements.</summary>
+	public interface IFlexiMap : IMap
+	{
 	}
 }

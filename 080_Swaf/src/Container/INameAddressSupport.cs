@@ -55,4 +55,20 @@ namespace Swaf.Container
         /// implementation.  We also can filter things like password fields if needed.
         bool containsField( string nameAddress );
     }
+
+    /// <summary>
+    /// get(name) as a T: null gives default(T), a value of another type is converted.
+    /// </summary>
+    public static class NameAddressSupportExtensions
+    {
+        public static T get<T>(this INameAddressSupport container, string name, params object[] p)
+        {
+            object val = p.Length == 0 ? container.get(name) : p.Length == 1 ? container.get(name, p[0]) : container.get(name, p);
+            if (val == null)
+                return default(T);
+            if (val is T)
+                return (T)val;
+            return (T)System.Convert.ChangeType(val, typeof(T));
+        }
+    }
 }

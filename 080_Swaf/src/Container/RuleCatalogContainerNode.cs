@@ -151,6 +151,12 @@ namespace Swaf.Container
 		/// and Clear do nothing, so the container cannot be listed or emptied.
 		/// </summary>
 		public IDictionaryEnumerator GetEnumerator(){ return null; }
+		public object this[string nameAddress, object oneArg]
+		{
+			get { return ((INameAddressSupport)this).get(nameAddress, oneArg); }
+			set { ((INameAddressSupport)this).put(nameAddress, value); }
+		}
+
 		public object this[ object key ]
 		{
 			get

@@ -181,6 +181,12 @@ namespace Swaf.Container
 
 		public ICollection Values {get{return m_innerMap.Values;}}
 
+		public object this[string nameAddress, object oneArg]
+		{
+			get { return ((INameAddressSupport)this).get(nameAddress, oneArg); }
+			set { ((INameAddressSupport)this).put(nameAddress, value); }
+		}
+
 		/// <summary>
 		/// Only the setter multicasts; reads stay local.
 		/// </summary>

@@ -161,7 +161,21 @@ namespace Swaf.Gui {
 			return abp;
 		}
 
+		public IBizObj InProgressAddBizObj {
+			get { return OfflineState.InProgressAddBizObj; }
+			set { OfflineState.InProgressAddBizObj = value; }
+		}
+
 		#region INameAdressSupport Members
+
+		public object this[string name] {
+			get { return get (name); }
+			set { put (name, value); }
+		}
+
+		public object this[string name, object oneArg] {
+			get { return get (name, oneArg); }
+		}
 
 		public object get(string name) {
 			return get (name, (object) true);

@@ -45,6 +45,8 @@ namespace Swaf.Gui
 
         protected string m_bizObjListCheckedChangedRule;
 
+        protected string m_bulkUpdateBizObjsRule;
+
         protected Actions m_actions = new Actions();
 
         protected bool m_retrievedBizObjList = false;
@@ -119,6 +121,20 @@ namespace Swaf.Gui
             get
             {
                 return State.Id;
+            }
+        }
+
+        /// <summary>
+        /// Identifies this process, across requests, as the starter of asynchronous rule calls.
+        /// </summary>
+        protected Guid UsageId
+        {
+            get
+            {
+                Guid id = State.State.get("usageId") as Guid;
+                if (id == null)
+                    State.State.put("usageId", id = new Guid());
+                return id;
             }
         }
 
@@ -458,7 +474,7 @@ namespace Swaf.Gui
                 int numButtons = -1;
                 // When no id is set, the first list element's key is used. This can trigger a list
                 // load.
-                if (parm == null && SourceBizObjs != null && (numButtons = SourceBizObjs.numElements) != 0)
+                if (parm == null && CanDefaultToFirstInList && SourceBizObjs != null && (numButtons = SourceBizObjs.numElements) != 0)
                 {
                     parm = SourceBizObjs[0].KeyValue;
                 }
@@ -531,7 +547,7 @@ namespace Swaf.Gui
                 }
                 // Last resort: the first list element becomes current. With an empty list the
                 // current object stays null.
-                if (m_currentBizObj == null && m_bizobjs != null && m_bizobjs.numElements != 0)
+                if (m_currentBizObj == null && CanDefaultToFirstInList && m_bizobjs != null && m_bizobjs.numElements != 0)
                 {
                     m_currentBizObj = m_bizobjs[0];
                     m_retrievedCurrentBizObj = true;
@@ -604,10 +620,32 @@ namespace Swaf.Gui
 
         public virtual void clearRetrievedData()
         {
+            clearRetrievedData(true);
+        }
+
+        /// <summary>
+        /// Drops the fetched list, and the current object too when includingCurrentSelected is set.
+        /// </summary>
+        public virtual void clearRetrievedData(bool includingCurrentSelected)
+        {
             m_retrievedBizObjList = false;
-            m_retrievedCurrentBizObj = false;
             m_bizobjs = null;
-            m_currentBizObj = null;
+            if (includingCurrentSelected)
+            {
+                m_retrievedCurrentBizObj = false;
+                m_currentBizObj = null;
+            }
+        }
+
+        /// <summary>
+        /// The current object is the first of the list when no id selects one.
+        /// </summary>
+        protected virtual bool CanDefaultToFirstInList
+        {
+            get
+            {
+                return true;
+            }
         }
 
         protected virtual void processSystemException(Exception e)
@@ -693,7 +731,7 @@ namespace Swaf.Gui
 
                         if (shouldCallGetBizObjListRule(parentId))
                         {
-                            IResults rc = App.ruleMgr.execute(m_getBizObjListRule, getBizObjListRuleParameters(parentId, fsc));
+                            IResults rc = App.ruleMgr.execute(m_getBizObjListRule, getBizObjListRuleParameters(parentId, fsc, false));
 
                             m_bizobjs = getListFromBizRuleResults(rc);
                         }
@@ -718,6 +756,19 @@ namespace Swaf.Gui
         protected virtual IBizObjList getListFromBizRuleResults(IResults rc)
         {
             return rc.CallResults as IBizObjList;
+        }
+
+        /// <summary>
+        /// Fetches the children of one parent, such as a row being expanded in a tree, with the
+        /// list rule.
+        /// </summary>
+        public virtual IBizObjList getSourceBizObjsForParent(object parentId)
+        {
+            IBizObjList list = null;
+            if (m_getBizObjListRule != null)
+                list = getListFromBizRuleResults(App.ruleMgr.execute(m_getBizObjListRule,
+                    getBizObjListRuleParameters(parentId, FilterSortCriteria, true)));
+            return list;
         }
 
         virtual protected bool shouldCallGetBizObjListRule(object parentBizObjId)
@@ -810,6 +861,14 @@ namespace Swaf.Gui
             object[] o = {keyValue};
             return o;
         }
+        /// <summary>
+        /// fromRequestForParents is true when the list of one parent is asked for by
+        /// getSourceBizObjsForParent rather than for the process's own list.
+        /// </summary>
+        virtual protected object[] getBizObjListRuleParameters(object parentId, IBizObj filterSort, bool fromRequestForParents)
+        {
+            return getBizObjListRuleParameters(parentId, filterSort);
+        }
         virtual protected object[] getBizObjListRuleParameters(object parentId, IBizObj filterSort)
         {
             // The filter/sort object is appended only when present, so the list rule receives
@@ -835,6 +894,11 @@ namespace Swaf.Gui
         virtual protected object[] getUpdateBizRuleParameters(IBizObj bizObj)
         {
             object[] o = { bizObj };
+            return o;
+        }
+        virtual protected object[] getBulkUpdateBizRuleParameters(IBizObjList modifiedBizObjs)
+        {
+            object[] o = { modifiedBizObjs };
             return o;
         }
 
@@ -928,29 +992,37 @@ namespace Swaf.Gui
 
             // Actions moveNext, MoveLast, MoveFirst depend on
             // the number of entries
-            if (m_retrievedBizObjList)
+            bool lengthGreaterThanOne = CanMoveNextPrev;
+            ((GenericAction)Actions["MoveToFirst"]).Availability =
+                    lengthGreaterThanOne ?
+                            ActionAvailability.enabled :
+                            ActionAvailability.none;
+
+            ((GenericAction)Actions["MoveToLast"]).Availability =
+                    lengthGreaterThanOne ?
+                            ActionAvailability.enabled :
+                            ActionAvailability.none;
+
+            ((GenericAction)Actions["MoveNext"]).Availability =
+                    lengthGreaterThanOne ?
+                            ActionAvailability.enabled :
+                            ActionAvailability.none;
+
+            ((GenericAction)Actions["MovePrev"]).Availability =
+                    lengthGreaterThanOne ?
+                            ActionAvailability.enabled :
+                            ActionAvailability.none;
+        }
+
+        /// <summary>
+        /// Until the list is fetched moving is taken as possible; a fetched list needs more than
+        /// one entry.
+        /// </summary>
+        protected virtual bool CanMoveNextPrev
+        {
+            get
             {
-                bool lengthGreaterThanOne = m_bizobjs != null && m_bizobjs.numElements > 1;
-                ((GenericAction)Actions["MoveToFirst"]).Availability =
-                        lengthGreaterThanOne ?
-                                ActionAvailability.enabled :
-                                ActionAvailability.none;
-
-                ((GenericAction)Actions["MoveToLast"]).Availability =
-                        lengthGreaterThanOne ?
-                                ActionAvailability.enabled :
-                                ActionAvailability.none;
-
-                ((GenericAction)Actions["MoveNext"]).Availability =
-                        lengthGreaterThanOne ?
-                                ActionAvailability.enabled :
-                                ActionAvailability.none;
-
-                ((GenericAction)Actions["MovePrev"]).Availability =
-                        lengthGreaterThanOne ?
-                                ActionAvailability.enabled :
-                                ActionAvailability.none;
-            
+                return !m_retrievedBizObjList || (m_bizobjs != null && m_bizobjs.numElements > 1);
             }
         }
 
@@ -1182,12 +1254,12 @@ namespace Swaf.Gui
             
             IBizObj bizObj = CurrentBizObj;
 
-            if (bizObj != null && validateBizObj(bizObj))
+            if (bizObj != null && shouldUpdateBizObj(detailDisplays) && validateBizObj(bizObj))
             {
                 // retain the type of id key from the current bizObj KeyValue
                 explicitBizObjId = bizObj.isNew ? bizObj.KeyValue : null;
                 if (!refreshOnly)
-                    updateBizObj(bizObj);
+                    updateBizObj(bizObj, true);
             }
 
             // A real save throws away the cached list and current object so that the later
@@ -1224,6 +1296,13 @@ namespace Swaf.Gui
                     selectBizObj(explicitBizObjId, this);
                 }
             }
+        }
+        /// <summary>
+        /// The current object is saved only when detail displays show it and it was changed.
+        /// </summary>
+        protected virtual bool shouldUpdateBizObj(List<IBizObjDisplay> detailDisplays)
+        {
+            return detailDisplays != null && detailDisplays.Count != 0 && CurrentBizObj.isDirty();
         }
         protected virtual bool validateBizObj(IBizObj obj)
         {
@@ -1299,16 +1378,59 @@ namespace Swaf.Gui
             return rc;
         }
 
+        /// <summary>
+        /// Saves the object; with callAfterUpdate, the results of the update rule are then passed
+        /// to afterUpdateBizObj.
+        /// </summary>
+        virtual public IResults updateBizObj(IBizObj obj, bool callAfterUpdate)
+        {
+            IResults rc = updateBizObj(obj);
+            if (callAfterUpdate && rc != null)
+                afterUpdateBizObj(rc, obj, false, true);
+            return rc;
+        }
+
+        protected virtual void afterUpdateBizObj(IResults rc, IBizObj bizObj, bool refreshOnly, bool fullProcessing)
+        {
+            if (rc.ExceptionInfo == null)
+                showUpdateSuccessfulMessage(bizObj);
+            else
+                showUpdateFailedMessage(bizObj, rc.ExceptionInfo);
+        }
+
+        // Hooks for the messages shown after an update; by default none is shown.
+        protected virtual void showUpdateSuccessfulMessage(IBizObj bizObj)
+        {
+        }
+        protected virtual void showUpdateFailedMessage(IBizObj bizObj, Exception e)
+        {
+        }
+
+        /// <summary>
+        /// Saves several changed objects at once with the bulk update rule, or one by one when
+        /// there is none.
+        /// </summary>
+        public virtual void updateBizObjs(IBizObjList bizObjs)
+        {
+            if (!Cmn.IsEmpty(m_bulkUpdateBizObjsRule))
+            {
+                App.ruleMgr.execute(m_bulkUpdateBizObjsRule, getBulkUpdateBizRuleParameters(bizObjs));
+                clearDependentChildBizProcs();
+            }
+            else
+                foreach (IBizObj obj in bizObjs)
+                    updateBizObj(obj);
+        }
+
         virtual public void deleteBizObj()
         {
-            object key = m_procState.get("id");
-            deleteBizObj(key);
-            clearRetrievedData();
-            clearDependentChildBizProcs();
-            showData(ForceLevel.mustShowGetAllDataIfNeeded);
-
+            deleteBizObj(m_procState.get("id"), true);
         }
         virtual public void deleteBizObj(Object key)
+        {
+            deleteBizObj(key, false);
+        }
+        virtual public void deleteBizObj(Object key, bool refreshDisplays)
         {
             if (!Cmn.IsEmpty(BizObjTypeName))
             {
@@ -1339,6 +1461,12 @@ namespace Swaf.Gui
                 }
 
             }
+            if (refreshDisplays)
+            {
+                clearRetrievedData();
+                clearDependentChildBizProcs();
+                showData(ForceLevel.mustShowGetAllDataIfNeeded);
+            }
         }
         virtual protected Object convertValueToKeyType(Object val)
         {
@@ -1353,29 +1481,40 @@ namespace Swaf.Gui
         {
         }
 
-        public virtual void moveNext()
+        /// <summary>
+        /// Index of the current object in the list (the first one when no id is set), or -1.
+        /// </summary>
+        protected virtual int getCurrentItemIndex()
         {
-            if (SourceBizObjs == null)
-                return;
-
             object key = m_procState.get("id");
             if (key == null && SourceBizObjs != null && SourceBizObjs.numElements != 0)
                 key = SourceBizObjs[0].KeyValue;
             key = convertValueToKeyType(key);
 
-            for (int i = 0; i < SourceBizObjs.numElements; i++)
-            {
-                IComparable item = SourceBizObjs[i].KeyValue as IComparable;
-                if (item != null && item.CompareTo(key) == 0)
+            if (SourceBizObjs != null)
+                for (int i = 0; i < SourceBizObjs.numElements; i++)
                 {
-                    // Moving next wraps from the last element to the first. If the current key is
-                    // not found, nothing changes.
-                    i = i == SourceBizObjs.numElements - 1 ? 0 : i + 1;
-                    m_procState.put("id", SourceBizObjs[i].KeyValue);
-                    getCurrentBizObj();
-                    clearDependentChildBizProcs();
-                    break;
+                    IComparable item = SourceBizObjs[i].KeyValue as IComparable;
+                    if (item != null && item.CompareTo(key) == 0)
+                        return i;
                 }
+            return -1;
+        }
+
+        public virtual void moveNext()
+        {
+            if (SourceBizObjs == null)
+                return;
+
+            int i = getCurrentItemIndex();
+            // Moving next wraps from the last element to the first. If the current key is
+            // not found, nothing changes.
+            if (i != -1)
+            {
+                i = i == SourceBizObjs.numElements - 1 ? 0 : i + 1;
+                m_procState.put("id", SourceBizObjs[i].KeyValue);
+                getCurrentBizObj();
+                clearDependentChildBizProcs();
             }
         }
 
@@ -1384,24 +1523,17 @@ namespace Swaf.Gui
             if (SourceBizObjs == null)
                 return;
 
-            object key = m_procState.get("id");
-            if (key == null && SourceBizObjs != null && SourceBizObjs.numElements != 0)
-                key = SourceBizObjs[0].KeyValue;
-            key = convertValueToKeyType(key);
-
-            for (int i = SourceBizObjs.numElements - 1; i >= 0; i--)
-                if (SourceBizObjs[i].KeyValue.Equals(key))
-                {
-                    // Moving back wraps from the first element to the last.
-                    i = i == 0 ? SourceBizObjs.numElements - 1 : i - 1;
-                    m_procState.put("id", SourceBizObjs[i].KeyValue);
-                    getCurrentBizObj();
-                    clearDependentChildBizProcs();
-                    // We don't want to have a force data refresh because 
-                    // we are just moving the pointer
-                    break;
-
-                }
+            int i = getCurrentItemIndex();
+            if (i != -1)
+            {
+                // Moving back wraps from the first element to the last.
+                i = i == 0 ? SourceBizObjs.numElements - 1 : i - 1;
+                m_procState.put("id", SourceBizObjs[i].KeyValue);
+                getCurrentBizObj();
+                clearDependentChildBizProcs();
+                // We don't want to have a force data refresh because 
+                // we are just moving the pointer
+            }
         }
         public virtual void cancelEdits()
         {

@@ -67,7 +67,7 @@ namespace Swaf.Gui
 			m_parentBizProcInfos[pinfo.DataId].Add ( pinfo );
 		}
 		
-		public INameAddressSupport State 
+		public IMap State 
 		{
 			get
 			{
@@ -89,7 +89,7 @@ namespace Swaf.Gui
 			}
 		}
 
-		protected INameAddressSupport m_state;
+		protected IMap m_state;
 		protected Dictionary<string,List<ParentBizProcInfo>> m_parentBizProcInfos;
 
 	}

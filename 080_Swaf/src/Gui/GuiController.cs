@@ -9,6 +9,21 @@ namespace Swaf.Gui
         object Value { get; }
     }
 
+    public class GenericActionParam : IActionParameter
+    {
+        private string m_displayName;
+        private object m_value;
+
+        public GenericActionParam(string displayName) : this(displayName, displayName) { }
+        public GenericActionParam(string displayName, object value)
+        {
+            m_displayName = displayName;
+            m_value = value;
+        }
+        public string DisplayName { get { return m_displayName; } }
+        public object Value { get { return m_value; } }
+    }
+
     public interface IWidgetFactory
     {
         object createWidget(string typeName, string optionInfo, IBizObj context);

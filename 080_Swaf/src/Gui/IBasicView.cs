@@ -27,5 +27,15 @@ namespace Swaf.Gui
         /// Finds a widget by id.
         /// </summary>
         IWidget findWidget( string widgetId );
+
+        /// <summary>
+        /// Keeps a named value with the client until expiresOn; a null value removes it.
+        /// </summary>
+        void addEnvironmentVariable( string name, object val, System.DateTime expiresOn );
+
+        /// <summary>
+        /// Reads a value kept with addEnvironmentVariable, or null.
+        /// </summary>
+        string getEnvironmentVariable( string name );
     }
 }

@@ -72,6 +72,21 @@ namespace Swaf.Gui
         IResults updateBizObj( IBizObj obj );
 
         /// <summary>
+        /// Saves several changed objects at once.
+        /// </summary>
+        void updateBizObjs( IBizObjList bizObjs );
+
+        /// <summary>
+        /// Clears the data of the dependent processes so that it is fetched again.
+        /// </summary>
+        void refreshData();
+
+        /// <summary>
+        /// Returns the list of the children of the given parent.
+        /// </summary>
+        IBizObjList getSourceBizObjsForParent( object parentId );
+
+        /// <summary>
         /// Deletes the object with the given key.
         /// </summary>
         void deleteBizObj( object keyValue );

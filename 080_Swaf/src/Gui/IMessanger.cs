@@ -16,7 +16,7 @@ namespace Swaf.Gui
         /// <summary>
         /// Adds a message by id, filling in its placeholders from replacements.
         /// </summary>
-        void add( string msgId, INameAddressSupport replacements );
+        void add( string msgId, INameAddressSupport replacements = null );
         /// <summary>
         /// Adds several messages.
         /// </summary>

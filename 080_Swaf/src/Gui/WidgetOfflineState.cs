@@ -67,8 +67,12 @@ namespace Swaf.Gui
                 }
             }
         }
-        public void getControlState(object ctl)
+        /// <summary>
+        /// Returns true when saved values were put back into the control.
+        /// </summary>
+        public bool getControlState(object ctl)
         {
+            bool restored = false;
             PropertyInfo[] properties = ctl.GetType().GetProperties();
             foreach (PropertyInfo prop in properties)
             {
@@ -77,12 +81,16 @@ namespace Swaf.Gui
                     // Restores only the names saved earlier; a value that can no longer be
                     // assigned to the property is silently skipped.
                     if ((State.containsField(prop.Name)) && (prop.CanRead && prop.CanWrite))
+                    {
                         prop.SetValue(ctl, ((INameAddressSupport)State).get(prop.Name), null);
+                        restored = true;
+                    }
                 }
                 catch (Exception ex)
                 {
                 }
             }
+            return restored;
         }
     }
 }

@@ -20,6 +20,10 @@ namespace Swaf.RestServices
             Failed = generalFailure
         }
 
+        public RestServiceCallResponse(object reply) : this (reply, Result.success)
+        {
+        }
+
         /// <summary>
         /// Wrapped output is allowed unless the three-argument constructor says otherwise.
         /// </summary>

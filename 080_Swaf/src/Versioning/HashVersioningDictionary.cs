@@ -407,6 +407,12 @@ namespace Swaf.Versioning
 			return this.getValue(name);
 		}
 
+		public object this[string nameAddress, object oneArg]
+		{
+			get { return ((INameAddressSupport)this).get(nameAddress, oneArg); }
+			set { ((INameAddressSupport)this).put(nameAddress, value); }
+		}
+
 		object Swaf.Container.INameAddressSupport.get(string name, object oneArg)
 		{
 			return this.getValue (name);

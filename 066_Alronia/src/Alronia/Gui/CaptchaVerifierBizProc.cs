@@ -4,8 +4,6 @@ using Swaf.Gui;
 using Swaf.BizObj;
 using Swaf.Security;
 using Swaf.Container;
-using Swaf.Exceptions;
-using Swaf.DA;
 using System.Net.Mail;
 using System.Drawing.Drawing2D;
 using System.Security.Cryptography;

@@ -2,7 +2,6 @@ using Swaf.Container;
 using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Gui;
-using Swaf.Generator;
 using Swaf.Xml;
 using Swaf;
 using Alronia;

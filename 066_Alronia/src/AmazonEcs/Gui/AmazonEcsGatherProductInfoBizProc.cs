@@ -4,11 +4,8 @@ using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Container;
 using Swaf.Gui;
-using Swaf.Result;
 using Swaf.Security;
-using Swaf.Util;
 
-using Commerce;
 using Alronia;
 
 namespace AmazonEcs.Gui

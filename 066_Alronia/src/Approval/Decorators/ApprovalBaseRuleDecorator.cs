@@ -4,8 +4,6 @@ using Swaf;
 using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Container;
-using Swaf.Exception;
-using Swaf.Setting;
 using System.Web.Services.Protocols;
 using Swaf.BGuid;
 

@@ -7,10 +7,6 @@ using Swaf.BGuid;
 using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Container;
-using Swaf.Exception;
-using Swaf.Setting;
-using Swaf.Service.BaseClient;
-using Swaf.Soap.XmlRpc;
 using Guid = Swaf.BGuid.Guid;
 
 namespace Approval.Decorators

@@ -7,11 +7,9 @@ using Swaf;
 using Swaf.BGuid;
 using Swaf.Gui;
 using Swaf.Container;
-using Swaf.Db;
 using Swaf.BizObj;
 using System.Web;
 using Swaf.BizRule;
-using SwafCfg = Swaf.Configuration;
 
 namespace Approval.Gui
 {

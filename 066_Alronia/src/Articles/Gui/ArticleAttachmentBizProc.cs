@@ -6,7 +6,6 @@ using Swaf.BizObj;
 using Swaf.Container;
 using Swaf.Security;
 using Swaf.BGuid;
-using Swaf.Html;
 using Guid = Swaf.BGuid.Guid;
 
 namespace Articles.Gui

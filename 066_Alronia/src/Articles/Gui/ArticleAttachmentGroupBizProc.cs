@@ -3,14 +3,10 @@ using Swaf;
 using Swaf.Gui;
 using Swaf.BGuid;
 using Swaf.Xml;
-using Swaf.Util;
 using Swaf.BizObj;
 using Swaf.Container;
 using Swaf.BizRule;
-using Swaf.BData;
-using Swaf.Exceptions;
 using Swaf.Security;
-using Swaf.BRequest;
 
 namespace Articles.Gui {
 	public class ArticleAttachmentGroupBizProc : BaseBusinessProcess {

@@ -84,23 +84,23 @@ namespace Articles.Gui
                 Swaf.Security.Privileges priv = (Swaf.Security.Privileges)(-1);
                 bool tryCurrentBizObj = m_currentBizObj != null;
 
-                INameAddressSupport funcTree = (INameAddressSupport)CurrentPrincipal["AppFunctions"];
-                string rootKey = m_currentBizObj == null ? idKey : ((INameAddressSupport)m_currentBizObj)["id"].ToString();
+                INameAddressSupport funcTree = (INameAddressSupport)CurrentPrincipal.get("AppFunctions");
+                string rootKey = m_currentBizObj == null ? idKey : ((INameAddressSupport)m_currentBizObj).get("id").ToString();
                 if (rootKey != null)
                 {
                     if (funcTree.containsField(rootKey))
-                        priv = (Swaf.Security.Privileges)funcTree[rootKey];
+                        priv = (Swaf.Security.Privileges)funcTree.get(rootKey);
                     else if (m_currentBizObj != null)
                     {
                         // The assignment inside the condition reuses rootKey as the key being
                         // tested. After this chain, rootKey holds the last key that was tried, not
                         // necessarily the article's own id.
-                        if (((INameAddressSupport)m_currentBizObj)["parentId"] != null
-                            && funcTree.containsField(rootKey = ((INameAddressSupport)m_currentBizObj)["parentId"].ToString()))
-                            priv = (Swaf.Security.Privileges)funcTree[rootKey];
-                        else if (((INameAddressSupport)m_currentBizObj)["rootId"] != null
-                            && funcTree.containsField(rootKey = ((INameAddressSupport)m_currentBizObj)["rootId"].ToString()))
-                            priv = (Swaf.Security.Privileges)funcTree[rootKey];
+                        if (((INameAddressSupport)m_currentBizObj).get("parentId") != null
+                            && funcTree.containsField(rootKey = ((INameAddressSupport)m_currentBizObj).get("parentId").ToString()))
+                            priv = (Swaf.Security.Privileges)funcTree.get(rootKey);
+                        else if (((INameAddressSupport)m_currentBizObj).get("rootId") != null
+                            && funcTree.containsField(rootKey = ((INameAddressSupport)m_currentBizObj).get("rootId").ToString()))
+                            priv = (Swaf.Security.Privileges)funcTree.get(rootKey);
                         else
                             priv = this.CurrentPrincipal.getPrivilege("AppFunctions.ManageArticles");
                     }
@@ -115,7 +115,7 @@ namespace Articles.Gui
                     idKey = idName == null ? null : idName.ToString();
 
                     if (!Swaf.Cmn.IsEmpty(idKey) && funcTree.containsField(idKey))
-                        priv = (Swaf.Security.Privileges)funcTree[idKey];
+                        priv = (Swaf.Security.Privileges)funcTree.get(idKey);
                     else
                         priv = this.CurrentPrincipal.getPrivilege("AppFunctions.ManageArticles");
                 }
@@ -176,7 +176,7 @@ namespace Articles.Gui
             if (parentId == null && Cmn.IsEmpty(UseAssociationName))
             {
                 if (CurrentBizObj != null)
-                    parentId = ((INameAddressSupport)CurrentBizObj)["parentId"];
+                    parentId = ((INameAddressSupport)CurrentBizObj).get("parentId");
             }
             if (parentId is string)
             {
@@ -189,12 +189,12 @@ namespace Articles.Gui
                     parentId = null;
             }
 
-            ((INameAddressSupport)obj)["parentId"] = parentId;
-            ((INameAddressSupport)obj)["id"] = new Guid();
-            ((INameAddressSupport)obj)["artId"] = ((INameAddressSupport)obj)["id"];
-            ((INameAddressSupport)obj)["counts.author.id"] = ((INameAddressSupport)CurrentUser)["id"];
-            ((INameAddressSupport)obj)["treeName"] = ArticleTreeName;
-            ((INameAddressSupport)obj)["companyId"] = ActiveCompanyId;
+            ((INameAddressSupport)obj).put("parentId", parentId);
+            ((INameAddressSupport)obj).put("id", new Guid());
+            ((INameAddressSupport)obj).put("artId", ((INameAddressSupport)obj).get("id"));
+            ((INameAddressSupport)obj).put("counts.author.id", ((INameAddressSupport)CurrentUser).get("id"));
+            ((INameAddressSupport)obj).put("treeName", ArticleTreeName);
+            ((INameAddressSupport)obj).put("companyId", ActiveCompanyId);
 
             return obj;
         }
@@ -440,7 +440,7 @@ namespace Articles.Gui
             // assigned when it was created.
             string newTreeName = State.State["objectTreeName"] as string;
             if (!Cmn.IsEmpty(newTreeName))
-                ((INameAddressSupport)bizObj)["treeName"] = newTreeName;
+                ((INameAddressSupport)bizObj).put("treeName", newTreeName);
 
             return new object[] { bizObj };
         }
@@ -647,7 +647,7 @@ namespace Articles.Gui
             if (!refreshOnly && m_currentBizObj == null && !Cmn.IsEmpty(UseAssociationName))
                 addNewBizObj();
 
-            if (CurrentBizObj != null && ((INameAddressSupport)CurrentBizObj)["parentId"] == null && !Cmn.IsEmpty(UseAssociationName))
+            if (CurrentBizObj != null && ((INameAddressSupport)CurrentBizObj).get("parentId") == null && !Cmn.IsEmpty(UseAssociationName))
                 setupAssociatedBizObjParentId(true);
 
             base.updateBizObj(refreshOnly);
@@ -662,7 +662,7 @@ namespace Articles.Gui
         {
             object parentId = getActivePid(true);
 
-            ((INameAddressSupport)CurrentBizObj)["parentId"] = parentId;
+            ((INameAddressSupport)CurrentBizObj).put("parentId", parentId);
 
             if (setupParent)
             {
@@ -693,7 +693,7 @@ namespace Articles.Gui
                     success = false;
                 }
                 else
-                    ((INameAddressSupport)obj)["parentId"] = gid;
+                    ((INameAddressSupport)obj).put("parentId", gid);
             }
 
             string origUnique = (string)obj["uniqueTitle"];

@@ -4,7 +4,6 @@ using Swaf.Gui;
 using Swaf.BizObj;
 using Swaf.Security;
 using Swaf.BGuid;
-using Swaf.Data;
 using Swaf.Container;
 using Swaf.BizRule;
 

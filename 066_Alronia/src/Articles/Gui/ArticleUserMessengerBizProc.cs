@@ -1,15 +1,9 @@
 using System.Web.Security;
 using Swaf;
-using Swaf.Log;
 using Swaf.BGuid;
-using Swaf.Cmn;
 using Swaf.BizObj;
 using Swaf.BizRule;
-using Swaf.IO;  
 using Swaf.Container;
-using Swaf.Http;
-using Swaf.Presentation;
-using Swaf.UIElement;
 using Swaf.Gui;
 
 namespace Articles.Gui

@@ -2,8 +2,6 @@ using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Container;
 using Swaf.Gui;
-using Swaf.Payloads;
-using Swaf.Run;
 using Swaf.Security;
 using Swaf;
 using Alronia;

@@ -2,9 +2,7 @@ using Swaf;
 using Swaf.BizRule;
 using Swaf.BizObj;
 using Swaf.BGuid;
-using Swaf.Expressions;
 using Swaf.Gui;
-using Swaf.Providers;
 using Swaf.Security;
 
 namespace BackupRestoreDeploy.Gui

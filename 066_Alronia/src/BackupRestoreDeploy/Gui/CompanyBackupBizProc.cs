@@ -5,7 +5,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 
 using Swaf;
-using Swaf.StateMgmt;
 using Swaf.Gui;
 using Swaf.Container;
 using Swaf.BGuid;

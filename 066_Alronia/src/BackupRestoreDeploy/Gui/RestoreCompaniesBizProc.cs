@@ -4,10 +4,8 @@ using Swaf;
 using Swaf.BGuid;
 using Swaf.BizObj;
 using Swaf.Container;
-using Swaf.Data;
 using Swaf.Gui;
 using Swaf.Security;
-using Swaf.Services;
 using Swaf.BizRule;
 
 namespace BackupRestoreDeploy.Gui

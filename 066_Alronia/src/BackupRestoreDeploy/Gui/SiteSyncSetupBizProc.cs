@@ -10,7 +10,6 @@ using Swaf.Container;
 using Swaf.BGuid;
 using Swaf.BizObj;
 using Swaf.BizRule;
-using Swaf.StateMgmt;
 using Swaf.Security;
 
 namespace BackupRestoreDeploy.Gui

@@ -7,7 +7,6 @@ using Articles;
 using Swaf.BizRule;
 using Swaf.BizObj;
 using Swaf.Container;
-using Swaf.Exceptions;
 using Swaf.Security;
 using Swaf.Gui;
 using Calendars;

@@ -5,7 +5,6 @@ using Swaf.Gui;
 using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Container;
-using Swaf.Setting;
 using Swaf.BGuid;
 using Swaf.Security;
 

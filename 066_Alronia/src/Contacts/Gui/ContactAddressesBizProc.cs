@@ -2,12 +2,10 @@ using System;
 using Swaf;
 using Swaf.BizObj;
 using Swaf.Security;
-using Swaf.Data;
 using Swaf.Gui;
 using Swaf.Container;
 using Swaf.BizRule;
 using Swaf.Call;
-using Swaf.Cache;
 
 namespace Contacts.Gui
 {

@@ -4,15 +4,11 @@ using Swaf;
 using Swaf.BGuid;
 using Swaf.BizObj;
 using Swaf.Gui;
-using Swaf.Dbms;
 
 using Alronia;
 using Swaf.Security;
-using Swaf.Localization;
 using Swaf.Config;
 using Swaf.Container;
-using Swaf.Data;
-using Swaf.Util;
 
 namespace Contacts.Gui
 {

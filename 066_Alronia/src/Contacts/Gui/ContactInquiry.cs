@@ -1,17 +1,10 @@
 using Swaf;
 using Swaf.Container;
-using Swaf.DocObj;
 using Swaf.Gui;
 using Swaf.Security;
 using Swaf.BizObj;
-using Swaf.Cmn;
-using Swaf.DataStore;
 using Swaf.BizRule;
-using Swaf.Gui.Web;
-using Swaf.ParameterizedExpression;
-using Swaf.Db;
 using Swaf.BGuid;
-using Swaf.Composite;
 
 namespace Contacts.Gui
 {

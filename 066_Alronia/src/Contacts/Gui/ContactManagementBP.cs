@@ -6,15 +6,12 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 
 using Swaf;
-using Swaf.StateMgmt;
 using Swaf.Gui;
 using Swaf.Container;
 using Swaf.BGuid;
-using Swaf.Configuration;
 using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Security;
-using Swaf.Log;
 using Contacts;
 
 namespace Contacts.Gui

@@ -1,13 +1,10 @@
 using System.Web;
 using Swaf;
 using Swaf.Container;
-using Swaf.Db.Qry;
 using Swaf.Security;
 using Swaf.BizObj;
-using Swaf.BizObjMgr;
 using Swaf.BizRule;
 using Swaf.Gui;
-using Swaf.Schema.Db;
 
 namespace FilterSort.Gui
 {

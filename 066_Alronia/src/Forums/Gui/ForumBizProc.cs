@@ -1,11 +1,8 @@
 using System.Text;
-using Swaf.Data;
 using Swaf.DataAccess;
-using Swaf.Taxonomy;
 using Articles;
 using Articles.Gui;
 using Swaf.BizObj;
-using Swaf.Json;
 using Swaf;
 using Swaf.Gui;
 using Swaf.Security;

@@ -6,7 +6,6 @@ using Swaf.Gui;
 using Swaf.Security;
 using Alronia.Gui;
 using eCom;
-using eComCommon;
 
 namespace Forums.Gui {
 	/// <summary>the business process that starts and stops the forum scarf.</summary>

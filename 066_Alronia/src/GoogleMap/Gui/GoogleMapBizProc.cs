@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Swaf;
 using Swaf.BizObj;
-using Swaf.Cmn;
 using Swaf.Container;
 using Swaf.Gui;
 using Swaf.Security;

@@ -5,7 +5,6 @@ using Swaf.Container;
 using Swaf;
 using Swaf.Gui;
 using Swaf.BizRule;
-using Swaf.BizObj.Storage;
 using Swaf.Security;
 using Guid = Swaf.BGuid.Guid;
 

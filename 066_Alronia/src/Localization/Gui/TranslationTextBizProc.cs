@@ -2,7 +2,6 @@ using System;
 using Swaf.BizRule;
 using Swaf.BizObj;
 using Swaf.Gui;
-using Swaf.Generator;
 using Swaf.Xml;
 using Swaf;
 using Swaf.Security;

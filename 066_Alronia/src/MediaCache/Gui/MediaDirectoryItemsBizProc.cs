@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Swaf;
 using Swaf.Gui;
-using Swaf.Reflection;
 
 
 using Swaf.BGuid;

@@ -1,6 +1,5 @@
 using Swaf;
 using Swaf.BizObj;
-using Swaf.Cmn;
 using Swaf.Container;
 using Swaf.Gui;
 using Swaf.Security;

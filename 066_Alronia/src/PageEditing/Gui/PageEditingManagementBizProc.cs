@@ -1,18 +1,11 @@
 using Swaf;
 
 using Swaf.BizObj;
-using Swaf.Cmn;
 using Swaf.Container;
 using Swaf.Gui;
 using Swaf.Security;
 using Swaf.Xml;
-using Swaf.Gui.Web;
-using Swaf.WebControls;
-using Swaf.CacheStore;
-using Swaf.Db;
-using Swaf.ParameterizedExpression;
 using Swaf.BGuid;
-using Swaf.Locale;
 
 using Alronia;
 

@@ -7,7 +7,6 @@ using Swaf;
 using Articles;
 using Swaf.BizRule;
 using Swaf.BizObj;
-using Swaf.Exceptions;
 using Swaf.Security;
 using Swaf.Gui;
 using Swaf.BGuid;

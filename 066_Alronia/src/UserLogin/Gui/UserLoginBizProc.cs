@@ -5,12 +5,9 @@ using System.Web.SessionState;
 using Swaf;
 using Swaf.BizObj;
 using Swaf.BizRule;
-using Swaf.BizMapper;
-using Swaf.DbDAL;
 using Swaf.BGuid;
 using Swaf.Container;
 using Swaf.Gui;
-using Swaf.Log;
 using Swaf.Security;
 using Swaf.Xml;
 

@@ -1,6 +1,5 @@
 using System;
 using Swaf.BizObj;
-using Swaf.Configuration;
 using Swaf.Container;
 using Swaf.Gui;
 using Swaf.Security;
@@ -75,7 +74,7 @@ namespace UserLogin.Gui
             base.updateActionState();
 
             // Update is offered only to authenticated users.
-            Actions["UpdateBizObj"].Availability = UserLoggedIn ? ActionAvailability.Available :
+            ((GenericAction)Actions["UpdateBizObj"]).Availability = UserLoggedIn ? ActionAvailability.Available :
                 ActionAvailability.Unavailable;
         }
 

@@ -2,14 +2,10 @@ using System;
 using Swaf;
 using Swaf.Gui;
 using Swaf.Xml;
-using Swaf.Util;
 using Swaf.BizObj;
 using Swaf.Container;
 using Swaf.BizRule;
-using Swaf.BData;
-using Swaf.Exceptions;
 using Swaf.Security;
-using Swaf.BRequest;
 using Swaf.BGuid;
 
 namespace UserManagement.Gui {

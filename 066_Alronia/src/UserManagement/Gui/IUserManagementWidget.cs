@@ -1,5 +1,4 @@
 using Swaf.Gui;
-using Swaf.Ioc;
 
 namespace UserManagement.Gui
 {

@@ -6,13 +6,10 @@ using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Container;
 using Swaf.Gui;
-using Swaf.Result;
 using Swaf.Security;
-using Swaf.Util;
+using Guid = Swaf.BGuid.Guid;
 
-using Alronia.BizObjs;
 
-using Swaf.Util.Validation.Rules;
 
 namespace UserManagement.Gui
 {

@@ -8,7 +8,6 @@ using Swaf.Security;
 using Swaf.BizRule;
 using Swaf.Container;
 using Swaf.BGuid;
-using Swaf.For;
 using UserManagement;
 using Guid = Swaf.BGuid.Guid;
 

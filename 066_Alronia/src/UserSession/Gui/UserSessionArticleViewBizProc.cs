@@ -2,7 +2,6 @@ using Swaf;
 using Swaf.BizObj;
 using Swaf.BGuid;
 using Swaf.BizRule;
-using Swaf.BizAttribute;
 using Swaf.Resource;
 using Swaf.Gui;
 using Swaf.Security;

@@ -3,13 +3,8 @@ using Swaf.BGuid;
 using Swaf.BizObj;
 using Swaf.Container;
 using Swaf.Gui;
-using Swaf.Persistence;
-using Swaf.Query;
 using Swaf.BizRule;
 using Swaf.Security;
-using Swaf.Cache;
-using Swaf.Handlers;
-using Swaf.applicationImpl;
 using Categories.Gui;
 using Articles.Gui;
 

@@ -4,15 +4,10 @@ using Swaf.BGuid;
 using Swaf.BizObj;
 using Swaf.Container;
 using Swaf.Gui;
-using Swaf.Persistence;
-using Swaf.Query;
 using Swaf.BizRule;
 using Swaf.Security;
-using Swaf.Cache;
-using Swaf.Handlers;
 using Categories.Gui;
 using Articles.Gui;
-using ZenneMex.BusinessRules;
 using Guid = Swaf.BGuid.Guid;
 
 namespace ZenneMex.Gui

@@ -2,7 +2,6 @@ using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Container;
 using Swaf.Gui;
-using Swaf.Generator;
 using Swaf.Security;
 using Swaf.Xml;
 using Swaf;

@@ -5,9 +5,6 @@ using Swaf.Container;
 using Swaf.Security;
 using Swaf.BizObj;
 using Swaf.BGuid;
-using Swaf.DAO;
-using Swaf.Query;
-using Swaf.Persistence;
 using Swaf.BizRule;
 using Articles.Gui;
 

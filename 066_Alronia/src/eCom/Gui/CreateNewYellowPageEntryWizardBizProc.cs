@@ -12,7 +12,6 @@ using Swaf.Gui;
 using Alronia;
 using Articles;
 using Articles.Gui;
-using ImageUploadHandling;
 using ICSharpCode.SharpZipLib.Zip;
 
 namespace eCom.Gui

@@ -338,6 +338,10 @@ namespace BackupRestoreDeploy {
 namespace Articles {
     using System;
 
+    public interface IFormFieldValidator {
+        string validate(string fieldVal, string validationInfo);
+    }
+
     public class FieldLengthValidator : IFormFieldValidator {
         public string validate(string fieldVal, string validationInfo) {
             int minLength = 0;

@@ -2,14 +2,10 @@ using System.Collections.Generic;
 using Swaf;
 using Swaf.Gui;
 using Swaf.Xml;
-using Swaf.Util;
 using Swaf.BizObj;
 using Swaf.Container;
 using Swaf.BizRule;
-using Swaf.BData;
-using Swaf.Exceptions;
 using Swaf.Security;
-using Swaf.BRequest;
 
 namespace eCom.Gui {
 	public class ProductImportBizProc : BaseBusinessProcess {

@@ -3,7 +3,6 @@ using System.Web;
 using Swaf;
 using Swaf.Container;
 using Swaf.Security;
-using Swaf.BizObjMgr;
 using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Gui;

@@ -8,8 +8,6 @@ using Swaf.BGuid;
 using Swaf.Gui;
 using Alronia;
 using Swaf.BizRule;
-using Swaf.Util;
-using Swaf.WebService;
 
 namespace eCom.Gui
 {

@@ -4,7 +4,6 @@ using Swaf.Container;
 using Swaf.BizObj;
 using Swaf.BGuid;
 using Swaf.BizRule;
-using Swaf.StateMgmt;
 using Swaf.Gui;
 using Swaf.Security;
 

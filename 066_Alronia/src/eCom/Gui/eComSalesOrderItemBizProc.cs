@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Security;
 
 using Swaf;
-using Swaf.Cmn;
 using Swaf.Logging;
 using Swaf.BGuid;
 using Swaf.Gui;
@@ -12,11 +11,7 @@ using Swaf.BizObj;
 using Swaf.Container;
 using Swaf.BizRule;
 using Swaf.Security;
-using Swaf.Localization;
-using Swaf.Data;
-using Swaf.Security.Cryptography;
 
-using eCom.DB;
 
 using Guid = Swaf.BGuid.Guid;
 #endregion Using directives

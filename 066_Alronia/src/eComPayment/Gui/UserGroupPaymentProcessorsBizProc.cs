@@ -1,7 +1,6 @@
 using Swaf;
 using Swaf.BizObj;
 using Swaf.Security;
-using Swaf.Data;
 using Swaf.Gui;
 
 namespace eComPayment.Gui

@@ -1,8 +1,6 @@
 using System;
 
 using Swaf;
-using Swaf.Data;
-using Swaf.Network;
 using Swaf.Security;
 using Swaf.Container;
 using Swaf.Gui;

@@ -97,6 +97,14 @@ namespace Swaf.BizObj
 		{
 		return m_bizObjType.isKindOf (typeName);
 		}
+	public bool canUseField (string name)
+		{
+		return containsField (name);
+		}
+	public virtual void changeType (string typeName)
+		{
+		m_bizObjType = Application.currentApp.bizObjMgr.getDefinition (typeName);
+		}
 
 	/// <summary>
 	/// An unresolvable parent path reports true, since ret starts true and only an IBizObj parent

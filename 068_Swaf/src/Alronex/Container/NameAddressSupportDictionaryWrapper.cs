@@ -21,6 +21,13 @@ namespace Swaf.Container
 			this.m_inner = inner;
 		}
 
+		/// <summary>The wrapped element; it can be swapped to reuse one wrapper.</summary>
+		public INameAddressSupport InnerElement
+		{
+			get { return m_inner; }
+			set { m_inner = value; }
+		}
+
         public bool IsReadOnly
         {
             get

@@ -756,6 +756,12 @@ namespace Swaf.Container
 			return new XmlCatalogContainerNodeEnumerator(this, m_map, m_base, m_type);
 		}
 
+		public object this[string nameAddress, object oneArg]
+		{
+			get { return get(nameAddress, oneArg); }
+			set { put(nameAddress, value); }
+		}
+
 		public object this[object key]
 		{
 			get { return get(key.ToString()); }

@@ -135,6 +135,13 @@ namespace Swaf.BizObj
             return getXml(name, decoInfo, setOnly, dirtyOnly, newOnly, getBasic, getObjs, getILists, getSysVals, null);
         }
 
+        virtual public String getXml(String options, System.IO.TextWriter writer)
+        {
+            string xml = getXml(options);
+            writer.Write(xml);
+            return xml;
+        }
+
         virtual public String Xml { get { return getXml("public"); } }
 
         public String Name 

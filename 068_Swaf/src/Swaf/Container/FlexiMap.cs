@@ -13,7 +13,7 @@ namespace Swaf.Container {
     /// back, so only entries with a pattern appear in the XML.
     /// </summary>
     [Serializable]
-    public class FlexiMap : ContainerBase, IMap, INameAddressSupport, IDictionary, ICollection, IEnumerable, ISerializable {
+    public class FlexiMap : ContainerBase, IMap, IFlexiMap, INameAddressSupport, IDictionary, ICollection, IEnumerable, ISerializable {
         #region Data
         protected IDictionary m_createPatterns = new ThreadSafeHashtable();
         /// <summary>
@@ -349,6 +349,12 @@ namespace Swaf.Container {
 
         public IDictionaryEnumerator GetEnumerator() {
             return new FlexiMapEnumerator(this);
+        }
+
+        public object this[string nameAddress, object oneArg]
+        {
+            get { return get(nameAddress, oneArg); }
+            set { put(nameAddress, value); }
         }
 
         public object this[object key] {

@@ -16,10 +16,20 @@ namespace Swaf.Gui
 		}
 
 		/// <summary>
+		/// A fullData dependency is a complete parent dependency; meta is extra information on the
+		/// parent for the child process.
+		/// </summary>
+		public ParentBizProcInfo(string dataId, string parentId, string parentFieldName, string meta, ParentBizProcDependency dependency, bool useCache)
+			: this(dataId, parentId, parentFieldName, dependency == ParentBizProcDependency.fullData, useCache)
+		{
+			Meta = meta;
+		}
+
+		/// <summary>
 		/// Use this method egarly to tell when to expire your contents.
 		/// </summary>
 		/// <summary>
-		/// From a &lt;ParentBizProc dataId id fieldName fullDependency cacheValue&gt; element of a
+		/// From a &lt;ParentBizProc dataId id fieldName fullDependency cacheValue meta&gt; element of a
 		/// business process's offline state; genDataId is the dataId when the element has none.
 		/// </summary>
 		public ParentBizProcInfo(System.Xml.XmlElement info, string genDataId)
@@ -29,6 +39,8 @@ namespace Swaf.Gui
 				info.HasAttribute("fullDependency") && bool.Parse(info.GetAttribute("fullDependency")),
 				!info.HasAttribute("cacheValue") || bool.Parse(info.GetAttribute("cacheValue")))
 		{
+			if (info.HasAttribute("meta"))
+				Meta = info.GetAttribute("meta");
 		}
 
 		public void parentChanged()
@@ -43,6 +55,8 @@ namespace Swaf.Gui
 			ParentSelectedBizObjFieldName;
 
 		public bool CompleteParentDependency;
+
+		public string Meta;
 
 		protected object m_parentSelectedBizObjFieldValueCache = null;
 

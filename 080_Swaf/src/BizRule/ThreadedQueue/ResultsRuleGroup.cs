@@ -122,6 +122,14 @@ namespace Swaf.BizRule.ThreadedQueue
 			m_results.add(sr);
 			return ((IRuleExecutor)m_innerGroup.Group).executeAsync(ruleName, callback, callbackMethod, sr);
 		}
+		public IRuleGroup executeAsync(string ruleName, object callback, string callbackMethod, params object[] callParams)
+		{
+			return executeAsync(ruleName, callback, callbackMethod, (object)callParams);
+		}
+		public IRuleGroup executeAsync(IRuleContext context, string ruleName, object callback, string callbackMethod, params object[] callParams)
+		{
+			return executeAsync(context, ruleName, callback, callbackMethod, (object)callParams);
+		}
 		public IResults execute(IRuleContext context, string ruleName, params object[] callParams)
 		{
 			return ((ISimpleRuleExecutor)m_innerGroup.Group).execute(context, ruleName, callParams);

@@ -5,7 +5,6 @@ using System.Web.UI.HtmlControls;
 
 using Swaf;
 using Swaf.Gui;
-using Swaf.BizRules;
 using Swaf.BizObj;
 using Swaf.Container;
 

@@ -17,7 +17,7 @@ namespace Alronia.Gui.AspNet {
   /// Base for grid editors whose columns come from Fields; a row is chosen and saved by posting
   /// back with this control's ID as the event target and the row id as the argument.
   /// </summary>
-  public abstract class GridBizObjDisplay : UserControl, IPostBackEventHandler
+  public abstract class GridBizObjDisplay : Swaf.Gui.AspNet2.UserControl, IPostBackEventHandler
   {
     #region Fields
     #region Member Fields

@@ -10,8 +10,6 @@ using Swaf;
 using Swaf.BizRule;
 using Swaf.Security;
 using Swaf.BizObj;
-using Swaf.Exceptions;
-using Swaf.Data;
 using Swaf.Gui;
 using Swaf.Gui.AspNet2;
 

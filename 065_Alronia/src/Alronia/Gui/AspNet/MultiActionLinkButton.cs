@@ -1,17 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Swaf.Gui.AspNet2;
-using Swaf.Gui.AspNet2.Resource;
-using Swaf.Gui.Resource;
-using Swaf.Reflection;
 using Swaf.Gui;
-using Swaf.Messages;
 using System.Web.UI.WebControls;
 using System.Web.UI;
 using Swaf.Container;
 using System.Security.Principal;
 using System.Collections;
-using Swaf.Gui.Work;
 
 namespace Alronia.Gui.AspNet
 {

@@ -175,7 +175,7 @@ namespace Alronia.Gui.AspNet
             // of that name.
             INameAddressSupport nas = item as INameAddressSupport;
             if (nas != null)
-                return nas[fieldName];
+                return nas.get(fieldName);
             else
                 return Cmn.callPropertyGet(item, fieldName);
         }

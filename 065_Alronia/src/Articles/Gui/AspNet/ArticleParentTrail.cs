@@ -13,7 +13,7 @@ namespace Articles.Gui.AspNet
 {
     //------------------------------------
     [ParseChildren(false)]
-	public class ArticleParentTrail : ComplexBizObjListDisplay
+	public class ArticleParentTrail : Alronia.Gui.AspNet.Ajax.ComplexBizObjListDisplay
 	{
 		//-------------------------------------------------------------------------
 		public ArticleParentTrail() : base()

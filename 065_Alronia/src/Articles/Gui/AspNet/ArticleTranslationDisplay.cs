@@ -3,12 +3,10 @@ using System.Xml;
 using System.Web.UI;
 using Swaf;
 using Swaf.BGuid;
-using Swaf.Cache;
 using Swaf.BizObj;
 using Swaf.Container;
 using Swaf.Gui;
 using Swaf.Security;
-using Swaf.Connect;
 
 namespace Articles.Gui.AspNet
 {

@@ -5,9 +5,7 @@ using System.Text;
 using Swaf;
 using Swaf.Container;
 using Swaf.BizObj;
-using Swaf.Rendering;
 using Swaf.Gui;
-using Swaf.Gui.AspNet;
 using Alronia.Gui.AspNet.Ajax;
 
 using System.IO;

@@ -4,16 +4,12 @@ using System.Collections.Generic;
 
 using Swaf;
 using Swaf.BGuid;
-using Swaf.Cache;
 using Swaf.BizObj;
 using Swaf.Container;
 using Swaf.Gui;
 using Swaf.Security;
-using Swaf.Connect;
 using Swaf.Gui.AspNet2;
 
-using Scs.Security;
-using Scs.Properties;
 
 namespace Articles.Gui.AspNet
 {

@@ -3,7 +3,6 @@ using Swaf;
 using Swaf.Container;
 using Swaf.BizObj;
 using Swaf.Gui;
-using Swaf.Gui.AspNet;
 using Swaf.Gui.AspNet2;
 
 namespace Calendars.Gui.AspNet

@@ -4,7 +4,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using Swaf;
 using Swaf.Container;
-using Swaf.BizProc;
 using Swaf.BizObj;
 using Swaf.Gui;
 using Swaf.Gui.AspNet2;

@@ -6,7 +6,6 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
-using Alronia.Gui.AspNet.Flash;
 using Swaf.Gui.AspNet2;
 using Swaf.BizObj;
 using Swaf.Gui;
@@ -37,7 +36,7 @@ namespace Categories.Gui.AspNet {
 			string widgetName = CatPropType.EditWidgetName;
 			// Privilege levels 3 and below, or a value flagged isReadOnly, get the type's
 			// read-only widget instead of the edit widget.
-			if ((int)EditPrivilege <= 3 || Cmn.IsTrue(CurrentBizObj.get("isReadOnly")))
+			if ((int)EditPrivilege <= 3 || Swaf.Cmn.IsTrue(CurrentBizObj.get("isReadOnly")))
 				widgetName = CatPropType.ReadOnlyWidgetName;
 
 			IWidgetFactory widgetFact = m_app.factories["WidgetFactories"].createFromNickName(widgetName) as IWidgetFactory;

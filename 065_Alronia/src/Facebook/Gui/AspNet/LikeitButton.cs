@@ -1,10 +1,7 @@
 using System.Text;
 using Swaf.Gui;
 using Swaf.Gui.AspNet2;
-using Swaf.Gui.Resource;
-using Swaf.Gui.AspNet2.Resource;
 using Swaf.Container;
-using Swaf.Reflection;
 using System.Web.UI;
 using Swaf;
 

@@ -87,7 +87,7 @@ namespace Facebook.Gui.AspNet {
         protected IBizObj ActiveCompany {
             get {
                 IApplication app = Application.currentApp;  
-                object companyId = app.securityMgr.currentPrincipal.additionalInfo["companyId"];
+                object companyId = app.securityMgr.currentPrincipal.additionalInfo.get("companyId");
                 // The company is looked up by the current principal's companyId on every access,
                 // so each Render evaluates this several times.
                 return app.ruleMgr.execute("getCachedCompanyInfo", companyId).CallResults as IBizObj;

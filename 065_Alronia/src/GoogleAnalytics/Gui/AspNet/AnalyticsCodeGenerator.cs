@@ -44,7 +44,7 @@ pageTracker._trackPageview();
             if (!Page.Request.Url.Host.StartsWith("localhost", System.StringComparison.CurrentCultureIgnoreCase))
             {
                 IApplication app = Swaf.Application.currentApp;
-                object principalCompanyId = app.securityMgr.currentPrincipal.additionalInfo["companyId"];
+                object principalCompanyId = app.securityMgr.currentPrincipal.additionalInfo.get("companyId");
                 IBizObj bizObj = app.ruleMgr.execute("getCachedCompanyInfo", principalCompanyId).CallResults as IBizObj;
                 // Nothing is written when no company info comes back, when it has no
                 // settings.analyticsCode field, or when that code is empty.

@@ -8,9 +8,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Text.RegularExpressions;
 using Swaf;
-using Swaf.Ioc;
 using Swaf.BizObj;
-using Swaf.Data;
 using Swaf.BizRule;
 using Swaf.Container;
 using Swaf.Security;
@@ -49,7 +47,7 @@ namespace GoogleMap.Gui.AspNet
 
       IApplication app = Swaf.Application.currentApp;
       String apiKey = "";
-      Object companyId = app.securityMgr.currentPrincipal.additionalInfo["companyId"];
+      Object companyId = app.securityMgr.currentPrincipal.additionalInfo.get("companyId");
       IBizObj compBizObj = app.ruleMgr.execute("getCachedCompanyInfo", companyId).CallResults as IBizObj;
       // The API key stays empty when the company has no non-empty googleMapKey setting.
       if (compBizObj != null && compBizObj.containsField("settings.googleMapKey") && compBizObj["settings.googleMapKey"].ToString().Length > 0) apiKey = compBizObj["settings.googleMapKey"].ToString();

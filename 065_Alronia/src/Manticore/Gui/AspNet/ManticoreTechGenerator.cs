@@ -24,7 +24,7 @@ namespace Manticore.Gui.AspNet
 				IApplication app = Application.currentApp;
 				// The company id comes from the current principal; the cached company info is
 				// looked up by it.
-				object companyId = app.securityMgr.currentPrincipal.additionalInfo["companyId"];
+				object companyId = app.securityMgr.currentPrincipal.additionalInfo.get("companyId");
 				// get the company info
 				IBizObj compObj = app.ruleMgr.execute("getCachedCompanyInfo", companyId).CallResults as IBizObj;
 

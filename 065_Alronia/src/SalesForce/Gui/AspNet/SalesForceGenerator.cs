@@ -2,7 +2,6 @@ using System;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Swaf;
-using Swaf.Gui.AspNet;
 
 namespace SalesForce.Gui.AspNet
 {

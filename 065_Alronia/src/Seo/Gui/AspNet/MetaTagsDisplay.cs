@@ -11,8 +11,6 @@ using System.Web.Configuration;
 using Swaf.Security;
 using Swaf.BizObj;
 using Swaf.Gui;
-using Swaf.U2kMacro;
-using Swaf.Gui.ResourceManagement;
 using System.Web.UI.WebControls.WebParts;
 
 namespace Seo.Gui.AspNet

@@ -14,7 +14,7 @@ using Alronia.Gui.AspNet.Ajax;
 
 namespace ZenneMex.Gui.AspNet
 {
-    public class ZenneMexTakeItemReviewListDisplay : ComplexBizObjListDisplay
+    public class ZenneMexTakeItemReviewListDisplay : Alronia.Gui.AspNet.Ajax.ComplexBizObjListDisplay
     {
         //-------------------------------------------------------------------------
         public ZenneMexTakeItemReviewListDisplay() : base()

@@ -17,7 +17,7 @@ namespace Swaf.Gui.AspNet2
 		{
 			get { return m_activeUserMessages; }
 		}
-		public void add (string msgId, INameAddressSupport replacements)
+		public void add (string msgId, INameAddressSupport replacements = null)
 		{
 			m_activeUserMessages.Add (new UserMessage(msgId, replacements));
 		}

@@ -252,7 +252,7 @@ public class BizProcCoordinator : IBizProcCoordinator, IDisposable
         return action;
     }
 
-    public List<IAction> getBizProcActions (string actionIds, bool isTriggerEvent)
+    public List<IAction> getBizProcActions (string actionIds, bool isTriggerEvent = false)
     {
         List<IAction> action_list = new List<IAction>();
         if (actionIds != null)

@@ -8,8 +8,8 @@ using System.Xml;
 
 using Swaf;
 using Swaf.Gui;
+using IPelvotoPage = Alronia.Gui.AspNet.Pelvoto2.IPelvotoPage;
 
-using ICallback = Swaf.Information.ICallback;
 
 namespace Alronia.Gui.AspNet.Ajax
 {

@@ -71,9 +71,27 @@ namespace Alronia.Gui.AspNet.Ajax
         {
             get
             {
-                IPage page = null;
+                IPage page = Page as IPage;
                 return page is IPage ? ((IPage)page).BPC : null;
             }
+        }
+
+        protected BizProcWidgetType m_procType = BizProcWidgetType.ActionButton;
+        public string WidgetId { get { return ClientID; } }
+        public string ParentBizProcIds { get { return Actions; } set { Actions = value; } }
+        public BizProcWidgetType BizProcWidgetType { get { return m_procType; } set { m_procType = value; } }
+
+        /// <summary>
+        /// Shows or enables the item by the availability of its first action; without one it is hidden.
+        /// </summary>
+        public void setupStateFromActions()
+        {
+            if (BPC == null)
+                return;
+            System.Collections.Generic.List<IAction> actions = BPC.getBizProcActions(Actions);
+            ActionAvailability a = actions.Count > 0 ? actions[0].Availability : ActionAvailability.Hide;
+            Enabled = a != ActionAvailability.Disable;
+            Visible = a != ActionAvailability.Hide;
         }
     }
 }

@@ -7,6 +7,7 @@ using Swaf;
 using Swaf.Gui;
 using Swaf.Gui.AspNet2;
 using Alronia.Gui.AspNet.Ajax;
+using IPelvotoPage = Alronia.Gui.AspNet.Pelvoto2.IPelvotoPage;
 
 namespace Alronia.Gui.AspNet.Ajax
 {

@@ -11,16 +11,14 @@ using Swaf;
 using Swaf.Gui;
 using Swaf.Gui.AspNet2;
 using Swaf.Container;
-using Swaf.Data;
 using Swaf.Gui.AspNet2;
 using Swaf.Security;
-using Swaf.U2kMacro;
-using Swaf.BizProc;
 
 namespace Alronia.Gui.AspNet.Ajax
 {
     using Calendars.Gui;
     using Calendars.Gui.AspNet;
+using IPelvotoPage = Alronia.Gui.AspNet.Pelvoto2.IPelvotoPage;
 
     public class CalendarBizObjListDisplay : BizObjListCalendar, IAjaxClientControl, IWidget
     {

@@ -10,6 +10,7 @@ using Swaf.BizRule;
 using Swaf.Security;
 using Swaf.Gui.AspNet2;
 using Swaf.Container;
+using ComboSelectAction = Alronia.Gui.AspNet.Pelvoto2.ComboSelectAction;
 
 namespace Alronia.Gui.AspNet.Ajax
 {

@@ -17,6 +17,7 @@ using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Container;
 using System.IO;
+using IPelvotoPage = Alronia.Gui.AspNet.Pelvoto2.IPelvotoPage;
 
 namespace Alronia.Gui.AspNet.Ajax
 {
@@ -321,7 +322,7 @@ namespace Alronia.Gui.AspNet.Ajax
                 }
                 bool authenticated = false;
                 if (Application.currentApp.securityMgr.currentPrincipal.additionalInfo != null)
-                    authenticated = Cmn.IsTrue(Application.currentApp.securityMgr.currentPrincipal.additionalInfo["authenticated"]);
+                    authenticated = Cmn.IsTrue(Application.currentApp.securityMgr.currentPrincipal.additionalInfo.get("authenticated"));
                 // When MustBeAuthenticated was set explicitly, false means only anonymous users
                 // see the item; left unset, authentication does not matter.
                 if ((MustBeAuthenticated && !authenticated)

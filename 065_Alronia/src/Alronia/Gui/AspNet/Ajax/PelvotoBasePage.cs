@@ -3,6 +3,7 @@ using System.Web.UI;
 using System.Text;
 
 using Pelvoto;
+using IPelvotoPage = Alronia.Gui.AspNet.Pelvoto2.IPelvotoPage;
 
 namespace Alronia.Gui.AspNet.Ajax
 {

@@ -12,6 +12,7 @@ using Swaf.Gui.AspNet2;
 using System.Xml;
 using System.Text;
 using System.Text.RegularExpressions;
+using IPelvotoPage = Alronia.Gui.AspNet.Pelvoto2.IPelvotoPage;
 
 namespace Alronia.Gui.AspNet.Ajax
 {

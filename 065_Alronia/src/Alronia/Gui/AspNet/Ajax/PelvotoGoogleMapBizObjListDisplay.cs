@@ -12,6 +12,7 @@ using Swaf.Container;
 using Swaf.Gui;
 using Swaf.Gui.AspNet2;
 using Alronia.Gui.AspNet;
+using IPelvotoPage = Alronia.Gui.AspNet.Pelvoto2.IPelvotoPage;
 
 namespace Alronia.Gui.AspNet.Ajax
 {

@@ -9,6 +9,7 @@ using Alronia.Gui.AspNet;
 using Alronia.Gui.AspNet.Ajax;
 using Swaf.Gui;
 using Swaf.Gui.AspNet2;
+using IPelvotoPage = Alronia.Gui.AspNet.Pelvoto2.IPelvotoPage;
 
 namespace Alronia.Gui.AspNet.Ajax
 {

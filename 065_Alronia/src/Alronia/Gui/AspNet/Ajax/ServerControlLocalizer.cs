@@ -6,7 +6,6 @@ using System.Web.UI.HtmlControls;
 
 using Swaf;
 using Swaf.Container;
-using Swaf.Gui.AspNet;
 using Swaf.Gui.AspNet2;
 
 using Alronia;

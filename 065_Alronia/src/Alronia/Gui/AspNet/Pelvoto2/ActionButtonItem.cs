@@ -3,7 +3,6 @@ using System.Web;
 
 using Swaf;
 using Swaf.Container;
-using Swaf.Exception;
 using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Gui;
@@ -69,12 +68,30 @@ namespace Alronia.Gui.AspNet.Pelvoto2
     {
       get
       {
-        object cfg = null;
+        object cfg = Page;
         if (!(cfg is IPage))
           return null;
 
         return ((IPage)cfg).BPC;
       }
+    }
+
+    protected BizProcWidgetType m_procType = BizProcWidgetType.ActionButton;
+    public string WidgetId { get { return ClientID; } }
+    public string ParentBizProcIds { get { return Actions; } set { Actions = value; } }
+    public BizProcWidgetType BizProcWidgetType { get { return m_procType; } set { m_procType = value; } }
+
+    /// <summary>
+    /// Shows or enables the item by the availability of its first action; without one it is hidden.
+    /// </summary>
+    public void setupStateFromActions()
+    {
+      if(BPC == null)
+        return;
+      System.Collections.Generic.List<IAction> actions = BPC.getBizProcActions(Actions);
+      ActionAvailability a = actions.Count > 0 ? actions[0].Availability : ActionAvailability.Hide;
+      Enabled = a != ActionAvailability.Disable;
+      Visible = a != ActionAvailability.Hide;
     }
   }
 }

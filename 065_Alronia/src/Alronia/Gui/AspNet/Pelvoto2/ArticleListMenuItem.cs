@@ -46,8 +46,8 @@ namespace Alronia.Gui.AspNet.Pelvoto2
         /// </summary>
         protected void setupMenuItems()
         {
-            Stack<List<MenuItem>> mis = new Stack<List<MenuItem>>();
-            List<MenuItem> curMis = Items;
+            Stack<List<IBasicMenuItem>> mis = new Stack<List<IBasicMenuItem>>();
+            List<IBasicMenuItem> curMis = Items;
             MenuItem parentItem = null;
             int lastDepth = 0;
             IBizObjList albo = getArticles();

@@ -7,7 +7,6 @@ using Calendars.Gui;
 using Calendars.Gui.AspNet;
 using Swaf.Gui;
 using Swaf.Gui.AspNet2;
-using Swaf.Cfg;
 using Swaf.Container;
 
 namespace Alronia.Gui.AspNet.Pelvoto2

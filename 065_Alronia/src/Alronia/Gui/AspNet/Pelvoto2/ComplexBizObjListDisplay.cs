@@ -7,7 +7,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Text;
 using System.Text.RegularExpressions;
-using CalendarButtonType = Swaf.Gui.AspNet.CalendarButtonType;
 
 using Swaf;
 using Swaf.BizObj;
@@ -16,7 +15,6 @@ using Swaf.Container;
 using Swaf.Logging;
 using Swaf.Gui;
 using Swaf.Gui.AspNet2;
-using Swaf.XsdHelper;
 
 namespace Alronia.Gui.AspNet.Pelvoto2
 {
@@ -175,16 +173,16 @@ var BizObjFieldTypes = [
 			base.AddParsedSubObject(obj);
 		}
 
-		public override void showBizObjs(IBusinessProcess bizproc, IBizObjCursor cursor)
+		public override void showBizObjs(IBusinessProcess bizproc, IBizObjCursor cursor, bool inContextOfOwnSelect)
 		{
-			base.showBizObjs(bizproc, cursor);
+			base.showBizObjs(bizproc, cursor, inContextOfOwnSelect);
 		}
 
 		/// <summary>
 		/// Method that can be called externally if we need to programmatically force the bizProcDisplay to
 		/// reflect any changes to the client. This can happen when dealing with a dyanmic user interface.
 		/// </summary>
-		public override void updateBizObjs()
+		public override void updateBizObjs(IBizObjCursor cur)
 		{
 			processClientMods();
 		}

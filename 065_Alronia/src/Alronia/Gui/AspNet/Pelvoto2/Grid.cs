@@ -217,13 +217,13 @@ public class Grid : Pelvoto.Grid, Swaf.Gui.IBizObjListDisplay2, Swaf.Gui.IBizObj
 		}
 	}
 
-	public void showBizObjs(Swaf.Gui.IBusinessProcess bizproc, Swaf.BizObj.IBizObjCursor cur)
+	public void showBizObjs(Swaf.Gui.IBusinessProcess bizproc, Swaf.BizObj.IBizObjCursor cur, bool inContextOfOwnSelect)
 	{
 		IBizObjList bizobjs = cur.Source;
 		this.Data.provider().setDataSource(bizobjs);
 	}
 
-	public void updateBizObjs()
+	public void updateBizObjs(Swaf.BizObj.IBizObjCursor cur)
 	{
 	}
 

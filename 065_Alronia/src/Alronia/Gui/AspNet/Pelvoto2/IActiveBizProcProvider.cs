@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Swaf.Gui;
-using Swaf.Util;
 
 namespace Alronia.Gui.AspNet.Pelvoto2
 {

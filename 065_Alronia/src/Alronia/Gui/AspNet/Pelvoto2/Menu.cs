@@ -27,20 +27,20 @@ namespace Alronia.Gui.AspNet.Pelvoto2
             base.OnPreRender (e);
         }
 
-        protected override string getMenuItemHtml(MenuItem mi)
+        protected override string getMenuItemHtml(bool includeImgSpan, IBasicMenuItem mi)
         {
-            if (mi.Text == null)
+            if (mi is IMenuItem && ((IMenuItem)mi).Text == null)
             {
                 return null;
             }
-            return App.resMgr.resolve(mi.getMenuItemHtml());
+            return App.resMgr.resolve(mi.getMenuItemHtml(this, includeImgSpan, MenuItemTemplate));
         }
 
         /// <summary>
         /// Relative URLs, those with no ':' and no sitePath prefix, get the site path token added
         /// before resolving. For example, "news.aspx" becomes "$CmpSetting(sitePath)$news.aspx".
         /// </summary>
-        protected override string getMenuItemNavUrl(MenuItem mi)
+        protected override string getMenuItemNavUrl(IMenuItem mi)
         {
             string url = mi.getCurrentNavigateUrl();
 

@@ -4,7 +4,6 @@ using Swaf;
 using Swaf.Container;
 using Swaf.Gui;
 using Swaf.Gui.AspNet2;
-using Swaf.Util;
 using Utl = Swaf.Cmn;
 
 namespace Alronia.Gui.AspNet.Pelvoto2

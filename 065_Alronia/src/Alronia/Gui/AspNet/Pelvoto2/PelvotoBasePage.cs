@@ -136,7 +136,7 @@ namespace Alronia.Gui.AspNet.Pelvoto2
 				  "var bizProcManager = new BizProcCoordinator('{0}', '{1}');\n",
 				  ViewName, this.Page.Response.ApplyAppPathModifier(m_ajaxHandler));
 
-				foreach (ActiveBizProc ab in BPC.ActiveBizProcs.Values)
+				foreach (Swaf.Gui.ActiveBizProc ab in BPC.ActiveBizProcs.Values)
 				{
 					sb.AppendFormat("var {0}BizProc = new ClientBizProc('{0}');\n", ab.BizProc.Id);
 				}

@@ -10,7 +10,6 @@ using Swaf.Gui.AspNet2;
 using Swaf.BizObj;
 using Swaf.Container;
 using Swaf.Xml;
-using Alronia.Gui.AspNet.Pelvoto.Tlc;
 using Pelvoto;
 using System.Xml;
 using System.Text;
@@ -415,7 +414,7 @@ function getBizObjDetailsState(stateEl)
                         else
                             if (s_controlPushScripts.TryGetValue(ctl.GetType().Name.ToLower(), out controlScript)) {
                                 string attrName = getAttrName(ctl.ID);
-                                object val = getControlValueForBizObjField(ctl, CurrentBizObj == null ? null : CurrentBizObj.type.getField(attrName, false), CurrentBizObj, attrName, false);
+                                object val = getControlValueForBizObjField(ctl, CurrentBizObj == null ? null : (BizObjField)CurrentBizObj.type.getField(attrName, false), CurrentBizObj, attrName, false);
                                 bizobj.SetAttribute(attrName, val == null ? "" : val.ToString());
                             }
                             else

@@ -102,7 +102,7 @@ public class PelvotoGoogleMapBizObjListDisplay : GoogleMap.Gui.AspNet.GoogleMapB
 		{
 			StringBuilder sb = new StringBuilder(1024);
 			sb.Append("var me = $('#").Append(this.ClientID).Append("map');");
-			clientState.SetAttribute("script", getMapPointsScript(sb));
+			clientState.SetAttribute("script", getMapPointsScript(sb, out bool setsCenter));
 		}
 	}
 

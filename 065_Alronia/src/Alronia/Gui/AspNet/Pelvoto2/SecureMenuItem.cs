@@ -41,7 +41,7 @@ namespace Alronia.Gui.AspNet.Pelvoto2
                     Privileges privLevel = Application.currentApp.securityMgr.currentPrincipal.getPrivilege(AppFunction);
                     tmp = privLevel >=  PrivilegeLevel;
                 }
-                if (MustBeAuthenticated && Cmn.IsFalse(Application.currentApp.securityMgr.currentPrincipal.additionalInfo["authenticated"]))
+                if (MustBeAuthenticated && Cmn.IsFalse(Application.currentApp.securityMgr.currentPrincipal.additionalInfo.get("authenticated")))
                 {
                     tmp = false;
                 }

@@ -16,7 +16,7 @@ namespace Alronia.Gui.AspNet.Pelvoto2
 
             controlType = typeof(Pelvoto.Menu);
             ControlMap[controlType] =
-              new LocalizationInfo(
+              new LocalizationInfo(controlType,
                 controlType.GetProperty("Items"),
                 menuItemType.GetProperty("Text"),
                 menuItemType.GetProperty("Text"),

@@ -7,10 +7,8 @@ using Swaf.BizObj;
 using Swaf.Gui.AspNet2;
 using Pelvoto;
 using Swaf.Security;
-using Alronia.Util;
 using System.Web.UI;
 using System.Xml;
-using Pelvoto.Data;
 
 namespace Alronia.Gui.AspNet.Pelvoto2
 {   
@@ -400,7 +398,7 @@ namespace Alronia.Gui.AspNet.Pelvoto2
 						{
 							bizObj = source.search(Columns.Columns[0].Name, value);
 						}
-						IExceptionInfo ei = queryResults.ExceptionInfo;
+						Exception ei = queryResults.ExceptionInfo;
 					}
 				}
 
@@ -425,14 +423,14 @@ namespace Alronia.Gui.AspNet.Pelvoto2
 		/// The key stored before the data arrived is applied again now that the list exists, so an
 		/// early selection is not lost.
 		/// </summary>
-		public void showBizObjs(IBusinessProcess bizproc, IBizObjCursor cur)
+		public void showBizObjs(IBusinessProcess bizproc, IBizObjCursor cur, bool inContextOfOwnSelect)
 		{
 			IBizObjList list = cur.Source;
 			Data.provider().setDataSource(list);
 			if(m_selectedKeyValue != null)
 			{ SelectedBizObjKeyValue = m_selectedKeyValue; }
 		}
-		public void updateBizObjs()
+		public void updateBizObjs(IBizObjCursor cur)
 		{}
 		#endregion
 

@@ -7,8 +7,6 @@ using Swaf.Gui;
 using Swaf.BizObj;
 using Swaf.Security;
 using Swaf.Container;
-using Alronia.Util;
-using Alronia.Gui.Util;
 using Swaf.BizRule;
 
 namespace Alronia.Gui.AspNet.Pelvoto2
@@ -160,12 +158,12 @@ namespace Alronia.Gui.AspNet.Pelvoto2
             throw new NotImplementedException();
         }
 
-        public void showBizObjs(Swaf.Gui.IBusinessProcess bizproc, Swaf.BizObj.IBizObjCursor list)
+        public void showBizObjs(Swaf.Gui.IBusinessProcess bizproc, Swaf.BizObj.IBizObjCursor list, bool inContextOfOwnSelect)
         {
             throw new NotImplementedException();
         }
 
-        public void updateBizObjs()
+        public void updateBizObjs(Swaf.BizObj.IBizObjCursor cur)
         {
             throw new NotImplementedException();
         }
