@@ -220,7 +220,6 @@ CREATE TABLE [CountryStates] (
 
 CREATE TABLE [ContactType] (
   [id] uniqueidentifier NOT NULL,
-  [companyId] uniqueidentifier NULL,
   [name] nvarchar(255) NULL,
   [mapImageName] nvarchar(255) NULL,
   [cacheName] nvarchar(100) NULL,

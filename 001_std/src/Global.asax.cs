@@ -12,8 +12,6 @@ using Swaf.BizObj;
 using Swaf.Gui;
 using Swaf.BizRule;
 using Swaf.Container;
-using Swaf.PersistenceGateway;
-using Swaf.Rules;
 using Swaf.Security;
 
 
@@ -40,7 +38,8 @@ public partial class AlroniaGlobal : AspNetGlobal {
 		string fixedUrl = url;
 		string sitePath = "";
 		IResults results = Swaf.Application.globalApp.ruleMgr.execute("getCompanyFromDomainName", context.Request.Url);
-		IBizObj webSite = results.CallResults as IBizObj;
+		CompanyDomainInfo domainInfo = results.CallResults as CompanyDomainInfo;
+		IBizObj webSite = domainInfo == null ? null : domainInfo.Company;
 		// If there is a company and a company url to use we will return the url for that company
 		if (webSite != null && Cmn.IsEmpty(webSite["settings.sitePath"]) == false && url != "/AjaxRequestHandler.aspx" && url != "/NitiboLiveStreamHandler.aspx" && url.ToLower().EndsWith(".aspx")) {
 			sitePath = webSite["settings.sitePath"].ToString();

@@ -1,1 +1,1 @@
-<%@ Page Language="C#" AutoEventWireup="true" CodeFile="PelvotoLiveStreamHandler.aspx.cs" Inherits="PelvotoLiveStreamHandler" %>
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="PelvotoLiveStreamHandler" %>

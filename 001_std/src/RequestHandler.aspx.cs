@@ -13,12 +13,12 @@ using System.IO;
 
 using Swaf.BizObj;
 using Swaf.BizRule;
-using Swaf.Rules;
 using Swaf.Gui.AspNet2;
 using Swaf.Gui;
 using Alronia.Gui.AspNet.Pelvoto2;
 using Swaf;
 using Swaf.Container;
+using ServerControlLocalizer = Alronia.Gui.AspNet.Pelvoto2.ServerControlLocalizer;
 
 public partial class AjaxRequestHandler : System.Web.UI.Page, IPelvotoPage {
 	protected override void OnPreInit( EventArgs e ) {
@@ -118,9 +118,9 @@ public partial class AjaxRequestHandler : System.Web.UI.Page, IPelvotoPage {
 			string eventName = m_browserStateDoc.DocumentElement.GetAttribute("event");
 			string value = m_browserStateDoc.DocumentElement.GetAttribute("value");
 			if ( Cmn.IsEmpty ( value ) ) {
-				Cmn.callMethod(activeBizProc.BizProc, eventName, new Type[] { });
+				Cmn.callMethod(activeBizProc.BizProc, eventName, new Type[] { }, new object[] { });
 			} else {
-				Cmn.callMethod(activeBizProc.BizProc, eventName, new Type[] { typeof(String) }, value );
+				Cmn.callMethod(activeBizProc.BizProc, eventName, new Type[] { typeof(String) }, new object[] { value } );
 			}
 		}
 	}
@@ -371,6 +371,23 @@ public partial class AjaxRequestHandler : System.Web.UI.Page, IPelvotoPage {
 		get {
 			return m_pageRequestId;
 		}
+	}
+
+	public void addEnvironmentVariable ( string name, object val, DateTime expiresOn ) {
+		if ( val != null ) {
+			HttpCookie cookie = new HttpCookie ( name, val.ToString () );
+			if ( expiresOn != DateTime.MinValue && expiresOn != DateTime.MaxValue ) {
+				cookie.Expires = expiresOn;
+			}
+			Response.Cookies.Add ( cookie );
+		} else if ( Response.Cookies.Get ( name ) != null ) {
+			Response.Cookies.Remove ( name );
+		}
+	}
+
+	public string getEnvironmentVariable ( string name ) {
+		HttpCookie cookie = Request.Cookies[name];
+		return cookie != null ? cookie.Value : null;
 	}
 
 	public bool IsAjaxEvent {

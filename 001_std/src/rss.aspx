@@ -1,3 +1,2 @@
-<%@ Page Language="C#" AutoEventWireup="true" CodeFile="rss.aspx.cs" Inherits="RssPage" EnableSessionState="ReadOnly"%>
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="RssPage" EnableSessionState="ReadOnly"%>
 
-<%@ Import Namespace="PELTARO.DataCommon" %>

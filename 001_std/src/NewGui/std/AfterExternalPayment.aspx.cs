@@ -2,7 +2,6 @@ using System;
 
 using Swaf.BizObj;
 using Swaf.BizRule;
-using Swaf.PersistenceGateway;
 using Swaf.Container;
 
 
@@ -10,6 +9,7 @@ using Swaf.Gui;
 using Swaf.Gui.AspNet2;
 using Alronia.Gui.AspNet.Pelvoto2;
 using eCom;
+using eComPayment.Gui;
 
 namespace NewGui.std {
 	public partial class AfterExternalPayment : PelvotoBasePage {

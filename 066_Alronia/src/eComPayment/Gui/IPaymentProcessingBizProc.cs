@@ -12,6 +12,8 @@ namespace eComPayment.Gui
     public interface IPaymentProcessingBizProc
     {
         PaymentProcessResults completeExternalPaymentProcessing();
+        bool isOrderUsingPayment { get; }
+        PaymentProcessResults validatePaymentProcessing();
     }
 
 

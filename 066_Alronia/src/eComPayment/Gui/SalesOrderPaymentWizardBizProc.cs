@@ -228,6 +228,23 @@ namespace eComPayment.Gui
         }
 
         /// <summary>
+        /// True once the order was sent to the external provider: updateBizObj keeps the answer
+        /// that sent it there in session.
+        /// </summary>
+        public bool isOrderUsingPayment
+        {
+            get { return App.sessionData["paymentInfo"] != null; }
+        }
+
+        /// <summary>
+        /// Checks the provider's outcome on return from it, as completeExternalPaymentProcessing.
+        /// </summary>
+        public PaymentProcessResults validatePaymentProcessing()
+        {
+            return completeExternalPaymentProcessing();
+        }
+
+        /// <summary>
         /// Complete the external payment process by finishing any tasks still remaining.
         /// </summary>
         /// <returns>The outcome of the payment processing.</returns>

@@ -47,7 +47,7 @@ namespace Swaf.Crypto
 				// Determine what type of file is connected to this URI
 
 				// check for UNC (Windows share)
-				string file=m_uri.LocalPath.Replace("/","\\").ToLower();
+				string file=m_uri.LocalPath.Replace("/","\\");
 				string host=m_uri.Host.ToLower();
 
 				// A non-empty host means a UNC path, so the host is put back in front as "\\host"

@@ -17,10 +17,10 @@ namespace Swaf.Gui.AspNet2
 
         public virtual void Application_Start(Object sender, EventArgs e)
         {
-            string baseDir = "file://" + Server.MapPath("~/.");
+            string baseDir = "file://" + Server.MapPath("~/");
             string appConfig = baseDir + Cmn.callPropertyGet(this, "AppConfigFileName");
 
-            Swaf.Application.create(appConfig, baseDir, Server.MapPath("~/."));
+            Swaf.Application.create(appConfig, baseDir, Server.MapPath("~/"));
             ((INameAddressSupport)Swaf.Application.globalApp.appData).put("baseDir", Server.MapPath("~"));
         }
 

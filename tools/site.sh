@@ -1,0 +1,88 @@
+#!/usr/bin/env bash
+# Runs the site (web root 001_std/src) on 127.0.0.1: the SQL Server stand-in, fastcgi-mono-server4
+# (ASP.NET under Mono) and nginx in front of it.
+#   tools/site.sh start   builds (skipped with SITE_BUILD=0), starts the three, waits until nginx answers
+#   tools/site.sh stop    stops what start started
+# SITE_PORT (8080) is nginx's port, SITE_FCGI_PORT (9080) fastcgi's; pids, logs, the nginx config and
+# the database go to SITE_RUN (/tmp/alronia-site). The stand-in's port is the one the site's config
+# names (configFiles/DataAccess.xml, SqlServerPort).
+set -euo pipefail
+cd "$(dirname "$0")/.."
+root=$PWD
+run=${SITE_RUN:-/tmp/alronia-site}
+port=${SITE_PORT:-8080}
+fcgi=${SITE_FCGI_PORT:-9080}
+dbport=$(sed -n 's|.*<Macro name="SqlServerPort">\([0-9]*\)</Macro>.*|\1|p' 001_std/src/configFiles/DataAccess.xml)
+standin=stubs/SqlServerStandIn/bin/Debug/net48/SqlServerStandIn.exe
+
+waitfor() { # waitfor SECONDS COMMAND...: runs COMMAND until it succeeds
+	local n=$(($1 * 5)); shift
+	until "$@" >/dev/null 2>&1; do
+		n=$((n - 1)); [ $n -gt 0 ] || return 1; sleep 0.2
+	done
+}
+
+stop() {
+	for p in nginx fastcgi db; do
+		if [ -f "$run/$p.pid" ]; then
+			pid=$(cat "$run/$p.pid")
+			kill "$pid" 2>/dev/null || true
+			waitfor 20 bash -c "! kill -0 $pid" || true
+			rm -f "$run/$p.pid"
+		fi
+	done
+}
+
+start() {
+	stop
+	if [ "${SITE_BUILD:-1}" != 0 ]; then
+		flock /tmp/swafcore.lock dotnet build Alronia.slnx -nologo -v q -clp:ErrorsOnly
+	fi
+	[ -f "$standin" ] || flock /tmp/swafcore.lock dotnet build stubs/SqlServerStandIn/SqlServerStandIn.csproj -nologo -v q -clp:ErrorsOnly
+	mkdir -p "$run/db" "$run/tmp"
+
+	setsid mono "$standin" --port "$dbport" --data "$run/db" --init db/schema.sql --init db/seed.sql >"$run/db.log" 2>&1 &
+	echo $! >"$run/db.pid"
+	waitfor 60 grep -q "listening on" "$run/db.log" || { echo "SQL Server stand-in did not start, see $run/db.log" >&2; stop; exit 1; }
+
+	# AlroniaGlobal names its config file with backslashes: MONO_IOMAP=all maps them.
+	MONO_IOMAP=all MONO_OPTIONS=--debug setsid fastcgi-mono-server4 --applications=/:"$root/001_std/src" \
+		--socket=tcp:127.0.0.1:"$fcgi" --logfile="$run/fastcgi.log" --loglevels=Standard >"$run/fastcgi.out" 2>&1 &
+	echo $! >"$run/fastcgi.pid"
+
+	cat >"$run/nginx.conf" <<CONF
+worker_processes 1;
+pid $run/nginx.pid;
+error_log $run/nginx-error.log;
+events { worker_connections 64; }
+http {
+	access_log $run/nginx-access.log;
+	client_body_temp_path $run/tmp/body;
+	fastcgi_temp_path $run/tmp/fastcgi;
+	proxy_temp_path $run/tmp/proxy;
+	uwsgi_temp_path $run/tmp/uwsgi;
+	scgi_temp_path $run/tmp/scgi;
+	server {
+		listen 127.0.0.1:$port;
+		root $root/001_std/src;
+		location ~* ^/(bin|configFiles|App_Data|GenBin)/ { return 404; }
+		location / {
+			include /etc/nginx/fastcgi_params;
+			fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+			fastcgi_param PATH_INFO "";
+			fastcgi_read_timeout 300s;
+			fastcgi_pass 127.0.0.1:$fcgi;
+		}
+	}
+}
+CONF
+	nginx -p "$run" -c "$run/nginx.conf" -e "$run/nginx-error.log"
+	waitfor 60 bash -c "exec 3<>/dev/tcp/127.0.0.1/$fcgi" || { echo "fastcgi-mono-server4 did not start, see $run/fastcgi.out" >&2; stop; exit 1; }
+	echo "site on http://127.0.0.1:$port/ (logs in $run)"
+}
+
+case "${1:-}" in
+	start) start ;;
+	stop) stop ;;
+	*) echo "usage: $0 start|stop" >&2; exit 2 ;;
+esac
