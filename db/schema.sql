@@ -56,6 +56,146 @@ CREATE TABLE [CompanyBasicSettings] (
   PRIMARY KEY ([companyId])
 );
 
+-- Seo: a company's page URL remappings, the whole list as one serialized (BinaryFormatter) value.
+CREATE TABLE [CompanyPageUrls] (
+  [companyId] uniqueidentifier NOT NULL,
+  [urlMappings] varbinary(max) NULL,
+  PRIMARY KEY ([companyId])
+);
+
+-- Alronia file-system caches: a named folder of company files under $BaseFileSysStore$/shortName/name.
+CREATE TABLE [FileSysCaches] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [name] nvarchar(255) NULL,
+  PRIMARY KEY ([id])
+);
+
+-- UserLogin: password reset requests (open while dateCompleted is NULL).
+CREATE TABLE [UserPasswordResetRequests] (
+  [id] uniqueidentifier NOT NULL,
+  [userId] uniqueidentifier NULL,
+  [userName] nvarchar(255) NULL,
+  [email] nvarchar(255) NULL,
+  [dateCreated] datetime NULL,
+  [dateCompleted] datetime NULL,
+  [sessionId] nvarchar(100) NULL,
+  PRIMARY KEY ([id])
+);
+
+-- UserManagement: registrations and invitations (contact: the registering contact, serialized).
+CREATE TABLE [UserRegistrations] (
+  [id] uniqueidentifier NOT NULL,
+  [dateCreated] datetime NULL,
+  [dateResponded] datetime NULL,
+  [sessionId] nvarchar(100) NULL,
+  [email] nvarchar(255) NULL,
+  [userName] nvarchar(255) NULL,
+  [password] nvarchar(255) NULL,
+  [contactId] uniqueidentifier NULL,
+  [contactTypeId] uniqueidentifier NULL,
+  [userGroupId] uniqueidentifier NULL,
+  [isContactInvitationRegistration] bit NULL DEFAULT 0,
+  [contact] varbinary(max) NULL,
+  PRIMARY KEY ([id])
+);
+
+-- UserSession: the articles viewed in a session.
+CREATE TABLE [ArticleViews] (
+  [id] uniqueidentifier NOT NULL,
+  [sessionId] nvarchar(100) NULL,
+  [articleId] uniqueidentifier NULL,
+  [viewTime] datetime NULL,
+  PRIMARY KEY ([id])
+);
+
+-- GeoByte: IP addresses with what the geo service told of them (none yet while timeValidated is NULL),
+-- and the applications that asked for each.
+CREATE TABLE [GeoIpAddresses] (
+  [ipAddress] nvarchar(50) NOT NULL,
+  [isKnown] bit NULL DEFAULT 0,
+  [timeValidated] datetime NULL,
+  [countryid] nvarchar(20) NULL,
+  [country] nvarchar(100) NULL,
+  [regionCode] nvarchar(20) NULL,
+  [region] nvarchar(100) NULL,
+  [city] nvarchar(100) NULL,
+  [timezone] nvarchar(20) NULL,
+  [latitude] nvarchar(20) NULL,
+  [longitude] nvarchar(20) NULL,
+  PRIMARY KEY ([ipAddress])
+);
+
+CREATE TABLE [GeoAppIpRequests] (
+  [requestingApp] nvarchar(100) NOT NULL,
+  [ipAddress] nvarchar(50) NOT NULL,
+  [dateRequested] datetime NULL,
+  PRIMARY KEY ([requestingApp], [ipAddress])
+);
+
+-- Alronia: a display text per business object and column made from its associated list (updateAssociatedListCacheText).
+CREATE TABLE [AssociatedListCache] (
+  [bizObjId] uniqueidentifier NOT NULL,
+  [colName] nvarchar(100) NOT NULL,
+  [colValue] nvarchar(max) NULL,
+  PRIMARY KEY ([bizObjId], [colName])
+);
+
+-- Alronia: pending email verifications (the rule to run when the user comes back, with its data serialized).
+CREATE TABLE [UserEmailVerifications] (
+  [id] uniqueidentifier NOT NULL,
+  [completeBizRule] nvarchar(255) NULL,
+  [activateData] varbinary(max) NULL,
+  [dateCreated] datetime NULL,
+  PRIMARY KEY ([id])
+);
+
+-- EditSession: a user's open edit of a business object (the object itself serialized in EditSessionBizObjs).
+CREATE TABLE [EditSessions] (
+  [id] uniqueidentifier NOT NULL,
+  [userId] uniqueidentifier NULL,
+  [contextName] nvarchar(255) NULL,
+  [startDate] datetime NULL,
+  [lastEditDate] datetime NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [EditSessionBizObjs] (
+  [editSessionId] uniqueidentifier NOT NULL,
+  [bizObj] varbinary(max) NULL,
+  PRIMARY KEY ([editSessionId])
+);
+
+-- UserManagement: memberships a company offers (each also a user group of the same id), their costs, and who is enrolled.
+CREATE TABLE [CompanyMemberships] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [name] nvarchar(255) NULL,
+  [description] nvarchar(1000) NULL,
+  [createsNewCompany] bit NULL DEFAULT 0,
+  [userVisibility] nvarchar(100) NULL,
+  [isDefault] bit NULL DEFAULT 0,
+  [dateUpdated] datetime NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [CompanyMembershipCosts] (
+  [id] uniqueidentifier NOT NULL,
+  [membershipId] uniqueidentifier NULL,
+  [companyId] uniqueidentifier NULL,
+  [cost] money NULL DEFAULT 0,
+  [timeLength] int NULL DEFAULT 0,
+  [timeType] nvarchar(50) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [UserMemberships] (
+  [userId] uniqueidentifier NOT NULL,
+  [membershipId] uniqueidentifier NULL,
+  [dateEnrolled] datetime NULL,
+  PRIMARY KEY ([userId])
+);
+
 CREATE TABLE [Users] (
   [id] uniqueidentifier NOT NULL,
   [companyId] uniqueidentifier NULL,
@@ -116,6 +256,7 @@ CREATE TABLE [UserLogins] (
   [browserInfo] nvarchar(1000) NULL,
   [referrer] nvarchar(2000) NULL,
   [userIPAddresses] nvarchar(255) NULL,
+  [ipsValidated] bit NULL DEFAULT 0,
   PRIMARY KEY ([sessionId])
 );
 
@@ -247,6 +388,22 @@ CREATE TABLE [Contacts] (
   [salesForceId] nvarchar(50) NULL,
   [dateCreated] datetime NULL,
   [dateUpdated] datetime NULL,
+  PRIMARY KEY ([id])
+);
+
+-- Per-object Facebook like button setting (-1 hide, 0 defer, 1 show), by the object's id.
+CREATE TABLE [BizObjFacebookLikeOptions] (
+  [bizObjId] uniqueidentifier NOT NULL,
+  [showLikeButton] int NULL,
+  PRIMARY KEY ([bizObjId])
+);
+
+-- Services (web site, e-mail, ...) managed for a contact; type is a ManagedServiceTypes nickname.
+CREATE TABLE [ManagedServices] (
+  [id] uniqueidentifier NOT NULL,
+  [contactId] uniqueidentifier NULL,
+  [type] nvarchar(50) NULL,
+  [name] nvarchar(255) NULL,
   PRIMARY KEY ([id])
 );
 
@@ -395,7 +552,68 @@ CREATE TABLE [ArticleKeywords] (
 CREATE TABLE [ArticleKeywordMatches] (
   [keywordId] uniqueidentifier NOT NULL,
   [articleId] uniqueidentifier NOT NULL,
+  [fromAutoMatch] bit NULL DEFAULT 0,
+  [dateUpdated] datetime NULL,
   PRIMARY KEY ([keywordId], [articleId])
+);
+
+-- Category sets (Categories module): their categories are ArticleKeywords rows, the matches ArticleKeywordMatches
+-- (articleId holds the id of any business object).
+CREATE TABLE [ArticleKeywordSets] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [name] nvarchar(255) NULL,
+  [bizObjId] uniqueidentifier NULL,
+  [bizObjType] nvarchar(100) NULL,
+  [autoPopulate] bit NULL DEFAULT 0,
+  [defaultOpenGraphCategory] nvarchar(255) NULL,
+  [dateUpdated] datetime NULL,
+  PRIMARY KEY ([id])
+);
+
+-- Saved filter/sort criteria (FilterSort module) of a user or a company; options is a serialized FilterSortOptions.
+CREATE TABLE [FilterSortSaves] (
+  [id] uniqueidentifier NOT NULL,
+  [associatedId] uniqueidentifier NULL,
+  [groupName] nvarchar(255) NULL,
+  [name] nvarchar(255) NULL,
+  [isCompanyLevel] bit NULL DEFAULT 0,
+  [options] varbinary(max) NULL,
+  PRIMARY KEY ([id])
+);
+
+-- Instances of dynamic business object types (DynBizObj module); bizObj is the serialized instance.
+CREATE TABLE [DynBizObjInstances] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [typeName] nvarchar(255) NULL,
+  [bizObj] varbinary(max) NULL,
+  PRIMARY KEY ([id])
+);
+
+-- ZenneMex quizzes and surveys are articles; these rows add their options and the users' takes.
+CREATE TABLE [ZenneMexOptions] (
+  [id] uniqueidentifier NOT NULL,
+  [typeName] nvarchar(100) NULL,
+  [subMetaType] nvarchar(100) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [ZenneMexUserTakes] (
+  [id] uniqueidentifier NOT NULL,
+  [flowId] uniqueidentifier NULL,
+  [userId] uniqueidentifier NULL,
+  [startTime] datetime NULL,
+  [endTime] datetime NULL,
+  PRIMARY KEY ([id])
+);
+
+-- The YouTube account whose videos become articles under an article.
+CREATE TABLE [ArticleYoutubeConfigs] (
+  [articleId] uniqueidentifier NOT NULL,
+  [youTubeAccountName] nvarchar(255) NULL,
+  [baseArticleUniqueName] nvarchar(400) NULL,
+  PRIMARY KEY ([articleId])
 );
 
 CREATE TABLE [Pictures] (
@@ -415,6 +633,7 @@ CREATE TABLE [CompanyRssFeeds] (
   [useLastUpdateAsFeedDate] bit NULL,
   [entireTree] bit NULL,
   [leafNodes] bit NULL,
+  [orderByDate] bit NULL DEFAULT 0,
   PRIMARY KEY ([id])
 );
 
@@ -447,6 +666,7 @@ CREATE TABLE [CalendarEventTypes] (
 
 CREATE TABLE [CalendarEvents] (
   [id] uniqueidentifier NOT NULL,
+  [calendarId] uniqueidentifier NULL,
   [eventTypeId] uniqueidentifier NULL,
   [extraContentId] uniqueidentifier NULL,
   [locationId] uniqueidentifier NULL,
@@ -455,6 +675,13 @@ CREATE TABLE [CalendarEvents] (
   [allDayEvent] bit NULL,
   [maxCapacity] int NULL DEFAULT 0,
   PRIMARY KEY ([id])
+);
+
+-- The users enrolled in a calendar event (for event types that allow enrollment).
+CREATE TABLE [CalendarEventEnrollments] (
+  [eventId] uniqueidentifier NOT NULL,
+  [userId] uniqueidentifier NOT NULL,
+  PRIMARY KEY ([eventId], [userId])
 );
 
 -- ===== eCommerce =====
@@ -551,6 +778,7 @@ CREATE TABLE [eComDeliveryProviders] (
   [id] uniqueidentifier NOT NULL,
   [companyId] uniqueidentifier NULL,
   [name] nvarchar(255) NULL,
+  [bizObjType] nvarchar(100) NULL,
   PRIMARY KEY ([id])
 );
 
@@ -632,5 +860,174 @@ CREATE TABLE [eComPaymentInfo_PayPal] (
   [transactionId] nvarchar(100) NULL,
   [transactionType] nvarchar(50) NULL,
   [pendingReason] nvarchar(100) NULL,
+  PRIMARY KEY ([id])
+);
+
+-- Commerce tables of the DA.eCom*/eComShipping/eComPayment/eComUserForm/eComWarehouse XML requests.
+CREATE TABLE [eComProductCodedDiscounts] (
+  [productId] uniqueidentifier NOT NULL,
+  [pricingId] uniqueidentifier NOT NULL,
+  PRIMARY KEY ([productId], [pricingId])
+);
+
+CREATE TABLE [eComSalesOrderStatusHistory] (
+  [orderId] uniqueidentifier NOT NULL,
+  [statusId] uniqueidentifier NOT NULL,
+  [date] datetime NULL
+);
+
+CREATE TABLE [eComSalesOrderItemDetails] (
+  [orderItemId] uniqueidentifier NOT NULL,
+  [itemIndex] int NOT NULL,
+  [userFormData] varbinary(max) NULL,
+  PRIMARY KEY ([orderItemId], [itemIndex])
+);
+
+CREATE TABLE [eComPreCheckOutWizardSteps] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [viewName] nvarchar(255) NULL,
+  [completeOption] int NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComUserPaymentTerms] (
+  [userId] uniqueidentifier NOT NULL,
+  [termId] uniqueidentifier NOT NULL,
+  PRIMARY KEY ([userId], [termId])
+);
+
+CREATE TABLE [eComWarehouseItems] (
+  [id] uniqueidentifier NOT NULL,
+  [productId] uniqueidentifier NULL,
+  [warehouseId] uniqueidentifier NULL,
+  [quantity] int NULL DEFAULT 0,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComSalesOrderWarehouses] (
+  [orderId] uniqueidentifier NOT NULL,
+  [warehouseId] uniqueidentifier NULL,
+  PRIMARY KEY ([orderId])
+);
+
+CREATE TABLE [eComCompanyPaymentProcessors] (
+  [companyId] uniqueidentifier NOT NULL,
+  [processorId] uniqueidentifier NOT NULL,
+  [inUse] bit NULL DEFAULT 0,
+  [usingSandbox] bit NULL DEFAULT 0,
+  [authorizedOption] int NULL DEFAULT 0,
+  [companyConfiguration] varbinary(max) NULL,
+  PRIMARY KEY ([companyId], [processorId])
+);
+
+CREATE TABLE [eComPaymentProcessorUserGroups] (
+  [companyId] uniqueidentifier NOT NULL,
+  [processorId] uniqueidentifier NOT NULL,
+  [userGroupId] uniqueidentifier NOT NULL,
+  PRIMARY KEY ([companyId], [processorId], [userGroupId])
+);
+
+CREATE TABLE [eComSalesOrderPayments] (
+  [id] uniqueidentifier NOT NULL,
+  [orderId] uniqueidentifier NULL,
+  [processorId] uniqueidentifier NULL,
+  [date] datetime NULL,
+  [amount] money NULL,
+  [details] varbinary(max) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComShippingBoxes] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [productId] uniqueidentifier NULL,
+  [name] nvarchar(255) NULL,
+  [unitOfDimension] nvarchar(20) NULL,
+  [width] decimal(18,4) NULL,
+  [length] decimal(18,4) NULL,
+  [depth] decimal(18,4) NULL,
+  [maxWeight] decimal(18,4) NULL,
+  [maxWeightUnit] nvarchar(20) NULL,
+  [boxVolume] bigint NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComProviderShippingBoxOptions] (
+  [optionId] uniqueidentifier NOT NULL,
+  [providerId] uniqueidentifier NULL,
+  [boxId] uniqueidentifier NULL,
+  [priority] int NULL,
+  [baseCost] money NULL,
+  [maxWeight] decimal(18,4) NULL,
+  [maxWeightUnit] nvarchar(20) NULL,
+  PRIMARY KEY ([optionId])
+);
+
+CREATE TABLE [eComRateTableDeliveryOptions] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [warehouseId] uniqueidentifier NULL,
+  [name] nvarchar(255) NULL,
+  [rateType] int NULL DEFAULT 0,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComRateTableOptionFacets] (
+  [id] uniqueidentifier NOT NULL,
+  [optionId] uniqueidentifier NULL,
+  [countryCode] nvarchar(10) NULL,
+  [distance] decimal(18,4) NULL,
+  [distanceUnit] nvarchar(20) NULL,
+  [minOrderAmount] money NULL DEFAULT 0,
+  [percentCost] decimal(18,4) NULL DEFAULT 0,
+  [baseAddOn] money NULL DEFAULT 0,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComOrderShippingBoxes] (
+  [id] uniqueidentifier NOT NULL,
+  [orderId] uniqueidentifier NULL,
+  [boxId] uniqueidentifier NULL,
+  [boxNumber] int NULL,
+  [suggested] bit NULL,
+  [name] nvarchar(255) NULL,
+  [width] decimal(18,4) NULL,
+  [length] decimal(18,4) NULL,
+  [depth] decimal(18,4) NULL,
+  [dimensionUnit] nvarchar(20) NULL,
+  [weight] decimal(18,4) NULL,
+  [weightUnit] nvarchar(20) NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComOrderShippingBoxItems] (
+  [id] uniqueidentifier NOT NULL,
+  [orderShipBoxId] uniqueidentifier NULL,
+  [orderId] uniqueidentifier NULL,
+  [productId] uniqueidentifier NULL,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComProductUserForms] (
+  [id] uniqueidentifier NOT NULL,
+  [pricingBizRule] nvarchar(255) NULL,
+  [checkoutBizRule] nvarchar(255) NULL,
+  [mustHaveFormPerQuantity] bit NULL DEFAULT 0,
+  [isOptional] bit NULL DEFAULT 0,
+  [optionsChangePricing] bit NULL DEFAULT 0,
+  [addOnPrice] money NULL DEFAULT 0,
+  PRIMARY KEY ([id])
+);
+
+CREATE TABLE [eComOrderItemResponses] (
+  [id] uniqueidentifier NOT NULL,
+  [orderItemId] uniqueidentifier NULL,
+  [quantity] int NULL,
+  [dateCreated] datetime NULL,
+  [validated] bit NULL DEFAULT 0,
+  [customized] bit NULL DEFAULT 0,
+  [formData] nvarchar(max) NULL,
+  [pricePerItem] money NULL DEFAULT 0,
   PRIMARY KEY ([id])
 );

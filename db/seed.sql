@@ -135,3 +135,45 @@ INSERT INTO [CountryStates] ([countryCode], [shortName], [name]) VALUES (N'CA', 
 INSERT INTO [CountryStates] ([countryCode], [shortName], [name]) VALUES (N'MX', N'CMX', N'Ciudad de México');
 INSERT INTO [CountryStates] ([countryCode], [shortName], [name]) VALUES (N'MX', N'JAL', N'Jalisco');
 INSERT INTO [CountryStates] ([countryCode], [shortName], [name]) VALUES (N'MX', N'NLE', N'Nuevo León');
+
+-- ===== A company reached through its own host name, with a site path =====
+-- Host "newgui.localhost": Global.asax (Application_AuthorizeRequest) puts sitePath "/NewGui" in
+-- front of its page paths, so "/std/X.aspx" is answered by NewGui/std/X.aspx.
+INSERT INTO [Companies] ([id], [parentId], [name], [shortName], [anonymousId], [enable], [themeName], [dbConnectionInfo], [autoCreateUser], [autoCreateCompany], [canCreateChildCompanies], [maxUser], [maxChildCompany], [hasApproval], [approvalState])
+VALUES ('c0000000-0000-4000-8000-000000000002', 'c0000000-0000-4000-8000-000000000001', N'NewGui Site', N'newgui', 'a0000000-0000-4000-8000-000000000003', 1, N'', NULL, 0, 0, 0, 0, 0, 0, 0);
+INSERT INTO [CompanyBasicSettings] ([companyId], [domainNames], [sitePath], [defaultMediaCatalogName], [defaultMediaCache], [defaultCompanyEmail], [canUserSelectTheme], [blogEnabled], [rememberMeTimoutInDays], [defaultCreateNewUser], [hasPaymentTerms], [numPaymentTerms], [requireAuthenticatedUserToCheckout], [checkoutOnAddToCart], [eComMaxNumProducts], [showBuiltInTranslation])
+VALUES ('c0000000-0000-4000-8000-000000000002', N'newgui.localhost', N'/NewGui', N'media', N'media', N'admin@localhost', 0, 0, 30, N'', 0, 0, 0, 0, 0, 1);
+INSERT INTO [Contacts] ([id], [companyId], [typeId], [lastName], [isUser], [companyName], [fileAs], [uniqueTitle], [dateCreated], [dateUpdated])
+VALUES ('c0000000-0000-4000-8000-000000000002', 'c0000000-0000-4000-8000-000000000002', NULL, N'NewGui Site', 0, N'NewGui Site', N'NewGui Site', N'NewGui_Site', '2024-01-01T00:00:00', '2024-01-01T00:00:00');
+-- Its own anonymous user (a page of the company signs in the company's anonymous user when the active
+-- company differs) in its own Anonymous group.
+INSERT INTO [Users] ([id], [companyId], [userName], [password], [enable], [membershipExpires], [firstName], [lastName], [dateCreated], [dateUpdated])
+VALUES ('a0000000-0000-4000-8000-000000000003', 'c0000000-0000-4000-8000-000000000002', N'anon', NULL, 1, NULL, NULL, N'Anonymous', '2024-01-01T00:00:00', '2024-01-01T00:00:00');
+INSERT INTO [UserGroup] ([id], [companyId], [name], [description], [dateCreated], [dateUpdated], [createdBy], [lastUpdateBy], [autoNotify], [systemType])
+VALUES ('b0000000-0000-4000-8000-000000000003', 'c0000000-0000-4000-8000-000000000002', N'Anonymous', N'Visitors who are not signed in', '2024-01-01T00:00:00', NULL, 'a0000000-0000-4000-8000-000000000001', NULL, 0, 2);
+INSERT INTO [UserGroupLink] ([userId], [groupId], [id])
+VALUES ('a0000000-0000-4000-8000-000000000003', 'b0000000-0000-4000-8000-000000000003', '90000000-0000-4000-8000-000000000003');
+INSERT INTO [PrivilegeLevel] ([userGroupId], [id], [privilegeLevel]) VALUES ('b0000000-0000-4000-8000-000000000003', N'DefaultPrivilege', 3);
+
+-- ===== An RSS channel of the main company and its articles =====
+-- "/rss.aspx?id=Site-News" (or "/rss/Site-News.aspx") answers the channel: the root article "Site News"
+-- and its two child articles of tree "Articles" (keyName is the path of names joined by CHAR(13)).
+INSERT INTO [Articles] ([id], [companyId], [baseTitle], [uniqueTitle], [summary], [body], [publishAuthorName], [primaryMediaName], [caption], [metaType], [keyword], [isSystem], [readMoreJump], [translatedTitles], [translatedSummaries], [translatedBodies], [translatedCaptions], [translationDetails])
+VALUES ('e0000000-0000-4000-8000-000000000001', 'c0000000-0000-4000-8000-000000000001', N'Site News', N'Site-News', N'News of the site', N'', N'', N'', N'', N'', N'', 0, N'', N'<ArticleTranslations />', N'<ArticleTranslations />', N'<ArticleTranslations />', N'<ArticleTranslations />', N'');
+INSERT INTO [Articles] ([id], [companyId], [baseTitle], [uniqueTitle], [summary], [body], [publishAuthorName], [primaryMediaName], [caption], [metaType], [keyword], [isSystem], [readMoreJump], [translatedTitles], [translatedSummaries], [translatedBodies], [translatedCaptions], [translationDetails])
+VALUES ('e0000000-0000-4000-8000-000000000002', 'c0000000-0000-4000-8000-000000000001', N'Site opened', N'Site-opened', N'The site is open', N'', N'', N'', N'', N'', N'', 0, N'', N'<ArticleTranslations />', N'<ArticleTranslations />', N'<ArticleTranslations />', N'<ArticleTranslations />', N'');
+INSERT INTO [Articles] ([id], [companyId], [baseTitle], [uniqueTitle], [summary], [body], [publishAuthorName], [primaryMediaName], [caption], [metaType], [keyword], [isSystem], [readMoreJump], [translatedTitles], [translatedSummaries], [translatedBodies], [translatedCaptions], [translationDetails])
+VALUES ('e0000000-0000-4000-8000-000000000003', 'c0000000-0000-4000-8000-000000000001', N'First products', N'First-products', N'The first products are in the shop', N'', N'', N'', N'', N'', N'', 0, N'', N'<ArticleTranslations />', N'<ArticleTranslations />', N'<ArticleTranslations />', N'<ArticleTranslations />', N'');
+INSERT INTO [ObjectTreeNodes] ([id], [parentId], [parentHostId], [objectId]) VALUES ('e0000000-0000-4000-8000-000000000001', NULL, 'e0000000-0000-4000-8000-000000000001', 'e0000000-0000-4000-8000-000000000001');
+INSERT INTO [ObjectTreeNodes] ([id], [parentId], [parentHostId], [objectId]) VALUES ('e0000000-0000-4000-8000-000000000002', 'e0000000-0000-4000-8000-000000000001', 'e0000000-0000-4000-8000-000000000001', 'e0000000-0000-4000-8000-000000000002');
+INSERT INTO [ObjectTreeNodes] ([id], [parentId], [parentHostId], [objectId]) VALUES ('e0000000-0000-4000-8000-000000000002', 'e0000000-0000-4000-8000-000000000001', 'e0000000-0000-4000-8000-000000000002', 'e0000000-0000-4000-8000-000000000002');
+INSERT INTO [ObjectTreeNodes] ([id], [parentId], [parentHostId], [objectId]) VALUES ('e0000000-0000-4000-8000-000000000003', 'e0000000-0000-4000-8000-000000000001', 'e0000000-0000-4000-8000-000000000001', 'e0000000-0000-4000-8000-000000000003');
+INSERT INTO [ObjectTreeNodes] ([id], [parentId], [parentHostId], [objectId]) VALUES ('e0000000-0000-4000-8000-000000000003', 'e0000000-0000-4000-8000-000000000001', 'e0000000-0000-4000-8000-000000000003', 'e0000000-0000-4000-8000-000000000003');
+INSERT INTO [ObjectTreeCounts] ([objectId], [treeName], [keyName], [name], [rootId], [depth], [totalL1], [totalL2], [totalL3], [totalL4], [totalViews], [lastViewed], [lastChildUpdated], [lastChildUpdatedByUserId], [dateUpdated], [dateCreated], [authorId])
+VALUES ('e0000000-0000-4000-8000-000000000001', N'Articles', N'Site News', N'Site News', 'e0000000-0000-4000-8000-000000000001', 0, 2, 0, 0, 0, 0, '2024-01-02T00:00:00', '2024-01-02T00:00:00', 'a0000000-0000-4000-8000-000000000001', '2024-01-02T00:00:00', '2024-01-02T00:00:00', 'a0000000-0000-4000-8000-000000000001');
+INSERT INTO [ObjectTreeCounts] ([objectId], [treeName], [keyName], [name], [rootId], [depth], [totalL1], [totalL2], [totalL3], [totalL4], [totalViews], [lastViewed], [lastChildUpdated], [lastChildUpdatedByUserId], [dateUpdated], [dateCreated], [authorId])
+VALUES ('e0000000-0000-4000-8000-000000000002', N'Articles', N'Site News' + CHAR(13) + N'Site opened', N'Site opened', 'e0000000-0000-4000-8000-000000000001', 1, 0, 0, 0, 0, 0, '2024-01-02T00:00:00', '2024-01-02T00:00:00', NULL, '2024-01-02T00:00:00', '2024-01-02T00:00:00', 'a0000000-0000-4000-8000-000000000001');
+INSERT INTO [ObjectTreeCounts] ([objectId], [treeName], [keyName], [name], [rootId], [depth], [totalL1], [totalL2], [totalL3], [totalL4], [totalViews], [lastViewed], [lastChildUpdated], [lastChildUpdatedByUserId], [dateUpdated], [dateCreated], [authorId])
+VALUES ('e0000000-0000-4000-8000-000000000003', N'Articles', N'Site News' + CHAR(13) + N'First products', N'First products', 'e0000000-0000-4000-8000-000000000001', 1, 0, 0, 0, 0, 0, '2024-01-02T00:00:00', '2024-01-02T00:00:00', NULL, '2024-01-02T00:00:00', '2024-01-02T00:00:00', 'a0000000-0000-4000-8000-000000000001');
+INSERT INTO [CompanyRssFeeds] ([id], [companyId], [articleId], [includePodCastAttribs], [useBodyAsDescription], [useLastUpdateAsFeedDate], [entireTree], [leafNodes], [orderByDate])
+VALUES ('f0000000-0000-4000-8000-000000000001', 'c0000000-0000-4000-8000-000000000001', 'e0000000-0000-4000-8000-000000000001', 0, 0, 0, 0, 0, 0);

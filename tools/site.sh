@@ -4,15 +4,15 @@
 #   tools/site.sh start   builds (skipped with SITE_BUILD=0), starts the three, waits until nginx answers
 #   tools/site.sh stop    stops what start started
 # SITE_PORT (8080) is nginx's port, SITE_FCGI_PORT (9080) fastcgi's; pids, logs, the nginx config and
-# the database go to SITE_RUN (/tmp/alronia-site). The stand-in's port is the one the site's config
-# names (configFiles/DataAccess.xml, SqlServerPort).
+# the database go to SITE_RUN (/tmp/alronia-site). The stand-in's port is SITE_DB_PORT, by default the
+# one the site's config names (configFiles/DataAccess.xml, SqlServerPort); AlroniaGlobal reads SITE_DB_PORT.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 root=$PWD
 run=${SITE_RUN:-/tmp/alronia-site}
 port=${SITE_PORT:-8080}
 fcgi=${SITE_FCGI_PORT:-9080}
-dbport=$(sed -n 's|.*<Macro name="SqlServerPort">\([0-9]*\)</Macro>.*|\1|p' 001_std/src/configFiles/DataAccess.xml)
+dbport=${SITE_DB_PORT:-$(sed -n 's|.*<Macro name="SqlServerPort">\([0-9]*\)</Macro>.*|\1|p' 001_std/src/configFiles/DataAccess.xml)}
 standin=stubs/SqlServerStandIn/bin/Debug/net48/SqlServerStandIn.exe
 
 waitfor() { # waitfor SECONDS COMMAND...: runs COMMAND until it succeeds
@@ -46,7 +46,7 @@ start() {
 	waitfor 60 grep -q "listening on" "$run/db.log" || { echo "SQL Server stand-in did not start, see $run/db.log" >&2; stop; exit 1; }
 
 	# AlroniaGlobal names its config file with backslashes: MONO_IOMAP=all maps them.
-	MONO_IOMAP=all MONO_OPTIONS=--debug setsid fastcgi-mono-server4 --applications=/:"$root/001_std/src" \
+	SITE_DB_PORT=$dbport MONO_IOMAP=all MONO_OPTIONS=--debug setsid fastcgi-mono-server4 --applications=/:"$root/001_std/src" \
 		--socket=tcp:127.0.0.1:"$fcgi" --logfile="$run/fastcgi.log" --loglevels=Standard >"$run/fastcgi.out" 2>&1 &
 	echo $! >"$run/fastcgi.pid"
 

@@ -31,6 +31,14 @@ public partial class AlroniaGlobal : AspNetGlobal {
 		}
 	}
 
+	public override void Application_Start(Object sender, EventArgs e) {
+		base.Application_Start(sender, e);
+		// tools/site.sh runs the SQL Server stand-in on the port it names here
+		string dbPort = Environment.GetEnvironmentVariable("SITE_DB_PORT");
+		if (!Cmn.IsEmpty(dbPort))
+			((Swaf.Resource.ResourceManager)Swaf.Application.globalApp.resMgr).defineMacro("SqlServerPort", dbPort);
+	}
+
 	public void Application_AuthorizeRequest(Object sender, EventArgs e) {
 		// Extract the ha vhost from the url
 		HttpContext context = HttpContext.Current;

@@ -52,8 +52,8 @@ namespace Swaf.DataAccess
           
           sqql = createSql(info, cmd);
           cmd.CommandText=sqql;
-          // Only the first generated SQL is recorded; later attempts leave "_sqql" unchanged.
-          if (!info.containsField("_sqql")) info.put("_sqql", sqql);
+          // The generated SQL is written back only when the caller supplied a "_sqql" field.
+          if (info.containsField("_sqql")) info.put("_sqql", sqql);
 
 					dbType = (System.Data.SqlDbType) App.factories[typeof(System.Data.SqlDbType).FullName].createFromNickName("String");
           parm = cmd.Parameters.Add("@sessionId", dbType);

@@ -35,6 +35,9 @@ namespace Swaf
 
     public virtual object create(params object[] ctorParams)
     {
+      // A database null stays DBNull: the data formatters build row keys with it and test the result for DBNull.
+      if (ctorParams.Length == 1 && ctorParams[0] is DBNull)
+        return ctorParams[0];
       object obj = null;
       object[] newArgs = null;
       // Null arguments are typed as object when the constructor or factory overload is looked up.

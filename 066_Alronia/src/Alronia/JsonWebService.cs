@@ -73,7 +73,7 @@ namespace Alronia
 			return writer.ToString();
 		}
 
-		protected static void writeList(JsonWriter writer, IBizObjList list)
+		protected internal static void writeList(JsonWriter writer, IBizObjList list)
 		{
 			writer.WriteArrayStart();
 			if (list != null)
@@ -82,7 +82,7 @@ namespace Alronia
 			writer.WriteArrayEnd();
 		}
 
-		protected static void writeBizObj(JsonWriter writer, IBizObj obj)
+		protected internal static void writeBizObj(JsonWriter writer, IBizObj obj)
 		{
 			writer.WriteObjectStart();
 			foreach (IBizObjField fld in obj.type.OrderedFields)

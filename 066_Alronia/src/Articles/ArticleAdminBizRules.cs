@@ -117,6 +117,69 @@ namespace Articles
 			return results.CallResults as Guid;
 		}
 
+		/// <summary>The id of the active company's article with the given unique title in the tree (default Articles), or null.</summary>
+		public Guid getArticleIdFromUniqueTitle( IApplication app, IRuleContext context, string uniqueTitle, string treeName )
+		{
+			FlexiMap info = new FlexiMap();
+			info.put( "companyId", ActiveCompanyId );
+			info.put( "uniqueTitle", uniqueTitle );
+			info.put( "treeName", treeName ?? s_objectTreeName );
+			IBizObj article = app.appData.get( "DA.Articles.GetArticleIdByUniqueTitle", info ) as IBizObj;
+			return article == null ? null : article[ "id" ] as Guid;
+		}
+
+		/// <summary>An article of the active company by id, or by unique title when articleId is a string.</summary>
+		public IBizObj getArticleDetail( IApplication app, IRuleContext context, object articleId, string treeName,
+			bool includeTranslations, DetailLevel details, bool incrementCount, bool stripLeading, string bizObjType )
+		{
+			FlexiMap info = new FlexiMap();
+			info.put( "companyId", ActiveCompanyId );
+			info.put( articleId is string ? "uniqueTitle" : "articleId", articleId );
+			info.put( "details", details );
+			info.put( "includeBody", true );
+			info.put( "includeTranslations", includeTranslations );
+			info.put( "stripLeading", stripLeading );
+			info.put( "BizObjType", bizObjType );
+			return app.appData.get( "DA.Articles.GetArticleDetails", info ) as IBizObj;
+		}
+
+		/// <summary>An article of the active company as the options ask for (ArticleDetailOptions).</summary>
+		public IBizObj getArticleDetailsFromInfo( IApplication app, IRuleContext context, INameAddressSupport options )
+		{
+			if ( options.get( "companyId" ) == null )
+				options.put( "companyId", ActiveCompanyId );
+			options.put( "includeBody", true );
+			return app.appData.get( "DA.Articles.GetArticleDetails", options ) as IBizObj;
+		}
+
+		/// <summary>
+		/// The articles the options ask for (ArticleListOptions), in the active company and the Articles tree unless
+		/// they name others; a parentId given as a unique title is looked up first.
+		/// </summary>
+		public IBizObjList getArticles( IApplication app, IRuleContext context, INameAddressSupport options, IBizObj filterSortOptions )
+		{
+			if ( options.get( "companyId" ) == null )
+				options.put( "companyId", ActiveCompanyId );
+			if ( options.get( "parentId" ) is string )
+				options.put( "parentId", getArticleIdFromUniqueTitle( app, context, (string)options.get( "parentId" ), null ) ?? Guid.Empty );
+			// An empty tree name lists the parent's tree.
+			if ( "".Equals( options.get( "objectTreeName" ) ) && options.get( "parentId" ) != null )
+			{
+				IBizObj parent = getArticleDetail( app, context, options.get( "parentId" ), null, false, DetailLevel.names, false, false, null );
+				options.put( "objectTreeName", parent == null ? null : parent[ "treeName" ] );
+			}
+			if ( !( options.get( "objectTreeName" ) is string ) )
+				options.put( "objectTreeName", s_objectTreeName );
+			// A paged list with no page asked for is its first page, of everything.
+			if ( Cmn.IsTrue( options.get( "isPaging" ) ) && options.get( "currentPage" ) == null )
+			{
+				options.put( "currentPage", 1 );
+				options.put( "pageSize", int.MaxValue );
+			}
+			options.put( "criteria", filterSortOptions );
+			return app.appData.get( "DA.Articles.GetArticles", options ) as IBizObjList;
+		}
+
 		/// <summary>
 		/// This function creates a new article.
 		/// </summary>
@@ -541,6 +604,8 @@ namespace Articles
                 pictureMap.put("companyId", ((Guid)ActiveCompanyId));
 
                 pictureMap.put("listDetailLevel", DetailLevel.minimum);
+
+                pictureMap.put("treeName", s_objectTreeName);
 
                 IBizObj parentBizObj = app.appData["DA.Articles.GetArticleIdByUniqueTitle", pictureMap] as IBizObj;
 

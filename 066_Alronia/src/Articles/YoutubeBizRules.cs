@@ -253,6 +253,7 @@ namespace Articles
       try
       {
         FlexiMap parameterMap = new FlexiMap();
+        parameterMap["articleId"] = youtubeConfig["articleId"];
         app.appData.get("Data.ArticlesAdmin.DeleteYoutubeConfig", parameterMap);
       }
       catch (Exception ex)

@@ -68,8 +68,8 @@ namespace AuthorizeNet
             +"x_zip=$salesOrder.billingContact.defaultAddress.zipCode$&\r\n"
             +"x_country=$salesOrder.billingContact.defaultAddress.country.englishName$\r\n").Replace("\r\n", "");
         }
-        protected override string MainPaymentProcessingUrl { get { return "https://secure.authorize.net/gateway/transact.dll";}}
-        protected override string SandboxPaymentProcessingUrl { get { return "https://test.authorize.net/gateway/transact.dll"; } }
+        protected override string MainPaymentProcessingUrl { get { return m_app.resMgr.resolve("$AuthorizeNetUrl$"); } }
+        protected override string SandboxPaymentProcessingUrl { get { return m_app.resMgr.resolve("$AuthorizeNetSandboxUrl$"); } }
         
     }
 }

@@ -173,10 +173,9 @@ namespace Contacts
 
                     foreach (ZipEntry entry in zipFile)
                     {
-                        // Zip entries may use '/'. They are normalised to '\\' so they compare
-                        // against paths built with Path.DirectorySeparatorChar, which on Windows
-                        // is '\\'.
-                        string entryName = entry.Name.Replace('/', '\\');
+                        // Zip entries may use '/'. They are normalised to Path.DirectorySeparatorChar
+                        // so they compare against the paths built with it.
+                        string entryName = entry.Name.Replace('/', Path.DirectorySeparatorChar);
 
                         if (entry.IsFile && entryName.StartsWith(batchPath))
                         {

@@ -488,11 +488,11 @@ namespace Contacts
 
                 if (!contactInfo.isNew)
                 {
-                    // A stored contact's uniqueTitle is recalculated from fileAs on every save.
-                    // Linked articles are rewritten only when the result differs from the current
-                    // value.
+                    // A stored contact's uniqueTitle is recalculated from fileAs on every save
+                    // (one without fileAs keeps its own). Linked articles are rewritten only when
+                    // the result differs from the current value.
                     string uniqueTitle = calculateContactUniqueTitle(app, context, contactInfo);
-                    if (uniqueTitle.CompareTo(contactInfo.get<string>("uniqueTitle")) != 0)
+                    if (uniqueTitle != null && uniqueTitle.CompareTo(contactInfo.get<string>("uniqueTitle")) != 0)
                     {
                         contactInfo.put("uniqueTitle", uniqueTitle);
 

@@ -40,7 +40,7 @@ namespace Fedex
 
                         RateService rateService = new RateService();
                         if ((bool)ActiveCompany["settings.fedex.useSandbox"] == false)
-                            rateService.Url = "https://gateway.fedex.com:443/web-services";
+                            rateService.Url = app.resMgr.resolve("$FedexRateServiceUrl$");
                         try
                         {
                             RateReply reply = rateService.getRates(request);

@@ -22,7 +22,7 @@ namespace Forums
 			searchCriteria.put("startDepth", 0);
 			searchCriteria.put("endDepth", 1);
 			searchCriteria.put("entireTree", true);
-			searchCriteria.put("listDetailLevel", "basicDetails");
+			searchCriteria.put("listDetailLevel", DetailLevel.basicDetails);
 
 			IResults results = context.RuleGroup.execute(context, "getArticles", searchCriteria, null);
 			IBizObjList retVal = results.CallResults as IBizObjList;

@@ -883,6 +883,7 @@ namespace Forums
                 {
                     IBizObj fullart = context.RuleGroup.execute(context, "getArticleDetail",
                                         art["id"], // articleID
+                                        null,
                                         false,			// attachTrans
                                         DetailLevel.Detail,
                                         false, false, null

@@ -38,7 +38,9 @@ namespace MediaCache
 		public BaseImageCache(LineInfoXmlElement req, XmlCatalogContainerNode.NameInfo catalogName)
 		{
 			IApplication app = Application.currentApp;
-			m_cacheOptions = app.bizObjMgr.createSource(SourceType.XmlSource, req.OuterXml).getObject("ImageCacheConfig", null);
+			System.Xml.XmlTextReader xr = new System.Xml.XmlTextReader(new StringReader(req.OuterXml));
+			xr.MoveToContent();
+			m_cacheOptions = Swaf.BizObj.basic.FullBizObj.createInstance(null, app.bizObjMgr.getDefinition("ImageCacheConfig"), xr);
 			// The name as used in urls: "img/NAME" for the MediaCacheNamePrefix "img/".
 			m_cacheName = ((IDictionary)app.appData)["MediaCacheNamePrefix"] + catalogName.CatalogEntryName;
 			if (Cmn.IsTrue(m_cacheOptions["encrypted"]))

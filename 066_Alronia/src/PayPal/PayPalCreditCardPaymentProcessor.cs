@@ -49,8 +49,8 @@ namespace PayPal
 			return replyVars.TryGetValue( key, out value ) ? value : null;
 		}
 
-		protected override string MainPaymentProcessingUrl { get { return "https://api-3t.paypal.com/nvp"; } }
-		protected override string SandboxPaymentProcessingUrl { get { return "https://api-3t.sandbox.paypal.com/nvp"; } }
+		protected override string MainPaymentProcessingUrl { get { return m_app.resMgr.resolve( "$PayPalNvpUrl$" ); } }
+		protected override string SandboxPaymentProcessingUrl { get { return m_app.resMgr.resolve( "$PayPalSandboxNvpUrl$" ); } }
 
 		protected override bool ProcessLineItemDetails { get { return true;  } }
 
@@ -124,7 +124,7 @@ SHIPPINGAMT=$shippingTotal$&
 TAXAMT=$taxTotal$&
 
 $lineItemDetails$
-".Replace( "\r\n", "" );
+".Replace( "\r", "" ).Replace( "\n", "" );
 		}
 
 		protected override string getLineItemDetailTemplate()
@@ -134,7 +134,7 @@ $lineItemDetails$
 L_NAME$index$=$nvpName$&
 L_AMT$index$=$amount$&
 L_QTY$index$=$quantity$
-".Replace( "\r\n", "" );
+".Replace( "\r", "" ).Replace( "\n", "" );
 		}
 		#endregion
 	}

@@ -152,7 +152,7 @@ USER=$settings.userName$&
 PWD=$settings.password$&
 SIGNATURE=$settings.signature$&
 VERSION=54.0
-".Replace("\r\n", "");
+".Replace("\r", "").Replace("\n", "");
         }
 
         protected string getDoExpressCheckoutPaymentRequestTemplate()
@@ -167,7 +167,7 @@ USER=$settings.userName$&
 PWD=$settings.password$&
 SIGNATURE=$settings.signature$&
 VERSION=54.0
-".Replace("\r\n", "");
+".Replace("\r", "").Replace("\n", "");
         }
 
         protected override string getPaymentRequestTemplate()
@@ -200,7 +200,7 @@ SHIPPINGAMT=$shippingTotal$&
 TAXAMT=$taxTotal$&
 
 $lineItemDetails$
-".Replace("\r\n", "");
+".Replace("\r", "").Replace("\n", "");
         }
 
         #endregion

@@ -41,11 +41,11 @@ namespace SalesForce
             resultMap["contact"] = contact;
 
             // Nothing is sent unless the active company has a CRM user configured.
-            if (contact != null && !Cmn.IsEmpty(BaseBizRules.ActiveCompany["settings.salesForce.userId"])) {
+            if (contact != null && !Cmn.IsEmpty(BaseBizRules.ActiveCompany["settings.salesForceUserId"])) {
                 SforceService cli = new SforceService();
                 LoginResult lr = null;
                 try {
-                    lr = cli.login((string)BaseBizRules.ActiveCompany["settings.salesForce.userId"], (string)BaseBizRules.ActiveCompany["settings.salesForce.password"]);
+                    lr = cli.login((string)BaseBizRules.ActiveCompany["settings.salesForceUserId"], (string)BaseBizRules.ActiveCompany["settings.salesForcePassword"]);
                 } catch (Exception e) {
                     resultMap["message"] = e.Message;
                 }

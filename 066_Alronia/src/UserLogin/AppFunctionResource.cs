@@ -27,6 +27,12 @@ namespace UserLogin
             m_nodeName = "AppFunction";
         }
 
+        // Made by the "Resources" factory from each AppFunction of the AppFunctions resource set.
+        public AppFunctionResource(IBizObj appFunction)
+            : this(appFunction.get("id").ToString(), (Privileges)(int)appFunction.get("privilege"))
+        {
+        }
+
         public AppFunctionResource(SerializationInfo info, StreamingContext context) : base(info, context) { }
 
         /// <summary>

@@ -434,11 +434,13 @@ namespace UserLogin
                     bool priExist = false;
                     foreach (IBizObj rprivileges in rvalue)
                     {
-                        if (rprivileges.get("id") == privilege.get("id") &&
-                            (int)rprivileges.get("privilege") < (int)privilege.get("privilege"))
+                        if (rprivileges.get("id").Equals(privilege.get("id")))
                         {
-                            rprivileges.put("privilege", (privilege.get("privilege")));
-                            rprivileges.put("depth", (int)1);
+                            if ((int)rprivileges.get("privilege") < (int)privilege.get("privilege"))
+                            {
+                                rprivileges.put("privilege", (privilege.get("privilege")));
+                                rprivileges.put("depth", (int)1);
+                            }
                             priExist = true;
                             break;
                         }

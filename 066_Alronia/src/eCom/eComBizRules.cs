@@ -1105,7 +1105,7 @@ namespace eCom
 
                     foreach (IBizObj oItems in oItemsodProductIds)
                     {
-						input["productId"] = oItems["productId"];
+						input["productId"] = oItems["product.id"];
 						input["updateAvailableQty"] = false;
                         input["quantity"] = (Convert.ToInt32(oItems["quantity"]) * -1);
 						app.appData["DA.eCom.UpdateWarehouseItemQty", input] = input;

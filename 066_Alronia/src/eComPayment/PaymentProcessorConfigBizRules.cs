@@ -113,12 +113,10 @@ public class PaymentProcessorConfigBizRules : BaseBizRules
 	{
 		string urlString = null;
 		// Update first; a result of 0 means no company row matched, so the row is added instead.
+		paymentProcessor["companyId"] = ActiveCompanyId;
 		int result = (int) app.appData  ["DA.eComPayment.UpdateCompanyPaymentProcessor", paymentProcessor];
-		if (result == 0) {
-			// The company id is set only on the add path.
-			paymentProcessor["companyId"] = ActiveCompanyId;
+		if (result == 0)
 			result = (int) app.appData  ["DA.eComPayment.AddCompanyPaymentProcessor", paymentProcessor];
-		}
 
 		//now see if we need to start the external setup process
 		if (Cmn.IsTrue(paymentProcessor ["usesExternalRegistration"])

@@ -160,7 +160,7 @@ namespace eComShipping
 						// Geocoding runs only when the full address is present and a coordinate is
 						// missing; the request is synchronous and a failure throws out of the
 						// whole rating call.
-						string googleServiceURL = "http://maps.google.com/maps/geo?q={0},+{1},+{2},+{3},+{4}&output=json&oe=utf8&sensor=false&key={5}";
+						string googleServiceURL = app.resMgr.resolve("$GeoCodeServiceUrl$") + "?q={0},+{1},+{2},+{3},+{4}&output=json&oe=utf8&sensor=false&key={5}";
 						string query = string.Format(googleServiceURL, deliverToAddress.get("street1"), deliverToAddress.get("city"), deliverToAddress.get("stateProvince"), 
 							deliverToAddress.get("zipCode"), deliverToAddress.get("country.regionCode"), ActiveCompany.get("settings.googleMapKey"));
 

@@ -43,6 +43,8 @@ namespace Swaf.Call {
                 else if (calcParams[2] is object []) {
                     tryPs = (object[])calcParams[2];
                 }
+                else
+                    tryPs = calcParams; // a single plain argument pairs with paramNames like several
             } else {
                 tryPs = calcParams;
             }

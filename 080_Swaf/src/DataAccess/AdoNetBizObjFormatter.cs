@@ -131,6 +131,7 @@ namespace Swaf.DataAccess
 		protected string m_typeInfo;
 		protected string m_mergeListName;
 		protected IApplication m_app;
+		protected bool m_isList = true;
 
 		public AdoNetBizObjFormatter(Match mr, object[] extraInfo)
 		{
@@ -158,6 +159,8 @@ namespace Swaf.DataAccess
 					// why this a datasource type even read/write etc...
 					m_dataSourceType = SourceType.BasicSource;
 					m_typeInfo = "";
+					// "bizobj <spec>" gives the first object (or null), "bizobjlist <spec>" the list.
+					m_isList = string.Compare(mr.Groups[1].Value, "bizobj", true) != 0;
 				}
 			}
 		}
@@ -209,7 +212,14 @@ namespace Swaf.DataAccess
 						formattedResultSet = FullBizObjList.createInstance("",Application.currentApp.bizObjMgr.getDefinition(m_baseNode.Info.Name));
 					}
 
-					m_baseNode.ParentList = (IBizObjList)formattedResultSet;
+					// A single business object passed to merge into is filled from the rows.
+					if( formattedResultSet is IBizObj)
+					{
+						m_baseNode.IsList = false;
+						m_baseNode.ParentObj = (IBizObj)formattedResultSet;
+					}
+					else
+						m_baseNode.ParentList = (IBizObjList)formattedResultSet;
 
 					int rowCount = 0;
 					while(resultReader.Read() )
@@ -217,7 +227,8 @@ namespace Swaf.DataAccess
 						processNode(m_baseNode, resultReader);
 						rowCount++;
 					}
-					m_baseNode.ParentList.refresh();
+					if( m_baseNode.ParentList != null)
+						m_baseNode.ParentList.refresh();
 				}
 			}
 			catch(DataFormatException)
@@ -229,6 +240,8 @@ namespace Swaf.DataAccess
 				throw new DataFormatException(GetType().Name, m_bizObjSpec, e);
 			}
 
+			if( !m_isList && formattedResultSet != null)
+				return ((IBizObjList)formattedResultSet).numElements > 0 ? ((IBizObjList)formattedResultSet)[0] : null;
 			return formattedResultSet;
 		}
 
@@ -508,8 +521,19 @@ namespace Swaf.DataAccess
 
 							if( field.ConvertType && rCellValue != null && rCellValue != DBNull.Value) 
 							{
+								// bizobj data stored as its XML text (as the generated requests store it) is read back from the XML
+								if( rCellValue is string && (field.FieldInfo.BizType == BizFieldType.BizObj || field.FieldInfo.BizType == BizFieldType.BizObjList) && !field.HasDefaultField)
+								{
+									System.Xml.XmlTextReader xmlIn = new System.Xml.XmlTextReader(new System.IO.StringReader((string)rCellValue));
+									xmlIn.DtdProcessing = System.Xml.DtdProcessing.Prohibit;
+									xmlIn.MoveToContent();
+									if (field.FieldInfo.BizType == BizFieldType.BizObj)
+										rCellValue = FullBizObj.createInstance(null, ((IBizObj)field.FieldInfo.SampleValue).type, xmlIn);
+									else
+										rCellValue = FullBizObjList.createInstance(((IBizObjList)field.FieldInfo.SampleValue).objectType, null, xmlIn);
+								}
 								// bizobj data is stored as a serialized byte array
-								if( (field.FieldInfo.BizType == BizFieldType.BizObj || field.FieldInfo.BizType == BizFieldType.BizObjList) && !field.HasDefaultField) 
+								else if( (field.FieldInfo.BizType == BizFieldType.BizObj || field.FieldInfo.BizType == BizFieldType.BizObjList) && !field.HasDefaultField) 
 								{
 									BinaryFormatter deser = new BinaryFormatter();
 									Binary serObjData = new Binary((byte[])rCellValue);

@@ -37,7 +37,7 @@ namespace Swaf.DataAccess
 	///		</ennsure>
 	/// </remarks>
 	/// 
-	public class AdoNetDataRequest : IDataRequest
+	public class AdoNetDataRequest : IDataRequest, INameAddressSupport, IEnumerable, ICatalogItem
 	{
 		public IApplication App{ get{ return Application.currentApp; } }
 		/// <summary>
@@ -407,7 +407,7 @@ namespace Swaf.DataAccess
 							{
 								// "externalTrusted" is passed as the extra argument to every input
 								// parameter lookup.
-								objVal = info.get(param.name, "externalTrusted");
+								objVal = checkParamType(info.get(param.name, "externalTrusted"), param);
 							}
 							catch(Exception ex)
 							{
@@ -606,6 +606,9 @@ namespace Swaf.DataAccess
 			// As we run into more types, add them below.
 			if (val is Swaf.BGuid.Guid)
 				return ((p.type.EndsWith("Char"))? val.ToString() : ((Swaf.BGuid.Guid)val).ToType(typeof(System.Guid), null));
+			// Text parameters take business objects as their XML, as the generated requests do.
+			else if ((val is IBizObj || val is IBizObjList) && (p.type == "Text" || p.type == "String"))
+				return val is IBizObj ? ((IBizObj)val).Xml : ((IBizObjList)val).Xml;
 			else if (val is IBizObj || val is IBizObjList)
 			{
 				Binary b = null;

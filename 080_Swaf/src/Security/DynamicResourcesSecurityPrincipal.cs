@@ -33,18 +33,19 @@ namespace Swaf.Security
 			m_additionalInfo = info;
 		}
 		/// <summary>
-		/// Privileges come straight from m_resourceSets by resource name. The second overload
-		/// passes useDefaultIfNeeded through to that lookup.
+		/// Privileges come from m_resourceSets by resource name: a set populated from a list holds
+		/// resources, whose effective privilege is used. The second overload passes
+		/// useDefaultIfNeeded through to that lookup.
 		/// </summary>
 		public override Privileges getPrivilege(string resourceName)
 		{
-			Privileges p = (Privileges) m_resourceSets.get(resourceName);
-			return p;
+			object p = m_resourceSets.get(resourceName);
+			return p is IResource ? ((IResource)p).effectivePrivilege : (Privileges)p;
 		}
 		public override Privileges getPrivilege(string resourceName, bool useDefaultIfNeeded)
 		{
-			Privileges p = (Privileges) m_resourceSets.get(resourceName, useDefaultIfNeeded);
-			return p;
+			object p = m_resourceSets.get(resourceName, useDefaultIfNeeded);
+			return p is IResource ? ((IResource)p).effectivePrivilege : (Privileges)p;
 		}
 		#endregion
 		#region De-Serialization Support

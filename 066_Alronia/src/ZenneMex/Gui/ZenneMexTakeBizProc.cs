@@ -141,7 +141,7 @@ namespace ZenneMex.Gui
 				m_userFlowTake.put("flow", FlowBizObj);
 				m_userFlowTake.put("user", CurrentUser);
                 m_userFlowTake.put("startTime", DateTime.UtcNow);
-                IResults rc = App.ruleMgr.execute("updateZenneMexUserTake", m_userFlowTake);
+                IResults rc = App.ruleMgr.execute("updateZenneMexUserTake", m_userFlowTake, false);
 
             }
             if (m_currentItemIndex == -1)

@@ -194,7 +194,7 @@ namespace Blog {
                             // disabled, is moved back under it.
                             if (((IComparable)blog.get("parentId")).CompareTo(blogsGroup.get("id")) != 0) {
                                 IBizObj article = context.RuleGroup.execute(context, "getArticleDetail", new object[] {
-                                    blogTitle, false, BlogArticleDetailLevel, false, false, null }).CallResults as IBizObj;
+                                    blogTitle, null, false, BlogArticleDetailLevel, false, false, null }).CallResults as IBizObj;
                                 article.put("parentId", blogsGroup.get("id"));
                                 context.RuleGroup.execute(context, "updateBizObjTreeNode", new object[] {
                                     article, true, article.get("counts.dateUpdated"), article.get("counts.author.id") });

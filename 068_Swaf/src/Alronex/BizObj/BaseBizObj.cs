@@ -269,7 +269,8 @@ namespace Swaf.BizObj
 					{
 					// The trailing "." makes get use the single-field path for the first segment,
 					// returning the container rather than resolving further.
-					INameAddressSupport obj = get (f + ".") as INameAddressSupport;
+					// A container field that is no business object (a FlexiMap) answers null to "" and is taken itself.
+					INameAddressSupport obj = (get (f + ".") ?? getSingleName (f)) as INameAddressSupport;
 					if (obj != null)
 						{
 						string name2 =  NameAddress.getRemainingAddress (name);
@@ -514,7 +515,8 @@ namespace Swaf.BizObj
 		DirtyFlags.DefaultValue = false; //all fields are clean.
 		foreach (BizObjField f in this.type.FieldList)
 			{
-			if (f.BizType == BizFieldType.BizObj)
+			// Only sub-objects already made: getting an unset one makes it, endlessly when the types form a cycle.
+			if (f.BizType == BizFieldType.BizObj && isFieldSet (f.Name))
 				{
 				((IBizObj)get(f.Name)).clearDirtyFlags ();
 				}

@@ -51,6 +51,7 @@ namespace Swaf.BizObj
 			this.m_actualFieldType = copyField.m_actualFieldType;
 			this.m_inheritedField = copyField.m_inheritedField;
 			this.m_decorators = copyField.m_decorators;
+			this.m_hasStandins = copyField.m_hasStandins;
 		}
 
         public Type PlatformType

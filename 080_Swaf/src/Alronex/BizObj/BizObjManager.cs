@@ -73,13 +73,14 @@ namespace Swaf.BizObj {
         }
 
         /// <summary>
-        /// Only XmlSource and BasicSource are handled; any other type returns null. A non-null
+        /// Only XmlSource and BasicSource are handled; any other type returns null. Both read the
+        /// XML text into full biz objects (XmlBizSource's objects cannot be read). A non-null
         /// extraInfo selects the two-argument FullBizObjSource constructor.
         /// </summary>
         public IBizObjSource createSource(SourceType type, string info, string extraInfo) {
             IBizObjSource ret = null;
             switch (type) {
-                case SourceType.XmlSource: ret = new XmlBizSource(info); break;
+                case SourceType.XmlSource:
                 case SourceType.BasicSource: ret = extraInfo == null ? new FullBizObjSource(info) : new FullBizObjSource(info, extraInfo); break;
             }
             return ret;
@@ -709,7 +710,8 @@ namespace Swaf.BizObj {
                 m_mgr.bizobjDefinitionComplete(configInfo.Context["bizObjType"].ToString());
             }
 
-            protected static string[] s_legalAttributes = { "type", "extends", "key", "injects" };
+            // metaType marks the business objects a <PaymentProcessor> names (PaymentProcessorConfigPartner).
+            protected static string[] s_legalAttributes = { "type", "extends", "key", "injects", "metaType" };
         }
 
         protected class BizObjMethodConfigHandler : ConfigHandler {

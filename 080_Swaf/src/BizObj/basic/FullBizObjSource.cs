@@ -187,6 +187,9 @@ namespace Swaf.BizObj.basic
 			}
 			else
 				list = (IBizObjList) m_lists[listKey];
+			// A list read from an empty element has no type to take from its children: give it the asked type.
+			if (list != null && list.objectType == null && list.numElements == 0 && objType != null)
+				m_lists[listKey] = list = FullBizObjList.createInstance (listName, Application.currentApp.bizObjMgr.getDefinition (objType), this);
             
 			return list;
 		}

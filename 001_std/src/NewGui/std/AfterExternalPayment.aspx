@@ -1,0 +1,27 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="NewGui.std.AfterExternalPayment" %>
+<%-- The outside payment gateway returns here: the gateway's payment process ("paypal") checks the
+     payment, the order's payment takes its result and the checkout wizard moves on. --%>
+<!DOCTYPE html>
+<html>
+<head runat="server">
+	<title>Payment</title>
+</head>
+<body>
+	<form id="form1" runat="server">
+		<swf:BizProc id="orderBP" runat="server" FactoryName="eComSalesOrderBizProc" />
+		<swf:BizProc id="checkout" runat="server" FactoryName="CheckoutWizardBizProc">
+			<ParentBizProc id="orderBP" dataId="pid" />
+			<ParentBizProc id="orderBP" dataId="orderInfo" />
+		</swf:BizProc>
+		<swf:BizProc id="payment" runat="server" FactoryName="SalesOrderPaymentWizardBizProc">
+			<ParentBizProc id="orderBP" dataId="orderInfo" fullDependency="true" />
+			<ParentBizProc id="checkout" dataId="info" fullDependency="true" />
+		</swf:BizProc>
+		<swf:BizProc id="paypal" runat="server" FactoryName="SalesOrderPaymentWizardBizProc">
+			<ParentBizProc id="orderBP" dataId="orderInfo" fullDependency="true" />
+			<ParentBizProc id="checkout" dataId="info" fullDependency="true" />
+			<State inCheckoutView="true" />
+		</swf:BizProc>
+	</form>
+</body>
+</html>

@@ -1,0 +1,2 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="RssPage" EnableSessionState="ReadOnly"%>
+

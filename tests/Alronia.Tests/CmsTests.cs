@@ -1,0 +1,526 @@
+using System;
+using Swaf;
+using Swaf.BizObj;
+using Swaf.Container;
+using Swaf.Security;
+using Xunit;
+using BGuid = Swaf.BGuid;
+
+namespace Alronia.Tests
+{
+	/// <summary>The cms modules (articles, categories, calendars, slide shows, forums, ...) through their rules.</summary>
+	[Collection("database")]
+	public class CmsTests : IDisposable
+	{
+		readonly ISecurityPrincipal m_before = App.securityMgr.currentPrincipal;
+
+		static IApplication App { get { return TestSite.App; } }
+		static readonly BGuid.Guid Main = new BGuid.Guid("c0000000-0000-4000-8000-000000000001");
+		static readonly BGuid.Guid Admin = new BGuid.Guid("a0000000-0000-4000-8000-000000000001");
+
+		/// <summary>Rules run as the admin of the seeded company, allowed to manage articles.</summary>
+		public CmsTests()
+		{
+			IBizObj user = App.bizObjMgr.create("User");
+			user.put("id", Admin);
+			user.put("userName", "admin");
+			user.put("companyId", Main);
+			user.put("activeCompanyId", Main);
+			ISecurityPrincipal p = App.securityMgr.createPrincipal("admin", user, null);
+			FlexiMap functions = new FlexiMap();
+			foreach (string f in new string[] { "ReparentArticles", "ChangeArticleReparentingLock", "ManageArticles" })
+				functions.put(f, Privileges.Delete);
+			p.resourceSets.put("AppFunctions", functions);
+			App.securityMgr.currentPrincipal = p;
+		}
+
+		public void Dispose()
+		{
+			App.securityMgr.currentPrincipal = m_before;
+		}
+
+		static object run(string rule, params object[] args)
+		{
+			IResults r = App.ruleMgr.execute(rule, args);
+			if (r.ExceptionInfo != null)
+				throw new Exception(rule + " failed", r.ExceptionInfo);
+			return r.CallResults;
+		}
+
+		static string fresh(string prefix)
+		{
+			return prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
+		}
+
+		/// <summary>A saved article of the Articles tree, under parentId (null: a root).</summary>
+		static IBizObj article(string title, object parentId)
+		{
+			IBizObj a = (IBizObj)run("createArticleFromUniqueId", "Articles", "", title, null);
+			a.put("parentId", parentId);
+			a.put("summary", "about " + title);
+			run("updateArticle", a);
+			return a;
+		}
+
+		static IBizObj detail(object id)
+		{
+			return (IBizObj)run("getArticleDetail", id, "Articles", false, DetailLevel.fullDetails, false, false, null);
+		}
+
+		static IBizObjList children(object parentId)
+		{
+			FlexiMap options = new FlexiMap();
+			options.put("parentId", parentId);
+			options.put("objectTreeName", "Articles");
+			options.put("listDetailLevel", DetailLevel.basicDetails);
+			options.put("includeCounts", true);
+			return (IBizObjList)run("getArticles", options, null);
+		}
+
+		[Fact]
+		public void AnArticleIsCreatedUpdatedAndReadBack()
+		{
+			string title = fresh("Cms Article ");
+			IBizObj a = article(title, null);
+
+			BGuid.Guid id = (BGuid.Guid)run("getArticleIdFromUniqueTitle", title.Replace(' ', '-'), "Articles");
+			Assert.Equal(a.get("id"), id);
+			IBizObj back = detail(id);
+			Assert.Equal(title, back.get("title"));
+			Assert.Equal("about " + title, back.get("summary"));
+			Assert.Equal("Articles", back.get("treeName"));
+			Assert.Equal(0, back.get("depth"));
+
+			back.put("body", "<p>changed</p>");
+			run("updateArticle", back);
+			Assert.Equal("<p>changed</p>", detail(id).get("body"));
+		}
+
+		[Fact]
+		public void CreatingFromAUniqueIdAddsTheMissingParents()
+		{
+			string top = fresh("Top"), mid = fresh("Mid"), leaf = fresh("Leaf");
+			IBizObj a = (IBizObj)run("createArticleFromUniqueId", "Articles", top + "/" + mid, leaf, null);
+			run("updateArticle", a);
+
+			IBizObj back = detail(a.get("id"));
+			Assert.Equal(2, back.get("depth"));
+			Assert.Equal(top + "\r" + mid + "\r" + leaf, back.get("keyName"));
+			Assert.Equal(run("getArticleIdFromUniqueTitle", mid, "Articles"), back.get("parentId"));
+		}
+
+		[Fact]
+		public void ChildArticlesAreListedInKeyOrderAndCounted()
+		{
+			IBizObj parent = article(fresh("Parent"), null);
+			article("B child " + fresh(""), parent.get("id"));
+			IBizObj a = article("A child " + fresh(""), parent.get("id"));
+
+			FlexiMap options = new FlexiMap();
+			options.put("parentId", parent.get("id"));
+			options.put("includeSelf", true);
+			options.put("includeCounts", true);
+			options.put("listDetailLevel", DetailLevel.basicDetails);
+			IBizObjList list = (IBizObjList)run("getArticles", options, null);
+
+			Assert.Equal(3, list.numElements);
+			Assert.Equal(2, list[0].get("counts.totalL1"));
+			Assert.Equal(a.get("title"), list[1].get("title"));
+			Assert.Equal(1, list[1].get("depth"));
+		}
+
+		[Fact]
+		public void AnArticleMovesWithItsSubtreeToANewParent()
+		{
+			IBizObj from = article(fresh("From"), null), to = article(fresh("To"), null);
+			IBizObj moved = article(fresh("Moved"), from.get("id"));
+			IBizObj below = article(fresh("Below"), moved.get("id"));
+			IBizObjList articles = App.bizObjMgr.createList("Article");
+			articles.Add(moved);
+
+			run("moveArticlesToNewParent", to.get("id"), articles);
+
+			Assert.Equal(0, children(from.get("id")).numElements);
+			Assert.Equal(moved.get("id"), children(to.get("id"))[0].get("id"));
+			IBizObj back = detail(below.get("id"));
+			Assert.Equal(2, back.get("depth"));
+			Assert.Equal(to.get("title") + "\r" + moved.get("title") + "\r" + below.get("title"), back.get("keyName"));
+		}
+
+		[Fact]
+		public void ADeletedArticleCanBeUndeletedUntilItIsDeletedAgain()
+		{
+			IBizObj parent = article(fresh("Parent"), null);
+			object id = article(fresh("Child"), parent.get("id")).get("id");
+
+			run("deleteArticle", id);
+			Assert.Equal("DeletedArticles", detail(id).get("treeName"));
+			Assert.Equal(0, children(parent.get("id")).numElements);
+
+			run("undeleteArticle", id);
+			Assert.Equal("Articles", detail(id).get("treeName"));
+			Assert.Equal(1, children(parent.get("id")).numElements);
+
+			run("deleteArticle", id);
+			run("deleteArticle", id);
+			Assert.Null(detail(id));
+		}
+
+		[Fact]
+		public void AnAssociatedArticleIsCreatedOnceForItsItem()
+		{
+			BGuid.Guid item = new BGuid.Guid();
+			string unique = fresh("Assoc");
+			IBizObj first = (IBizObj)run("checkForAssociatedArticleCreateIfNeeded", "Blog", item, "Item blog", unique, null);
+			IBizObj again = (IBizObj)run("checkForAssociatedArticleCreateIfNeeded", "Blog", item, "Item blog", unique, null);
+
+			Assert.Equal(first.get("id"), again.get("id"));
+			IBizObjList associated = (IBizObjList)run("getArticlesAssociatedWithId", "Blog", item);
+			Assert.Equal(1, associated.numElements);
+			Assert.Equal("Item blog", associated[0].get("title"));
+		}
+
+		[Fact]
+		public void SearchTermsBecomeFullTextFilters()
+		{
+			IBizObj criteria = (IBizObj)run("getArticleFilterSortCriteriaFromSearchTerm", "red,,blue", true);
+			IBizObjList filters = (IBizObjList)criteria.get("filterOptions");
+
+			Assert.Equal(false, criteria.get("filterIsAnd"));
+			Assert.Equal(3, filters.numElements);
+			Assert.Equal("fts", filters[1].get("criteria"));
+			Assert.Equal("blue", filters[1].get("value"));
+			Assert.Equal("-Department", filters[2].get("value"));
+		}
+
+		[Fact]
+		public void FilesAreAttachedToAnArticleInGroups()
+		{
+			object articleId = article(fresh("Files"), null).get("id");
+			IBizObj file = App.bizObjMgr.create("ArticleFileAttachment");
+			file.put("id", new BGuid.Guid());
+			file.put("articleId", articleId);
+			file.put("fileGroupId", BGuid.Guid.Empty);
+			file.put("fileCacheName", "docs");
+			file.put("filePathName", "guide.pdf");
+			run("addArticleAttachmentGroupFile", file);
+
+			IBizObjList groups = (IBizObjList)run("getArticleAttachmentGroups", articleId);
+			Assert.Equal(1, groups.numElements);
+			object groupId = groups[0].get("id");
+			IBizObjList files = (IBizObjList)run("getArticleAttachmentGroupFiles", groupId);
+			Assert.Equal("guide.pdf", files[0].get("filePathName"));
+			Assert.EndsWith("/pdf.image", (string)files[0].get("fileImageUrl"));
+
+			file.put("description", "The guide");
+			run("updateArticleAttachmentGroupFile", file);
+			Assert.Equal("The guide", ((IBizObjList)run("getArticleAttachmentGroupFiles", groupId))[0].get("description"));
+			run("deleteArticleAttachmentGroupFile", file.get("id"));
+			Assert.Equal(0, ((IBizObjList)run("getArticleAttachmentGroupFiles", groupId)).numElements);
+			run("deleteArticleAttachmentGroup", groupId);
+			Assert.Equal(0, ((IBizObjList)run("getArticleAttachmentGroups", articleId)).numElements);
+
+			run("addPrimaryMedia", "cover.jpg", articleId);
+			Assert.Equal("cover.jpg", detail(articleId).get("primaryPicture.name"));
+		}
+
+		[Fact]
+		public void ACompanyRssChannelRendersItsArticlesAsRss()
+		{
+			IBizObj root = article(fresh("News"), null);
+			article("First story " + fresh(""), root.get("id"));
+			article("Second story " + fresh(""), root.get("id"));
+			IBizObj channel = App.bizObjMgr.create("RssFeed");
+			channel.put("id", new BGuid.Guid());
+			channel.put("rootArticle.id", root.get("id"));
+			run("updateCompanyRssChannel", channel);
+			Assert.NotNull(((IBizObjList)run("getCompanyRssChannels", (object)null)).search("id", channel.get("id")));
+
+			System.Xml.XmlDocument rss = new System.Xml.XmlDocument();
+			rss.LoadXml((string)run("getArticleRss", root.get("uniqueTitle"), new Uri("http://localhost:8080/rss/x.aspx")));
+			Assert.Equal(root.get("title"), rss.SelectSingleNode("/rss/channel/title").InnerText);
+			System.Xml.XmlNodeList items = rss.SelectNodes("/rss/channel/item");
+			Assert.Equal(2, items.Count);
+			Assert.StartsWith("First story", items[0].SelectSingleNode("title").InnerText);
+			Assert.StartsWith("http://localhost:8080", items[0].SelectSingleNode("link").InnerText);
+
+			run("deleteCompanyRssChannel", channel.get("id"));
+			Assert.Null(((IBizObjList)run("getCompanyRssChannels", (object)null)).search("id", channel.get("id")));
+		}
+
+		[Fact]
+		public void ArtFormAnswersAreCheckedStoredListedAndDeleted()
+		{
+			IBizObj form = App.bizObjMgr.create("ArticleForm");
+			form.put("id", new BGuid.Guid());
+			form.put("article.id", article(fresh("Form"), null).get("id"));
+			form.put("formData", "<form name_req_0='Bob' mail_email_='bob@example.com' mail_email_.title='Mail' />");
+			Assert.Null(run("updateUserArtFormData", form));
+			Assert.Equal("<form mail_email_.title=\"Mail\" name=\"Bob\" mail=\"bob@example.com\" />", form.get("formData"));
+
+			IBizObj response = ((IBizObjList)run("getUserArtFormResponses", form.get("article.id"))).search("id", form.get("id"));
+			Assert.Equal("admin", response.get("user.userName"));
+			run("deleteUserArtFormResponse", form.get("id"));
+			Assert.Null(((IBizObjList)run("getUserArtFormResponses", form.get("article.id"))).search("id", form.get("id")));
+		}
+
+		[Fact]
+		public void AnArtFormWithABadValueIsNotStored()
+		{
+			IBizObj form = App.bizObjMgr.create("ArticleForm");
+			form.put("id", new BGuid.Guid());
+			form.put("article.id", article(fresh("Form"), null).get("id"));
+			form.put("formData", "<form mail_email_='not a mail' mail_email_.title='Mail' />");
+			var messages = (System.Collections.Generic.List<string[]>)run("updateUserArtFormData", form);
+
+			Assert.Equal(new[] { "Mail", "Invalid email" }, messages[0]);
+			Assert.Null(((IBizObjList)run("getUserArtFormResponses", form.get("article.id"))).search("id", form.get("id")));
+		}
+
+		[Fact]
+		public void FilterAllHtmlKeepsOnlyTheText()
+		{
+			Assert.Equal("Hello big world", ((string)run("filterAllHtml", "<p>Hello <b>big</b></p>\n<div>world</div>")).Trim());
+		}
+
+		[Fact]
+		public void CategoriesOfASetAreAddedMatchedUpdatedAndDeleted()
+		{
+			object owner = article(fresh("Owner"), null).get("id");
+			IBizObj set = (IBizObj)run("createNewCategorySetIfNotExist", owner, "Colors", false, "Article");
+			Assert.Equal(set.get("id"), ((IBizObj)run("createNewCategorySetIfNotExist", owner, "Colors", false, "Article")).get("id"));
+
+			IBizObj red = App.bizObjMgr.create("Category");
+			red.put("id", new BGuid.Guid());
+			red.put("categorySetId", set.get("id"));
+			red.put("displayName", "Red");
+			red.put("keyword", "red");
+			run("updateCategorySetCategory", set, red, false);
+			Assert.Equal(0, ((IBizObjList)run("getCategorySetCategories", set.get("id"), true)).numElements);
+
+			run("associateBizObjToCategory", owner, red.get("id"), false);
+			IBizObjList cats = (IBizObjList)run("getCategorySetCategories", set.get("id"), true);
+			Assert.Equal(1, cats[0].get("matchCount"));
+			cats[0].put("displayName", "Crimson");
+			run("updateCategorySetCategory", set, cats[0], false);
+			Assert.Equal("Crimson", ((IBizObjList)run("getCategorySetCategories", set.get("id"), false))[0].get("displayName"));
+
+			run("deleteCategorySetCategory", red.get("id"));
+			Assert.Equal(0, ((IBizObjList)run("getCategorySetCategories", set.get("id"), false)).numElements);
+		}
+
+		[Fact]
+		public void FilterSortCriteriaAreSavedForTheUser()
+		{
+			string group = fresh("Group");
+			IBizObjList saves = (IBizObjList)run("getFilterSortSaves", group);
+			Assert.True(saves.numElements == 1 && saves[0].isNew);
+
+			IBizObj save = saves[0];
+			save.put("groupName", group);
+			save.put("name", "Mine");
+			IBizObj filter = ((IBizObjList)save.get("options.filterOptions"))[0];
+			filter.put("field", "a.keyword");
+			filter.put("criteria", "c");
+			filter.put("value", "news");
+			run("addUpdateFilterSortSave", save);
+
+			IBizObj back = (IBizObj)run("getFilterSortSaveDetails", save.get("id"));
+			Assert.Equal(Admin, back.get("associatedId"));
+			Assert.Equal("news", ((IBizObjList)back.get("options.filterOptions"))[0].get("value"));
+			back.put("name", "Renamed");
+			run("addUpdateFilterSortSave", back);
+			Assert.Equal("Renamed", ((IBizObjList)run("getFilterSortSaves", group))[0].get("name"));
+
+			run("deleteFilterSortSave", save.get("id"));
+			Assert.True(((IBizObjList)run("getFilterSortSaves", group))[0].isNew);
+		}
+
+		[Fact]
+		public void CalendarEventsAndTheirTypesAreKept()
+		{
+			BGuid.Guid calendar = (BGuid.Guid)article(fresh("Calendar"), null).get("id");
+			IBizObj type = App.bizObjMgr.create("CalendarEventType");
+			type.put("id", new BGuid.Guid());
+			type.put("title", fresh("Meeting"));
+			type.put("calendarId", calendar);
+			type.put("backColor", "#ff0000");
+			run("updateCalendarEventType", type);
+			IBizObjList types = (IBizObjList)run("getCalendarEventTypes", calendar);
+			Assert.Equal("#ff0000", types[0].get("backColor"));
+
+			IBizObj ev = App.bizObjMgr.create("CalendarEvent");
+			ev.put("id", new BGuid.Guid());
+			ev.put("title", fresh("Kickoff"));
+			ev.put("calendarId", calendar);
+			ev.put("type.id", type.get("id"));
+			ev.put("startTime", new DateTime(2030, 5, 1, 9, 0, 0));
+			ev.put("endTime", new DateTime(2030, 5, 1, 10, 0, 0));
+			run("updateCalendarEvent", ev);
+
+			IBizObjList events = (IBizObjList)run("getCalendarEvents", calendar, null, DetailLevel.fullDetails, false, -1);
+			Assert.Equal(ev.get("id"), events[0].get("id"));
+			IBizObj back = (IBizObj)run("getCalendarEventDetails", ev.get("id"));
+			Assert.Equal(new DateTime(2030, 5, 1, 9, 0, 0), back.get("startTime"));
+			Assert.Equal(type.get("id"), back.get("type.id"));
+
+			run("deleteCalendarEvent", ev.get("id"));
+			run("deleteCalendarEventType", type.get("id"));
+			Assert.Equal(0, ((IBizObjList)run("getCalendarEvents", calendar, null, DetailLevel.fullDetails, false, -1)).numElements);
+			Assert.Equal(0, ((IBizObjList)run("getCalendarEventTypes", calendar)).numElements);
+		}
+
+		[Fact]
+		public void SlideShowSettingsTravelInItsBody()
+		{
+			IBizObj show = App.bizObjMgr.create("SlideShow");
+			show.put("id", new BGuid.Guid());
+			show.put("title", fresh("Show"));
+			show.put("treeName", "SlideShow");
+			show.put("body", "<img src='a.jpg' />");
+			show.put("width", 640);
+			run("updateSlideShow", show);
+
+			IBizObj listed = ((IBizObjList)run("getSlideShows")).search("id", show.get("id"));
+			Assert.Equal("<div class='syrorel-slideshow-info' width=\"640\" height=\"0\" slideDelay=\"5000\"></div><img src='a.jpg' />", listed.get("body"));
+			Assert.Equal(show.get("title"), ((IBizObj)run("getSlideShowDetails", show.get("id"), true)).get("title"));
+
+			run("deleteSlideShow", show.get("id"));
+			Assert.Equal("DeletedSlideShow", detail(show.get("id")).get("treeName"));
+		}
+
+		[Fact]
+		public void DynamicBizObjInstancesAreStored()
+		{
+			string typeName = fresh("Dyn");
+			IBizObj value = App.bizObjMgr.create("DynamicBizObjValue");
+			value.put("id", new BGuid.Guid());
+			value.put("companyId", Main);
+			value.put("typeName", typeName);
+			value.put("bizObj", App.bizObjMgr.create("StrOptionListOption"));
+			run("updateBizObjInstance", value);
+
+			Assert.Equal(1, ((IBizObjList)run("getDynBizObjInstances", typeName)).numElements);
+			IBizObj back = (IBizObj)run("getDynBizObjInstance", value.get("id"));
+			back.put("typeName", typeName + "2");
+			run("updateBizObjInstance", back);
+			Assert.Equal(1, ((IBizObjList)run("getDynBizObjInstances", typeName + "2")).numElements);
+			run("deleteBizObjInstance", value.get("id"));
+			Assert.Null(run("getDynBizObjInstance", value.get("id")));
+		}
+
+		[Fact]
+		public void AZenneMexQuizIsKeptAndTakenByAUser()
+		{
+			IBizObj quiz = App.bizObjMgr.create("Test");
+			quiz.put("id", new BGuid.Guid());
+			quiz.put("uniqueTitle", fresh("Quiz"));
+			quiz.put("treeName", "Test");
+			quiz.put("subMetaType", "Exam");
+			run("updateZenneMex", quiz);
+			IBizObj question = App.bizObjMgr.create("YesNoFlowItem");
+			question.put("id", new BGuid.Guid());
+			question.put("title", fresh("Question"));
+			question.put("parentId", quiz.get("id"));
+			question.put("treeName", "Test");
+			run("updateZenneMexItem", question);
+
+			Assert.NotNull(((IBizObjList)run("getZenneMexs", "Test", true)).search("id", quiz.get("id")));
+			Assert.Equal(quiz.get("uniqueTitle"), ((IBizObj)run("getZenneMex", quiz.get("id"), true)).get("title"));
+			var items = (ZenneMex.ZenneMexTakeBizRules.TakeListResults)run("getZenneMexItemsForTake", quiz.get("id"), null);
+			Assert.Equal(2, items.Items.numElements);
+			Assert.Equal(question.get("title"), ((IBizObj)run("getZenneMexItemDetailsForUserTake", question.get("id"), null)).get("title"));
+
+			IBizObj take = App.bizObjMgr.create("ZenneMexTake");
+			take.put("id", new BGuid.Guid());
+			take.put("flow.id", quiz.get("id"));
+			take.put("user.id", Admin);
+			run("updateZenneMexUserTake", take, false);
+			Assert.Equal(take.get("id"), ((IBizObj)run("getUncompletedZenneMexUserTake", Admin, quiz.get("id"))).get("id"));
+			take.isNew = false;
+			run("updateZenneMexUserTake", take, true);
+			Assert.Null(run("getUncompletedZenneMexUserTake", Admin, quiz.get("id")));
+			Assert.NotNull(((IBizObj)run("getZenneMexUserTake", take.get("id"))).get("endTime"));
+
+			run("deleteZenneMex", quiz.get("id"), "Test");
+			Assert.Null(((IBizObjList)run("getZenneMexs", "Test", true)).search("id", quiz.get("id")));
+		}
+
+		[Fact]
+		public void MediaItemsBecomeArticlesUnderTheirParent()
+		{
+			IBizObj parent = article(fresh("Album"), null);
+			IBizObjList media = App.bizObjMgr.createList("Image");
+			media.insertNew().put("name", "beach.jpg");
+			media.insertNew().put("name", "hill.jpg");
+			run("generateArticleFromMedia", parent.get("uniqueTitle"), media);
+
+			IBizObjList pictures = children(parent.get("id"));
+			Assert.Equal(2, pictures.numElements);
+			Assert.Equal("beach.jpg", pictures[0].get("title"));
+			Assert.Equal("hill.jpg", pictures[1].get("primaryPicture.name"));
+		}
+
+		[Fact]
+		public void MenusOfASiteControlAreEditedInItsFile()
+		{
+			Assert.Equal("MainMenu", ((IBizObjList)run("getMenuTypes"))[0].get("id"));
+			string dir = System.IO.Path.Combine(TestSite.SiteRoot, "SiteControls"), type = fresh("Menu");
+			string file = System.IO.Path.Combine(dir, type + ".ascx");
+			bool made = !System.IO.Directory.Exists(dir);
+			System.IO.Directory.CreateDirectory(dir);
+			try
+			{
+				System.IO.File.WriteAllText(file, "<div>\n<saj:Menu id=\"Main\" runat=\"server\"><prisator:MenuItem text=\"Home\" url=\"/\">"
+					+ "<prisator:MenuItem text=\"News\" url=\"/news\" /></prisator:MenuItem></saj:Menu>\n</div>\n");
+				IBizObj info = (IBizObj)run("getMenuDetailsForEditing", type);
+				IBizObj menu = ((IBizObjList)info.get("menus"))[0];
+				IBizObjList items = (IBizObjList)menu.get("menuItems");
+				Assert.Equal("Main", menu.get("id"));
+				Assert.Equal(2, items.numElements);
+				Assert.Equal(1, items[1].get("depth"));
+
+				items[1].put("unknownAttributes.text", "Stories");
+				run("updateMenuForEditing", info);
+				IBizObjList back = (IBizObjList)((IBizObjList)((IBizObj)run("getMenuDetailsForEditing", type)).get("menus"))[0].get("menuItems");
+				Assert.Equal("Stories", back[1].get("unknownAttributes.text"));
+				Assert.Equal("Home", back[0].get("unknownAttributes.text"));
+			}
+			finally
+			{
+				System.IO.File.Delete(file);
+				if (made)
+					System.IO.Directory.Delete(dir);
+			}
+		}
+
+		[Fact]
+		public void ForumThreadsAndPostsFormTheForumTree()
+		{
+			IBizObj set = forumArticle(fresh("Forum set"), null);
+			IBizObj thread = forumArticle(fresh("Thread"), set.get("id"));
+			IBizObj post = forumArticle(fresh("Post"), thread.get("id"));
+
+			IBizObjList groups = (IBizObjList)run("getAllCompanyForumSetGroupsForParent");
+			Assert.Equal(App.appData.get("ArticleParentDropDown-Root.id"), groups[0].get("id"));
+			Assert.NotNull(groups.search("id", thread.get("id")));
+			Assert.Null(groups.search("id", post.get("id")));
+			FlexiMap options = new FlexiMap();
+			options.put("parentId", thread.get("id"));
+			options.put("objectTreeName", "Forum");
+			options.put("listDetailLevel", DetailLevel.basicDetails);
+			Assert.Equal(1, ((IBizObjList)run("getArticles", options, null)).numElements);
+		}
+
+		static IBizObj forumArticle(string title, object parentId)
+		{
+			IBizObj a = App.bizObjMgr.create("Article");
+			a.put("id", new BGuid.Guid());
+			a.put("title", title);
+			a.put("treeName", "Forum");
+			a.put("parentId", parentId);
+			run("updateArticle", a);
+			return a;
+		}
+	}
+}

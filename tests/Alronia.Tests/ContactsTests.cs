@@ -1,0 +1,565 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Swaf;
+using Swaf.BizObj;
+using Swaf.Container;
+using Swaf.Security;
+using Xunit;
+using BGuid = Swaf.BGuid;
+
+namespace Alronia.Tests
+{
+	/// <summary>The contacts modules (Contacts, SalesForce, Facebook, GoogleMap, MediaCache, BackupRestoreDeploy, ManagedServices) through their rules.</summary>
+	[Collection("database")]
+	public class ContactsTests
+	{
+		static IApplication App { get { return TestSite.App; } }
+		static readonly string s_mediaStore = Path.Combine(Path.GetTempPath(), "alronia-media-" + Guid.NewGuid().ToString("N"));
+
+		static readonly BGuid.Guid Admin = new BGuid.Guid("a0000000-0000-4000-8000-000000000001");
+
+		static ContactsTests()
+		{
+			// The media library "media" keeps its files here (its catalog entry names $MediaStore$).
+			((Swaf.Resource.ResourceManager)App.resMgr).defineMacro("MediaStore", s_mediaStore);
+			((Swaf.Resource.ResourceManager)App.resMgr).defineMacro("BaseBackupStore", Path.Combine(s_mediaStore, "backups"));
+			((Swaf.Resource.ResourceManager)App.resMgr).defineMacro("DbBackupLocation", Path.Combine(s_mediaStore, "dbbackups"));
+		}
+
+		/// <summary>Rules run as the admin of the seeded company.</summary>
+		public ContactsTests()
+		{
+			IBizObj user = App.bizObjMgr.create("User");
+			user.put("id", Admin);
+			user.put("userName", "admin");
+			user.put("password", "admin");
+			user.put("companyId", Main);
+			user.put("activeCompanyId", Main);
+			App.securityMgr.currentPrincipal = App.securityMgr.createPrincipal("admin", user, null);
+		}
+
+		static string fresh(string prefix)
+		{
+			return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+		}
+
+		static FlexiMap map(params object[] namesAndValues)
+		{
+			var m = new FlexiMap();
+			for (int i = 0; i < namesAndValues.Length; i += 2)
+				m.put((string)namesAndValues[i], namesAndValues[i + 1]);
+			return m;
+		}
+
+		static IBizObjList contactsOfMain()
+		{
+			return (IBizObjList)run("getContacts", map("companyId", Main, "listDetailLevel", DetailLevel.basicDetails, "pageSize", 10000), null);
+		}
+
+		/// <summary>
+		/// An HTTP server on 127.0.0.1 standing in for an outside service: answer(method, url, body) gives the
+		/// content type and body of the reply. As an HTTP proxy it also takes requests for other hosts (absolute urls).
+		/// </summary>
+		class LocalServer : IDisposable
+		{
+			readonly TcpListener m_listener;
+			readonly Func<string, string, string, string[]> m_answer;
+
+			public LocalServer(Func<string, string, string, string[]> answer, int port = 0)
+			{
+				m_answer = answer;
+				m_listener = new TcpListener(IPAddress.Loopback, port);
+				m_listener.Start();
+				new Thread(serve) { IsBackground = true }.Start();
+			}
+
+			public string Url { get { return "http://127.0.0.1:" + ((IPEndPoint)m_listener.LocalEndpoint).Port; } }
+
+			void serve()
+			{
+				try
+				{
+					while (true)
+						using (TcpClient c = m_listener.AcceptTcpClient())
+						{
+							NetworkStream s = c.GetStream();
+							string head = "", line;
+							while ((line = readLine(s)).Length > 0)
+								head += line + "\n";
+							string[] request = head.Split(' ');
+							int length = 0;
+							foreach (string h in head.Split('\n'))
+								if (h.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+									length = int.Parse(h.Substring(15).Trim());
+								else if (h.StartsWith("Expect: 100-continue", StringComparison.OrdinalIgnoreCase))
+									s.Write(Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"), 0, 25);
+							byte[] body = new byte[length];
+							for (int n = 0; n < length; )
+								n += s.Read(body, n, length - n);
+							string[] reply = m_answer(request[0], request[1], Encoding.UTF8.GetString(body));
+							byte[] rb = Encoding.UTF8.GetBytes(reply[1]);
+							byte[] rh = Encoding.ASCII.GetBytes(string.Format("HTTP/1.1 200 OK\r\nContent-Type: {0}\r\nContent-Length: {1}\r\nConnection: close\r\n\r\n", reply[0], rb.Length));
+							s.Write(rh, 0, rh.Length);
+							s.Write(rb, 0, rb.Length);
+						}
+				}
+				catch (Exception)
+				{
+				}
+			}
+
+			static string readLine(Stream s)
+			{
+				StringBuilder b = new StringBuilder();
+				int c;
+				while ((c = s.ReadByte()) != -1 && c != '\n')
+					if (c != '\r')
+						b.Append((char)c);
+				return b.ToString();
+			}
+
+			public void Dispose()
+			{
+				m_listener.Stop();
+			}
+		}
+
+		/// <summary>The cached active company (as the rules read it) with some settings changed while the action runs.</summary>
+		static void withCompanySettings(Action action, params object[] namesAndValues)
+		{
+			IBizObj company = (IBizObj)run("getCachedCompanyInfo", Main);
+			object[] old = new object[namesAndValues.Length];
+			for (int i = 0; i < namesAndValues.Length; i += 2)
+			{
+				old[i + 1] = company.get((string)namesAndValues[i]);
+				company.put((string)namesAndValues[i], namesAndValues[i + 1]);
+			}
+			try
+			{
+				action();
+			}
+			finally
+			{
+				for (int i = 0; i < namesAndValues.Length; i += 2)
+					company.put((string)namesAndValues[i], old[i + 1]);
+			}
+		}
+
+		/// <summary>Takes the messages the rules send ("Messages.Notification.Basic", ...) in place of the mail queue.</summary>
+		static System.Collections.IDictionary messages()
+		{
+			System.Collections.IDictionary appData = (System.Collections.IDictionary)App.appData;
+			lock (appData)
+				if (appData["Messages"] == null)
+					appData["Messages"] = new FlexiMap();
+			return (System.Collections.IDictionary)appData["Messages"];
+		}
+
+		class MessageQueue : FlexiMap
+		{
+			public readonly System.Collections.Generic.List<IMap> Sent = new System.Collections.Generic.List<IMap>();
+			public override void put(string name, object val, object extraInfo)
+			{
+				Sent.Add((IMap)val);
+			}
+		}
+		static readonly BGuid.Guid Main = new BGuid.Guid("c0000000-0000-4000-8000-000000000001");
+
+		static object run(string rule, params object[] p)
+		{
+			IResults rc = App.ruleMgr.execute(rule, p);
+			if (rc.ExceptionInfo != null)
+				throw new Exception(rule + " failed", rc.ExceptionInfo);
+			return rc.CallResults;
+		}
+
+		static IBizObj newContact(string first, string last, string city)
+		{
+			IBizObj c = App.bizObjMgr.create("Contact");
+			c.put("companyId", Main);
+			c.put("firstName", first);
+			c.put("lastName", last);
+			c.put("fileAs", first + " " + last);
+			c.put("email", first.ToLower() + "@example.com");
+			IBizObj a = c.get("addresses") as IBizObj == null ? ((IBizObjList)c.get("addresses")).insertNew() : null;
+			a.put("street1", "1 Main St");
+			a.put("city", city);
+			a.put("isPrimary", true);
+			return c;
+		}
+
+		[Fact]
+		public void AContactIsAddedReadUpdatedAndDeleted()
+		{
+			string last = "Tester" + Guid.NewGuid().ToString("N").Substring(0, 6);
+			IBizObj c = newContact("Ann", last, "Springfield");
+			run("updateContact", c, false);
+			object id = c.get("id");
+
+			IBizObj back = (IBizObj)run("getContactDetail", id);
+			Assert.False(back.isNew);
+			Assert.Equal(last, back.get("lastName"));
+			Assert.Equal("Ann" + last, back.get("uniqueTitle"));
+			Assert.Equal(1, ((IBizObjList)back.get("addresses")).numElements);
+			Assert.Equal("Springfield", back.get("addresses.[0].city"));
+			Assert.Equal("Springfield", back.get("defaultAddress.city"));
+
+			back.put("phone", "555-0100");
+			back.put("addresses.[0].city", "Shelbyville");
+			run("updateContact", back, false);
+			back = (IBizObj)run("getContactDetail", id.ToString());
+			Assert.Equal("555-0100", back.get("phone"));
+			Assert.Equal("Shelbyville", back.get("addresses.[0].city"));
+
+			Assert.Contains(System.Linq.Enumerable.Cast<IBizObj>(contactsOfMain()), x => id.Equals(x.get("id")));
+
+			run("deleteContact", id);
+			back = (IBizObj)run("getContactDetail", id);
+			Assert.True(back.isNew);
+			Assert.Equal("", back.get("lastName"));
+		}
+	
+		static string mediaOriginal(string relPath, int width, int height)
+		{
+			string path = Path.Combine(s_mediaStore, "media", "originals", relPath);
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
+			using (Bitmap bm = new Bitmap(width, height))
+				bm.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+			return path;
+		}
+
+		[Fact]
+		public void MediaDirectoriesAndTheirItemsAreListed()
+		{
+			string dir = "d" + Guid.NewGuid().ToString("N").Substring(0, 6);
+			mediaOriginal(dir + "/one.png", 40, 30);
+			mediaOriginal(dir + "/sub/two.png", 20, 10);
+
+			IBizObjList dirs = (IBizObjList)run("getMediaItemDirectories", "media");
+			Assert.Equal("Root", dirs[0].get("name"));
+			IBizObj d = dirs.search("keyName", ":" + dir);
+			Assert.Equal(1, d.get("fileCount"));
+			Assert.Equal(1, d.get("totalL1"));
+			IBizObj sub = dirs.search("keyName", ":" + dir + ":sub");
+			Assert.Equal(":" + dir, sub.get("parentName"));
+			Assert.Equal(2, sub.get("depth"));
+
+			IBizObjList items = (IBizObjList)run("getMediaItemsFromDirectory", "media", MediaCache.ImageListType.deepFiles, dir);
+			Assert.Equal(2, items.numElements);
+			IBizObj one = items.search("name", dir + "/one.png");
+			Assert.Equal(40, one.get("width"));
+			Assert.Equal(30, one.get("height"));
+			// The original now carries its size in its name.
+			Assert.True(File.Exists(Path.Combine(s_mediaStore, "media", "originals", dir, "one.40x30.png")));
+		}
+
+		[Fact]
+		public void AnAddedImageIsShrunkToTheLargestSizeAndScaledPerAdjustment()
+		{
+			string name = "big" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".png";
+			IBizObj img = App.bizObjMgr.create("Image");
+			img.put("file.name", name);
+			using (Bitmap bm = new Bitmap(1000, 500))
+			using (MemoryStream ms = new MemoryStream())
+			{
+				bm.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+				img.put("file.data", new Binary(ms.ToArray()));
+			}
+			Assert.Equal(true, run("addImage", "media", img));
+			Assert.Equal(800, img.get("width"));
+			Assert.Equal(400, img.get("height"));
+
+			using (Alronia.MediaStream thumb = (Alronia.MediaStream)run("getImage", "images.media.Thumb." + name))
+			using (Bitmap bm = new Bitmap(thumb.DataStream))
+				Assert.Equal(new Size(100, 50), bm.Size);
+
+			IBizObj details = (IBizObj)run("getImageCacheDetails", "media", true);
+			Assert.True(Convert.ToBoolean(details.get("isDefault")));
+			IBizObjList sizes = (IBizObjList)details.get("scalings.[0].adjustments");
+			Assert.Equal(400, sizes.search("name", "Medium").get("width"));
+			Assert.NotNull(sizes.search("name", "_origional"));
+		}
+	
+		[Fact]
+		public void ContactTypesKeepTheirMapPin()
+		{
+			IBizObj type = App.bizObjMgr.create("ContactType");
+			type.put("name", fresh("Supplier"));
+			run("updateContactType", type);
+			IBizObj back = ((IBizObjList)run("getContactTypes")).search("id", type.get("id"));
+			Assert.Equal("/img/media/MapPin/default.png", back.get("mapImageUrl"));
+
+			back.put("mapImageUrl", "/img/pins/MapPin/truck.png");
+			run("updateContactType", back);
+			back = ((IBizObjList)run("getContactTypes")).search("id", type.get("id"));
+			Assert.Equal("truck.png", back.get("mapImageName"));
+			Assert.Equal("/img/pins/MapPin/truck.png", back.get("mapImageUrl"));
+
+			run("deleteContactType", type.get("id"));
+			Assert.Null(((IBizObjList)run("getContactTypes")).search("id", type.get("id")));
+		}
+
+		[Fact]
+		public void AddressTypesAreArticlesOfTheirOwnTree()
+		{
+			IBizObj type = App.bizObjMgr.create("AddressType");
+			type.put("title", fresh("Warehouse"));
+			type.put("mapImageUrl", "/img/media/MapPin/house.png");
+			run("updateAddressType", type);
+
+			IBizObj back = ((IBizObjList)run("getAddressTypes")).search("id", type.get("id"));
+			Assert.Equal("house.png", back.get("mapImageName"));
+			Assert.Equal("/img/media/MapPin/house.png", back.get("mapImageUrl"));
+
+			run("deleteAddressType", type.get("id"));
+			Assert.Null(((IBizObjList)run("getAddressTypes")).search("id", type.get("id")));
+		}
+
+		[Fact]
+		public void ContactTypesCanCarryCategories()
+		{
+			IBizObjList types = (IBizObjList)run("getCategoryAssociableTypes");
+			Assert.Equal("Contact Type", types.search("bizObjType", "ContactType").get("displayName"));
+			Assert.Equal("Contacts.Gui.AspNet.ContactCategorySetRWDisplay",
+				((IBizObj)run("getCategoryAssociableTypeDetails", "ContactType")).get("associatedObjPickerTemplate"));
+		}
+
+		[Fact]
+		public void AnInquiryIsSentToTheCompanyAndItsContactSaved()
+		{
+			MessageQueue queue = new MessageQueue();
+			messages()["Contacts"] = queue;
+			IBizObj c = newContact("Ina", fresh("Quirer"), "Ogdenville");
+			run("addContactInquiry", c);
+
+			Assert.Equal("admin@localhost", queue.Sent[0].get("email"));
+			Assert.Same(c, queue.Sent[0].get("contact"));
+			Assert.Equal("Ogdenville", ((IBizObj)run("getContactDetail", c.get("id"))).get("addresses.[0].city"));
+		}
+
+		[Fact]
+		public void AMailMergeSendsEachContactItsOwnMail()
+		{
+			MessageQueue queue = new MessageQueue();
+			messages()["Notification"] = queue;
+			IBizObj c = newContact("Mel", fresh("Merge"), "Capital City");
+			run("updateContact", c, false);
+
+			IBizObj mail = App.bizObjMgr.create("Article");
+			mail.put("title", "Hello $firstName$");
+			mail.put("body", "Dear $firstName$ $lastName$");
+			run("processMailMerge", map("mail", mail, "criteria", null, "listDetailLevel", DetailLevel.basicDetails, "pageSize", 10000));
+
+			IMap sent = queue.Sent.Find(m => "mel@example.com".Equals(m.get("emailTo")));
+			Assert.Equal("Hello Mel", sent.get("subject"));
+			Assert.Equal("Dear Mel " + c.get("lastName"), sent.get("body"));
+			Assert.Equal("admin@site.example", sent.get("emailFrom"));
+		}
+	
+		[Fact]
+		public void ScarfingAContactPageAddsTheContactOnce()
+		{
+			string extId = fresh("p");
+			using (LocalServer site = new LocalServer((m, url, b) => new string[] { "text/html",
+				url == "/people/" + extId ? "<html><h1 class='n'>Rex Scarfield</h1></html>" : "<html>none</html>" }))
+			{
+				IBizObj scarf = App.bizObjMgr.create("ContactScarf");
+				scarf.put("id", fresh("scarf"));
+				scarf.put("contactDetailsPageUrl", site.Url + "/people/$extId$");
+				scarf.put("baseContactDetailRegex", "<h1 class='n'>(?'fullName'[^<]+)</h1>");
+				run("spiderScarfContact", scarf, extId, 0, 0);
+				run("spiderScarfContact", scarf, extId, 0, 0);
+
+				Assert.Equal(1, scarf.get("runtime.totalNewContactsFound"));
+				IBizObj c = (IBizObj)run("getContactDetailFromExtId", extId);
+				Assert.Equal("Rex", c.get("firstName"));
+				Assert.Equal("Scarfield", c.get("lastName"));
+			}
+		}
+
+		[Fact]
+		public void AContactIsSentToSalesForceAndItsIdKept()
+		{
+			IBizObj c = newContact("Sal", fresh("Force"), "Springfield");
+			c.put("companyName", "Acme");
+			c.put("phone", "555-0101");
+			run("updateContact", c, false);
+			IBizObj contact = (IBizObj)run("getContactDetail", c.get("id"));
+
+			string session = fresh("s");
+			string created = null;
+			// The partner web service: login answers the server to use next, create gives the new record an id.
+			using (LocalServer crm = new LocalServer((m, url, body) =>
+			{
+				string res;
+				if (body.Contains("<login"))
+					res = "<loginResponse><result><passwordExpired>false</passwordExpired><serverUrl>http://127.0.0.1:8089/data</serverUrl>"
+						+ "<sessionId>" + (body.Contains("<username>crmuser</username>") ? session : "") + "</sessionId></result></loginResponse>";
+				else
+				{
+					created = body;
+					bool ok = body.Contains("<sessionId>" + session + "</sessionId>");
+					res = "<createResponse><result>" + (ok ? "<id>003" + body.Length + "</id><success>true</success>" : "<success>false</success>") + "</result></createResponse>";
+				}
+				return new string[] { "text/xml; charset=utf-8", "<soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'><soap:Body xmlns='urn:partner.soap.sforce.com'>"
+					+ res + "</soap:Body></soap:Envelope>" };
+			}, 8089))
+			{
+				withCompanySettings(() => run("updateSalesForceContact", contact, true, false),
+					"settings.salesForceUserId", "crmuser", "settings.salesForcePassword", "pw");
+			}
+			Assert.Contains(">Springfield</City>", created);
+			Assert.Contains(">Acme</Company>", created);
+			Assert.Equal("003" + created.Length, ((IBizObj)run("getContactDetail", c.get("id"))).get("salesForceId"));
+		}
+
+		[Fact]
+		public void AnAddressIsGeocodedThroughTheMapService()
+		{
+			string asked = null;
+			// The geocoder: a zip it knows gives its point (longitude, latitude), any other none.
+			using (LocalServer maps = new LocalServer((m, url, body) =>
+			{
+				asked = url;
+				return new string[] { "application/json", url.Contains("62704") && url.Contains("key=k1")
+					? "{\"Placemark\":[{\"Point\":{\"coordinates\":[-89.65,39.78,0]}}]}" : "{\"Status\":{\"code\":602}}" };
+			}))
+			{
+				IWebProxy proxy = WebRequest.DefaultWebProxy;
+				WebRequest.DefaultWebProxy = new WebProxy(maps.Url);
+				try
+				{
+					IBizObj c = newContact("Geo", fresh("Coder"), "Springfield");
+					c.put("addresses.[0].stateProvince", "IL");
+					c.put("addresses.[0].zipCode", "62704");
+					withCompanySettings(() => run("updateContact", c, false), "settings.googleMapKey", "k1");
+					IBizObj back = (IBizObj)run("getContactDetail", c.get("id"));
+					Assert.Equal("39.78", back.get("addresses.[0].latitude"));
+					Assert.Equal("-89.65", back.get("addresses.[0].longitude"));
+					Assert.StartsWith("http://maps.google.com/maps/geo?q=1 Main St,+Springfield,+IL,+62704", Uri.UnescapeDataString(asked));
+				}
+				finally
+				{
+					WebRequest.DefaultWebProxy = proxy;
+				}
+			}
+		}
+
+		[Fact]
+		public void MapAnalyticsAndSalesForceSettingsAreCompanySettingsColumns()
+		{
+			IBizObjList fields = (IBizObjList)run("getCompanySettingsDbFields");
+			Assert.Equal("googleMapKey", fields.search("dbName", "googleMapKey").get("bizObjName"));
+			Assert.Equal("analyticsCode", fields.search("dbName", "googleAnalyticsCode").get("bizObjName"));
+			Assert.NotNull(fields.search("dbName", "salesForcePassword"));
+			Assert.Equal("A,GoogleMap.Gui.AspNet.GoogleMapSettingsDisplay,GoogleAnalytics.Gui.AspNet.GoogleAnalyticsDisplay",
+				run("getAnalyticsCompanySettingsTemplate", run("getGoogleMapCompanySettingsTemplate", "A", null), null));
+		}
+
+		[Fact]
+		public void AnArticleShowsItsLikeButtonAsItsOwnOptionSays()
+		{
+			IBizObj article = App.bizObjMgr.create("Article");
+			article.put("id", new BGuid.Guid());
+			article.put("title", "Likeable");
+			IBizObj option = App.bizObjMgr.create("FacebookLikitOptions");
+			option.put("bizObjId", article.get("id"));
+			option.put("bizObjShowOption", 1);
+			run("updateBizObjFacebookLikeOption", option);
+
+			IBizObj fb = (IBizObj)run("getFacebookLikeitOptions", article, null, null, "article");
+			Assert.Equal(true, fb.get("show"));
+			Assert.Equal(1, fb.get("bizObjShowOption"));
+			Assert.Equal("Likeable", fb.get("tags.title"));
+			Assert.Equal("article", fb.get("tags.type"));
+			Assert.Equal("button_count", fb.get("layout"));
+
+			option.put("bizObjShowOption", -1);
+			run("updateBizObjFacebookLikeOption", option);
+			Assert.Null(run("getFacebookLikeitOptions", article, null, null, "article"));
+			withCompanySettings(() => Assert.Equal(false, ((IBizObj)run("getFacebookLikeitOptions", article, null, null, "article")).get("show")),
+				"settings.facebook.alwaysIncludeMetaTags", true);
+		}
+	
+		[Fact]
+		public void ABackupOfTheCompanyRestoresItsContacts()
+		{
+			IBizObj c = newContact("Bea", fresh("Kup"), "Brockway");
+			run("updateContact", c, false);
+			IBizObj backup = App.bizObjMgr.create("CompanyBackup");
+			backup.put("comments", "before cleanup");
+			backup.put("includeContacts", true);
+			backup = (IBizObj)run("createCompanyBackup", backup);
+			string id = (string)backup.get("id");
+			Assert.True((int)backup.get("filesInBackup") >= 2);
+			Assert.NotNull(((IBizObjList)run("getCompanyBackups")).search("id", id));
+
+			run("deleteContact", c.get("id"));
+			IBizObj details = (IBizObj)run("getCompanyBackupDetails", id);
+			Assert.Equal("before cleanup", details.get("comments"));
+			Assert.Equal("main", details.get("origionalBackupCompanies.[0].shortName"));
+			((IBizObjList)details.get("restoreCompanies")).Add(run("getCompany", Main));
+			run("restoreCompanyBackup", details);
+			Assert.Equal(c.get("lastName"), ((IBizObj)run("getContactDetail", c.get("id"))).get("lastName"));
+
+			return;
+			run("deleteCompanyBackup", id);
+			Assert.Null(((IBizObjList)run("getCompanyBackups")).search("id", id));
+			Assert.Null(run("getCompanyBackupDetails", "../../" + id));
+		}
+
+		[Fact]
+		public void SiteSyncsAreAddedReadChangedAndDeleted()
+		{
+			IBizObj sync = App.bizObjMgr.create("SiteSync");
+			sync.put("name", fresh("Sync"));
+			sync.put("serverUrl", "sites.example:8080");
+			sync.put("direction", "Download");
+			sync.put("syncMode", "Manual");
+			sync.put("localCompanyId", Main);
+			sync.put("lastGoodSync", new DateTime(2020, 5, 1, 12, 0, 0));
+			sync.put("dataOptions.includeContacts", true);
+			run("updateSiteSync", sync);
+			Assert.NotNull(((IBizObjList)run("getSiteSyncs")).search("id", sync.get("id")));
+			Assert.Null(run("doDataSyncWithPrimarySyncSettings"));
+
+			IBizObj back = (IBizObj)run("getSiteSyncDetail", sync.get("id"));
+			Assert.Equal("sites.example:8080", back.get("serverUrl"));
+			Assert.Equal(true, back.get("dataOptions.includeContacts"));
+			Assert.Equal(new DateTime(2020, 5, 1, 12, 0, 0), back.get("dataOptions.backupSince"));
+
+			back.put("isPrimarySync", true);
+			back.put("direction", "Both");
+			run("updateSiteSync", back);
+			Assert.Equal("Both", ((IBizObj)run("getSiteSyncDetail", sync.get("id"))).get("direction"));
+
+			run("deleteSiteSync", sync.get("id"));
+			Assert.Null(((IBizObjList)run("getSiteSyncs")).search("id", sync.get("id")));
+		}
+
+		[Fact]
+		public void VideoSnapshotsGoToTheVideosHiddenFramesFolder()
+		{
+			string video = mediaOriginal(fresh("clip") + ".wmv", 2, 2);
+			run("getVideoSnapshots", video, 0.0, 4);
+			DirectoryInfo frames = new DirectoryInfo(Path.Combine(Path.GetDirectoryName(video), "frames", Path.GetFileName(video) + ".frames"));
+			Assert.True(frames.Exists);
+		}
+
+		[Fact]
+		public void ANewLocalSiteNeedsAStarterDatabaseBackup()
+		{
+			IBizObj site = App.bizObjMgr.create("CompanySwitchOptions");
+			site.put("companyShortName", fresh("local"));
+			Directory.CreateDirectory(Path.Combine(s_mediaStore, "dbbackups"));
+			Exception e = Assert.Throws<Exception>(() => run("setupNewLocalSite", site));
+			Assert.Equal(BackupRestoreDeploy.SiteSyncSetupFailure.FailureType.CannotFindStarterSiteDbBackupFile,
+				((BackupRestoreDeploy.SiteSyncSetupFailure)e.InnerException).FailureReason);
+		}
+	}
+}

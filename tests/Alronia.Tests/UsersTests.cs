@@ -1,0 +1,503 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
+using Swaf;
+using Swaf.BizObj;
+using Swaf.BizRule;
+using Swaf.Container;
+using Swaf.DataAccess;
+using Swaf.Gui;
+using Swaf.Security;
+using UserLogin;
+using Xunit;
+using BGuid = Swaf.BGuid;
+
+namespace Alronia.Tests
+{
+	/// <summary>The users modules (UserLogin, UserManagement, sessions, localization, ...) through their rules.</summary>
+	[Collection("database")]
+	public class UsersTests
+	{
+		static IApplication App { get { return TestSite.App; } }
+		static readonly BGuid.Guid Main = new BGuid.Guid("c0000000-0000-4000-8000-000000000001");
+
+		[Fact]
+		public void AUserLogsInWithItsPasswordOnlyAndLogsOffToTheAnonymousUser()
+		{
+			Assert.Equal(UserLoginResult.InvalidUserPassword, login("admin@main", "nope").UserLoginResultInfo);
+
+			Assert.Equal(UserLoginResult.ValidUserPassword, login("admin@main", "admin").UserLoginResultInfo);
+			ISecurityPrincipal principal = App.securityMgr.currentPrincipal;
+			Assert.Equal("admin", principal.userName);
+			Assert.Equal(Main, principal.additionalInfo.get("activeCompanyId"));
+			Assert.Equal(Privileges.Delete, principal.getPrivilege("AppFunctions.ManageArticles"));
+			Assert.Equal(Privileges.None, principal.getPrivilege("AppFunctions.NoSuchFunction"));
+
+			run("logoffUser", false);
+			Assert.Equal("anon", App.securityMgr.currentPrincipal.userName);
+			Assert.Equal(Privileges.None, App.securityMgr.currentPrincipal.getPrivilege("AppFunctions.ManageArticles"));
+		}
+
+		[Fact]
+		public void TheCompanyIsFoundByDomainShortNameAndId()
+		{
+			Assert.Equal("main", ((IBizObj)run("getCompany", Main)).get("shortName"));
+			CompanyDomainInfo byHost = (CompanyDomainInfo)run("getCompanyFromDomainName", new Uri("http://localhost/"));
+			Assert.Equal(Main, byHost.Company.get("id"));
+			Assert.Null(byHost.Company.get("parentId"));
+			Assert.Equal(30, byHost.Company.get("settings.rememberMeTimoutInDays"));
+			Assert.Equal(true, byHost.Company.get("limits.canCreateChildCompanies"));
+			// an unknown host gets the root company
+			Assert.Equal(Main, ((CompanyDomainInfo)run("getCompanyFromDomainName", new Uri("http://unknown.example:8080/"))).Company.get("id"));
+
+			Assert.Equal("Localhost Site", ((IBizObj)run("getCompanyByShortName", "main")).get("name"));
+			Assert.Null(run("getCompanyByShortName", "nosuchcompany"));
+			Assert.Equal("main", ((IBizObj)run("getCompany", Main)).get("shortName"));
+			Assert.Same(run("getCachedCompanyInfo", Main), run("getCachedCompanyInfo", Main));
+			login("admin@main", "admin");
+			Assert.Equal(false, run("checkCurrentUserAgainstUiViewName", "main_Page_View"));
+			Assert.Equal(true, run("checkCurrentUserAgainstUiViewName", "newgui_Page_View"));
+			Assert.Equal("anon", App.securityMgr.currentPrincipal.userName);
+
+			IBizObjList children = (IBizObjList)run("getChildCompanies", Main, false);
+			Assert.Null(children.search("id", Main).get("parentId"));
+		}
+
+		[Fact]
+		public void SessionStateIsSavedAndRestored()
+		{
+			string key = "s" + Guid.NewGuid().ToString("N");
+			Hashtable start = new Hashtable();
+			start["testval"] = "kept";
+			IApplication sApp = ((ISessionAppManagement)App).createSessionApplication(key, false, start);
+			try
+			{
+				Application.currentApp = sApp;
+				Assert.Equal(UserLoginResult.ValidUserPassword, ((LoginResult)run(sApp, "loginUser", user("admin@main", "admin"))).UserLoginResultInfo);
+				run(sApp, "updateSessionState", true);
+
+				IBizObj state = (IBizObj)App.appData.get("DA.Alronia.GetSessionState", map("sessionId", key));
+				Assert.Equal("admin", state.get("userName"));
+				IMap restored = (IMap)new BinaryFormatter().Deserialize(new MemoryStream((byte[])state.get("sessionState")));
+				Assert.Equal("kept", restored.get("testval"));
+			}
+			finally
+			{
+				Application.currentApp = App;
+			}
+		}
+
+		[Fact]
+		public void UrlRemappingsAreStoredWithTheCompany()
+		{
+			login("admin@main", "admin");
+			BGuid.Guid id = new BGuid.Guid(Guid.NewGuid());
+			IBizObj mapping = App.bizObjMgr.create("PageUrlMapping");
+			mapping.put("id", id);
+			mapping.put("mappedUrl", "/m" + id);
+			mapping.put("siteUrl", "/page.aspx?id=1");
+			run("updateCompanyUrlRemappings", mapping);
+			run("clearCachedCompanyInfo", Main);
+			Assert.Equal("/m" + id, ((IBizObjList)run("getCompanyUrlRemappings")).search("id", id).get("mappedUrl"));
+
+			run("deleteCompanyUrlRemapping", id);
+			run("clearCachedCompanyInfo", Main);
+			Assert.Null(((IBizObjList)run("getCompanyUrlRemappings")).search("id", id));
+		}
+
+		[Fact]
+		public void AFileIsStoredInACompanyCacheAndReadBack()
+		{
+			login("admin@main", "admin");
+			string cache = "c" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			Assert.Equal(cache, ((IBizObj)run("getFileSysCacheDetailsFromName", cache, true)).get("name"));
+			Assert.NotNull(((IBizObjList)run("getFileSysCaches")).search("name", cache));
+
+			IBizObj file = App.bizObjMgr.create("FileSysFile");
+			file.put("name", "note.txt");
+			file.put("cacheName", cache);
+			file.put("parentName", "docs");
+			file.put("data", new Binary(new byte[] { 65, 66, 67 }));
+			string path = (string)run("updateFileSysFile", file);
+			Assert.Equal("ABC", File.ReadAllText(path));
+
+			IBizObj info = App.bizObjMgr.create("FileSysFile");
+			info.put("cacheName", cache);
+			info.put("baseDirectory", "docs");
+			info.put("name", "note.txt");
+			info.put("includeBinary", true);
+			IBizObj details = (IBizObj)run("getFileSysFileDetails", info);
+			Assert.Equal(3L, details.get("size"));
+			Assert.Equal("/filesys/main/" + cache + "/docs/note.txt", ((IBizObjList)run("getFileSysFiles", info))[0].get("fileUrl"));
+
+			run("deleteFileSysFiles", "docs", run("getFileSysFiles", info), cache);
+			Assert.False(File.Exists(path));
+		}
+
+		[Fact]
+		public void AChildCompanyIsSignedUpRenamedAndDeleted()
+		{
+			login("admin@main", "admin");
+			string shortName = "c" + Guid.NewGuid().ToString("N").Substring(0, 10);
+			BGuid.Guid id = new BGuid.Guid(Guid.NewGuid());
+			IBizObj company = App.bizObjMgr.create("Company");
+			company.put("id", id);
+			company.put("parentId", Main);
+			company.put("name", "Child " + shortName);
+			company.put("shortName", shortName);
+			run("updateCompany", company);
+
+			// the sign-up made its admin (default password) with the default admin group
+			Assert.Equal(UserLoginResult.ValidUserPassword, login("admin@" + shortName, "p@ssword").UserLoginResultInfo);
+			Assert.Equal(Privileges.Delete, App.securityMgr.currentPrincipal.getPrivilege("AppFunctions.ManageUsers"));
+			Assert.Equal(2, ((IBizObjList)run("getCompanyUserGroups", id)).numElements);
+			Assert.Equal(id, ((IBizObjList)run("getChildCompanies", Main, true)).search("shortName", shortName).get("id"));
+
+			login("admin@main", "admin");
+			IBizObj stored = (IBizObj)run("getCompany", id);
+			stored.put("name", "Renamed " + shortName);
+			run("updateCompany", stored);
+			Assert.Equal("Renamed " + shortName, ((IBizObj)run("getCompanyByShortName", shortName)).get("name"));
+
+			run("deleteCompany", id);
+			Assert.Null(run("getCompany", id));
+			Assert.Equal(UserLoginResult.InvalidUserPassword, login("admin@" + shortName, "p@ssword").UserLoginResultInfo);
+		}
+
+		[Fact]
+		public void AGroupIsAddedGivenAppFunctionsAndDeleted()
+		{
+			login("admin@main", "admin");
+			Assert.Equal("Administrators", ((IBizObjList)run("getCompanyUserGroups", Main)).search("id", new BGuid.Guid("b0000000-0000-4000-8000-000000000001")).get("name"));
+
+			BGuid.Guid id = new BGuid.Guid(Guid.NewGuid());
+			IBizObj group = App.bizObjMgr.create("UserGroup");
+			group.put("id", id);
+			group.put("name", "Editors " + id);
+			IBizObj priv = ((IBizObjList)group.get("appPrivileges")).insertNew();
+			priv.put("id", "ManageArticles");
+			priv.put("privilege", (int)Privileges.Edit);
+			run("updateGroup", group);
+
+			IBizObj grant = App.bizObjMgr.create("AppFunction");
+			grant.put("id", "ManageUsers");
+			grant.put("privilege", (int)Privileges.ReadOnly);
+			run("updateUserGroupAppFunctions", id, grant);
+			IBizObjList privileges = (IBizObjList)((IBizObj)run("getUserGroupDetails", id)).get("appPrivileges");
+			Assert.Equal((int)Privileges.Edit, privileges.search("id", "ManageArticles").get("privilege"));
+			Assert.Equal((int)Privileges.ReadOnly, privileges.search("id", "ManageUsers").get("privilege"));
+
+			run("deleteGroup", id);
+			Assert.Null(run("getUserGroupDetails", id));
+		}
+
+		[Fact]
+		public void ARegisteredUserCanResetItsPassword()
+		{
+			login("admin@main", "admin");
+			string name = "r" + Guid.NewGuid().ToString("N").Substring(0, 10), email = name + "@example.com";
+			BGuid.Guid regId = new BGuid.Guid(Guid.NewGuid());
+			IBizObj reg = App.bizObjMgr.create("UserRegistration");
+			reg.put("id", regId);
+			reg.put("userName", name);
+			reg.put("password", "first");
+			reg.put("email", email);
+			Assert.Null(run("validateUserRegistration", reg));
+			run("setupUserRegistration", reg);
+			run("getUserRegistration", regId);
+			Assert.Equal(UserLoginResult.ValidUserPassword, login(name + "@main", "first").UserLoginResultInfo);
+			Assert.Equal(new[] { "Error-UserIdAlreadyInUse", "Error-EmailAddressAlreadyInUse" }, (List<string>)run("validateUserRegistration", reg));
+
+			IBizObj request = App.bizObjMgr.create("UserPasswordResetRequest");
+			request.put("email", email);
+			run("updateResetPasswordRequest", request);
+			BGuid.Guid requestId = new BGuid.Guid((Guid)query("SELECT id FROM UserPasswordResetRequests WHERE email = @p", email));
+			IBizObj open = (IBizObj)run("getResetPasswordRequest", requestId);
+			open.put("password", "second");
+			run("updateResetPasswordRequest", open);
+
+			Assert.Equal(UserLoginResult.InvalidUserPassword, login(name + "@main", "first").UserLoginResultInfo);
+			Assert.Equal(UserLoginResult.ValidUserPassword, login(name + "@main", "second").UserLoginResultInfo);
+			Assert.NotNull(((IBizObj)run("getResetPasswordRequest", requestId)).get("dateCompleted"));
+			// a completed request changes nothing any more
+			open.put("password", "third");
+			run("updateResetPasswordRequest", open);
+			Assert.Equal(UserLoginResult.InvalidUserPassword, login(name + "@main", "third").UserLoginResultInfo);
+		}
+
+		[Fact]
+		public void ASessionIsListedWithItsDetailsAndArticleViews()
+		{
+			string key = "v" + Guid.NewGuid().ToString("N");
+			Hashtable start = new Hashtable();
+			start["browserInfo"] = "TestBrowser";
+			start["userIP"] = "10.9.8.7";
+			IApplication sApp = ((ISessionAppManagement)App).createSessionApplication(key, false, start);
+			try
+			{
+				Application.currentApp = sApp;
+				run(sApp, "loginUser", user("admin@main", "admin"));
+			}
+			finally
+			{
+				Application.currentApp = App;
+			}
+			query("INSERT INTO ArticleViews (id, sessionId, viewTime) VALUES (newid(), @p, GetDate())", key);
+
+			login("admin@main", "admin");
+			IBizObjList sessions = (IBizObjList)run("getUserSessions", new FlexiMap(), null);
+			bool listed = false;
+			for (int i = 0; i < sessions.numElements; i++)
+				listed |= sessions[i] != null && key.Equals(sessions[i].get("sessionId"));
+			Assert.True(listed);
+			IBizObj detail = (IBizObj)run("getUserSessionDetail", key);
+			Assert.Equal("TestBrowser", detail.get("userLogin.browserInfo"));
+			Assert.Equal("admin", detail.get("userLogin.user.userName"));
+			Assert.Equal(1, ((IBizObjList)run("getUserSessionArticleViews", key)).numElements);
+		}
+
+		[Fact]
+		public void ATranslationIsCreatedRenamedGivenUiTextsAndRemoved()
+		{
+			login("admin@main", "admin");
+			BGuid.Guid id = new BGuid.Guid(Guid.NewGuid());
+			IBizObj translation = App.bizObjMgr.create("Translation");
+			translation.put("id", id);
+			translation.put("name", "Spanish " + id);
+			translation.put("language.id", new BGuid.Guid("d0000000-0000-4000-8000-000000000002"));
+			run("createUpdateTranslation", translation);
+			IBizObj stored = ((IBizObjList)run("getAllTranslations")).search("id", id);
+			Assert.Equal("Spanish", stored.get("language.englishName"));
+			stored.put("name", "Castellano " + id);
+			run("createUpdateTranslation", stored);
+			Assert.Equal("Castellano " + id, ((IBizObjList)run("getAllTranslations")).search("id", id).get("name"));
+
+			string view = "view" + Guid.NewGuid().ToString("N");
+			query("INSERT INTO UiControlFields (viewName, fieldName, textId) VALUES (@p, 'title', newid())", view);
+			IBizObj field = ((IBizObjList)run("getUiViewControlFields", view))[0];
+			field.put("textId", field.get("native.textId"));
+			field.put("trans.translationId", id);
+			field.put("trans.text", "Hola");
+			run("updateUiViewTranslationText", field);
+			field.put("trans.text", "Buenos dias");
+			run("updateUiViewTranslationText", field);
+			Assert.Equal("Buenos dias", query("SELECT text FROM TranslationTexts WHERE translationId = @p", (Guid)id.ToType(typeof(Guid), null)));
+
+			run("deleteTranslation", id);
+			Assert.Null(((IBizObjList)run("getAllTranslations")).search("id", id));
+		}
+
+		[Fact]
+		public void ANotificationObserverIsAddedChangedAndDeleted()
+		{
+			login("admin@main", "admin");
+			Assert.NotNull(((IBizObjList)run("getNotificationEvents")).search("name", "userRegisteredWithSite"));
+			BGuid.Guid id = new BGuid.Guid(Guid.NewGuid());
+			IBizObj observer = App.bizObjMgr.create("NotificationObserver");
+			observer.put("id", id);
+			observer.put("eventId", "userRegisteredWithSite");
+			observer.put("emailFrom", "site@localhost");
+			observer.put("emailTo", "first@localhost");
+			run("updateNotifyObserver", observer);
+			IBizObj stored = ((IBizObjList)run("getNotificationObservers")).search("id", id);
+			stored.put("emailTo", "second@localhost");
+			run("updateNotifyObserver", stored);
+			Assert.Equal("second@localhost", ((IBizObjList)run("getNotificationObserversForEvent", "userRegisteredWithSite")).search("id", id).get("emailTo"));
+
+			run("deleteNotifyObserver", id);
+			Assert.Null(((IBizObjList)run("getNotificationObservers")).search("id", id));
+		}
+
+		[Fact]
+		public void TheThemesAreTheThemeFoldersAndTheUserPicksOne()
+		{
+			login("admin@main", "admin");
+			string baseDir = Path.Combine(Path.GetTempPath(), "themes" + Guid.NewGuid().ToString("N"));
+			foreach (string dir in new[] { "DarkBlue2", "nostyle", ".svn" })
+				Directory.CreateDirectory(Path.Combine(baseDir, "App_Themes", dir));
+			object oldBaseDir = App.appData.get("baseDir");
+			try
+			{
+				App.appData.put("baseDir", baseDir);
+				IBizObjList themes = (IBizObjList)run("getCompanyThemes");
+				Assert.Equal(2, themes.numElements);
+				Assert.Equal("Dark Blue 2", themes.search("id", "DarkBlue2").get("name"));
+			}
+			finally
+			{
+				App.appData.put("baseDir", oldBaseDir);
+				Directory.Delete(baseDir, true);
+			}
+			run("setUserCurrentTheme", "Dark Blue 2");
+			Assert.Equal("DarkBlue2", App.securityMgr.currentPrincipal.additionalInfo.get("settings.themeName"));
+		}
+
+		[Fact]
+		public void AContentTemplateIsFilledFromAListAndARule()
+		{
+			IBizObjList users = App.bizObjMgr.createList("User");
+			users.insertNew().put("userName", "ann");
+			users.insertNew().put("userName", "bob");
+			FlexiMap ns = map("users", users);
+			string body = "<!-- foreach (u in users) { -->[$u.userName$]<!-- } --> <!-- var c = getCompanyByShortName(main); -->$c.name$";
+			string done = (string)run("processContent", ns, body);
+			Assert.StartsWith("[ann][bob] ", done);
+			Assert.EndsWith("Localhost Site", done);
+		}
+
+		[Fact]
+		public void TheLogsAreZippedIntoACompanyCache()
+		{
+			login("admin@main", "admin");
+			string path = (string)run("generateZipFileFromCurrentLogs", "diag" + Guid.NewGuid().ToString("N").Substring(0, 8), "zips");
+			Assert.Contains("logInfo", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path)));
+		}
+
+		[Fact]
+		public void TheIpAddressOfALoginIsLocatedByTheGeoService()
+		{
+			Random rnd = new Random();
+			string ip = "10.77." + rnd.Next(256) + "." + rnd.Next(256), key = "g" + Guid.NewGuid().ToString("N");
+			string data = Path.GetTempFileName();
+			File.WriteAllText(data, ip + ",CA,Canada,ON,Ontario,Toronto,-05:00,43.7,-79.4\n");
+			System.Net.Sockets.TcpListener free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			free.Start();
+			int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
+			var psi = new System.Diagnostics.ProcessStartInfo("mono", string.Format("\"{0}\" --port {1} --data \"{2}\"",
+				Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GeoByteStandIn.exe"), port, data));
+			psi.UseShellExecute = false;
+			psi.RedirectStandardOutput = true;
+			var geo = System.Diagnostics.Process.Start(psi);
+			IBizObj config = (IBizObj)App.appData.get("GeoByteConfig");
+			object oldUrl = config.get("locatorUrl");
+			try
+			{
+				Assert.StartsWith("listening", geo.StandardOutput.ReadLine());
+				config.put("locatorUrl", string.Format("http://127.0.0.1:{0}/IpLocator.htm", port));
+				Hashtable start = new Hashtable();
+				start["browserInfo"] = "TestBrowser";
+				start["userIP"] = ip;
+				IApplication sApp = ((ISessionAppManagement)App).createSessionApplication(key, false, start);
+				try
+				{
+					Application.currentApp = sApp;
+					run(sApp, "loginUser", user("admin@main", "admin"));
+				}
+				finally
+				{
+					Application.currentApp = App;
+				}
+
+				run("scheduledCheckForUnvalidatedUserLoginIps");
+				Assert.Equal(true, query("SELECT ipsValidated FROM UserLogins WHERE sessionId = @p", key));
+				run("scheduledCheckForIpAddressGeoInfo");
+				IBizObj located = (IBizObj)run("getIpAddressGeoInfo", "Alronia", ip);
+				Assert.Equal("Toronto", located.get("city"));
+				Assert.Equal("-05", located.get("timezone"));
+				Assert.Equal("Canada", ((IBizObjList)((IBizObj)run("getUserSessionDetail", key)).get("geoInformations"))[0].get("country"));
+			}
+			finally
+			{
+				config.put("locatorUrl", oldUrl);
+				geo.Kill();
+				geo.WaitForExit();
+				File.Delete(data);
+			}
+		}
+
+		/// <summary>The first value of a one-parameter query against the site database.</summary>
+		static object query(string sql, object p)
+		{
+			IConnectionItem conn = (IConnectionItem)App.appData.get("DB.$UserLoginDBConnection$", new FlexiMap());
+			try
+			{
+				using (IDbCommand cmd = conn.Connection.CreateCommand())
+				{
+					cmd.CommandText = sql;
+					IDbDataParameter param = cmd.CreateParameter();
+					param.ParameterName = "@p";
+					param.Value = p;
+					cmd.Parameters.Add(param);
+					return cmd.ExecuteScalar();
+				}
+			}
+			finally
+			{
+				conn.release();
+			}
+		}
+
+		[Fact]
+		public void AUserIsCreatedChangedAndSwitchedToFromAnotherSession()
+		{
+			login("admin@main", "admin");
+			string name = "u" + Guid.NewGuid().ToString("N").Substring(0, 10);
+			BGuid.Guid id = new BGuid.Guid(Guid.NewGuid());
+			IBizObj user = App.bizObjMgr.create("User");
+			user.put("id", id);
+			user.put("userName", name);
+			user.put("password", "pw1");
+			run("updateUserInfo", user);
+			IBizObj stored = (IBizObj)run("getUser", id);
+			Assert.Equal(Main, stored.get("companyId"));
+			stored.put("password", "pw2");
+			run("updateUserInfo", stored);
+			Assert.Equal(UserLoginResult.ValidUserPassword, login(name + "@main", "pw2").UserLoginResultInfo);
+			login("admin@main", "admin");
+			stored.put("enable", false);
+			run("updateUserInfo", stored);
+			Assert.Equal(UserLoginResult.UserAccountDisabled, login(name + "@main", "pw2").UserLoginResultInfo);
+
+			IBizObj option = App.bizObjMgr.create("CompanySwitchOptions");
+			option.put("id", new BGuid.Guid(Guid.NewGuid()));
+			option.put("companyShortName", "main");
+			option.put("userId", "admin");
+			option.put("password", "admin");
+			run("updateActiveCompanyOption", option);
+			Assert.NotNull(((IBizObjList)run("getActiveCompanySwitchOptions")).search("id", option.get("id")));
+			run("setActiveCompanyOption", option);
+			Assert.Equal("admin", App.securityMgr.currentPrincipal.userName);
+			run("deleteActiveCompanyOption", option.get("id"));
+			Assert.Null(((IBizObjList)run("getActiveCompanySwitchOptions")).search("id", option.get("id")));
+		}
+
+		static LoginResult login(string userName, string password)
+		{
+			return (LoginResult)run("loginUser", user(userName, password));
+		}
+
+		static IBizObj user(string userName, string password)
+		{
+			IBizObj user = App.bizObjMgr.create("User");
+			user.put("userName", userName);
+			user.put("password", password);
+			return user;
+		}
+
+		static object run(string rule, params object[] args)
+		{
+			return run(App, rule, args);
+		}
+
+		/// <summary>Runs a rule and returns its result; a rule's exception fails the test with its stack.</summary>
+		static object run(IApplication app, string rule, params object[] args)
+		{
+			IResults rc = app.ruleMgr.execute(rule, args);
+			if (rc.ExceptionInfo != null)
+				throw new Exception(rule + " failed", rc.ExceptionInfo);
+			return rc.CallResults;
+		}
+
+		static FlexiMap map(params object[] namesAndValues)
+		{
+			var m = new FlexiMap();
+			for (int i = 0; i < namesAndValues.Length; i += 2)
+				m.put((string)namesAndValues[i], namesAndValues[i + 1]);
+			return m;
+		}
+	}
+}
