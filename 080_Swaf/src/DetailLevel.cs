@@ -10,6 +10,9 @@ namespace Swaf
         idAndTitlePlus,
         basicDetails,
         fullDetails,
+        // Full details plus the object's property values (loaded one object at a time, so only
+        // lists that ask for it by name pay for it).
+        withProperties,
         IdOnly = idOnly,
         Id = idOnly,
         ARTICLE_IDS_ONLY = idOnly,
@@ -58,7 +61,7 @@ namespace Swaf
         Details2 = fullDetails,
         DetailsWithHeader = fullDetails,
         Expanded = fullDetails,
-        WithProperties = fullDetails,
+        WithProperties = withProperties,
         WithAll = fullDetails,
         AllExtended = fullDetails,
         AllPlusRelated = fullDetails,

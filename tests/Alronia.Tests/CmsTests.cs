@@ -107,6 +107,8 @@ namespace Alronia.Tests
 			Assert.Equal(2, back.get("depth"));
 			Assert.Equal(top + "\r" + mid + "\r" + leaf, back.get("keyName"));
 			Assert.Equal(run("getArticleIdFromUniqueTitle", mid, "Articles"), back.get("parentId"));
+			IBizObjList path = (IBizObjList)run("getArticleParents", "Articles", a.get("id"), "ASC", true);
+			Assert.Equal(new object[] { top, mid, leaf }, new object[] { path[0].get("name"), path[1].get("name"), path[2].get("name") });
 		}
 
 		[Fact]
@@ -521,6 +523,96 @@ namespace Alronia.Tests
 			a.put("parentId", parentId);
 			run("updateArticle", a);
 			return a;
+		}
+
+		/// <summary>Runs body with the stand-in of outside web sites, serving the files of dir, as the web proxy.</summary>
+		static void withWebSites(string dir, Action body)
+		{
+			var sites = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
+				"\"" + System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebStandIn.exe") + "\" --port 0 --data \"" + dir + "\"")
+				{ UseShellExecute = false, RedirectStandardOutput = true });
+			System.Net.IWebProxy proxy = System.Net.WebRequest.DefaultWebProxy;
+			try
+			{
+				string listening = sites.StandardOutput.ReadLine();
+				System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://127.0.0.1:" + listening.Substring(listening.LastIndexOf(':') + 1));
+				body();
+			}
+			finally
+			{
+				System.Net.WebRequest.DefaultWebProxy = proxy;
+				sites.Kill();
+				sites.WaitForExit();
+				System.IO.Directory.Delete(dir, true);
+			}
+		}
+
+		static string site(string dir, string path, string content)
+		{
+			string file = System.IO.Path.Combine(dir, path);
+			System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
+			System.IO.File.WriteAllText(file, content);
+			return file;
+		}
+
+		[Fact]
+		public void YoutubeVideosOfAUserBecomeArticles()
+		{
+			string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), fresh("web")), user = fresh("user"), video = fresh("v");
+			string title = fresh("Clip ");
+			System.IO.File.WriteAllBytes(site(dir, "img.youtube.com/vi/" + video + "/default.jpg", ""), Convert.FromBase64String(
+				"iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg=="));
+			site(dir, user + ".xml", "<video_list><video><id>" + video + "</id><title>" + title + "</title><tags>fun clip</tags>"
+				+ "<description>A clip</description><thumbnail_url>http://img.youtube.com/vi/" + video + "/default.jpg</thumbnail_url></video></video_list>");
+			withWebSites(dir, () =>
+			{
+				IBizObj config = App.bizObjMgr.create("YoutubeArticleConfig");
+				config.put("youTubeAccountName", user);
+				config.put("baseArticleUniqueName", fresh("Tube"));
+				run("uploadYoutubeArticles", config);
+
+				IBizObj clip = detail(run("getArticleIdFromUniqueTitle", title.Replace(' ', '-'), "Articles"));
+				Assert.Equal("A clip", clip.get("summary"));
+				Assert.Equal("fun clip", clip.get("keyword"));
+				Assert.Contains("youtube.com/v/" + video, (string)clip.get("body"));
+				Assert.Equal("User You Tube Videos", detail(clip.get("parentId")).get("title"));
+
+				config.put("youTubeAccountName", fresh("nobody"));
+				Assert.Throws<Exception>(() => run("uploadYoutubeArticles", config));
+			});
+		}
+
+		[Fact]
+		public void AForumSiteIsScarfedIntoTheForumTree()
+		{
+			string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), fresh("web"));
+			site(dir, "forum.example/index.html", "<h2 class='group' data-type='General'>Talk</h2>"
+				+ "<a class='forum' href='f?id=7'>Cars</a><p>About cars</p><span>2024-01-02 10:00</span>");
+			site(dir, "forum.example/forum-7.html", "<ul><li class='thread' id='31' by='bob'>Best car<i></i><b>0</b></li></ul>");
+			IBizObj scarf = App.bizObjMgr.create("ForumScarfInfo");
+			scarf.put("id", fresh("scarf"));
+			scarf.put("forumGroupsUrl", "http://forum.example/index.html");
+			scarf.put("forumPageUrl", "http://forum.example/forum-$extId$.html");
+			scarf.put("groupRegex", "<h2 class='group' data-type='([^']+)'>([^<]+)</h2>");
+			scarf.put("forumRegex", "<a class='forum' href='f\\?id=(?<id>\\d+)'>(?<title>[^<]+)</a><p>(?<desc>[^<]*)</p><span>(?<lastPostDate>[^<]*)</span>");
+			scarf.put("forumPagesRegex", "page (?<lastPage>\\d+) of");
+			scarf.put("threadRegex", "<li class='thread' id='(?<id>\\d+)' by='(?<threadUserId>\\w*)'>(?<title>[^<]+)<i>(?<lastUpdated>[^<]*)</i><b>(?<replies>\\d+)</b>");
+			scarf.put("saveRuntimeLocation", System.IO.Path.Combine(dir, "runtime.xml"));
+			foreach (string ignore in new[] { "ignoreForumGroups", "ignoreForums", "ignoreUsers" })
+				scarf.put(ignore, ",");
+			withWebSites(dir, () =>
+			{
+				run("scarfForumSet", scarf);
+
+				string id = (string)scarf.get("id");
+				IBizObj thread = detail(run("getArticleIdFromUniqueTitle", id + "3_31", "Forum"));
+				Assert.Equal("Best car", thread.get("title"));
+				Assert.Equal(3, thread.get("depth"));
+				IBizObj forum = detail(thread.get("parentId"));
+				Assert.Equal(id + "2_7", forum.get("uniqueTitle"));
+				Assert.Equal("About cars", forum.get("summary"));
+				Assert.Contains("totalThreadsFound", System.IO.File.ReadAllText(System.IO.Path.Combine(dir, "runtime.xml")));
+			});
 		}
 	}
 }

@@ -19,17 +19,9 @@ namespace Alronia.Tests
 	public class ContactsTests
 	{
 		static IApplication App { get { return TestSite.App; } }
-		static readonly string s_mediaStore = Path.Combine(Path.GetTempPath(), "alronia-media-" + Guid.NewGuid().ToString("N"));
+		static readonly string s_mediaStore = TestSite.MediaStore;
 
 		static readonly BGuid.Guid Admin = new BGuid.Guid("a0000000-0000-4000-8000-000000000001");
-
-		static ContactsTests()
-		{
-			// The media library "media" keeps its files here (its catalog entry names $MediaStore$).
-			((Swaf.Resource.ResourceManager)App.resMgr).defineMacro("MediaStore", s_mediaStore);
-			((Swaf.Resource.ResourceManager)App.resMgr).defineMacro("BaseBackupStore", Path.Combine(s_mediaStore, "backups"));
-			((Swaf.Resource.ResourceManager)App.resMgr).defineMacro("DbBackupLocation", Path.Combine(s_mediaStore, "dbbackups"));
-		}
 
 		/// <summary>Rules run as the admin of the seeded company.</summary>
 		public ContactsTests()
@@ -507,7 +499,6 @@ namespace Alronia.Tests
 			run("restoreCompanyBackup", details);
 			Assert.Equal(c.get("lastName"), ((IBizObj)run("getContactDetail", c.get("id"))).get("lastName"));
 
-			return;
 			run("deleteCompanyBackup", id);
 			Assert.Null(((IBizObjList)run("getCompanyBackups")).search("id", id));
 			Assert.Null(run("getCompanyBackupDetails", "../../" + id));
@@ -560,6 +551,37 @@ namespace Alronia.Tests
 			Exception e = Assert.Throws<Exception>(() => run("setupNewLocalSite", site));
 			Assert.Equal(BackupRestoreDeploy.SiteSyncSetupFailure.FailureType.CannotFindStarterSiteDbBackupFile,
 				((BackupRestoreDeploy.SiteSyncSetupFailure)e.InnerException).FailureReason);
+		}
+	
+		[Fact]
+		public void ASubSiteIsClonedIntoANewCompany()
+		{
+			IBizObj clone = App.bizObjMgr.create("SiteClone");
+			clone.put("companyId", Main);
+			clone.put("newCompanyShortName", fresh("cl"));
+			clone.put("newCompanyName", "Cloned site");
+			clone.put("newCompanyDomainNames", clone.get("newCompanyShortName") + ".example");
+			run("cloneSubSite", clone);
+			IBizObj company = (IBizObj)run("getCompanyByShortName", clone.get("newCompanyShortName"));
+			Assert.Equal("Cloned site", company.get("name"));
+			Assert.Equal(Main, company.get("parentId"));
+			Assert.Equal(clone.get("newCompanyShortName") + ".example", company.get("settings.domainNames"));
+		}
+	
+		[Fact]
+		public void AContactsManagedServicesAreListed()
+		{
+			BGuid.Guid contactId = new BGuid.Guid();
+			IBizObj service = App.bizObjMgr.create("ManagedService");
+			service.put("id", new BGuid.Guid());
+			service.put("contactId", contactId);
+			service.put("type", "WebSite");
+			service.put("name", "www.example.com");
+			Assert.Equal(1, App.appData.get("DA.ManagedServices.AddManagedService", service));
+
+			IBizObjList services = (IBizObjList)run("getManagedServicesForContact", contactId);
+			Assert.Equal("www.example.com", services.search("id", service.get("id")).get("name"));
+			Assert.Null(run("getManagedServiceDetailsDisplayTemplate", services[0], Privileges.ReadOnly, "", "page"));
 		}
 	}
 }

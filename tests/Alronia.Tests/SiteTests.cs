@@ -63,8 +63,8 @@ namespace Alronia.Tests
 			// The seeded company of host newgui.localhost has the site path /NewGui.
 			string host = m_site.NewGuiHost;
 			Assert.Contains("Requested URL: /NewGui/std/ArticleView.aspx", m_site.Get("/articles/a1.aspx", host: host).Body);
-			SiteFixture.Answer page = m_site.Get("/std/AfterExternalPayment.aspx", host: host);
-			Assert.True(page.Status != 404, page.ToString());
+			// Any other page path gets the site path in front.
+			Assert.Contains("Requested URL: /NewGui/rss.aspx", m_site.Get("/rss.aspx", host: host).Body);
 		}
 
 		[Fact]

@@ -29,6 +29,8 @@ namespace Alronia.Tests
 			get { return Path.Combine(RepoRoot, "001_std", "src") + "/"; }
 		}
 
+		public static readonly string MediaStore = Path.Combine(Path.GetTempPath(), "alronia-media-" + Guid.NewGuid().ToString("N"));
+
 		public static IApplication App
 		{
 			get
@@ -39,6 +41,11 @@ namespace Alronia.Tests
 					{
 						string baseDir = "file://" + SiteRoot;
 						s_app = Application.create(baseDir + @"\configFiles\LDCWebApplication.xml", baseDir, SiteRoot);
+						// Media libraries and backups of the tests are kept out of the site's App_Data.
+						Swaf.Resource.ResourceManager resMgr = (Swaf.Resource.ResourceManager)s_app.resMgr;
+						resMgr.defineMacro("MediaStore", MediaStore);
+						resMgr.defineMacro("BaseBackupStore", Path.Combine(MediaStore, "backups"));
+						resMgr.defineMacro("DbBackupLocation", Path.Combine(MediaStore, "dbbackups"));
 					}
 					return s_app;
 				}

@@ -135,6 +135,7 @@ namespace Alronia.Tests
 
 			run("deleteFileSysFiles", "docs", run("getFileSysFiles", info), cache);
 			Assert.False(File.Exists(path));
+			Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(path)), true);
 		}
 
 		[Fact]
@@ -354,6 +355,7 @@ namespace Alronia.Tests
 			login("admin@main", "admin");
 			string path = (string)run("generateZipFileFromCurrentLogs", "diag" + Guid.NewGuid().ToString("N").Substring(0, 8), "zips");
 			Assert.Contains("logInfo", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path)));
+			Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(path)), true);
 		}
 
 		[Fact]
@@ -463,6 +465,7 @@ namespace Alronia.Tests
 			Assert.Equal("admin", App.securityMgr.currentPrincipal.userName);
 			run("deleteActiveCompanyOption", option.get("id"));
 			Assert.Null(((IBizObjList)run("getActiveCompanySwitchOptions")).search("id", option.get("id")));
+			File.Delete(App.resMgr.resolve("$DynamicConfigHome$/ActiveCompanySwitchOptions.xml"));
 		}
 
 		static LoginResult login(string userName, string password)

@@ -92,7 +92,7 @@ namespace Articles
               FlexiMap fm = new FlexiMap(m, false);
 
               rg = context.RuleGroup;
-              ((ISimpleRuleExecutor)rg).execute(context, "addYoutubeArticle", null, null, fm);
+              ((IRuleExecutor)rg).executeAsync(context, "addYoutubeArticle", null, null, fm);
             }
           }
         }
@@ -138,7 +138,7 @@ namespace Articles
         article.put("treeName", "Articles");
 
         IBizObj image = app.bizObjMgr.create("Image");
-        image.put("name", imageName);
+        image.put("file.name", imageName);
         Binary binary = new Binary();
         Stream binStream = binary.DataStream;
         // create a WebRequest
@@ -156,7 +156,7 @@ namespace Articles
             binStream.Position = 0;  // make sure stream read from start
           }
         }
-        image.put("data", binary);
+        image.put("file.data", binary);
         article.put("dateCreated", DateTime.Now.ToUniversalTime());
         // The article links to its thumbnail by the same file name the image is saved under.
         article.put("primaryPicture.name", imageName);
@@ -212,7 +212,7 @@ namespace Articles
           {
             fm["page"] = pc;
             FlexiMap fmx = new FlexiMap(fm, false);
-            ((ISimpleRuleExecutor)rg).execute(context, "getYoutubeResponseDoc", null, null, fmx);
+            ((IRuleExecutor)rg).executeAsync(context, "getYoutubeResponseDoc", null, null, fmx);
           }
         }
         else
