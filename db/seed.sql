@@ -177,3 +177,44 @@ INSERT INTO [ObjectTreeCounts] ([objectId], [treeName], [keyName], [name], [root
 VALUES ('e0000000-0000-4000-8000-000000000003', N'Articles', N'Site News' + CHAR(13) + N'First products', N'First products', 'e0000000-0000-4000-8000-000000000001', 1, 0, 0, 0, 0, 0, '2024-01-02T00:00:00', '2024-01-02T00:00:00', NULL, '2024-01-02T00:00:00', '2024-01-02T00:00:00', 'a0000000-0000-4000-8000-000000000001');
 INSERT INTO [CompanyRssFeeds] ([id], [companyId], [articleId], [includePodCastAttribs], [useBodyAsDescription], [useLastUpdateAsFeedDate], [entireTree], [leafNodes], [orderByDate])
 VALUES ('f0000000-0000-4000-8000-000000000001', 'c0000000-0000-4000-8000-000000000001', 'e0000000-0000-4000-8000-000000000001', 0, 0, 0, 0, 0, 0);
+
+-- ===== Sales order statuses (eCom): "eComStatus" and its children of tree "Articles", found by unique title =====
+INSERT INTO [Articles] ([id], [companyId], [baseTitle], [uniqueTitle], [summary], [body], [isSystem], [translatedTitles], [translatedSummaries], [translatedBodies], [translatedCaptions])
+VALUES ('e0000000-0000-4000-8000-000000000100', 'c0000000-0000-4000-8000-000000000001', N'Order status', N'eComStatus', N'', N'', 1, N'<ArticleTranslations />', N'<ArticleTranslations />', N'<ArticleTranslations />', N'<ArticleTranslations />');
+INSERT INTO [ObjectTreeNodes] ([id], [parentId], [parentHostId], [objectId]) VALUES ('e0000000-0000-4000-8000-000000000100', NULL, 'e0000000-0000-4000-8000-000000000100', 'e0000000-0000-4000-8000-000000000100');
+INSERT INTO [ObjectTreeCounts] ([objectId], [treeName], [keyName], [name], [rootId], [depth], [totalL1], [totalL2], [totalL3], [totalL4], [totalViews], [dateUpdated], [dateCreated], [authorId])
+VALUES ('e0000000-0000-4000-8000-000000000100', N'Articles', N'Order status', N'Order status', 'e0000000-0000-4000-8000-000000000100', 0, 4, 0, 0, 0, 0, '2024-01-02T00:00:00', '2024-01-02T00:00:00', 'a0000000-0000-4000-8000-000000000001');
+INSERT INTO [Articles] ([id], [companyId], [baseTitle], [uniqueTitle], [summary], [body], [isSystem], [translatedTitles], [translatedSummaries], [translatedBodies], [translatedCaptions])
+VALUES ('e0000000-0000-4000-8000-000000000101', 'c0000000-0000-4000-8000-000000000001', N'Open', N'ecom_sysStatus_Open', N'', N'', 1, N'<ArticleTranslations />', N'<ArticleTranslations />', N'<ArticleTranslations />', N'<ArticleTranslations />');
+INSERT INTO [ObjectTreeNodes] ([id], [parentId], [parentHostId], [objectId]) VALUES ('e0000000-0000-4000-8000-000000000101', 'e0000000-0000-4000-8000-000000000100', 'e0000000-0000-4000-8000-000000000100', 'e0000000-0000-4000-8000-000000000101');
+INSERT INTO [ObjectTreeNodes] ([id], [parentId], [parentHostId], [objectId]) VALUES ('e0000000-0000-4000-8000-000000000101', 'e0000000-0000-4000-8000-000000000100', 'e0000000-0000-4000-8000-000000000101', 'e0000000-0000-4000-8000-000000000101');
+INSERT INTO [ObjectTreeCounts] ([objectId], [treeName], [keyName], [name], [rootId], [depth], [totalL1], [totalL2], [totalL3], [totalL4], [totalViews], [dateUpdated], [dateCreated], [authorId])
+VALUES ('e0000000-0000-4000-8000-000000000101', N'Articles', N'Order status' + CHAR(13) + N'Open', N'Open', 'e0000000-0000-4000-8000-000000000100', 1, 0, 0, 0, 0, 0, '2024-01-02T00:00:00', '2024-01-02T00:00:00', 'a0000000-0000-4000-8000-000000000001');
+INSERT INTO [Articles] ([id], [companyId], [baseTitle], [uniqueTitle], [summary], [body], [isSystem], [translatedTitles], [translatedSummaries], [translatedBodies], [translatedCaptions])
+VALUES ('e0000000-0000-4000-8000-000000000102', 'c0000000-0000-4000-8000-000000000001', N'In progress', N'ecom_sysStatus_InProgress', N'', N'', 1, N'<ArticleTranslations />', N'<ArticleTranslations />', N'<ArticleTranslations />', N'<ArticleTranslations />');
+INSERT INTO [ObjectTreeNodes] ([id], [parentId], [parentHostId], [objectId]) VALUES ('e0000000-0000-4000-8000-000000000102', 'e0000000-0000-4000-8000-000000000100', 'e0000000-0000-4000-8000-000000000100', 'e0000000-0000-4000-8000-000000000102');
+INSERT INTO [ObjectTreeNodes] ([id], [parentId], [parentHostId], [objectId]) VALUES ('e0000000-0000-4000-8000-000000000102', 'e0000000-0000-4000-8000-000000000100', 'e0000000-0000-4000-8000-000000000102', 'e0000000-0000-4000-8000-000000000102');
+INSERT INTO [ObjectTreeCounts] ([objectId], [treeName], [keyName], [name], [rootId], [depth], [totalL1], [totalL2], [totalL3], [totalL4], [totalViews], [dateUpdated], [dateCreated], [authorId])
+VALUES ('e0000000-0000-4000-8000-000000000102', N'Articles', N'Order status' + CHAR(13) + N'In progress', N'In progress', 'e0000000-0000-4000-8000-000000000100', 1, 0, 0, 0, 0, 0, '2024-01-02T00:00:00', '2024-01-02T00:00:00', 'a0000000-0000-4000-8000-000000000001');
+INSERT INTO [Articles] ([id], [companyId], [baseTitle], [uniqueTitle], [summary], [body], [isSystem], [translatedTitles], [translatedSummaries], [translatedBodies], [translatedCaptions])
+VALUES ('e0000000-0000-4000-8000-000000000103', 'c0000000-0000-4000-8000-000000000001', N'Checked out', N'ecom_sysStatus_CheckedOut', N'', N'', 1, N'<ArticleTranslations />', N'<ArticleTranslations />', N'<ArticleTranslations />', N'<ArticleTranslations />');
+INSERT INTO [ObjectTreeNodes] ([id], [parentId], [parentHostId], [objectId]) VALUES ('e0000000-0000-4000-8000-000000000103', 'e0000000-0000-4000-8000-000000000100', 'e0000000-0000-4000-8000-000000000100', 'e0000000-0000-4000-8000-000000000103');
+INSERT INTO [ObjectTreeNodes] ([id], [parentId], [parentHostId], [objectId]) VALUES ('e0000000-0000-4000-8000-000000000103', 'e0000000-0000-4000-8000-000000000100', 'e0000000-0000-4000-8000-000000000103', 'e0000000-0000-4000-8000-000000000103');
+INSERT INTO [ObjectTreeCounts] ([objectId], [treeName], [keyName], [name], [rootId], [depth], [totalL1], [totalL2], [totalL3], [totalL4], [totalViews], [dateUpdated], [dateCreated], [authorId])
+VALUES ('e0000000-0000-4000-8000-000000000103', N'Articles', N'Order status' + CHAR(13) + N'Checked out', N'Checked out', 'e0000000-0000-4000-8000-000000000100', 1, 0, 0, 0, 0, 0, '2024-01-02T00:00:00', '2024-01-02T00:00:00', 'a0000000-0000-4000-8000-000000000001');
+INSERT INTO [Articles] ([id], [companyId], [baseTitle], [uniqueTitle], [summary], [body], [isSystem], [translatedTitles], [translatedSummaries], [translatedBodies], [translatedCaptions])
+VALUES ('e0000000-0000-4000-8000-000000000104', 'c0000000-0000-4000-8000-000000000001', N'Cancelled', N'ecom_sysStatus_Cancelled', N'', N'', 1, N'<ArticleTranslations />', N'<ArticleTranslations />', N'<ArticleTranslations />', N'<ArticleTranslations />');
+INSERT INTO [ObjectTreeNodes] ([id], [parentId], [parentHostId], [objectId]) VALUES ('e0000000-0000-4000-8000-000000000104', 'e0000000-0000-4000-8000-000000000100', 'e0000000-0000-4000-8000-000000000100', 'e0000000-0000-4000-8000-000000000104');
+INSERT INTO [ObjectTreeNodes] ([id], [parentId], [parentHostId], [objectId]) VALUES ('e0000000-0000-4000-8000-000000000104', 'e0000000-0000-4000-8000-000000000100', 'e0000000-0000-4000-8000-000000000104', 'e0000000-0000-4000-8000-000000000104');
+INSERT INTO [ObjectTreeCounts] ([objectId], [treeName], [keyName], [name], [rootId], [depth], [totalL1], [totalL2], [totalL3], [totalL4], [totalViews], [dateUpdated], [dateCreated], [authorId])
+VALUES ('e0000000-0000-4000-8000-000000000104', N'Articles', N'Order status' + CHAR(13) + N'Cancelled', N'Cancelled', 'e0000000-0000-4000-8000-000000000100', 1, 0, 0, 0, 0, 0, '2024-01-02T00:00:00', '2024-01-02T00:00:00', 'a0000000-0000-4000-8000-000000000001');
+
+-- ===== A sales tax of the main company, applied to the product ec000000-...-0101 (a test creates that product) =====
+INSERT INTO [eComTaxes] ([id], [companyId], [name], [baseAddOn], [percentCost], [bizRuleCalculator])
+VALUES ('ec000000-0000-4000-8000-000000000001', 'c0000000-0000-4000-8000-000000000001', N'State sales tax', 0, 8.25, NULL);
+INSERT INTO [eComProductTaxes] ([productId], [taxId]) VALUES ('ec000000-0000-4000-8000-000000000101', 'ec000000-0000-4000-8000-000000000001');
+
+-- ===== Delivery providers of the main company; bizObjType names the get<bizObjType>ShippingMethods rule =====
+INSERT INTO [eComDeliveryProviders] ([id], [companyId], [name], [bizObjType]) VALUES ('ec000000-0000-4000-8000-000000000201', 'c0000000-0000-4000-8000-000000000001', N'Local delivery', N'RateTable');
+INSERT INTO [eComDeliveryProviders] ([id], [companyId], [name], [bizObjType]) VALUES ('ec000000-0000-4000-8000-000000000202', 'c0000000-0000-4000-8000-000000000001', N'FedEx', N'Fedex');
+INSERT INTO [eComDeliveryProviders] ([id], [companyId], [name], [bizObjType]) VALUES ('ec000000-0000-4000-8000-000000000203', 'c0000000-0000-4000-8000-000000000001', N'Store pickup', N'StorePickup');

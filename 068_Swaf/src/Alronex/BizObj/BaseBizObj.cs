@@ -372,6 +372,11 @@ namespace Swaf.BizObj
 			// are re-checked.
 			if (!ValidatedFlags.getBit(f.BizObjIndex))
 				{
+				// A nested object or list never set on this object holds only its defaults; types
+				// that nest each other (an article's author's contact's address type is an article)
+				// would otherwise be created and validated without end.
+				if ((f.BizType == BizFieldType.BizObj || f.BizType == BizFieldType.BizObjList) && !isFieldSet (f.Name))
+					continue;
 				object v = get (f.Name);
 				// Nested objects and lists validate themselves and their errors are merged; the
 				// nested field's own validated bit is never set here, so it is visited on every
