@@ -22,7 +22,6 @@ namespace SqlServerStandIn
 			int port = DefaultPort;
 			string dataDir = "data";
 			var inits = new List<string>();
-			bool selfTest = false;
 			for (int i = 0; i < args.Length; i++)
 			{
 				string a = args[i];
@@ -39,7 +38,6 @@ namespace SqlServerStandIn
 						case "--port": port = int.Parse(next()); break;
 						case "--data": dataDir = next(); break;
 						case "--init": inits.Add(next()); break;
-						case "--selftest": selfTest = true; break;
 						case "-h":
 						case "--help":
 							Usage(Console.Out);
@@ -60,9 +58,6 @@ namespace SqlServerStandIn
 					Console.Error.WriteLine("init script not found: " + f);
 					return 2;
 				}
-			if (selfTest)
-				return SelfTest.Run();
-
 			var server = new Server(dataDir, inits);
 			try
 			{
