@@ -139,10 +139,11 @@ INSERT INTO [CountryStates] ([countryCode], [shortName], [name]) VALUES (N'MX', 
 -- ===== A company reached through its own host name, with a site path =====
 -- Host "newgui.localhost": Global.asax (Application_AuthorizeRequest) puts sitePath "/NewGui" in
 -- front of its page paths, so "/std/X.aspx" is answered by NewGui/std/X.aspx.
+-- numPaymentTerms 1: an order that costs something has a payment step (std/CheckoutPaymentInfo.aspx) in its checkout.
 INSERT INTO [Companies] ([id], [parentId], [name], [shortName], [anonymousId], [enable], [themeName], [dbConnectionInfo], [autoCreateUser], [autoCreateCompany], [canCreateChildCompanies], [maxUser], [maxChildCompany], [hasApproval], [approvalState])
 VALUES ('c0000000-0000-4000-8000-000000000002', 'c0000000-0000-4000-8000-000000000001', N'NewGui Site', N'newgui', 'a0000000-0000-4000-8000-000000000003', 1, N'', NULL, 0, 0, 0, 0, 0, 0, 0);
 INSERT INTO [CompanyBasicSettings] ([companyId], [domainNames], [sitePath], [defaultMediaCatalogName], [defaultMediaCache], [defaultCompanyEmail], [canUserSelectTheme], [blogEnabled], [rememberMeTimoutInDays], [defaultCreateNewUser], [hasPaymentTerms], [numPaymentTerms], [requireAuthenticatedUserToCheckout], [checkoutOnAddToCart], [eComMaxNumProducts], [showBuiltInTranslation])
-VALUES ('c0000000-0000-4000-8000-000000000002', N'newgui.localhost', N'/NewGui', N'media', N'media', N'admin@localhost', 0, 0, 30, N'', 0, 0, 0, 0, 0, 1);
+VALUES ('c0000000-0000-4000-8000-000000000002', N'newgui.localhost', N'/NewGui', N'media', N'media', N'admin@localhost', 0, 0, 30, N'', 0, 1, 0, 0, 0, 1);
 INSERT INTO [Contacts] ([id], [companyId], [typeId], [lastName], [isUser], [companyName], [fileAs], [uniqueTitle], [dateCreated], [dateUpdated])
 VALUES ('c0000000-0000-4000-8000-000000000002', 'c0000000-0000-4000-8000-000000000002', NULL, N'NewGui Site', 0, N'NewGui Site', N'NewGui Site', N'NewGui_Site', '2024-01-01T00:00:00', '2024-01-01T00:00:00');
 -- Its own anonymous user (a page of the company signs in the company's anonymous user when the active

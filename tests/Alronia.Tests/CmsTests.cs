@@ -111,6 +111,96 @@ namespace Alronia.Tests
 			Assert.Equal(new object[] { top, mid, leaf }, new object[] { path[0].get("name"), path[1].get("name"), path[2].get("name") });
 		}
 
+		static BGuid.Guid translation(string languageId)
+		{
+			IBizObj t = App.bizObjMgr.create("Translation");
+			BGuid.Guid id = new BGuid.Guid();
+			t.put("id", id);
+			t.put("name", fresh("Translation "));
+			t.put("language.id", new BGuid.Guid(languageId));
+			run("createUpdateTranslation", t);
+			return id;
+		}
+
+		[Fact]
+		public void ArticleTranslationsAreStoredSideBySide()
+		{
+			IBizObj a = article(fresh("Translated"), null);
+			BGuid.Guid es = translation("d0000000-0000-4000-8000-000000000002"), fr = translation("d0000000-0000-4000-8000-000000000003");
+			IBizObj edit = detail(a.get("id"));
+			edit.put("titleTranslation", "Hola");
+			edit.put("translationId", es);
+			run("updateArticle", edit);
+			edit = detail(a.get("id"));
+			edit.put("titleTranslation", "Bonjour");
+			edit.put("bodyTranslation", "<p>Salut</p>");
+			run("updateArticleTranslation", edit, fr);
+
+			IBizObj back = (IBizObj)run("getArticleDetail", a.get("id"), "Articles", true, DetailLevel.fullDetails, false, false, null);
+			IBizObjList titles = (IBizObjList)back.get("translatedTitles");
+			Assert.Equal("Hola", titles.search("i", es).get("v"));
+			Assert.Equal("Bonjour", titles.search("transId", fr).get("val"));
+			Assert.Equal(new BGuid.Guid("d0000000-0000-4000-8000-000000000003"), titles.search("i", fr).get("l"));
+			Assert.Equal("<p>Salut</p>", ((IBizObjList)back.get("translatedBodies")).search("i", fr).get("v"));
+			Assert.Equal(a.get("title"), back.get("title"));
+			Assert.Throws<Exception>(() => run("updateArticleTranslation", edit, new BGuid.Guid()));
+		}
+
+		[Fact]
+		public void ExtensionsRunAfterTheRulesTheyExtend()
+		{
+			Assert.NotNull(((IBizObjList)run("getCategoryAssociableTypes")).search("bizObjType", "Article"));
+			Assert.Equal("Article", ((IBizObj)run("getCategoryAssociableTypeDetails", "Article")).get("displayName"));
+			Assert.EndsWith(",Blog.Gui.AspNet.CompanyBlogSettingsDisplay", (string)run("getCompanySettingsDisplayTemplate", null, Privileges.ReadWrite, "", ""));
+
+			// saving an article matches it to the categories of its auto populated sets
+			IBizObj owner = detail(article(fresh("Zoo"), null).get("id"));
+			IBizObj set = (IBizObj)run("createNewCategorySetIfNotExist", owner.get("id"), "Animals", true, "Article");
+			IBizObj zebra = App.bizObjMgr.create("Category");
+			zebra.put("id", new BGuid.Guid());
+			zebra.put("categorySetId", set.get("id"));
+			zebra.put("displayName", "Zebra");
+			zebra.put("keyword", "zebra");
+			run("updateCategorySetCategory", set, zebra, false);
+			owner.put("body", "<p>a zebra</p>");
+			run("updateArticle", owner);
+			Assert.Equal(1, ((IBizObjList)run("getCategorySetCategories", set.get("id"), true))[0].get("matchCount"));
+		}
+
+		[Fact]
+		public void ADeletedCompanyTakesItsArticlesWithIt()
+		{
+			BGuid.Guid company = new BGuid.Guid();
+			IBizObj c = App.bizObjMgr.create("Company");
+			c.put("id", company);
+			c.put("parentId", Main);
+			c.put("name", fresh("Child "));
+			c.put("shortName", fresh("c"));
+			run("updateCompany", c);
+			IBizObj a = App.bizObjMgr.create("Article");
+			a.put("id", new BGuid.Guid());
+			a.put("companyId", company);
+			a.put("title", fresh("Child news"));
+			run("updateArticle", a);
+			Assert.NotNull(run("findArticle", company, a.get("id"), null, null, "Articles", false));
+
+			run("deleteCompany", company);
+			Assert.Null(run("findArticle", company, a.get("id"), null, null, "Articles", false));
+		}
+
+		[Fact]
+		public void ArticlesAreListedUnderAParentNamedByUniqueTitleAndANullArticleIsRefused()
+		{
+			IBizObj parent = article(fresh("Named"), null);
+			article(fresh("Kid"), parent.get("id"));
+			FlexiMap options = new FlexiMap();
+			options.put("parentId", parent.get("uniqueTitle"));
+			options.put("objectTreeName", "");
+			options.put("listDetailLevel", DetailLevel.basicDetails);
+			Assert.Equal(1, ((IBizObjList)run("getArticles", options, null)).numElements);
+			Assert.Throws<Exception>(() => run("updateArticle", (object)null));
+		}
+
 		[Fact]
 		public void ChildArticlesAreListedInKeyOrderAndCounted()
 		{
@@ -210,6 +300,9 @@ namespace Alronia.Tests
 			IBizObjList groups = (IBizObjList)run("getArticleAttachmentGroups", articleId);
 			Assert.Equal(1, groups.numElements);
 			object groupId = groups[0].get("id");
+			groups[0].put("authorizedArticleId", articleId);
+			run("updateArticleAttachmentGroup", groups[0]);
+			Assert.Equal(articleId, ((IBizObjList)run("getArticleAttachmentGroups", articleId))[0].get("authorizedArticleId"));
 			IBizObjList files = (IBizObjList)run("getArticleAttachmentGroupFiles", groupId);
 			Assert.Equal("guide.pdf", files[0].get("filePathName"));
 			Assert.EndsWith("/pdf.image", (string)files[0].get("fileImageUrl"));

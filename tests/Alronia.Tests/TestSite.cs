@@ -41,11 +41,12 @@ namespace Alronia.Tests
 					{
 						string baseDir = "file://" + SiteRoot;
 						s_app = Application.create(baseDir + @"\configFiles\LDCWebApplication.xml", baseDir, SiteRoot);
-						// Media libraries and backups of the tests are kept out of the site's App_Data.
+						// Media libraries, backups and the sales order id file of the tests are kept out of the site's App_Data.
 						Swaf.Resource.ResourceManager resMgr = (Swaf.Resource.ResourceManager)s_app.resMgr;
 						resMgr.defineMacro("MediaStore", MediaStore);
 						resMgr.defineMacro("BaseBackupStore", Path.Combine(MediaStore, "backups"));
 						resMgr.defineMacro("DbBackupLocation", Path.Combine(MediaStore, "dbbackups"));
+						resMgr.defineMacro("SalesOrderIdFile", Path.Combine(MediaStore, "SalesOrderIdFile.txt"));
 					}
 					return s_app;
 				}

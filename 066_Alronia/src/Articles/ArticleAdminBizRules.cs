@@ -180,6 +180,26 @@ namespace Articles
 			return app.appData.get( "DA.Articles.GetArticles", options ) as IBizObjList;
 		}
 
+		/// <summary>A page of what getArticles lists, for the virtual lists built on it (getProducts).</summary>
+		public IBizObjList getChunkOfArticles( IApplication app, IRuleContext context, int pageSize, int currentPage,
+			INameAddressSupport options, IBizObj filterSortOptions )
+		{
+			options.put( "isPaging", true );
+			options.put( "pageSize", pageSize );
+			options.put( "currentPage", currentPage );
+			return getArticles( app, context, options, filterSortOptions );
+		}
+
+		/// <summary>How many articles getArticles lists for the options, unpaged.</summary>
+		public int getArticleCount( IApplication app, IRuleContext context, INameAddressSupport options, IBizObj filterSortOptions )
+		{
+			object paging = options.get( "isPaging" );
+			options.put( "isPaging", false );
+			IBizObjList all = getArticles( app, context, options, filterSortOptions );
+			options.put( "isPaging", paging );
+			return all == null ? 0 : all.numElements;
+		}
+
 		/// <summary>
 		/// This function creates a new article.
 		/// </summary>
@@ -214,6 +234,18 @@ namespace Articles
 		public void updateArticleTranslation( IApplication app, IRuleContext context, IBizObj article,
 			Guid translationId )
 		{
+			IBizObjList translations = context.RuleGroup.execute( context, "getAllTranslations" ).CallResults as IBizObjList;
+			IBizObj translation = translations == null ? null : translations.search( "id", translationId );
+			// The stored translations of the other languages are kept: an edit not carrying them reads them first.
+			if ( !article.isNew && !article.isFieldSet( "translatedTitles" ) )
+			{
+				IBizObj stored = getArticleDetail( app, context, article[ "id" ], null, true, DetailLevel.fullDetails, false, false, null );
+				foreach ( string f in new string[] { "translatedTitles", "translatedSummaries", "translatedBodies", "translatedCaptions", "translationDetails" } )
+					article.put( f, stored[ f ] );
+			}
+			calcArticleLangTranslation( ref article, translation );
+			if ( !article.isNew )
+				app.appData.put( "DA.ArticlesAdmin.UpdateArticleTranslation", article );
 		}
 
         public IBizObj canCreateArticle( IApplication app, IRuleContext context )

@@ -955,7 +955,11 @@ namespace eCom
 			try
 			{
 				if (orderItemId != null)
-					app.appData["DA.eCom.DeleteSalesOrderItem", orderItemId] = orderItemId;
+				{
+					FlexiMap input = new FlexiMap();
+					input["id"] = orderItemId;
+					app.appData["DA.eCom.DeleteSalesOrderItem", input] = input;
+				}
 			}
 			catch (Exception ex)
 			{
@@ -1203,7 +1207,9 @@ namespace eCom
         {
             try
             {
-                IBizObjList deliveries = app.appData["DA.eCom.GetDeliveryMethods", context] as IBizObjList;
+                FlexiMap input = new FlexiMap();
+                input["companyId"] = ActiveCompanyId;
+                IBizObjList deliveries = app.appData["DA.eCom.GetDeliveryMethods", input] as IBizObjList;
                 return deliveries;
             }
             catch (Exception ex)

@@ -548,9 +548,6 @@ namespace Swaf.DataAccess
 									rCellValue = BaseBizObj.BizObjFieldFactory.createFromNickName(field.FieldInfo.FactoryType, new object[]{rCellValue});
 								}
 							}
-							// a computed number (e.g. quantity * price) may come back as a float: a Decimal field takes a decimal
-							else if( rCellValue is double && field.FieldInfo.FactoryType == "Decimal")
-								rCellValue = Convert.ToDecimal(rCellValue);
 								
 							// only put it if my destination here is saying add it...
 							if( rCellValue != null && rCellValue != System.DBNull.Value && keyNodeInstance != null)

@@ -1,0 +1,375 @@
+using System;
+using System.Linq;
+using Swaf;
+using Swaf.BizObj;
+using Swaf.Container;
+using Swaf.Security;
+using Xunit;
+using eCom;
+using BGuid = Swaf.BGuid;
+
+namespace Alronia.Tests
+{
+	/// <summary>The e-commerce module (products, discounts, taxes, shopping carts, checkout) through its rules.</summary>
+	[Collection("database")]
+	public class CommerceTests : IDisposable
+	{
+		readonly ISecurityPrincipal m_before = App.securityMgr.currentPrincipal;
+
+		static IApplication App { get { return TestSite.App; } }
+		static readonly BGuid.Guid Main = new BGuid.Guid("c0000000-0000-4000-8000-000000000001");
+		static readonly BGuid.Guid Admin = new BGuid.Guid("a0000000-0000-4000-8000-000000000001");
+
+		/// <summary>Rules run as the admin of the seeded company, with no current order.</summary>
+		public CommerceTests()
+		{
+			IBizObj user = App.bizObjMgr.create("User");
+			user.put("id", Admin);
+			user.put("userName", "admin");
+			user.put("companyId", Main);
+			user.put("activeCompanyId", Main);
+			user.put("authenticated", true);
+			ISecurityPrincipal p = App.securityMgr.createPrincipal("admin", user, null);
+			FlexiMap functions = new FlexiMap();
+			foreach (string f in new string[] { "ReparentArticles", "ManageArticles", "ManageProducts" })
+				functions.put(f, Privileges.Delete);
+			p.resourceSets.put("AppFunctions", functions);
+			App.securityMgr.currentPrincipal = p;
+			run("clearCurrentSalesOrderId");
+		}
+
+		public void Dispose()
+		{
+			App.securityMgr.currentPrincipal = m_before;
+		}
+
+		static object run(string rule, params object[] args)
+		{
+			IResults r = App.ruleMgr.execute(rule, args);
+			if (r.ExceptionInfo != null)
+				throw new Exception(rule + " failed", r.ExceptionInfo);
+			return r.CallResults;
+		}
+
+		static string fresh(string prefix)
+		{
+			return prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
+		}
+
+		/// <summary>A saved product of the eComProd tree.</summary>
+		static IBizObj product(string title, decimal price, BGuid.Guid id = null)
+		{
+			IBizObj p = App.bizObjMgr.create("eComProduct");
+			p.put("id", id ?? new BGuid.Guid());
+			p.put("title", title);
+			p.put("partId", fresh("P"));
+			p.put("sellPrice", price);
+			run("updateProduct", p);
+			return p;
+		}
+
+		static IBizObj detail(object id)
+		{
+			return (IBizObj)run("getProductDetail", id, null, false, DetailLevel.fullDetails, false, false);
+		}
+
+		/// <summary>Adds quantity of the product to the current order (a new cart when there is none).</summary>
+		static IBizObj addItem(IBizObj p, int quantity)
+		{
+			IBizObj item = App.bizObjMgr.create("eComSalesOrderItem");
+			item.put("orderId", run("getCurrentSalesOrderId"));
+			item.put("product", p);
+			item.put("quantity", quantity);
+			return (IBizObj)run("updateSalesOrderItem", item);
+		}
+
+		static IBizObj order(object id)
+		{
+			return (IBizObj)run("getSalesOrderDetails", id);
+		}
+
+		[Fact]
+		public void AProductIsAddedReadUpdatedAndDeleted()
+		{
+			string title = fresh("Widget ");
+			IBizObj p = product(title, 12.5m);
+
+			IBizObj back = detail(p.get("id"));
+			Assert.Equal(title, back.get("title"));
+			Assert.Equal(12.5m, back.get("sellPrice"));
+			Assert.Equal(p.get("partId"), back.get("partId"));
+
+			back.put("sellPrice", 15m);
+			run("updateProduct", back);
+			Assert.Equal(15m, detail(p.get("id")).get("sellPrice"));
+
+			Assert.Equal(p.get("id"), ((IBizObj)run("getProductDetailsFromPartId", p.get("partId"))).get("id"));
+
+			run("deleteProduct", p.get("id"));
+			Assert.StartsWith("Deleted", (string)detail(p.get("id")).get("treeName"));
+			run("deleteProduct", p.get("id"));
+			Assert.Null(App.ruleMgr.execute("getProductDetailsFromPartId", p.get("partId")).CallResults);
+		}
+
+		[Fact]
+		public void ProductsAreListedUnderTheirParentAPageAtATime()
+		{
+			IBizObj dept = product(fresh("Dept "), 0m);
+			foreach (decimal price in new decimal[] { 3m, 4m, 5m })
+			{
+				IBizObj p = App.bizObjMgr.create("eComProduct");
+				p.put("id", new BGuid.Guid());
+				p.put("title", fresh("Item "));
+				p.put("partId", fresh("P"));
+				p.put("sellPrice", price);
+				p.put("parentId", dept.get("id"));
+				run("updateProduct", p);
+			}
+			FlexiMap info = new FlexiMap();
+			info.put("parentId", dept.get("id"));
+			info.put("listDetailLevel", DetailLevel.basicDetails);
+			info.put("pageSize", 2);
+			IBizObjList list = (IBizObjList)run("getProducts", info, null);
+			Assert.Equal(3, list.numElements);
+			Assert.Equal(new decimal[] { 3m, 4m, 5m }, new[] { list[0], list[1], list[2] }.Select(p => (decimal)p.get("sellPrice")).OrderBy(d => d));
+		}
+
+		[Fact]
+		public void ItemsAreAddedToANewCartChangedAndDeleted()
+		{
+			IBizObj a = product(fresh("Cart A "), 4m), b = product(fresh("Cart B "), 2.5m);
+			IBizObj itemA = addItem(a, 3);
+			BGuid.Guid orderId = (BGuid.Guid)run("getCurrentSalesOrderId");
+			Assert.Equal(orderId, itemA.get("orderId"));
+			IBizObj itemB = addItem(b, 2);
+			IBizObj itemDetail = App.bizObjMgr.create("eComSalesOrderItemDetail");
+			itemDetail.put("orderItemId", itemB.get("id"));
+			itemDetail.put("itemIndex", 1);
+			itemDetail.put("userFormData.signup.productKey", "um-Members-nb");
+			run("updateSalesOrderItemDetail", itemDetail);
+			Assert.Equal("um-Members-nb", ((IBizObj)run("getSalesOrderItemDetail", itemB.get("id"), 1)).get("userFormData.signup.productKey"));
+
+			IBizObj o = order(orderId);
+			Assert.Equal(2, ((IBizObjList)o.get("items")).numElements);
+			Assert.Equal(12m, ((IBizObjList)o.get("items"))[0].get("total"));
+			Assert.Equal(17m, o.get("subTotal"));
+			Assert.Equal("ecom_sysStatus_Open", o.get("status.uniqueTitle"));
+
+			itemA = ((IBizObjList)o.get("items"))[0];
+			itemA.put("quantity", 1);
+			run("updateSalesOrderItem", itemA);
+			run("deleteSalesOrderItem", itemB.get("id"));
+			o = order(orderId);
+			Assert.Equal(1, ((IBizObjList)o.get("items")).numElements);
+			Assert.Equal(4m, o.get("subTotal"));
+		}
+
+		[Fact]
+		public void AQuantityDiscountLowersTheItemPriceFromItsQuantityOn()
+		{
+			IBizObj p = product(fresh("Bulk "), 10m);
+			IBizObj discount = App.bizObjMgr.create("ProductQuantityDiscount");
+			discount.put("id", new BGuid.Guid());
+			discount.put("name", fresh("Three or more "));
+			discount.put("quantity", 3);
+			discount.put("baseDiscount", 1m);
+			discount.put("percentCost", 10m);
+			run("updateQuantityDiscount", discount);
+			IBizObjList add = App.bizObjMgr.createList("ProductQuantityDiscount");
+			add.Add(discount);
+			run("setProductQuantityDiscounts", p.get("id"), null, add);
+			Assert.Equal(discount.get("id"), ((IBizObjList)run("getProductQuantityDiscounts", p.get("id")))[0].get("id"));
+
+			addItem(p, 2);
+			IBizObj item = ((IBizObjList)order(run("getCurrentSalesOrderId")).get("items"))[0];
+			Assert.Equal(10m, item.get("price"));
+			item.put("quantity", 3);
+			run("updateSalesOrderItem", item);
+			item = ((IBizObjList)order(run("getCurrentSalesOrderId")).get("items"))[0];
+			Assert.Equal(8.1m, item.get("price"));
+			Assert.Equal(24.3m, item.get("total"));
+		}
+
+		[Fact]
+		public void ACodedDiscountAppliesOnceTheOrderNamesItsCode()
+		{
+			IBizObj p = product(fresh("Coded "), 20m);
+			IBizObj code = App.bizObjMgr.create("eComDiscountCode");
+			code.put("id", new BGuid.Guid());
+			code.put("name", fresh("Five off "));
+			code.put("code", fresh("SAVE"));
+			code.put("baseDiscount", 5m);
+			run("updateCodedDiscount", code);
+			run("addCodedDiscountToProduct", p.get("id"), code.get("id"));
+			Assert.Equal(code.get("code"), ((IBizObj)run("getCodedDiscountByName", code.get("name"))).get("code"));
+			Assert.Equal(1, ((IBizObjList)run("getProductCodedDiscounts", p.get("id"))).numElements);
+
+			addItem(p, 2);
+			IBizObj o = order(run("getCurrentSalesOrderId"));
+			Assert.Equal(40m, o.get("subTotal"));
+			o.put("discountCode", code.get("code"));
+			run("updateSalesOrder", o);
+			o = order(o.get("id"));
+			Assert.Equal(code.get("code"), o.get("discountCode"));
+			Assert.Equal(15m, ((IBizObjList)o.get("items"))[0].get("price"));
+			Assert.Equal(30m, o.get("subTotal"));
+		}
+
+		[Fact]
+		public void AProductCarriesTheTaxesSetForIt()
+		{
+			IBizObj p = product(fresh("Taxed "), 1m, new BGuid.Guid("ec000000-0000-4000-8000-000000000101"));
+			IBizObjList taxes = (IBizObjList)run("getProductTaxes", p.get("id"));
+			Assert.Equal(1, taxes.numElements);
+			Assert.Equal("State sales tax", taxes[0].get("name"));
+			Assert.Equal(8.25m, taxes[0].get("percentCost"));
+		}
+
+		[Fact]
+		public void GeneralHandlingFeesAreAddedToANewOrder()
+		{
+			IBizObj fee = App.bizObjMgr.create("eComSalesOrderHandlingFee");
+			fee.put("id", new BGuid.Guid());
+			fee.put("companyId", Main);
+			fee.put("deliveryMethodName", fresh("Packing "));
+			fee.put("baseFee", 2.5m);
+			run("updateOrderHandlingFee", fee);
+			decimal general = 0m;
+			foreach (IBizObj f in (IBizObjList)run("getOrderHandlingFees"))
+				if (f.get("provider.id") == null)
+					general += (decimal)f.get("baseFee");
+			Assert.True(general >= 2.5m);
+
+			IBizObj cart = (IBizObj)run("createNewUserShoppingCart", (object)null);
+			Assert.Equal(cart.get("id"), run("getCurrentSalesOrderId"));
+			Assert.Equal(general, cart.get("generalHandlingFee"));
+			Assert.Equal(general, cart.get("totalShippingHandlingFees"));
+
+			run("deleteOrderHandlingFee", fee.get("id"));
+			Assert.Null(((IBizObjList)run("getOrderHandlingFees")).search("id", fee.get("id")));
+		}
+
+		[Fact]
+		public void DeliveryMethodsAreTheCompanysDeliveryProviders()
+		{
+			IBizObjList methods = (IBizObjList)run("getDeliveryMethods");
+			Assert.NotNull(methods.search("name", "Store pickup"));
+			BGuid.Guid id = new BGuid.Guid();
+			run("updateDeliveryMethod", id);
+			Assert.False(((IBizObj)run("getDeliveryMethod", id)).isNew);
+			run("deleteDeliveryMethod", id);
+			Assert.True(((IBizObj)run("getDeliveryMethod", id)).isNew);
+		}
+
+		[Fact]
+		public void TheOrderGetsItsCustomerAndContact()
+		{
+			addItem(product(fresh("Gift "), 3m), 1);
+			BGuid.Guid orderId = (BGuid.Guid)run("getCurrentSalesOrderId");
+			run("setSalesOrderCustomer", orderId);
+			IBizObj contact = App.bizObjMgr.create("Contact");
+			contact.put("companyId", Main);
+			contact.put("firstName", "Ann");
+			contact.put("lastName", fresh("Buyer"));
+			run("updateSalesOrderContactInfo", contact, orderId, "orderContact");
+
+			IBizObj o = order(orderId);
+			Assert.Equal(Admin, o.get("customer.id"));
+			Assert.Equal(contact.get("id"), o.get("orderContact.id"));
+			Assert.Equal("Ann " + contact.get("lastName"), o.get("orderContact.fullName"));
+		}
+
+		[Fact]
+		public void ACancelledOrderIsDeleted()
+		{
+			addItem(product(fresh("Gone "), 3m), 1);
+			BGuid.Guid orderId = (BGuid.Guid)run("getCurrentSalesOrderId");
+			run("userCanceledSalesOrder", orderId);
+			Assert.Equal("ecom_sysStatus_Cancelled", order(orderId).get("status.uniqueTitle"));
+			run("deleteSalesOrder", orderId);
+			Assert.NotNull(App.ruleMgr.execute("getSalesOrderDetails", orderId).ExceptionInfo);
+		}
+
+		[Fact]
+		public void CheckingOutMarksTheOrderAndTakesTheQuantityOffTheProduct()
+		{
+			IBizObj p = product(fresh("Limited "), 6m);
+			IBizObj back = detail(p.get("id"));
+			back.put("quantityAvailable", 5);
+			run("updateProduct", back);
+			addItem(detail(p.get("id")), 2);
+			BGuid.Guid orderId = (BGuid.Guid)run("getCurrentSalesOrderId");
+			addItem(detail(p.get("id")), 6);
+			Assert.Equal(1, ((IBizObjList)order(orderId).get("items")).numElements);
+			run("setSalesOrderCustomer", orderId);
+			Assert.Equal(SalesOrderEditLevel.none, run("getCurrentUserSalesOrderEditLevel", orderId));
+
+			run("checkOutOrder", order(orderId), new Uri("http://localhost/"));
+			Assert.Equal("ecom_sysStatus_CheckedOut", order(orderId).get("status.uniqueTitle"));
+			Assert.Equal(3, detail(p.get("id")).get("quantityAvailable"));
+			Assert.Equal(SalesOrderEditLevel.full, run("getCurrentUserSalesOrderEditLevel", orderId));
+			Assert.NotNull(((IBizObjList)run("getUserSalesOrders", (object)null)).search("id", orderId));
+		}
+
+		[Fact]
+		public void TheCheckoutWizardHasTheCompanysStepsThenTheOrdersOwn()
+		{
+			IBizObj step = App.bizObjMgr.create("eComCheckoutWizardStep");
+			step.put("id", new BGuid.Guid());
+			step.put("companyId", Main);
+			step.put("viewName", "std/Survey.aspx");
+			run("addPreCheckOutWizard", step);
+			IBizObj p = detail(product(fresh("Shipped "), 8m).get("id"));
+			p.put("shippingBoxOption", 1);
+			run("updateProduct", p);
+			addItem(p, 1);
+			try
+			{
+				IBizObj wizard = (IBizObj)run("getCheckOutWizard");
+				Assert.Equal("/std/Survey.aspx", ((IBizObjList)wizard.get("preCheckoutSteps"))[0].get("viewName"));
+
+				IBizObjList steps = (IBizObjList)run("getCheckoutWizardSteps_MoreSteps", run("getCurrentSalesOrderId"));
+				string[] views = new string[steps.numElements];
+				for (int i = 0; i < views.Length; i++)
+					views[i] = (string)steps[i].get("viewName");
+				Assert.Equal(new[] { "/std/Survey.aspx", "/std/CheckoutReview.aspx", "/std/CheckoutContactInfo.aspx",
+					"/std/CheckoutShippingOptions.aspx", "/std/CheckoutComplete.aspx" }, views);
+				Assert.Equal(5, steps[4].get("index"));
+			}
+			finally
+			{
+				run("deletePreCheckOutWizard", step);
+			}
+		}
+
+		[Fact]
+		public void AProductWithItsOwnWizardAddsAStepPerItemOrdered()
+		{
+			IBizObj p = detail(product(fresh("Course "), 0m).get("id"));
+			p.put("checkoutWizard", "/CheckOutWizards/Attendee.aspx");
+			run("updateProduct", p);
+			IBizObj item = addItem(p, 2);
+
+			IBizObjList steps = (IBizObjList)run("getSalesOrderWizardProducts", run("getCurrentSalesOrderId"));
+			Assert.Equal(3, steps.numElements);
+			Assert.Equal("/CheckOutWizards/Attendee.aspx", steps[2].get("viewName"));
+			Assert.Equal(item.get("id"), steps[2].get("salesOrderItemId"));
+			Assert.Equal(1, steps[2].get("indexInQuantity"));
+		}
+
+		[Fact]
+		public void ANewUserSignsUpThroughAMembershipProduct()
+		{
+			IBizObj signUp = App.bizObjMgr.create("SignUpInfo");
+			signUp.put("productKey", "um-Members-nb");
+			string name = fresh("member");
+			signUp.put("rootUserInfo.userName", name);
+			signUp.put("rootUserInfo.password", "pw");
+			object result = run("processNewUserSignUp", signUp, new Uri("http://localhost/"), false);
+			Assert.Equal("Success", result.GetType().GetProperty("EComSignUpResultInfo").GetValue(result).ToString());
+			IBizObj stored = (IBizObj)run("getUser", signUp.get("rootUserInfo.id"));
+			Assert.Equal(name, stored.get("userName"));
+			Assert.Equal(false, stored.get("limits.canEnableBlog"));
+		}
+	}
+}
