@@ -1,6 +1,6 @@
 // Stand-in for the Amazon ECS query library's client (Amazon.ECS.Query.AmazonECSQuery), which is
 // not in the repo. ItemSearch sends a signed REST ItemSearch request to the "AmazonEcsServiceUrl"
-// app setting, else to a server on 127.0.0.1, and reads the XML reply into the model classes.
+// app setting (or the AppDomain data of that name), else to a server on 127.0.0.1, and reads the XML reply into the model classes.
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -39,7 +39,7 @@ namespace Amazon.ECS.Query
 			if (request.ResponseGroup.Count > 0)
 				prms["ResponseGroup"] = string.Join(",", request.ResponseGroup.ToArray());
 
-			Uri url = new Uri(ConfigurationManager.AppSettings["AmazonEcsServiceUrl"] ?? "http://127.0.0.1:8092/onca/xml");
+			Uri url = new Uri(ConfigurationManager.AppSettings["AmazonEcsServiceUrl"] ?? AppDomain.CurrentDomain.GetData("AmazonEcsServiceUrl") as string ?? "http://127.0.0.1:8092/onca/xml");
 			StringBuilder query = new StringBuilder();
 			foreach (KeyValuePair<string, string> prm in prms)
 				query.Append(query.Length == 0 ? "" : "&").Append(prm.Key).Append('=').Append(Uri.EscapeDataString(prm.Value ?? ""));

@@ -165,9 +165,9 @@ namespace eComShipping
 							deliverToAddress.get("zipCode"), deliverToAddress.get("country.regionCode"), ActiveCompany.get("settings.googleMapKey"));
 
 						HttpWebRequest geoRequest = (HttpWebRequest)WebRequest.Create(query);
-						HttpWebResponse geoResponse = (HttpWebResponse)geoRequest.GetResponse();
-						Stream stream = geoResponse.GetResponseStream();
-						string json = new StreamReader(stream).ReadToEnd();
+						string json;
+						using (HttpWebResponse geoResponse = (HttpWebResponse)geoRequest.GetResponse())
+							json = new StreamReader(geoResponse.GetResponseStream()).ReadToEnd();
 						IDictionary deObj = JsonMapper.ToObject(json);
 						if (deObj != null && deObj.Contains("Placemark"))
 						{
