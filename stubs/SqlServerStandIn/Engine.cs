@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlTypes;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -291,6 +292,11 @@ namespace SqlServerStandIn
 					if (!scriptMode && !(t.Count == 2 && t[1].Text.Equals(database, StringComparison.OrdinalIgnoreCase)))
 						throw new TSqlError(40000, "USE of another database is not supported by the SQL Server stand-in; name the database in the connection string.");
 					return;
+				case "BACKUP":
+				case "RESTORE":
+					BackupRestore(t);
+					Done(0, 0);
+					return;
 				case "EXEC":
 				case "EXECUTE":
 					throw new TSqlError(2812, "Could not find stored procedure '" + (t.Count > 1 ? t[1].Text : "") + "'.");
@@ -377,6 +383,49 @@ namespace SqlServerStandIn
 			string type = TSql.ToSql(d, k, typeEnd).Replace(" ", "").ToLowerInvariant();
 			object value = eq < 0 ? null : Coerce(Eval(d.GetRange(eq + 1, d.Count - eq - 1)), type);
 			vars[d[0].Text.ToLowerInvariant()] = new Variable(type, value);
+		}
+
+		/// <summary>
+		/// "BACKUP DATABASE db TO DISK = file" copies the database file (SQLite's VACUUM INTO) to the file;
+		/// "RESTORE DATABASE db FROM DISK = file [WITH ...]" makes a new database of such a copy (WITH is ignored:
+		/// no data/log file placement here). db and file may be @variables.
+		/// </summary>
+		void BackupRestore(List<Tok> t)
+		{
+			int disk = t.FindIndex(x => x.IsWord("DISK"));
+			int with = t.FindIndex(x => x.IsWord("WITH"));
+			if (t.Count < 6 || !t[1].IsWord("DATABASE") || disk < 0 || !t[disk + 1].IsOp("="))
+				throw new TSqlError(102, "The SQL Server stand-in takes only BACKUP/RESTORE DATABASE db TO/FROM DISK = file.");
+			string db = t[2].Kind == TokKind.Var ? Convert.ToString(Eval(new List<Tok> { t[2] })) : t[2].Text;
+			string file = Convert.ToString(Eval(t.GetRange(disk + 2, (with < 0 ? t.Count : with) - disk - 2)));
+			string dir;
+			using (var cmd = conn.CreateCommand())
+			{
+				cmd.CommandText = "SELECT file FROM pragma_database_list WHERE name = 'main'";
+				dir = Path.GetDirectoryName((string)cmd.ExecuteScalar());
+			}
+			if (t[0].IsWord("BACKUP"))
+			{
+				if (!db.Equals(database, StringComparison.OrdinalIgnoreCase))
+					throw new TSqlError(40000, "The SQL Server stand-in backs up only the connection's database.");
+				if (File.Exists(file))
+					File.Delete(file);
+				using (var cmd = conn.CreateCommand())
+				{
+					cmd.CommandText = "VACUUM INTO @f";
+					cmd.Parameters.AddWithValue("@f", file);
+					cmd.ExecuteNonQuery();
+				}
+			}
+			else
+			{
+				if (!File.Exists(file))
+					throw new TSqlError(3201, "Cannot open backup device '" + file + "'. Operating system error 2(The system cannot find the file specified.).");
+				string target = Path.Combine(dir, db + ".sqlite");
+				if (db.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || Directory.GetFiles(dir, "*.sqlite").Any(f => Path.GetFileNameWithoutExtension(f).Equals(db, StringComparison.OrdinalIgnoreCase)))
+					throw new TSqlError(3154, "The backup set holds a backup of a database other than the existing '" + db + "' database.");
+				File.Copy(file, target);
+			}
 		}
 
 		/// <summary>Evaluates a scalar expression (it may hold a subquery) and returns its raw value.</summary>

@@ -569,6 +569,66 @@ namespace Alronia.Tests
 		}
 	
 		[Fact]
+		public void ADatabaseIsBackedUpAndRestoredUnderAnotherName()
+		{
+			IBizObj c = newContact("Dee", fresh("Bak"), "Backupton");
+			run("updateContact", c, false);
+			string copy = fresh("copy");
+			IBizObj info = App.bizObjMgr.create("SqlServerDbInfo");
+			info.put("dbName", App.resMgr.resolve("$SqlServerDatabase$"));
+			info.put("backupLocation", Path.Combine(s_mediaStore, copy + ".bak"));
+			Directory.CreateDirectory(s_mediaStore);
+			run("backupSqlServerDb", info);
+			info.put("dbName", copy);
+			run("restoreSqlServerDb", info);
+			Assert.Throws<Exception>(() => run("restoreSqlServerDb", info));
+
+			using (var con = new System.Data.SqlClient.SqlConnection(App.resMgr.resolve("Data Source=$SqlServerHost$,$SqlServerPort$;Initial Catalog=")
+				+ copy + ";User ID=sa;Password=sa;Encrypt=false"))
+			using (var cmd = new System.Data.SqlClient.SqlCommand("SELECT lastName FROM Contacts WHERE id = @id", con))
+			{
+				cmd.Parameters.AddWithValue("@id", c.get("id").ToString());
+				con.Open();
+				Assert.Equal(c.get("lastName"), cmd.ExecuteScalar());
+			}
+		}
+
+		/// <summary>The host's SQL Server instances and the IIS site's host name bindings, through the WMI stand-in (WMI_STANDIN_FILE).</summary>
+		[Fact]
+		public void SqlServerInstancesAreListedAndTheSiteBoundToEveryDomainName()
+		{
+			string wmi = Path.Combine(s_mediaStore, fresh("wmi") + ".xml");
+			Directory.CreateDirectory(s_mediaStore);
+			string prop = "<Instance class='SqlServiceAdvancedProperty'><ServiceName>MSSQL$SALES</ServiceName><SQLServiceType>1</SQLServiceType><PropertyName>{0}</PropertyName><PropertyStrValue>{1}</PropertyStrValue></Instance>";
+			File.WriteAllText(wmi, "<Wmi><Namespace path='root\\Microsoft\\sqlserver'><Instance class='__namespace'><Name>ComputerManagement</Name></Instance>"
+				+ "<Instance class='__namespace'><Name>ComputerManagement10</Name></Instance></Namespace><Namespace path='root\\Microsoft\\sqlserver\\ComputerManagement10'>"
+				+ string.Format(prop, "instanceID", "MSSQL10.SALES") + string.Format(prop, "Version", "10.50.1600.1") + string.Format(prop, "SKUNAME", "Express Edition")
+				+ "</Namespace><Namespace path='root\\WebAdministration'><Instance class='Site'><Name>Alronia</Name><Bindings><BindingElement><BindingInformation>*:80:old.example</BindingInformation></BindingElement></Bindings></Instance></Namespace></Wmi>");
+			Environment.SetEnvironmentVariable("WMI_STANDIN_FILE", wmi);
+			var resMgr = (Swaf.Resource.ResourceManager)App.resMgr;
+			try
+			{
+				IBizObj sql = ((IBizObjList)run("getSqlServerInstances"))[0];
+				Assert.Equal("SALES", sql.get("instanceName"));
+				Assert.Equal("10.50.1600.1", sql.get("version"));
+				Assert.Equal("Express Edition", sql.get("edition"));
+
+				resMgr.defineMacro("IIsSiteName", "Alronia");
+				run("setupAllWebSiteDomainNameBindings");
+				string bindings = File.ReadAllText(wmi);
+				Assert.Contains("<BindingInformation>*:80:localhost</BindingInformation>", bindings);
+				Assert.Contains("<Protocol>http</Protocol>", bindings);
+				Assert.DoesNotContain("old.example", bindings);
+			}
+			finally
+			{
+				resMgr.defineMacro("IIsSiteName", "");
+				Environment.SetEnvironmentVariable("WMI_STANDIN_FILE", null);
+			}
+			Assert.Equal(0, ((IBizObjList)run("getSqlServerInstances")).numElements);
+		}
+
+		[Fact]
 		public void AContactsManagedServicesAreListed()
 		{
 			BGuid.Guid contactId = new BGuid.Guid();

@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.SessionState;
 using Swaf;
@@ -8,7 +9,7 @@ namespace Alronia
 {
 	/// <summary>
 	/// Serves the files of the file-system caches, at urls made by getFileSysFiles:
-	/// "/filesys[/companyShortName]/cacheName[/dir...]/fileName".
+	/// "/filesys[/companyShortName]/cacheName[/dir...]/fileName"; a POST there uploads the file.
 	/// </summary>
 	public class FileSysFileRequestHandler : IHttpHandler, IRequiresSessionState
 	{
@@ -35,6 +36,23 @@ namespace Alronia
 				info.put("cacheName", parts[first]);
 				info.put("baseDirectory", String.Join(":", parts, first + 1, parts.Length - first - 2));
 				info.put("name", parts[parts.Length - 1]);
+				if (context.Request.HttpMethod == "POST")
+				{
+					// A part of an upload (Swaf.Net.WebClient.uploadFile), "Content-Range: start-end/total".
+					Match range = Swaf.Net.WebClient.ContentRangeRegex.Match(context.Request.Headers["Content-Range"] ?? "");
+					info.put("parentName", info.get("baseDirectory"));
+					info.put("data", new Binary(context.Request.InputStream, false));
+					info.put("multipart", range.Success);
+					if (range.Success)
+					{
+						info.put("partStartPos", long.Parse(range.Groups[1].Value));
+						info.put("partEndPos", long.Parse(range.Groups[2].Value));
+						info.put("size", long.Parse(range.Groups[3].Value));
+					}
+					if (app.ruleMgr.execute("updateFileSysFile", info).ExceptionInfo != null)
+						context.Response.StatusCode = 500;
+					return;
+				}
 				info.put("includeBinary", true);
 				IResults rc = app.ruleMgr.execute("getFileSysFileDetails", info);
 				IBizObj details = rc.CallResults as IBizObj;

@@ -200,7 +200,8 @@ namespace Swaf
 			try
 			{
 				ValidateSession(sessionApp, isTiedToGlobalApp, userName, additionalInfo, instanceId);
-				results = ((Swaf.BizRule.ISimpleRuleExecutor)sessionApp.ruleMgr).execute(methodName, new object[] { ruleParams });
+				// RemotingRuleMgrCall sends one parameter as itself, several as an array.
+				results = ((Swaf.BizRule.ISimpleRuleExecutor)sessionApp.ruleMgr).execute(methodName, ruleParams as object[] ?? new object[] { ruleParams });
 			}
 			catch (InvalidSessionException)
 			{

@@ -226,9 +226,9 @@ namespace Swaf.BizRule {
 			}
 		}
 		public IResults remoteExecute(string ruleName, string remoteUrl, params object[] callParams) {
-			RemotingRuleMgrCall remCall = new RemotingRuleMgrCall(remoteUrl, ruleName, false);
-			IResults results = remCall.call(new object[0]) as IResults;
-			return results;
+			IRuleGroup group = remoteExecuteAsync(ruleName, remoteUrl, null, "", callParams);
+			group.waitForCompletion(false);
+			return group;
 		}
 
 		public IRuleGroup remoteExecuteAsync(string ruleName, string remoteUrl, object callback, string callbackMethod, params object[] callParams) {

@@ -47,8 +47,9 @@ namespace Swaf.Call
         }
 
 		/// <summary>
-		/// Client channels are registered once per AppDomain here: TCP with the binary formatter
-		/// and HTTP with SOAP. Registering the same channel name again would fail.
+		/// Client channels are registered once per AppDomain here: TCP and HTTP, both with the binary
+		/// formatter (Mono's SOAP formatter cannot read back a DateTime held as an object, as in a
+		/// business object's fields). Registering the same channel name again would fail.
 		/// </summary>
 		static RemotingRuleMgrCall()
 		{
@@ -58,7 +59,7 @@ namespace Swaf.Call
             // is processed.
             s_sessionTimeout = "expire after 10 minutes no use";
 			ChannelServices.RegisterChannel(new TcpClientChannel("TcpClient", new BinaryClientFormatterSinkProvider()));
-			ChannelServices.RegisterChannel(new HttpClientChannel("HttpClient", new SoapClientFormatterSinkProvider()));
+			ChannelServices.RegisterChannel(new HttpClientChannel("HttpClient", new BinaryClientFormatterSinkProvider()));
 		}
 
 		public string Url

@@ -1,0 +1,131 @@
+using System;
+using Swaf;
+using Swaf.BizObj;
+using Swaf.Container;
+using Xunit;
+using BGuid = Swaf.BGuid;
+
+namespace Alronia.Tests
+{
+	/// <summary>
+	/// Site sync between this process's application (the local site) and a second site started by
+	/// tools/site.sh with its own database (the remote site), through its webrm.rem and /filesys.
+	/// </summary>
+	[Collection("database")]
+	public class SiteSyncTests : IClassFixture<SiteFixture>
+	{
+		static IApplication App { get { return TestSite.App; } }
+		static readonly BGuid.Guid Main = new BGuid.Guid("c0000000-0000-4000-8000-000000000001");
+		readonly SiteFixture m_remote;
+
+		public SiteSyncTests(SiteFixture remote)
+		{
+			m_remote = remote;
+			IBizObj user = App.bizObjMgr.create("User");
+			user.put("id", new BGuid.Guid("a0000000-0000-4000-8000-000000000001"));
+			user.put("userName", "admin");
+			user.put("password", "admin");
+			user.put("companyId", Main);
+			user.put("activeCompanyId", Main);
+			App.securityMgr.currentPrincipal = App.securityMgr.createPrincipal("admin", user, null);
+			// Mono's remoting client holds a connection per remote call: the 2 allowed to a host are too few.
+			System.Net.ServicePointManager.FindServicePoint(new Uri(Remote)).ConnectionLimit = 100;
+		}
+
+		string Host { get { return "127.0.0.1:" + m_remote.Port; } }
+		string Remote { get { return "http://" + Host + "/webrm.rem"; } }
+
+		static object run(string rule, params object[] p)
+		{
+			IResults rc = App.ruleMgr.execute(rule, p);
+			if (rc.ExceptionInfo != null)
+				throw new Exception(rule + " failed", rc.ExceptionInfo);
+			return rc.CallResults;
+		}
+
+		static IBizObj newContact(string last)
+		{
+			IBizObj c = App.bizObjMgr.create("Contact");
+			c.put("id", new BGuid.Guid());
+			c.put("companyId", Main);
+			c.put("firstName", "Syd");
+			c.put("lastName", last);
+			c.put("fileAs", "Syd " + last);
+			IBizObj a = ((IBizObjList)c.get("addresses")).insertNew();
+			a.put("city", "Twin Peaks");
+			a.put("isPrimary", true);
+			return c;
+		}
+
+		object remote(string rule, params object[] p)
+		{
+			IResults rc = App.ruleMgr.remoteExecute(rule, Remote, p);
+			if (rc.ExceptionInfo != null)
+				throw new Exception(rule + " failed on the remote site", rc.ExceptionInfo);
+			return rc.CallResults;
+		}
+
+		IBizObj newSync(string direction, bool primary)
+		{
+			IBizObj sync = App.bizObjMgr.create("SiteSync");
+			sync.put("name", "Sync " + Guid.NewGuid().ToString("N").Substring(0, 6));
+			sync.put("serverUrl", Host);
+			sync.put("direction", direction);
+			sync.put("syncMode", "Manual");
+			sync.put("localCompanyId", Main);
+			sync.put("dataOptions.includeContacts", true);
+			sync.put("isPrimarySync", primary);
+			run("updateSiteSync", sync);
+			return sync;
+		}
+
+		/// <summary>doDataSyncWithPrimarySyncSettings and doDataSync (a remote backup downloaded and restored here; one made here uploaded and restored there).</summary>
+		[Fact]
+		public void ContactsAreDownloadedFromAndUploadedToTheRemoteSite()
+		{
+			Assert.NotNull(((IBizObjList)run("getRemoteSiteCompaniesForDataSync", Remote)).search("shortName", "main"));
+
+			// A contact made on the remote site comes here with a download.
+			string last = "Remote" + Guid.NewGuid().ToString("N").Substring(0, 6);
+			IBizObj there = newContact(last);
+			remote("updateContact", there, false);
+			IBizObj sync = newSync("Download", true);
+			Assert.True(((BackupRestoreDeploy.SyncStatusInfo)run("doDataSyncWithPrimarySyncSettings")).IsCompleted);
+			Assert.Equal(last, ((IBizObj)run("getContactDetail", there.get("id"))).get("lastName"));
+			Assert.NotNull(((IBizObj)run("getSiteSyncDetail", sync.get("id"))).get("lastGoodSync"));
+			run("deleteSiteSync", sync.get("id"));
+
+			// One made here goes there with an upload.
+			last = "Local" + Guid.NewGuid().ToString("N").Substring(0, 6);
+			IBizObj here = newContact(last);
+			run("updateContact", here, false);
+			sync = newSync("Upload", false);
+			run("doDataSync", sync.get("id"));
+			run("deleteSiteSync", sync.get("id"));
+			// The remote site restores the uploaded backup while the sync returns.
+			for (int i = 0; i < 60 && !last.Equals(((IBizObj)remote("getContactDetail", here.get("id"))).get("lastName")); i++)
+				System.Threading.Thread.Sleep(500);
+			Assert.Equal(last, ((IBizObj)remote("getContactDetail", here.get("id"))).get("lastName"));
+		}
+
+		/// <summary>setupNewLocalSite first checks the user on the main site (validateUserLogin through its webrm.rem).</summary>
+		[Fact]
+		public void ANewLocalSiteChecksItsUserOnTheMainSiteFirst()
+		{
+			IBizObj site = App.bizObjMgr.create("CompanySwitchOptions");
+			site.put("siteSyncUrl", "http://" + Host);
+			site.put("userId", "admin");
+			site.put("password", "wrong");
+			Exception e = Assert.Throws<Exception>(() => run("setupNewLocalSite", site));
+			Assert.Equal(BackupRestoreDeploy.SiteSyncSetupFailure.FailureType.SiteUserIdPasswordFailure,
+				((BackupRestoreDeploy.SiteSyncSetupFailure)e.InnerException).FailureReason);
+
+			site.put("password", "admin");
+			System.IO.Directory.CreateDirectory(App.resMgr.resolve("$DbBackupLocation$"));
+			e = Assert.Throws<Exception>(() => run("setupNewLocalSite", site));
+			Assert.Equal(BackupRestoreDeploy.SiteSyncSetupFailure.FailureType.CannotFindStarterSiteDbBackupFile,
+				((BackupRestoreDeploy.SiteSyncSetupFailure)e.InnerException).FailureReason);
+			Assert.Equal("main", site.get("companyShortName"));
+		}
+	}
+}
