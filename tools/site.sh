@@ -45,8 +45,9 @@ start() {
 	echo $! >"$run/db.pid"
 	waitfor 60 grep -q "listening on" "$run/db.log" || { echo "SQL Server stand-in did not start, see $run/db.log" >&2; stop; exit 1; }
 
-	# AlroniaGlobal names its config file with backslashes: MONO_IOMAP=all maps them.
-	SITE_DB_PORT=$dbport MONO_IOMAP=all MONO_OPTIONS=--debug setsid fastcgi-mono-server4 --applications=/:"$root/001_std/src" \
+	# AlroniaGlobal names its config file with backslashes: MONO_IOMAP=all maps them. Its own TMPDIR keeps
+	# ASP.NET's compiled pages apart from those of other sites running at the same time.
+	SITE_DB_PORT=$dbport MONO_IOMAP=all MONO_OPTIONS=--debug TMPDIR="$run/tmp" setsid fastcgi-mono-server4 --applications=/:"$root/001_std/src" \
 		--socket=tcp:127.0.0.1:"$fcgi" --logfile="$run/fastcgi.log" --loglevels=Standard >"$run/fastcgi.out" 2>&1 &
 	echo $! >"$run/fastcgi.pid"
 

@@ -37,6 +37,10 @@ public partial class AlroniaGlobal : AspNetGlobal {
 		string dbPort = Environment.GetEnvironmentVariable("SITE_DB_PORT");
 		if (!Cmn.IsEmpty(dbPort))
 			((Swaf.Resource.ResourceManager)Swaf.Application.globalApp.resMgr).defineMacro("SqlServerPort", dbPort);
+		// and the commerce stand-in (payment gateways etc., configFiles/Commerce.xml) on this one
+		string commercePort = Environment.GetEnvironmentVariable("SITE_COMMERCE_PORT");
+		if (!Cmn.IsEmpty(commercePort))
+			((Swaf.Resource.ResourceManager)Swaf.Application.globalApp.resMgr).defineMacro("CommercePort", commercePort);
 	}
 
 	public void Application_AuthorizeRequest(Object sender, EventArgs e) {

@@ -17,7 +17,7 @@ namespace Alronia.Tests
 	public class SiteFixture : IDisposable
 	{
 		readonly string m_run = Path.Combine(Path.GetTempPath(), "alronia-site-" + Guid.NewGuid().ToString("N"));
-		public readonly int Port = freePort(), DbPort = freePort();
+		public readonly int Port = freePort(), DbPort = freePort(), CommercePort = freePort();
 
 		/// <summary>The host of the seeded company with site path /NewGui (a host with a port is looked up with it).</summary>
 		public string NewGuiHost { get { return "newgui.localhost:" + Port; } }
@@ -103,6 +103,7 @@ namespace Alronia.Tests
 			psi.EnvironmentVariables["SITE_RUN"] = m_run;
 			psi.EnvironmentVariables["SITE_PORT"] = Port.ToString();
 			psi.EnvironmentVariables["SITE_DB_PORT"] = DbPort.ToString();
+			psi.EnvironmentVariables["SITE_COMMERCE_PORT"] = CommercePort.ToString();
 			psi.EnvironmentVariables["SITE_FCGI_PORT"] = freePort().ToString();
 			using (Process p = Process.Start(psi))
 			{

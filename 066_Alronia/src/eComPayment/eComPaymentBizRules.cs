@@ -247,7 +247,12 @@ namespace eComPayment
       // in updateSalesOrderPaymentTermInfo.
       string processorClass = (string)paymentInfo["paymentType.processorClass"];
       IPaymentProcessor proc = Cmn.callCtor(processorClass, new Type[] { typeof(IApplication) }, new object[] { app }) as IPaymentProcessor;
+      // A payment the gateway declines is not recorded and the rule fails; an earlier attempt's
+      // decline does not count against this one.
+      paymentInfo["error.code"] = null;
       IBizObj result = proc.completeExternalPayment(order, paymentInfo);
+      if (!Cmn.IsEmpty(result["error.code"]))
+        throw new eCom.eComException("External payment declined: " + result["error.longMessage"]);
       IBizObj paymentResult = (IBizObj)result["paymentResults"];
       paymentResult["id"] = new Guid();
       paymentResult["orderId"] = order["id"];

@@ -10,16 +10,16 @@
 	<form id="form1" runat="server">
 		<swf:BizProc id="orderBP" runat="server" FactoryName="eComSalesOrderBizProc" />
 		<swf:BizProc id="checkout" runat="server" FactoryName="CheckoutWizardBizProc">
-			<ParentBizProc id="orderBP" dataId="pid" />
+			<ParentBizProc id="orderBP" dataId="pid" fieldName="id" />
 			<ParentBizProc id="orderBP" dataId="orderInfo" />
 		</swf:BizProc>
 		<swf:BizProc id="payment" runat="server" FactoryName="SalesOrderPaymentWizardBizProc">
-			<ParentBizProc id="orderBP" dataId="orderInfo" fullDependency="true" />
-			<ParentBizProc id="checkout" dataId="info" fullDependency="true" />
+			<ParentBizProc id="orderBP" dataId="orderInfo" />
+			<ParentBizProc id="checkout" dataId="info" />
 		</swf:BizProc>
 		<swf:BizProc id="paypal" runat="server" FactoryName="SalesOrderPaymentWizardBizProc">
-			<ParentBizProc id="orderBP" dataId="orderInfo" fullDependency="true" />
-			<ParentBizProc id="checkout" dataId="info" fullDependency="true" />
+			<ParentBizProc id="orderBP" dataId="orderInfo" />
+			<ParentBizProc id="checkout" dataId="info" />
 			<State inCheckoutView="true" />
 		</swf:BizProc>
 	</form>
