@@ -47,6 +47,7 @@ namespace Alronia.Tests
 						resMgr.defineMacro("BaseBackupStore", Path.Combine(MediaStore, "backups"));
 						resMgr.defineMacro("DbBackupLocation", Path.Combine(MediaStore, "dbbackups"));
 						resMgr.defineMacro("SalesOrderIdFile", Path.Combine(MediaStore, "SalesOrderIdFile.txt"));
+						Directory.CreateDirectory(MediaStore);
 					}
 					return s_app;
 				}

@@ -48,6 +48,7 @@ namespace eComUserForm
 			FlexiMap	parms = new FlexiMap();
 			parms["id"] = orderItem.get("id");
 			parms["quantity"] = 1;
+			parms["description"] = parms["price"] = null;
 			ret = (int)app.appData.get("DA.eComUserForm.UpdateOrderItemAddToQuantity", parms);
 
 			responseForm.put("article", productUserForm);
@@ -187,6 +188,7 @@ namespace eComUserForm
 			filter["id"] = response.get("orderItemId");
 			filter["quantity"] = quantityOffset;
 			filter["description"] = orderItem.get("description");
+			filter["price"] = null;
 			ret = (int)app.appData.get("DA.eComUserForm.UpdateOrderItemAddToQuantity", filter);
 			}
 

@@ -1,0 +1,199 @@
+using System;
+using Swaf;
+using Swaf.BizObj;
+using Swaf.Container;
+using Swaf.Security;
+using Xunit;
+using BGuid = Swaf.BGuid;
+
+namespace Alronia.Tests
+{
+	/// <summary>Product user forms with the responses of order items, and Amazon product info of a product tree.</summary>
+	[Collection("database")]
+	public class UserFormTests : IDisposable, IClassFixture<CommerceServices>
+	{
+		readonly ISecurityPrincipal m_before = App.securityMgr.currentPrincipal;
+		readonly CommerceStandIn.CommerceStandIn m_services;
+
+		static IApplication App { get { return TestSite.App; } }
+		static readonly BGuid.Guid Main = new BGuid.Guid("c0000000-0000-4000-8000-000000000001");
+		static readonly BGuid.Guid Admin = new BGuid.Guid("a0000000-0000-4000-8000-000000000001");
+
+		public UserFormTests(CommerceServices services)
+		{
+			m_services = services.Services;
+			IBizObj user = App.bizObjMgr.create("User");
+			user.put("id", Admin);
+			user.put("userName", "admin");
+			user.put("companyId", Main);
+			user.put("activeCompanyId", Main);
+			user.put("authenticated", true);
+			ISecurityPrincipal p = App.securityMgr.createPrincipal("admin", user, null);
+			FlexiMap functions = new FlexiMap();
+			foreach (string f in new string[] { "ReparentArticles", "ManageArticles", "ManageProducts", "ManageSalesOrders" })
+				functions.put(f, Privileges.Delete);
+			p.resourceSets.put("AppFunctions", functions);
+			App.securityMgr.currentPrincipal = p;
+			run("clearCurrentSalesOrderId");
+		}
+
+		public void Dispose()
+		{
+			App.securityMgr.currentPrincipal = m_before;
+		}
+
+		static object run(string rule, params object[] args)
+		{
+			IResults r = App.ruleMgr.execute(rule, args);
+			if (r.ExceptionInfo != null)
+				throw new Exception(rule + " failed", r.ExceptionInfo);
+			return r.CallResults;
+		}
+
+		static string fresh(string prefix)
+		{
+			return prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
+		}
+
+		static IBizObj product(string title, decimal price, object parentId = null)
+		{
+			IBizObj p = App.bizObjMgr.create("eComProduct");
+			p.put("id", new BGuid.Guid());
+			p.put("title", title);
+			p.put("partId", fresh("P"));
+			p.put("sellPrice", price);
+			if (parentId != null)
+				p.put("parentId", parentId);
+			run("updateProduct", p);
+			return p;
+		}
+
+		/// <summary>A new form, saved for the product under a typed title.</summary>
+		static IBizObj form(IBizObj product, string title, bool perQuantity)
+		{
+			IBizObj f = App.bizObjMgr.create("ProductUserForm");
+			f.put("id", new BGuid.Guid());
+			f.put("productId", product.get("id"));
+			f.put("treeName", "ProdUserForms");
+			f.put("selectedTitle", title);
+			f.put("body", "<p>Engraving</p>");
+			f.put("mustHaveFormPerQuantity", perQuantity);
+			f.put("isOptional", true);
+			f.put("addOnPrice", 2.5m);
+			run("updateProductUserForm", f);
+			return f;
+		}
+
+		static IBizObj addItem(IBizObj p, int quantity)
+		{
+			IBizObj item = App.bizObjMgr.create("eComSalesOrderItem");
+			item.put("orderId", run("getCurrentSalesOrderId"));
+			item.put("product", p);
+			item.put("quantity", quantity);
+			return (IBizObj)run("updateSalesOrderItem", item);
+		}
+
+		[Fact]
+		public void AProductsFormIsSavedAndTheOrderItemGetsAResponsePerUnit()
+		{
+			IBizObj p = product(fresh("Ring "), 20m);
+			string title = fresh("Engraving ");
+			IBizObj f = form(p, title, true);
+
+			IBizObj back = (IBizObj)run("getProductUserForm", null, p.get("id"));
+			Assert.Equal(f.get("id"), back.get("id"));
+			Assert.Equal(title, back.get("title"));
+			Assert.Equal(true, back.get("mustHaveFormPerQuantity"));
+			Assert.Equal(2.5m, ((IBizObj)run("getProductUserForm", f.get("id"), null)).get("addOnPrice"));
+			IBizObjList forms = (IBizObjList)run("getProductUserForms");
+			Assert.Equal(BGuid.Guid.Empty, forms[0].get("id"));
+			Assert.NotNull(forms.search("title", title));
+
+			IBizObj item = addItem(p, 2);
+			IBizObj so = (IBizObj)run("getSalesOrderDetails", item.get("orderId"));
+			IBizObjList responses = (IBizObjList)run("getOrderItemOptionFormResponses", so, item);
+			Assert.Equal(2, responses.numElements);
+			Assert.Equal(title, responses[0].get("article.title"));
+		}
+
+		[Fact]
+		public void RetitlingASharedFormCopiesItAndDeletingOnlyDetachesIt()
+		{
+			IBizObj a = product(fresh("Cap "), 5m), b = product(fresh("Hat "), 6m);
+			string title = fresh("Size ");
+			IBizObj shared = form(a, title, false);
+			run("associateProductToExistingUserForm", shared.get("id"), b.get("id"));
+
+			IBizObj forB = (IBizObj)run("getProductUserForm", null, b.get("id"));
+			Assert.Equal(shared.get("id"), forB.get("id"));
+			string retitled = fresh("Fit ");
+			forB.put("productId", b.get("id"));
+			forB.put("selectedTitle", retitled);
+			run("updateProductUserForm", forB);
+
+			IBizObj copy = (IBizObj)run("getProductUserForm", null, b.get("id"));
+			Assert.NotEqual(shared.get("id"), copy.get("id"));
+			Assert.Equal(retitled, copy.get("title"));
+			Assert.Equal(title, ((IBizObj)run("getProductUserForm", null, a.get("id"))).get("title"));
+
+			run("deleteProductUserForm", null, b.get("id"));
+			Assert.Null(run("getProductUserForm", null, b.get("id")));
+			Assert.Equal(retitled, ((IBizObj)run("getProductUserForm", copy.get("id"), null)).get("title"));
+		}
+
+		static IBizObj item(object id)
+		{
+			IBizObj so = (IBizObj)run("getSalesOrderDetails", run("getCurrentSalesOrderId"));
+			return ((IBizObjList)so.get("items")).search("id", id);
+		}
+
+		[Fact]
+		public void ANewResponseAddsAUnitAndAResponseOfNoneTakesItOff()
+		{
+			IBizObj p = product(fresh("Mug "), 8m);
+			form(p, fresh("Print "), true);
+			IBizObj it = addItem(p, 1);
+			IBizObj so = (IBizObj)run("getSalesOrderDetails", it.get("orderId"));
+			IBizObj response = (IBizObj)run("createNewUserResponseForm", so, item(it.get("id")));
+			Assert.Equal(2, item(it.get("id")).get("quantity"));
+			Assert.Equal(2, ((IBizObjList)run("getOrderItemOptionFormResponses", so, item(it.get("id")))).numElements);
+
+			response.put("quantity", 0);
+			run("updateOrderItemOptionFormResponse", response, so, item(it.get("id")));
+			Assert.Equal(1, item(it.get("id")).get("quantity"));
+			IBizObjList left = (IBizObjList)run("getOrderItemOptionFormResponses", so, item(it.get("id")));
+			Assert.Equal(1, left.numElements);
+
+			run("deleteOrderItemOptionFormResponse", left[0].get("id"), item(it.get("id")));
+			Assert.Equal(0, item(it.get("id")).get("quantity"));
+		}
+
+		[Fact]
+		public void AmazonFillsInEveryProductUnderTheParent()
+		{
+			IBizObj maker = App.bizObjMgr.create("Contact");
+			maker.put("companyId", Main);
+			maker.put("companyName", fresh("Maker"));
+			maker.put("fileAs", maker.get("companyName"));
+			run("updateContact", maker, false);
+			string mpn = fresh("MP-");
+			Amazon.ECS.Model.ItemAttributes attrs = new Amazon.ECS.Model.ItemAttributes { MPN = mpn };
+			attrs.WithFeature("Waterproof");
+			m_services.AddItem((string)maker.get("companyName"), new Amazon.ECS.Model.Item { ItemAttributes = attrs, EditorialReviews = new Amazon.ECS.Model.EditorialReviews() });
+			IBizObj dept = product(fresh("Dept "), 0m);
+			IBizObj p = product(fresh("Watch "), 9m, dept.get("id"));
+			p.put("manufacturer.id", maker.get("id"));
+			p.put("manufacturerPartId", mpn);
+			p.isNew = false;
+			run("updateProduct", p);	// a product's maker is stored by its update (AddProduct leaves it out)
+			// Nothing in the program sets the options getAmazonInfoForProducts reads.
+			IBizObj options = App.bizObjMgr.create("AmazonGatherOptions");
+			options.put("getBody", true);
+			App.appData.put("amazonGatherOptions", options);
+
+			run("getAmazonInfoForProducts", dept.get("id"));
+			IBizObj back = (IBizObj)run("getProductDetail", p.get("id"), null, false, DetailLevel.FullDetail, false, true);
+			Assert.Contains("<li>Waterproof</li>", (string)back.get("body"));
+		}
+	}
+}
