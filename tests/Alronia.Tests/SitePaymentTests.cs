@@ -111,12 +111,12 @@ namespace Alronia.Tests
 			}
 		}
 
-		/// <summary>NewGui/std/AfterExternalPayment.aspx: its "paypal" process completes the payment; declined, nothing
-		/// is recorded and the wizard goes on from its start (no wizard step is this page). Paid is not tested: the page
-		/// then saves its "payment" process outside checkout view, which starts a second PayPal payment and records
-		/// it, and fails on the wizard step it lacks.</summary>
+		/// <summary>NewGui/std/AfterExternalPayment.aspx: its "paypal" process completes the payment and the wizard
+		/// goes on from its stored step (the contact step, where the cancel left it; this page is no wizard step).
+		/// Declined: nothing is recorded, the wizard stays on that step. Paid: the one payment is recorded, the
+		/// wizard marks the payment step done too and moves on to the last step.</summary>
 		[Fact]
-		public void AfterExternalPaymentRecordsNoDeclinedPayment()
+		public void AfterExternalPaymentRecordsOnlyAPaidPayment()
 		{
 			takePayPal();
 			using (var services = new CommerceStandIn.CommerceStandIn(m_site.CommercePort))
@@ -126,8 +126,15 @@ namespace Alronia.Tests
 				payAtPayPal(cookies);
 				SiteFixture.Answer a = m_site.Get("/std/AfterExternalPayment.aspx", cookies, m_site.NewGuiHost);
 				Assert.True(a.Status == 302, a.ToString());
-				Assert.EndsWith("/std/CheckoutReview.aspx", a.Location);
+				Assert.EndsWith("/std/CheckoutContactInfo.aspx", a.Location);
 				Assert.Equal("", payments(orderId));
+
+				services.Pay = true;
+				a = m_site.Get("/std/AfterExternalPayment.aspx", cookies, m_site.NewGuiHost);
+				Assert.True(a.Status == 302, a.ToString());
+				Assert.EndsWith("/std/CheckoutComplete.aspx", a.Location);
+				Assert.Contains("METHOD=DoExpressCheckoutPayment", services.LastPaymentRequest);
+				Assert.Equal(25.00m, decimal.Parse(payments(orderId)));
 			}
 		}
 	}
