@@ -259,6 +259,24 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void ACompanyBackupRestoresItsArticles()
+		{
+			IBizObj a = article(fresh("Kept"), null);
+			IBizObj backup = App.bizObjMgr.create("CompanyBackup");
+			backup.put("comments", "articles");
+			string id = (string)((IBizObj)run("createCompanyBackup", backup)).get("id");
+			run("deleteArticle", a.get("id"));
+			run("deleteArticle", a.get("id"));
+			Assert.Null(detail(a.get("id")));
+
+			IBizObj details = (IBizObj)run("getCompanyBackupDetails", id);
+			((IBizObjList)details.get("restoreCompanies")).Add(run("getCompany", Main));
+			run("restoreCompanyBackup", details);
+			Assert.Equal(a.get("summary"), detail(a.get("id")).get("summary"));
+			run("deleteCompanyBackup", id);
+		}
+
+		[Fact]
 		public void AnAssociatedArticleIsCreatedOnceForItsItem()
 		{
 			BGuid.Guid item = new BGuid.Guid();

@@ -1231,9 +1231,8 @@ namespace Articles
 						 
 						foreach( ZipEntry ze in zipFile )
 						{
-							// Zip names may use '/'. Normalising them to '\\' lets the prefix test
-							// match only where the directory separator is '\\'.
-							string wName = ze.Name.Replace( '/', '\\' );
+							// Zip names use '/'; they are normalised to the separator startString was built with.
+							string wName = ze.Name.Replace( '/', Path.DirectorySeparatorChar );
 
 							if( ze.IsFile && wName.StartsWith( startString ) )
 							{
@@ -1278,10 +1277,10 @@ namespace Articles
 									// the one we had
 									string tempUniqueTitle = (string)bizObj[ "keyName" ];
 
-									// An article whose parent was the drop-down root is pointed at
+									// An article whose parent was the drop-down root (or none) is pointed at
 									// itself here. Only the mapped id is then used as the parent
 									// below.
-									if ( oldParentId.CompareTo( app.appData[ "ArticleParentDropDown-Root.id" ] ) == 0 )
+									if ( oldParentId == null || oldParentId.CompareTo( app.appData[ "ArticleParentDropDown-Root.id" ] ) == 0 )
 									{
 										oldParentId = oldId;
 										bizObj.put( "parentId", oldParentId );

@@ -44,6 +44,7 @@ namespace UserManagement
                         TextWriter zipWriter = (TextWriter)context.get("zipWriter");
                         zOut.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry(String.Format("data{0}{1}{0}CompanyUserGroups.xml", Path.DirectorySeparatorChar, company.get("shortName"))));
                         userGroups.getXml("setOnly", zipWriter);
+                        zipWriter.Flush();
 
                         // get users and make a backup
                         context.put("UserListFullDetails", true);
@@ -64,6 +65,7 @@ namespace UserManagement
                         {
                             zOut.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry(String.Format("data{0}{1}{0}CompanyUsers.xml", Path.DirectorySeparatorChar, company.get("shortName"))));
                             users.getXml("setOnly", zipWriter);
+                            zipWriter.Flush();
                         }
 
                     }
