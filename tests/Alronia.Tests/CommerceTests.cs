@@ -188,6 +188,13 @@ namespace Alronia.Tests
 			item = ((IBizObjList)order(run("getCurrentSalesOrderId")).get("items"))[0];
 			Assert.Equal(8.1m, item.get("price"));
 			Assert.Equal(24.3m, item.get("total"));
+			Assert.Contains(discount.get("name") + " applied for savings of 1.90", (string)item.get("description"));
+
+			item.put("quantity", 2);
+			run("updateSalesOrderItem", item);
+			item = ((IBizObjList)order(run("getCurrentSalesOrderId")).get("items"))[0];
+			Assert.Equal(10m, item.get("price"));
+			Assert.DoesNotContain("applied for savings", (string)item.get("description"));
 		}
 
 		[Fact]

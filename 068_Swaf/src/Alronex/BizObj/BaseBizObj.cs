@@ -178,6 +178,9 @@ namespace Swaf.BizObj
 				else
 					{
 					ret = getSingleName (fieldName);
+					// A text read from the database into a field of a container type becomes that container.
+					if (ret is string && field.SampleValue is INameAddressSupport && field.BizType == BizFieldType.NetClass)
+						putSingleName (fieldName, ret = createPlatformTypeInstance (field, ret), null, true);
 					}
 
 				if (field.HasStandInDecorators)
@@ -201,11 +204,11 @@ namespace Swaf.BizObj
 						}
 					}
 
-				// Containers get the remaining path; for a single name this is still called, so
-				// containers must accept an empty or null remainder.
+				// Containers get the remaining path and the extra arguments; for a single name this is
+				// still called, so containers must accept an empty or null remainder.
 				if (ret is INameAddressSupport)
 					{
-					ret = ((INameAddressSupport)ret).get (NameAddress.getRemainingAddress (name));
+					ret = fIsSingleName ? ((INameAddressSupport)ret).get (null) : ((INameAddressSupport)ret).get (NameAddress.getRemainingAddress (name), p);
 					}
 				}
 			else
