@@ -10,46 +10,12 @@ namespace Alronia.Tests
 {
 	/// <summary>The cms modules (articles, categories, calendars, slide shows, forums, ...) through their rules.</summary>
 	[Collection("database")]
-	public class CmsTests : IDisposable
+	public class CmsTests : AdminRuleTests
 	{
-		readonly ISecurityPrincipal m_before = App.securityMgr.currentPrincipal;
-
-		static IApplication App { get { return TestSite.App; } }
-		static readonly BGuid.Guid Main = new BGuid.Guid("c0000000-0000-4000-8000-000000000001");
-		static readonly BGuid.Guid Admin = new BGuid.Guid("a0000000-0000-4000-8000-000000000001");
-
 		/// <summary>Rules run as the admin of the seeded company, allowed to manage articles.</summary>
 		public CmsTests()
+			: base("ReparentArticles", "ChangeArticleReparentingLock", "ManageArticles")
 		{
-			IBizObj user = App.bizObjMgr.create("User");
-			user.put("id", Admin);
-			user.put("userName", "admin");
-			user.put("companyId", Main);
-			user.put("activeCompanyId", Main);
-			ISecurityPrincipal p = App.securityMgr.createPrincipal("admin", user, null);
-			FlexiMap functions = new FlexiMap();
-			foreach (string f in new string[] { "ReparentArticles", "ChangeArticleReparentingLock", "ManageArticles" })
-				functions.put(f, Privileges.Delete);
-			p.resourceSets.put("AppFunctions", functions);
-			App.securityMgr.currentPrincipal = p;
-		}
-
-		public void Dispose()
-		{
-			App.securityMgr.currentPrincipal = m_before;
-		}
-
-		static object run(string rule, params object[] args)
-		{
-			IResults r = App.ruleMgr.execute(rule, args);
-			if (r.ExceptionInfo != null)
-				throw new Exception(rule + " failed", r.ExceptionInfo);
-			return r.CallResults;
-		}
-
-		static string fresh(string prefix)
-		{
-			return prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
 		}
 
 		/// <summary>A saved article of the Articles tree, under parentId (null: a root).</summary>

@@ -12,48 +12,13 @@ namespace Alronia.Tests
 {
 	/// <summary>The e-commerce module (products, discounts, taxes, shopping carts, checkout) through its rules.</summary>
 	[Collection("database")]
-	public class CommerceTests : IDisposable
+	public class CommerceTests : AdminRuleTests
 	{
-		readonly ISecurityPrincipal m_before = App.securityMgr.currentPrincipal;
-
-		static IApplication App { get { return TestSite.App; } }
-		static readonly BGuid.Guid Main = new BGuid.Guid("c0000000-0000-4000-8000-000000000001");
-		static readonly BGuid.Guid Admin = new BGuid.Guid("a0000000-0000-4000-8000-000000000001");
-
 		/// <summary>Rules run as the admin of the seeded company, with no current order.</summary>
 		public CommerceTests()
+			: base("ReparentArticles", "ManageArticles", "ManageProducts")
 		{
-			IBizObj user = App.bizObjMgr.create("User");
-			user.put("id", Admin);
-			user.put("userName", "admin");
-			user.put("companyId", Main);
-			user.put("activeCompanyId", Main);
-			user.put("authenticated", true);
-			ISecurityPrincipal p = App.securityMgr.createPrincipal("admin", user, null);
-			FlexiMap functions = new FlexiMap();
-			foreach (string f in new string[] { "ReparentArticles", "ManageArticles", "ManageProducts" })
-				functions.put(f, Privileges.Delete);
-			p.resourceSets.put("AppFunctions", functions);
-			App.securityMgr.currentPrincipal = p;
 			run("clearCurrentSalesOrderId");
-		}
-
-		public void Dispose()
-		{
-			App.securityMgr.currentPrincipal = m_before;
-		}
-
-		static object run(string rule, params object[] args)
-		{
-			IResults r = App.ruleMgr.execute(rule, args);
-			if (r.ExceptionInfo != null)
-				throw new Exception(rule + " failed", r.ExceptionInfo);
-			return r.CallResults;
-		}
-
-		static string fresh(string prefix)
-		{
-			return prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
 		}
 
 		/// <summary>A saved product of the eComProd tree.</summary>

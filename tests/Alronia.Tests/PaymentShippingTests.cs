@@ -41,14 +41,10 @@ namespace Alronia.Tests
 
 	/// <summary>Payments, shipping, FedEx, product user forms and Amazon product info through their rules.</summary>
 	[Collection("database")]
-	public class PaymentShippingTests : IDisposable, IClassFixture<CommerceServices>
+	public class PaymentShippingTests : AdminRuleTests, IClassFixture<CommerceServices>
 	{
-		readonly ISecurityPrincipal m_before = App.securityMgr.currentPrincipal;
 		readonly CommerceStandIn.CommerceStandIn m_services;
 
-		static IApplication App { get { return TestSite.App; } }
-		static readonly BGuid.Guid Main = new BGuid.Guid("c0000000-0000-4000-8000-000000000001");
-		static readonly BGuid.Guid Admin = new BGuid.Guid("a0000000-0000-4000-8000-000000000001");
 		static readonly BGuid.Guid Administrators = new BGuid.Guid("b0000000-0000-4000-8000-000000000001");
 		static readonly BGuid.Guid PayPalPro = new BGuid.Guid("3C1F6E52-8A47-4D0B-9E1D-2B6A55C0A101");
 		static readonly BGuid.Guid PayPalExpress = new BGuid.Guid("3C1F6E52-8A47-4D0B-9E1D-2B6A55C0A102");
@@ -56,39 +52,16 @@ namespace Alronia.Tests
 		static readonly BGuid.Guid Intuit = new BGuid.Guid("07480DEC-61EA-4b80-A47D-8519DC8A4451");
 
 		public PaymentShippingTests(CommerceServices services)
+			: base("ManageArticles", "ManageProducts", "ManageSalesOrders")
 		{
 			m_services = services.Services;
 			m_services.Pay = false;
-			IBizObj user = App.bizObjMgr.create("User");
-			user.put("id", Admin);
-			user.put("userName", "admin");
-			user.put("companyId", Main);
-			user.put("activeCompanyId", Main);
-			ISecurityPrincipal p = App.securityMgr.createPrincipal("admin", user, null);
-			FlexiMap functions = new FlexiMap();
-			foreach (string f in new string[] { "ManageArticles", "ManageProducts", "ManageSalesOrders" })
-				functions.put(f, Privileges.Delete);
-			p.resourceSets.put("AppFunctions", functions);
-			App.securityMgr.currentPrincipal = p;
 		}
 
-		public void Dispose()
+		public override void Dispose()
 		{
 			m_services.Pay = false;
-			App.securityMgr.currentPrincipal = m_before;
-		}
-
-		static object run(string rule, params object[] args)
-		{
-			IResults r = App.ruleMgr.execute(rule, args);
-			if (r.ExceptionInfo != null)
-				throw new Exception(rule + " failed", r.ExceptionInfo);
-			return r.CallResults;
-		}
-
-		static string fresh(string prefix)
-		{
-			return prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
+			base.Dispose();
 		}
 
 		/// <summary>A saved product of inches and pounds, shipped by the given ShippingBoxOption.</summary>

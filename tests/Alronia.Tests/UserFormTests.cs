@@ -10,49 +10,15 @@ namespace Alronia.Tests
 {
 	/// <summary>Product user forms with the responses of order items, and Amazon product info of a product tree.</summary>
 	[Collection("database")]
-	public class UserFormTests : IDisposable, IClassFixture<CommerceServices>
+	public class UserFormTests : AdminRuleTests, IClassFixture<CommerceServices>
 	{
-		readonly ISecurityPrincipal m_before = App.securityMgr.currentPrincipal;
 		readonly CommerceStandIn.CommerceStandIn m_services;
 
-		static IApplication App { get { return TestSite.App; } }
-		static readonly BGuid.Guid Main = new BGuid.Guid("c0000000-0000-4000-8000-000000000001");
-		static readonly BGuid.Guid Admin = new BGuid.Guid("a0000000-0000-4000-8000-000000000001");
-
 		public UserFormTests(CommerceServices services)
+			: base("ReparentArticles", "ManageArticles", "ManageProducts", "ManageSalesOrders")
 		{
 			m_services = services.Services;
-			IBizObj user = App.bizObjMgr.create("User");
-			user.put("id", Admin);
-			user.put("userName", "admin");
-			user.put("companyId", Main);
-			user.put("activeCompanyId", Main);
-			user.put("authenticated", true);
-			ISecurityPrincipal p = App.securityMgr.createPrincipal("admin", user, null);
-			FlexiMap functions = new FlexiMap();
-			foreach (string f in new string[] { "ReparentArticles", "ManageArticles", "ManageProducts", "ManageSalesOrders" })
-				functions.put(f, Privileges.Delete);
-			p.resourceSets.put("AppFunctions", functions);
-			App.securityMgr.currentPrincipal = p;
 			run("clearCurrentSalesOrderId");
-		}
-
-		public void Dispose()
-		{
-			App.securityMgr.currentPrincipal = m_before;
-		}
-
-		static object run(string rule, params object[] args)
-		{
-			IResults r = App.ruleMgr.execute(rule, args);
-			if (r.ExceptionInfo != null)
-				throw new Exception(rule + " failed", r.ExceptionInfo);
-			return r.CallResults;
-		}
-
-		static string fresh(string prefix)
-		{
-			return prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
 		}
 
 		static IBizObj product(string title, decimal price, object parentId = null)
