@@ -108,24 +108,71 @@ namespace Alronia.Tests
 			Assert.Equal(last, ((IBizObj)remote("getContactDetail", here.get("id"))).get("lastName"));
 		}
 
-		/// <summary>setupNewLocalSite first checks the user on the main site (validateUserLogin through its webrm.rem).</summary>
-		[Fact]
-		public void ANewLocalSiteChecksItsUserOnTheMainSiteFirst()
+		/// <summary>Runs SQL on a database of this process's stand-in; the result is the first value of the first row.</summary>
+		static object sql(string db, string text, params object[] values)
 		{
+			using (var con = new System.Data.SqlClient.SqlConnection(App.resMgr.resolve("Data Source=$SqlServerHost$,$SqlServerPort$;Initial Catalog=")
+				+ db + ";User ID=sa;Password=sa;Encrypt=false"))
+			using (var cmd = new System.Data.SqlClient.SqlCommand(text, con))
+			{
+				for (int i = 0; i < values.Length; i++)
+					cmd.Parameters.AddWithValue("@p" + i, values[i]);
+				con.Open();
+				return cmd.ExecuteScalar();
+			}
+		}
+
+		/// <summary>setupNewLocalSite: the user checked on the main site (validateUserLogin through its webrm.rem), a starter
+		/// backup restored into a new database that only the setup's session uses, its root company renamed, the main site
+		/// sync made there and the main site's data downloaded into it.</summary>
+		[Fact]
+		public void ANewLocalSiteIsMadeFromAStarterBackupAndTheMainSite()
+		{
+			IApplication current = Application.currentApp;
 			IBizObj site = App.bizObjMgr.create("CompanySwitchOptions");
 			site.put("siteSyncUrl", "http://" + Host);
 			site.put("userId", "admin");
 			site.put("password", "wrong");
-			Exception e = Assert.Throws<Exception>(() => run("setupNewLocalSite", site));
-			Assert.Equal(BackupRestoreDeploy.SiteSyncSetupFailure.FailureType.SiteUserIdPasswordFailure,
-				((BackupRestoreDeploy.SiteSyncSetupFailure)e.InnerException).FailureReason);
+			string bak = null;
+			try
+			{
+				Exception e = Assert.Throws<Exception>(() => run("setupNewLocalSite", site));
+				Assert.Equal(BackupRestoreDeploy.SiteSyncSetupFailure.FailureType.SiteUserIdPasswordFailure,
+					((BackupRestoreDeploy.SiteSyncSetupFailure)e.InnerException).FailureReason);
 
-			site.put("password", "admin");
-			System.IO.Directory.CreateDirectory(App.resMgr.resolve("$DbBackupLocation$"));
-			e = Assert.Throws<Exception>(() => run("setupNewLocalSite", site));
-			Assert.Equal(BackupRestoreDeploy.SiteSyncSetupFailure.FailureType.CannotFindStarterSiteDbBackupFile,
-				((BackupRestoreDeploy.SiteSyncSetupFailure)e.InnerException).FailureReason);
-			Assert.Equal("main", site.get("companyShortName"));
+				site.put("password", "admin");
+				System.IO.Directory.CreateDirectory(App.resMgr.resolve("$DbBackupLocation$"));
+				e = Assert.Throws<Exception>(() => run("setupNewLocalSite", site));
+				Assert.Equal(BackupRestoreDeploy.SiteSyncSetupFailure.FailureType.CannotFindStarterSiteDbBackupFile,
+					((BackupRestoreDeploy.SiteSyncSetupFailure)e.InnerException).FailureReason);
+				Assert.Equal("main", site.get("companyShortName"));
+
+				// The starter: a fresh database (db/schema.sql and db/seed.sql) whose root company has a placeholder short name.
+				string version = "1." + new Random().Next(1000, 9999), starter = "starter" + Guid.NewGuid().ToString("N");
+				bak = System.IO.Path.Combine(App.resMgr.resolve("$DbBackupLocation$"), "Starter_" + version + ".bak");
+				sql(starter, "UPDATE Companies SET shortName = 'starter' WHERE id = @p0", Main.ToString());
+				sql(starter, "BACKUP DATABASE " + starter + " TO DISK = @p0", bak);
+				string last = "Main" + Guid.NewGuid().ToString("N").Substring(0, 6);
+				IBizObj there = newContact(last);
+				remote("updateContact", there, false);
+
+				run("setupNewLocalSite", site);
+				string db = "main_" + version;
+				Assert.Equal(db, site.get("dbInfo"));
+				Assert.Equal("main", sql(db, "SELECT shortName FROM Companies WHERE id = @p0", Main.ToString()));
+				Assert.Equal(last, sql(db, "SELECT lastName FROM Contacts WHERE id = @p0", there.get("id").ToString()));
+				Assert.Equal("Both", sql(db, "SELECT direction FROM SiteSyncSettings WHERE name = 'Main Site Sync'"));
+				// This process's own sessions stay on its database.
+				Application.currentApp = current;
+				Assert.Null(((IBizObjList)run("getSiteSyncs")).search("name", "Main Site Sync"));
+			}
+			finally
+			{
+				Application.currentApp = current;
+				if (bak != null)
+					System.IO.File.Delete(bak);
+				System.IO.File.Delete(App.resMgr.resolve("$DynamicConfigHome$/ActiveCompanySwitchOptions.xml"));
+			}
 		}
 	}
 }

@@ -109,15 +109,15 @@ namespace UserManagement
         #region IMacro Members
 
         /// <summary>
-        /// Returns the database name saved for the current session, or null when no switch has
-        /// stored one yet.
+        /// Returns the database name saved for the current session, or the site's configured
+        /// database (SqlServerDatabase) when no switch has stored one.
         /// </summary>
         public string calcValue(string macroName, string macroParams, System.Collections.IDictionary workset)
         {
             string curSessionId = Application.currentApp.sessionId;
             string globalSessionId = Application.globalApp.sessionId;
             string dbName = Application.currentApp.sessionData.get("ActiveCompanyDbName") as string;
-            return dbName;
+            return Cmn.IsEmpty(dbName) ? Application.globalApp.resMgr.getMacro("SqlServerDatabase") : dbName;
         }
 
         #endregion
