@@ -556,16 +556,30 @@ namespace Alronia.Tests
 		[Fact]
 		public void ASubSiteIsClonedIntoANewCompany()
 		{
+			IBizObj c = newContact("Clo", fresh("Ning"), "Cloneton");
+			run("updateContact", c, false);
 			IBizObj clone = App.bizObjMgr.create("SiteClone");
 			clone.put("companyId", Main);
 			clone.put("newCompanyShortName", fresh("cl"));
 			clone.put("newCompanyName", "Cloned site");
 			clone.put("newCompanyDomainNames", clone.get("newCompanyShortName") + ".example");
-			run("cloneSubSite", clone);
+			try
+			{
+				run("cloneSubSite", clone);
+			}
+			finally
+			{
+				// The clone's copy of the site pages goes to a folder of the site root.
+				string pages = Path.Combine(TestSite.SiteRoot, (string)clone.get("newCompanyShortName"));
+				if (Directory.Exists(pages))
+					Directory.Delete(pages, true);
+			}
 			IBizObj company = (IBizObj)run("getCompanyByShortName", clone.get("newCompanyShortName"));
 			Assert.Equal("Cloned site", company.get("name"));
 			Assert.Equal(Main, company.get("parentId"));
 			Assert.Equal(clone.get("newCompanyShortName") + ".example", company.get("settings.domainNames"));
+			IBizObjList contacts = (IBizObjList)run("getContacts", map("companyId", company.get("id"), "listDetailLevel", DetailLevel.basicDetails, "pageSize", 10000), null);
+			Assert.Contains(System.Linq.Enumerable.Cast<IBizObj>(contacts), x => c.get("lastName").Equals(x.get("lastName")));
 		}
 	
 		[Fact]
