@@ -486,6 +486,7 @@ namespace Alronia.Tests
 			IBizObj backup = App.bizObjMgr.create("CompanyBackup");
 			backup.put("comments", "before cleanup");
 			backup.put("includeContacts", true);
+			backup.put("includeUsers", true);
 			backup = (IBizObj)run("createCompanyBackup", backup);
 			string id = (string)backup.get("id");
 			Assert.True((int)backup.get("filesInBackup") >= 2);
@@ -498,6 +499,8 @@ namespace Alronia.Tests
 			((IBizObjList)details.get("restoreCompanies")).Add(run("getCompany", Main));
 			run("restoreCompanyBackup", details);
 			Assert.Equal(c.get("lastName"), ((IBizObj)run("getContactDetail", c.get("id"))).get("lastName"));
+			// the restore deletes and re-adds each user, with the groups written in the backup
+			Assert.NotNull(((IBizObjList)run("getUserUserGroups", Admin)).search("name", "Administrators"));
 
 			run("deleteCompanyBackup", id);
 			Assert.Null(((IBizObjList)run("getCompanyBackups")).search("id", id));

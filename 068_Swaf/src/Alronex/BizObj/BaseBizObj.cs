@@ -780,7 +780,7 @@ namespace Swaf.BizObj
 
 					if (basicPropertyReadWriteOption == BasicFieldWriteOption.element) // override all flags for complex fields
 						{
-						if (fld.BizType == BizFieldType.BizObj && getObjs)
+						if (fld.BizType == BizFieldType.BizObj)
 							{
 							try
 								{
@@ -807,7 +807,7 @@ namespace Swaf.BizObj
 								xmlOut.WriteElementString ("CriticalError", fld.Name);
 								}
 							}
-						else if (fld.BizType == BizFieldType.BizObjList && getILists)
+						else if (fld.BizType == BizFieldType.BizObjList)
 							{
 							try
 								{
