@@ -111,6 +111,13 @@ namespace MediaCache {
 		}
 
 
+		/// <summary>The media libraries of the active company (the mediaLibraries JSON service).</summary>
+		public IBizObjList getCompanyMediaCacheLibraries(IApplication app, IRuleContext context) {
+			FlexiMap parms = new FlexiMap();
+			parms["companyId"] = ActiveCompanyId;
+			return app.appData["DA.MediaCache.GetCompanyMediaCacheLibraries", parms] as IBizObjList;
+		}
+
 		/// <summary>This business rule gets a media cache's configuration details.</summary>
 		public IBizObj getImageCacheDetails(IApplication app, IRuleContext context, string id, bool addOriginalScaling) {
 			if (id == null)
