@@ -272,7 +272,7 @@ namespace Alronia.Tests
 
 			IBizObj details = (IBizObj)run("getImageCacheDetails", "media", true);
 			Assert.True(Convert.ToBoolean(details.get("isDefault")));
-			Assert.True(Convert.ToBoolean(((IBizObjList)run("getCompanyMediaCacheLibraries")).search("id", "media").get("isDefault")));
+			Assert.Equal("media", ((IBizObj)run("getCompanyDefaultMediaCache")).get("id"));
 			IBizObjList sizes = (IBizObjList)details.get("scalings.[0].adjustments");
 			Assert.Equal(400, sizes.search("name", "Medium").get("width"));
 			Assert.NotNull(sizes.search("name", "_origional"));

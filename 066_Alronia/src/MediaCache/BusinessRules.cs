@@ -118,6 +118,14 @@ namespace MediaCache {
 			return app.appData["DA.MediaCache.GetCompanyMediaCacheLibraries", parms] as IBizObjList;
 		}
 
+		/// <summary>The active company's default media library, null when it has none.</summary>
+		public IBizObj getCompanyDefaultMediaCache(IApplication app, IRuleContext context) {
+			foreach (IBizObj library in getCompanyMediaCacheLibraries(app, context))
+				if (Convert.ToBoolean(library["isDefault"]))
+					return library;
+			return null;
+		}
+
 		/// <summary>This business rule gets a media cache's configuration details.</summary>
 		public IBizObj getImageCacheDetails(IApplication app, IRuleContext context, string id, bool addOriginalScaling) {
 			if (id == null)
