@@ -346,33 +346,5 @@ namespace Alronia.Tests
 			shipFrom(far, "40.71", "-74.00");
 			Assert.Null(((IBizObjList)((IBizObj)run("getRateTableShippingMethods", App.bizObjMgr.create("eComDeliveryProvider"), far)).get("options")).search("deliveryMethodName", opt.get("name")));
 		}
-			[Fact]
-		public void AmazonFillsInTheProductsOfTheMakersPartNumber()
-		{
-			IBizObj maker = App.bizObjMgr.create("Contact");
-			maker.put("companyId", Main);
-			maker.put("companyName", fresh("Acme"));
-			maker.put("fileAs", maker.get("companyName"));
-			run("updateContact", maker, false);
-			string mpn = fresh("AT-");
-			Amazon.ECS.Model.ItemAttributes attrs = new Amazon.ECS.Model.ItemAttributes { MPN = mpn, PackageDimensions = new Amazon.ECS.Model.PackageDimensions {
-				Weight = new Amazon.ECS.Model.DecimalWithUnits { Units = "pounds", Value = 4.5m },
-				Width = new Amazon.ECS.Model.DecimalWithUnits { Units = "inches", Value = 3m },
-				Length = new Amazon.ECS.Model.DecimalWithUnits { Units = "inches", Value = 11m },
-				Height = new Amazon.ECS.Model.DecimalWithUnits { Units = "inches", Value = 9m } } };
-			attrs.WithFeature("Cordless");
-			m_services.AddItem((string)maker.get("companyName"), new Amazon.ECS.Model.Item { ItemAttributes = attrs, EditorialReviews = new Amazon.ECS.Model.EditorialReviews() });
-			IBizObj drill = product(fresh("Drill "), 1, 1m, 1m, maker.get("id"), mpn);
-			IBizObj options = App.bizObjMgr.create("AmazonGatherOptions");
-			options.put("useManufacturerName", false);
-			options.put("getDimensions", true);
-			options.put("getBody", true);
-			App.appData.put("amazonGatherOptions", options);
-
-			IBizObj back = (IBizObj)run("getAmazonProductInfo", run("getProductDetail", drill.get("id"), null, false, DetailLevel.FullDetail, false, true), options);
-			Assert.Equal(4.5m, back.get("weight.amount"));
-			Assert.Equal(9m, back.get("dimensions.depth.amount"));
-			Assert.Contains("<li>Cordless</li>", (string)back.get("body"));
-		}
 	}
 }

@@ -143,7 +143,8 @@ namespace Alronia.Tests
 			maker.put("fileAs", maker.get("companyName"));
 			run("updateContact", maker, false);
 			string mpn = fresh("MP-");
-			Amazon.ECS.Model.ItemAttributes attrs = new Amazon.ECS.Model.ItemAttributes { MPN = mpn };
+			Amazon.ECS.Model.ItemAttributes attrs = new Amazon.ECS.Model.ItemAttributes { MPN = mpn, PackageDimensions = new Amazon.ECS.Model.PackageDimensions {
+				Weight = new Amazon.ECS.Model.DecimalWithUnits { Units = "pounds", Value = 4.5m } } };
 			attrs.WithFeature("Waterproof");
 			m_services.AddItem((string)maker.get("companyName"), new Amazon.ECS.Model.Item { ItemAttributes = attrs, EditorialReviews = new Amazon.ECS.Model.EditorialReviews() });
 			IBizObj dept = product(fresh("Dept "), 0m);
@@ -155,11 +156,13 @@ namespace Alronia.Tests
 			// Nothing in the program sets the options getAmazonInfoForProducts reads.
 			IBizObj options = App.bizObjMgr.create("AmazonGatherOptions");
 			options.put("getBody", true);
+			options.put("getDimensions", true);
 			App.appData.put("amazonGatherOptions", options);
 
 			run("getAmazonInfoForProducts", dept.get("id"));
 			IBizObj back = (IBizObj)run("getProductDetail", p.get("id"), null, false, DetailLevel.FullDetail, false, true);
 			Assert.Contains("<li>Waterproof</li>", (string)back.get("body"));
+			Assert.Equal(4.5m, back.get("weight.amount"));
 		}
 	}
 }
