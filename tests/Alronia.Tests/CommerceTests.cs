@@ -231,6 +231,15 @@ namespace Alronia.Tests
 			Assert.False(((IBizObj)run("getDeliveryMethod", id)).isNew);
 			run("deleteDeliveryMethod", id);
 			Assert.True(((IBizObj)run("getDeliveryMethod", id)).isNew);
+
+			// The option chosen for an order comes back with the order.
+			IBizObj o = order(addItem(product(fresh("Lamp "), 4m), 1).get("orderId"));
+			IBizObj option = App.bizObjMgr.create("eComDeliveryInfo");
+			option.put("id", new BGuid.Guid());
+			option.put("provider", methods.search("name", "Store pickup"));
+			option.put("deliveryMethodName", "Counter");
+			run("updateSalesOrderDeliveryOption", o, option);
+			Assert.Equal("Counter", order(o.get("id")).get("delivery.deliveryMethodName"));
 		}
 
 		[Fact]
@@ -281,6 +290,40 @@ namespace Alronia.Tests
 			Assert.Equal(3, detail(p.get("id")).get("quantityAvailable"));
 			Assert.Equal(SalesOrderEditLevel.full, run("getCurrentUserSalesOrderEditLevel", orderId));
 			Assert.NotNull(((IBizObjList)run("getUserSalesOrders", (object)null)).search("id", orderId));
+
+			IBizObj stock = App.bizObjMgr.create("eComWarehouseItem");
+			stock.put("id", new BGuid.Guid());
+			stock.put("product", p);
+			stock.put("quantity", 10);
+			run("updateWarehouseItem", stock);
+			stock.isNew = false;
+			stock.put("quantity", 9);
+			run("updateWarehouseItem", stock);
+			run("processCheckedOutOrder", orderId);
+			Assert.Equal(7, sql("SELECT quantity FROM eComWarehouseItems WHERE id = @p", stock.get("id")));
+			Assert.Equal(1, sql("SELECT count(*) FROM eComOrderDeliveries WHERE orderId = @p", orderId));
+		}
+
+		/// <summary>The first value of a one-parameter query against the site database, as an int.</summary>
+		static int sql(string text, object p)
+		{
+			Swaf.DataAccess.IConnectionItem conn = (Swaf.DataAccess.IConnectionItem)App.appData.get("DB.$eComDBConnection$", new FlexiMap());
+			try
+			{
+				using (System.Data.IDbCommand cmd = conn.Connection.CreateCommand())
+				{
+					cmd.CommandText = text;
+					System.Data.IDbDataParameter param = cmd.CreateParameter();
+					param.ParameterName = "@p";
+					param.Value = p.ToString();
+					cmd.Parameters.Add(param);
+					return Convert.ToInt32(cmd.ExecuteScalar());
+				}
+			}
+			finally
+			{
+				conn.release();
+			}
 		}
 
 		[Fact]

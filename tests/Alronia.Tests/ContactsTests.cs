@@ -660,6 +660,9 @@ namespace Alronia.Tests
 			IBizObjList services = (IBizObjList)run("getManagedServicesForContact", contactId);
 			Assert.Equal("www.example.com", services.search("id", service.get("id")).get("name"));
 			Assert.Null(run("getManagedServiceDetailsDisplayTemplate", services[0], Privileges.ReadOnly, "", "page"));
+
+			App.ruleMgr.execute("deleteManagedService", service.get("id"));
+			Assert.Null(((IBizObjList)run("getManagedServicesForContact", contactId)).search("id", service.get("id")));
 		}
 	}
 }

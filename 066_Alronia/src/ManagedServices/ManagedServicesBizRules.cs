@@ -68,7 +68,7 @@ namespace ManagedServices
             IBizObj service = (IBizObj)app.appData["DA.ManagedServices.GetManagedServiceBasicDetails", macros];
 
             // Delete is synchronous - need to know errors
-            int nRows = (int)app.appData["DA.ManagedServices.DeleteManagedService", serviceId];
+            int nRows = (int)app.appData["DA.ManagedServices.DeleteManagedService", macros];
 
             IManagedServiceDetails svc = (IManagedServiceDetails)app.factories["ManagedServiceTypes"].createFromNickName((string)service["type"]);
             // The type-specific delete rule runs only after the stored row has been removed.
