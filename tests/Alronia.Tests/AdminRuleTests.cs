@@ -22,14 +22,19 @@ namespace Alronia.Tests
 			IBizObj user = App.bizObjMgr.create("User");
 			user.put("id", Admin);
 			user.put("userName", "admin");
+			user.put("password", "admin");
 			user.put("companyId", Main);
 			user.put("activeCompanyId", Main);
 			user.put("authenticated", true);
 			ISecurityPrincipal p = App.securityMgr.createPrincipal("admin", user, null);
-			FlexiMap functions = new FlexiMap();
-			foreach (string f in appFunctions)
-				functions.put(f, Privileges.Delete);
-			p.resourceSets.put("AppFunctions", functions);
+			// With none named the principal gets no AppFunctions set at all.
+			if (appFunctions.Length > 0)
+			{
+				FlexiMap functions = new FlexiMap();
+				foreach (string f in appFunctions)
+					functions.put(f, Privileges.Delete);
+				p.resourceSets.put("AppFunctions", functions);
+			}
 			App.securityMgr.currentPrincipal = p;
 		}
 

@@ -300,30 +300,8 @@ namespace Alronia.Tests
 			stock.put("quantity", 9);
 			run("updateWarehouseItem", stock);
 			run("processCheckedOutOrder", orderId);
-			Assert.Equal(7, sql("SELECT quantity FROM eComWarehouseItems WHERE id = @p", stock.get("id")));
-			Assert.Equal(1, sql("SELECT count(*) FROM eComOrderDeliveries WHERE orderId = @p", orderId));
-		}
-
-		/// <summary>The first value of a one-parameter query against the site database, as an int.</summary>
-		static int sql(string text, object p)
-		{
-			Swaf.DataAccess.IConnectionItem conn = (Swaf.DataAccess.IConnectionItem)App.appData.get("DB.$eComDBConnection$", new FlexiMap());
-			try
-			{
-				using (System.Data.IDbCommand cmd = conn.Connection.CreateCommand())
-				{
-					cmd.CommandText = text;
-					System.Data.IDbDataParameter param = cmd.CreateParameter();
-					param.ParameterName = "@p";
-					param.Value = p.ToString();
-					cmd.Parameters.Add(param);
-					return Convert.ToInt32(cmd.ExecuteScalar());
-				}
-			}
-			finally
-			{
-				conn.release();
-			}
+			Assert.Equal(7, Convert.ToInt32(TestSite.Query("SELECT quantity FROM eComWarehouseItems WHERE id = @p", stock.get("id").ToString())));
+			Assert.Equal(1, Convert.ToInt32(TestSite.Query("SELECT count(*) FROM eComOrderDeliveries WHERE orderId = @p", orderId.ToString())));
 		}
 
 		[Fact]

@@ -16,29 +16,9 @@ namespace Alronia.Tests
 {
 	/// <summary>The contacts modules (Contacts, SalesForce, Facebook, GoogleMap, MediaCache, BackupRestoreDeploy, ManagedServices) through their rules.</summary>
 	[Collection("database")]
-	public class ContactsTests
+	public class ContactsTests : AdminRuleTests
 	{
-		static IApplication App { get { return TestSite.App; } }
 		static readonly string s_mediaStore = TestSite.MediaStore;
-
-		static readonly BGuid.Guid Admin = new BGuid.Guid("a0000000-0000-4000-8000-000000000001");
-
-		/// <summary>Rules run as the admin of the seeded company.</summary>
-		public ContactsTests()
-		{
-			IBizObj user = App.bizObjMgr.create("User");
-			user.put("id", Admin);
-			user.put("userName", "admin");
-			user.put("password", "admin");
-			user.put("companyId", Main);
-			user.put("activeCompanyId", Main);
-			App.securityMgr.currentPrincipal = App.securityMgr.createPrincipal("admin", user, null);
-		}
-
-		static string fresh(string prefix)
-		{
-			return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
-		}
 
 		static FlexiMap map(params object[] namesAndValues)
 		{
@@ -160,16 +140,6 @@ namespace Alronia.Tests
 				Sent.Add((IMap)val);
 			}
 		}
-		static readonly BGuid.Guid Main = new BGuid.Guid("c0000000-0000-4000-8000-000000000001");
-
-		static object run(string rule, params object[] p)
-		{
-			IResults rc = App.ruleMgr.execute(rule, p);
-			if (rc.ExceptionInfo != null)
-				throw new Exception(rule + " failed", rc.ExceptionInfo);
-			return rc.CallResults;
-		}
-
 		static IBizObj newContact(string first, string last, string city)
 		{
 			IBizObj c = App.bizObjMgr.create("Contact");

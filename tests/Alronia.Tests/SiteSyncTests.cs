@@ -12,36 +12,19 @@ namespace Alronia.Tests
 	/// tools/site.sh with its own database (the remote site), through its webrm.rem and /filesys.
 	/// </summary>
 	[Collection("database")]
-	public class SiteSyncTests : IClassFixture<SiteFixture>
+	public class SiteSyncTests : AdminRuleTests, IClassFixture<SiteFixture>
 	{
-		static IApplication App { get { return TestSite.App; } }
-		static readonly BGuid.Guid Main = new BGuid.Guid("c0000000-0000-4000-8000-000000000001");
 		readonly SiteFixture m_remote;
 
 		public SiteSyncTests(SiteFixture remote)
 		{
 			m_remote = remote;
-			IBizObj user = App.bizObjMgr.create("User");
-			user.put("id", new BGuid.Guid("a0000000-0000-4000-8000-000000000001"));
-			user.put("userName", "admin");
-			user.put("password", "admin");
-			user.put("companyId", Main);
-			user.put("activeCompanyId", Main);
-			App.securityMgr.currentPrincipal = App.securityMgr.createPrincipal("admin", user, null);
 			// Mono's remoting client holds a connection per remote call: the 2 allowed to a host are too few.
 			System.Net.ServicePointManager.FindServicePoint(new Uri(Remote)).ConnectionLimit = 100;
 		}
 
 		string Host { get { return "127.0.0.1:" + m_remote.Port; } }
 		string Remote { get { return "http://" + Host + "/webrm.rem"; } }
-
-		static object run(string rule, params object[] p)
-		{
-			IResults rc = App.ruleMgr.execute(rule, p);
-			if (rc.ExceptionInfo != null)
-				throw new Exception(rule + " failed", rc.ExceptionInfo);
-			return rc.CallResults;
-		}
 
 		static IBizObj newContact(string last)
 		{

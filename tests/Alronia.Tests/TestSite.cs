@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Swaf;
+using Swaf.Container;
 
 namespace Alronia.Tests
 {
@@ -51,6 +52,28 @@ namespace Alronia.Tests
 					}
 					return s_app;
 				}
+			}
+		}
+
+		/// <summary>The first value of a one-parameter query against the site database.</summary>
+		public static object Query(string sql, object p)
+		{
+			Swaf.DataAccess.IConnectionItem conn = (Swaf.DataAccess.IConnectionItem)App.appData.get("DB.$DefaultDbConnection$", new FlexiMap());
+			try
+			{
+				using (System.Data.IDbCommand cmd = conn.Connection.CreateCommand())
+				{
+					cmd.CommandText = sql;
+					System.Data.IDbDataParameter param = cmd.CreateParameter();
+					param.ParameterName = "@p";
+					param.Value = p;
+					cmd.Parameters.Add(param);
+					return cmd.ExecuteScalar();
+				}
+			}
+			finally
+			{
+				conn.release();
 			}
 		}
 	}

@@ -215,7 +215,7 @@ namespace Alronia.Tests
 			IBizObj request = App.bizObjMgr.create("UserPasswordResetRequest");
 			request.put("email", email);
 			run("updateResetPasswordRequest", request);
-			BGuid.Guid requestId = new BGuid.Guid((Guid)query("SELECT id FROM UserPasswordResetRequests WHERE email = @p", email));
+			BGuid.Guid requestId = new BGuid.Guid((Guid)TestSite.Query("SELECT id FROM UserPasswordResetRequests WHERE email = @p", email));
 			IBizObj open = (IBizObj)run("getResetPasswordRequest", requestId);
 			open.put("password", "second");
 			run("updateResetPasswordRequest", open);
@@ -246,7 +246,7 @@ namespace Alronia.Tests
 			{
 				Application.currentApp = App;
 			}
-			query("INSERT INTO ArticleViews (id, sessionId, viewTime) VALUES (newid(), @p, GetDate())", key);
+			TestSite.Query("INSERT INTO ArticleViews (id, sessionId, viewTime) VALUES (newid(), @p, GetDate())", key);
 
 			login("admin@main", "admin");
 			IBizObjList sessions = (IBizObjList)run("getUserSessions", new FlexiMap(), null);
@@ -277,7 +277,7 @@ namespace Alronia.Tests
 			Assert.Equal("Castellano " + id, ((IBizObjList)run("getAllTranslations")).search("id", id).get("name"));
 
 			string view = "view" + Guid.NewGuid().ToString("N");
-			query("INSERT INTO UiControlFields (viewName, fieldName, textId) VALUES (@p, 'title', newid())", view);
+			TestSite.Query("INSERT INTO UiControlFields (viewName, fieldName, textId) VALUES (@p, 'title', newid())", view);
 			IBizObj field = ((IBizObjList)run("getUiViewControlFields", view))[0];
 			field.put("textId", field.get("native.textId"));
 			field.put("trans.translationId", id);
@@ -285,7 +285,7 @@ namespace Alronia.Tests
 			run("updateUiViewTranslationText", field);
 			field.put("trans.text", "Buenos dias");
 			run("updateUiViewTranslationText", field);
-			Assert.Equal("Buenos dias", query("SELECT text FROM TranslationTexts WHERE translationId = @p", (Guid)id.ToType(typeof(Guid), null)));
+			Assert.Equal("Buenos dias", TestSite.Query("SELECT text FROM TranslationTexts WHERE translationId = @p", (Guid)id.ToType(typeof(Guid), null)));
 
 			run("deleteTranslation", id);
 			Assert.Null(((IBizObjList)run("getAllTranslations")).search("id", id));
@@ -395,7 +395,7 @@ namespace Alronia.Tests
 				}
 
 				run("scheduledCheckForUnvalidatedUserLoginIps");
-				Assert.Equal(true, query("SELECT ipsValidated FROM UserLogins WHERE sessionId = @p", key));
+				Assert.Equal(true, TestSite.Query("SELECT ipsValidated FROM UserLogins WHERE sessionId = @p", key));
 				run("scheduledCheckForIpAddressGeoInfo");
 				IBizObj located = (IBizObj)run("getIpAddressGeoInfo", "Alronia", ip);
 				Assert.Equal("Toronto", located.get("city"));
@@ -408,28 +408,6 @@ namespace Alronia.Tests
 				geo.Kill();
 				geo.WaitForExit();
 				File.Delete(data);
-			}
-		}
-
-		/// <summary>The first value of a one-parameter query against the site database.</summary>
-		static object query(string sql, object p)
-		{
-			IConnectionItem conn = (IConnectionItem)App.appData.get("DB.$UserLoginDBConnection$", new FlexiMap());
-			try
-			{
-				using (IDbCommand cmd = conn.Connection.CreateCommand())
-				{
-					cmd.CommandText = sql;
-					IDbDataParameter param = cmd.CreateParameter();
-					param.ParameterName = "@p";
-					param.Value = p;
-					cmd.Parameters.Add(param);
-					return cmd.ExecuteScalar();
-				}
-			}
-			finally
-			{
-				conn.release();
 			}
 		}
 
