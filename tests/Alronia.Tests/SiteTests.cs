@@ -135,6 +135,8 @@ namespace Alronia.Tests
 				SiteFixture.Answer file = m_site.Get("/filesys/" + name + "/docs/note.txt");
 				Assert.True(file.Status == 200, file.ToString());
 				Assert.Equal("note " + name, file.Body);
+				Assert.Equal(404, m_site.Get("/filesys/" + name + "/docs/none.txt").Status);
+				Assert.Contains("\"fileUrl\":\"/filesys/main/" + name + "/docs/note.txt\"", m_site.Get("/rest/fileSysFiles?cacheName=" + name + "&baseDirectory=docs").Body);
 
 				// An original of the media cache "media", served at its Thumb size (100 x 100 at most).
 				Directory.CreateDirectory(Path.Combine(media, "originals"));

@@ -9,7 +9,7 @@ using Swaf.BizObj;
 namespace Alronia
 {
 	/// <summary>
-	/// Returns every stored FileSysFile as a response object built by the article base handler.
+	/// Returns the files of the cache folder the request names as a response object built by the article base handler.
 	/// </summary>
 	public class GetFileSysFilesJsonService : Articles.ArticleBaseRestServiceHandler
 	{
@@ -18,9 +18,8 @@ namespace Alronia
 			FileSysListOptions opts = this.buildOptions(req) as FileSysListOptions;
 
 			IBizObj bizObj = Application.currentApp.bizObjMgr.create("FileSysFile");
-
-			// The rule is given a freshly created empty FileSysFile rather than anything from the
-			// request.
+			// The named parameters (cacheName, baseDirectory) pick the folder listed.
+			updateBizObjFromReq(bizObj, req);
 			IResults rc = Application.currentApp.ruleMgr.execute("getFileSysFiles", bizObj);
 
 			IBizObjList bizObjs = rc.CallResults as IBizObjList;
