@@ -221,6 +221,26 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void MediaDirectoriesAreMadeRenamedAndDeleted()
+		{
+			string dir = "d" + Guid.NewGuid().ToString("N").Substring(0, 6);
+			// A new directory under the root, as MediaDirectoryBizProc makes it.
+			IBizObj made = App.bizObjMgr.create("MediaItemDirectory");
+			made.put("cacheName", "media");
+			made.put("parentName", ":");
+			made.put("name", dir);
+			run("updateMediaDirectory", made);
+			IBizObj listed = ((IBizObjList)run("getMediaItemDirectories", "media")).search("keyName", ":" + dir);
+
+			listed.put("name", dir + "b");
+			run("updateMediaDirectory", listed);
+			IBizObjList dirs = (IBizObjList)run("getMediaItemDirectories", "media");
+			Assert.Null(dirs.search("keyName", ":" + dir));
+			run("deleteMediaDirectory", dirs.search("keyName", ":" + dir + "b"));
+			Assert.Null(((IBizObjList)run("getMediaItemDirectories", "media")).search("keyName", ":" + dir + "b"));
+		}
+
+		[Fact]
 		public void AnAddedImageIsShrunkToTheLargestSizeAndScaledPerAdjustment()
 		{
 			string name = "big" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".png";

@@ -220,6 +220,31 @@ namespace MediaCache {
 		}
 
 
+		/// <summary>Creates a new directory (parentName + name) in the cache's originals, or moves an existing one (keyName) there.
+		/// Names use ':' for the separator, as getMediaItemDirectories gives them.</summary>
+		public void updateMediaDirectory(IApplication app, IRuleContext context, IBizObj dir) {
+			string newPath = mediaDirectoryPath(app, dir["cacheName"] as string, dir["parentName"] + ":" + dir["name"]);
+			if (dir.isNew)
+				System.IO.Directory.CreateDirectory(newPath);
+			else
+				new System.IO.DirectoryInfo(mediaDirectoryPath(app, dir["cacheName"] as string, dir["keyName"] as string)).MoveTo(newPath);
+		}
+
+
+		/// <summary>Deletes the directory (keyName) from the cache's originals; one that still holds files or directories throws.</summary>
+		public void deleteMediaDirectory(IApplication app, IRuleContext context, IBizObj dir) {
+			System.IO.Directory.Delete(mediaDirectoryPath(app, dir["cacheName"] as string, dir["keyName"] as string));
+		}
+
+
+		/// <summary>The full path of a directory name (":a:b") in the cache's originals.</summary>
+		protected string mediaDirectoryPath(IApplication app, string cacheName, string keyName) {
+			BaseImageCache c = (BaseImageCache)app.appData["images." + cacheName];
+			string mediaCachePath = app.resMgr.resolve(c.CacheConfig["origionalImagesLocation"].ToString());
+			return System.IO.Path.Combine(mediaCachePath, keyName.Trim(':').Replace(':', System.IO.Path.DirectorySeparatorChar));
+		}
+
+
 		/// <summary>The recursive call to get all of the child diretories.</summary>
 		protected IBizObjList calcMediaItemDirectory(string path, IBizObjList list, int pos, string cacheName) {
 			System.IO.DirectoryInfo parentDir = new System.IO.DirectoryInfo(path);
