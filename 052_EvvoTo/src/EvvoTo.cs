@@ -140,7 +140,7 @@ namespace EvvoTo
 
         #region IBizObjListDisplay Members
 
-        public void showBizObjs(IBusinessProcess bizProc, IBizObjCursor list)
+        public void showBizObjs(IBusinessProcess bizProc, IBizObjCursor list, bool inContextOfOwnSelect)
         {
             // Only the cursor's source list is kept; the business process and the cursor position
             // are not used.
@@ -162,7 +162,7 @@ namespace EvvoTo
         public void setSelectedBizObjs(IBizObjList selected)
         {
         }
-        public void updateBizObjs()
+        public void updateBizObjs(IBizObjCursor cur)
         {
         }
         public void refresh()

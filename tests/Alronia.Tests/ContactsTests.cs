@@ -241,6 +241,37 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void AChartDrawsAColumnPerObjectOfAList()
+		{
+			string dir = "c" + Guid.NewGuid().ToString("N").Substring(0, 6);
+			mediaOriginal(dir + "/one.png", 40, 30);
+			mediaOriginal(dir + "/two.png", 20, 10);
+			IBizObjList images = (IBizObjList)run("getMediaItemsFromDirectory", "media", MediaCache.ImageListType.filesOnly, dir);
+
+			var chart = new EvvoTo.MsChartBizObjListDisplay { DisplayType = EvvoTo.ChartType.Column, Width = 200, Height = 120 };
+			var widths = new EvvoTo.ListFieldSeries { TextField = "name" };
+			widths.Items.Add(new EvvoTo.SeriesElement { Text = "width", ValueField = "width" });
+			chart.Series.Add(widths);
+			chart.showBizObjs(null, images.createCursor(), false);
+			var html = new StringWriter();
+			chart.RenderControl(new System.Web.UI.HtmlTextWriter(html));
+
+			// The image: one column per image, the 40 wide one twice as tall as the 20 wide one.
+			string png = System.Text.RegularExpressions.Regex.Match(html.ToString(), "src=\"data:image/png;base64,([^\"]+)\"").Groups[1].Value;
+			using (var bm = new Bitmap(new MemoryStream(Convert.FromBase64String(png))))
+			{
+				Assert.Equal(new Size(200, 120), bm.Size);
+				int[] drawn = new int[2];
+				for (int x = 0; x < bm.Width; x++)
+					for (int y = 0; y < bm.Height; y++)
+						if (bm.GetPixel(x, y).ToArgb() != Color.White.ToArgb())
+							drawn[x * 2 / bm.Width]++;
+				Assert.NotEqual(0, drawn[0] + drawn[1]);
+				Assert.Equal(2 * Math.Min(drawn[0], drawn[1]), Math.Max(drawn[0], drawn[1]));
+			}
+		}
+
+		[Fact]
 		public void AnAddedImageIsShrunkToTheLargestSizeAndScaledPerAdjustment()
 		{
 			string name = "big" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".png";
