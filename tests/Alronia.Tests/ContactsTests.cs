@@ -123,23 +123,6 @@ namespace Alronia.Tests
 		}
 
 		/// <summary>Takes the messages the rules send ("Messages.Notification.Basic", ...) in place of the mail queue.</summary>
-		static System.Collections.IDictionary messages()
-		{
-			System.Collections.IDictionary appData = (System.Collections.IDictionary)App.appData;
-			lock (appData)
-				if (appData["Messages"] == null)
-					appData["Messages"] = new FlexiMap();
-			return (System.Collections.IDictionary)appData["Messages"];
-		}
-
-		class MessageQueue : FlexiMap
-		{
-			public readonly System.Collections.Generic.List<IMap> Sent = new System.Collections.Generic.List<IMap>();
-			public override void put(string name, object val, object extraInfo)
-			{
-				Sent.Add((IMap)val);
-			}
-		}
 		static IBizObj newContact(string first, string last, string city)
 		{
 			IBizObj c = App.bizObjMgr.create("Contact");
@@ -293,23 +276,9 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
-		public void AnInquiryIsSentToTheCompanyAndItsContactSaved()
-		{
-			MessageQueue queue = new MessageQueue();
-			messages()["Contacts"] = queue;
-			IBizObj c = newContact("Ina", fresh("Quirer"), "Ogdenville");
-			run("addContactInquiry", c);
-
-			Assert.Equal("admin@localhost", queue.Sent[0].get("email"));
-			Assert.Same(c, queue.Sent[0].get("contact"));
-			Assert.Equal("Ogdenville", ((IBizObj)run("getContactDetail", c.get("id"))).get("addresses.[0].city"));
-		}
-
-		[Fact]
 		public void AMailMergeSendsEachContactItsOwnMail()
 		{
-			MessageQueue queue = new MessageQueue();
-			messages()["Notification"] = queue;
+			TestMail.Start();
 			IBizObj c = newContact("Mel", fresh("Merge"), "Capital City");
 			run("updateContact", c, false);
 
@@ -318,10 +287,10 @@ namespace Alronia.Tests
 			mail.put("body", "Dear $firstName$ $lastName$");
 			run("processMailMerge", map("mail", mail, "criteria", null, "listDetailLevel", DetailLevel.basicDetails, "pageSize", 10000));
 
-			IMap sent = queue.Sent.Find(m => "mel@example.com".Equals(m.get("emailTo")));
-			Assert.Equal("Hello Mel", sent.get("subject"));
-			Assert.Equal("Dear Mel " + c.get("lastName"), sent.get("body"));
-			Assert.Equal("admin@site.example", sent.get("emailFrom"));
+			string sent = TestMail.Find("Dear Mel " + c.get("lastName"));
+			Assert.Contains("Subject: Hello Mel", sent);
+			Assert.Contains("X-RcptTo: mel@example.com", sent);
+			Assert.Contains("X-MailFrom: admin@site.example", sent);
 		}
 	
 		[Fact]

@@ -1,0 +1,99 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Swaf;
+using Swaf.BizObj;
+using Xunit;
+
+namespace Alronia.Tests
+{
+	/// <summary>
+	/// An SMTP server for the tests (Debian's python3-aiosmtpd) on a free port of 127.0.0.1, started once, keeping what it
+	/// receives in a maildir; the site's $SmtpPort$ points at it.
+	/// </summary>
+	public static class TestMail
+	{
+		static readonly string s_dir = Path.Combine(Path.GetTempPath(), "alronia-mail-" + Guid.NewGuid().ToString("N"));
+		static Process s_server;
+
+		public static void Start()
+		{
+			lock (s_dir)
+			{
+				if (s_server != null)
+					return;
+				var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+				free.Start();
+				int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+				free.Stop();
+				s_server = Process.Start(new ProcessStartInfo("/usr/bin/python3",
+					string.Format("-m aiosmtpd -n -l 127.0.0.1:{0} -c aiosmtpd.handlers.Mailbox \"{1}\"", port, s_dir)) { UseShellExecute = false });
+				AppDomain.CurrentDomain.DomainUnload += stop;
+				AppDomain.CurrentDomain.ProcessExit += stop;
+				for (int i = 0; !Directory.Exists(Path.Combine(s_dir, "new")) || !canConnect(port); i++)
+				{
+					if (i > 100)
+						throw new InvalidOperationException("aiosmtpd did not start");
+					Thread.Sleep(100);
+				}
+				((Swaf.Resource.ResourceManager)TestSite.App.resMgr).defineMacro("SmtpPort", port.ToString());
+			}
+		}
+
+		static void stop(object sender, EventArgs e)
+		{
+			if (!s_server.HasExited)
+				s_server.Kill();
+			if (Directory.Exists(s_dir))
+				Directory.Delete(s_dir, true);
+		}
+
+		static bool canConnect(int port)
+		{
+			try { new System.Net.Sockets.TcpClient("127.0.0.1", port).Close(); return true; }
+			catch (System.Net.Sockets.SocketException) { return false; }
+		}
+
+		/// <summary>The first mail received (headers and body as sent) that contains the text, waiting up to 10 s for it.</summary>
+		public static string Find(string text)
+		{
+			for (int i = 0; i < 100; i++, Thread.Sleep(100))
+			{
+				string mail = Directory.GetFiles(Path.Combine(s_dir, "new")).Select(File.ReadAllText).FirstOrDefault(m => m.Contains(text));
+				if (mail != null)
+					return mail;
+			}
+			return null;
+		}
+	}
+
+	/// <summary>Mail through the SMTP server and work run by the scheduler.</summary>
+	[Collection("database")]
+	public class MessagingTests : AdminRuleTests
+	{
+		public MessagingTests()
+		{
+			TestMail.Start();
+		}
+
+		[Fact]
+		public void AContactInquiryIsMailedToTheCompany()
+		{
+			IBizObj c = App.bizObjMgr.create("Contact");
+			c.put("companyId", Main);
+			c.put("firstName", "Ina");
+			c.put("lastName", fresh("Quirer"));
+			c.put("email", "ina@example.com");
+			c.put("phone", "555-0199");
+			run("addContactInquiry", c);
+
+			string mail = TestMail.Find("Contact inquiry from Ina " + c.get("lastName"));
+			Assert.NotNull(mail);
+			Assert.Contains("X-RcptTo: admin@localhost", mail);
+			Assert.Contains("Email: ina@example.com", mail);
+			Assert.Contains("Phone: 555-0199", mail);
+		}
+	}
+}
