@@ -675,6 +675,7 @@ namespace Alronia.Tests
 			scarf.put("forumPagesRegex", "page (?<lastPage>\\d+) of");
 			scarf.put("threadRegex", "<li class='thread' id='(?<id>\\d+)' by='(?<threadUserId>\\w*)'>(?<title>[^<]+)<i>(?<lastUpdated>[^<]*)</i><b>(?<replies>\\d+)</b>");
 			scarf.put("saveRuntimeLocation", System.IO.Path.Combine(dir, "runtime.xml"));
+			scarf.put("schedulerRange", "60");
 			foreach (string ignore in new[] { "ignoreForumGroups", "ignoreForums", "ignoreUsers" })
 				scarf.put(ignore, ",");
 			withWebSites(dir, () =>
@@ -689,6 +690,10 @@ namespace Alronia.Tests
 				Assert.Equal(id + "2_7", forum.get("uniqueTitle"));
 				Assert.Equal("About cars", forum.get("summary"));
 				Assert.Contains("totalThreadsFound", System.IO.File.ReadAllText(System.IO.Path.Combine(dir, "runtime.xml")));
+				// its next run is scheduled within the range (minutes)
+				var scheduler = (Swaf.Scheduler.IScheduleManager)App.appData["sysObjs-Scheduler"];
+				Assert.NotNull(scheduler.getTask("scarfForum" + id));
+				scheduler.removeTask("scarfForum" + id);
 			});
 		}
 	}

@@ -2,9 +2,12 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Swaf;
 using Swaf.BizObj;
+using Swaf.Scheduler;
 using Xunit;
 
 namespace Alronia.Tests
@@ -94,6 +97,63 @@ namespace Alronia.Tests
 			Assert.Contains("X-RcptTo: admin@localhost", mail);
 			Assert.Contains("Email: ina@example.com", mail);
 			Assert.Contains("Phone: 555-0199", mail);
+		}
+
+		static IScheduleManager Scheduler { get { return (IScheduleManager)App.appData["sysObjs-Scheduler"]; } }
+
+		[Fact]
+		public void ASavedSiteSyncIsRunByTheSchedulerAtItsTime()
+		{
+			TcpListener remote = new TcpListener(IPAddress.Loopback, 0);
+			remote.Start();
+			IBizObj sync = App.bizObjMgr.create("SiteSync");
+			sync.put("name", fresh("Sync "));
+			sync.put("serverUrl", "127.0.0.1:" + ((IPEndPoint)remote.LocalEndpoint).Port);
+			sync.put("direction", "Download");
+			sync.put("syncMode", "in 1 sec");
+			sync.put("localCompanyId", Main);
+			sync.put("dataOptions.includeContacts", true);
+			try
+			{
+				run("updateSiteSync", sync);
+				Assert.NotNull(Scheduler.getTask("sync" + sync.get("id")));
+				// the scheduled doDataSync asks the saved site for its backup
+				var accepted = remote.AcceptTcpClientAsync();
+				Assert.True(accepted.Wait(15000));
+				using (TcpClient c = accepted.Result)
+					Assert.Contains("/webrm.rem", new StreamReader(c.GetStream()).ReadLine());
+			}
+			finally
+			{
+				remote.Stop();
+				run("deleteSiteSync", sync.get("id"));
+			}
+		}
+
+		[Fact]
+		public void TheConfiguredLoginIpCheckMarksALoginsAddressesChecked()
+		{
+			string key = "s" + Guid.NewGuid().ToString("N");
+			var start = new System.Collections.Hashtable();
+			start["browserInfo"] = "TestBrowser";
+			start["userIP"] = "10.78.0.1";
+			IApplication sApp = ((ISessionAppManagement)App).createSessionApplication(key, false, start);
+			IBizObj user = App.bizObjMgr.create("User");
+			user.put("userName", "admin@main");
+			user.put("password", "admin");
+			try
+			{
+				Application.currentApp = sApp;
+				Assert.Null(sApp.ruleMgr.execute("loginUser", user).ExceptionInfo);
+			}
+			finally
+			{
+				Application.currentApp = App;
+			}
+			Assert.Equal(false, TestSite.Query("SELECT ipsValidated FROM UserLogins WHERE sessionId = @p", key));
+
+			Scheduler.getTask("checkForUnvalidatedUserLoginIps").fireNow();
+			Assert.Equal(true, TestSite.Query("SELECT ipsValidated FROM UserLogins WHERE sessionId = @p", key));
 		}
 	}
 }
