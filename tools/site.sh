@@ -6,6 +6,7 @@
 # SITE_PORT (8080) is nginx's port, SITE_FCGI_PORT (9080) fastcgi's; pids, logs, the nginx config and
 # the database go to SITE_RUN (/tmp/alronia-site). The stand-in's port is SITE_DB_PORT, by default the
 # one the site's config names (configFiles/DataAccess.xml, SqlServerPort); AlroniaGlobal reads SITE_DB_PORT.
+# Mail goes to an SMTP server (Debian's python3-aiosmtpd) on SITE_SMTP_PORT (2525), kept as files in $SITE_RUN/mail/new.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 root=$PWD
@@ -23,7 +24,7 @@ waitfor() { # waitfor SECONDS COMMAND...: runs COMMAND until it succeeds
 }
 
 stop() {
-	for p in nginx fastcgi db; do
+	for p in nginx fastcgi db smtp; do
 		if [ -f "$run/$p.pid" ]; then
 			pid=$(cat "$run/$p.pid")
 			kill "$pid" 2>/dev/null || true
@@ -44,6 +45,10 @@ start() {
 	setsid mono "$standin" --port "$dbport" --data "$run/db" --init db/schema.sql --init db/seed.sql >"$run/db.log" 2>&1 &
 	echo $! >"$run/db.pid"
 	waitfor 60 grep -q "listening on" "$run/db.log" || { echo "SQL Server stand-in did not start, see $run/db.log" >&2; stop; exit 1; }
+
+	smtp=${SITE_SMTP_PORT:-2525}
+	setsid /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:"$smtp" -c aiosmtpd.handlers.Mailbox "$run/mail" >"$run/smtp.log" 2>&1 &
+	echo $! >"$run/smtp.pid"
 
 	# AlroniaGlobal names its config file with backslashes: MONO_IOMAP=all maps them. Its own TMPDIR keeps
 	# ASP.NET's compiled pages apart from those of other sites running at the same time.

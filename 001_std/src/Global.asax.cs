@@ -41,6 +41,10 @@ public partial class AlroniaGlobal : AspNetGlobal {
 		string commercePort = Environment.GetEnvironmentVariable("SITE_COMMERCE_PORT");
 		if (!Cmn.IsEmpty(commercePort))
 			((Swaf.Resource.ResourceManager)Swaf.Application.globalApp.resMgr).defineMacro("CommercePort", commercePort);
+		// and the SMTP server the site's mail goes to (configFiles/Messaging.xml) on this one
+		string smtpPort = Environment.GetEnvironmentVariable("SITE_SMTP_PORT");
+		if (!Cmn.IsEmpty(smtpPort))
+			((Swaf.Resource.ResourceManager)Swaf.Application.globalApp.resMgr).defineMacro("SmtpPort", smtpPort);
 	}
 
 	public void Application_AuthorizeRequest(Object sender, EventArgs e) {

@@ -105,6 +105,7 @@ namespace Alronia.Tests
 			psi.EnvironmentVariables["SITE_DB_PORT"] = DbPort.ToString();
 			psi.EnvironmentVariables["SITE_COMMERCE_PORT"] = CommercePort.ToString();
 			psi.EnvironmentVariables["SITE_FCGI_PORT"] = freePort().ToString();
+			psi.EnvironmentVariables["SITE_SMTP_PORT"] = freePort().ToString();
 			using (Process p = Process.Start(psi))
 			{
 				string err = p.StandardError.ReadToEnd();
