@@ -97,6 +97,7 @@ namespace Alronia.Tests
 			Assert.Contains("X-RcptTo: admin@localhost", mail);
 			Assert.Contains("Email: ina@example.com", mail);
 			Assert.Contains("Phone: 555-0199", mail);
+			Assert.Equal("555-0199", ((IBizObj)run("getContactDetail", c.get("id"))).get("phone"));
 		}
 
 		static IScheduleManager Scheduler { get { return (IScheduleManager)App.appData["sysObjs-Scheduler"]; } }
