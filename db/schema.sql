@@ -83,6 +83,14 @@ CREATE TABLE [UserPasswordResetRequests] (
   PRIMARY KEY ([id])
 );
 
+-- UserLogin: remember-me ids (the browser's "remMe" cookie) of a user, valid until expireDate.
+CREATE TABLE [RememberMeIds] (
+  [id] nvarchar(100) NOT NULL,
+  [userId] uniqueidentifier NULL,
+  [expireDate] datetime NULL,
+  PRIMARY KEY ([id])
+);
+
 -- UserManagement: registrations and invitations (contact: the registering contact, serialized).
 CREATE TABLE [UserRegistrations] (
   [id] uniqueidentifier NOT NULL,
@@ -194,6 +202,15 @@ CREATE TABLE [UserMemberships] (
   [membershipId] uniqueidentifier NULL,
   [dateEnrolled] datetime NULL,
   PRIMARY KEY ([userId])
+);
+
+-- UserManagement: the article limits of a membership (id: the membership's).
+CREATE TABLE [ArticleLimits] (
+  [id] uniqueidentifier NOT NULL,
+  [maxTotalArticles] int NULL,
+  [maxImages] int NULL,
+  [maxImageSize] int NULL,
+  PRIMARY KEY ([id])
 );
 
 CREATE TABLE [Users] (

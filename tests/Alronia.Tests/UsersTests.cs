@@ -446,6 +446,192 @@ namespace Alronia.Tests
 			File.Delete(App.resMgr.resolve("$DynamicConfigHome$/ActiveCompanySwitchOptions.xml"));
 		}
 
+		[Fact]
+		public void TheGroupEditorGetsTheModulesAppFunctionsAndThePrivilegeLevels()
+		{
+			login("admin@main", "admin");
+			IBizObjList functions = (IBizObjList)run("getCompanyAppFunctions");
+			Assert.Equal("Manage articles", functions.search("id", "ManageArticles").get("description"));
+			Assert.NotNull(functions.search("id", "ManageSalesOrders"));
+			Assert.NotNull(((IBizObjList)run("getSpecificCompanyAppFunctions", Main, null)).search("id", "ManageUsers"));
+
+			IBizObjList levels = (IBizObjList)run("getPrivilegeLevels");
+			List<string> names = new List<string>();
+			foreach (IBizObj level in levels)
+				names.Add((string)level.get("name"));
+			Assert.Equal(new[] { "None", "ReadOnly", "Edit", "Add", "Delete" }, names);
+		}
+
+		[Fact]
+		public void TheLoginTotalsCountTheSessionsOfEachDay()
+		{
+			DateTime day = new DateTime(1990, 1, 1).AddDays(new Random().Next(5000));
+			foreach (string anon in new[] { "0", "1", "0" })
+				TestSite.Query("INSERT INTO UserLogins (sessionId, anonUser, loginTime, lastAccessTime) VALUES (newid(), " + anon + ", @p, @p)", day.AddHours(9));
+			IBizObjList totals = (IBizObjList)run("getUserLoginTotals", map("startDate", day, "endDate", day.AddDays(1)));
+			Assert.Equal(1, totals.numElements);
+			Assert.Equal(day, totals[0].get("date"));
+			Assert.Equal(2, totals[0].get("totalAuthenticatedSessions"));
+			Assert.Equal(1, totals[0].get("totalAnonymousSessions"));
+		}
+
+		[Fact]
+		public void CompaniesAreSearchedByNameInTheActiveCompanysTree()
+		{
+			login("admin@main", "admin");
+			IBizObj search = App.bizObjMgr.create("FilterSortOptions");
+			Assert.NotNull(((IBizObjList)run("getCompanySearchResult", search, true)).search("id", Main));
+			IBizObj filter = ((IBizObjList)search.get("filterOptions")).insertNew();
+			filter.put("field", "Company");
+			filter.put("criteria", "2");
+			filter.put("value", "host Si");
+			Assert.Equal(Main, ((IBizObjList)run("getCompanySearchResult", search, true))[0].get("id"));
+			filter.put("criteria", "3");
+			Assert.Equal(0, ((IBizObjList)run("getCompanySearchResult", search, true)).numElements);
+		}
+
+		[Fact]
+		public void ADeletedCompanyTakesItsContactsAlong()
+		{
+			login("admin@main", "admin");
+			string shortName = "d" + Guid.NewGuid().ToString("N").Substring(0, 10);
+			BGuid.Guid id = new BGuid.Guid(Guid.NewGuid());
+			IBizObj company = App.bizObjMgr.create("Company");
+			company.put("id", id);
+			company.put("parentId", Main);
+			company.put("name", "Gone " + shortName);
+			company.put("shortName", shortName);
+			run("updateCompany", company);
+			Guid rawId = (Guid)id.ToType(typeof(Guid), null);
+			TestSite.Query("INSERT INTO Contacts (id, companyId, firstName) VALUES (newid(), @p, 'Dee')", rawId);
+
+			run("deleteCompany", id);
+			Assert.Null(run("getCompany", id));
+			Assert.Equal(0, TestSite.Query("SELECT count(*) FROM Contacts WHERE companyId = @p", rawId));
+			// the root company is not deleted, nor its contacts
+			run("deleteCompany", Main);
+			Assert.NotNull(run("getCompany", Main));
+		}
+
+		[Fact]
+		public void TheAdminsGroupIsFoundByNameAndCheckedInTheCompanysGroups()
+		{
+			login("admin@main", "admin");
+			BGuid.Guid admins = new BGuid.Guid("b0000000-0000-4000-8000-000000000001");
+			Assert.Equal(admins, ((IBizObj)run("getUserGroupFromName", "Administrators")).get("id"));
+			Assert.Null(run("getUserGroupFromName", "No such group"));
+
+			IBizObjList groups = (IBizObjList)run("getCompleteUserGroupListWithUserMembership", Main, new BGuid.Guid("a0000000-0000-4000-8000-000000000001"));
+			Assert.Equal(true, groups.search("id", admins).get("checked"));
+			Assert.Equal(false, groups.search("id", new BGuid.Guid("b0000000-0000-4000-8000-000000000002")).get("checked"));
+		}
+
+		[Fact]
+		public void AnInvitedContactRegistersAsAUser()
+		{
+			login("admin@main", "admin");
+			string name = "i" + Guid.NewGuid().ToString("N").Substring(0, 10), email = name + "@example.com";
+			BGuid.Guid contactId = new BGuid.Guid(Guid.NewGuid());
+			run("createUserRegistrationInvitation", contactId, email);
+
+			BGuid.Guid regId = new BGuid.Guid((Guid)TestSite.Query("SELECT id FROM UserRegistrations WHERE email = @p", email));
+			IBizObj invitation = (IBizObj)run("getUserRegistration", regId);
+			Assert.Equal(contactId, invitation.get("contactId"));
+			invitation.put("userName", name);
+			invitation.put("password", "pw");
+			run("setupUserRegistration", invitation);
+			Assert.Equal(UserLoginResult.ValidUserPassword, login(name + "@main", "pw").UserLoginResultInfo);
+			Assert.Equal(contactId, App.securityMgr.currentPrincipal.additionalInfo.get("id"));
+		}
+
+		[Fact]
+		public void AMembershipsArticleLimitsAreSavedAndReadBack()
+		{
+			login("admin@main", "admin");
+			BGuid.Guid id = new BGuid.Guid(Guid.NewGuid());
+			IBizObj membership = App.bizObjMgr.create("CompanyMembership");
+			membership.put("id", id);
+			membership.put("name", "Gold " + id);
+			run("addNewCompanyMembership", membership);
+
+			IBizObj limits = (IBizObj)((IBizObj)run("getCompanyMembershipDetail", membership)).get("limits");
+			limits.put("maxTotalArticles", 25);
+			limits.put("maxImages", 7);
+			run("updateCompanyMembership", membership);
+
+			IBizObj stored = ((IBizObjList)run("getCompanyMemberships", Main, null)).search("id", id);
+			Assert.Equal(25, ((IBizObj)run("getCompanyMembershipDetail", stored)).get("limits.maxTotalArticles"));
+			Assert.Equal(7, stored.get("limits.maxImages"));
+			run("deleteGroup", id);
+			run("deleteCompanyMembership", id);
+		}
+
+		[Fact]
+		public void ARememberedBrowserSignsInAgainUntilTheUserLogsOff()
+		{
+			IBizObj admin = user("admin@main", "admin");
+			admin.put("setupRememberMe", true);
+			LoginResult first = (LoginResult)run("loginUser", admin);
+			Assert.False(string.IsNullOrEmpty(first.RememberMeId));
+			Assert.True(first.RememberMeExpiresOn > DateTime.Now.AddDays(29));
+			BGuid.Guid adminId = (BGuid.Guid)App.securityMgr.currentPrincipal.additionalInfo.get("id");
+			run("logoffUser", false);
+
+			IApplication sApp = ((ISessionAppManagement)App).createSessionApplication("m" + Guid.NewGuid().ToString("N"), false, new Hashtable());
+			try
+			{
+				Application.currentApp = sApp;
+				Assert.Equal(UserLoginResult.ValidUserPassword, ((LoginResult)run(sApp, "loginUserWithRememberMeId", first.RememberMeId)).UserLoginResultInfo);
+				Assert.Equal("admin", sApp.securityMgr.currentPrincipal.userName);
+				Assert.True((bool)sApp.securityMgr.currentPrincipal.additionalInfo.get("authenticated"));
+
+				run(sApp, "deleteRememberMeId", adminId);
+				Assert.Equal(UserLoginResult.InvalidUserPassword, ((LoginResult)run(sApp, "loginUserWithRememberMeId", first.RememberMeId)).UserLoginResultInfo);
+			}
+			finally
+			{
+				Application.currentApp = App;
+			}
+		}
+
+		[Fact]
+		public void ASiteAnalysisLoadsTheSitesPageAndSavesItsFigures()
+		{
+			System.Net.Sockets.TcpListener free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			free.Start();
+			string url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)free.LocalEndpoint).Port + "/";
+			free.Stop();
+			System.Net.HttpListener site = new System.Net.HttpListener();
+			site.Prefixes.Add(url);
+			site.Start();
+			site.BeginGetContext(ar =>
+			{
+				System.Net.HttpListenerContext c = site.EndGetContext(ar);
+				byte[] page = System.Text.Encoding.UTF8.GetBytes("<html><a href='/next.html'>next</a></html>");
+				c.Response.OutputStream.Write(page, 0, page.Length);
+				c.Response.Close();
+			}, null);
+			string saved = Path.GetTempFileName();
+			try
+			{
+				IBizObj options = App.bizObjMgr.create("SiteAnalysisOptions");
+				options.put("id", "site");
+				options.put("baseSiteUrl", url);
+				options.put("saveRuntimeLocation", saved);
+				((IBizObjList)options.get("linkTypes")).insertNew().put("pattern", "href='(?<url>[^']+)'");
+				run("processSiteAnalysis", options);
+
+				Assert.Equal(1, options.get("runtime.totalPagesDownloaded"));
+				Assert.Equal(42L, options.get("runtime.totalBytesDownloaded"));
+				Assert.Contains("42", File.ReadAllText(saved));
+			}
+			finally
+			{
+				site.Close();
+				File.Delete(saved);
+			}
+		}
+
 		static LoginResult login(string userName, string password)
 		{
 			return (LoginResult)run("loginUser", user(userName, password));

@@ -162,6 +162,47 @@ namespace UserLogin
         }
 
         /// <summary>
+        /// Stores a new remember-me id of the user (the browser keeps it as cookie "remMe") until expireDate.
+        /// </summary>
+        public string createRememberMeId(IApplication app, IRuleContext context, BGuid.Guid userId, DateTime expireDate)
+        {
+            FlexiMap info = new FlexiMap();
+            info.put("id", Guid.NewGuid().ToString("N"));
+            info.put("userId", userId);
+            info.put("expireDate", expireDate);
+            app.appData.put("DA.UserLogin.AddRememberMeId", info);
+            return (string)info.get("id");
+        }
+
+        /// <summary>
+        /// Signs in the user a remember-me id belongs to, while the id has not expired.
+        /// </summary>
+        public LoginResult loginUserWithRememberMeId(IApplication app, IRuleContext context, string rememberMeId)
+        {
+            FlexiMap search = new FlexiMap();
+            search.put("id", rememberMeId);
+            search.put("now", DateTime.Now);
+            IBizObj user = app.appData.get("DA.UserLogin.GetRememberMeUser", search) as IBizObj;
+            if (user == null)
+                return new LoginResult();
+
+            IResults results = context.RuleGroup.execute(context, "loginUserAdvanced", user, true);
+            if (results.ExceptionInfo != null)
+                throw new UserLoginException("Error executing loginUserWithRememberMeId bizrule", results.ExceptionInfo);
+            return results.CallResults as LoginResult;
+        }
+
+        /// <summary>
+        /// Forgets every remember-me id of the user (on logoff).
+        /// </summary>
+        public void deleteRememberMeId(IApplication app, IRuleContext context, BGuid.Guid userId)
+        {
+            FlexiMap info = new FlexiMap();
+            info.put("userId", userId);
+            app.appData.put("DA.UserLogin.DeleteRememberMeIds", info);
+        }
+
+        /// <summary>
         /// User info passed to this bizrule has not been checked (i.e. correct login, password...)
         /// </summary>
         /// <param name="app"></param>
@@ -468,8 +509,10 @@ namespace UserLogin
         public IBizObjList getPrivilegeLevels(IApplication app, IRuleContext context)
         {
             IBizObjList rvalue = getUserLoginOption(app, context, "privilegeLevels") as IBizObjList;
-            foreach (IBizObj bizObj in rvalue)
+            // Backwards, as removing shifts the later levels.
+            for (int i = rvalue.numElements - 1; i >= 0; i--)
             {
+                IBizObj bizObj = rvalue[i];
                 if("Derived".Equals(bizObj.get("name").ToString())
                     || "Execute".Equals(bizObj.get("name").ToString()))
                 {
@@ -554,24 +597,26 @@ namespace UserLogin
                 IBizObjList filterOptions = searchOption.get("filterOptions") as IBizObjList;
 
                 FlexiMap search = new FlexiMap();
-                search["criteria"] = "like '%'";
+                // The active company's tree; criteria is the LIKE pattern of the company name.
+                search["parentId"] = ActiveCompanyId;
+                search["criteria"] = "%";
 
                 string bizRuleStr = "GetCompanyTree";
                 foreach (IBizObj filterOption in filterOptions)
                 {
                     if ("company".Equals(filterOption.get("field").ToString().ToLower()))
                     {
-                        string value = filterOption.get("value").ToString().Replace("'", "''");
+                        string value = filterOption.get("value").ToString();
                         int criteria = System.Convert.ToInt16(filterOption.get("criteria"));
 
                         if (criteria == 1)//same
-                            search["criteria"] = string.Format("='{0}'", value);
+                            search["criteria"] = value;
                         else if (criteria == 2)//contains
-                            search["criteria"] = string.Format("like '%{0}%'", value);
+                            search["criteria"] = string.Format("%{0}%", value);
                         else if (criteria == 3)//start with
-                            search["criteria"] = string.Format("like '{0}%'", value);
+                            search["criteria"] = string.Format("{0}%", value);
                         else if (criteria == 4)//end with
-                            search["criteria"] = string.Format("like '%{0}'", value);
+                            search["criteria"] = string.Format("%{0}", value);
 
                         bizRuleStr = "GetCompanySearchResult";
                         break;
@@ -723,7 +768,7 @@ namespace UserLogin
             IBizObjList rvalue = (IBizObjList)app.bizObjMgr.createList("UserLoginTotals");
             try
             {
-                IBizObjList logins = app.appData.get("Data.UserLogin.getUserLogins", dates) as IBizObjList;
+                IBizObjList logins = app.appData.get("DA.UserLogin.GetUserLogins", dates) as IBizObjList;
                 if (logins != null)
                 {
                     IBizObj userLoginTotal = null;

@@ -23,8 +23,42 @@ namespace UserLogin
             m_app = app;
         }
 
-        public void registerForConfig(IConfigManager config) { }
+        /// <summary>
+        /// The app functions the modules name in the config are added to the site's list:
+        /// &lt;AppFunctionGroup id="module"&gt;&lt;AppFunction id="..." description="..." /&gt;&lt;/AppFunctionGroup&gt;.
+        /// </summary>
+        public void registerForConfig(IConfigManager config)
+        {
+            config.registerHandler("...<AppFunctionGroup>", new AppFunctionConfigHandler(this, true));
+            config.registerHandler("...<AppFunctionGroup> <AppFunction>", new AppFunctionConfigHandler(this, false));
+        }
+
         public void checkConfigStatus() { }
+
+        protected class AppFunctionConfigHandler : ConfigHandler
+        {
+            protected UserLoginManager m_mgr;
+            protected bool m_isGroup;
+
+            public AppFunctionConfigHandler(UserLoginManager mgr, bool isGroup)
+            {
+                m_mgr = mgr;
+                m_isGroup = isGroup;
+            }
+
+            public override void executeBefore(IConfigElement configInfo)
+            {
+                if (m_isGroup)
+                    configInfo.Context["appFunctionGroup"] = configInfo.getAttribute("id");
+                else
+                {
+                    IBizObj appFunction = m_mgr.m_app.bizObjMgr.create("AppFunction");
+                    appFunction.put("id", configInfo.getAttribute("id"));
+                    appFunction.put("description", configInfo.getAttribute("description", ""));
+                    m_mgr.appFunctionAdded((string)configInfo.Context["appFunctionGroup"], appFunction);
+                }
+            }
+        }
 
         public void userGroupUpdated(IBizObj group)
         {

@@ -299,7 +299,7 @@ namespace UserManagement
         {
             FlexiMap param = new FlexiMap();
             param["companyId"] = ActiveCompanyId;
-            param["userGroupName"] = userGroupName;
+            param["name"] = userGroupName;
 
             IBizObj userGroup = app.appData.get("DA.UserManagement.GetUserGroupByName", param) as IBizObj;
 
@@ -1046,8 +1046,8 @@ app.Log.println(LoggingLevels.DevelopmentLow, "UU: u9");
 		/// <returns>List of user group objects.</returns>
         public IBizObjList getCompleteUserGroupListWithUserMembership(IApplication app, IRuleContext context, Guid companyId, Guid userId)
         {
-            IRuleGroup ruleGroup = app.ruleMgr.executeAsync(context, "getCompanyUserGroup", null, "", (object)new object[] { companyId });
-            ruleGroup.execute(context, "getUserUserGroups", null, "", new object[] { userId });
+            IRuleGroup ruleGroup = app.ruleMgr.executeAsync(context, "getCompanyUserGroups", null, "", (object)new object[] { companyId });
+            ruleGroup.executeAsync(context, "getUserUserGroups", null, "", new object[] { userId });
 
             ruleGroup.waitForCompletion(true);
 

@@ -53,6 +53,28 @@ namespace UserManagement
     }
 
 
+    /// <summary>The article limits of a membership (keyed by its id); new ones when none are stored.</summary>
+    public IBizObj getArticleLimit(IApplication app, IRuleContext context, IBizObj membership)
+    {
+      FlexiMap fm = new FlexiMap();
+      fm["id"] = membership["id"];
+      IBizObj limits = app.appData["DA.CompanyMembership.GetArticleLimit", fm] as IBizObj;
+      if (limits == null)
+      {
+        limits = app.bizObjMgr.create("ArticleLimit");
+        limits.put("id", membership["id"]);
+      }
+      return limits;
+    }
+
+
+    /// <summary>Stores the article limits of a membership (rules updateArticleLimit and updateArticleLimits).</summary>
+    public void updateArticleLimit(IApplication app, IRuleContext context, IBizObj limits)
+    {
+      app.appData.put("DA.CompanyMembership.UpdateArticleLimit", limits);
+    }
+
+
     public IBizObj getCompanyMembershipCostDetail(IApplication app, IRuleContext context, IBizObj cost)
     {
       return cost;

@@ -12,10 +12,13 @@ namespace UserManagement
 	{
     public void createUserRegistrationInvitation(IApplication app, Swaf.BizRule.IRuleContext context, Swaf.BGuid.Guid contactId, string email)
     {
-      FlexiMap letter = new FlexiMap();
+      IBizObj letter = app.bizObjMgr.create("UserRegistration");
       letter["id"] = new Guid();
       letter["dateCreated"] = DateTime.UtcNow;
+      letter["sessionId"] = app.sessionId;
       letter["email"] = email;
+      letter["contactId"] = contactId;
+      letter["isContactInvitationRegistration"] = true;
 
       int o = (int)app.appData["DA.UserManagement.AddUserRegistration", letter];
 
