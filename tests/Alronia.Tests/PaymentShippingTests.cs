@@ -303,13 +303,49 @@ namespace Alronia.Tests
 			o.put("sourceWarehouse.defaultAddress.longitude", longitude);
 		}
 
-		[Fact]
-		public void DeliveryOptionsGatherTheMethodsOfEveryProvider()
+		/// <summary>The main company's FedEx account, kept in its cached settings.</summary>
+		static IBizObj fedexAccount()
 		{
 			IBizObj company = (IBizObj)run("getCachedCompanyInfo", Main);
 			foreach (string f in new string[] { "accountKey", "password", "accountNum", "meterNum" })
 				company.put("settings.fedex." + f, "fx-" + f);
 			company.put("settings.fedex.useSandbox", false);
+			return company;
+		}
+
+		[Fact]
+		public void AnOrderOfTwoLooseProductsGetsAFedexBoxAndRates()
+		{
+			fedexAccount();
+			box(new BGuid.Guid("ec000000-0000-4000-8000-000000000202"), 12m, 5m);
+			run("clearCurrentSalesOrderId");
+			foreach (IBizObj p in new IBizObj[] { product(fresh("Cube "), 1, 4m, 2m), product(fresh("Brick "), 1, 5m, 3m) })
+			{
+				IBizObj item = App.bizObjMgr.create("eComSalesOrderItem");
+				item.put("orderId", run("getCurrentSalesOrderId"));
+				item.put("product", p);
+				item.put("quantity", 1);
+				run("updateSalesOrderItem", item);
+			}
+			IBizObj o = (IBizObj)run("getSalesOrderDetails", run("getCurrentSalesOrderId"));
+			o.put("orderContact.defaultAddress.city", "Springfield");
+			o.put("orderContact.defaultAddress.zipCode", "62701");
+			o.put("orderContact.defaultAddress.country.regionCode", "US");
+			shipFrom(o, "39.78", "-89.65");
+
+			IBizObjList boxes = (IBizObjList)run("calculateBoxesForFedexShipping", o);
+			Assert.Equal(1, boxes.numElements);
+			Assert.Equal(5m, boxes[0].get("maxWeight.amount"));
+			IBizObj overnight = ((IBizObjList)((IBizObj)run("getSalesOrderDeliveryOptions", o, true)).get("options")).search("deliveryMethodName", "Standard Overnight");
+			Assert.Equal("FedEx", overnight.get("provider.name"));
+			Assert.Equal(2, ((IBizObjList)((IBizObjList)overnight.get("shippingBoxes"))[0].get("products")).numElements);
+			Assert.Equal("eCom.Gui.AspNet.DeliveryMethodOptionsDisplay", run("getDeliveryOptionsDisplayName", o, Privileges.Delete, "", ""));
+		}
+
+		[Fact]
+		public void DeliveryOptionsGatherTheMethodsOfEveryProvider()
+		{
+			IBizObj company = fedexAccount();
 			IBizObj o = order(10m, 2, product(fresh("Crate "), 2, 10m, 3m));
 			shipFrom(o, "39.78", "-89.65");
 

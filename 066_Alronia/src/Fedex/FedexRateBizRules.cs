@@ -101,6 +101,10 @@ namespace Fedex
         public IBizObjList calculateBoxesForFedexShipping(IApplication app, IRuleContext context, IBizObj salesOrder)
         {
             IBizObjList res = app.bizObjMgr.createList("ShippingBox");
+            // The boxes of the company's FedEx provider (the one whose get<bizObjType>ShippingMethods is getFedexShippingMethods).
+            IBizObj fedexProvider = ((IBizObjList)context.RuleGroup.execute(context, "getCompanyDeliveryProviders").CallResults).search("bizObjType", "Fedex");
+            if (fedexProvider != null)
+                res = ShipBoxCalc.SalesOrderShippingBoxCalculator.calcShippingBoxes(salesOrder, (Guid)fedexProvider["id"]);
 
             return res;
         }

@@ -17,6 +17,10 @@ namespace ShipBoxCalc
             List<Box> productBoxes = new List<Box>();
             foreach (IBizObj item in (IBizObjList)order["items"])
             {
+                // An order read back holds its items' products without weight and size: their details bring them.
+                IFlexiMap productParams = new FlexiMap();
+                productParams["product"] = item["product"];
+                app.appData.get("DA.eCom.GetProductDetails", productParams);
                 ShippingBoxOption shippingBoxOption = (ShippingBoxOption)item["product.shippingBoxOption"];
                 int qty = (int)item["quantity"];
                 for (int i = 0; i < qty; ++i)

@@ -322,7 +322,7 @@ namespace eCom
       string parentBPIds, string pageName)
     {
       string rc = "";
-      if (orderInfo != null && orderInfo["order"] != null)
+      if (orderInfo != null)
       {
         // The display name is only returned once delivery options have been worked out and cached
         // in this session.
