@@ -210,11 +210,6 @@ INSERT INTO [ObjectTreeNodes] ([id], [parentId], [parentHostId], [objectId]) VAL
 INSERT INTO [ObjectTreeCounts] ([objectId], [treeName], [keyName], [name], [rootId], [depth], [totalL1], [totalL2], [totalL3], [totalL4], [totalViews], [dateUpdated], [dateCreated], [authorId])
 VALUES ('e0000000-0000-4000-8000-000000000104', N'Articles', N'Order status' + CHAR(13) + N'Cancelled', N'Cancelled', 'e0000000-0000-4000-8000-000000000100', 1, 0, 0, 0, 0, 0, '2024-01-02T00:00:00', '2024-01-02T00:00:00', 'a0000000-0000-4000-8000-000000000001');
 
--- ===== A sales tax of the main company, applied to the product ec000000-...-0101 (a test creates that product) =====
-INSERT INTO [eComTaxes] ([id], [companyId], [name], [baseAddOn], [percentCost], [bizRuleCalculator])
-VALUES ('ec000000-0000-4000-8000-000000000001', 'c0000000-0000-4000-8000-000000000001', N'State sales tax', 0, 8.25, NULL);
-INSERT INTO [eComProductTaxes] ([productId], [taxId]) VALUES ('ec000000-0000-4000-8000-000000000101', 'ec000000-0000-4000-8000-000000000001');
-
 -- ===== Delivery providers of the main company; bizObjType names the get<bizObjType>ShippingMethods rule =====
 INSERT INTO [eComDeliveryProviders] ([id], [companyId], [name], [bizObjType]) VALUES ('ec000000-0000-4000-8000-000000000201', 'c0000000-0000-4000-8000-000000000001', N'Local delivery', N'RateTable');
 INSERT INTO [eComDeliveryProviders] ([id], [companyId], [name], [bizObjType]) VALUES ('ec000000-0000-4000-8000-000000000202', 'c0000000-0000-4000-8000-000000000001', N'FedEx', N'Fedex');

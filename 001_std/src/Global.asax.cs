@@ -41,6 +41,7 @@ public partial class AlroniaGlobal : AspNetGlobal {
 		string commercePort = Environment.GetEnvironmentVariable("SITE_COMMERCE_PORT");
 		if (!Cmn.IsEmpty(commercePort))
 			((Swaf.Resource.ResourceManager)Swaf.Application.globalApp.resMgr).defineMacro("CommercePort", commercePort);
+		AppDomain.CurrentDomain.SetData("AmazonEcsServiceUrl", Swaf.Application.globalApp.resMgr.resolve("$AmazonEcsServiceUrl$"));
 	}
 
 	public void Application_AuthorizeRequest(Object sender, EventArgs e) {

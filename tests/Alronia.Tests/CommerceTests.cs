@@ -190,11 +190,47 @@ namespace Alronia.Tests
 		[Fact]
 		public void AProductCarriesTheTaxesSetForIt()
 		{
-			IBizObj p = product(fresh("Taxed "), 1m, new BGuid.Guid("ec000000-0000-4000-8000-000000000101"));
+			IBizObj p = product(fresh("Taxed "), 1m);
+			IBizObj tax = App.bizObjMgr.create("ProductTax");
+			tax.put("id", new BGuid.Guid());
+			tax.put("name", fresh("State sales tax "));
+			tax.put("percentCost", 8.25m);
+			run("updateTaxDefinition", tax);
+			IBizObjList add = App.bizObjMgr.createList("ProductTax");
+			add.Add(((IBizObjList)run("getTaxDefinitions", (object)null)).search("id", tax.get("id")));
+			run("setProductTaxes", p.get("id"), null, add);
+
 			IBizObjList taxes = (IBizObjList)run("getProductTaxes", p.get("id"));
 			Assert.Equal(1, taxes.numElements);
-			Assert.Equal("State sales tax", taxes[0].get("name"));
+			Assert.Equal(tax.get("name"), taxes[0].get("name"));
 			Assert.Equal(8.25m, taxes[0].get("percentCost"));
+			run("setProductTaxes", p.get("id"), add, null);
+			Assert.Equal(0, ((IBizObjList)run("getProductTaxes", p.get("id"))).numElements);
+
+			// The company backup writes the company's tax definitions.
+			IBizObj backup = App.bizObjMgr.create("CompanyBackup");
+			backup.put("backupTaxesDiscounts", true);
+			string id = (string)((IBizObj)run("createCompanyBackup", backup)).get("id");
+			string shortName = (string)((IBizObj)run("getCompany", Main)).get("shortName");
+			using (ICSharpCode.SharpZipLib.Zip.ZipFile zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(System.IO.Path.Combine(TestSite.MediaStore, "backups", shortName, id)))
+			using (System.IO.StreamReader taxFile = new System.IO.StreamReader(zip.GetInputStream(zip.GetEntry("data/" + shortName + "/TaxDefinitions.xml"))))
+				Assert.Contains((string)tax.get("name"), taxFile.ReadToEnd());
+			run("deleteCompanyBackup", id);
+		}
+
+		[Fact]
+		public void ADepartmentIsSavedAndOfferedAsAParent()
+		{
+			IBizObj dept = App.bizObjMgr.create("eComProduct");
+			dept.put("id", new BGuid.Guid());
+			dept.put("title", fresh("Dept "));
+			dept.put("partId", fresh("D"));
+			dept.put("suggestedDisplayType", "-Department");
+			run("updateProduct", dept);
+
+			IBizObjList parents = (IBizObjList)run("getProductsForChildParentChoice");
+			Assert.Equal("[Top level]", parents[0].get("title"));
+			Assert.Equal(dept.get("title"), parents.search("id", dept.get("id")).get("title"));
 		}
 
 		[Fact]
@@ -216,9 +252,23 @@ namespace Alronia.Tests
 			Assert.Equal(cart.get("id"), run("getCurrentSalesOrderId"));
 			Assert.Equal(general, cart.get("generalHandlingFee"));
 			Assert.Equal(general, cart.get("totalShippingHandlingFees"));
+			Assert.Equal(general, order(cart.get("id")).get("generalHandlingFee"));
 
 			run("deleteOrderHandlingFee", fee.get("id"));
 			Assert.Null(((IBizObjList)run("getOrderHandlingFees")).search("id", fee.get("id")));
+		}
+
+		[Fact]
+		public void ANewSalesOrderIsTheOrderOfThatIdOrAFreshOne()
+		{
+			IBizObj item = addItem(product(fresh("Old "), 3m), 1);
+			run("setSalesOrderCustomer", item.get("orderId"));
+			run("userCanceledSalesOrder", item.get("orderId"));
+			IBizObjList orders = (IBizObjList)run("getNewSalesOrder", item.get("orderId"));
+			Assert.Equal(order(item.get("orderId")).get("seqNumber"), orders.search("id", item.get("orderId")).get("seqNumber"));
+			orders = (IBizObjList)run("getNewSalesOrder", new BGuid.Guid());
+			Assert.Equal(1, orders.numElements);
+			Assert.StartsWith("RS", (string)orders[0].get("seqNumber"));
 		}
 
 		[Fact]

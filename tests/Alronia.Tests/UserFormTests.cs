@@ -144,7 +144,10 @@ namespace Alronia.Tests
 			run("updateContact", maker, false);
 			string mpn = fresh("MP-");
 			Amazon.ECS.Model.ItemAttributes attrs = new Amazon.ECS.Model.ItemAttributes { MPN = mpn, PackageDimensions = new Amazon.ECS.Model.PackageDimensions {
-				Weight = new Amazon.ECS.Model.DecimalWithUnits { Units = "pounds", Value = 4.5m } } };
+				Weight = new Amazon.ECS.Model.DecimalWithUnits { Units = "pounds", Value = 4.5m },
+				Width = new Amazon.ECS.Model.DecimalWithUnits { Units = "inches", Value = 3m },
+				Length = new Amazon.ECS.Model.DecimalWithUnits { Units = "inches", Value = 5m },
+				Height = new Amazon.ECS.Model.DecimalWithUnits { Units = "inches", Value = 2m } } };
 			attrs.WithFeature("Waterproof");
 			m_services.AddItem((string)maker.get("companyName"), new Amazon.ECS.Model.Item { ItemAttributes = attrs, EditorialReviews = new Amazon.ECS.Model.EditorialReviews() });
 			IBizObj dept = product(fresh("Dept "), 0m);
@@ -153,16 +156,11 @@ namespace Alronia.Tests
 			p.put("manufacturerPartId", mpn);
 			p.isNew = false;
 			run("updateProduct", p);	// a product's maker is stored by its update (AddProduct leaves it out)
-			// Nothing in the program sets the options getAmazonInfoForProducts reads.
-			IBizObj options = App.bizObjMgr.create("AmazonGatherOptions");
-			options.put("getBody", true);
-			options.put("getDimensions", true);
-			App.appData.put("amazonGatherOptions", options);
-
 			run("getAmazonInfoForProducts", dept.get("id"));
 			IBizObj back = (IBizObj)run("getProductDetail", p.get("id"), null, false, DetailLevel.FullDetail, false, true);
 			Assert.Contains("<li>Waterproof</li>", (string)back.get("body"));
 			Assert.Equal(4.5m, back.get("weight.amount"));
+			Assert.Equal(5m, back.get("dimensions.length.amount"));
 		}
 	}
 }

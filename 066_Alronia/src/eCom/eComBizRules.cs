@@ -497,6 +497,7 @@ namespace eCom
 				if(result != null)
 				{
 					result["items"] = getSalesOrderItems(app, context, orderId);
+					setGeneralHandlingFee(app, result);
 					if(result["orderContact.id"] != null)
 					{
                         var contactResult = context.RuleGroup.execute(context, "getContactDetail", result["orderContact.id"]);
@@ -575,17 +576,7 @@ namespace eCom
                          order["updatedDate"] = nowUTC;
                      }
 
-                    FlexiMap input = new FlexiMap();
-                    input["companyId"] = ActiveCompanyId;
-                    IBizObjList feeList = app.appData["DA.eCom.GetGeneralHandlingFees", input] as IBizObjList;
-                    if ((feeList != null) && (feeList.numElements > 0))
-                    {
-                        decimal totalFee = 0.00m;
-                        foreach (IBizObj fee in feeList)
-                            totalFee += (decimal)fee["baseFee"];
-
-                        order["generalHandlingFee"] = totalFee;
-                    }
+                    setGeneralHandlingFee(app, order);
 
                     if (DateTime.MinValue.CompareTo(order["lastItemChangeDate"]) == 0)
                     {
@@ -609,6 +600,22 @@ namespace eCom
             {
                 throw new eComException("error executing updateSalesOrder.", ex);
             }
+		}
+
+		// The company's general handling fees, which no order row stores: set on each save and read.
+		protected void setGeneralHandlingFee(IApplication app, IBizObj order)
+		{
+			FlexiMap input = new FlexiMap();
+			input["companyId"] = ActiveCompanyId;
+			IBizObjList feeList = app.appData["DA.eCom.GetGeneralHandlingFees", input] as IBizObjList;
+			if ((feeList != null) && (feeList.numElements > 0))
+			{
+				decimal totalFee = 0.00m;
+				foreach (IBizObj fee in feeList)
+					totalFee += (decimal)fee["baseFee"];
+
+				order["generalHandlingFee"] = totalFee;
+			}
 		}
 
 		public void userCanceledSalesOrder(IApplication app, IRuleContext context, Guid orderId)
@@ -734,7 +741,7 @@ namespace eCom
 			{
 				IBizObj filter = app.bizObjMgr.create("FilterSortOptions");
 				IBizObj filterOption = ((IBizObjList)filter["filterOptions"]).insertNew();
-				filterOption["field"] = "id";
+				filterOption["field"] = "eComSalesOrders.id";
 				filterOption["criteria"] = "e";
 				filterOption["value"] = orderId;
 				IResults result = app.ruleMgr.execute("getSalesOrders", filter);
@@ -1141,6 +1148,15 @@ namespace eCom
             return result;
         }
         private static Regex s_nonAlphaNumeric = new Regex(@"[^a-zA-Z_0-9\\]");
+
+        /// <summary>
+        /// Gives the product catalog (the departments of the eComProd tree) a new unique id, kept as
+        /// appData "ProductCatalogUniqueId", each time a department is saved.
+        /// </summary>
+        public void refreshProductCatalogUniqueId(IApplication app, IRuleContext context)
+        {
+            app.appData.put("ProductCatalogUniqueId", new Guid());
+        }
 
         public void refreshAllProductAssociatedListCaches(IApplication app, IRuleContext context)
         {

@@ -84,6 +84,44 @@ namespace eCom
 			}
 		}
 		
+		public IBizObjList getTaxDefinitions(IApplication app, IRuleContext context, Guid companyId)
+		{
+			FlexiMap searchCriteria = new FlexiMap();
+			searchCriteria.put("companyId", companyId == null ? ActiveCompanyId : companyId);
+			return app.appData["DA.eCom.GetCompanyTaxes", searchCriteria] as IBizObjList;
+		}
+
+		public void updateTaxDefinition(IApplication app, IRuleContext context, IBizObj tax)
+		{
+			if (tax.isNew) {
+				tax["companyId"] = ActiveCompanyId;
+				app.appData["DA.eCom.AddCompanyTax"] = tax;
+			}
+			else {
+				app.appData["DA.eCom.UpdateCompanyTax"] = tax;
+			}
+		}
+
+		public void setProductTaxes(IApplication app, IRuleContext context, Guid productId,
+									IBizObjList taxesToRemove, IBizObjList taxesToAdd)
+		{
+			if (productId != null) {
+				FlexiMap searchCriteria = new FlexiMap();
+				searchCriteria.put("productId", productId);
+				if (taxesToRemove != null)
+					foreach (IBizObj tax in taxesToRemove) {
+						searchCriteria.put("taxId", tax["id"]);
+						app.appData["DA.eCom.DeleteProductTax"] = searchCriteria;
+					}
+				if (taxesToAdd != null)
+					foreach (IBizObj tax in taxesToAdd) {
+						searchCriteria.put("taxId", tax["id"]);
+						app.appData["DA.eCom.AddProductTax"] = searchCriteria;
+					}
+				context.RuleGroup.execute(context, "refreshProductTaxesAssociatedListCache", productId);
+			}
+		}
+
 		public IBizObjList getProductQuantityDiscounts(IApplication app, IRuleContext context, Guid productId)
 		{
 			FlexiMap searchCriteria = new FlexiMap();
@@ -322,6 +360,13 @@ namespace eCom
 			// Rebuilds the product's codedDiscListText from the names of its current coded
 			// discounts.
 			results = context.RuleGroup.execute(context, "updateAssociatedListCacheText", bizObjId, retList, "name", "codedDiscListText");
+		}
+
+		public void refreshProductTaxesAssociatedListCache(IApplication app, IRuleContext context, Guid bizObjId)
+		{
+			IResults results = context.RuleGroup.execute(context, "getProductTaxes", bizObjId);
+			results = context.RuleGroup.execute(context, "updateAssociatedListCacheText", bizObjId,
+												results.CallResults as IBizObjList, "name", "taxListText");
 		}
 
 		public void refreshProductQuantityDiscountsAssociatedListCache(IApplication app, IRuleContext context, Guid bizObjId)

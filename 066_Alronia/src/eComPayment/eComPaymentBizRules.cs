@@ -89,6 +89,14 @@ namespace eComPayment
     }
 
 
+    public IBizObjList getCompanyPaymentTerms( IApplication app, IRuleContext context, Guid companyId )
+    {
+      FlexiMap args = new FlexiMap();
+      args.put( "companyId", companyId );
+      return app.appData["DA.eCom.GetCompanyPaymentTerms", args] as IBizObjList;
+    }
+
+
     /// <summary>
     /// Get the payment terms for a user.  Will also return company payment terms available to the user.
     /// </summary>
