@@ -23,7 +23,7 @@ waitfor() { # waitfor SECONDS COMMAND...: runs COMMAND until it succeeds
 }
 
 stop() {
-	for p in nginx fastcgi db; do
+	for p in nginx fastcgi commerce db; do
 		if [ -f "$run/$p.pid" ]; then
 			pid=$(cat "$run/$p.pid")
 			kill "$pid" 2>/dev/null || true
@@ -44,6 +44,13 @@ start() {
 	setsid mono "$standin" --port "$dbport" --data "$run/db" --init db/schema.sql --init db/seed.sql >"$run/db.log" 2>&1 &
 	echo $! >"$run/db.pid"
 	waitfor 60 grep -q "listening on" "$run/db.log" || { echo "SQL Server stand-in did not start, see $run/db.log" >&2; stop; exit 1; }
+
+	# The commerce stand-in (payment gateways, which decline, FedEx rates, geocoder, Amazon ECS) on SITE_COMMERCE_PORT,
+	# by default the port configFiles/Commerce.xml names (CommercePort); AlroniaGlobal reads SITE_COMMERCE_PORT.
+	export SITE_COMMERCE_PORT=${SITE_COMMERCE_PORT:-$(sed -n 's|.*<Macro name="CommercePort">\([0-9]*\)</Macro>.*|\1|p' 001_std/src/configFiles/Commerce.xml)}
+	setsid mono stubs/CommerceStandIn/bin/Debug/net48/CommerceStandIn.exe "$SITE_COMMERCE_PORT" >"$run/commerce.log" 2>&1 &
+	echo $! >"$run/commerce.pid"
+	waitfor 30 grep -q "listening" "$run/commerce.log" || { echo "commerce stand-in did not start, see $run/commerce.log" >&2; stop; exit 1; }
 
 	# AlroniaGlobal names its config file with backslashes: MONO_IOMAP=all maps them. Its own TMPDIR keeps
 	# ASP.NET's compiled pages apart from those of other sites running at the same time.

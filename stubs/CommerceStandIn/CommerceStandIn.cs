@@ -2,7 +2,7 @@
 // (SOAP getRates, rates worked out from the packages asked about), Amazon ECS ItemSearch (over the
 // items given to AddItem), the PayPal NVP API (DoDirectPayment and Express Checkout), the Authorize.Net
 // AIM gateway and a geocoder (places given to AddPlace). The payment gateways decline every payment
-// until Pay is set.
+// until Pay is set (or, run on its own, a test posts "true" to /standin/pay).
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -54,7 +54,9 @@ namespace CommerceStandIn
 			using (new CommerceStandIn(args.Length == 0 ? new[] { 8091, 8092 } : args.Select(int.Parse).ToArray()))
 			{
 				Console.WriteLine("listening; press Enter to stop");
-				Console.ReadLine();
+				// Started in the background (tools/site.sh) it has no console: it runs until killed.
+				if (Console.ReadLine() == null)
+					Thread.Sleep(Timeout.Infinite);
 			}
 			return 0;
 		}
@@ -81,6 +83,10 @@ namespace CommerceStandIn
 				else if (path.EndsWith("/nvp")) reply = payPal(HttpUtility.ParseQueryString(LastPaymentRequest = body));
 				else if (path.EndsWith("/transact.dll")) reply = authorizeNet(HttpUtility.ParseQueryString(LastPaymentRequest = body));
 				else if (path.EndsWith("/maps/geo")) reply = geocode(ctx.Request.QueryString["q"]);
+				// A test's own calls to a stand-in started on its own (tools/site.sh): pay from now on (body "true") or
+				// decline again, and the last payment request.
+				else if (path == "/standin/pay") { Pay = body == "true"; reply = ""; }
+				else if (path == "/standin/lastPayment") reply = LastPaymentRequest ?? "";
 				else { ctx.Response.StatusCode = 404; reply = "no such service"; }
 			}
 			catch (Exception e) { ctx.Response.StatusCode = 500; reply = e.Message; }

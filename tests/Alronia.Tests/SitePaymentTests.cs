@@ -11,7 +11,7 @@ using BGuid = Swaf.BGuid;
 namespace Alronia.Tests
 {
 	/// <summary>The checkout after an external payment, over HTTP against the started site, whose
-	/// payment gateways are the commerce stand-in on SiteFixture.CommercePort.</summary>
+	/// payment gateways are the commerce stand-in tools/site.sh starts on SiteFixture.CommercePort.</summary>
 	[Collection("site")]
 	public class SitePaymentTests
 	{
@@ -20,6 +20,16 @@ namespace Alronia.Tests
 		readonly SiteFixture m_site;
 
 		public SitePaymentTests(SiteFixture site) { m_site = site; }
+
+		/// <summary>The site's commerce stand-in, told to pay by the test's own call; it declines again after.</summary>
+		class Services : IDisposable
+		{
+			readonly string m_root;
+			public Services(int port) { m_root = "http://127.0.0.1:" + port + "/standin/"; }
+			public bool Pay { set { new WebClient().UploadString(m_root + "pay", value ? "true" : "false"); } }
+			public string LastPaymentRequest { get { return new WebClient().DownloadString(m_root + "lastPayment"); } }
+			public void Dispose() { Pay = false; }
+		}
 
 		static byte[] serialize(object o)
 		{
@@ -86,7 +96,7 @@ namespace Alronia.Tests
 		public void ThePaymentAtPayPalIsRecordedWhenPaidAndTheWizardMovesOn()
 		{
 			takePayPal();
-			using (var services = new CommerceStandIn.CommerceStandIn(m_site.CommercePort))
+			using (var services = new Services(m_site.CommercePort))
 			{
 				Guid orderId;
 				CookieContainer cookies = orderSession(out orderId);
@@ -119,7 +129,7 @@ namespace Alronia.Tests
 		public void AfterExternalPaymentRecordsOnlyAPaidPayment()
 		{
 			takePayPal();
-			using (var services = new CommerceStandIn.CommerceStandIn(m_site.CommercePort))
+			using (var services = new Services(m_site.CommercePort))
 			{
 				Guid orderId;
 				CookieContainer cookies = orderSession(out orderId);
