@@ -22,10 +22,10 @@ namespace Alronia.Tests
 		}
 
 		/// <summary>A saved product of the eComProd tree.</summary>
-		static IBizObj product(string title, decimal price, BGuid.Guid id = null)
+		static IBizObj product(string title, decimal price)
 		{
 			IBizObj p = App.bizObjMgr.create("eComProduct");
-			p.put("id", id ?? new BGuid.Guid());
+			p.put("id", new BGuid.Guid());
 			p.put("title", title);
 			p.put("partId", fresh("P"));
 			p.put("sellPrice", price);
