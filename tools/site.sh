@@ -24,7 +24,7 @@ waitfor() { # waitfor SECONDS COMMAND...: runs COMMAND until it succeeds
 }
 
 stop() {
-	for p in nginx fastcgi db smtp; do
+	for p in nginx fastcgi commerce db smtp; do
 		if [ -f "$run/$p.pid" ]; then
 			pid=$(cat "$run/$p.pid")
 			kill "$pid" 2>/dev/null || true
@@ -49,6 +49,13 @@ start() {
 	smtp=${SITE_SMTP_PORT:-2525}
 	setsid /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:"$smtp" -c aiosmtpd.handlers.Mailbox "$run/mail" >"$run/smtp.log" 2>&1 &
 	echo $! >"$run/smtp.pid"
+
+	# The commerce stand-in (payment gateways, which decline, FedEx rates, geocoder, Amazon ECS) on SITE_COMMERCE_PORT,
+	# by default the port configFiles/Commerce.xml names (CommercePort); AlroniaGlobal reads SITE_COMMERCE_PORT.
+	export SITE_COMMERCE_PORT=${SITE_COMMERCE_PORT:-$(sed -n 's|.*<Macro name="CommercePort">\([0-9]*\)</Macro>.*|\1|p' 001_std/src/configFiles/Commerce.xml)}
+	setsid mono stubs/CommerceStandIn/bin/Debug/net48/CommerceStandIn.exe "$SITE_COMMERCE_PORT" >"$run/commerce.log" 2>&1 &
+	echo $! >"$run/commerce.pid"
+	waitfor 30 grep -q "listening" "$run/commerce.log" || { echo "commerce stand-in did not start, see $run/commerce.log" >&2; stop; exit 1; }
 
 	# AlroniaGlobal names its config file with backslashes: MONO_IOMAP=all maps them. Its own TMPDIR keeps
 	# ASP.NET's compiled pages apart from those of other sites running at the same time.
