@@ -53,6 +53,8 @@ CREATE TABLE [CompanyBasicSettings] (
   [googleAnalyticsCode] nvarchar(255) NULL,
   [salesForceUserId] nvarchar(255) NULL,
   [salesForcePassword] nvarchar(255) NULL,
+  [facebook] nvarchar(max) NULL,
+  [fedex] nvarchar(max) NULL,
   PRIMARY KEY ([companyId])
 );
 

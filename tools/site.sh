@@ -23,7 +23,7 @@ waitfor() { # waitfor SECONDS COMMAND...: runs COMMAND until it succeeds
 }
 
 stop() {
-	for p in nginx fastcgi db; do
+	for p in nginx fastcgi db salesforce web; do
 		if [ -f "$run/$p.pid" ]; then
 			pid=$(cat "$run/$p.pid")
 			kill "$pid" 2>/dev/null || true
@@ -45,9 +45,18 @@ start() {
 	echo $! >"$run/db.pid"
 	waitfor 60 grep -q "listening on" "$run/db.log" || { echo "SQL Server stand-in did not start, see $run/db.log" >&2; stop; exit 1; }
 
+	# The SalesForce partner service (its stand-in knows the account SITE_SALESFORCE_USER, NAME:PASSWORD) and the
+	# outside web sites (the web stand-in as the site's proxy; it hands maps.google.com, the geocoder, to the commerce stand-in).
+	sfport=${SITE_SALESFORCE_PORT:-8089} webport=${SITE_WEB_PROXY_PORT:-8094}
+	setsid mono stubs/SalesForceStandIn/bin/Debug/net48/SalesForceStandIn.exe "$sfport" "${SITE_SALESFORCE_USER:-alronia:alronia}" >"$run/salesforce.log" 2>&1 &
+	echo $! >"$run/salesforce.pid"
+	setsid mono stubs/WebStandIn/bin/Debug/net48/WebStandIn.exe --port "$webport" --data "$run/web" --forward maps.google.com=http://127.0.0.1:"${SITE_COMMERCE_PORT:-8091}" >"$run/web.log" 2>&1 &
+	echo $! >"$run/web.pid"
+	waitfor 60 grep -q "listening on" "$run/salesforce.log" && waitfor 60 grep -q "listening on" "$run/web.log" || { echo "stand-ins did not start, see $run/salesforce.log, $run/web.log" >&2; stop; exit 1; }
+
 	# AlroniaGlobal names its config file with backslashes: MONO_IOMAP=all maps them. Its own TMPDIR keeps
 	# ASP.NET's compiled pages apart from those of other sites running at the same time.
-	SITE_DB_PORT=$dbport MONO_IOMAP=all MONO_OPTIONS=--debug TMPDIR="$run/tmp" setsid fastcgi-mono-server4 --applications=/:"$root/001_std/src" \
+	SITE_DB_PORT=$dbport SALESFORCE_URL=http://127.0.0.1:$sfport/services/Soap/u/ http_proxy=http://127.0.0.1:$webport MONO_IOMAP=all MONO_OPTIONS=--debug TMPDIR="$run/tmp" setsid fastcgi-mono-server4 --applications=/:"$root/001_std/src" \
 		--socket=tcp:127.0.0.1:"$fcgi" --logfile="$run/fastcgi.log" --loglevels=Standard >"$run/fastcgi.out" 2>&1 &
 	echo $! >"$run/fastcgi.pid"
 

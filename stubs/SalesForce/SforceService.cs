@@ -1,8 +1,8 @@
 // Stand-in for the SalesForce partner web service proxy (ScsCore.SalesForcePartner): a SOAP
 // client with only the calls the SalesForce business rules make (login, create, update). It
-// posts to Url, which comes from the appSetting "ScsCore.SalesForcePartner.SforceService"
-// (default http://127.0.0.1:8089/services/Soap/u/); after login the callers switch to the
-// serverUrl the login returned.
+// posts to Url, which comes from the appSetting "ScsCore.SalesForcePartner.SforceService", else
+// the environment variable SALESFORCE_URL (default http://127.0.0.1:8089/services/Soap/u/, where
+// stubs/SalesForceStandIn answers); after login the callers switch to the serverUrl the login returned.
 using System.Configuration;
 using System.Web.Services;
 using System.Web.Services.Description;
@@ -19,7 +19,7 @@ namespace ScsCore.SalesForcePartner
 
 		public SforceService()
 		{
-			Url = ConfigurationManager.AppSettings["ScsCore.SalesForcePartner.SforceService"] ?? "http://127.0.0.1:8089/services/Soap/u/";
+			Url = ConfigurationManager.AppSettings["ScsCore.SalesForcePartner.SforceService"] ?? System.Environment.GetEnvironmentVariable("SALESFORCE_URL") ?? "http://127.0.0.1:8089/services/Soap/u/";
 		}
 
 		[SoapDocumentMethod("", RequestNamespace = "urn:partner.soap.sforce.com", ResponseNamespace = "urn:partner.soap.sforce.com", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]

@@ -3,7 +3,8 @@
 // scarfed). It listens on 127.0.0.1 and is reached as the HTTP proxy of the program (the default web proxy),
 // so requests arrive with their absolute URLs. Videos of a user come from DATA/<user>.xml
 // (<video_list><video>...</video></video_list>); any other URL is answered with the file DATA/<host>/<path>,
-// e.g. DATA/img.youtube.com/vi/ID/default.jpg.
+// e.g. DATA/img.youtube.com/vi/ID/default.jpg. Requests for a host given as --forward HOST=URL are passed on
+// to URL with their path and query (the geocoder, maps.google.com/maps/geo, to the commerce stand-in's).
 using System;
 using System.IO;
 using System.Net;
@@ -17,6 +18,7 @@ namespace WebStandIn
 	static class Program
 	{
 		static string s_data = "data";
+		static readonly System.Collections.Generic.Dictionary<string, string> s_forward = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
 		static int Main(string[] args)
 		{
@@ -25,6 +27,7 @@ namespace WebStandIn
 			{
 				if (args[i] == "--port") port = int.Parse(args[i + 1]);
 				else if (args[i] == "--data") s_data = args[i + 1];
+				else if (args[i] == "--forward") s_forward[args[i + 1].Split('=')[0]] = args[i + 1].Substring(args[i + 1].IndexOf('=') + 1).TrimEnd('/');
 			}
 			var listener = new TcpListener(IPAddress.Loopback, port);
 			listener.Start();
@@ -53,7 +56,19 @@ namespace WebStandIn
 				byte[] body;
 				string type = "text/xml";
 				int status = 200;
-				if (url.AbsolutePath.EndsWith("/api2_rest"))
+				if (s_forward.ContainsKey(url.Host))
+					using (var web = new WebClient { Proxy = null })
+						try
+						{
+							body = web.DownloadData(s_forward[url.Host] + url.PathAndQuery);
+							type = web.ResponseHeaders[HttpResponseHeader.ContentType];
+						}
+						catch (WebException e)
+						{
+							status = 502;
+							body = Encoding.UTF8.GetBytes(e.Message);
+						}
+				else if (url.AbsolutePath.EndsWith("/api2_rest"))
 					body = Encoding.UTF8.GetBytes(listByUser(System.Web.HttpUtility.ParseQueryString(url.Query)));
 				else
 				{
@@ -68,7 +83,7 @@ namespace WebStandIn
 					}
 				}
 				byte[] head = Encoding.ASCII.GetBytes(string.Format("HTTP/1.1 {0} {1}\r\nContent-Type: {2}\r\nContent-Length: {3}\r\nConnection: close\r\n\r\n",
-					status, status == 200 ? "OK" : "Not Found", type, body.Length));
+					status, status == 200 ? "OK" : status == 404 ? "Not Found" : "Bad Gateway", type, body.Length));
 				stream.Write(head, 0, head.Length);
 				stream.Write(body, 0, body.Length);
 			}

@@ -117,7 +117,7 @@ namespace Alronia.Tests
 		{
 			Assert.NotNull(((IBizObjList)run("getCategoryAssociableTypes")).search("bizObjType", "Article"));
 			Assert.Equal("Article", ((IBizObj)run("getCategoryAssociableTypeDetails", "Article")).get("displayName"));
-			Assert.EndsWith(",Blog.Gui.AspNet.CompanyBlogSettingsDisplay", (string)run("getCompanySettingsDisplayTemplate", null, Privileges.ReadWrite, "", ""));
+			Assert.Contains(",Blog.Gui.AspNet.CompanyBlogSettingsDisplay", (string)run("getCompanySettingsDisplayTemplate", null, Privileges.ReadWrite, "", ""));
 
 			// saving an article matches it to the categories of its auto populated sets
 			IBizObj owner = detail(article(fresh("Zoo"), null).get("id"));
@@ -602,11 +602,11 @@ namespace Alronia.Tests
 			return a;
 		}
 
-		/// <summary>Runs body with the stand-in of outside web sites, serving the files of dir, as the web proxy.</summary>
-		static void withWebSites(string dir, Action body)
+		/// <summary>Runs body with the stand-in of outside web sites, serving the files of dir (and more args), as the web proxy.</summary>
+		internal static void withWebSites(string dir, Action body, string args = "")
 		{
 			var sites = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
-				"\"" + System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebStandIn.exe") + "\" --port 0 --data \"" + dir + "\"")
+				"\"" + System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebStandIn.exe") + "\" --port 0 --data \"" + dir + "\" " + args)
 				{ UseShellExecute = false, RedirectStandardOutput = true });
 			System.Net.IWebProxy proxy = System.Net.WebRequest.DefaultWebProxy;
 			try

@@ -16,9 +16,15 @@ namespace Alronia.Tests
 {
 	/// <summary>The contacts modules (Contacts, SalesForce, Facebook, GoogleMap, MediaCache, BackupRestoreDeploy, ManagedServices) through their rules.</summary>
 	[Collection("database")]
-	public class ContactsTests : AdminRuleTests
+	public class ContactsTests : AdminRuleTests, IClassFixture<CommerceServices>
 	{
 		static readonly string s_mediaStore = TestSite.MediaStore;
+		readonly CommerceStandIn.CommerceStandIn m_services;
+
+		public ContactsTests(CommerceServices services)
+		{
+			m_services = services.Services;
+		}
 
 		static FlexiMap map(params object[] namesAndValues)
 		{
@@ -346,82 +352,103 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
-		public void AContactIsSentToSalesForceAndItsIdKept()
+		public void AContactIsSentToSalesForceAndItsRecordUpdated()
 		{
 			IBizObj c = newContact("Sal", fresh("Force"), "Springfield");
 			c.put("companyName", "Acme");
 			c.put("phone", "555-0101");
 			run("updateContact", c, false);
-			IBizObj contact = (IBizObj)run("getContactDetail", c.get("id"));
-
-			string session = fresh("s");
-			string created = null;
-			// The partner web service: login answers the server to use next, create gives the new record an id.
-			using (LocalServer crm = new LocalServer((m, url, body) =>
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			int port = ((IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
+			using (var crm = new SalesForceStandIn.SalesForceStandIn(port))
 			{
-				string res;
-				if (body.Contains("<login"))
-					res = "<loginResponse><result><passwordExpired>false</passwordExpired><serverUrl>http://127.0.0.1:8089/data</serverUrl>"
-						+ "<sessionId>" + (body.Contains("<username>crmuser</username>") ? session : "") + "</sessionId></result></loginResponse>";
-				else
+				crm.AddUser("crmuser", "pw");
+				Environment.SetEnvironmentVariable("SALESFORCE_URL", SalesForceStandIn.SalesForceStandIn.LoginUrl(port));
+				try
 				{
-					created = body;
-					bool ok = body.Contains("<sessionId>" + session + "</sessionId>");
-					res = "<createResponse><result>" + (ok ? "<id>003" + body.Length + "</id><success>true</success>" : "<success>false</success>") + "</result></createResponse>";
+					withCompanySettings(() => run("updateSalesForceContact", run("getContactDetail", c.get("id")), true, false),
+						"settings.salesForceUserId", "crmuser", "settings.salesForcePassword", "pw");
+					IBizObj contact = (IBizObj)run("getContactDetail", c.get("id"));
+					string id = (string)contact.get("salesForceId");
+					Assert.Equal("Contact", crm.Record(id)["type"]);
+					Assert.Equal("Springfield", crm.Record(id)["City"]);
+					Assert.Equal("Acme", crm.Record(id)["Company"]);
+
+					// sent again, the record kept under its id is updated
+					contact.put("phone", "555-0102");
+					withCompanySettings(() => run("updateSalesForceContact", contact, true, false),
+						"settings.salesForceUserId", "crmuser", "settings.salesForcePassword", "pw");
+					Assert.Equal("555-0102", crm.Record(id)["Phone"]);
+					// a wrong password sends nothing
+					contact.put("salesForceId", "");
+					withCompanySettings(() => run("updateSalesForceContact", contact, true, false),
+						"settings.salesForceUserId", "crmuser", "settings.salesForcePassword", "wrong");
+					Assert.Equal("", contact.get("salesForceId"));
 				}
-				return new string[] { "text/xml; charset=utf-8", "<soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'><soap:Body xmlns='urn:partner.soap.sforce.com'>"
-					+ res + "</soap:Body></soap:Envelope>" };
-			}, 8089))
-			{
-				withCompanySettings(() => run("updateSalesForceContact", contact, true, false),
-					"settings.salesForceUserId", "crmuser", "settings.salesForcePassword", "pw");
+				finally
+				{
+					Environment.SetEnvironmentVariable("SALESFORCE_URL", null);
+				}
 			}
-			Assert.Contains(">Springfield</City>", created);
-			Assert.Contains(">Acme</Company>", created);
-			Assert.Equal("003" + created.Length, ((IBizObj)run("getContactDetail", c.get("id"))).get("salesForceId"));
 		}
 
 		[Fact]
 		public void AnAddressIsGeocodedThroughTheMapService()
 		{
-			string asked = null;
-			// The geocoder: a zip it knows gives its point (longitude, latitude), any other none.
-			using (LocalServer maps = new LocalServer((m, url, body) =>
+			// The web proxy passes maps.google.com on to the commerce stand-in's geocoder.
+			m_services.AddPlace("62704", 39.78, -89.65);
+			string geocoder = App.resMgr.resolve("$GeoCodeServiceUrl$").Replace("/maps/geo", "");
+			string dir = Path.Combine(s_mediaStore, fresh("web"));
+			Directory.CreateDirectory(dir);
+			CmsTests.withWebSites(dir, () =>
 			{
-				asked = url;
-				return new string[] { "application/json", url.Contains("62704") && url.Contains("key=k1")
-					? "{\"Placemark\":[{\"Point\":{\"coordinates\":[-89.65,39.78,0]}}]}" : "{\"Status\":{\"code\":602}}" };
-			}))
+				IBizObj c = newContact("Geo", fresh("Coder"), "Springfield");
+				c.put("addresses.[0].stateProvince", "IL");
+				c.put("addresses.[0].zipCode", "62704");
+				withCompanySettings(() => run("updateContact", c, false), "settings.googleMapKey", "k1");
+				IBizObj back = (IBizObj)run("getContactDetail", c.get("id"));
+				Assert.Equal("39.78", back.get("addresses.[0].latitude"));
+				Assert.Equal("-89.65", back.get("addresses.[0].longitude"));
+			}, "--forward maps.google.com=" + geocoder);
+		}
+
+		[Fact]
+		public void CompanySettingsAreSavedAndReadBackByTheCodeUsingThem()
+		{
+			IBizObj company = (IBizObj)run("getCompany", Main);
+			IBizObj before = (IBizObj)company.Clone();
+			company.put("settings.analyticsCode", "UA-1234-5");
+			company.put("settings.salesForceUserId", "crmuser");
+			company.put("settings.facebook.article.showLike", true);
+			company.put("settings.facebook.article.likeStyle", "standard");
+			company.put("settings.fedex.accountNum", "510087020");
+			try
 			{
-				IWebProxy proxy = WebRequest.DefaultWebProxy;
-				WebRequest.DefaultWebProxy = new WebProxy(maps.Url);
-				try
-				{
-					IBizObj c = newContact("Geo", fresh("Coder"), "Springfield");
-					c.put("addresses.[0].stateProvince", "IL");
-					c.put("addresses.[0].zipCode", "62704");
-					withCompanySettings(() => run("updateContact", c, false), "settings.googleMapKey", "k1");
-					IBizObj back = (IBizObj)run("getContactDetail", c.get("id"));
-					Assert.Equal("39.78", back.get("addresses.[0].latitude"));
-					Assert.Equal("-89.65", back.get("addresses.[0].longitude"));
-					Assert.StartsWith("http://maps.google.com/maps/geo?q=1 Main St,+Springfield,+IL,+62704", Uri.UnescapeDataString(asked));
-				}
-				finally
-				{
-					WebRequest.DefaultWebProxy = proxy;
-				}
+				run("updateCompany", company);
+				IBizObj active = (IBizObj)run("getCachedCompanyInfo", Main);
+				Assert.Equal("UA-1234-5", active.get("settings.analyticsCode"));
+				Assert.Equal("crmuser", active.get("settings.salesForceUserId"));
+				Assert.Equal("510087020", active.get("settings.fedex.accountNum"));
+				// an article with no like option of its own shows the button as the company's settings say
+				IBizObj article = App.bizObjMgr.create("Article");
+				article.put("id", new BGuid.Guid());
+				IBizObj fb = (IBizObj)run("getFacebookLikeitOptions", article, null, null, "article");
+				Assert.Equal(true, fb.get("show"));
+				Assert.Equal(true, fb.get("showFaces"));
+			}
+			finally
+			{
+				run("updateCompany", before);
 			}
 		}
 
 		[Fact]
-		public void MapAnalyticsAndSalesForceSettingsAreCompanySettingsColumns()
+		public void TheModulesSettingsDisplaysFollowTheCompanySettings()
 		{
-			IBizObjList fields = (IBizObjList)run("getCompanySettingsDbFields");
-			Assert.Equal("googleMapKey", fields.search("dbName", "googleMapKey").get("bizObjName"));
-			Assert.Equal("analyticsCode", fields.search("dbName", "googleAnalyticsCode").get("bizObjName"));
-			Assert.NotNull(fields.search("dbName", "salesForcePassword"));
-			Assert.Equal("A,GoogleMap.Gui.AspNet.GoogleMapSettingsDisplay,GoogleAnalytics.Gui.AspNet.GoogleAnalyticsDisplay",
-				run("getAnalyticsCompanySettingsTemplate", run("getGoogleMapCompanySettingsTemplate", "A", null), null));
+			Assert.EndsWith("SalesForce.Gui.AspNet.CompanySettingsDisplay,GoogleMap.Gui.AspNet.GoogleMapSettingsDisplay,GoogleAnalytics.Gui.AspNet.GoogleAnalyticsDisplay",
+				(string)run("getCompanySettingsDisplayTemplate", null, Privileges.ReadWrite, "", ""));
 		}
 
 		[Fact]

@@ -104,6 +104,8 @@ namespace Alronia.Tests
 			psi.EnvironmentVariables["SITE_PORT"] = Port.ToString();
 			psi.EnvironmentVariables["SITE_DB_PORT"] = DbPort.ToString();
 			psi.EnvironmentVariables["SITE_COMMERCE_PORT"] = CommercePort.ToString();
+			psi.EnvironmentVariables["SITE_SALESFORCE_PORT"] = freePort().ToString();
+			psi.EnvironmentVariables["SITE_WEB_PROXY_PORT"] = freePort().ToString();
 			psi.EnvironmentVariables["SITE_FCGI_PORT"] = freePort().ToString();
 			using (Process p = Process.Start(psi))
 			{

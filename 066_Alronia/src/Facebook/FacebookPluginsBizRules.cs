@@ -214,6 +214,21 @@ namespace Facebook
             return fbLikeOption;
         }
 
+        /// <summary>
+        /// Adds the company's Facebook settings to the company settings columns: one column holding
+        /// the settings object (app id, meta tags, like options per type) as its XML.
+        /// </summary>
+        public IBizObjList getFacebookCompanySettingsDbFields(IApplication app, IRuleContext context, object resultValue, object[] inputParams)
+        {
+            IBizObjList fields = resultValue as IBizObjList;
+            IBizObj fld = fields.insertNew();
+            fld.put("dbName", "facebook");
+            fld.put("bizObjName", "facebook");
+            fld.put("aliasName", "facebook");
+            fld.put("dbType", "Text");
+            return fields;
+        }
+
         public void updateBizObjFacebookLikeOption(IApplication app, IRuleContext context, IBizObj option)
         {
             int nOpt = (int)app.appData["DA.Facebook.UpdateBizObjFacebookLikeOption", option];

@@ -14,6 +14,21 @@ namespace Fedex
 {
     public class FedexRateBizRules : BaseBizRules
     {
+        /// <summary>
+        /// Adds the company's FedEx account (settings.fedex) to the company settings columns, as one
+        /// column holding its XML.
+        /// </summary>
+        public IBizObjList getFedexCompanySettingsDbFields(IApplication app, IRuleContext context, object resultValue, object[] inputParams)
+        {
+            IBizObjList fields = resultValue as IBizObjList;
+            IBizObj fld = fields.insertNew();
+            fld.put("dbName", "fedex");
+            fld.put("bizObjName", "fedex");
+            fld.put("aliasName", "fedex");
+            fld.put("dbType", "Text");
+            return fields;
+        }
+
         public IBizObj getFedexShippingMethods(IApplication app, IRuleContext context, IBizObj fedexProvider, IBizObj order)
         {
             IResults results = null;

@@ -739,6 +739,10 @@ namespace UserManagement
                 {
                     // update the name field in the company record
                     app.appData.get("DA.UserManagement.UpdateCompany", company);
+                    // and its settings, in the columns the modules name (getCompanySettingsDbFields)
+                    IBizObj settings = (IBizObj)company.get("settings");
+                    settings.put("id", company.get("id"));
+                    app.appData.put("DA.UserLogin.UpdateCompanySettings", settings);
                     company.put("treeName", "company");
                     IResults res = app.ruleMgr.execute(context, "renameBizObjInTree", company, "");
                     if (res.ExceptionInfo != null) throw new Exception("Error executing renameBizOjbInTree bizrule from updateCompany", res.ExceptionInfo);
