@@ -16,14 +16,17 @@ namespace Alronia.Tests
 {
 	/// <summary>The contacts modules (Contacts, SalesForce, Facebook, GoogleMap, MediaCache, BackupRestoreDeploy, ManagedServices) through their rules.</summary>
 	[Collection("database")]
-	public class ContactsTests : AdminRuleTests, IClassFixture<CommerceServices>
+	public class ContactsTests : AdminRuleTests
 	{
 		static readonly string s_mediaStore = TestSite.MediaStore;
-		readonly CommerceStandIn.CommerceStandIn m_services;
 
-		public ContactsTests(CommerceServices services)
+		static int freePort()
 		{
-			m_services = services.Services;
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			int port = ((IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
+			return port;
 		}
 
 		static FlexiMap map(params object[] namesAndValues)
@@ -358,10 +361,7 @@ namespace Alronia.Tests
 			c.put("companyName", "Acme");
 			c.put("phone", "555-0101");
 			run("updateContact", c, false);
-			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-			free.Start();
-			int port = ((IPEndPoint)free.LocalEndpoint).Port;
-			free.Stop();
+			int port = freePort();
 			using (var crm = new SalesForceStandIn.SalesForceStandIn(port))
 			{
 				crm.AddUser("crmuser", "pw");
@@ -398,20 +398,23 @@ namespace Alronia.Tests
 		public void AnAddressIsGeocodedThroughTheMapService()
 		{
 			// The web proxy passes maps.google.com on to the commerce stand-in's geocoder.
-			m_services.AddPlace("62704", 39.78, -89.65);
-			string geocoder = App.resMgr.resolve("$GeoCodeServiceUrl$").Replace("/maps/geo", "");
-			string dir = Path.Combine(s_mediaStore, fresh("web"));
-			Directory.CreateDirectory(dir);
-			CmsTests.withWebSites(dir, () =>
+			int port = freePort();
+			using (var places = new CommerceStandIn.CommerceStandIn(port))
 			{
-				IBizObj c = newContact("Geo", fresh("Coder"), "Springfield");
-				c.put("addresses.[0].stateProvince", "IL");
-				c.put("addresses.[0].zipCode", "62704");
-				withCompanySettings(() => run("updateContact", c, false), "settings.googleMapKey", "k1");
-				IBizObj back = (IBizObj)run("getContactDetail", c.get("id"));
-				Assert.Equal("39.78", back.get("addresses.[0].latitude"));
-				Assert.Equal("-89.65", back.get("addresses.[0].longitude"));
-			}, "--forward maps.google.com=" + geocoder);
+				places.AddPlace("62704", 39.78, -89.65);
+				string dir = Path.Combine(s_mediaStore, fresh("web"));
+				Directory.CreateDirectory(dir);
+				CmsTests.withWebSites(dir, () =>
+				{
+					IBizObj c = newContact("Geo", fresh("Coder"), "Springfield");
+					c.put("addresses.[0].stateProvince", "IL");
+					c.put("addresses.[0].zipCode", "62704");
+					withCompanySettings(() => run("updateContact", c, false), "settings.googleMapKey", "k1");
+					IBizObj back = (IBizObj)run("getContactDetail", c.get("id"));
+					Assert.Equal("39.78", back.get("addresses.[0].latitude"));
+					Assert.Equal("-89.65", back.get("addresses.[0].longitude"));
+				}, "--forward maps.google.com=http://127.0.0.1:" + port);
+			}
 		}
 
 		[Fact]
