@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Runs the site (web root 001_std/src) on 127.0.0.1: the SQL Server stand-in, fastcgi-mono-server4
-# (ASP.NET under Mono) and nginx in front of it.
-#   tools/site.sh start   builds (skipped with SITE_BUILD=0), starts the three, waits until nginx answers
+# (ASP.NET under Mono) and nginx in front of it, with the SMTP server and the commerce, SalesForce and web stand-ins.
+#   tools/site.sh start   builds (skipped with SITE_BUILD=0), starts them, waits until nginx answers
 #   tools/site.sh stop    stops what start started
 # SITE_PORT (8080) is nginx's port, SITE_FCGI_PORT (9080) fastcgi's; pids, logs, the nginx config and
 # the database go to SITE_RUN (/tmp/alronia-site). The stand-in's port is SITE_DB_PORT, by default the
@@ -24,7 +24,7 @@ waitfor() { # waitfor SECONDS COMMAND...: runs COMMAND until it succeeds
 }
 
 stop() {
-	for p in nginx fastcgi commerce db smtp; do
+	for p in nginx fastcgi commerce db smtp salesforce web; do
 		if [ -f "$run/$p.pid" ]; then
 			pid=$(cat "$run/$p.pid")
 			kill "$pid" 2>/dev/null || true
@@ -57,9 +57,18 @@ start() {
 	echo $! >"$run/commerce.pid"
 	waitfor 30 grep -q "listening" "$run/commerce.log" || { echo "commerce stand-in did not start, see $run/commerce.log" >&2; stop; exit 1; }
 
+	# The SalesForce partner service (its stand-in knows the account SITE_SALESFORCE_USER, NAME:PASSWORD) and the
+	# outside web sites (the web stand-in as the site's proxy; it hands maps.google.com, the geocoder, to the commerce stand-in).
+	sfport=${SITE_SALESFORCE_PORT:-8089} webport=${SITE_WEB_PROXY_PORT:-8094}
+	setsid mono stubs/SalesForceStandIn/bin/Debug/net48/SalesForceStandIn.exe "$sfport" "${SITE_SALESFORCE_USER:-alronia:alronia}" >"$run/salesforce.log" 2>&1 &
+	echo $! >"$run/salesforce.pid"
+	setsid mono stubs/WebStandIn/bin/Debug/net48/WebStandIn.exe --port "$webport" --data "$run/web" --forward maps.google.com=http://127.0.0.1:"${SITE_COMMERCE_PORT:-8091}" >"$run/web.log" 2>&1 &
+	echo $! >"$run/web.pid"
+	waitfor 60 grep -q "listening on" "$run/salesforce.log" && waitfor 60 grep -q "listening on" "$run/web.log" || { echo "stand-ins did not start, see $run/salesforce.log, $run/web.log" >&2; stop; exit 1; }
+
 	# AlroniaGlobal names its config file with backslashes: MONO_IOMAP=all maps them. Its own TMPDIR keeps
 	# ASP.NET's compiled pages apart from those of other sites running at the same time.
-	SITE_DB_PORT=$dbport MONO_IOMAP=all MONO_OPTIONS=--debug TMPDIR="$run/tmp" setsid fastcgi-mono-server4 --applications=/:"$root/001_std/src" \
+	SITE_DB_PORT=$dbport SALESFORCE_URL=http://127.0.0.1:$sfport/services/Soap/u/ http_proxy=http://127.0.0.1:$webport MONO_IOMAP=all MONO_OPTIONS=--debug TMPDIR="$run/tmp" setsid fastcgi-mono-server4 --applications=/:"$root/001_std/src" \
 		--socket=tcp:127.0.0.1:"$fcgi" --logfile="$run/fastcgi.log" --loglevels=Standard >"$run/fastcgi.out" 2>&1 &
 	echo $! >"$run/fastcgi.pid"
 
