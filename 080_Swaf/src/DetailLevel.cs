@@ -44,7 +44,7 @@ namespace Swaf
         Standard = basicDetails,
         Details1 = basicDetails,
         Container = basicDetails,
-        Homepage = basicDetails,
+        Homepage = fullDetails,
         Admin = basicDetails,
         SimplifiedProductDetails = basicDetails,
         MainObjectWithProperties = basicDetails,

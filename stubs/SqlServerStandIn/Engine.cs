@@ -638,7 +638,7 @@ namespace SqlServerStandIn
 							cmd.Dispose();
 							throw new TSqlError(137, "Must declare the scalar variable \"" + p + "\".");
 						}
-						value = ToSqlite(v.Value);
+						value = ToSqlite(tr.DateParams.Contains(p) && v.Value is string ? ParseDate((string)v.Value) : v.Value);
 						break;
 				}
 				cmd.Parameters.Add(new SqliteParameter(p, value ?? DBNull.Value));

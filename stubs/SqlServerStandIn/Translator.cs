@@ -31,6 +31,7 @@ namespace SqlServerStandIn
 		public string DefaultColumn;
 		public string DefaultExpr;
 		public bool IsDdl;
+		public HashSet<string> DateParams = new HashSet<string>();   // string parameters compared with a date column
 	}
 
 	static class Translator
@@ -72,6 +73,7 @@ namespace SqlServerStandIn
 			Concatenation(t, schema);
 			Functions(t);
 			RemoveTableHints(t);
+			DateCompares(t, schema, tr);
 			tr.Verb = t[0].Upper;
 			switch (tr.Verb)
 			{
@@ -183,6 +185,34 @@ namespace SqlServerStandIn
 				int from = t[i - 1].IsWord("WITH") ? i - 1 : i;
 				t.RemoveRange(from, close - from + 1);
 				i = from - 1;
+			}
+		}
+
+		// ------------------------------------------------------------ dates compared with strings
+
+		static readonly HashSet<string> CompareOps = new HashSet<string> { "=", "<>", "<", ">", "<=", ">=" };
+
+		static bool IsDateType(string type)
+		{
+			type = (type ?? "").ToLowerInvariant();
+			return type.StartsWith("date") || type.StartsWith("smalldatetime");
+		}
+
+		/// <summary>Marks the string parameters compared with a date column: SQL Server converts them to the column's
+		/// type (datetime outranks nvarchar), so their values are bound as dates.</summary>
+		static void DateCompares(List<Tok> t, ISchemaInfo schema, Translation tr)
+		{
+			for (int i = 1; i + 1 < t.Count; i++)
+			{
+				if (t[i].Kind != TokKind.Op || !CompareOps.Contains(t[i].Text))
+					continue;
+				int j = i + 1;
+				while (j + 2 < t.Count && t[j + 1].IsOp(".") && t[j + 2].IsName)
+					j += 2;
+				Tok v = t[i - 1].Kind == TokKind.Var ? t[i - 1] : t[i + 1].Kind == TokKind.Var ? t[i + 1] : null;
+				Tok column = v == t[i - 1] ? t[j] : t[i - 1];
+				if (v != null && column.IsName && IsStringType(schema.VarType(v.Text)) && IsDateType(schema.ColumnType(column.Text)))
+					tr.DateParams.Add(v.Text.ToLowerInvariant());
 			}
 		}
 

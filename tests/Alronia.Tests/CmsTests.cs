@@ -210,8 +210,10 @@ namespace Alronia.Tests
 		{
 			IBizObj parent = article(fresh("Parent"), null);
 			object id = article(fresh("Child"), parent.get("id")).get("id");
+			IBizObjList deleted = App.bizObjMgr.createList("Article");
+			deleted.Add(detail(id));
 
-			run("deleteArticle", id);
+			run("deleteArticles", deleted);
 			Assert.Equal("DeletedArticles", detail(id).get("treeName"));
 			Assert.Equal(0, children(parent.get("id")).numElements);
 
@@ -287,6 +289,16 @@ namespace Alronia.Tests
 			groups[0].put("authorizedArticleId", articleId);
 			run("updateArticleAttachmentGroup", groups[0]);
 			Assert.Equal(articleId, ((IBizObjList)run("getArticleAttachmentGroups", articleId))[0].get("authorizedArticleId"));
+			IBizObj stored = App.bizObjMgr.create("FileSysFile");
+			stored.put("name", "guide.pdf");
+			stored.put("cacheName", "docs");
+			stored.put("data", new Binary(new byte[1500]));
+			string path = (string)run("updateFileSysFile", stored);
+			((FlexiMap)App.securityMgr.currentPrincipal.resourceSets.get("AppFunctions")).put("FileSysCache-" + Main + "docs", Privileges.Read);
+			IBizObj shown = ((IBizObjList)run("getArticleAttachmentGroupsWithFiles", articleId))[0];
+			System.IO.File.Delete(path);
+			Assert.Equal("1.5 KB", shown.get("files.[0].size"));
+			Assert.Equal(detail(articleId).get("title"), shown.get("displayArticle.title"));
 			IBizObjList files = (IBizObjList)run("getArticleAttachmentGroupFiles", groupId);
 			Assert.Equal("guide.pdf", files[0].get("filePathName"));
 			Assert.EndsWith("/pdf.image", (string)files[0].get("fileImageUrl"));
@@ -436,6 +448,12 @@ namespace Alronia.Tests
 			ev.put("startTime", new DateTime(2030, 5, 1, 9, 0, 0));
 			ev.put("endTime", new DateTime(2030, 5, 1, 10, 0, 0));
 			run("updateCalendarEvent", ev);
+			FlexiMap range = new FlexiMap();
+			range.put("firstDate", new DateTime(2030, 5, 1));
+			range.put("lastDate", new DateTime(2030, 5, 2));
+			Assert.Equal(ev.get("id"), ((IBizObjList)run("getCalendarEventsInRange", calendar, range))[0].get("id"));
+			range.put("firstDate", new DateTime(2030, 5, 2));
+			Assert.Equal(0, ((IBizObjList)run("getCalendarEventsInRange", calendar, range)).numElements);
 
 			IBizObjList events = (IBizObjList)run("getCalendarEvents", calendar, null, DetailLevel.fullDetails, false, -1);
 			Assert.Equal(ev.get("id"), events[0].get("id"));
@@ -462,7 +480,9 @@ namespace Alronia.Tests
 
 			IBizObj listed = ((IBizObjList)run("getSlideShows")).search("id", show.get("id"));
 			Assert.Equal("<div class='syrorel-slideshow-info' width=\"640\" height=\"0\" slideDelay=\"5000\"></div><img src='a.jpg' />", listed.get("body"));
-			Assert.Equal(show.get("title"), ((IBizObj)run("getSlideShowDetails", show.get("id"), true)).get("title"));
+			IBizObj back = (IBizObj)run("getSlideShowDetails", show.get("id"), true);
+			Assert.Equal(640, back.get("width"));
+			Assert.Equal("<img src='a.jpg' />", back.get("body"));
 
 			run("deleteSlideShow", show.get("id"));
 			Assert.Equal("DeletedSlideShow", detail(show.get("id")).get("treeName"));
@@ -541,6 +561,25 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void AMediaItemIsReadWithItsImageProperties()
+		{
+			string name = fresh("pic") + ".png";
+			IBizObj img = App.bizObjMgr.create("Image");
+			img.put("file.name", name);
+			using (System.Drawing.Bitmap bm = new System.Drawing.Bitmap(40, 30))
+			using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
+			{
+				bm.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+				img.put("file.data", new Binary(ms.ToArray()));
+			}
+			run("addImage", "media", img);
+
+			IBizObj item = (IBizObj)run("getMediaItemDetails", "media", name, null);
+			Assert.Equal(40, item.get("width"));
+			Assert.NotNull(item.get("imageProperties"));
+		}
+
+		[Fact]
 		public void MenusOfASiteControlAreEditedInItsFile()
 		{
 			Assert.Equal("MainMenu", ((IBizObjList)run("getMenuTypes"))[0].get("id"));
@@ -589,6 +628,29 @@ namespace Alronia.Tests
 			options.put("objectTreeName", "Forum");
 			options.put("listDetailLevel", DetailLevel.basicDetails);
 			Assert.Equal(1, ((IBizObjList)run("getArticles", options, null)).numElements);
+		}
+
+		[Fact]
+		public void ReaderCommentsAreRelinkedAfterTheForumIsRecounted()
+		{
+			IBizObj set = forumArticle(fresh("Forum set"), null);
+			IBizObj thread = forumArticle(fresh("Thread"), set.get("id"));
+			forumArticle(fresh("Post"), thread.get("id"));
+			run("deleteArticle", thread.get("id"));
+			IBizObj story = article(fresh("Story"), null);
+			IBizObj comments = forumArticle("Reader Comments" + story.get("id"), null);
+
+			run("cleanupReaderComments");
+			FlexiMap options = new FlexiMap();
+			options.put("parentId", set.get("id"));
+			options.put("objectTreeName", "Forum");
+			options.put("includeSelf", true);
+			options.put("includeCounts", true);
+			options.put("listDetailLevel", DetailLevel.basicDetails);
+			Assert.Equal(0, ((IBizObjList)run("getArticles", options, null))[0].get("counts.totalL2"));
+			IBizObj back = detail(comments.get("id"));
+			Assert.Equal("Reader Comments - " + story.get("title"), back.get("title"));
+			Assert.Equal("<a href='/articles/" + story.get("uniqueTitle") + ".aspx'>Navigate to \"" + story.get("title") + "\"", back.get("body"));
 		}
 
 		static IBizObj forumArticle(string title, object parentId)

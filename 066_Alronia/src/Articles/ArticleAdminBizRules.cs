@@ -916,11 +916,11 @@ namespace Articles
 			{
 				// loop through each pictures objects hosted in the pictures array
 				foreach ( IBizObj bizObj in articles )
-					app.ruleMgr.execute( "deletePicture", bizObj );
+					app.ruleMgr.execute( "deleteArticle", bizObj[ "id" ] );
 			}
 			catch ( Exception e ) 
 			{
-				throw new ArticlesException( "Error executing deletePicture bizRule.", e );
+				throw new ArticlesException( "Error executing deleteArticles bizRule.", e );
 			}
 		}
 

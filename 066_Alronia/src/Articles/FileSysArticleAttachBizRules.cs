@@ -36,7 +36,7 @@ namespace Articles
             // to each file, and then attaches the article that should be shown for the group.
             if (list != null)
             {
-                IBizObj fileSysQuery = app.bizObjMgr.create("FileSysQueryInfo");
+                IBizObj fileSysQuery = app.bizObjMgr.create("FileSysFile");
                 foreach (IBizObj group in list)
                 {
                     // A group counts as authorized only if the user holds the privilege for every
