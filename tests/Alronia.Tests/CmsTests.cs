@@ -296,7 +296,7 @@ namespace Alronia.Tests
 			string path = (string)run("updateFileSysFile", stored);
 			((FlexiMap)App.securityMgr.currentPrincipal.resourceSets.get("AppFunctions")).put("FileSysCache-" + Main + "docs", Privileges.Read);
 			IBizObj shown = ((IBizObjList)run("getArticleAttachmentGroupsWithFiles", articleId))[0];
-			System.IO.File.Delete(path);
+			System.IO.Directory.Delete(System.IO.Path.GetDirectoryName(path), true);
 			Assert.Equal("1.5 KB", shown.get("files.[0].size"));
 			Assert.Equal(detail(articleId).get("title"), shown.get("displayArticle.title"));
 			IBizObjList files = (IBizObjList)run("getArticleAttachmentGroupFiles", groupId);
