@@ -577,6 +577,8 @@ namespace Alronia.Tests
 			IBizObj item = (IBizObj)run("getMediaItemDetails", "media", name, null);
 			Assert.Equal(40, item.get("width"));
 			Assert.NotNull(item.get("imageProperties"));
+			IBizObj listed = ((IBizObjList)run("getMediaItemsFromDirectory", "media", MediaCache.ImageListType.filesOnly, "")).search("name", name);
+			Assert.NotNull(((IBizObj)run("getImageFileInfo", listed)).get("imageProperties"));
 		}
 
 		[Fact]
