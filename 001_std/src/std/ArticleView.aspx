@@ -1,0 +1,16 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="Alronia.Gui.AspNet.Ajax.PelvotoBasePage" %>
+<%-- /articles/PID_ID.aspx and /articles/ID.aspx (AlroniaGlobal) come here with gArt1pid and gArt1id (an id or a
+     unique title): the article's title and body. --%>
+<!DOCTYPE html>
+<html>
+<head runat="server">
+	<title>Article</title>
+</head>
+<body>
+	<form id="form1" runat="server">
+		<swf:BizProc id="gArt1" runat="server" FactoryName="ArticleManagementBizProc" />
+		<snc:PelvotoBizObjDisplay id="article" runat="server" ParentBizProcIds="gArt1" ReadOnlyTemplate="std.ArticleView"
+			RawHtml='<h1><%=getBizObj(title)%></h1><div><%=getBizObj(body)%></div>' />
+	</form>
+</body>
+</html>

@@ -1,0 +1,16 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="Alronia.Gui.AspNet.Ajax.PelvotoBasePage" %>
+<%-- /Blogs/ID.aspx (AlroniaGlobal) comes here with bArtid (an id or a unique title): the blog entry's title
+     and body. --%>
+<!DOCTYPE html>
+<html>
+<head runat="server">
+	<title>Blog</title>
+</head>
+<body>
+	<form id="form1" runat="server">
+		<swf:BizProc id="bArt" runat="server" FactoryName="ArticleManagementBizProc" />
+		<snc:PelvotoBizObjDisplay id="entry" runat="server" ParentBizProcIds="bArt" ReadOnlyTemplate="std.Blog"
+			RawHtml='<h1><%=getBizObj(title)%></h1><div><%=getBizObj(body)%></div>' />
+	</form>
+</body>
+</html>

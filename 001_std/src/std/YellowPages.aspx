@@ -1,0 +1,16 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="Alronia.Gui.AspNet.Ajax.PelvotoBasePage" %>
+<%-- /YellowPages/ID.aspx (AlroniaGlobal) comes here with gArt2id (an id or a unique title): the entry's title
+     and body. --%>
+<!DOCTYPE html>
+<html>
+<head runat="server">
+	<title>Yellow Pages</title>
+</head>
+<body>
+	<form id="form1" runat="server">
+		<swf:BizProc id="gArt2" runat="server" FactoryName="ArticleManagementBizProc" />
+		<snc:PelvotoBizObjDisplay id="entry" runat="server" ParentBizProcIds="gArt2" ReadOnlyTemplate="std.YellowPages"
+			RawHtml='<h1><%=getBizObj(title)%></h1><div><%=getBizObj(body)%></div>' />
+	</form>
+</body>
+</html>
