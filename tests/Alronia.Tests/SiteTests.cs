@@ -5,8 +5,11 @@ using System.IO;
 using System.Xml;
 using System.Net;
 using System.Runtime.Serialization.Formatters.Binary;
+using Swaf;
+using Swaf.BizObj;
 using Swaf.Container;
 using Xunit;
+using BGuid = Swaf.BGuid;
 
 namespace Alronia.Tests
 {
@@ -14,7 +17,7 @@ namespace Alronia.Tests
 	[Collection("site")]
 	public class SiteTests
 	{
-		static readonly Guid Admin = new Guid("a0000000-0000-4000-8000-000000000001");
+		static readonly Guid Admin = new Guid("a0000000-0000-4000-8000-000000000001"), Main = new Guid("c0000000-0000-4000-8000-000000000001");
 		readonly SiteFixture m_site;
 
 		public SiteTests(SiteFixture site) { m_site = site; }
@@ -48,14 +51,65 @@ namespace Alronia.Tests
 			Assert.Equal(Admin, m_site.Sql("SELECT userId FROM UserLogins WHERE sessionId = @p0 AND browserInfo = @p1", back + "main", "back " + back));
 		}
 
+		/// <summary>A rule run on the site through its rule manager for other sites (/webrm.rem), as its seeded admin.</summary>
+		object siteRule(string rule, params object[] p)
+		{
+			IBizObj user = TestSite.App.bizObjMgr.create("User");
+			user.put("id", new BGuid.Guid(Admin.ToString()));
+			user.put("userName", "admin");
+			user.put("companyId", new BGuid.Guid(Main));
+			user.put("activeCompanyId", new BGuid.Guid(Main));
+			user.put("authenticated", true);
+			// The remoting client channel (binary) is the one the framework's remote rule calls register.
+			System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Swaf.Call.RemotingRuleMgrCall).TypeHandle);
+			string url = "http://127.0.0.1:" + m_site.Port + "/webrm.rem";
+			// Mono's remoting client holds a connection per remote call: the 2 allowed to a host are too few.
+			System.Net.ServicePointManager.FindServicePoint(new Uri(url)).ConnectionLimit = 100;
+			var site = (ISessionAppManagement)Activator.GetObject(typeof(ISessionAppManagement), url);
+			IResults r = site.executeRule(Guid.NewGuid().ToString(), false, "admin", user, Guid.NewGuid().ToString(), "en", rule, p, false);
+			if (r.ExceptionInfo != null)
+				throw new Exception(rule + " failed on the site", r.ExceptionInfo);
+			return r.CallResults;
+		}
+
+		[Fact]
+		public void ArticlesAndProductsShowAtTheirFriendlyUrlsAndTheirDisplayAnswersAWidgetEvent()
+		{
+			string title = "Page " + Guid.NewGuid().ToString("N").Substring(0, 8), unique = title.Replace(' ', '-');
+			IBizObj a = TestSite.App.bizObjMgr.create("Article");
+			a.put("id", new BGuid.Guid());
+			a.put("companyId", new BGuid.Guid(Main));
+			a.put("parentId", new BGuid.Guid("e0000000-0000-4000-8000-000000000001")); // the seeded "Site-News"
+			a.put("title", title);
+			a.put("body", "<p>About " + title + "</p>");
+			siteRule("updateArticle", a);
+			IBizObj p = TestSite.App.bizObjMgr.create("eComProduct");
+			p.put("id", new BGuid.Guid());
+			p.put("title", "Mug " + title);
+			p.put("body", "<p>A mug</p>");
+			p.put("partId", unique);
+			p.put("sellPrice", 12.5m);
+			siteRule("updateProduct", p);
+
+			// Each page shows the article or product its friendly url names (by unique title, as the site links them) through its business process.
+			string shown = "<h1>" + title + "</h1><div><p>About " + title + "</p></div>";
+			Assert.Contains(shown, m_site.Get("/articles/" + unique + ".aspx").Body);
+			Assert.Contains(shown, m_site.Get("/articles/Site-News_" + unique + ".aspx").Body);
+			Assert.Contains(shown, m_site.Get("/YellowPages/" + unique + ".aspx").Body);
+			Assert.Contains(shown, m_site.Get("/Blogs/" + unique + ".aspx").Body);
+			Assert.Contains("<h1>Mug " + title + "</h1><div><p>A mug</p></div>", m_site.Get("/products/Mug-" + unique + ".aspx").Body);
+
+			// An event on the article's display (the page state under the friendly url) is answered with its state and
+			// the id of the article its business process shows.
+			var cookies = m_site.Get("/articles/" + unique + ".aspx").Cookies;
+			SiteFixture.Answer e = m_site.Get("/AjaxRequestHandler.aspx?pi=articles/" + unique.ToLower() + ".aspx", cookies, null, "<Event id=\"article\" />");
+			Assert.True(e.Status == 200, e.ToString());
+			Assert.Equal("<AjaxResponse curId=\"" + a.get("id") + "\"><ControlStates><State id=\"article\" fields=\"\"><BizObj /></State></ControlStates></AjaxResponse>", e.Body);
+		}
+
 		[Fact]
 		public void FriendlyUrlsAreRewrittenAlsoUnderACompanySitePath()
 		{
-			// The std pages they name are not in the repo: the 404 names the rewritten path.
-			Assert.Contains("Requested URL: /std/ArticleView.aspx", m_site.Get("/articles/a1_a2.aspx").Body);
-			Assert.Contains("Requested URL: /std/ProductView.aspx", m_site.Get("/products/p1.aspx").Body);
-			Assert.Contains("Requested URL: /std/YellowPages.aspx", m_site.Get("/YellowPages/y1.aspx").Body);
-			Assert.Contains("Requested URL: /std/Blog.aspx", m_site.Get("/Blogs/b1.aspx").Body);
 			// rss/ID.aspx is answered by std/Rss.aspx.
 			SiteFixture.Answer rss = m_site.Get("/rss/Site-News.aspx");
 			Assert.True(rss.Body.Contains("<title>Site News</title>"), rss.ToString());
