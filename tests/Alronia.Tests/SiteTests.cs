@@ -108,6 +108,24 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void AViewsTrackedFieldsAreStoredOnceWithTheirBuiltInText()
+		{
+			// The view as the page localizer tracks it (ServerControlLocalizer) and pages hand it on, twice.
+			string name = "view" + Guid.NewGuid().ToString("N");
+			IBizObj view = TestSite.App.bizObjMgr.create("UiView");
+			view.put("name", name);
+			IBizObj field = ((IBizObjList)view.get("fields")).insertNew();
+			field.put("fieldName", "|_title|Text");
+			field.put("native.text", "Title");
+			siteRule("addApplicationView", view);
+			siteRule("addApplicationView", view);
+
+			Assert.Equal(1, ((IBizObjList)siteRule("getUiViewControlFields", name)).numElements);
+			IBizObjList texts = (IBizObjList)siteRule("getUiViewTranslationTexts", new BGuid.Guid("f0000000-0000-4000-8000-000000000001"));
+			Assert.Equal("Title", texts.search("viewName", name).get("trans.text"));
+		}
+
+		[Fact]
 		public void FriendlyUrlsAreRewrittenAlsoUnderACompanySitePath()
 		{
 			// rss/ID.aspx is answered by std/Rss.aspx.

@@ -194,6 +194,28 @@ namespace Localization
             return results;
         }
 
+        /// <summary>
+        /// Stores the fields of a UI view that the page localizer tracked (a UiView from BasePage or the Ajax request
+        /// handler) and the view does not have yet: each field's row and its text (native.text) in the built-in
+        /// translation. A page with no tracked fields hands no view.
+        /// </summary>
+        public void addApplicationView(IApplication app, IRuleContext context, IBizObj uiView)
+        {
+            if (uiView == null)
+                return;
+            IBizObjList stored = getUiViewControlFields(app, context, (string)uiView["name"]);
+            foreach (IBizObj field in (IBizObjList)uiView["fields"])
+                if (stored == null || stored.search("fieldName", field["fieldName"]) == null)
+                {
+                    field.put("viewName", uiView["name"]);
+                    field.put("textId", new Guid());
+                    field.put("native.textId", field["textId"]);
+                    field.put("native.translationId", app.appData["BuiltInTranslation.id"]);
+                    app.appData.put("DA.Localization.InsertUiControlField", field);
+                    app.appData.put("DA.Localization.InsertTranslationText", field["native"]);
+                }
+        }
+
 
 
 
