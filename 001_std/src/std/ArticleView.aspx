@@ -1,6 +1,8 @@
 <%@ Page Language="C#" AutoEventWireup="true" Inherits="Alronia.Gui.AspNet.Ajax.PelvotoBasePage" %>
-<%-- /articles/PID_ID.aspx and /articles/ID.aspx (AlroniaGlobal) come here with gArt1pid and gArt1id (an id or a
-     unique title): the article's title and body. --%>
+<%-- /articles/PID_ID.aspx and /articles/ID.aspx (AlroniaGlobal) come here with gArt1pid and gArt1id (unique titles,
+     as the site links them): the article's title and body.
+     The display's template (RawHtml) reads the fields with its getBizObj: under Mono, Page.ParseControl cannot build
+     the server controls a template names (CS1576). --%>
 <!DOCTYPE html>
 <html>
 <head runat="server">

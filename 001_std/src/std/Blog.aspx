@@ -1,6 +1,8 @@
 <%@ Page Language="C#" AutoEventWireup="true" Inherits="Alronia.Gui.AspNet.Ajax.PelvotoBasePage" %>
-<%-- /Blogs/ID.aspx (AlroniaGlobal) comes here with bArtid (an id or a unique title): the blog entry's title
-     and body. --%>
+<%-- /Blogs/ID.aspx (AlroniaGlobal) comes here with bArtid (a unique title): the blog entry's title
+     and body.
+     The display's template (RawHtml) reads the fields with its getBizObj: under Mono, Page.ParseControl cannot build
+     the server controls a template names (CS1576). --%>
 <!DOCTYPE html>
 <html>
 <head runat="server">

@@ -1,6 +1,8 @@
 <%@ Page Language="C#" AutoEventWireup="true" Inherits="Alronia.Gui.AspNet.Ajax.PelvotoBasePage" %>
-<%-- /products/PID_ID.aspx and /products/ID.aspx (AlroniaGlobal) come here with pArt1pid and pArt1id (an id or a
-     unique title): the product's title and body. --%>
+<%-- /products/PID_ID.aspx and /products/ID.aspx (AlroniaGlobal) come here with pArt1pid and pArt1id (unique titles,
+     as the site links them): the product's title and body.
+     The display's template (RawHtml) reads the fields with its getBizObj: under Mono, Page.ParseControl cannot build
+     the server controls a template names (CS1576). --%>
 <!DOCTYPE html>
 <html>
 <head runat="server">

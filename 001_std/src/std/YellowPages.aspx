@@ -1,6 +1,8 @@
 <%@ Page Language="C#" AutoEventWireup="true" Inherits="Alronia.Gui.AspNet.Ajax.PelvotoBasePage" %>
-<%-- /YellowPages/ID.aspx (AlroniaGlobal) comes here with gArt2id (an id or a unique title): the entry's title
-     and body. --%>
+<%-- /YellowPages/ID.aspx (AlroniaGlobal) comes here with gArt2id (a unique title): the entry's title
+     and body.
+     The display's template (RawHtml) reads the fields with its getBizObj: under Mono, Page.ParseControl cannot build
+     the server controls a template names (CS1576). --%>
 <!DOCTYPE html>
 <html>
 <head runat="server">
