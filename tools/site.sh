@@ -88,6 +88,8 @@ http {
 		listen 127.0.0.1:$port;
 		root $root/001_std/src;
 		location ~* ^/(bin|configFiles|App_Data|GenBin)/ { return 404; }
+		# The controls send their events to the handlers under /BaseCode/; here they stand in the site root.
+		rewrite ^/BaseCode/(.*)\$ /\$1 last;
 		location / {
 			include /etc/nginx/fastcgi_params;
 			fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;

@@ -5,6 +5,7 @@ using System.IO;
 using System.Xml;
 using System.Net;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Text.RegularExpressions;
 using Swaf;
 using Swaf.BizObj;
 using Swaf.Container;
@@ -101,8 +102,9 @@ namespace Alronia.Tests
 
 			// An event on the article's display (the page state under the friendly url) is answered with its state and
 			// the id of the article its business process shows.
-			var cookies = m_site.Get("/articles/" + unique + ".aspx").Cookies;
-			SiteFixture.Answer e = m_site.Get("/AjaxRequestHandler.aspx?pi=articles/" + unique.ToLower() + ".aspx", cookies, null, "<Event id=\"article\" />");
+			SiteFixture.Answer page = m_site.Get("/articles/" + unique + ".aspx");
+			string handler = Regex.Match(page.Body, @"new BizProcCoordinator\('[^']*', '([^']*)'\)").Groups[1].Value;
+			SiteFixture.Answer e = m_site.Get(handler + "?pi=articles/" + unique.ToLower() + ".aspx", page.Cookies, null, "<Event id=\"article\" />");
 			Assert.True(e.Status == 200, e.ToString());
 			Assert.Equal("<AjaxResponse curId=\"" + a.get("id") + "\"><ControlStates><State id=\"article\" fields=\"\"><BizObj /></State></ControlStates></AjaxResponse>", e.Body);
 		}
