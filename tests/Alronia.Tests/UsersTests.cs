@@ -139,7 +139,7 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
-		public void AChildCompanyIsSignedUpRenamedAndDeleted()
+		public void AChildCompanyIsSignedUpRenamedAndDeletedWithItsContacts()
 		{
 			login("admin@main", "admin");
 			string shortName = "c" + Guid.NewGuid().ToString("N").Substring(0, 10);
@@ -163,9 +163,16 @@ namespace Alronia.Tests
 			run("updateCompany", stored);
 			Assert.Equal("Renamed " + shortName, ((IBizObj)run("getCompanyByShortName", shortName)).get("name"));
 
+			Guid rawId = (Guid)id.ToType(typeof(Guid), null);
+			TestSite.Query("INSERT INTO Contacts (id, companyId, firstName) VALUES (newid(), @p, 'Dee')", rawId);
 			run("deleteCompany", id);
 			Assert.Null(run("getCompany", id));
+			Assert.Equal(0, TestSite.Query("SELECT count(*) FROM Contacts WHERE companyId = @p", rawId));
 			Assert.Equal(UserLoginResult.InvalidUserPassword, login("admin@" + shortName, "p@ssword").UserLoginResultInfo);
+			// the root company is not deleted, nor its contacts
+			login("admin@main", "admin");
+			run("deleteCompany", Main);
+			Assert.NotNull(run("getCompany", Main));
 		}
 
 		[Fact]
@@ -488,29 +495,6 @@ namespace Alronia.Tests
 			Assert.Equal(Main, ((IBizObjList)run("getCompanySearchResult", search, true))[0].get("id"));
 			filter.put("criteria", "3");
 			Assert.Equal(0, ((IBizObjList)run("getCompanySearchResult", search, true)).numElements);
-		}
-
-		[Fact]
-		public void ADeletedCompanyTakesItsContactsAlong()
-		{
-			login("admin@main", "admin");
-			string shortName = "d" + Guid.NewGuid().ToString("N").Substring(0, 10);
-			BGuid.Guid id = new BGuid.Guid(Guid.NewGuid());
-			IBizObj company = App.bizObjMgr.create("Company");
-			company.put("id", id);
-			company.put("parentId", Main);
-			company.put("name", "Gone " + shortName);
-			company.put("shortName", shortName);
-			run("updateCompany", company);
-			Guid rawId = (Guid)id.ToType(typeof(Guid), null);
-			TestSite.Query("INSERT INTO Contacts (id, companyId, firstName) VALUES (newid(), @p, 'Dee')", rawId);
-
-			run("deleteCompany", id);
-			Assert.Null(run("getCompany", id));
-			Assert.Equal(0, TestSite.Query("SELECT count(*) FROM Contacts WHERE companyId = @p", rawId));
-			// the root company is not deleted, nor its contacts
-			run("deleteCompany", Main);
-			Assert.NotNull(run("getCompany", Main));
 		}
 
 		[Fact]
