@@ -39,7 +39,7 @@ namespace Alronia.Tests
 		}
 
 		/// <summary>Adds quantity of the product to the current order (a new cart when there is none).</summary>
-		static IBizObj addItem(IBizObj p, int quantity)
+		internal static IBizObj addItem(IBizObj p, int quantity)
 		{
 			IBizObj item = App.bizObjMgr.create("eComSalesOrderItem");
 			item.put("orderId", run("getCurrentSalesOrderId"));

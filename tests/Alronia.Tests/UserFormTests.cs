@@ -50,15 +50,6 @@ namespace Alronia.Tests
 			return f;
 		}
 
-		static IBizObj addItem(IBizObj p, int quantity)
-		{
-			IBizObj item = App.bizObjMgr.create("eComSalesOrderItem");
-			item.put("orderId", run("getCurrentSalesOrderId"));
-			item.put("product", p);
-			item.put("quantity", quantity);
-			return (IBizObj)run("updateSalesOrderItem", item);
-		}
-
 		[Fact]
 		public void AProductsFormIsSavedAndTheOrderItemGetsAResponsePerUnit()
 		{
@@ -75,7 +66,7 @@ namespace Alronia.Tests
 			Assert.Equal(BGuid.Guid.Empty, forms[0].get("id"));
 			Assert.NotNull(forms.search("title", title));
 
-			IBizObj item = addItem(p, 2);
+			IBizObj item = CommerceTests.addItem(p, 2);
 			IBizObj so = (IBizObj)run("getSalesOrderDetails", item.get("orderId"));
 			IBizObjList responses = (IBizObjList)run("getOrderItemOptionFormResponses", so, item);
 			Assert.Equal(2, responses.numElements);
@@ -118,7 +109,7 @@ namespace Alronia.Tests
 		{
 			IBizObj p = product(fresh("Mug "), 8m);
 			form(p, fresh("Print "), true);
-			IBizObj it = addItem(p, 1);
+			IBizObj it = CommerceTests.addItem(p, 1);
 			IBizObj so = (IBizObj)run("getSalesOrderDetails", it.get("orderId"));
 			IBizObj response = (IBizObj)run("createNewUserResponseForm", so, item(it.get("id")));
 			Assert.Equal(2, item(it.get("id")).get("quantity"));
