@@ -109,6 +109,23 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void APageListedAsSecureIsSecureUntilDeleted()
+		{
+			login("admin@main", "admin");
+			BGuid.Guid id = new BGuid.Guid(Guid.NewGuid());
+			IBizObj page = App.bizObjMgr.create("SecurePage");
+			page.put("id", id);
+			page.put("pageName", "/" + id + ".aspx");
+			run("updateSecurePage", page);
+			Assert.Equal(true, run("isSecurePage", "/" + id + ".aspx"));
+			Assert.Equal(false, run("isSecurePage", "/other.aspx"));
+			Assert.Equal(Main, ((IBizObjList)run("getSecurePages")).search("id", id).get("companyId"));
+
+			run("deleteSecurePage", id);
+			Assert.Null(((IBizObjList)run("getSecurePages")).search("id", id));
+		}
+
+		[Fact]
 		public void AFileIsStoredInACompanyCacheAndReadBack()
 		{
 			login("admin@main", "admin");
