@@ -313,6 +313,19 @@ namespace Alronia.Tests
 			return company;
 		}
 
+		/// <summary>A saved handling fee for the Standard Overnight option of the provider, or a general one.</summary>
+		static IBizObj fee(object providerId, decimal baseFee)
+		{
+			IBizObj f = App.bizObjMgr.create("eComSalesOrderHandlingFee");
+			f.put("id", new BGuid.Guid());
+			f.put("companyId", Main);
+			f.put("provider.id", providerId);
+			f.put("deliveryMethodName", "Standard Overnight");
+			f.put("baseFee", baseFee);
+			run("updateOrderHandlingFee", f);
+			return f;
+		}
+
 		[Fact]
 		public void AnOrderOfTwoLooseProductsGetsAFedexBoxAndRates()
 		{
@@ -327,6 +340,7 @@ namespace Alronia.Tests
 				item.put("quantity", 1);
 				run("updateSalesOrderItem", item);
 			}
+			IBizObj general = fee(null, 2.5m), fedex = fee(new BGuid.Guid("ec000000-0000-4000-8000-000000000202"), 4m);
 			IBizObj o = (IBizObj)run("getSalesOrderDetails", run("getCurrentSalesOrderId"));
 			o.put("orderContact.defaultAddress.city", "Springfield");
 			o.put("orderContact.defaultAddress.zipCode", "62701");
@@ -339,6 +353,10 @@ namespace Alronia.Tests
 			IBizObj overnight = ((IBizObjList)((IBizObj)run("getSalesOrderDeliveryOptions", o, true)).get("options")).search("deliveryMethodName", "Standard Overnight");
 			Assert.Equal("FedEx", overnight.get("provider.name"));
 			Assert.Equal(2, ((IBizObjList)((IBizObjList)overnight.get("shippingBoxes"))[0].get("products")).numElements);
+			Assert.Equal(4m, overnight.get("handlingTotal"));
+			Assert.Equal(2.5m, o.get("generalHandlingFee"));
+			run("deleteOrderHandlingFee", general.get("id"));
+			run("deleteOrderHandlingFee", fedex.get("id"));
 			Assert.Equal("eCom.Gui.AspNet.DeliveryMethodOptionsDisplay", run("getDeliveryOptionsDisplayName", o, Privileges.Delete, "", ""));
 		}
 

@@ -127,13 +127,13 @@ namespace eCom
           IBizObjList handlingFees = orderProviderHandlingFeesResults.CallResults as IBizObjList;
           // An option-specific fee stops the search at once, while a provider-wide fee (blank
           // method name) is only kept as a fallback; if several blank-name fees match, the last
-          // one seen wins.
+          // one seen wins. The fees of no provider are the general ones that the order itself carries.
           foreach (IBizObj deliveryOption in deliveryOptions)
           {
             IBizObj generalProviderFee = null;
             IBizObj specificProviderFee = null;
             foreach (IBizObj handlingFee in handlingFees)
-              if (((Guid)handlingFee["provider.id"]).CompareTo(deliveryOption["provider.id"]) == 0)
+              if (handlingFee["provider.id"] != null && ((Guid)handlingFee["provider.id"]).CompareTo(deliveryOption["provider.id"]) == 0)
               {
                 // Handling fees are specified per option (named), or for all options for a
                 // given provider(no name).
