@@ -368,6 +368,18 @@ namespace Alronia.Tests
 			Assert.Null(((IBizObjList)run("getUserArtFormResponses", form.get("article.id"))).search("id", form.get("id")));
 		}
 
+		/// <summary>The link an article list display writes for an article without readMoreJump.</summary>
+		[Fact]
+		public void AListedArticleLinksToItsPageUnderTheListsPid()
+		{
+			FlexiMap row = new FlexiMap();
+			row.put("readMoreJump", "");
+			row.put("pid", "Site-News");
+			row.put("uniqueId", fresh("Story-"));
+			Assert.Equal("/articles/Site-News_" + row.get("uniqueId") + ".aspx",
+				App.resMgr.resolve("$Cascade($readMoreJump$,$CmpSetting(sitePath)$/articles/$CalcArticleIds($pid$,$uniqueId$)$.aspx)$", row));
+		}
+
 		[Fact]
 		public void FilterAllHtmlKeepsOnlyTheText()
 		{
