@@ -52,8 +52,9 @@ start() {
 
 	# The commerce stand-in (payment gateways, which decline, FedEx rates, geocoder, Amazon ECS) on SITE_COMMERCE_PORT,
 	# by default the port configFiles/Commerce.xml names (CommercePort); AlroniaGlobal reads SITE_COMMERCE_PORT.
+	# Its geocoder knows the places of stubs/CommerceStandIn/places.txt.
 	export SITE_COMMERCE_PORT=${SITE_COMMERCE_PORT:-$(sed -n 's|.*<Macro name="CommercePort">\([0-9]*\)</Macro>.*|\1|p' 001_std/src/configFiles/Commerce.xml)}
-	setsid mono stubs/CommerceStandIn/bin/Debug/net48/CommerceStandIn.exe "$SITE_COMMERCE_PORT" >"$run/commerce.log" 2>&1 &
+	setsid mono stubs/CommerceStandIn/bin/Debug/net48/CommerceStandIn.exe "$SITE_COMMERCE_PORT" --places stubs/CommerceStandIn/places.txt >"$run/commerce.log" 2>&1 &
 	echo $! >"$run/commerce.pid"
 	waitfor 30 grep -q "listening" "$run/commerce.log" || { echo "commerce stand-in did not start, see $run/commerce.log" >&2; stop; exit 1; }
 

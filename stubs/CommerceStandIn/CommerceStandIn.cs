@@ -1,7 +1,8 @@
 // Stand-in for the outside services of the commerce modules, on 127.0.0.1: the FedEx Rate web service
 // (SOAP getRates, rates worked out from the packages asked about), Amazon ECS ItemSearch (over the
 // items given to AddItem), the PayPal NVP API (DoDirectPayment and Express Checkout), the Authorize.Net
-// AIM gateway and a geocoder (places given to AddPlace). The payment gateways decline every payment
+// AIM gateway and a geocoder (places given to AddPlace, or run on its own, read from the file after --places:
+// one a line, "zip code,latitude,longitude", # starts a comment). The payment gateways decline every payment
 // until Pay is set (or, run on its own, a test posts "true" to /standin/pay).
 using System;
 using System.Collections.Generic;
@@ -51,8 +52,12 @@ namespace CommerceStandIn
 
 		static int Main(string[] args)
 		{
-			using (new CommerceStandIn(args.Length == 0 ? new[] { 8091, 8092 } : args.Select(int.Parse).ToArray()))
+			string[] places = args.SkipWhile(a => a != "--places").Skip(1).Take(1).ToArray();
+			int[] ports = args.Except(places).Where(a => a != "--places").Select(int.Parse).ToArray();
+			using (CommerceStandIn standIn = new CommerceStandIn(ports.Length == 0 ? new[] { 8091, 8092 } : ports))
 			{
+				foreach (string[] p in places.SelectMany(File.ReadAllLines).Where(l => l.Trim().Length > 0 && !l.StartsWith("#")).Select(l => l.Split(',')))
+					standIn.AddPlace(p[0].Trim(), double.Parse(p[1], CultureInfo.InvariantCulture), double.Parse(p[2], CultureInfo.InvariantCulture));
 				Console.WriteLine("listening; press Enter to stop");
 				// Started in the background (tools/site.sh) it has no console: it runs until killed.
 				if (Console.ReadLine() == null)
