@@ -63,6 +63,24 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void UserMessagesAnswerTheirArticlesWithTheValuesFilledIn()
+		{
+			IBizObj a = (IBizObj)run("createArticleFromUniqueId", "Articles", "", fresh("Info-Msg"), null);
+			a.put("body", "<p>Saved $Name$.</p>");
+			run("updateArticle", a);
+			FlexiMap values = new FlexiMap();
+			values.put("Name", "Blue Shirt");
+			string missing = fresh("Error-Missing");
+			var msgs = new System.Collections.Generic.List<Swaf.Gui.UserMessage> {
+				new Swaf.Gui.UserMessage((string)a.get("uniqueTitle"), values), new Swaf.Gui.UserMessage(missing, null) };
+
+			IBizObjList back = (IBizObjList)run("getArticlesFromUserMessages", msgs);
+			Assert.Equal("<p>Saved Blue Shirt.</p>", back[0].get("body"));
+			// A name the company has no article for gets a new system message article to edit.
+			Assert.Equal("!!!" + missing, back[1].get("title"));
+		}
+
+		[Fact]
 		public void CreatingFromAUniqueIdAddsTheMissingParents()
 		{
 			string top = fresh("Top"), mid = fresh("Mid"), leaf = fresh("Leaf");

@@ -1480,6 +1480,26 @@ namespace Articles
             return article;
         }
 
+        /// <summary>
+        /// The active company's article named by each message (made as a system message when it has none),
+        /// with the message's replacement values filled into its $Name$ macros.
+        /// </summary>
+        public IBizObjList getArticlesFromUserMessages(IApplication app, IRuleContext context, List<Swaf.Gui.UserMessage> messages)
+        {
+            IBizObjList articles = app.bizObjMgr.createList("Article");
+            foreach (Swaf.Gui.UserMessage msg in messages)
+            {
+                IBizObj article = getArticleDetail(app, context, msg.ArticleId, null, false, DetailLevel.fullDetails, false, true, null);
+                if (article == null)
+                    article = app.ruleMgr.execute("createSystemMessageArticleFromUniqueTitle", msg.ArticleId).CallResults as IBizObj;
+                NameAddressSupportDictionaryWrapper macros = new NameAddressSupportDictionaryWrapper(msg.ReplacementMacros);
+                foreach (string field in new string[] { "title", "summary", "body" })
+                    article.put(field, app.resMgr.resolve(article[field] as string, macros));
+                articles.Add(article);
+            }
+            return articles;
+        }
+
 		public enum BackupArticleTypes
 		{
 			none,
