@@ -489,6 +489,53 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void SlidesOfASlideShowKeepTheirTypesFieldsAndOrder()
+		{
+			IBizObj show = App.bizObjMgr.create("SlideShow");
+			show.put("id", new BGuid.Guid());
+			show.put("title", fresh("Show"));
+			show.put("treeName", "SlideShow");
+			run("updateSlideShow", show);
+			IBizObj flash = slide("FlashMovieSlideShowSlide", show, 2), image = slide("SimpleImageSlideShowSlide", show, 1);
+			flash.put("flashUrl", "/m.swf");
+			flash.put("flWidth", 320);
+			IBizObj layer = App.bizObjMgr.create("SlideAcrossSlideLayer");
+			layer.put("id", new BGuid.Guid());
+			layer.put("endLeft", 90);
+			layer.put("body", "Hi");
+			((IBizObjList)flash.get("layers")).Add(layer);
+			image.put("body", "<img src='a.jpg' />");
+			run("updateSlideShowSlide", flash);
+			run("updateSlideShowSlide", image);
+
+			IBizObjList slides = (IBizObjList)run("getSlideShowSlides", show.get("id"));
+			Assert.Equal(new object[] { image.get("id"), flash.get("id") }, new object[] { slides[0].get("id"), slides[1].get("id") });
+			Assert.Equal("SimpleImageSlideShowSlide", slides[0].type.Name);
+			Assert.Equal("<img src='a.jpg' />", slides[0].get("body"));
+			IBizObj back = slides[1];
+			Assert.Equal("FlashMovieSlideShowSlide", back.type.Name);
+			Assert.Equal(new object[] { 2, "/m.swf", 320 }, new object[] { back.get("pos"), back.get("flashUrl"), back.get("flWidth") });
+			IBizObj backLayer = ((IBizObjList)back.get("layers"))[0];
+			Assert.Equal(new object[] { "SlideAcrossSlideLayer", layer.get("id"), 90, "Hi" },
+				new object[] { backLayer.type.Name, backLayer.get("id"), backLayer.get("endLeft"), backLayer.get("body") });
+
+			run("deleteSlideShowSlide", image.get("id"));
+			run("deleteSlideShowSlide", flash.get("id"));
+			Assert.Equal(0, ((IBizObjList)run("getSlideShowSlides", show.get("id"))).numElements);
+		}
+
+		/// <summary>A new slide of the type, made as SlideShowSlidesEditorBizProc makes one.</summary>
+		static IBizObj slide(string type, IBizObj show, int pos)
+		{
+			IBizObj s = ((SlideShow.ISlideShowSlideType)App.factories["SlideShowSlideTypes"].createFromNickName(type)).createBizObj();
+			s.put("id", new BGuid.Guid());
+			s.put("parentId", show.get("id"));
+			s.put("treeName", "SlideShow");
+			s.put("pos", pos);
+			return s;
+		}
+
+		[Fact]
 		public void DynamicBizObjInstancesAreStored()
 		{
 			string typeName = fresh("Dyn");

@@ -158,6 +158,43 @@ namespace SlideShow
         }
 
         /// <summary>
+        /// The slides of a slide show: its child articles in the "SlideShow" tree, in the order of
+        /// their "pos~!" titles, each turned by its slide type into the type and fields its body
+        /// holds.
+        /// </summary>
+        public IBizObjList getSlideShowSlides(Swaf.IApplication app, IRuleContext context, object pid)
+        {
+            Articles.ArticleListOptions options = new Articles.ArticleListOptions();
+            options.ParentId = pid;
+            options.BizObjType = "SimpleImageSlideShowSlide";
+            options.Details = Swaf.DetailLevel.Full;
+            options.ObjectTreeName = "SlideShow";
+
+            IBizObjList slides = context.RuleGroup.execute(context, "getArticles", options, null).CallResults as IBizObjList;
+            if (slides != null)
+                foreach (IBizObj slide in slides)
+                    slideType(app, slide).getProperties(slide);
+            return slides;
+        }
+
+        /// <summary>Writes the slide's fields and layers into its body (see getSlideShowSlides) and saves it.</summary>
+        public void updateSlideShowSlide(Swaf.IApplication app, IRuleContext context, IBizObj slide)
+        {
+            slideType(app, slide).setProperties(slide);
+            Swaf.IResults results = context.RuleGroup.execute(context, "updateArticle", slide);
+        }
+
+        public void deleteSlideShowSlide(Swaf.IApplication app, IRuleContext context, Swaf.BGuid.Guid id)
+        {
+            Swaf.IResults results = context.RuleGroup.execute(context, "deleteArticle", id);
+        }
+
+        private static BaseSlideType slideType(Swaf.IApplication app, IBizObj slide)
+        {
+            return (BaseSlideType)app.factories["SlideShowSlideTypes"].createFromNickName(slide.type.Name);
+        }
+
+        /// <summary>
         /// Only non-category slide shows get the detail editor; for categories this returns an
         /// empty string.
         /// </summary>
