@@ -395,7 +395,7 @@ sql.Append(@"
                     IComparable nodeKey = makeNodeKey (reader);
                     // parentKeyChanged is the parent's newNode flag, so every new group starts a
                     // new privilege even when the privilege ID matches the previous row's.
-                    bool newNode = base.LastNodeKey == null || parentKeyChanged || (nodeKey != null && nodeKey.CompareTo(base.LastNodeKey) != 0);
+                    bool newNode = nodeKey != null && (base.LastNodeKey == null || parentKeyChanged || nodeKey.CompareTo(base.LastNodeKey) != 0);
                     
                     if (newNode)
                     {

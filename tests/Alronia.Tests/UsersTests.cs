@@ -203,6 +203,25 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void GroupsWithNoAppFunctionsAreListedWithNoneBeforeAndAfterOthers()
+		{
+			login("admin@main", "admin");
+			// the list comes in group id order: one new group before the seeded ones, one after
+			string tail = "-0000-4000-8000-" + Guid.NewGuid().ToString("N").Substring(0, 12);
+			foreach (string head in new[] { "00000000", "ffffffff" })
+			{
+				IBizObj group = App.bizObjMgr.create("UserGroup");
+				group.put("id", new BGuid.Guid(head + tail));
+				group.put("name", "Empty " + head + tail);
+				run("updateGroup", group);
+			}
+			IBizObjList groups = (IBizObjList)run("getCompanyUserGroups", Main);
+			Assert.Equal(0, ((IBizObjList)groups.search("id", new BGuid.Guid("00000000" + tail)).get("appPrivileges")).numElements);
+			foreach (IBizObj group in groups)
+				Assert.Equal(((IBizObjList)((IBizObj)run("getUserGroupDetails", group.get("id"))).get("appPrivileges")).numElements, ((IBizObjList)group.get("appPrivileges")).numElements);
+		}
+
+		[Fact]
 		public void ARegisteredUserCanResetItsPassword()
 		{
 			login("admin@main", "admin");
