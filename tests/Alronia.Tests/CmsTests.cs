@@ -653,6 +653,12 @@ namespace Alronia.Tests
 			IBizObj back = detail(comments.get("id"));
 			Assert.Equal("Reader Comments - " + story.get("title"), back.get("title"));
 			Assert.Equal("<a href='/articles/" + story.get("uniqueTitle") + ".aspx'>Navigate to \"" + story.get("title") + "\"", back.get("body"));
+			// a second run relinks only what is misfiled since
+			IBizObj story2 = article(fresh("Story"), null);
+			IBizObj comments2 = forumArticle("Reader Comments" + story2.get("id"), null);
+			run("cleanupReaderComments");
+			Assert.Equal(back.get("title"), detail(comments.get("id")).get("title"));
+			Assert.Equal("Reader Comments - " + story2.get("title"), detail(comments2.get("id")).get("title"));
 		}
 
 		static IBizObj forumArticle(string title, object parentId)
