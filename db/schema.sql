@@ -65,6 +65,17 @@ CREATE TABLE [CompanyPageUrls] (
   PRIMARY KEY ([companyId])
 );
 
+-- Seo: a company's meta tags, each of an article (articleId) or of a page (pageName).
+CREATE TABLE [MetaTags] (
+  [id] uniqueidentifier NOT NULL,
+  [companyId] uniqueidentifier NULL,
+  [articleId] uniqueidentifier NULL,
+  [pageName] nvarchar(255) NULL,
+  [name] nvarchar(255) NULL,
+  [value] nvarchar(max) NULL,
+  PRIMARY KEY ([id])
+);
+
 -- Alronia file-system caches: a named folder of company files under $BaseFileSysStore$/shortName/name.
 CREATE TABLE [FileSysCaches] (
   [id] uniqueidentifier NOT NULL,

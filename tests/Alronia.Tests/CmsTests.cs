@@ -112,6 +112,36 @@ namespace Alronia.Tests
 			Assert.Throws<Exception>(() => run("updateArticleTranslation", edit, new BGuid.Guid()));
 		}
 
+		/// <summary>What MetaTagsDisplay writes for the meta tags the rule lists.</summary>
+		static string metaTagsWritten(string rule, object ownerId)
+		{
+			var display = new Seo.Gui.AspNet.MetaTagsDisplay();
+			display.showBizObjs(null, ((IBizObjList)run(rule, ownerId)).createCursor(), false);
+			var html = new System.IO.StringWriter();
+			display.RenderControl(new System.Web.UI.HtmlTextWriter(html));
+			return html.ToString().Trim();
+		}
+
+		[Fact]
+		public void MetaTagsOfAnArticleAndOfAPageAreListedAndWritten()
+		{
+			object articleId = article(fresh("Tagged"), null).get("id");
+			string page = fresh("Page");
+			IBizObj tag = App.bizObjMgr.create("MetaTag");
+			tag.put("id", new BGuid.Guid());
+			tag.put("name", "keywords");
+			tag.put("value", "tea, cups");
+			run("updateArticleMetaTag", tag, articleId);
+			tag.put("id", new BGuid.Guid());
+			tag.put("name", "description");
+			run("updatePageMetaTag", tag, page);
+
+			Assert.Equal("<meta name=\"keywords\" content=\"tea, cups\" />", metaTagsWritten("getArticleMetaTags", articleId));
+			Assert.Equal("<meta name=\"description\" content=\"tea, cups\" />", metaTagsWritten("getPageMetaTags", page));
+			run("deletePageMetaTag", tag.get("id"));
+			Assert.Equal("", metaTagsWritten("getPageMetaTags", page));
+		}
+
 		[Fact]
 		public void ExtensionsRunAfterTheRulesTheyExtend()
 		{
