@@ -1,5 +1,5 @@
 -- Database schema for the site (SQL Server / T-SQL).
--- One CREATE TABLE per table named in the project's SQL (55 tables).
+-- One CREATE TABLE per table named in the project's SQL (100 tables).
 -- Columns and types come from the SQL text and @parameter types in the generated
 -- *DataAccess classes and from the fields the business rules in 066_Alronia read and write.
 -- See db/NOTES-columns.txt for where each column came from and which ones are guesses.
