@@ -563,6 +563,7 @@ namespace Alronia.Tests
 			layer.put("id", new BGuid.Guid());
 			layer.put("endLeft", 90);
 			layer.put("body", "Hi");
+			layer.put("title", "Ferries & \"tours\" O'Hara");
 			((IBizObjList)flash.get("layers")).Add(layer);
 			image.put("body", "<img src='a.jpg' />");
 			run("updateSlideShowSlide", flash);
@@ -576,8 +577,11 @@ namespace Alronia.Tests
 			Assert.Equal("FlashMovieSlideShowSlide", back.type.Name);
 			Assert.Equal(new object[] { 2, "/m.swf", 320 }, new object[] { back.get("pos"), back.get("flashUrl"), back.get("flWidth") });
 			IBizObj backLayer = ((IBizObjList)back.get("layers"))[0];
-			Assert.Equal(new object[] { "SlideAcrossSlideLayer", layer.get("id"), 90, "Hi" },
-				new object[] { backLayer.type.Name, backLayer.get("id"), backLayer.get("endLeft"), backLayer.get("body") });
+			Assert.Equal(new object[] { "SlideAcrossSlideLayer", layer.get("id"), 90, "Hi", layer.get("title") },
+				new object[] { backLayer.type.Name, backLayer.get("id"), backLayer.get("endLeft"), backLayer.get("body"), backLayer.get("title") });
+			run("updateSlideShowSlide", back);
+			back = ((IBizObjList)run("getSlideShowSlides", show.get("id")))[1];
+			Assert.Equal(layer.get("title"), ((IBizObjList)back.get("layers"))[0].get("title"));
 
 			run("deleteSlideShowSlide", image.get("id"));
 			run("deleteSlideShowSlide", flash.get("id"));

@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using Swaf;
@@ -51,7 +52,7 @@ namespace SlideShow
           {
             // catching any exception and just skipping the layer because this is parsing html and we never know what weird stuff may be on it.
             layerTypeObj = (ISlideShowLayerType)LayerFactory.createFromNickName(layerType);
-            IBizObj layer = layerTypeObj.createLayer(slide, layerM.Groups["id"].Value, layerM.Groups["title"].Value, layerM.Groups["otherClasses"].Value, layerM.Groups["infoParams"].Value,
+            IBizObj layer = layerTypeObj.createLayer(slide, layerM.Groups["id"].Value, WebUtility.HtmlDecode(layerM.Groups["title"].Value), layerM.Groups["otherClasses"].Value, layerM.Groups["infoParams"].Value,
               layerM.Groups["layerBody"].Value);
             layer.put("pos", pos++);
             layers.Add(layer);
