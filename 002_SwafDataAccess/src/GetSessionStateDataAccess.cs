@@ -252,6 +252,11 @@ namespace Swaf.DataAccess
 							else
 								throw new DataRequestException(GetType().Name,"Error executing data command" + sqql, reException);
 						}
+						finally
+						{
+							if (reader != null)
+								reader.Dispose();
+						}
 					}
 					catch(Exception exParms)
 					{
