@@ -101,8 +101,8 @@ namespace Swaf.DataAccess
 					{
 						// Each attempt builds a new command on a freshly fetched connection item,
 						// so a retry after a network error starts the query over from scratch.
-						IDataReader reader = cmd.ExecuteReader();
-						return m_formatter.format(info, reader);
+						using (IDataReader reader = cmd.ExecuteReader())
+							return m_formatter.format(info, reader);
 					}
 					catch (Exception e)
 					{
