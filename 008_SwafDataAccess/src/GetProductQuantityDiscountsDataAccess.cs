@@ -66,7 +66,7 @@ namespace Swaf.DataAccess{
                     System.Data.IDataReader reader;
                     try {
                         reader = cmd.ExecuteReader();
-                        return m_formatter.format(info, reader);
+                        using (reader) return m_formatter.format(info, reader);
                     }
                     catch (Exception e) {
                         // Only errors whose message begins with "General network error" are
