@@ -116,8 +116,8 @@ namespace Swaf.DataAccess
 
           try
           {
-            rdr = cmd.ExecuteReader();
-            return m_formatter.format(info, rdr);
+            using (rdr = cmd.ExecuteReader())
+              return m_formatter.format(info, rdr);
           }
           catch (Exception e)
           {
