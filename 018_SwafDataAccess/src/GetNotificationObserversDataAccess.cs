@@ -90,7 +90,14 @@ namespace Swaf.DataAccess
 					try
 					{
 						reader = cmd.ExecuteReader();
-						return m_formatter.format( info, reader );
+						try
+						{
+							return m_formatter.format( info, reader );
+						}
+						finally
+						{
+							reader.Dispose();
+						}
 					}
 					catch( Exception e )
 					{
@@ -183,6 +190,7 @@ namespace Swaf.DataAccess
 
 				// Each call builds a new list, so results from earlier calls are not carried over.
 				m_list = App.bizObjMgr.createList("NotificationObserver");
+				LastNodeKey = null;
 
 				// The definition is taken from the first list created and reused on later calls.
 				if( m_bizObjDefinition == null ) m_bizObjDefinition = m_list.objectType;
