@@ -103,8 +103,8 @@ namespace Swaf.DataAccess
 
                     try
                     {
-                        IDataReader rdr = cmd.ExecuteReader();
-                        return m_formatter.format(info, rdr);
+                        using (IDataReader rdr = cmd.ExecuteReader())
+                            return m_formatter.format(info, rdr);
                     }
                     catch (Exception ex)
                     {
