@@ -78,8 +78,10 @@ namespace Swaf.DataAccess
         
 					try
 					{
-						IDataReader reader = cmd.ExecuteReader();
-						return m_formatter.format(info, reader);
+						using (IDataReader reader = cmd.ExecuteReader())
+						{
+							return m_formatter.format(info, reader);
+						}
 					}
 					catch (Exception e)
 					{
