@@ -89,8 +89,8 @@ namespace Swaf.DataAccess
 					parm.Value = value == null ? DBNull.Value : value;
           try
           {
-            IDataReader reader = cmd.ExecuteReader();
-            return m_formatter.format(info, reader);
+            using (IDataReader reader = cmd.ExecuteReader())
+              return m_formatter.format(info, reader);
           }
           catch (Exception sqlExp)
           {
@@ -99,6 +99,7 @@ namespace Swaf.DataAccess
             if (sqlExp.Message.StartsWith("General network error"))
             {
               connection.release();
+              connection = null;
               // The attempt count is checked against the retryCount read from this connection.
               // With retryCount 2, attempts one to three run and a fourth network error throws.
               if (++retry > retryCount)
