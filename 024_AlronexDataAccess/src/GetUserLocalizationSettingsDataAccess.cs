@@ -65,7 +65,7 @@ namespace Swaf.DataAccess
 							idFromSetup = ((IBizObjList)idFromSetup).Xml;
 					__id.Value = (idFromSetup == null) ? DBNull.Value : idFromSetup;
 
-					IDataReader reader;
+					IDataReader reader = null;
 					try
 					{
 						reader = cmd.ExecuteReader();
@@ -78,6 +78,7 @@ namespace Swaf.DataAccess
 						if (e.Message.StartsWith("General network error"))
 						{
 							conn.release();
+							conn = null;
 							execCount++;
 							// With retryCount 2 the command runs at most three times. The third
 							// network error is thrown.
@@ -88,6 +89,11 @@ namespace Swaf.DataAccess
 							continue;
 						}
 						throw new DataRequestException(GetType().Name, "Error executing data command" + sqql, e);
+					}
+					finally
+					{
+						if (reader != null)
+							reader.Dispose();
 					}
 				}
 				catch (Exception e)
