@@ -71,9 +71,8 @@ namespace Swaf.DataAccess {
 					param.Value = val == null ? DBNull.Value : val;
 
 					try {
-						IDataReader reader = cmd.ExecuteReader();
-
-						return m_formatter.format(info, reader);
+						using (IDataReader reader = cmd.ExecuteReader())
+							return m_formatter.format(info, reader);
 					} catch (Exception e) {
 						// Only errors whose message starts with "General network error" are
 						// retried. A retryCount of 2 allows three executions in all; the third
