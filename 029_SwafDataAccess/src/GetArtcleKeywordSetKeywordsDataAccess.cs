@@ -63,8 +63,10 @@ namespace Swaf.DataAccess
 
 					try
 					{
-						IDataReader rdr = cmd.ExecuteReader();
-						return m_formatter.format(info, rdr);
+						using (IDataReader rdr = cmd.ExecuteReader())
+						{
+							return m_formatter.format(info, rdr);
+						}
 					}
 					catch (Exception ex3)
 					{
