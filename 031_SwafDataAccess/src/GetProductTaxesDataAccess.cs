@@ -322,9 +322,9 @@ namespace Swaf.DataAccess
 					// execute the command...
 					try
 					{
-						IDataReader reader =
-							commandInstance.ExecuteReader();
-						return m_formatter.format( info, reader);
+						using( IDataReader reader =
+							commandInstance.ExecuteReader())
+							return m_formatter.format( info, reader);
 					}
 					catch( Exception e)
 					{
