@@ -71,8 +71,8 @@ namespace Swaf.DataAccess
 					IDataReader reader;
 					try
 					{
-						reader = cmd.ExecuteReader();
-						return m_formatter.format(info, reader);
+						using (reader = cmd.ExecuteReader())
+							return m_formatter.format(info, reader);
 					}
 					catch(System.Exception sqlEx)
 					{
