@@ -88,9 +88,11 @@ namespace Swaf.DataAccess
                         parm.Value = idField == null ? DBNull.Value : idField;
 
   
-                        IDataReader idr = cmd.ExecuteReader();
+                        using (IDataReader idr = cmd.ExecuteReader())
+                        {
 
-                        result = m_formatter.format(info, idr);
+                            result = m_formatter.format(info, idr);
+                        }
 
                         return result;
 
