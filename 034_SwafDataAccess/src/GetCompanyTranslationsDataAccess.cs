@@ -348,8 +348,8 @@ namespace Swaf.DataAccess
 					cprm.Value = cval == null ? DBNull.Value : cval;
 					try
 					{
-						System.Data.IDataReader rdr = cmd.ExecuteReader();
-						return m_formatter.format(info, rdr);
+						using (System.Data.IDataReader rdr = cmd.ExecuteReader())
+							return m_formatter.format(info, rdr);
 					}
 					catch (Exception exc)
 					{
