@@ -84,8 +84,8 @@ namespace Swaf.DataAccess
 
 			   try
 			   {
-				  IDataReader reader = cmd.ExecuteReader();
-				  return m_formatter.format(info, reader);
+				  using (IDataReader reader = cmd.ExecuteReader())
+					 return m_formatter.format(info, reader);
 			   }
 			   catch (Exception ex)
 			   {
@@ -96,6 +96,7 @@ namespace Swaf.DataAccess
 					 // release the connection and try to aquire a new connection
 					 // before retrying
 					 connItem.release();
+					 connItem = null;
 					 _failCount++;
 					 // With retryCount = 2 the command is tried three times: the third failure
 					 // makes _failCount 3, which exceeds 2, and the error is thrown.
@@ -107,8 +108,7 @@ namespace Swaf.DataAccess
 						   ex);
 					 }
 					 // A new connection and a new command are built on the next pass, because the
-					 // finally block disposes this command and releases the connection before the
-					 // loop repeats.
+					 // finally block disposes this command before the loop repeats.
 					 continue;
 				  }
 				  else
