@@ -82,8 +82,10 @@ namespace Swaf.DataAccess
 
 					try
 					{
-						IDataReader rdr =  (IDataReader) cmd.ExecuteReader();
-						return m_formatter.format(info,rdr);
+						using (IDataReader rdr =  (IDataReader) cmd.ExecuteReader())
+						{
+							return m_formatter.format(info,rdr);
+						}
 					}
 					catch (Exception xx)
 					{
@@ -143,7 +145,7 @@ namespace Swaf.DataAccess
             // prefixed so the child formatters can find their own fields.
             buf.Append(@"
     SELECT        ArticleFormUserResponses.id, ArticleFormUserResponses.lastUpdated, ArticleFormUserResponses.formData, Articles.id AS article_id,
-    Articles.baseTitle AS article_baseTitle, Articles.translatedTitles AS atricle_translatedTitles, Users.id AS user_id, Users.userName AS user_userName
+    Articles.baseTitle AS article_baseTitle, Articles.translatedTitles AS article_translatedTitles, Users.id AS user_id, Users.userName AS user_userName
     FROM            ArticleFormUserResponses INNER JOIN
     Articles ON ArticleFormUserResponses.articleId = Articles.id INNER JOIN
     Users ON ArticleFormUserResponses.userId = Users.id
