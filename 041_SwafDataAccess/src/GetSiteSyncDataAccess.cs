@@ -61,7 +61,8 @@ namespace Swaf.DataAccess {
 					IDataReader reader;
 					try {
 						reader = cmd.ExecuteReader();
-						return m_formatter.format(info, reader) ;
+						using (reader)
+							return m_formatter.format(info, reader) ;
 					}catch (Exception ex) {
 						// Only errors whose message starts with "General network error" are
 						// retried; any other failure from the reader or formatter is wrapped and
