@@ -58,8 +58,8 @@ namespace Swaf.DataAccess
                         info.put("_sqql", sqql);
 
                     try {
-                        IDataReader reader = cmd.ExecuteReader();
-                        return m_formatter.format(info, reader);
+                        using (IDataReader reader = cmd.ExecuteReader())
+                            return m_formatter.format(info, reader);
                     }
                     catch(Exception e)
                     {
