@@ -74,8 +74,8 @@ namespace Swaf.DataAccess {
 
 
 					try {
-						IDataReader reader = cmd.ExecuteReader();
-						return m_formatter.format(info, reader);
+						using (IDataReader reader = cmd.ExecuteReader())
+							return m_formatter.format(info, reader);
 					} 
 					catch (System.Exception ex) {
 						// Only errors whose message starts with "General network error" are
