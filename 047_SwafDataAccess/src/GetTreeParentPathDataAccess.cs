@@ -260,7 +260,7 @@ namespace Swaf.DataAccess {
             p = ((IBizObjList)p).Xml;
           param.Value = p == null ? DBNull.Value : p;
 
-          IDataReader reader;
+          IDataReader reader = null;
           try {
             reader = cmd.ExecuteReader();
             return m_formatter.format(info, reader);
@@ -278,6 +278,10 @@ namespace Swaf.DataAccess {
             }
             throw new DataRequestException(this.GetType().Name, "Error " +
                   "executing data command" + sqql, naken);
+          }
+          finally {
+            if (reader != null)
+              reader.Dispose();
           }
         }
         catch (Exception naked) {
