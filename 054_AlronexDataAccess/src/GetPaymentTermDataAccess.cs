@@ -71,8 +71,9 @@ namespace Swaf.DataAccess {
 
 
 					try {
-						IDataReader reader = cmd.ExecuteReader();
-						return m_formatter.format(info,reader);
+						using (IDataReader reader = cmd.ExecuteReader()) {
+							return m_formatter.format(info,reader);
+						}
 					} catch (System.Exception ex) {
 						// Network failures are recognised only by the message prefix. The
 						// connection is released, the attempt is counted, and the loop runs again.
