@@ -86,8 +86,8 @@ namespace Swaf.DataAccess
 
                     try
                     {
-                        reader = cmd.ExecuteReader();
-                        return m_formatter.format( info, reader);
+                        using( reader = cmd.ExecuteReader())
+                            return m_formatter.format( info, reader);
                     }
                     catch ( Exception x)
                     {
