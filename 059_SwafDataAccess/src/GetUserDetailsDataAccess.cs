@@ -104,6 +104,11 @@ namespace Swaf.DataAccess
                         else
                             throw new DataRequestException(GetType().Name, "Error executing data command" + sqql, err);
                     }
+                    finally
+                    {
+                        if (reader != null)
+                            reader.Close();
+                    }
                 }
                 catch (Exception err)
                 {
