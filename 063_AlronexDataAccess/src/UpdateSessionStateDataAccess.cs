@@ -106,6 +106,7 @@ namespace Swaf.DataAccess
                           if(e.Message.StartsWith("General network error"))
                           {
                               conn.release();
+                              conn = null;
                               retriesTaken++;
                               // With a retryCount of 2 from the connection item, the third network
                               // failure throws; the first two go back round the loop.
