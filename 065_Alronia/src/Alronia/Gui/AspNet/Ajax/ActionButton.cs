@@ -96,7 +96,7 @@ c.id = '{1}';
             // attribute.
             this.Attributes.Add("data-options", 
                 string.Format("{{\"visible\": {0}, \"parentBizProc\": \"{1}\"}}",
-                    InnerVisible, ParentBizProcIds));
+                    InnerVisible ? "true" : "false", ParentBizProcIds));
         }
 
 
