@@ -429,12 +429,12 @@ namespace Alronia.Gui.AspNet.Ajax
                     }
 
                     script = String.Format("var combo = pelvoto.getComponent('{0}');combo.SetTextValue('{1}');",
-                        ClientID, textVal == null ? null : textVal.Replace("'", "\\'"));
+                        ClientID, textVal == null ? null : jsEscape(textVal));
 
                     for (int i=0; i < m_selectedRowValues.Count; ++i)
                     {
                         script = String.Format("{0}$ntb('{1}SelectedValue{2}').value='{3}';",
-                            script, ClientID, i, m_selectedRowValues[i].Replace("'", "\\'"));
+                            script, ClientID, i, jsEscape(m_selectedRowValues[i]));
                     }
                 }
             }
@@ -614,6 +614,30 @@ namespace Alronia.Gui.AspNet.Ajax
         }
         #endregion
 
+
+        private static string jsEscape(string s)
+        {
+            if (s == null)
+                return null;
+            System.Text.StringBuilder sb = new System.Text.StringBuilder(s.Length);
+            foreach (char c in s)
+            {
+                switch (c)
+                {
+                    case '\\': sb.Append("\\\\"); break;
+                    case '\'': sb.Append("\\'"); break;
+                    case '"': sb.Append("\\\""); break;
+                    case '\n': sb.Append("\\n"); break;
+                    case '\r': sb.Append("\\r"); break;
+                    case '<': sb.Append("\\x3c"); break;
+                    case '>': sb.Append("\\x3e"); break;
+                    case '\u2028': sb.Append("\\u2028"); break;
+                    case '\u2029': sb.Append("\\u2029"); break;
+                    default: sb.Append(c); break;
+                }
+            }
+            return sb.ToString();
+        }
 
         protected void putOffline(string keyName, object val)
         {
