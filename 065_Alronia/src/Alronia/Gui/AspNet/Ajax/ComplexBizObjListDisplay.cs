@@ -239,6 +239,7 @@ namespace Alronia.Gui.AspNet.Ajax
 				{
 					if(keyFieldName.Length == 0 ||  el.HasAttribute(keyFieldName))
 					{
+						theObj = null;
 						try
 						{
 							if(keyFieldName.Length == 0)
