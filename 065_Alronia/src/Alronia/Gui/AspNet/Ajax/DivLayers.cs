@@ -35,6 +35,8 @@ namespace Alronia.Gui.AspNet.Ajax
         protected override void OnLoad (EventArgs e)
         {
             base.OnLoad (e);
+            if (BPC == null)
+                return;
 			ActiveWidget myWidget = null;
 			// Checked before State is read, because reading State creates the offline state when
 			// none exists.
