@@ -411,7 +411,8 @@ namespace Alronia.Gui.AspNet.Ajax
                 if (depth > lastDepth && i>0)
                     prevBizObjs.Push(bizObjs[i-1]);
                 else if (depth < lastDepth)
-                    prevBizObjs.Pop();
+                    for (int d = depth; d < lastDepth; d++)
+                        prevBizObjs.Pop();
                 // In Sharing layout every article stays in one flat list; otherwise a deeper
                 // article goes under the last item created.
                 if (ChildLayout != ChildLayoutType.Sharing && lastMenuItem != null)
@@ -422,7 +423,8 @@ namespace Alronia.Gui.AspNet.Ajax
                         curItems = lastMenuItem.Items;
                     }
                     else if (depth < lastDepth)
-                        curItems = parentItems.Pop();
+                        for (int d = depth; d < lastDepth; d++)
+                            curItems = parentItems.Pop();
                 }
 
                 string navUrl = (string)bizObj.get("readMoreJump");
