@@ -53,7 +53,7 @@ namespace Alronia.Gui.AspNet.Ajax
 			s_controlPushScripts.Add("combo", "setComboSelectedRowByKey(pelvoto.getComponent('{0}'),bizobj.getAttribute('{1}'));");
 			// The braces are doubled for string.Format. Errors are swallowed so that a missing
 			// editor instance does not stop the other fields from updating.
-			s_controlPushScripts.Add("ckeditor", "try{{var f = CKEDITOR.instances.{0};if(f!=null)f.setData(bizobj.getAttribute('{1}'));return;}}catch(e){{}}");
+			s_controlPushScripts.Add("ckeditor", "try{{var f = CKEDITOR.instances.{0};if(f!=null)f.setData(bizobj.getAttribute('{1}'));}}catch(e){{}}");
 			s_controlPushScripts.Add("image", "pelvoto.html.getElement('{0}').src = bizobj.getAttribute('{1}');");
 			s_controlPushScripts.Add("editableimage", "$('#{0}').attr('src', bizobj.getAttribute('{1}'));");
 			s_controlPushScripts.Add("hyperlink", "pelvoto.html.getElement('{0}').href = bizobj.getAttribute('{1}');");
