@@ -67,12 +67,12 @@ function(stateEl){{ //setstate
 		var t = this.dhtmlObj;
 		var sel = t.getSelected();
 		sel = (sel.length > 0)?sel[0]:null;
-		var el = sel.getParent()==null?t:sel.getParent();
-		sel = sel.getId();
+		var el = (sel==null || sel.getParent()==null)?t:sel.getParent();
+		sel = (sel==null)?null:sel.getId();
 		t.onDataReady.subscribeOnce(function(){{
 			debugger;
 			el.render();
-			sel = t.find('id', sel);
+			sel = (sel==null)?[]:t.find('id', sel);
 			if(sel.length > 0)
 				t.setSelected(sel[0]);
 		}});
