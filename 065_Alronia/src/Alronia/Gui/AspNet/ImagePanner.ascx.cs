@@ -87,7 +87,7 @@ public partial class ImagePanner : System.Web.UI.UserControl
 			String.Format("<div id='{0}' style='{1}' {2}>",
 				this.ClientID,
 				cssStyle.ToString(),
-				CssClass == null? "" : CssClass
+				CssClass == null? "" : "class='" + CssClass + "'"
 			)
 		);
 		if(ControllerOption != PanControlOption.None)
