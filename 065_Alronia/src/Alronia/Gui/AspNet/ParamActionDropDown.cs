@@ -120,6 +120,8 @@ namespace Alronia.Gui.AspNet
         protected void setupParams()
         {
             setupControls();
+            if (m_paramList == null)
+                return;
             // assume 1 action for now...
             m_paramList.Items.Clear();
             // Only the first action supplies the options; any further actions are ignored here.
@@ -142,9 +144,8 @@ namespace Alronia.Gui.AspNet
                     // value.
                     string val = valFromVal != null ? valFromVal.ToString() : text;
                     System.Web.UI.WebControls.ListItem li = new System.Web.UI.WebControls.ListItem(text, val);
-                    // This compares references, so a saved selection that is an equal but separate
-                    // object does not match.
-                    if( param == curParam )
+                    // A saved selection is a value string, so it is matched against the item value.
+                    if( param == curParam || (curParam is string && val == (string)curParam) )
                        li.Selected = true; 
                     m_paramList.Items.Add(li);
                 }
@@ -225,9 +226,9 @@ namespace Alronia.Gui.AspNet
             // setup the parameters.
             setupParams();
 
-            // m_paramList is null when there are no actions, so this line then fails; ClientClick
+            // m_paramList is null when there are no actions, so this line is then skipped; ClientClick
             // defaults to "" and so is never null unless set that way.
-            if (ClientClick != null)
+            if (ClientClick != null && m_paramList != null)
                 m_paramList.Attributes.Add("onChange", string.Format("javascript:{0}", ClientClick));
         }
 
