@@ -365,7 +365,7 @@ var BizObjFieldTypes = [
 							obj = modifiedList.search(keyNames, updatedObjs.objectType.convertValueToKeyType(bizObjElement.GetAttribute(keyNames)));
 						}
 					}
-					catch (Exception) { }
+					catch (Exception) { obj = null; }
 
 					bool modified = false;
 					if (obj != null)
@@ -381,7 +381,7 @@ var BizObjFieldTypes = [
 							{
 								if (a.Name[0] != '_')
 								{
-									if (string.Compare(a.Value, ((INameAddressSupport)obj).get(a.Name).ToString()) != 0)
+									if (string.Compare(a.Value, Convert.ToString(((INameAddressSupport)obj).get(a.Name))) != 0)
 									{
 										modified = true;
 										((INameAddressSupport)obj).put(a.Name, a.Value);
