@@ -86,7 +86,7 @@ function getBizObjDetailsState(stateEl)
 			s_controlPushScripts = new ScriptMap();
 			s_controlPullScripts = new ScriptMap();
 
-			s_controlPushScripts.Add("textbox", "if('{1}' == 'body')alert(bizobj.getAttribute('{1}'));pelvoto.html.getElement('{0}').value = bizobj.getAttribute('{1}');");
+			s_controlPushScripts.Add("textbox", "pelvoto.html.getElement('{0}').value = bizobj.getAttribute('{1}');");
 			s_controlPushScripts.Add("label", "setInnerHtmlWithScript('{0}', bizobj.getAttribute('{1}'));");
 			s_controlPushScripts.Add("readonlytext", "setInnerHtmlWithScript('{0}', bizobj.getAttribute('{1}'));");
 			s_controlPushScripts.Add("hiddenfield", s_controlPushScripts["textbox"]);
@@ -94,7 +94,7 @@ function getBizObjDetailsState(stateEl)
 			s_controlPushScripts.Add("dropdowncalendar", "pelvoto.html.getElement('{0}Fld').value = bizobj.getAttribute('{1}');");
 			s_controlPushScripts.Add("combo", "setComboSelectedRowByKey(pelvoto.getComponent('{0}'),bizobj.getAttribute('{1}'));");
 			s_controlPushScripts.Add("freetextbox", "FTB_API['{0}'].SetHtml(bizobj.getAttribute('{1}'))");
-			s_controlPushScripts.Add("fckeditor", "try{{var f = FCKeditorAPI.GetInstance('{0}');if(f!=null)f.SetHTML(bizobj.getAttribute('{1}'));return;}}catch(e){{}}/*window.setTimeout('FCKeditorAPI.GetInstance(\\'{0}\\').SetHTML(\\'' + bizobj.getAttribute('{1}') + '\\')',1000);*/");
+			s_controlPushScripts.Add("fckeditor", "try{{var f = FCKeditorAPI.GetInstance('{0}');if(f!=null)f.SetHTML(bizobj.getAttribute('{1}'));}}catch(e){{}}/*window.setTimeout('FCKeditorAPI.GetInstance(\\'{0}\\').SetHTML(\\'' + bizobj.getAttribute('{1}') + '\\')',1000);*/");
 			s_controlPushScripts.Add("image", "pelvoto.html.getElement('{0}').src = bizobj.getAttribute('{1}');");
 			s_controlPushScripts.Add("hyperlink", "pelvoto.html.getElement('{0}').href = bizobj.getAttribute('{1}');");
 			s_controlPushScripts.Add("dropdownlist", "var dd=pelvoto.html.getElement('{0}');for(var p=0;p<dd.options.length;p++)if(dd.options[p].value==bizobj.getAttribute('{1}')){{dd.options[p].selected=true;break;}};");
