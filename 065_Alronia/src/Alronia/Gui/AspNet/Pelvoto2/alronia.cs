@@ -175,7 +175,7 @@ namespace Alronia.Gui.AspNet.Pelvoto2
 			// In Remote mode with no biz rule, rows fall back to the parent process's source list.
 			// at is set only when ParentBizProcIds is non-empty and the process resolves.
 			if(Mode == ComboMode.Remote && Data.provider().getDataSource() == null
-				&& Cmn.IsEmpty(DataSourceBizRule) && !Cmn.IsEmpty( ParentBizProcIds ) )
+				&& Cmn.IsEmpty(DataSourceBizRule) && !Cmn.IsEmpty( ParentBizProcIds ) && at != null )
 			{
 				Data.provider().setDataSource(at.BizProc.SourceBizObjs);
 			}
@@ -343,17 +343,25 @@ namespace Alronia.Gui.AspNet.Pelvoto2
 					{	initialValue = m_selectedRowValues[calculateColIndex(DataTextField)]; }
 					script = string.Format("var combo = pelvoto.getComponent('{0}');" +
 							"combo.SetTextValue('{1}');"
-							,ClientID, initialValue == null ? null : initialValue.Replace("'", "\\'"));
+							,ClientID, initialValue == null ? null : escapeJsString(initialValue));
 					for(int i = 0; i < m_selectedRowValues.Count; i++)
 					{
 						script = string.Format("{0}$ntb('{1}SelectedValue{2}').value='{3}';",
 							script,
-							ClientID, i, m_selectedRowValues[i].Replace("'", "\\'")
+							ClientID, i, escapeJsString(m_selectedRowValues[i])
 							);
 					}
 				}
 			}
 			return script;
+		}
+
+		private static string escapeJsString(string s)
+		{
+			if(s == null)
+				return null;
+			return s.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\r", "\\r")
+				.Replace("\n", "\\n").Replace("</", "<\\/");
 		}
 
 		/// <summary>
@@ -703,7 +711,7 @@ function getActionButtonState(stateEl)
 
 		public bool CreateOnLoad
 		{
-			set{m_createActiveOnLoad = true;}
+			set{m_createActiveOnLoad = value;}
 		}
 		#endregion
    }
