@@ -51,7 +51,10 @@ namespace Alronia.Gui.AspNet {
         writer.Write("' title='");
         // Apostrophes are encoded because the title attribute is single-quoted.
         writer.Write(rat.Label.Replace("'", "&#39;"));
-        writer.Write("' />");
+        writer.Write("'");
+        if (rat.Value == m_rating)
+          writer.Write(" checked='checked'");
+        writer.Write(" />");
       }
       writer.Write("</div>");
     }
