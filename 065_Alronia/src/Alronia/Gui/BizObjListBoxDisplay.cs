@@ -142,10 +142,10 @@ public class BizObjListBoxDisplay : System.Web.UI.WebControls.WebControl, IBizOb
 	{
 		get
 		{
-			if(m_selectedBizObj != null)
+			if(m_selectedBizObj == null)
 			{
-				String val = m_listBox.SelectedValue;
-				if(val != null && val.Length != 0)
+				String val = Page.Request.Form[UniqueID];
+				if(m_list != null && val != null && val.Length != 0)
 					return m_list.search(m_list.objectType.KeyFieldNames, SelectedBizObjKeyValue);
 				else return null;
 			}
