@@ -112,10 +112,11 @@ namespace Articles.Gui.AspNet
             set { m_macros.put("childSkinId", value); }
             get { return (string)m_macros.get("childSkinId"); }
         }
+        private bool m_listTemplateResolved = false;
         [System.ComponentModel.Category("Appearance")]
         public string ListTemplate
         {
-            set { m_macros.put("listType", value); }
+            set { m_macros.put("listType", value); m_listTemplateResolved = false; }
             get { return (string)m_macros.get("listType"); }
         }
         [System.ComponentModel.Category("Appearance")]
@@ -260,7 +261,7 @@ namespace Articles.Gui.AspNet
             set { m_macros.put("resetDepth", value); }
             // An unset flag reads as true. setupMacros turns it into the "resetDepth" attribute
             // text, which replaces the bool in the map.
-            get { return m_macros.get("resetDepth") is bool ? (bool) m_macros.get("resetDepth") : true; }
+            get { return m_macros.get("resetDepth") is bool ? (bool) m_macros.get("resetDepth") : m_macros.get("resetDepth") is string ? ((string)m_macros.get("resetDepth")).Length != 0 : true; }
         }
         [System.ComponentModel.Category("Appearance")]
         public bool UsePagedDataSource
@@ -332,7 +333,7 @@ namespace Articles.Gui.AspNet
                 NavLink = "$Cascade($readMoreJump$,$CmpSetting(sitePath)$/articles/$CalcArticleIds($pid$,$uniqueId$)$.aspx)$";
             if (ParentBizProc == null)
                 ParentBizProc = "<ParentBizProc id=\"globalEdit\" />";
-            else
+            else if (!ParentBizProc.StartsWith("<ParentBizProc"))
                 ParentBizProc = string.Format("<ParentBizProc id=\"{0}\" fieldName=\"id\" dataId=\"pid\" />", ParentBizProc);
 
             // "fullPid" becomes the whole attribute text (pid="x") or "" so the template can drop
@@ -344,7 +345,7 @@ namespace Articles.Gui.AspNet
                 PID = "";
                 m_macros.put("fullPid", "");
             }
-            if (ListTemplate != null)
+            if (ListTemplate != null && !m_listTemplateResolved)
             {
                 // if list doesn't start with Articles.Gui.  then add the prefix
                 //										e.g. 
@@ -365,6 +366,7 @@ namespace Articles.Gui.AspNet
                     else
                         ListTemplate = prefix + "-" + ListTemplate;
                 }
+                m_listTemplateResolved = true;
             }
             // "-1" is the value used when no maximum is given.
             if (MaxElements == null)
