@@ -108,7 +108,7 @@ namespace Calendars.Gui.AspNet
           {
             if(display is Control)
             {
-              ((Control)display).ID = partnerInfo["name"].ToString() + itemDate.DayOfYear.ToString();
+              ((Control)display).ID = partnerInfo["name"].ToString() + itemDate.DayOfYear.ToString() + "_" + curCursor.ToString();
             this.Controls.Add((Control)display);
             }
           display.show(partnerInfo, cursor);
@@ -280,9 +280,9 @@ namespace Calendars.Gui.AspNet
         if (State.State["m_cssClass"] == null)
           State.State["m_cssClass"] = CssClass;
         if (State.State["m_numDateRanges"] == null)
-          State.State["m_numDateRanges"] = NumRanges;
+          State.State["m_numDateRanges"] = m_numDateRanges;
         if (State.State["m_firstDOW"] == null)
-          State.State["m_firstDOW"] = FirstDayOfWeek;
+          State.State["m_firstDOW"] = m_firstDOW;
         if (State.State["m_onDateClick"] == null)
           State.State["m_onDateClick"] = OnDateClick;
       }
