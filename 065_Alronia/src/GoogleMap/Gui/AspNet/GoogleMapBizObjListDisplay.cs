@@ -235,7 +235,7 @@ namespace GoogleMap.Gui.AspNet
           IBizObj parent = mapPointSrc["parent"] as IBizObj;
           // Gives the parent record the same lettered image as its marker, so a list shown beside
           // the map can match it.
-          if (parent.canUseField("avitarImage")) parent.put("avitarImage", @"http://www.google.com/mapfiles/marker" + startAtLetter + @".png");
+          if (parent != null && parent.canUseField("avitarImage")) parent.put("avitarImage", @"http://www.google.com/mapfiles/marker" + startAtLetter + @".png");
           startAtLetter++;
         }
       }
