@@ -29,7 +29,7 @@ namespace Seo.Gui.AspNet
             if (m_list != null)
             {
                 foreach (IBizObj metaTag in m_list)
-                    writer.WriteLine("<meta name=\"{0}\" content=\"{1}\" />", metaTag.get("name"), metaTag.get("value"));
+                    writer.WriteLine("<meta name=\"{0}\" content=\"{1}\" />", HttpUtility.HtmlAttributeEncode(Convert.ToString(metaTag.get("name"))), HttpUtility.HtmlAttributeEncode(Convert.ToString(metaTag.get("value"))));
             }
         }
 
