@@ -14,6 +14,8 @@ namespace Alronia
     /// Application.currentApp is read once, when the class is first used.
     /// </summary>
     public static IApplication app = Application.currentApp;   
+    [ThreadStatic]
+    private static bool inSystemEventLog;
     public static void audit(int level, string eventId, string appId, string data1, string data2, decimal clientId,decimal subjectId,decimal userAccountId, string subSystem)
     {
       try
@@ -77,7 +79,17 @@ namespace Alronia
       // The error is written to the "SAX" event log and then also sent through log at level 100
       // with all ids zero.
       new EventLog("SAX") { Source = "SAX" }.WriteEntry(errMsg, EventLogEntryType.Error);
-      log(100, "SAX", errMsg, methodName, null, null, null, null, null, 0, 0, 0);
+      if (inSystemEventLog)
+        return;
+      inSystemEventLog = true;
+      try
+      {
+        log(100, "SAX", errMsg, methodName, null, null, null, null, null, 0, 0, 0);
+      }
+      finally
+      {
+        inSystemEventLog = false;
+      }
     }
     public static string processErrorMessage(Exception ex)
     {
