@@ -59,10 +59,11 @@ namespace Alronia {
          var cur = scarfInfo["cookies"] as CookieCollection;
          if (cur != null)
             request.CookieContainer.Add(request.RequestUri, cur);
-         request.ContentLength = dataStr.Length;
+         var dataBytes = Encoding.UTF8.GetBytes(dataStr);
+         request.ContentLength = dataBytes.Length;
 
          Stream stream = request.GetRequestStream();
-         stream.Write(Encoding.UTF8.GetBytes(dataStr), 0, dataStr.Length);
+         stream.Write(dataBytes, 0, dataBytes.Length);
          stream.Close();
 
          HttpWebResponse resp = (HttpWebResponse)request.GetResponse();
@@ -165,12 +166,13 @@ namespace Alronia {
                var receiveStream = response.GetResponseStream();
                resp = new ResponseContent(response.ContentType, new Binary(receiveStream, true));
                receiveStream.Close();
+               var respCookies = response.Cookies;
                response.Close();
 
                // Cookies and byte totals are updated under the same lock as the trace log, because
                // fetches may run in parallel on one scarfInfo.
                lock (scarfInfo) {
-                  setupCookies(response.Cookies, scarfInfo);
+                  setupCookies(respCookies, scarfInfo);
                   scarfInfo["runtime.totalBytesDownloaded"] = ((long)scarfInfo["runtime.totalBytesDownloaded"]) + resp.Content.Bytes.Length;
                }
             } catch (Exception) {
@@ -278,9 +280,10 @@ namespace Alronia {
                request.ServicePoint.ConnectionLimit = 16;
 
                if (usePost) {
-                  request.ContentLength = urlInfo.Length;
+                  var dataBytes = Encoding.UTF8.GetBytes(urlInfo);
+                  request.ContentLength = dataBytes.Length;
                   Stream stream = request.GetRequestStream();
-                  stream.Write(Encoding.UTF8.GetBytes(urlInfo), 0, urlInfo.Length);
+                  stream.Write(dataBytes, 0, dataBytes.Length);
                   stream.Close();
                }
 
@@ -288,10 +291,11 @@ namespace Alronia {
                var receiveStream = resp.GetResponseStream();
                str = new StreamReader(receiveStream).ReadToEnd();
                receiveStream.Close();
+               var respCookies = resp.Cookies;
                resp.Close();
 
                lock (scarfInfo) {
-                  setupCookies(resp.Cookies, scarfInfo);
+                  setupCookies(respCookies, scarfInfo);
                   scarfInfo["runtime.totalPagesDownloaded"] = ((int)scarfInfo["runtime.totalPagesDownloaded"]) + 1;
                   // The total adds characters of the decoded text, not raw bytes.
                   scarfInfo["runtime.totalBytesDownloaded"] = ((long)scarfInfo["runtime.totalBytesDownloaded"]) + str.Length;
