@@ -362,8 +362,8 @@ namespace Alronia
             // get the element detail page if required.
             String detailUrl = null;
             String page = null;
-            // With no elementDetails URL, page stays null, and the regexes below would then be
-            // given null.
+            // With no elementDetails URL, page stays null, so the base regex below is skipped and
+            // the data points without a page of their own match nothing.
             if (!Cmn.IsEmpty(connector.get("elementDetails.url"))) {
                 DictionaryStack ds = new DictionaryStack(new System.Collections.IDictionary[]{
                     new NameAddressSupportDictionaryWrapper(obj), new NameAddressSupportDictionaryWrapper(scarfInfo)});
@@ -375,7 +375,7 @@ namespace Alronia
             if (obj.containsField("siteId")) obj.put("siteId", scarfInfo.get("id"));
 
             // Get the "BASE" article detail information.
-            if (!Cmn.IsEmpty(connector.get("baseElementDetailRegex"))) {
+            if (page != null && !Cmn.IsEmpty(connector.get("baseElementDetailRegex"))) {
                 Regex rex = new Regex((string)connector.get("baseElementDetailRegex"),
                         RegexOptions.Singleline | RegexOptions.IgnoreCase);
 
@@ -433,7 +433,7 @@ namespace Alronia
                     RegexOptions.Singleline | RegexOptions.IgnoreCase);
 
                 // page may be null here if neither a detail page nor a parent page was loaded.
-                Match m = rex.Match(page);
+                Match m = rex.Match(page ?? "");
                 if (m.Success) setupBizObj(scarfInfo, obj, m, rex.GetGroupNames());
             }
 
