@@ -409,7 +409,7 @@ namespace Alronia
                 if (isPartial) saveFileName += ".temp";
                 var tempFile = new System.IO.FileInfo(saveFileName);
 
-                var fileMode = isPartial ? FileMode.Append : FileMode.Create;
+                var fileMode = isPartial ? FileMode.OpenOrCreate : FileMode.Create;
                 var iFile = tempFile.Open(fileMode, FileAccess.Write, FileShare.ReadWrite);
 
                 if (isPartial)
@@ -506,8 +506,9 @@ namespace Alronia
         {
             // Uses the short name of the company being deleted, taken from the context. The whole
             // folder tree goes before the data rows.
-            string fullPath = app.resMgr.resolve(Cmn.pathCombine("$BaseFileSysStore$", (string)context.get("deleteCompany.shortName")));
-            if (Directory.Exists(fullPath))
+            string deleteShortName = (string)context.get("deleteCompany.shortName");
+            string fullPath = app.resMgr.resolve(Cmn.pathCombine("$BaseFileSysStore$", deleteShortName));
+            if (!Cmn.IsEmpty(deleteShortName) && Directory.Exists(fullPath))
                 Directory.Delete(fullPath, true);
 
             app.appData.put("DA.FileSys.DeleteAllCompanyFileSysData", context);
