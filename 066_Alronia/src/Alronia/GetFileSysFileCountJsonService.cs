@@ -13,8 +13,8 @@ namespace Alronia
             IBizObj obj = Application.currentApp.bizObjMgr.create("FileSysFile");
             IResults results = Application.currentApp.ruleMgr.execute("getFileSysFiles", new object[] { obj });
             IBizObjList data = results.CallResults as IBizObjList;
-            // The raw rule result is returned as success, whatever its type.
-            return new RestServiceCallResponse(results.CallResults, RestServiceCallResponse.Result.SUCCESS);
+            // The number of files in the rule result is returned as success.
+            return new RestServiceCallResponse(data == null ? 0 : data.numElements, RestServiceCallResponse.Result.SUCCESS);
         }
         
     }
