@@ -41,7 +41,7 @@ namespace Alronia.Gui
 		{
 			foreach( IBizObjDisplay display in m_procState.getDetailsDisplays() )
 			{
-				if( display is IActionParamDisplay )
+				if( m_state != null && display is IActionParamDisplay )
 				{
 					// When several displays qualify, the last one's parameter is the one kept.
 					m_state.ActionParameter = ((IActionParamDisplay) display).getActionParam();
