@@ -42,6 +42,7 @@ namespace Alronia
       }
       catch (Exception e)
       {
+        throw;
       }
     }
 
