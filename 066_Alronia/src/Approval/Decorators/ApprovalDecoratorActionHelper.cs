@@ -72,7 +72,7 @@ namespace Approval.Decorators
                                             //verify subordinated type
                                             foreach (IBizObj ai in approvalManager.ApprovalInfos)
                                                 if (ai != null)
-                                                    if (((INameAddressSupport)ai).get("set").Equals(bizObj.type.Name))
+                                                    if (bizObj.type.Name.Equals(((INameAddressSupport)ai).get("set")))
                                                     {
                                                         approvalInfos = ai;
                                                         break;
