@@ -29,6 +29,7 @@ namespace Approval.Gui
 
 		private void OnBizProcException(object sender, string eventTitle, object data)
 			{
+			displayMessageFromBizRuleException(eventTitle, (Exception)data);
 			}
 
 		protected void executeApprove()
@@ -98,7 +99,10 @@ namespace Approval.Gui
 				{
 				IResults r = App.ruleMgr.execute("getApprovers", approval.get("approvalSet") as IBizObj);
 				if(r.ExceptionInfo!=null)
+					{
 					OnBizProcException(this, "error executing getApprovers bizRule from hasApprovalPriv()",  r.ExceptionInfo);
+					return false;
+					}
 				IBizObjList the_result_list = r.CallResults as IBizObjList;
 				IBizObj result_user = the_result_list.search("id", CurrentUser.get("id") as Swaf.BGuid.Guid);
 				return result_user == null ? false : true;
@@ -113,7 +117,10 @@ namespace Approval.Gui
 				IBizObj		approval = CurrentBizObj;
 				IResults	r = App.ruleMgr.execute("hasVoted", approval.get("id"));
 				if (r.ExceptionInfo != null)
+					{
 					OnBizProcException(this, "error executing hasVoted.", r.ExceptionInfo);
+					return true;
+					}
 				return (bool)r.CallResults;
 				}
 			}
