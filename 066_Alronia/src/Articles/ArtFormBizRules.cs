@@ -31,6 +31,11 @@ namespace Articles
       FlexiMap p = new FlexiMap();
       p["companyId"] = ActiveCompanyId;
       IBizObjList list = app.appData.get("DA.Articles.GetArtFormUserResponses", p) as IBizObjList;
+      // The query answers the whole company, so only the given article's responses are kept.
+      if (list != null && articleId != null)
+        for (int i = list.numElements - 1; i >= 0; --i)
+          if (!articleId.Equals(list[i].get("article.id")))
+            list.removeAt(i);
       return list;
     }
 
