@@ -430,7 +430,7 @@ namespace Articles
 				object temp = article[ "parentId" ];
 
 				// A string parentId is resolved as a unique title in the active company. The
-				// resolved id is kept only in temp and is not written back to the article.
+				// resolved id is written back to the article.
 				if ( temp is string )
 				{
 					articleMap.put("uniqueTitle", temp);
@@ -440,7 +440,10 @@ namespace Articles
                     IBizObj parentPictureObj = app.appData["DA.Articles.GetArticleIdByUniqueTitle", articleMap] as IBizObj;
     				
 					if ( parentPictureObj != null )
+					{
 						temp = parentPictureObj["id"];
+						article.put( "parentId", temp );
+					}
 				}
 
 				// sets the companyId if there is no company Id field set and there ins't one set in the
@@ -449,7 +452,8 @@ namespace Articles
 					article.put( "companyId", ActiveCompanyId );
 
 				// A restore keeps the backed-up dates and unique title. A normal save stamps
-				// dateUpdated, fills a missing dateCreated, and recomputes uniqueTitle from title.
+				// dateUpdated, fills a missing dateCreated, and recomputes uniqueTitle from a new or
+				// changed title.
 				if ( !doingArticleRestore )
 				{
 					// lets ensure these are set
@@ -462,10 +466,13 @@ namespace Articles
 						article.put( "counts.dateCreated", DateTime.UtcNow );
 
 					// calculate the uniqueTitle from the title:
-					string tempStringUniqueTitle = app.ruleMgr.execute( "calculateUniqueTitleFromTitle", article[ "title" ] ).CallResults as string;
+					if ( article.isNew || article.isDirty( "title" ) )
+					{
+						string tempStringUniqueTitle = app.ruleMgr.execute( "calculateUniqueTitleFromTitle", article[ "title" ] ).CallResults as string;
 
-					if ( tempStringUniqueTitle != null )
-						article.put( "uniqueTitle", tempStringUniqueTitle);
+						if ( tempStringUniqueTitle != null )
+							article.put( "uniqueTitle", tempStringUniqueTitle);
+					}
 
 				}
 
