@@ -112,6 +112,7 @@ namespace Articles
                         n.put("name", bo.get("name"));
                         n.put("description", bo.get("shortDescription"));                        
                         n.put("setId", bo.get("id"));
+                        n.put("albumId", bo.get("id"));
                         n.put("mediaCacheName", bo.get("mediaCacheName"));
                         n.put("image", string.Format("/img/{0}/Thumbnail/{1}", bo.get("mediaCacheName"), bo.get("highlightPicture.name")));
                         n.put("groupId", bo.get("groupId"));
