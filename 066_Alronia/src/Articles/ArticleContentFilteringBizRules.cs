@@ -164,6 +164,15 @@ namespace Articles
 									setupMatchTypes("script", out matchType, out startMatchType, out endMatchType, out depth);
 								}
 
+								if (Cmn.IsFalse(filter["allowClientScripts"]))
+									for (int i = 0; i < match.Groups[2].Captures.Count; i++)
+										if (match.Groups[2].Captures[i].Value.StartsWith("on", StringComparison.CurrentCultureIgnoreCase))
+										{
+											keepTag = false;
+											if (stripDisallowed)
+												keep = false;
+										}
+
 								if (Cmn.IsFalse(filter["allowIFrames"]) && match.Groups[0].Value.StartsWith("<iframe", StringComparison.CurrentCultureIgnoreCase))
 								{
 									keep = false;
@@ -175,7 +184,9 @@ namespace Articles
 									for (int i = 0; i < match.Groups[2].Captures.Count; i++)
 										if (string.Compare(match.Groups[2].Captures[i].Value, "src", true) == 0 && match.Groups[3].Captures[i].Value.IndexOf(':') != -1)
 										{
-											keep = false;
+											keepTag = false;
+											if (stripDisallowed)
+												keep = false;
 											setupMatchTypes("img", out matchType, out startMatchType, out endMatchType, out depth);
 
 											break;
@@ -419,6 +430,6 @@ namespace Articles
 		}
 
 		// Define the regular expression for the match.
-		protected static Regex s_htmlBlock = new Regex(@"</?([a-zA-Z_0-9:]+)(?:(?:\s+(\w+)(?:\s*=\s*(?:""(.*?)""|'(.*?)'|[^'"">\s]+))?)+\s*|\s*)/?>");
+		protected static Regex s_htmlBlock = new Regex(@"</?([a-zA-Z_0-9:]+)(?:(?:\s+([\w:-]+)(?:\s*=\s*(?:""(?<3>.*?)""|'(?<3>.*?)'|(?<3>[^'"">\s]+))|(?<3>)))+\s*|\s*)/?>");
 	}
 }
