@@ -54,8 +54,10 @@ namespace Articles
 				// flags read as false through Cmn.IsTrue.
 				IResults results = App.ruleMgr.execute ("getArticleDetail", articleId, treeName, Cmn.IsTrue (withTrans), (DetailLevel)Enum.Parse (typeof (DetailLevel), details), Cmn.IsTrue (incrementCount), Cmn.IsTrue (stripLeading), bizObjType);
 				IBizObj articleObj = results.CallResults as IBizObj;
+				if (articleObj == null)
+					return new RestServiceCallResponse (articleObj, RestServiceCallResponse.Result.Failed);
 
-				// This throws if the rule returned no article.
+				// The rule returned an article at this point.
 				articleObj ["resourceUrl"] = ResourceUrl;
 
 				return new RestServiceCallResponse (articleObj, RestServiceCallResponse.Result.Success);
