@@ -109,12 +109,13 @@ namespace Articles {
                                 xw.WriteElementString("title", ((Object)a.get("title")).ToString());
                                 xw.WriteElementString("link", href);
                                 xw.WriteElementString("description", ((Object)a.get("summary")).ToString());
-                                // Only one of the two dates needs to be present for this branch,
-                                // yet the one chosen by the flag is cast, so a null there throws.
+                                // Only one of the two dates needs to be present for this branch;
+                                // the flag picks between them when both exist.
                                 if ((Object)feed.get("rootArticle.counts.dateUpdated") != null || 
                                     (Object)feed.get("rootArticle.counts.dateCreated") != null)
                                 {
-                                    if (useLastUpdateAsFeedDate) xw.WriteElementString("lastBuildDate", 
+                                    if ((useLastUpdateAsFeedDate && (Object)feed.get("rootArticle.counts.dateUpdated") != null) ||
+                                        (Object)feed.get("rootArticle.counts.dateCreated") == null) xw.WriteElementString("lastBuildDate", 
                                         GetRFC822Date((DateTime)feed.get("rootArticle.counts.dateUpdated")));
                                     else xw.WriteElementString("lastBuildDate", 
                                         GetRFC822Date((DateTime)feed.get("rootArticle.counts.dateCreated")));
@@ -240,7 +241,7 @@ namespace Articles {
                                                     // not from media metadata.
                                                     xw.WriteElementString("itunes:duration", calcDuration(((Object)file.get("size")).ToString()));
                                                     xw.WriteElementString("itunes:keywords", 
-                                                        ((Object)a.get("keyword")).ToString());
+                                                        Convert.ToString((Object)a.get("keyword")));
                                                     
                                                 xw.WriteEndElement();
                                                 }
