@@ -69,7 +69,10 @@ namespace Articles
             if (articles == null || articles.numElements == 0)
             {
               if (articles == null)
+              {
                 articles = app.bizObjMgr.createList("Article");
+                context["articles"] = articles;
+              }
               baseArticle = articles.insertNew();
               baseArticle.put("id", new Guid());
               baseArticle.put("uniqueTitle", baseArticleUniqueName);
