@@ -39,7 +39,7 @@ namespace BackupRestoreDeploy
 			{
 				IBizObj newBackup = backups.insertNew();
 				newBackup["id"] = file.Name;
-				newBackup["dateCreated"] = file.CreationTime;
+				newBackup["dateCreated"] = file.CreationTimeUtc;
 
 			}
 			// The returned list is keyed and ordered by dateCreated, taken from the file's
