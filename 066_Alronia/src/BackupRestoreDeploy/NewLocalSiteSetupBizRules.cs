@@ -100,9 +100,8 @@ namespace BackupRestoreDeploy {
                 if (match.Success) dbInfo = String.Format("{0}_{1}", companyShortName, syncProtocolVersion = match.Groups[1].Value);
             }
             
-            // A caller-supplied dbInfo skips the restore, so bRestored stays false and setup fails
-            // below.
-            if (bGenerateDbName) {
+            // A caller-supplied dbInfo is restored under that name only, with no other names tried.
+            if (bGenerateDbName || !Cmn.IsEmpty(dbInfo)) {
                 string dbDir = app.resMgr.resolve("$DbLocation$");
                 Directory.CreateDirectory(dbDir);
 
@@ -110,7 +109,10 @@ namespace BackupRestoreDeploy {
                 // Up to 10 names are tried: "acme_2.3", then "acme_1_2.3" up to "acme_9_2.3", so a
                 // name already in use moves on to the next.
                 for (int i = 0; i < 10; i++) {
-                    if (i > 0) dbInfo = String.Format("{0}_{1}_{2}", companyShortName, i.ToString(), syncProtocolVersion);
+                    if (i > 0) {
+                        if (!bGenerateDbName) break;
+                        dbInfo = String.Format("{0}_{1}_{2}", companyShortName, i.ToString(), syncProtocolVersion);
+                    }
                     sqlCredInfo.put("dbName", dbInfo);
                     sqlCredInfo.put("mdfLocation", String.Format(@"{0}\{1}.mdf", dbDir, dbInfo));
                     sqlCredInfo.put("ldfLocation", String.Format(@"{0}\{1}.ldf", dbDir, dbInfo));
