@@ -63,8 +63,8 @@ namespace Calendars.Gui
       bizObj.put("startTime", startTS);
 
       startTS = startTS.AddMonths(7);
-      // This key is written as "endtime", while getFilterSortCriteria reads "endTime".
-      bizObj.put("endtime", startTS);
+      // This key is written as "endTime", which is what getFilterSortCriteria reads.
+      bizObj.put("endTime", startTS);
 
       return bizObj;
     }
