@@ -233,11 +233,12 @@ namespace Contacts
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {
                 // Always runs, including after an exception. Exceptions thrown during the restore
-                // are swallowed above.
+                // are passed on to the caller.
                 BaseBizRules.ActiveCompanyId = activeCompanyId;
             }
         }
