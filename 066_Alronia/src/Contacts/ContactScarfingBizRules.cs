@@ -60,7 +60,7 @@ namespace Contacts
               RegexOptions.Singleline);
         // The configured pattern must define the named groups fullName, birthDate and imgId. A
         // missing group yields an empty string, not an exception.
-        Match baseContactDetailMatch = baseContactDetailsRegex.Match(fullText);
+        Match baseContactDetailMatch = baseContactDetailsRegex.Match(fullText ?? "");
 
         if (baseContactDetailMatch.Success)
         {
@@ -70,8 +70,6 @@ namespace Contacts
 
 		  // The contact is recorded as seen before any further work, so other visits to the same
 		  // id return early.
-		  contacts[contactId] = name;
-		  
 		  bool lockTaken = false;
 		  try
 		  {
@@ -112,7 +110,7 @@ namespace Contacts
           {
             for (int i = 1; i < nameParts.Length; ++i)
             {
-              contact["lastName"] = contact["lastName"] + " " + nameParts[i] + (i == nameParts.Length+1 ? "" : " " );
+              contact["lastName"] = (i == 1 ? "" : contact["lastName"] + " ") + nameParts[i];
             }
           }
           contact["type.id"] = scarfInfo["contactType"];
@@ -230,7 +228,7 @@ namespace Contacts
       string contactPageText = getPageText(pageUrl, scarfInfo);
 
       Regex regex = new Regex((string)dataPoint["elementRegex"], RegexOptions.Singleline);
-      Match match = regex.Match(contactPageText);
+      Match match = regex.Match(contactPageText ?? "");
       if (match.Success)
       {
           dataPointValue = match.Groups[1].Value;     
@@ -272,7 +270,7 @@ namespace Contacts
             Regex elementRegex = new Regex((string)connector["elementRegex"],
                                     RegexOptions.Singleline);
 
-            Match sectionMatch = sectionRegex.Match(fullText);
+            Match sectionMatch = sectionRegex.Match(fullText ?? "");
             if (sectionMatch.Success)
             {
               IBizObjList articles = app.bizObjMgr.createList("Article");
@@ -349,7 +347,7 @@ namespace Contacts
       {
         Regex baseElementDetailsRegex = new Regex((string)connectorInfo["baseElementDetailRegex"],
                                               RegexOptions.Singleline);
-        Match baseElementDetailMatch = baseElementDetailsRegex.Match(resultText);
+        Match baseElementDetailMatch = baseElementDetailsRegex.Match(resultText ?? "");
 
         if (baseElementDetailMatch.Success)
         {
@@ -394,7 +392,7 @@ namespace Contacts
             foreach (IBizObj twix in twixes)
             {
               Regex elementRegex = new Regex((string)twix["elementRegex"], RegexOptions.Singleline);
-              MatchCollection matches = elementRegex.Matches(resultText);
+              MatchCollection matches = elementRegex.Matches(resultText ?? "");
               if (matches.Count > 0)
               {
                 //Loop through tags and create a big string.
@@ -435,12 +433,23 @@ namespace Contacts
       else
       {
         // An article found by its unique title is recorded as seen so later visits skip it.
-        articles[extId] = conArticleId; //It exists so it must have been added by another thread.
+        bool lockTaken = false;
+        try
+        {
+          // Enter the critical section.
+          Monitor.Enter(scarfInfo, ref lockTaken);
+          articles[extId] = conArticleId; //It exists so it must have been added by another thread.
+        }
+        finally
+        {
+          // Leave the critical section.
+          if (lockTaken) Monitor.Exit(scarfInfo);
+        }
       }
 
       // Without a contact, as when a contact page failed to parse, no association is made. Child
       // spidering still runs.
-      if (null != contact)
+      if (null != contact && null != conArticleId)
       {
         IMap appDataParams = new FlexiMap();
         appDataParams[ "relatedItemId" ] = contact["id"];
@@ -504,6 +513,8 @@ namespace Contacts
                 }
               }
             }
+            if (null != ruleGroup)
+              ruleGroup.waitForCompletion(true);
           }
         }
       }
@@ -553,6 +564,8 @@ namespace Contacts
 			    if (lockTaken) Monitor.Exit(scarfInfo);
 			}
         }
+
+        scarfInfoRootArticleId = (Guid)scarfInfo["rootArticleId"];
 
         // The per-parent article lookup and creation run outside the lock, so concurrent callers
         // can each create one.
