@@ -13,6 +13,7 @@ using Alronia;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Security.Cryptography;
 
 namespace Forums
 {
@@ -924,8 +925,9 @@ namespace Forums
                     newUser.put("productKey", "UM-BasicMember-NB");
                     newUser.put("rootUserInfo.id", userId = new Guid());
                     newUser.put("rootUserInfo.userName", siteUserName);
-                    newUser.put("rootUserInfo.password", "P@ssword");//hack for now
-                    newUser.put("rootUserInfo.password2", "P@ssword");
+                    string newPassword = randomPassword();
+                    newUser.put("rootUserInfo.password", newPassword);
+                    newUser.put("rootUserInfo.password2", newPassword);
                     //contact sib
                     newUser.put("contactInfo.id", newUser["rootUserInfo.id"]);
                     DateTime dd = DateTime.UtcNow;
@@ -996,6 +998,14 @@ namespace Forums
             }
 
             return userId;
+        }
+
+        private static string randomPassword()
+        {
+            byte[] bytes = new byte[18];
+            using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
+                rng.GetBytes(bytes);
+            return Convert.ToBase64String(bytes);
         }
 
         private static string cacheNameSegment(string name)
