@@ -55,11 +55,13 @@ namespace GoogleMap
             // values stay null.
             if(!Cmn.IsEmpty(key) && !Cmn.IsEmpty(address["city"]) && !Cmn.IsEmpty(address["stateProvince"]) && !Cmn.IsEmpty(address["zipCode"]))
             {
-                string request = string.Format("http://maps.google.com/maps/geo?q={0},+{1},+{2},+{3},+{4}&output=json&oe=utf8&sensor=false&key={5}", address["street1"], address["city"], address["stateProvince"], address["zipCode"], address["country.regionCode"], key);
+                string request = string.Format("http://maps.google.com/maps/geo?q={0},+{1},+{2},+{3},+{4}&output=json&oe=utf8&sensor=false&key={5}", Uri.EscapeDataString(Convert.ToString(address["street1"])), Uri.EscapeDataString(Convert.ToString(address["city"])), Uri.EscapeDataString(Convert.ToString(address["stateProvince"])), Uri.EscapeDataString(Convert.ToString(address["zipCode"])), Uri.EscapeDataString(Convert.ToString(address["country.regionCode"])), key);
                 HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(request);
-                HttpWebResponse httpResponse = (HttpWebResponse)httpRequest.GetResponse();
-                Stream responseStream = httpResponse.GetResponseStream();
-                string jsonResponse = new StreamReader(responseStream).ReadToEnd();
+                string jsonResponse;
+                using (HttpWebResponse httpResponse = (HttpWebResponse)httpRequest.GetResponse())
+                using (Stream responseStream = httpResponse.GetResponseStream())
+                using (StreamReader reader = new StreamReader(responseStream))
+                    jsonResponse = reader.ReadToEnd();
                 IDictionary root = JsonMapper.ToObject(jsonResponse) as IDictionary;
                 if (root != null && root.Contains("Placemark"))
                 {
