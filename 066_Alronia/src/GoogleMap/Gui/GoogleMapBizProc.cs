@@ -108,10 +108,10 @@ namespace GoogleMap.Gui
                             if (pageSize > 0)
                             {
                                 // Only the current page is used, for example page 2 of size 10
-                                // gives items 20 to 29. The end is not capped at the list size.
+                                // gives items 20 to 29. The end is capped at the list size.
                                 int page = ((BaseBusinessProcess)bizProc.BizProc).CurrentPage;
                                 start = page * pageSize;
-                                end = start + pageSize;
+                                end = Math.Min(start + pageSize, bizItems.numElements);
                             }
                             for (int i = start; i < end; i++)
                                 addMapItemsFromBizObj(bizItems[i], dataSource, filterField);
