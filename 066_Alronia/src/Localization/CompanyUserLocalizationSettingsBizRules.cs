@@ -90,10 +90,10 @@ namespace Localization
                     {
                         settings["defaultTimeZone.id"] = tzinfo.Id;
                         settings["defaultTimeZone.name"] = tzinfo.DisplayName;
-                        // This stores the whole BaseUtcOffset TimeSpan under "hoursFromUTC.Hours".
+                        // This stores only the integer hours of BaseUtcOffset under "hoursFromUTC".
                         // getUserLocalizationSettings2 stores only the integer hours under
                         // "hoursFromUTC".
-                        settings["defaultTimeZone.hoursFromUTC.Hours"] = tzinfo.BaseUtcOffset;
+                        settings["defaultTimeZone.hoursFromUTC"] = tzinfo.BaseUtcOffset.Hours;
                     }
                 }
             }
