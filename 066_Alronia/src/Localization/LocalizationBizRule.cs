@@ -234,6 +234,7 @@ namespace Localization
             }
             catch (Exception err)
             {
+                throw new LocalizationException("Unable to update UI view translation text", err);
             }
 
 
