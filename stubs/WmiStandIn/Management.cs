@@ -78,7 +78,7 @@ namespace System.Management
 				m_props[p.Name] = p.InnerText;
 		}
 
-		protected ManagementObject() { }
+		protected internal ManagementObject() { }
 
 		public void Put()
 		{
@@ -111,6 +111,12 @@ namespace System.Management
 		public ManagementObjectCollection GetInstances()
 		{
 			return Repository.Query(m_ns, ClassName, new List<string[]>());
+		}
+
+		/// <summary>A new instance of the class, not yet in the repository.</summary>
+		public ManagementObject CreateInstance()
+		{
+			return new ManagementObject { ClassName = ClassName };
 		}
 	}
 

@@ -81,7 +81,7 @@ namespace ManagedServices
                     if (dnAndPort.Length > 1)
                         port = dnAndPort[1];
                     
-                    ManagementClass newbinding = new ManagementClass("\\root\\WebAdministration:BindingElement");
+                    ManagementBaseObject newbinding = new ManagementClass("\\root\\WebAdministration:BindingElement").CreateInstance();
                     
                     newbindings[i] = newbinding;
                     
