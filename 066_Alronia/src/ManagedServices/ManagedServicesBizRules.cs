@@ -34,8 +34,11 @@ namespace ManagedServices
             // The service type nickname picks a type-specific handler whose rule fills in the
             // remaining details.
             IManagedServiceDetails svc = (IManagedServiceDetails)app.factories["ManagedServiceTypes"].createFromNickName((string)service["type"]);
-            IResults results = context.RuleGroup.execute(context, svc.GetDetailsBizRule, service);
-            service = results.CallResults as IBizObj;
+            if (svc.GetDetailsBizRule != null)
+            {
+                IResults results = context.RuleGroup.execute(context, svc.GetDetailsBizRule, service);
+                service = results.CallResults as IBizObj;
+            }
 
             return service;
         }
