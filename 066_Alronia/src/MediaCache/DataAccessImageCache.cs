@@ -51,7 +51,7 @@ namespace MediaCache
             criteria["name"] = imageFileName + "%";
 
             string ret = "";
-            string role = "Data." + (string)m_cacheOptions["MediaCache.getImagesMatch"];
+            string role = "Data." + (string)m_cacheOptions["getImagesMatch"];
             IBizObjList imgs = Application.currentApp.appData[role, criteria] as IBizObjList;
             foreach(IBizObj img in imgs)
             {
