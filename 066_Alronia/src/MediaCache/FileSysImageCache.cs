@@ -325,7 +325,7 @@ namespace MediaCache
       if (myCrypto != null)
         input = myCrypto.createCryptoStream(input);
 
-			using (MediaStream ms = new MediaStream(Path.GetExtension(file.FullName), input, file.FullName))
+			MediaStream ms = new MediaStream(Path.GetExtension(file.FullName), input, file.FullName);
 			{
 
 				res["id"] = new Swaf.BGuid.Guid();
@@ -343,6 +343,7 @@ namespace MediaCache
 				{
 					res["imageProperties"] = getImageFileInfo(name);
 					processMediaFile(file, res, res["location"] + "", previewSize);
+					((IDisposable)ms).Dispose();
 				}
 				else if (imageData == ImageData.allData)
 				{
@@ -399,7 +400,7 @@ namespace MediaCache
 			else
 			{
 				FileInfo file = new FileInfo(fileName);
-				FileStream stream = file.OpenWrite();
+				FileStream stream = file.Open(FileMode.Create, FileAccess.Write);
 				CryptoStream cs = myCrypto.createCryptoStream(stream) as CryptoStream;
 				image.Save(cs, getDesiredEncoder(Path.GetExtension(fileName).Substring(1)), eps);
 
@@ -523,8 +524,8 @@ namespace MediaCache
 				}
 
 				// When the name carries no size (Width -1), or checking is forced, the bitmap is
-				// opened and the file is renamed to include its size. For example, "red.jpg" at
-				// 640x480 becomes "red.640x480.jpg".
+				// opened to read its size, and a name without size is renamed to include it. For
+				// example, "red.jpg" at 640x480 becomes "red.640x480.jpg".
 				if (sz.Width == -1 || ForceCheckMediaFileSize)
 				{
 					string destPath = null;
@@ -540,7 +541,8 @@ namespace MediaCache
 						string ext_part =	srcPath.Substring(lastDot, srcPath.Length - lastDot);
 
 						sz = bm.Size;
-						destPath = string.Format("{0}.{1}x{2}{3}", fn_part, sz.Width, sz.Height, ext_part);
+						if (getSizeFromFileName(name).Width == -1)
+							destPath = string.Format("{0}.{1}x{2}{3}", fn_part, sz.Width, sz.Height, ext_part);
 					}
 
 					// The rename runs after the bitmap is disposed, because the Bitmap keeps the
@@ -555,7 +557,7 @@ namespace MediaCache
 						fi = new System.IO.FileInfo(destPath);
 						name = fi.Name;
 					}
-					else
+					else if (getSizeFromFileName(name).Width == -1)
 					{
 						Swaf.Application.globalApp.Log.println(Swaf.Logging.LoggingLevels.debug100,
 							"FileSysImageCache.processMediaFile Could not open file {0} to check size", fi.FullName);
