@@ -76,7 +76,7 @@ namespace PageEditing
                     }
                     catch (Exception)
                     {
-
+                        throw;
                     }
                 }
                 Match pageCheckRegionMatch = s_menuCheckCode.Match(script);
@@ -103,9 +103,10 @@ namespace PageEditing
         }
         protected void processMenuItem(IApplication app, IBizObjList menuItems, XmlElement el, int depth)
         {
-            foreach (XmlElement e in el.ChildNodes)
+            foreach (XmlNode node in el.ChildNodes)
             {
-                if (e.Name.IndexOf(':') != -1)
+                XmlElement e = node as XmlElement;
+                if (e != null && e.Name.IndexOf(':') != -1)
                 {
                     IMenuItemBuilder builder = getMenuItemBuilder(app, e.Name);
                     IBizObj menuItem = builder.getBizObjFromMenuItemXml(app, e);
@@ -164,6 +165,8 @@ namespace PageEditing
                             for (int i = 0; i < tokens.Length; i++)
                             {
                                 string pageName = tokens[i];
+                                if (pageName.IndexOfAny(new char[] { '"', '\\', '\r', '\n' }) != -1)
+                                    throw new BaseException("Invalid page name in pagesAppliedTo");
                                 if (pageName.EndsWith("/"))
                                     sb.Append("vn.StartsWith(\"").Append(pageName).Append("\")");
                                 else
@@ -174,8 +177,11 @@ namespace PageEditing
                                 }
                             }
                             sb.AppendLine(")");
+                            string menuId = Convert.ToString(menu.get("id")).Replace(" ", "");
+                            if (!s_menuId.IsMatch(menuId))
+                                throw new BaseException("Invalid menu id in updateMenuForEditing");
                             sb.Append("\t\t\tmainMenu = ");
-                            sb.Append(menu.get("id")).AppendLine(";");
+                            sb.Append(menuId).AppendLine(";");
                         }
                     }
                     sb.Append("\t\t//End page menu check area");
@@ -185,15 +191,19 @@ namespace PageEditing
                 {
                     IBizObj menu = menus[0];
                     int topMenuMixIndex = matches[0].Index;
-                    int endBlockIndex = matches[matches.Count - 1].Index + matches[matches.Count - 1].Length + 1;
-                    Match topMenuMixEndMatch = s_endDiv.Match(oldScript, endBlockIndex);
-                    if (topMenuMixEndMatch.Success)
-                        endBlockIndex = topMenuMixEndMatch.Index + topMenuMixEndMatch.Length;
+                    int endBlockIndex = skipLineBreak(oldScript, matches[matches.Count - 1].Index + matches[matches.Count - 1].Length);
                     sb.Append(oldScript.Substring(lastIndex, topMenuMixIndex - lastIndex));
                     int i = 0;
                     int j = 0;
                     foreach (object e in menus)
                     {
+                        if (j > 0 && j < matches.Count)
+                        {
+                            int gapStart = skipLineBreak(oldScript, matches[j - 1].Index + matches[j - 1].Length);
+                            if (gapStart < matches[j].Index)
+                                sb.Append(oldScript.Substring(gapStart, matches[j].Index - gapStart));
+                        }
+                        j++;
                         menu = (IBizObj)e;
                         Stack<IBizObj> recGuard = new Stack<IBizObj>();
                         StringBuilder menuSb = new StringBuilder();
@@ -255,6 +265,15 @@ namespace PageEditing
         static Regex s_menuCheckCode = new Regex("//Page menu check area(.+?)//End page menu check area", RegexOptions.Singleline);
         static Regex s_ifBlocks = new Regex(@"if\((?:vn.(?:CompareTo|StartsWith)\(""([^""]+)""\).*?(?:\|\|)?\s*)+\)\s*mainMenu = ([^;]+);");
         protected static Regex s_endDiv = new Regex(@"^\s*</div>\r?$", RegexOptions.Multiline);
+        static Regex s_menuId = new Regex(@"^[A-Za-z_][A-Za-z0-9_]*$");
+        private static int skipLineBreak(string s, int index)
+        {
+            if (index < s.Length && s[index] == '\r')
+                index++;
+            if (index < s.Length && s[index] == '\n')
+                index++;
+            return index;
+        }
         /// <summary>
         /// Generates the start of the menu tag including all attributes with non-empty values.
         /// </summary>
