@@ -72,7 +72,7 @@ namespace PayPal
             string result = resultsNameValues["ACK"].ToLower();
             if ((result == "success") || (result == "successwithwarning"))
             {
-                if (resultsNameValues["PAYERID"] != null)
+                if (resultsNameValues.ContainsKey("PAYERID"))
                 {
                     // The customer has okayed everything, so update the sales order with the info...
                     m_salesOrder.put("orderContact.firstName", resultsNameValues["FIRSTNAME"]);
