@@ -28,7 +28,12 @@ namespace ShipBoxCalc
                 // Stop when everything is packed or a pass packed nothing new. Comparing with
                 // lastSize keeps the loop from running forever on products no box of this priority
                 // can take.
-                productsNotPacked = getShipBoxForProducts(boxOptions, productsNotPacked, 1, out shipBox);
+                List<Box> leftOverAfterPass = getShipBoxForProducts(boxOptions, productsNotPacked, 1, out shipBox);
+                if (leftOverAfterPass == null)
+                {
+                    break;
+                }
+                productsNotPacked = leftOverAfterPass;
                 if (shipBox != null && shipBox.Contents.Count > 0)
                 {
                     m_suggestedShipmentBoxes.Add(shipBox);
@@ -170,7 +175,7 @@ namespace ShipBoxCalc
                 }
 
                 // stop when the box meets its min percent fill
-                if (candidateShipBox.PercentFilled >= candidateShipBox.MinPercentFill && (lastNumPacked == 0 || productsPacked.Count == lastNumPacked))
+                if (nextSmallestBox.PercentFilled >= nextSmallestBox.MinPercentFill && (lastNumPacked == 0 || productsPacked.Count == lastNumPacked))
                 {
                     productsLeftOver = boxesLeftOverTemp;
                     break;
