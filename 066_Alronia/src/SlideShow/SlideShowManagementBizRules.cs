@@ -150,6 +150,8 @@ namespace SlideShow
             // The save runs for categories as well, just without an info div.
             Swaf.IResults results = context.RuleGroup.execute(context, "updateArticle", slideShow);
             object journalCalls = results.ExceptionInfo;
+            if (journalCalls is Exception)
+                throw (Exception)journalCalls;
         }
 
         public void deleteSlideShow(Swaf.IApplication app, IRuleContext context, Swaf.BGuid.Guid id)
