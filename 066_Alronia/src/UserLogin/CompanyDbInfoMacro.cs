@@ -27,7 +27,7 @@ namespace UserLogin
         [ThreadStatic]
         private static bool s_inMe = false;
         /// <summary>
-        /// Cache shared across threads with no lock. An empty value is cached too, so a company
+        /// Cache shared across threads, guarded by locking on itself. An empty value is cached too, so a company
         /// without its own database is not queried again.
         /// </summary>
         protected static Dictionary<Guid, string> s_companyDbInfo = new Dictionary<Guid, string>();
@@ -48,9 +48,12 @@ namespace UserLogin
                         Guid companyId = principalInfo["companyId"] as Guid;
                         if (companyId != null)
                         {
-                            if (s_companyDbInfo.ContainsKey(companyId))
+                            string cString;
+                            bool cached;
+                            lock (s_companyDbInfo)
+                                cached = s_companyDbInfo.TryGetValue(companyId, out cString);
+                            if (cached)
                             {
-                                string cString = s_companyDbInfo[companyId];
                                 if (!Cmn.IsEmpty(cString))
                                     connectString = cString;
                             }
@@ -61,8 +64,9 @@ namespace UserLogin
                                 IBizObj cDbInfo = app.appData["DA.UserLogin.GetCompanyDbConnectInfo", criteria] as IBizObj;
                                 if (cDbInfo != null)
                                 {
-                                    string cString = (string)cDbInfo["dbConnectionInfo"];
-                                    s_companyDbInfo[companyId] = cString;
+                                    cString = (string)cDbInfo["dbConnectionInfo"];
+                                    lock (s_companyDbInfo)
+                                        s_companyDbInfo[companyId] = cString;
                                     if (!Cmn.IsEmpty(cString))
                                         connectString = cString;
                                 }
