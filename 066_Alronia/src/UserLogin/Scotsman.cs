@@ -187,7 +187,7 @@ namespace AmazonEcs
                                     body.Append("</ul>\r\n");
                                 }
 
-                                if (item.EditorialReviews.EditorialReview != null)
+                                if (item.EditorialReviews != null && item.EditorialReviews.EditorialReview != null)
                                 {
                                     foreach (var erw in item.EditorialReviews.EditorialReview)
                                     {
