@@ -79,7 +79,8 @@ namespace UserLogin {
 
 				}
 			} else {
-
+				validationMsgs = new List<string>();
+				validationMsgs.Add("The password could not be reset.");
 			}
 
 			return validationMsgs;
