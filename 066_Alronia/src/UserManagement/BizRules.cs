@@ -92,6 +92,7 @@ namespace UserManagement
                 {
                     ICSharpCode.SharpZipLib.Zip.ZipOutputStream zOut = inputParams[3] as ICSharpCode.SharpZipLib.Zip.ZipOutputStream;
                     IResults res = app.ruleMgr.execute(context, "backupCompanyUserUserGroups", "UserUserGroups", deployInfo, zOut);
+                    if (res.ExceptionInfo != null) throw res.ExceptionInfo;
                 } //if (Cmn.IsTrue(deployInfo.get("fullCompanyBackup"))...
             }
             catch (Exception e)
@@ -637,8 +638,8 @@ namespace UserManagement
 	        rootUser.put("password", adminPassword);
             anonUser.put("userName", adminUserName);
             anonUser.put("password", adminPassword);
-            anonUser.put("userName", adminUserName);
-            anonUser.put("password", adminPassword);
+            anonUser.put("userName", anonUserName);
+            anonUser.put("password", anonPassword);
             return newCompanySignUp(app, context, company, rootUser, anonUser, false);
         }
 
@@ -707,7 +708,7 @@ namespace UserManagement
             adminUser = BaseBizRule.App.bizObjMgr.create("User");
             adminUser.put("id", new Guid());
             adminUser.put("userName", "admin");
-            adminUser.put("password", "p@ssword");
+            adminUser.put("password", BaseBizRule.App.appData.get("userLoginOptions.defaultAdminPassword"));
 
             anonUser = BaseBizRule.App.bizObjMgr.create("User");
             anonUser.put("id", new Guid());
@@ -798,7 +799,8 @@ namespace UserManagement
                     ((IList)list).Add(defaultAdminUserGroup);
                     rootUser.put("groups", list);
 
-                    app.ruleMgr.execute("setupUserProfile", rootUser);
+                    IResults userRes = app.ruleMgr.execute("setupUserProfile", rootUser);
+                    if (userRes.ExceptionInfo != null) throw new UserManagementException("error executing setupUserProfile for admin user.", userRes.ExceptionInfo);
                 }
 
                 if (anonUser != null)
@@ -818,7 +820,8 @@ namespace UserManagement
                     ((IList)list).Add(defaultAnonUserGroup);
                     anonUser.put("groups", list);
 
-                    app.ruleMgr.execute("setupUserProfile", anonUser);
+                    IResults userRes = app.ruleMgr.execute("setupUserProfile", anonUser);
+                    if (userRes.ExceptionInfo != null) throw new UserManagementException("error executing setupUserProfile for anonymous user.", userRes.ExceptionInfo);
 
                     company.put("anonymousId", anonUser.get("id"));
                 }
@@ -852,9 +855,9 @@ namespace UserManagement
 		{           
 			try {
                 // get profile templates
-                IBizObj company = (IBizObj)app.appData.get("userLoginOptions.defaultCompany");
-                IBizObj adminUser = (IBizObj)app.appData.get("userLoginOptions.defaultAdminUser");
-                IBizObj anonUser = (IBizObj)app.appData.get("userLoginOptions.defaultAnonymousUser");
+                IBizObj company = (IBizObj)((IBizObj)app.appData.get("userLoginOptions.defaultCompany")).Clone();
+                IBizObj adminUser = (IBizObj)((IBizObj)app.appData.get("userLoginOptions.defaultAdminUser")).Clone();
+                IBizObj anonUser = (IBizObj)((IBizObj)app.appData.get("userLoginOptions.defaultAnonymousUser")).Clone();
                 IBizObj defaultAnonUserGroup = (IBizObj)app.appData.get("userLoginOptions.defaultAnonymousUserGroup");
                 IBizObj defaultAdminUserGroup = (IBizObj)app.appData.get("userLoginOptions.defaultAdminUserGroup");
 
@@ -1231,10 +1234,10 @@ app.Log.println(LoggingLevels.DevelopmentLow, "UU: u9");
             param["parentHostId"] = userCompanyId;
 
             IBizObjList list = (IBizObjList)app.appData.get("Data.UserManagement.GetUserManageCompanyInfo", param);
-            IBizObjList company = (IBizObjList)app.appData.get("DA.UserLogin.GetCompany", param);
+            IBizObj company = app.appData.get("DA.UserLogin.GetCompany", param) as IBizObj;
 
             // must be an entry in the matching table and the parent of the company must be able to create child companies
-            return (list.numElements == 0 || !(Boolean)company[0].get("limits.canCreateChildCompanies")) ? false : true;
+            return (list.numElements == 0 || !(Boolean)company.get("limits.canCreateChildCompanies")) ? false : true;
         }
 
         protected Boolean canCompanyCreateChildCompanies(IApplication app, Guid companyId)
