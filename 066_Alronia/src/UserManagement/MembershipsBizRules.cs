@@ -137,12 +137,25 @@ namespace UserManagement
         app.appData.put("Data.CompanyMembership.UpdateMembership", membership);
 
         membership.put("dateUpdated", DateTime.Now);
-        app.appData.put("Data.UserManagement.UpdateGroup", membership);
+        // the membership's user group (same id; none when the membership creates a new company)
+        FlexiMap gm = new FlexiMap();
+        gm["userGroupId"] = membership["id"];
+        IBizObj g = app.appData.get("DA.UserManagement.GetUserGroupDetails", gm) as IBizObj;
+        if (g != null)
+        {
+          g.put("name", membership["name"]);
+          g.put("description", membership["description"]);
+          g.put("dateUpdated", membership["dateUpdated"]);
+          g.put("updatedBy", CurrentUser == null ? null : CurrentUser.get("id"));
+          app.appData.put("Data.UserManagement.UpdateGroup", g);
+        }
+        if (costs.numElements == 0)
+          app.appData.put("Data.CompanyMembership.ClearCosts", membership);
         if (costs.numElements > 0)
         {
           FlexiMap fm = new FlexiMap();
 
-          fm["membershipId"] = membership["id"];
+          fm["membership"] = membership;
           fm["companyId"] = ActiveCompanyId;
           
           app.appData.put("Data.CompanyMembership.ClearCosts", membership);
@@ -162,6 +175,7 @@ namespace UserManagement
       }
       catch (Exception x)
       {
+        throw new UserManagementException("error executing updateCompanyMembership", x);
       }
     }
 
@@ -172,12 +186,13 @@ namespace UserManagement
       {
         FlexiMap fm = new FlexiMap();
         fm["companyId"] = ActiveCompanyId;
-        fm["membershipId"] = membershipId;
+        fm["membership.id"] = membershipId;
         fm["cost"] = cost;
         app.appData.put("Data.CompanyMembership." + (cost.isNew ? "AddMembershipCost" : "UpdateMembershipCost"), fm);
       }
       catch (Exception x)
       {
+        throw new UserManagementException("error executing updateMembershipCost", x);
       }
     }
 
@@ -241,6 +256,7 @@ namespace UserManagement
       }
       catch (Exception x1)
       {
+        throw new UserManagementException("error executing enrollUserInMembership", x1);
       }
     }
   }
