@@ -285,7 +285,7 @@ namespace eCom.Gui
 			if(
 					(step == null && forward == true) ||
 					(step != null && forward == false ) ||
-					!(!(bool)step.get("stepCompleted") && (WizStepOptions)step.get("completeOption") == WizStepOptions.mustCompleteBeforeMoveForward)
+					(step != null && !(!(bool)step.get("stepCompleted") && (WizStepOptions)step.get("completeOption") == WizStepOptions.mustCompleteBeforeMoveForward))
 					    
 						)
 			{
