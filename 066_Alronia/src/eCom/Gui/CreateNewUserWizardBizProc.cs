@@ -154,8 +154,8 @@ namespace eCom.Gui
                     if (results != null && results.ExceptionInfo == null)
                         info["stepCompleted"] = true;   // one step completed
                 }
-                // A failed sign-up leaves stepCompleted untouched and shows a message; any other
-                // outcome, including a null result, marks the step completed.
+                // A failed sign-up leaves stepCompleted untouched and shows a message; a successful
+                // sign-up marks the step completed.
                 if (signupResult != null && signupResult.EComSignUpResultInfo != eComSignUpResult.Success)
                 {
                     if (signupResult.EComSignUpResultInfo == eComSignUpResult.InvalidNewUserAccount)
@@ -163,7 +163,7 @@ namespace eCom.Gui
                     else
                         displayMessage("Error-UserSignupGeneralFailure");
                 }
-                else
+                else if (signupResult != null)
                 {
                     info["stepCompleted"] = true;    // one step completed
                 }
