@@ -73,7 +73,11 @@ namespace eCom.Gui
         if (Cmn.IsEmpty(useImplMode)) useImplMode = App.sessionData["StartCheckoutWizard"];
         // Starts the wizard at once only when waiting is set to "false", read from the process
         // first and then from session data.
-        if (useImplMode is string && ((string)useImplMode).ToLower().CompareTo("false") == 0) startWizard();
+        if (useImplMode is string && ((string)useImplMode).ToLower().CompareTo("false") == 0)
+        {
+          startWizard();
+          wizStarted = wizInfo != null && (bool)wizInfo["wizardStarted"];
+        }
       }
       if (wizStarted)
       {
@@ -196,7 +200,8 @@ namespace eCom.Gui
               if (foundIdx < precheckSteps.numElements)
               {
                 m_setupCurrentStep = true;
-                if(!(wizIdx<foundIdx))wizInfo.put("wizardIndex", ++foundIdx);
+                ++foundIdx;
+                if(wizIdx<foundIdx)wizInfo.put("wizardIndex", foundIdx);
               }
               break;
             }
@@ -333,7 +338,7 @@ namespace eCom.Gui
         if (wizIdx  < base.SourceBizObjs.numElements) step = base.SourceBizObjs[wizIdx = searchForFirstStepNeedingToBeDone(wizIdx)];
       }
       // Fires only when a target step exists, so reaching the end changes nothing.
-      if (!(step==null && (step != null || !fReachedEnd)))
+      if (step != null)
       {
         wizInfo.put("currentStep", step);
         wizInfo.put("wizardIndex", wizIdx);
