@@ -453,7 +453,7 @@ namespace eCom
             IMap aMap = new FlexiMap();
             aMap["parentId"] = productId;
             aMap["entireTree"] = true;   // we want to check all the leafs to see if they
-            aMap["includeSelf"] = false; // are in the sales order
+            aMap["includeSelf"] = true;  // are in the sales order
             aMap["listDetailLevel"] = DetailLevel.Stub;
             IResults result = context.RuleGroup.execute(context, "getProducts", aMap, null);
             IBizObjList filteredList = result.CallResults as IBizObjList;
