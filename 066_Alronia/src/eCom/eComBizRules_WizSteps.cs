@@ -322,7 +322,10 @@ namespace eCom
                     FileInfo fileInfo = new FileInfo(wizardAspxFile);
 
                     wizStep = result.insertNew();
-                    wizStep["id"] = s_madeupWizardStepIdsForDropDown[stepCount++];
+                    wizStep["id"] = stepCount < s_madeupWizardStepIdsForDropDown.Length
+                        ? s_madeupWizardStepIdsForDropDown[stepCount++]
+                        : new Guid(new System.Guid(System.Security.Cryptography.MD5.Create().ComputeHash(
+                            System.Text.Encoding.UTF8.GetBytes(fileInfo.Name))).ToString());
                     wizStep["title"] = fileInfo.Name.Substring(0, fileInfo.Name.Length - 5);
                     wizStep["viewName"] = string.Format("/CheckOutWizards/{0}", fileInfo.Name);
                 }
