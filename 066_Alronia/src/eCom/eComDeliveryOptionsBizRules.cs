@@ -295,13 +295,14 @@ namespace eCom
                     && ((IComparable)option["deliveryMethodName"]).CompareTo(salesOrder["delivery.deliveryMethodName"]) == 0)
                   {
                     // A matching option with an unchanged total leaves the stored delivery as it
-                    // is, but the loop then falls through to the delete below.
+                    // is.
                     if (((IComparable)option["total"]).CompareTo(salesOrder["delivery.total"]) != 0)
                     {
                       salesOrder["delivery"] = option;
                       results = BaseBizRule.App.ruleMgr.execute(context, "updateSalesOrderDeliveryOption", salesOrder, option);
                       return;
                     }
+                    return;
                   }
               }
             }
