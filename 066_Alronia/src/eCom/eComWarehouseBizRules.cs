@@ -57,7 +57,8 @@ namespace eCom
             {
                 warehouse = app.appData["DA.eComWarehouse.getSalesOrderWarehouse", salesOrder] as IBizObj;
 
-                warehouseId = warehouse["sourceWarehouse.id"] as Guid;
+                if (warehouse != null)
+                    warehouseId = warehouse["sourceWarehouse.id"] as Guid;
             }
             if (warehouseId != null)
             {
