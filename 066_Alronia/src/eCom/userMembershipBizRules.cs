@@ -94,7 +94,7 @@ namespace eCom {
 						user["enable"] = !(createNewUserStyle == CreateNewUserStyle.createDisabled); // save the enable/disable flag
 
 						bool isProfessional = true;
-						if (string.Compare(keyParts[2], "nb", true) == 0)
+						if (keyParts.Length > 2 && string.Compare(keyParts[2], "nb", true) == 0)
 							isProfessional = false;
 						user["limits.canEnableBlog"] = isProfessional; // per signup differences.
 
@@ -123,7 +123,7 @@ namespace eCom {
 
 							// notify observers for opening checkouts and adding products to checkout
 							string ocTaskName = "ecomNewUserCreated";
-							if (createNewUserStyle == CreateNewUserStyle.createCalculated)
+							if (createNewUserStyle == CreateNewUserStyle.createDisabled)
 								ocTaskName = "ecomNewDisabledUserCreated";
 							else
 								ocTaskName = "ecomNewAutoUserCreated";
