@@ -102,7 +102,7 @@ namespace eComPayment
 		{
 			Uri firstUri = (Uri) m_app.sessionData[ "firstUrl" ];
 			string siteUrl = firstUri.Host;
-			if ( firstUri.Port != 80 ) siteUrl += ":" + firstUri.Port;
+			if ( !firstUri.IsDefaultPort ) siteUrl += ":" + firstUri.Port;
 
 			if ( !( m_app.sessionData[ "usingCompanyUrl" ] is bool ) || !(bool) m_app.sessionData[ "usingCompanyUrl" ] )
 			{
@@ -110,8 +110,8 @@ namespace eComPayment
 			}
 			siteUrl = siteUrl.TrimEnd( '/' );
 
-			info[ "returnUrl" ] = String.Format( "http://{0}/std/AfterExternalCheckoutPaymentInfo.aspx", siteUrl );
-			info[ "cancelUrl" ] = String.Format( "http://{0}/std/AfterExternalCheckoutPaymentInfo.aspx?paymentCancel=true", siteUrl );
+			info[ "returnUrl" ] = String.Format( "{1}://{0}/std/AfterExternalCheckoutPaymentInfo.aspx", siteUrl, firstUri.Scheme );
+			info[ "cancelUrl" ] = String.Format( "{1}://{0}/std/AfterExternalCheckoutPaymentInfo.aspx?paymentCancel=true", siteUrl, firstUri.Scheme );
 		}
 		protected virtual IBizObj setupPaymentProcessing( out string postBodyContent )
 		{
@@ -161,7 +161,7 @@ namespace eComPayment
 
 					decimal total = ( decimal )lineItem[ "price" ];
 					decimal paymentAmount = total;
-					if ( results.Groups[ "priceType" ].Value.CompareTo( "P" ) == 0 )
+					if ( String.Equals( results.Groups[ "priceType" ].Value, "P", StringComparison.OrdinalIgnoreCase ) )
 					{
 						paymentAmount /= int.Parse( frequency );
 					}
@@ -171,7 +171,7 @@ namespace eComPayment
 					string description = null;
 					int recurCount = int.Parse( frequency ) - 1;
 					string recurEffectiveDate = null;
-					switch ( baseperiod )
+					switch ( baseperiod.ToUpperInvariant() )
 					{
 						case "D":
 							period = recurPeriod = "day";
@@ -225,7 +225,7 @@ namespace eComPayment
 						recurPayment[ "orderItemId" ] = lineItem[ "id" ];
 
 						string desc;
-						if ( results.Groups[ "priceType" ].Value.CompareTo( "P" ) == 0 )
+						if ( String.Equals( results.Groups[ "priceType" ].Value, "P", StringComparison.OrdinalIgnoreCase ) )
 						{
 							desc = String.Format( "{0} - {1} per {2} for {3} more {4}s", lineItem[ "product.title" ], paymentAmount.ToString( "F" ), period, recurCount, recurPeriod );
 						}
@@ -305,11 +305,11 @@ namespace eComPayment
 			HttpWebRequest http = ( HttpWebRequest )WebRequest.Create( url );
 			http.Timeout = 30000;
 			http.Method = "POST";
-			http.ContentLength = postBodyContent.Length;
+			http.ContentLength = Encoding.UTF8.GetByteCount( postBodyContent );
 			try
 			{
 				this.configureWebRequest( http );
-				http.ContentLength = postBodyContent.Length;
+				http.ContentLength = Encoding.UTF8.GetByteCount( postBodyContent );
 				using ( StreamWriter writer = new StreamWriter( http.GetRequestStream() ) )
 				{
 					writer.Write( postBodyContent );
@@ -421,7 +421,7 @@ namespace eComPayment
 				}
 				paymentResults[ "cardNumber" ] = cardNumber;
 				paymentResults[ "nameOnCard" ] = m_paymentInfo[ "paymentInfo.nameOnCard" ];
-				paymentResults[ "securityCode" ] = m_paymentInfo[ "paymentInfo.securityCode" ];
+				paymentResults[ "securityCode" ] = null;
 				paymentResults[ "expireDate" ] = m_paymentInfo[ "paymentInfo.expireDate" ];
 			}
 			catch ( Exception )
