@@ -99,7 +99,7 @@ public class PaymentProcessorConfigBizRules : BaseBizRules
 			procObj ["usingSandbox"] = compProcObj ["usingSandbox"];
 			procObj ["authorizedOption"] = compProcObj ["authorizedOption"];
 			procObj ["companyConfiguration"] = compProcObj ["companyConfiguration"];
-		} else {
+		} else if (!Cmn.IsEmpty(procObj ["configBizObjType"])) {
 			// No company row yet, so a blank configuration of the processor's own type is made for
 			// editing.
 			procObj ["companyConfiguration"] = app.bizObjMgr.create (((string) procObj ["configBizObjType"]));
