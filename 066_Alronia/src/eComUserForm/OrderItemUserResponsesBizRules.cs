@@ -39,7 +39,8 @@ namespace eComUserForm
 			responseForm.put("productTitle", orderItem.get("product.calculatedShortTitle"));
 			responseForm.put("itemBasePrice", orderItem.get("product.sellPrice"));
 			responseForm.put("dateCreated", DateTime.UtcNow);
-			responseForm.put("validated", productUserForm.get("isOptional"));	// These follow the form's 'isOptional' flag
+			if (productUserForm != null)
+				responseForm.put("validated", productUserForm.get("isOptional"));	// These follow the form's 'isOptional' flag
 
 			// Save the blank response
 			int	ret = (int)app.appData.get("DA.eComUserForm.AddOrderItemResponse", responseForm);
@@ -88,7 +89,7 @@ namespace eComUserForm
 
 			if (n < ns)
 				{
-				bool	mustHaveFormPerQuantity = (bool)productUserForm.get("mustHaveFormPerQuantity");
+				bool	mustHaveFormPerQuantity = productUserForm != null && (bool)productUserForm.get("mustHaveFormPerQuantity");
 				int		quantityMissing = ns - n;
 				if (!mustHaveFormPerQuantity)
 					quantityMissing = 1;
@@ -98,7 +99,8 @@ namespace eComUserForm
 					responseForm.put("id", new Swaf.BGuid.Guid());
 					responseForm.put("orderItemId", orderItem.get("id"));
 					responseForm.put("quantity", (mustHaveFormPerQuantity ? 1 : ns - n));
-					responseForm.put("validated", productUserForm.get("isOptional"));	// These follow the form's 'isOptional' flag
+					if (productUserForm != null)
+						responseForm.put("validated", productUserForm.get("isOptional"));	// These follow the form's 'isOptional' flag
 					responseForm.put("dateCreated", DateTime.UtcNow);
 					responseForm.put("productTitle", orderItem.get("product.calculatedShortTitle"));
 					responseForm.put("itemBasePrice", orderItem.get("product.sellPrice"));
