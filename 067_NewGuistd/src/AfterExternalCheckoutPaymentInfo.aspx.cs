@@ -26,7 +26,7 @@ namespace NewGui.std
             PaymentProcessResults result = default(PaymentProcessResults);
 
             proc = payment.TheBizProc as IPaymentProcessingBizProc;
-            if (payment != null)
+            if (proc != null)
             {
                 result = proc.completeExternalPaymentProcessing();
             }
