@@ -342,9 +342,9 @@ namespace Swaf.BizObj
                     }
                 else if (o is Swaf.Container.INameAddressSupport)
                     {
-                    // For a non-IBizObj container the value is put through the parent path name2
-                    // rather than the last segment.
-                    putValidated(name2, newValue);
+                    // For a non-IBizObj container the value is put into the container under the
+                    // last segment.
+                    ((Swaf.Container.INameAddressSupport)o).put(NameAddress.getLastAddress(name), newValue);
                     }
                 else
                     {
@@ -754,9 +754,13 @@ namespace Swaf.BizObj
 
 		if (hidden == true)
 		    {
-		    // get("") returns this object rather than the nameless field, so this writes
-		    // this.ToString(), which is the object's own Xml.
-		    xmlOut.WriteString (get ("").ToString ());
+		    // get("") returns this object rather than the nameless field, so the stored value is
+		    // read directly.
+		    object hiddenVal = getSingleName ("");
+		    if (hiddenVal != null)
+		        {
+		        xmlOut.WriteString (hiddenVal.ToString ());
+		        }
 		    }
 
 		// Write complex properties as sub-element nodes
