@@ -49,6 +49,8 @@ namespace Alronex.BizRule.ThreadedQueue
 				{
 					// Holding the children lock during delivery keeps add and remove from changing
 					// the list mid-iteration, but a slow listener blocks registration.
+					try
+					{
 					lock(m_children)
 					{
 						switch (notifyInfo.type)
@@ -73,10 +75,15 @@ namespace Alronex.BizRule.ThreadedQueue
 									child.ruleFailed(notifyInfo.time, notifyInfo.callId, notifyInfo.ruleName, (Exception)notifyInfo.info);
 								break;
 
-							// An exception here ends the notification thread, and later events are
-							// queued but never delivered.
+							// An exception here is caught below, so the notification thread keeps
+							// delivering later events.
 							default:	throw new Exception("An unknown CallType was used. Update this switch statement.");
 						}
+					}
+					}
+					catch (Exception)
+					{
+						// Keep the notification thread running so later events are still delivered.
 					}
 				}
 			}
