@@ -101,13 +101,14 @@ namespace Alronex.Call
 			}
 
 			// HTML encode in the message format
-			m_msgBody = string.Format(s_callFormat, app.resMgr.fixupForHttp(m_methodName), app.resMgr.fixupForHttp(serInfo.SerialObject),
+			string msgBody = string.Format(s_callFormat, app.resMgr.fixupForHttp(m_methodName), app.resMgr.fixupForHttp(serInfo.SerialObject),
 				serInfo.TypeName);
 
 			// create a messaging helper instance from the string describing what to create
+			IMessagingSystem helper;
 			try
 			{
-				this.m_helper = (IMessagingSystem) MessagingSystemFactory.createFromNickName(m_provider);
+				helper = (IMessagingSystem) MessagingSystemFactory.createFromNickName(m_provider);
 			}
 			catch (Exception e)
 			{
@@ -119,12 +120,12 @@ namespace Alronex.Call
 			// the message is sent one way and the call returns null.
 			if (!m_replyDestination.Equals("") && !m_replyQueueManager.Equals(""))
 			{
-				xmlResult = m_helper.send(m_msgBody, type, m_destination, m_connection, m_format, new FlexiMap(),
+				xmlResult = helper.send(msgBody, type, m_destination, m_connection, m_format, new FlexiMap(),
 					m_replyDestination, m_replyQueueManager);
 			}
 			else
 			{
-				m_helper.send(m_msgBody, type, m_destination, m_connection, m_format, new FlexiMap());
+				helper.send(msgBody, type, m_destination, m_connection, m_format, new FlexiMap());
 			}
 			if (!xmlResult.Equals(""))
 			{
@@ -186,7 +187,10 @@ namespace Alronex.Call
 			} 
 			catch (Exception) 
 			{
-				System.Diagnostics.Debugger.Break();
+				if (System.Diagnostics.Debugger.IsAttached)
+				{
+					System.Diagnostics.Debugger.Break();
+				}
 				rv = p;
 			}
 			return rv;
