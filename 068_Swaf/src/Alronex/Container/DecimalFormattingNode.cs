@@ -92,9 +92,9 @@ namespace Swaf.Container
 			{
 				string s = newValue.ToString();
 				// Removes every character except digits, '.', '-' and '|', so "$1,234.50" parses
-				// as 1234.50; Parse then uses the current culture.
+				// as 1234.50; Parse then uses the invariant culture.
 				s = System.Text.RegularExpressions.Regex.Replace(s, @"[^\d|\.|-]", "");
-				this.m_innerVal = Decimal.Parse(s);
+				this.m_innerVal = Decimal.Parse(s, CultureInfo.InvariantCulture);
 			}
 		}
 		
