@@ -144,7 +144,12 @@ namespace Alronex.Container
 		#region IEnumerable implementation
 		public IEnumerator GetEnumerator()
 		{
-			return ((IEnumerable)m_stack[0]).GetEnumerator();
+			ArrayList all = new ArrayList();
+			foreach (object layer in m_stack)
+				if (layer != null)
+					foreach (object item in (IEnumerable)layer)
+						all.Add(item);
+			return all.GetEnumerator();
 		}
 		#endregion IEnumerable
 
