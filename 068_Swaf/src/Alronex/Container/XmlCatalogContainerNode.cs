@@ -175,7 +175,8 @@ namespace Swaf.Container
             if ( m_childType == null || m_childType.Equals ( String.Empty ) )
             {
                 // broadcast to any listeners that a new object is being cached
-                IList listeners = CatalogEventsHandlers [ CatalogEvents.CachingCatalogItemEvent ] as IList;
+                IDictionary handlers = CatalogEventsHandlers;
+                IList listeners = handlers == null ? null : handlers [ CatalogEvents.CachingCatalogItemEvent ] as IList;
                 if ( listeners != null )
                 {
 					// call all the delegates
@@ -690,7 +691,10 @@ namespace Swaf.Container
 					DirectoryInfo tempDir = (DirectoryInfo)baseInfo;
 					FileInfo[] files = tempDir.GetFiles("*.xml");
 					foreach (FileInfo file in files)
-						result.put(file.Name, parent.get(file.Name));
+					{
+						string entryName = System.IO.Path.GetFileNameWithoutExtension(file.Name);
+						result.put(entryName, parent.get(entryName));
+					}
 				}
 				else if (typeInfo == FileType.File)
 					parent.get(((FileInfo)baseInfo).Name);
