@@ -336,6 +336,8 @@ namespace Alronex.DataAccess
 							}
 							else
 							{														
+								dbItem.release();
+								cmd.Dispose();
 								throw new DataRequestException(m_catalogEntryName, "Error executing data command", e);
 							}
 						}
