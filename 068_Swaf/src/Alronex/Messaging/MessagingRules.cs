@@ -67,6 +67,7 @@ namespace Swaf.Messaging
 					{
 						// schedule this task to happens again in delay time
 						this.scheduleMonitoring(app,delayTime,info,observer);
+						return;
 					}
 				}
 				else
