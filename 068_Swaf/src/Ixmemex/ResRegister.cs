@@ -33,6 +33,9 @@ namespace Ixmemex
     [DllImport("kernel32.dll")] 
     public static extern string LockResource(int resInfo);
 
+    [DllImport("kernel32.dll", EntryPoint = "LockResource")] 
+    private static extern IntPtr LockResourcePtr(int resData);
+
     [DllImport("kernel32.dll")] 
     public static extern int SizeofResource(int module, int resInfo); 
 
@@ -89,12 +92,15 @@ namespace Ixmemex
               if (hGlobal == 0) 
                 throw new WebException("Unable to LoadResource " + name + " after finding it"); 
 
-              // The resource text is narrowed to ASCII, so characters outside ASCII are replaced
-              // in the bytes that are returned.
-              byte[] content = System.Text.Encoding.ASCII.GetBytes(LockResource(hGlobal).ToCharArray()); 
+              // The resource text, of the size reported for the resource, is narrowed to ASCII, so
+              // characters outside ASCII are replaced in the bytes that are returned.
+              IntPtr pData = LockResourcePtr(hGlobal); 
 
-              if (content == null) 
+              if (pData == IntPtr.Zero) 
                 throw new WebException("Unable to LockResource and retrieve data from " + name); 
+
+              string text = Marshal.PtrToStringAnsi(pData, SizeofResource(hModule, hResource)); 
+              byte[] content = System.Text.Encoding.ASCII.GetBytes(text.ToCharArray()); 
 
               return new ResWebResponse(content, m_uri); 
             } 
