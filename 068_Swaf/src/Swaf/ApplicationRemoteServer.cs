@@ -33,7 +33,7 @@ namespace Swaf
 				{
 					//Create a server channel and register it
 					BinaryServerFormatterSinkProvider clientSinkProvider = new BinaryServerFormatterSinkProvider();
-					clientSinkProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+					clientSinkProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
 					BinaryClientFormatterSinkProvider serverSinkProvider = new BinaryClientFormatterSinkProvider();
 
 					IDictionary properties = new System.Collections.Hashtable();
@@ -50,7 +50,7 @@ namespace Swaf
 				{
 					//Create a server channel and register it
 					SoapServerFormatterSinkProvider clientSinkProvider = new SoapServerFormatterSinkProvider();
-					clientSinkProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+					clientSinkProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
 
 					IDictionary properties = new System.Collections.Hashtable();
 					properties["port"] = int.Parse((string)httpPort);
