@@ -221,15 +221,16 @@ namespace Swaf.BizObj
             }
 
             // The new object takes the looked-up key with its dirty flags cleared, so it does not
-            // look like a pending change. It is added to the key index rather than to this list
-            // directly.
+            // look like a pending change. It is added to the key index, when one exists, rather
+            // than to this list directly.
             if (createErrorObj && ret == null)
             {
                 ret = Application.globalApp.bizObjMgr.create(m_bizObjType.Name);
                 ret.put(m_bizObjType.KeyFieldNames, keyVal);
                 ret.clearDirtyFlags();
-                IKeyedBizObjList idx = getIndex(objectType.KeyFieldNames);
-                idx.Add(ret);
+                IKeyedBizObjList idx = Source == null ? null : getIndex(objectType.KeyFieldNames);
+                if (idx != null)
+                    idx.Add(ret);
             }
 
             if (NameAddress.isSingleAddress(nameAddress))
