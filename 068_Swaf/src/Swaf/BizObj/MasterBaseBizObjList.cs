@@ -82,7 +82,7 @@ namespace Swaf.BizObj
 						else 
 						{
 							// create a secondary record
-							rez=getNewBaseBizObj(false);
+							rez=getNewBaseBizObj(true);
 
 							// set the record's new pointers (we don't want to fill in its other fields).
 							rez.put(m_baseListFieldNameforMaster, master);
