@@ -177,7 +177,8 @@ namespace Swaf.BizObj.Virtual
                 for (int i = 0; i < this.numElements; i++)
                 {
                     IBizObj obj = this[i];
-                    obj.getXml(null, decoInfo, setOnly, dirtyOnly, newOnly, getBasic, getObjs, getILists, getSysVals, xmlOut);
+                    if (obj != null)
+                        obj.getXml(null, decoInfo, setOnly, dirtyOnly, newOnly, getBasic, getObjs, getILists, getSysVals, xmlOut);
                 }
             }
 
@@ -239,7 +240,8 @@ namespace Swaf.BizObj.Virtual
         public override void Clear()
         {
             m_pageData = null;
-            m_lastTotalCount = -1;
+            m_currentPage = 0;
+            m_lastTotalCount = m_getTotalCountBizrule != null ? -1 : s_defaultCount;
         }
 
         protected Swaf.IApplication App
