@@ -30,7 +30,7 @@ namespace Swaf.BizObj.basic
 
         /// <summary>
         /// Returns true to exclude an object when any field differs; a null or empty filter
-        /// excludes nothing. A null field value throws on ToString.
+        /// excludes nothing. A null field value is compared as an empty string.
         /// </summary>
         public bool shouldFilter(IBizObj obj)
         {
@@ -42,7 +42,7 @@ namespace Swaf.BizObj.basic
                 fld = p[0];
                 v = p[1];
 
-                if (!((INameAddressSupport)obj).get(fld).ToString().ToLower().Equals(v))
+                if (!Convert.ToString(((INameAddressSupport)obj).get(fld)).ToLower().Equals(v))
                     return true;
             }
             return false;
