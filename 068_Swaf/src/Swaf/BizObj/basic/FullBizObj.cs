@@ -42,7 +42,7 @@ namespace Swaf.BizObj.basic {
         }
         
         public override IEnumerator GetEnumerator() {
-            return m_assignedFields.GetEnumerator();
+            return m_assignedFields == null ? new Hashtable().GetEnumerator() : m_assignedFields.GetEnumerator();
         }
 
         public FullBizObj(string parentFieldName, IBizObjDefinition info, XmlTextReader xml) :
