@@ -140,7 +140,7 @@ namespace Swaf.BizObj.basic
 			{
 				// The typed class has no XML constructor in this path, so the list is parsed
 				// generically and its object collection is handed to the typed instance.
-				FullBizObjList lst = new FullBizObjList(objType, source, xml);
+				FullBizObjList lst = new FullBizObjList(objType, source, xml, extraInfo);
 				IClassFactory ef = FullBizObj.EarlyBindFactory;
 				string objName = lst.objectType.Name + "List";
 				object[] args = new object[] { lst.Name, lst.objectType };
@@ -169,8 +169,10 @@ namespace Swaf.BizObj.basic
 				string typeInfo = xml.GetAttribute("type");
 				if (typeInfo != null && m_bizObjType == null)
 					m_bizObjType = mgr.getBizObjDefinition(typeInfo);
-				while(xml.Read()) 
+				bool skipped = false;
+				while(skipped || xml.Read()) 
 				{
+					skipped = false;
 					switch (xml.NodeType)
 					{
 						case XmlNodeType.Element: 
@@ -183,6 +185,7 @@ namespace Swaf.BizObj.basic
 							catch (BadBizObjTypeException) 
 							{
 								xml.Skip();
+								skipped = true;
 							}
 							break;
 						case XmlNodeType.EndElement:
