@@ -330,7 +330,7 @@ namespace Swaf.BizObj.xml
             if (m_nodeList != null)
             {
                 m_cursor = m_nodeList.GetEnumerator();
-                m_cursorPos = 0;
+                m_cursorPos = -1;
             }
         }
 
@@ -374,7 +374,7 @@ namespace Swaf.BizObj.xml
                 if (m_cursorPos > pos)
                 {
                     m_cursor.Reset();
-                    m_cursorPos = 0;
+                    m_cursorPos = -1;
                 }
                 
                 while (m_cursorPos<pos)
