@@ -90,6 +90,11 @@ namespace Swaf.BizObj.xml
 						valueElement.InnerText = val.ToString();
 					}
 				}
+				// or neither exists yet, so store the value as an attribute
+				else if (val != null)
+				{
+					classElement.SetAttribute(m_field.Name, val.ToString());
+				}
 			}
 		}
 
