@@ -254,8 +254,11 @@ namespace Swaf.BizRule
 			// despite its message.
 			if (string.Compare(firstAddress, "bizobj", true) == 0)
 			{
+				// The bizobj written to is kept so that later reads return the same instance.
+				if (m_detailedBizObj == null)
+					m_detailedBizObj = this.BizObj;
 				// If BizObj resolves to null this dereference throws.
-				this.BizObj.put(NameAddress.getRemainingAddress(nameAddress), val);
+				m_detailedBizObj.put(NameAddress.getRemainingAddress(nameAddress), val);
 				return;
 			}
 
