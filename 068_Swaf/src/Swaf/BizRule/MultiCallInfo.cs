@@ -34,7 +34,7 @@ namespace Swaf.BizRule
 			// de-serialize each item in the list
 			foreach(XmlElement el in xmlDoc.DocumentElement.ChildNodes)
 			{
-				list.Add(Swaf.Serialization.deserialize(el.GetAttribute("type"), el.InnerXml));				
+				list.Add(Swaf.Serialization.deserialize(el.GetAttribute("type"), el.InnerText));				
 			}
 
 			m_ruleParams = list;
