@@ -526,7 +526,7 @@ namespace Swaf.BizRule
 				callInfo = callInfo.Replace(Swaf.Call.MessagingRuleMgrCall.RuleMessageIdentifier,"");
 			}
 
-			string[] pairs = callInfo.Split('&');
+			string[] pairs = System.Text.RegularExpressions.Regex.Split(callInfo, "&(?!(?:[a-zA-Z][a-zA-Z0-9]*|#[0-9]+|#[xX][0-9a-fA-F]+);)");
             
 			CallInfo ci = new CallInfo(null , null, null);
 
