@@ -92,6 +92,7 @@ namespace Swaf.BizRule.ThreadedQueue {
             try {
                object results = null ;
                Exception err = null ;
+               string callId = ruleInfo.CallInfo.Id ;
                try {
                     // Assign context info into incoming paramters ;
                     // supporetd by all rules.
@@ -159,9 +160,9 @@ namespace Swaf.BizRule.ThreadedQueue {
                         m_callback.call(ruleInfo); 
                     } catch ( Exception ) {
                         // ruleInfo.CallInfo was set to null in the finally block above, so this
-                        // message line reads a released call.
+                        // message line uses the call id saved before execution.
                         context.App.Log.println(-1,context.App.resMgr.getMessage("BusinessRules.Rules.CallbackFailure",  
-                            ruleInfo.CallInfo.Id,m_callback.ToString() ) );
+                            callId,m_callback.ToString() ) );
                         // rule has been completed. and results written back out
                         // if callback is the cause of failing, 
                         // note it, but do not mark rule as failed.
