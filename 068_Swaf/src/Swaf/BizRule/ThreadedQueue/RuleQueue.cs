@@ -111,6 +111,7 @@ namespace Swaf.BizRule.ThreadedQueue
 
 		public void stop()
 		{
+			m_stopped = true;
 			foreach (Worker w in m_workers)
 				w.stopProcessing(false);
 			// Releasing the semaphore wakes every blocked worker so they can see they were told to
