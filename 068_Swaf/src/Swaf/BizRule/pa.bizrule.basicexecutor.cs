@@ -146,9 +146,10 @@ namespace Swaf.BizRule {
                         group.execute(context, ruleName, null, null, par);
                     }
                 }
-                // An empty collection never creates a group, so this line then fails on a null
-                // group.
-                group.waitForCompletion(false);
+                // An empty collection never creates a group, so there is then nothing to wait for.
+                if(group != null) {
+                    group.waitForCompletion(false);
+                }
                 return group;
             }
         }
