@@ -43,7 +43,8 @@ namespace Swaf.Call
 		/// <summary>
 		/// Tries members from the rotated start. A CallException from a member moves on to the next
 		/// one; any other exception ends the call as a RoundRobinCallException. The loop exits only
-		/// on success, on a member setting bWorkDone, or on reaching a disabled member.
+		/// on success, on a member setting bWorkDone, on reaching a disabled member, or after every
+		/// member has been tried once.
 		/// </summary>
 		public override object call(params object[] p)
 		{
@@ -104,6 +105,8 @@ namespace Swaf.Call
 					{
 						// try again, but rr next in list
 						i = (i + 1) % m_internalCalls.Count;
+						if (i == startCallIndex)
+							bInterateCalls = false;
 					}
 				}
 			}
