@@ -56,10 +56,10 @@ namespace Swaf
 				return result;
 			}
 				
-			// The loop runs over the other object's count; if this instance has fewer parts,
-			// indexing throws ArgumentOutOfRangeException, and extra parts on this side are
-			// ignored.
-			for (int i = 0; i < compObj.m_comparables.Count; i++)
+			// The loop runs over the shorter part list; when all shared parts tie, the composite
+			// with fewer parts sorts first.
+			int count = Math.Min(m_comparables.Count, compObj.m_comparables.Count);
+			for (int i = 0; i < count; i++)
 			{
 				IComparable thatComparable = compObj.m_comparables[i] as IComparable;
 				IComparable thisEntry = m_comparables[i] as IComparable;
@@ -91,6 +91,9 @@ namespace Swaf
 				}
 			}
 
+			if (result == 0)
+				result = m_comparables.Count.CompareTo(compObj.m_comparables.Count);
+
 			return result;
 		}
 		
@@ -118,12 +121,12 @@ namespace Swaf
 		}
 
 		/// <summary>
-		/// The hash is based on identity while Equals is value-based, so equal instances can hash
-		/// differently in a Hashtable.
+		/// The hash is based on the concatenated text of the parts, so instances with equal parts
+		/// hash alike in a Hashtable.
 		/// </summary>
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return ToString().GetHashCode();
 		}
 
 		public override string ToString()
