@@ -478,7 +478,7 @@ namespace Swaf.Config {
                 // accepted and does nothing.
                 if (String.Compare(type, "feature") == 0) {
                     m_cm.readConfigFile(configInfo.Context,
-                                        configInfo.getChildText(),
+                                        configInfo.getChildText()+".xml",
                                         false,
                                         UseTextReader, 
                                         configInfo.LineNumber);
