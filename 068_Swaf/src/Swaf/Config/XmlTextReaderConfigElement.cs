@@ -38,16 +38,21 @@ namespace Swaf.Config
       }
     }
     /// <summary>
-    /// Every read consumes the element from the reader by advancing past it, so a second read
-    /// returns a different element or fails. The flag records that the children have already been
-    /// read through.
+    /// Every read consumes the element from the reader, leaving it on the element's end tag (or on
+    /// the element itself when empty), so a second read fails. The flag records that the children
+    /// have already been read through.
     /// </summary>
     public XmlElement Element
     {
       get
       {
         XmlDocument doc = new XmlDocument();
-        string docStr = m_xmlReader.ReadOuterXml();
+        string docStr;
+        using (XmlReader sub = m_xmlReader.ReadSubtree())
+        {
+          sub.MoveToContent();
+          docStr = sub.ReadOuterXml();
+        }
         doc.LoadXml(docStr);
         m_readThroughChildren = true;      
         return doc.DocumentElement;
@@ -62,14 +67,15 @@ namespace Swaf.Config
     }
     public string getChildText(string defaultValue)
     {
-      // ReadInnerXml also consumes the children. When it stops on the end tag, the extra Read
-      // moves past it, so the reader ends up after the element.
-      string rtn = m_xmlReader.ReadInnerXml();
-      m_readThroughChildren = true;
-      if (m_xmlReader.NodeType == XmlNodeType.EndElement)
+      // The children are read through a subtree reader, which leaves the reader on the element's
+      // end tag (or on the element itself when empty); the caller's next Read moves past it.
+      string rtn;
+      using (XmlReader sub = m_xmlReader.ReadSubtree())
       {
-        m_xmlReader.Read();
+        sub.MoveToContent();
+        rtn = sub.ReadInnerXml();
       }
+      m_readThroughChildren = true;
       if (rtn != null) 
       {
         return rtn;
