@@ -52,7 +52,7 @@ namespace Swaf.Container
                         return m_stack[0].GetEnumerator();
                   }
 
-                  return null;
+                  return new DictionaryStackEnumerator(m_stack.ToArray());
             }
 
 
