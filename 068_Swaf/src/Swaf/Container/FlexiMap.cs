@@ -376,10 +376,11 @@ namespace Swaf.Container {
         }
 
         /// <summary>
-        /// Only the values are cleared; their creation patterns stay in m_createPatterns.
+        /// The values are cleared along with their creation patterns in m_createPatterns.
         /// </summary>
         public void Clear() {
             m_fields.Clear();
+            m_createPatterns.Clear();
         }
 
         public ICollection Values {
