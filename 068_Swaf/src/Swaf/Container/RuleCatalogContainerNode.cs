@@ -34,13 +34,13 @@ namespace Swaf.Container
 
 		public RuleCatalogContainerNode(Match mr, object[] extraInfo)
 		{
-			// A single group is only the whole match, so reading group 1 then yields an empty rule
-			// name, and the cache type is never read from group 2.
-			if (mr.Groups.Count == 1 || mr.Groups.Count == 2)
+			// Group 0 is only the whole match, so the rule name is read from group 1
+			// and the cache type, when present, from group 2.
+			if (mr.Groups.Count == 2 || mr.Groups.Count == 3)
 			{
 				m_ruleName = mr.Groups[1].Value;
 				m_map = new FlexiMap();
-				if (mr.Groups.Count == 2)
+				if (mr.Groups.Count == 3)
 					m_cacheType = mr.Groups[2].Value;
 			}
 		}
