@@ -447,7 +447,7 @@ namespace Swaf.Container
                 // since Version receiving sync can get messed if we don't get resolved names because
                 // entries in container has not been received, let's try to find it directly. If we
                 // cannot find, it we will see if it is actually an exact match.
-                while(!updAddress.Equals("") && !File.Exists(Path.Combine(m_base.FullName, updAddress.Replace("::", ".") + ".xml")))
+                while(!updAddress.Equals("") && !getFileInfo(m_base.FullName, updAddress.Replace("::", ".")).Exists)
                 {
                     int index = updAddress.LastIndexOf(m_versioningDelimiter);
                     if(index > 0)
@@ -461,7 +461,7 @@ namespace Swaf.Container
 
                 } // -- end of if no exact match
                 if(!updAddress.Equals(""))
-    				return File.Exists(Path.Combine(m_base.FullName, updAddress.Replace("::", ".") + ".xml"));
+    				return getFileInfo(m_base.FullName, updAddress.Replace("::", ".")).Exists;
 			}
 			
 			return false;
