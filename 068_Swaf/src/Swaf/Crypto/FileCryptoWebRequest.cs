@@ -85,20 +85,30 @@ namespace Swaf.Crypto
                             byte[] next;
                             string raw;
                             int index;
+                            int read;
                             do 
                             {
                                 next = new byte[100];
-                                // Reads 100-byte chunks until the end marker appears. A file
-                                // without the end marker never ends this loop.
-                                offset += m_readStream.Read(next, 0, 100);
+                                // Reads 100-byte chunks until the end marker appears or the
+                                // end of the file is reached.
+                                read = m_readStream.Read(next, 0, 100);
+                                offset += read;
                                 raw = System.Text.Encoding.UTF8.GetString(next);
                                 data += raw;
                                 index = data.IndexOf(END_IDENTIFIER);
-                            } while (index == -1);
-                            KINFO = data.Substring(tmp.Length, index - tmp.Length);
+                            } while (index == -1 && read > 0);
+                            if (index == -1)
+                            {
+                                //no end marker, this is NOT KINFO, push back to beginning of Stream
+                                offset = 0;
+                            }
+                            else
+                            {
+                                KINFO = data.Substring(tmp.Length, index - tmp.Length);
 
-                            //move to the end of the begining KINFO, essentially, make sure the stream does not see the KINFO bytes
-                            offset = index + END_IDENTIFIER.Length;
+                                //move to the end of the begining KINFO, essentially, make sure the stream does not see the KINFO bytes
+                                offset = index + END_IDENTIFIER.Length;
+                            }
                             m_readStream.Seek(offset, System.IO.SeekOrigin.Begin);
                         }
                         else
@@ -123,11 +133,11 @@ namespace Swaf.Crypto
 
             public override void Close()
             {
- 	            base.Close();
                 if (m_cryptoStream != null)
                     m_cryptoStream.Close();
                 if (m_readStream != null)
                     m_readStream.Close();
+ 	            base.Close();
             }
 
             public override long ContentLength
