@@ -281,8 +281,9 @@ namespace Swaf.DataAccess.AdoNet
 				}
 
 				string fFieldName = fi.FieldName;
-				// This runs even when m_currentBizObj is null and would throw then.
-				m_currentBizObj.get(fFieldName);
+				// This runs only when a current business object is set.
+				if (m_currentBizObj != null)
+					m_currentBizObj.get(fFieldName);
 			}
 		}
 
