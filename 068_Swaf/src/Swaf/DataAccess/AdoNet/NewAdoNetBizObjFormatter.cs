@@ -335,6 +335,10 @@ namespace Swaf.DataAccess.AdoNet
 						gotChild = true;
 						restOfSpec = restOfSpec.Substring(match.Length);	
 					}
+					else
+					{
+						break;
+					}
 				}
 				
 				// cleanup code 
