@@ -216,6 +216,8 @@ namespace Swaf.DataAccess
                             bldNode.Children[m.Groups[1].Value] = buildMatchNodeInfo(m.Groups[1].Value + "(" + m.Groups[2].Value + ")", bldNode);
                         args = args.Substring(m.Length);
                     }
+                    else
+                        break;
                 }
 
                 string parentName = nodeName.ToUpper();
