@@ -48,6 +48,7 @@ namespace Swaf.DataAccess
 		public virtual object formatResults()
 		{
 			object results = null;
+			bool formatted = false;
 			DateTime startTime = DateTime.Now;
 			try
 			{
@@ -83,6 +84,7 @@ namespace Swaf.DataAccess
 							AppDomain.GetCurrentThreadId(), elapsed);
 					}
 				}
+				formatted = true;
 			}
 			catch (Exception e)
 			{
@@ -94,9 +96,20 @@ namespace Swaf.DataAccess
 			{
 				// The reader must be closed before output parameters are read, since ADO.NET
 				// providers only fill output values once the reader is closed.
-				m_req.DataReader.Close();
-				populateOutParams();
-				m_req.DbConnection.release();
+				try
+				{
+					m_req.DataReader.Close();
+					populateOutParams();
+				}
+				catch (Exception)
+				{
+					if (formatted)
+						throw;
+				}
+				finally
+				{
+					m_req.DbConnection.release();
+				}
 			}
 
 			// This counter is only reached when formatting succeeds; the elapsed time is measured
