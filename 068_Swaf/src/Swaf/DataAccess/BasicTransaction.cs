@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Threading;
 
@@ -33,14 +34,25 @@ namespace Swaf.DataAccess {
                 doRollback = true;
             }
 
+            Exception firstError = null;
             foreach(IConnectionItem itm in m_connections.Values) {
-                if(doRollback) {
-                    itm.rollback();
-                } else {
-                    itm.commit();
+                try {
+                    if(doRollback) {
+                        itm.rollback();
+                    } else {
+                        itm.commit();
+                    }
+                } catch(Exception e) {
+                    if(firstError == null) {
+                        firstError = e;
+                    }
+                } finally {
+                    // Every connection is force-closed after its commit or rollback.
+                    itm.forceClose();
                 }
-                // Every connection is force-closed after its commit or rollback.
-                itm.forceClose();
+            }
+            if(firstError != null) {
+                throw firstError;
             }
         }
         #endregion
