@@ -63,8 +63,11 @@ namespace Swaf.DataAccess
 		/// </summary>
 		protected void processHooks(XmlElement el)
 		{
-			foreach(XmlElement hook in el.ChildNodes)
+			foreach(XmlNode hookNode in el.ChildNodes)
 			{
+				XmlElement hook = hookNode as XmlElement;
+				if(hook == null)
+					continue;
 				try
 				{
 					IDbConnectionHook connHook = (IDbConnectionHook)Cmn.callCtor(hook.GetAttribute("type"));
