@@ -175,8 +175,7 @@ c.id = '{1}';
 		//-----------------------------------------
 		public bool CreateOnLoad
 		{
-			// Any assignment, including false, sets creation on load to true.
-			set { m_createActiveOnLoad = true; }
+			set { m_createActiveOnLoad = value; }
 		}
 	}
 }
