@@ -132,6 +132,6 @@ public class ActionCheckBox : Swaf.Gui.AspNet2.ActionCheckBox, IAjaxClientContro
 		get{return false;}
 	}
 
-	public bool CreateOnLoad {set{m_createActiveOnLoad = true;}}
+	public bool CreateOnLoad {set{m_createActiveOnLoad = value;}}
 }
 }
