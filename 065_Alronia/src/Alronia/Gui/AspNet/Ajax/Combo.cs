@@ -230,7 +230,8 @@ namespace Alronia.Gui.AspNet.Ajax
             {
                 if (abp == null)
                     abp = BPC.getActiveBizProc(State.ParentBizProcIds[0]);
-                Data.provider().setDataSource(abp.BizProc.SourceBizObjs);
+                if (abp != null)
+                    Data.provider().setDataSource(abp.BizProc.SourceBizObjs);
             }
         }
 
