@@ -19,6 +19,8 @@ namespace Alronia.Gui.AspNet.Pelvoto2 {
 
         protected override void OnLoad(EventArgs e) {
             base.OnLoad(e);
+            if (BPC == null)
+                return;
 
             ActiveWidget aw = null;
             bool usedFromState = BPC.getWidgetOfflineState(WidgetId) != null;
