@@ -160,6 +160,18 @@ namespace Alronia.Tests
 			Assert.Equal("", metaTagsWritten("getPageMetaTags", page));
 		}
 
+		/// <summary>The rating widget of a Rating category property (RatingControl) shows the stored rating checked.</summary>
+		[Fact]
+		public void ARatingShowsItsStoredValueChecked()
+		{
+			var rating = new Alronia.Gui.AspNet.RatingControl();
+			rating.SelectedValue = 3;
+			var html = new System.IO.StringWriter();
+			rating.RenderControl(new System.Web.UI.HtmlTextWriter(html));
+			Assert.Contains("value='3' title='' checked='checked' />", html.ToString());
+			Assert.Equal(1, System.Text.RegularExpressions.Regex.Matches(html.ToString(), "checked=").Count);
+		}
+
 		[Fact]
 		public void ExtensionsRunAfterTheRulesTheyExtend()
 		{
