@@ -577,11 +577,30 @@ namespace Alronia.Tests
 			IBizObj limits = (IBizObj)((IBizObj)run("getCompanyMembershipDetail", membership)).get("limits");
 			limits.put("maxTotalArticles", 25);
 			limits.put("maxImages", 7);
+			// the update also renames the membership's group and stores its costs
+			membership.put("name", "Platinum " + id);
+			IBizObj cost = ((IBizObjList)membership.get("costs")).insertNew();
+			cost.put("id", new BGuid.Guid(Guid.NewGuid()));
+			cost.put("cost", 9.5m);
+			cost.put("timeLength", 12);
+			cost.put("timeType", "M");
 			run("updateCompanyMembership", membership);
 
 			IBizObj stored = ((IBizObjList)run("getCompanyMemberships", Main, null)).search("id", id);
 			Assert.Equal(25, ((IBizObj)run("getCompanyMembershipDetail", stored)).get("limits.maxTotalArticles"));
 			Assert.Equal(7, stored.get("limits.maxImages"));
+			Assert.Equal("Platinum " + id, ((IBizObj)run("getUserGroupDetails", id)).get("name"));
+			Assert.Equal(12, ((IBizObjList)run("getMembershipCosts", id))[0].get("timeLength"));
+			IBizObj added = App.bizObjMgr.create("MembershipCost");
+			added.put("id", new BGuid.Guid(Guid.NewGuid()));
+			added.put("timeLength", 1);
+			added.put("timeType", "Y");
+			run("updateMembershipCost", added, id);
+			Assert.Equal(2, ((IBizObjList)run("getMembershipCosts", id)).numElements);
+			// removing the last cost clears the stored ones
+			((IBizObjList)membership.get("costs")).removeAt(0);
+			run("updateCompanyMembership", membership);
+			Assert.Equal(0, ((IBizObjList)run("getMembershipCosts", id)).numElements);
 			run("deleteGroup", id);
 			run("deleteCompanyMembership", id);
 		}
