@@ -728,6 +728,8 @@ namespace Alronia.Tests
 				IBizObjList back = (IBizObjList)((IBizObjList)((IBizObj)run("getMenuDetailsForEditing", type)).get("menus"))[0].get("menuItems");
 				Assert.Equal("Stories", back[1].get("unknownAttributes.text"));
 				Assert.Equal("Home", back[0].get("unknownAttributes.text"));
+				// the markup around the menu stays
+				Assert.EndsWith("</saj:Menu>\n</div>\n", System.IO.File.ReadAllText(file));
 			}
 			finally
 			{
