@@ -166,14 +166,19 @@ namespace Alronia.Tests
 			IBizObj paid = (IBizObj)run("updateSalesOrderPaymentTermInfo", o, option(PayPalPro, o), false);
 			Assert.True((bool)paid.get("paymentSuccessful"));
 			Assert.Contains("AMT=25.00", m_services.LastPaymentRequest);
+			Assert.Contains("CVV2=123", m_services.LastPaymentRequest);
 			run("updateSalesOrderPaymentTermInfo", o, option(AuthorizeNet, o), false);
 			Assert.Contains("x_amount=25.00", m_services.LastPaymentRequest);
+			Assert.Contains("x_card_code=123", m_services.LastPaymentRequest);
 
 			IBizObjList payments = (IBizObjList)run("getSalesOrderPayments", o.get("id"));
 			Assert.Equal(2, payments.numElements);
 			Assert.Equal(25.00m, payments[0].get("amount"));
 			Assert.Equal("PayPal Website Payments Pro", payments[0].get("paymentProcessor.title"));
 			Assert.Equal("************1111", payments[0].get("details.cardNumber"));
+			// the card security code is sent, never stored
+			Assert.True(string.IsNullOrEmpty((string)payments[0].get("details.securityCode")));
+			Assert.True(string.IsNullOrEmpty((string)payments[1].get("details.securityCode")));
 			Assert.Equal("Authorize.Net", payments[1].get("paymentProcessor.title"));
 			Assert.False(string.IsNullOrEmpty((string)payments[1].get("details.transactionId")));
 		}
