@@ -32,7 +32,7 @@ namespace Swaf.BizObj
 							baseObj = m_baseList.search( m_baseListFieldNameforMaster + "." + masterObj.type.KeyFieldNames, masterObj.KeyValue, false );
 
 					// A master entry with no base match is shown as itself when the types are the
-					// same, or as a shared blank base object linked to it.
+					// same, or as a new blank base object linked to it.
 					if(baseObj == null)
 						if(m_areSameTypes) // same types, just use master obj itself
 							baseObj = masterObj;
@@ -41,7 +41,7 @@ namespace Swaf.BizObj
 							// types aren't the same so just create another obj, and then create a field from the master obj named the master obj type name,
 							// and then the key of the new obj set to the master key value
 							// i.e. we ended up creating a obj where org_master_type == org_master_type and org_namd/org_nick == org_namd/org_nick of master obj
-							baseObj = getNewBaseBizObj(false);
+							baseObj = getNewBaseBizObj(true);
 							((INameAddressSupport) baseObj).put(m_baseListFieldNameforMaster, masterObj);
 							((INameAddressSupport) baseObj).put(baseObj.type.KeyFieldNames, masterObj.KeyValue);
 
