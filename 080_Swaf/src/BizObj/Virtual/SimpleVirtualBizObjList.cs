@@ -202,7 +202,8 @@ namespace Swaf.BizObj.Virtual
 				for(int i = 0; i < numElements; i++)
 				{
 					IBizObj curObj = this[i];
-					curObj.getXml(null, decoInfo, setOnly, dirtyOnly, newOnly, getBasic, getObjs, getILists, getSysVals, xmlOut);
+					if(curObj != null)
+						curObj.getXml(null, decoInfo, setOnly, dirtyOnly, newOnly, getBasic, getObjs, getILists, getSysVals, xmlOut);
 				}
 			}
 
@@ -265,12 +266,14 @@ namespace Swaf.BizObj.Virtual
 		}
 
 		/// <summary>
-		/// Cached pages are kept, so later reads still return the old page data.
+		/// Drops the cached pages, so later reads fetch them again, and resets the total.
 		/// </summary>
 		public override void Clear()
 		{
 			m_pageData = null;
-			m_lastTotalCount = -1;
+			m_pages.Clear();
+			m_currentPage = 0;
+			m_lastTotalCount = m_getTotalCountBizrule != null ? -1 : s_defaultCount;
 		}
 
 		public override IBizObjSource Source
