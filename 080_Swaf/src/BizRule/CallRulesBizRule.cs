@@ -68,7 +68,7 @@ namespace Swaf.BizRule
 			if ( callInfo.StartsWith( MessagingRuleMgrCall.RuleMessageIdentifier ) )
 				callInfo = callInfo.Replace( MessagingRuleMgrCall.RuleMessageIdentifier, "" );
 
-			string[ ] pairs = callInfo.Split( '&' );
+			string[ ] pairs = System.Text.RegularExpressions.Regex.Split( callInfo, "&(?!(?:[a-zA-Z][a-zA-Z0-9]*|#[0-9]+|#[xX][0-9a-fA-F]+);)" );
 			CallInfo ci = new CallInfo( null, null, null );
 			bool firstRuleNameFound = false;
 			for ( int i = 0, len = pairs.Length; i < len; i++ )
