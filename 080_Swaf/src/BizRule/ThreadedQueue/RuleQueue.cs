@@ -55,6 +55,7 @@ namespace Swaf.BizRule.ThreadedQueue {
 
     #region working
     public void stop() {
+        m_stopped = true;
         foreach (Worker w in m_workers) {
             w.stopProcessing(false);
         }
