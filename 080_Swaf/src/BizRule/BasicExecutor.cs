@@ -180,14 +180,15 @@ namespace Swaf.BizRule {
 			}
 			created = false;
 			group = null;
-			// With an empty collection no group is created and group stays null, so the wait below
-			// throws.
+			// With an empty collection no group is created and group stays null, so there is then
+			// nothing to wait for.
 			foreach (Object callObject in callParams)
 				if (group == null)
 					group = s_ruleQueue.enqueue((IRuleInfo) rules[ruleName], results, context, ParentRuleGroup, callObject, ref created);
 				else
 					((ISimpleRuleExecutor) group).execute(context, ruleName, null, null, callObject);
-			group.waitForCompletion(false);
+			if (group != null)
+				group.waitForCompletion(false);
 			return group;
 		}
 
