@@ -51,8 +51,11 @@ namespace Swaf.DataAccess
 		{
 			Debug.Assert(el.Name == "Hooks");
 			IDbConnectionHook	hook;
-			foreach (XmlElement hel in el.ChildNodes)
+			foreach (XmlNode hnd in el.ChildNodes)
 			{
+				XmlElement hel = hnd as XmlElement;
+				if (hel == null)
+					continue;
 				try
 				{
 					hook = (IDbConnectionHook)Cmn.callCtor(hel.GetAttribute("type"));
