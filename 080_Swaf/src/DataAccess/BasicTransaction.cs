@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Diagnostics;
 using System.Threading;
@@ -130,16 +131,29 @@ namespace Swaf.DataAccess
 			if(m_rollbackVotes > 0 && force <= 0 || force < 0)
 				rollback = true;
 
+			Exception firstError = null;
 			foreach(IConnectionItem conItem in m_connections.Values)
 			{
-				if(rollback)
-					conItem.rollback();
-				else
-					conItem.commit();
-
-				// Each connection is closed after commit or rollback whatever the outcome.
-				conItem.forceClose();
+				try
+				{
+					if(rollback)
+						conItem.rollback();
+					else
+						conItem.commit();
+				}
+				catch(Exception e)
+				{
+					if(firstError == null)
+						firstError = e;
+				}
+				finally
+				{
+					// Each connection is closed after commit or rollback whatever the outcome.
+					conItem.forceClose();
+				}
 			}
+			if(firstError != null)
+				throw firstError;
 		}
 
 	}
