@@ -302,6 +302,8 @@ namespace Swaf.DataAccess
       // step through until we find the next bizonjType
       typeSpec = typeSpec.Substring(patternMatch.Length);
      }
+     else
+      break;
     }
 
     string fieldNamePrefix = fieldName.ToUpper();
