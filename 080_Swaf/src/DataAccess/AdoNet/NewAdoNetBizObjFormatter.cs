@@ -356,6 +356,8 @@ namespace Swaf.DataAccess.AdoNet {
 
 						children = children.Substring(mr.Length);
 					}
+					else
+						break;
 				}
 
 				// Without children, the child blocks are blanked.
