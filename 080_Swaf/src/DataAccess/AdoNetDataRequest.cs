@@ -461,6 +461,8 @@ namespace Swaf.DataAccess
 							}
 							else
 							{
+								db.release();
+								cmd.Dispose();
 								throw new DataRequestException( m_catalogEntryName, "Error executing data command", ex );
 							}
 						}
