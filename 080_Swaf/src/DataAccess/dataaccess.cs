@@ -130,6 +130,7 @@ namespace Swaf.DataAccess
     public virtual object formatResults()
     {
       object formattedResults=null;
+      bool formatted = false;
       DateTime start = DateTime.Now;
       try{
         if(m_defaultFormatter != null && m_defaultFormatter.Length > 0)
@@ -159,6 +160,7 @@ namespace Swaf.DataAccess
             Application.currentApp.Log.println("Formatting for Data Access Request {0} on thread {1} took {2} milliseconds to execute.", this.m_req.DbCommand.CommandText.Substring(0, length<64?length:64) + "...", AppDomain.GetCurrentThreadId(), formatTime);
         }
         }
+        formatted = true;
       }
       catch(Exception ex)
       {
@@ -169,9 +171,20 @@ namespace Swaf.DataAccess
       {
         //We must close the reader after we are done formatting our
         //results.
-        m_req.DataReader.Close();
-        populateOutParams(); 
-        m_req.DbConnection.release();
+        try
+        {
+          m_req.DataReader.Close();
+          populateOutParams(); 
+        }
+        catch(Exception)
+        {
+          if(formatted)
+            throw;
+        }
+        finally
+        {
+          m_req.DbConnection.release();
+        }
       }
       // The elapsed time in ticks (100 ns each) is added to the counter, and this covers the whole
       // call, not only format().
