@@ -71,8 +71,8 @@ namespace Swaf.DataAccess
 					{
 						// execute
 						IDataReader reader;
-						reader = cmd.ExecuteReader();
-						return m_formatter.format(info, reader);
+						using (reader = cmd.ExecuteReader())
+							return m_formatter.format(info, reader);
 					}
 					catch (Exception e)
 					{
