@@ -94,7 +94,8 @@ namespace Swaf.DataAccess
           try {
             reader = cmd.ExecuteReader();
             
-            return m_formatter.format(info, reader);
+            using (reader)
+              return m_formatter.format(info, reader);
           }
           catch (Exception exc_0) {
             // Only errors whose message begins "General network error" are retried, each on a
