@@ -65,8 +65,8 @@ public class GetUserSettingsDataAccess : AdoNetDataAccess {
                 // With a null userId the WHERE clause compares against NULL.
                 param.Value=paramValue==null?DBNull.Value:paramValue;
                 try {
-                    IDataReader reader=cmd.ExecuteReader();
-                    return m_formatter.format(info, reader);
+                    using (IDataReader reader=cmd.ExecuteReader())
+                        return m_formatter.format(info, reader);
                 } catch (Exception e) {
                     // Only errors whose message starts with "General network error" are retried;
                     // any other failure is wrapped and thrown at once.
