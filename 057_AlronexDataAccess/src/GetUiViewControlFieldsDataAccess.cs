@@ -72,8 +72,8 @@ namespace Swaf.DataAccess {
 					param.Value = objValue == null ? DBNull.Value : objValue;
 
 					try {
-						IDataReader rdr = cmd.ExecuteReader();
-						return m_formatter.format(info, rdr);
+						using (IDataReader rdr = cmd.ExecuteReader())
+							return m_formatter.format(info, rdr);
 					} catch (Exception x) {
 						// Only errors whose message starts with this text are retried. The
 						// connection is released first so a fresh one can be allocated.
