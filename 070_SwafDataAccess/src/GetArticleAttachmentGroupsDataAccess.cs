@@ -70,8 +70,8 @@ namespace Swaf.DataAccess {
           
 
           try {
-            IDataReader reader = cmd.ExecuteReader();
-            return m_formatter.format(info, reader);
+            using (IDataReader reader = cmd.ExecuteReader())
+              return m_formatter.format(info, reader);
           } catch (Exception e) {
             if (e.Message.StartsWith("General network error")) {
               // The connection item is also released again by the finally block on this path, so
