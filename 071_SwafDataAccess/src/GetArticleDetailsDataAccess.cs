@@ -99,7 +99,8 @@ namespace Swaf.DataAccess {
 						reader  = cmd.ExecuteReader();
 
 						// The formatter yields null when no row matches.
-						return m_formatter.format(info,reader);						
+						using (reader)
+							return m_formatter.format(info,reader);						
 					} catch(System.Exception e) {
 						if(e.Message.StartsWith("General network error")) {
 							connection.release();
