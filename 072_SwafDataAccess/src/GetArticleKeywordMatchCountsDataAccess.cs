@@ -72,8 +72,8 @@ namespace Swaf.DataAccess
 					// Execute the direct command
 					try
 					{
-						IDataReader reader = cmd.ExecuteReader();
-						return m_formatter.format(info, reader);
+						using (IDataReader reader = cmd.ExecuteReader())
+							return m_formatter.format(info, reader);
 					}
 					catch (Exception ex)
 					{
