@@ -97,8 +97,8 @@ namespace Swaf.DataAccess
 
 					try
 					{
-						System.Data.IDataReader reader=cmd.ExecuteReader();
-						return m_formatter.format(info, reader);
+						using (System.Data.IDataReader reader=cmd.ExecuteReader())
+							return m_formatter.format(info, reader);
 					}
 					catch(Exception e)
 					{
