@@ -102,7 +102,8 @@ namespace Swaf.DataAccess
 					{
 						reader = cmd.ExecuteReader();
 
-						return m_formatter.format(info, reader);
+						using (reader)
+							return m_formatter.format(info, reader);
 
 					}
 					catch (System.Exception ex)
