@@ -75,8 +75,8 @@ namespace Swaf.DataAccess
 
                     try
                     {
-                        IDataReader rowReader = cmd.ExecuteReader();
-                        return m_formatter.format(info, rowReader);
+                        using (IDataReader rowReader = cmd.ExecuteReader())
+                            return m_formatter.format(info, rowReader);
                     }
                     catch (System.Exception e)
                     {
