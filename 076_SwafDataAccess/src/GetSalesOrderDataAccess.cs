@@ -76,10 +76,10 @@ namespace Swaf.DataAccess
                     // null never matches a row and the load returns null.
                     paramItem.Value = ( paramValue == null ? DBNull.Value : paramValue); 
                     try {
-                        IDataReader result = cmd.ExecuteReader();
-                        // The formatter reads every row of this reader and returns the single
-                        // order object, or null when the id matches no row.
-                        return m_formatter.format(info, result);
+                        using (IDataReader result = cmd.ExecuteReader())
+                            // The formatter reads every row of this reader and returns the single
+                            // order object, or null when the id matches no row.
+                            return m_formatter.format(info, result);
                     } catch (Exception ex) {
                         // Only errors whose message starts with this text are retried; every other
                         // error is wrapped and thrown on the first failure.
