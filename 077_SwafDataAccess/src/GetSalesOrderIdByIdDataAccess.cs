@@ -65,8 +65,8 @@ namespace Swaf.DataAccess
 
                 try
                 {
-                    IDataReader reader = cmd.ExecuteReader();
-                    return m_formatter.format(info, reader);
+                    using (IDataReader reader = cmd.ExecuteReader())
+                        return m_formatter.format(info, reader);
                 }
                 catch (Exception ex)
                 {
