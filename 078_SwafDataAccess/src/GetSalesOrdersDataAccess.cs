@@ -75,8 +75,8 @@ namespace Swaf.DataAccess{
 					//Execute the command to produce our datasource
 					try
 					{
-						reader = cmd.ExecuteReader();
-						return m_formatter.format(info, reader);
+						using (reader = cmd.ExecuteReader())
+							return m_formatter.format(info, reader);
 					}
 					catch(Exception e)
 					{
