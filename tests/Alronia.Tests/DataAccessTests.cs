@@ -78,6 +78,9 @@ namespace Alronia.Tests
 			var trans = new Transaction();
 			IConnectionItem conn = (IConnectionItem)App.appData.get("DB.$SessionStateDBConnection$", trans);
 			conn.beginTrans();
+			FlexiMap read = sessionInfo(id, null, null);
+			read.put("_transaction", trans);
+			Assert.Equal("first", ((IBizObj)App.appData.get("DA.Alronia.GetSessionState", read)).get("userName"));
 			FlexiMap info = sessionInfo(id, "second", new byte[0]);
 			info.put("_transaction", trans);
 			Assert.Equal(1, App.appData.get("DA.Alronia.UpdateSessionState", info));
