@@ -111,6 +111,7 @@ namespace Swaf.DataAccess
 						if (e.Message.StartsWith("General network error"))
 						{
 							connItem.release();
+							connItem = null;
 							tryCount++;
 
 							// retryCount comes from the connection item, so with a retryCount of 2
