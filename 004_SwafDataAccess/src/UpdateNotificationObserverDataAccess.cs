@@ -102,6 +102,7 @@ namespace Swaf.DataAccess
 						if (e.Message.StartsWith("General network error"))
 						{
 							dbCon.release();
+							dbCon = null;
 							tries++;
 							// Attempts total retryCount + 1, so a retry count of 2 allows three
 							// executions before giving up.
