@@ -96,6 +96,7 @@ namespace Swaf.DataAccess
                         if (e.Message.StartsWith("General network error"))
                         {
                             connectionItem.release();
+                            connectionItem = null;
                             retries++;
                             // The first try does not count, so a retryCount of 2 allows up to
                             // three executions before giving up.
