@@ -81,6 +81,7 @@ namespace Swaf.DataAccess
                     if (e.Message.StartsWith("General network error"))
                     {
                        connItem.release();
+                       connItem = null;
                        // counter survives the goto, so retries are capped across attempts. For
                        // example, with retryCount 2 the third network failure throws.
                        counter ++;
