@@ -82,6 +82,7 @@ namespace Swaf.DataAccess
 						if (e.Message.StartsWith("General network error"))
 						{	// release connection and retry
 							dbItem.release();
+							dbItem = null;
 							tryCount += 1;
 							if (tryCount > retryCount) throw new DataRequestException(GetType().Name, "General network error executing data command" + sqql, e);
 							continue;
