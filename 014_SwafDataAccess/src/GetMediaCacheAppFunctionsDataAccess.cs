@@ -126,6 +126,7 @@ namespace Swaf.DataAccess
             if (e.Message.StartsWith("General network error"))
             {
               connItem.release();
+              connItem = null;
               failCount++;
               // With retryCount 2 the command runs at most three times: the third network failure
               // makes failCount 3, which exceeds 2 and throws.
