@@ -177,6 +177,7 @@ namespace Swaf.DataAccess
             if (ex.Message.StartsWith("General network error"))
             {
               ci.release();
+              ci = null;
               cnt++;
               // With retryCount 2 the command runs at most three times: cnt reaches 1 and 2 and
               // loops, and on the third failure cnt is 3, so the error is thrown.
