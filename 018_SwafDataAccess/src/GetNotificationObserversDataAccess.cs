@@ -107,6 +107,7 @@ namespace Swaf.DataAccess
 							// Releases the connection before looping, so the next attempt fetches
 							// a fresh one. With retryCount 2, the third network error gives up.
 							connectionItem.release();
+							connectionItem = null;
 							retry++;
 							if( retry > retryCount ) throw new DataRequestException( this.GetType().Name, 
 								"General network error executing data command" + sqql, e );
