@@ -104,6 +104,7 @@ namespace Swaf.DataAccess
             if (exc_0.Message.StartsWith("General network error")) {
               // release current connection
               conItem.release();
+              conItem = null;
 
               currentRetry++;
               if (currentRetry > numRetries) {
