@@ -78,6 +78,7 @@ namespace Swaf.DataAccess
 						if (ex.Message.StartsWith("General network error"))
 						{
 							connItem.release();
+							connItem = null;
 							retryNum++;
 							// retryCount is the number of extra attempts. With retryCount 2 the
 							// command runs at most three times, and the fourth network failure
