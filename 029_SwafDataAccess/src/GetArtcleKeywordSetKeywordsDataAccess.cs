@@ -73,6 +73,7 @@ namespace Swaf.DataAccess
 						if (ex3.Message.StartsWith("General network error"))
 						{
 							connItem.release();
+							connItem = null;
 							iRetry++;
 							// Only errors whose message starts with "General network error" are
 							// retried. With a retryCount of 2, the command runs at most three
