@@ -335,6 +335,7 @@ namespace Swaf.DataAccess
 							// The connection item is released here and again in the finally block
 							// before the loop fetches a new one.
 							connItem.release();
+							connItem = null;
 
 							++attempt;
 
