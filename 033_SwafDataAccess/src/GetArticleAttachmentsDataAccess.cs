@@ -106,6 +106,7 @@ namespace Swaf.DataAccess
                             // The connection is released before the next pass of the loop obtains
                             // a fresh connection item.
                             connItem.release();
+                            connItem = null;
 
                             ++retryCurCount;
                             if (retryCurCount > retryCount)
