@@ -360,6 +360,7 @@ namespace Swaf.DataAccess
 							// The connection is released before the next pass fetches a fresh one;
 							// the finally block below also releases it.
 							dbc.release();
+							dbc = null;
 							++start;
 							// With retryCount of 2, attempts 1 and 2 fail quietly and loop again,
 							// and the third failure (start 3) throws.
