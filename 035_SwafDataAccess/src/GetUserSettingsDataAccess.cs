@@ -72,6 +72,7 @@ public class GetUserSettingsDataAccess : AdoNetDataAccess {
                     // any other failure is wrapped and thrown at once.
                     if(e.Message.StartsWith("General network error")) {
                         connectionItem.release();
+                        connectionItem = null;
                         retryCounterx++;
                         // retryCounterx counts failed attempts, so with retryCount 2 the command
                         // runs at most three times before the error is thrown.
