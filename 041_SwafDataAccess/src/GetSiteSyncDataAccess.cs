@@ -69,6 +69,7 @@ namespace Swaf.DataAccess {
 						// thrown at once.
 						if (ex.Message.StartsWith("General network error")) {
 							conn.release();
+							conn = null;
 							tryCount++;
 							// With retryCount 2 the command runs at most three times: the third
 							// network failure makes tryCount 3, which exceeds 2.
