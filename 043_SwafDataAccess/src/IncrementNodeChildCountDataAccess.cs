@@ -83,6 +83,7 @@ namespace Swaf.DataAccess
 						{
 							// damn!  retry!
 							itm.release();
+							itm = null;
 							// With retryCount 2 there are three tries in all; the fourth failure
 							// is thrown.
 							currRetry++;
