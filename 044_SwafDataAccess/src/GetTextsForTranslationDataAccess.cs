@@ -83,6 +83,7 @@ namespace Swaf.DataAccess {
 						// once.
 						if (ex.Message.StartsWith("General network error")) {
 							cnInfo.release();
+							cnInfo = null;
 
 							count++;
 							if (count > retryCount)
