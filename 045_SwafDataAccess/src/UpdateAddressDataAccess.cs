@@ -141,6 +141,7 @@ namespace Swaf.DataAccess {
 							// The connection is released before the next pass so that the loop
 							// fetches a fresh connection from the application data.
 							cnn.release();
+							cnn = null;
 							// Retrying continues while retries is no more than the connection's
 							// retryCount, so a count of 2 allows three attempts in all and a count
 							// of 0 allows just one.
