@@ -118,6 +118,7 @@ namespace Swaf.DataAccess
 						if (e.Message.StartsWith("General network error"))
 						{
                             ci.release();
+                            ci = null;
 							if (++retries > retryCount)
 								throw new DataRequestException( GetType().Name, "General network error executing data command" + sqql, e);
 							else
