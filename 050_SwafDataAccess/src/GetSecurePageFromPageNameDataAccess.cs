@@ -234,6 +234,7 @@ namespace Swaf.DataAccess
 						if (e.Message.StartsWith("General network error"))
 						{
 							conn.release();
+							conn = null;
 							++currentRetry;
 							
 							if (currentRetry > retryCount)
