@@ -162,6 +162,7 @@ namespace Swaf.DataAccess
 						if( ex.Message.StartsWith("General network error") )
 						{
 							connItem.release();
+							connItem = null;
 							retryTry++;
 							if(retryTry > retryCount)
 								throw new DataRequestException( GetType().Name, "General network error executing data command" + sqql, ex);
