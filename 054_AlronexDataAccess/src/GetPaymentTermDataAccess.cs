@@ -81,6 +81,7 @@ namespace Swaf.DataAccess {
 						// is thrown.
 						if (ex.Message.StartsWith("General network error")) {
 							connItem.release();
+							connItem = null;
 							executeCount++;
 							if (executeCount>retryCount) {
 								throw new DataRequestException(this.GetType().Name,"General network error executing data command"+sqql,ex);
