@@ -94,6 +94,7 @@ namespace Swaf.DataAccess
                         if (e.Message.StartsWith ("General network error"))
                         {
                             cnnItem.release();
+                            cnnItem = null;
                             retryCount ++;
                             // retryCount is compared after incrementing, so maxRetries = 2 allows
                             // three attempts in all. With a retryCount of 0 on the connection
