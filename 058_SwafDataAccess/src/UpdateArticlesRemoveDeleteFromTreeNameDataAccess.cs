@@ -92,6 +92,7 @@ namespace Swaf.DataAccess
 							// Released here and again in finally, so release must be callable
 							// twice on the same item.
 							connItem.release();
+							connItem = null;
 							retries++;
 							if (retries > retryCount)
 								throw new DataRequestException(this.GetType().Name, "General network error executing data command" + sqql, ex);
