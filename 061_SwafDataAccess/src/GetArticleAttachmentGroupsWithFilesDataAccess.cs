@@ -90,6 +90,7 @@ namespace Swaf.DataAccess
 						if (err.Message.StartsWith("General network error"))
 						{
 							conn.release();
+							conn = null;
 							tries++; 
 							// With retryCount 2, the command is tried at most three times.
 							if (tries > retryCount)
