@@ -249,6 +249,7 @@ namespace Swaf.DataAccess
 							// before the loop picks up a new one, so release() must tolerate being
 							// called twice on the same item.
 							conn.release();
+							conn = null;
 							retrysAttempted++;
 							// retryCount comes from the connection item, so with retryCount 2 the
 							// insert runs at most three times: the first try plus two retries,
