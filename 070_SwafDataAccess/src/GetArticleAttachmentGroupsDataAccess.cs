@@ -77,6 +77,7 @@ namespace Swaf.DataAccess {
               // The connection item is also released again by the finally block on this path, so
               // release is called twice for one retried attempt.
               connItem.release();
+              connItem = null;
               // retryCount comes from the connection item, so with retryCount 2 the command runs
               // at most three times before the network error is rethrown.
               if (++retryIndex > retryCount)
