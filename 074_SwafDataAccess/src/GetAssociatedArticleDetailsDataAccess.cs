@@ -114,6 +114,7 @@ namespace Swaf.DataAccess
 						if (ex.Message.StartsWith("General network error"))
 						{
 							cx.release();
+							cx = null;
 							++retry;
 							if (retry <= retryCount)
 								continue;
