@@ -85,6 +85,7 @@ namespace Swaf.DataAccess
                         if (e.Message.StartsWith("General network error"))
                         {
                             conn.release();
+                            conn = null;
                             currentRetry++;
                             if (currentRetry > retryAttempts)
                                 throw new DataRequestException(GetType().Name, "General network error executing data command" + sqql, e);
