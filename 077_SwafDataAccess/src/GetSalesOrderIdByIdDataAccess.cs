@@ -75,6 +75,7 @@ namespace Swaf.DataAccess
                     if (ex.Message.StartsWith("General network error"))
                     {
                         conn.release();
+                        conn = null;
                         // A retryCount of 0 means the first network error throws. A retryCount of
                         // 2 allows up to three attempts in total.
                         ++tries;
