@@ -85,6 +85,7 @@ namespace Swaf.DataAccess
 						if (exc1.Message.StartsWith("General network error"))
 						{
 							connItem.release();
+							connItem = null;
 							// The counter starts at 0 and retries come from connItem.retryCount,
 							// so a retry count of 2 allows up to 3 executions in all.
 							++tries;
