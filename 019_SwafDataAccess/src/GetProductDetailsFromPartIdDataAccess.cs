@@ -95,6 +95,7 @@ namespace Swaf.DataAccess
                         if (ex.Message.StartsWith("General network error"))
                         {
                             connection.release();
+                            connection = null;
                             retriedCount++;
                             // Retries are capped by the connection's retryCount. With retryCount
                             // 2, the query runs at most three times before giving up.
