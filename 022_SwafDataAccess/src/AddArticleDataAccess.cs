@@ -221,6 +221,7 @@ namespace Swaf.DataAccess
 							// IConnectionItem, since the loop returns to the top of the try block
 							// to get one.
 							ci.release();
+							ci = null;
 							retryTimes ++;
 							// With ci.retryCount of 2 the command runs at most three times:
 							// retryTimes reaches 1 and 2 and retries, and on 3 it throws.
