@@ -105,6 +105,7 @@ namespace Swaf.DataAccess
 						if(e.Message.StartsWith("General network error"))
 						{
 							conItem.release();
+							conItem = null;
 							retryTimes++;
 							if(retryTimes>retryCount)
 								throw new DataRequestException(this.GetType().Name,"General network error executing data command"+sqql,e);
