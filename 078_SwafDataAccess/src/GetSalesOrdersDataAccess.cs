@@ -85,6 +85,7 @@ namespace Swaf.DataAccess{
 						{
 							//Release the connection so a new one is obtained on retry
 							conn.release();
+							conn = null;
 							// Only errors whose message starts with "General network error" are
 							// retried; any other failure is thrown at once. With conn.retryCount
 							// of 2 the command runs at most three times.
