@@ -219,11 +219,12 @@ namespace BackupRestoreDeploy
 		{
 			// This uses the context's deleted company and not ActiveCompany, and removes that
 			// company's whole backup folder with everything in it.
+			string deleteShortName = (string) context["deleteCompany.shortName"];
 			string backupFile = app.resMgr.resolve(
-        Cmn.pathCombine("$BaseBackupStore$", (string) context["deleteCompany.shortName"]));
+        Cmn.pathCombine("$BaseBackupStore$", deleteShortName));
 			
 
-			if (Directory.Exists(backupFile))
+			if (!Cmn.IsEmpty(deleteShortName) && Directory.Exists(backupFile))
 				Directory.Delete(backupFile, true);
 		}
 	}
