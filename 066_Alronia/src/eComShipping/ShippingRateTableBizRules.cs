@@ -161,8 +161,8 @@ namespace eComShipping
 						// missing; the request is synchronous and a failure throws out of the
 						// whole rating call.
 						string googleServiceURL = app.resMgr.resolve("$GeoCodeServiceUrl$") + "?q={0},+{1},+{2},+{3},+{4}&output=json&oe=utf8&sensor=false&key={5}";
-						string query = string.Format(googleServiceURL, deliverToAddress.get("street1"), deliverToAddress.get("city"), deliverToAddress.get("stateProvince"), 
-							deliverToAddress.get("zipCode"), deliverToAddress.get("country.regionCode"), ActiveCompany.get("settings.googleMapKey"));
+						string query = string.Format(googleServiceURL, Uri.EscapeDataString(Convert.ToString(deliverToAddress.get("street1"))), Uri.EscapeDataString(Convert.ToString(deliverToAddress.get("city"))), Uri.EscapeDataString(Convert.ToString(deliverToAddress.get("stateProvince"))), 
+							Uri.EscapeDataString(Convert.ToString(deliverToAddress.get("zipCode"))), Uri.EscapeDataString(Convert.ToString(deliverToAddress.get("country.regionCode"))), ActiveCompany.get("settings.googleMapKey"));
 
 						HttpWebRequest geoRequest = (HttpWebRequest)WebRequest.Create(query);
 						string json;
