@@ -46,9 +46,12 @@ namespace ManagedServices
         public void updateManagedService(IApplication app, IRuleContext context, IBizObj managedService)
         {
             IManagedServiceDetails svc = (IManagedServiceDetails)app.factories["ManagedServiceTypes"].createFromNickName((string)managedService["type"]);
-            IResults results = context.RuleGroup.execute(context, svc.UpdateBizRule, managedService);
-            // If the type rule returns no business object, nothing is written to the data store.
-            managedService = results.CallResults as IBizObj;
+            if (svc.UpdateBizRule != null)
+            {
+                IResults results = context.RuleGroup.execute(context, svc.UpdateBizRule, managedService);
+                // If the type rule returns no business object, nothing is written to the data store.
+                managedService = results.CallResults as IBizObj;
+            }
 
             if (managedService != null)
             {
