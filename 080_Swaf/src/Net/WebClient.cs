@@ -193,8 +193,8 @@ namespace Swaf.Net
 
             int chunkSize = 1024 * 1024;
             FileInfo f = new FileInfo(fileName);
-            // OpenWrite does not truncate, so an existing longer file keeps its trailing bytes.
-            using (System.IO.Stream fileStream = f.OpenWrite())
+            // FileMode.Create empties an existing file first, so none of its old bytes remain.
+            using (System.IO.Stream fileStream = f.Open(FileMode.Create, FileAccess.Write))
             {
 
                 bool keepGoing = false;
