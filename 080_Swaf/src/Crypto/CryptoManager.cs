@@ -457,7 +457,7 @@ namespace Swaf.Crypto
                 int         w ;
 
                 FileStream  sourceStream = sourceFile.OpenRead() ;
-                FileStream  destStream   = destFile.OpenWrite() ;
+                FileStream  destStream   = destFile.Open(FileMode.Create, FileAccess.Write) ;
 
                 // The prolog is written straight to destStream before it is wrapped, so it stays
                 // readable for decryptFile.
@@ -595,7 +595,7 @@ namespace Swaf.Crypto
 
             if (activeSession != null)
             {
-                FileStream  destStream   = destFile.OpenWrite() ;
+                FileStream  destStream   = destFile.Open(FileMode.Create, FileAccess.Write) ;
 
                 CryptoStream cryptoStream = (CryptoStream) activeSession.createCryptoStream(sourceStream) ;
 
