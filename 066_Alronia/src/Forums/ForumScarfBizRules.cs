@@ -105,7 +105,7 @@ namespace Forums
                 IRuleGroup ruleGroup = null;
                 Regex forumGroupRegex = new Regex((string)scarfInfo["groupRegex"], RegexOptions.Singleline);
                 Regex forumRegex = new Regex((string)scarfInfo["forumRegex"], RegexOptions.Singleline);
-                MatchCollection groupMatches = forumGroupRegex.Matches(pageHtml);
+                MatchCollection groupMatches = forumGroupRegex.Matches(pageHtml ?? "");
                 writeTrace(app, scarfInfo, "<ForumScarf id='{0}' event='forumGroupsFound' count='{1}' />",
                             scarfInfo["id"], groupMatches.Count);
                 for (int groupMatchIndex = 0; groupMatchIndex < groupMatches.Count; ++groupMatchIndex)
@@ -325,7 +325,7 @@ namespace Forums
            
             //figure out total pages
             Regex forumPagesRegex = new Regex((string)scarfInfo["forumPagesRegex"], RegexOptions.Singleline);
-            Match match = forumPagesRegex.Match(pageHtml);
+            Match match = forumPagesRegex.Match(pageHtml ?? "");
             int totalPages = 1;
             if (match.Success)
                 totalPages = int.Parse(match.Groups["lastPage"].Value);
@@ -375,7 +375,7 @@ namespace Forums
 
             IBizObjList threadList = app.bizObjMgr.createList("Article");
             Regex threadRegex = new Regex((string)scarfInfo["threadRegex"], RegexOptions.Singleline);
-            MatchCollection threadMatches = threadRegex.Matches(html);
+            MatchCollection threadMatches = threadRegex.Matches(html ?? "");
             bool doNextPage = true;
 
             if ((int)scarfInfo["expectedThreadsPerPage"] != threadMatches.Count &&
@@ -515,7 +515,7 @@ namespace Forums
 
             //figure out total pages
             Regex threadPagesRegex = new Regex((string)scarfInfo["threadPagesRegex"], RegexOptions.Singleline);
-            Match match = threadPagesRegex.Match(pageHtml);
+            Match match = threadPagesRegex.Match(pageHtml ?? "");
             int totalPages = 1;
             if (match.Success)
             {
@@ -543,7 +543,7 @@ namespace Forums
 
                 //match text blobs
                 Regex postRegex = new Regex((string)scarfInfo["postRegex"], RegexOptions.Singleline);
-                MatchCollection postMatches = postRegex.Matches(localPageHtml);
+                MatchCollection postMatches = postRegex.Matches(localPageHtml ?? "");
                 int postMatchCount = postMatches.Count;
                 lock (scarfInfo)
                 {
