@@ -60,6 +60,12 @@ namespace Alronia.Tests
 			back.put("body", "<p>changed</p>");
 			run("updateArticle", back);
 			Assert.Equal("<p>changed</p>", detail(id).get("body"));
+			// saving it again keeps its unique title; a new title gives a new one
+			Assert.Equal(title.Replace(' ', '-'), detail(id).get("uniqueTitle"));
+			back = detail(id);
+			back.put("title", title + " Renamed");
+			run("updateArticle", back);
+			Assert.Equal(title.Replace(' ', '-') + "-Renamed", detail(id).get("uniqueTitle"));
 		}
 
 		[Fact]
@@ -411,6 +417,8 @@ namespace Alronia.Tests
 
 			IBizObj response = ((IBizObjList)run("getUserArtFormResponses", form.get("article.id"))).search("id", form.get("id"));
 			Assert.Equal("admin", response.get("user.userName"));
+			// another article's responses leave it out
+			Assert.Null(((IBizObjList)run("getUserArtFormResponses", article(fresh("Form"), null).get("id"))).search("id", form.get("id")));
 			run("deleteUserArtFormResponse", form.get("id"));
 			Assert.Null(((IBizObjList)run("getUserArtFormResponses", form.get("article.id"))).search("id", form.get("id")));
 		}
@@ -444,6 +452,9 @@ namespace Alronia.Tests
 		public void FilterAllHtmlKeepsOnlyTheText()
 		{
 			Assert.Equal("Hello big world", ((string)run("filterAllHtml", "<p>Hello <b>big</b></p>\n<div>world</div>")).Trim());
+			// an outside image goes, the text after it stays
+			Assert.Equal("Hello world", ((string)run("filterAllHtml", "<img src=\"http://example.com/a.png\"><p>Hello</p> world")).Trim());
+			Assert.Equal("Hello world", ((string)run("filterAllHtml", "<img alt src='http://example.com/a.png'><p>Hello</p> world")).Trim());
 		}
 
 		[Fact]
