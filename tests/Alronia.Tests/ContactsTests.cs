@@ -356,9 +356,10 @@ namespace Alronia.Tests
 		[Fact]
 		public void ScarfingAContactPageAddsTheContactOnce()
 		{
-			string extId = fresh("p");
+			string extId = fresh("p"), extId2 = fresh("p");
 			using (LocalServer site = new LocalServer((m, url, b) => new string[] { "text/html",
-				url == "/people/" + extId ? "<html><h1 class='n'>Rex Scarfield</h1></html>" : "<html>none</html>" }))
+				url == "/people/" + extId ? "<html><h1 class='n'>Rex Scarfield</h1></html>"
+				: url == "/people/" + extId2 ? "<html><h1 class='n'>Mary Ann Scarfield</h1></html>" : "<html>none</html>" }))
 			{
 				IBizObj scarf = App.bizObjMgr.create("ContactScarf");
 				scarf.put("id", fresh("scarf"));
@@ -371,6 +372,9 @@ namespace Alronia.Tests
 				IBizObj c = (IBizObj)run("getContactDetailFromExtId", extId);
 				Assert.Equal("Rex", c.get("firstName"));
 				Assert.Equal("Scarfield", c.get("lastName"));
+				// the words after the first name make the last name, one space between them
+				run("spiderScarfContact", scarf, extId2, 0, 0);
+				Assert.Equal("Ann Scarfield", ((IBizObj)run("getContactDetailFromExtId", extId2)).get("lastName"));
 			}
 		}
 
@@ -680,6 +684,16 @@ namespace Alronia.Tests
 			IBizObjList services = (IBizObjList)run("getManagedServicesForContact", contactId);
 			Assert.Equal("www.example.com", services.search("id", service.get("id")).get("name"));
 			Assert.Null(run("getManagedServiceDetailsDisplayTemplate", services[0], Privileges.ReadOnly, "", "page"));
+			// a service type without rules of its own keeps its basic details and saves them
+			Assert.Equal("www.example.com", ((IBizObj)run("getManagedServiceDetails", service.get("id"))).get("name"));
+			IBizObj second = App.bizObjMgr.create("ManagedService");
+			second.put("id", new BGuid.Guid());
+			second.put("contactId", contactId);
+			second.put("type", "WebSite");
+			second.put("name", "shop.example.com");
+			run("updateManagedService", second);
+			Assert.Equal("shop.example.com", ((IBizObj)run("getManagedServiceDetails", second.get("id"))).get("name"));
+			App.ruleMgr.execute("deleteManagedService", second.get("id"));
 
 			App.ruleMgr.execute("deleteManagedService", service.get("id"));
 			Assert.Null(((IBizObjList)run("getManagedServicesForContact", contactId)).search("id", service.get("id")));
