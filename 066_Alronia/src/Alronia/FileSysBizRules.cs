@@ -275,8 +275,8 @@ namespace Alronia
 
             if (fullFile.Exists)
             {
-                // Local creation time here, whereas the file list uses UTC.
-                outParams.put("dateCreated", fullFile.CreationTime);
+                // UTC creation time, as the file list uses.
+                outParams.put("dateCreated", fullFile.CreationTimeUtc);
                 outParams.put("size", fullFile.Length);
             }
 
