@@ -13,7 +13,6 @@ using Alronia;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Security.Cryptography;
 
 namespace Forums
 {
@@ -925,7 +924,7 @@ namespace Forums
                     newUser.put("productKey", "UM-BasicMember-NB");
                     newUser.put("rootUserInfo.id", userId = new Guid());
                     newUser.put("rootUserInfo.userName", siteUserName);
-                    string newPassword = randomPassword();
+                    string newPassword = new Alronia.Gui.RandomStringGenerator(24, 24, null, false).generateRandomString();
                     newUser.put("rootUserInfo.password", newPassword);
                     newUser.put("rootUserInfo.password2", newPassword);
                     //contact sib
@@ -998,14 +997,6 @@ namespace Forums
             }
 
             return userId;
-        }
-
-        private static string randomPassword()
-        {
-            byte[] bytes = new byte[18];
-            using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
-                rng.GetBytes(bytes);
-            return Convert.ToBase64String(bytes);
         }
 
         private static string cacheNameSegment(string name)
