@@ -65,12 +65,7 @@ namespace Articles.Gui.AspNet
             if (m_userFormXml != null)
                 Page.ClientScript.RegisterClientScriptBlock(typeof(ArticleTranslationDisplay), ClientID,
                     string.Format("if(window.attachEvent){{window.attachEvent( 'onload', function(){{showArtFormData($ntb('{0}'), '{1}');}} );}}else{{window.addEventListener('load', function(){{showArtFormData($ntb('{0}'), '{1}');}},false);}}",
-                        ClientID, jsEscape(m_userFormXml)), true);
-        }
-        private static string jsEscape(string s)
-        {
-            return s.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\"").Replace("\r", "\\r")
-                .Replace("\n", "\\n").Replace("<", "\\x3c").Replace("\u2028", "\\u2028").Replace("\u2029", "\\u2029");
+                        ClientID, Alronia.Gui.AspNet.Ajax.Combo.jsEscape(m_userFormXml)), true);
         }
         public override string ContentName
         {

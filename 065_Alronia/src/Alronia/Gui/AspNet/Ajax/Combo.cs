@@ -616,7 +616,7 @@ namespace Alronia.Gui.AspNet.Ajax
         #endregion
 
 
-        private static string jsEscape(string s)
+        internal static string jsEscape(string s)
         {
             if (s == null)
                 return null;

@@ -343,25 +343,17 @@ namespace Alronia.Gui.AspNet.Pelvoto2
 					{	initialValue = m_selectedRowValues[calculateColIndex(DataTextField)]; }
 					script = string.Format("var combo = pelvoto.getComponent('{0}');" +
 							"combo.SetTextValue('{1}');"
-							,ClientID, initialValue == null ? null : escapeJsString(initialValue));
+							,ClientID, initialValue == null ? null : Alronia.Gui.AspNet.Ajax.Combo.jsEscape(initialValue));
 					for(int i = 0; i < m_selectedRowValues.Count; i++)
 					{
 						script = string.Format("{0}$ntb('{1}SelectedValue{2}').value='{3}';",
 							script,
-							ClientID, i, escapeJsString(m_selectedRowValues[i])
+							ClientID, i, Alronia.Gui.AspNet.Ajax.Combo.jsEscape(m_selectedRowValues[i])
 							);
 					}
 				}
 			}
 			return script;
-		}
-
-		private static string escapeJsString(string s)
-		{
-			if(s == null)
-				return null;
-			return s.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\r", "\\r")
-				.Replace("\n", "\\n").Replace("</", "<\\/");
 		}
 
 		/// <summary>
