@@ -149,16 +149,13 @@ namespace UserManagement
           g.put("updatedBy", CurrentUser == null ? null : CurrentUser.get("id"));
           app.appData.put("Data.UserManagement.UpdateGroup", g);
         }
-        if (costs.numElements == 0)
-          app.appData.put("Data.CompanyMembership.ClearCosts", membership);
+        app.appData.put("Data.CompanyMembership.ClearCosts", membership);
         if (costs.numElements > 0)
         {
           FlexiMap fm = new FlexiMap();
 
           fm["membership"] = membership;
           fm["companyId"] = ActiveCompanyId;
-          
-          app.appData.put("Data.CompanyMembership.ClearCosts", membership);
 
           foreach (IBizObj cost in costs)
           {
