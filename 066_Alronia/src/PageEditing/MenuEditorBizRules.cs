@@ -264,7 +264,6 @@ namespace PageEditing
         static Regex s_menu = new Regex(@"<saj:Menu\s+[^>]+>.*?</saj:Menu>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
         static Regex s_menuCheckCode = new Regex("//Page menu check area(.+?)//End page menu check area", RegexOptions.Singleline);
         static Regex s_ifBlocks = new Regex(@"if\((?:vn.(?:CompareTo|StartsWith)\(""([^""]+)""\).*?(?:\|\|)?\s*)+\)\s*mainMenu = ([^;]+);");
-        protected static Regex s_endDiv = new Regex(@"^\s*</div>\r?$", RegexOptions.Multiline);
         static Regex s_menuId = new Regex(@"^[A-Za-z_][A-Za-z0-9_]*$");
         private static int skipLineBreak(string s, int index)
         {
