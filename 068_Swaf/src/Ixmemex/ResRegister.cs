@@ -31,10 +31,7 @@ namespace Ixmemex
     public static extern int LoadResource(int module, int resInfo); 
 
     [DllImport("kernel32.dll")] 
-    public static extern string LockResource(int resInfo);
-
-    [DllImport("kernel32.dll", EntryPoint = "LockResource")] 
-    private static extern IntPtr LockResourcePtr(int resData);
+    public static extern IntPtr LockResource(int resInfo);
 
     [DllImport("kernel32.dll")] 
     public static extern int SizeofResource(int module, int resInfo); 
@@ -94,7 +91,7 @@ namespace Ixmemex
 
               // The resource text, of the size reported for the resource, is narrowed to ASCII, so
               // characters outside ASCII are replaced in the bytes that are returned.
-              IntPtr pData = LockResourcePtr(hGlobal); 
+              IntPtr pData = LockResource(hGlobal); 
 
               if (pData == IntPtr.Zero) 
                 throw new WebException("Unable to LockResource and retrieve data from " + name); 
