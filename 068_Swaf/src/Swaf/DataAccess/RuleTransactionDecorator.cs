@@ -48,7 +48,7 @@ namespace Swaf.DataAccess
                   // look up the transaction held for the parent rule
 
 
-                  if (m_support != TransactionSupport.doesNotUse)
+                  if (m_support != TransactionSupport.none)
                   {
                         string transactionKey = string.Empty;
                         ITransactionManager trans = null;
