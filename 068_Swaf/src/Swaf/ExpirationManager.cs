@@ -38,9 +38,10 @@ namespace Swaf
 				expired = new ArrayList();
 				foreach (WeakReference r in m_expireItems)
 				{
-					if (r.IsAlive)
+					IExpireNode node = (IExpireNode)r.Target;
+					if (node != null)
 					{
-						((IExpireNode)r.Target).clear();
+						node.clear();
 						expired.Add(r);
 					}
 				}
@@ -68,17 +69,16 @@ namespace Swaf
 
 		protected void workThread()
 		{
-			try
+			// An exception in a pass ends only that pass; checks resume on the next pass.
+			while (true)
 			{
-				// Any exception thrown by an item ends the thread for good, and no further checks
-				// run.
-				while (true)
+				try
 				{
 					checkExpirations();
-					Thread.Sleep(m_checkInterval);
 				}
+				catch (Exception) {}
+				Thread.Sleep(m_checkInterval);
 			}
-			catch (Exception) {}
 		}
 
 		protected void checkExpirations()
@@ -90,15 +90,22 @@ namespace Swaf
 				expired = new ArrayList();
 				foreach (WeakReference r in m_expireItems)
 				{
-					if (r.IsAlive)
+					IExpireNode node = (IExpireNode)r.Target;
+					if (node != null)
 					{
-						((IExpireNode)r.Target).check();
-						// An item that reports expired after check is dropped and not checked
-						// again.
-						if (((IExpireNode)r.Target).isExpired)
+						// An item whose check throws stays registered and does not keep the items
+						// after it from being checked.
+						try
 						{
-							expired.Add(r);
+							node.check();
+							// An item that reports expired after check is dropped and not checked
+							// again.
+							if (node.isExpired)
+							{
+								expired.Add(r);
+							}
 						}
+						catch (Exception) {}
 					}
 					else
 					{
