@@ -688,7 +688,7 @@ namespace Swaf.Gui
         if (m_currentBizObj == null || 
             (!cproduct && !m_currentBizObj.KeyValue.Equals(kv)) || 
             (cproduct && 
-             kv.ToString().CompareTo(m_currentBizObj.KeyValue.ToString()) == 0)) { 
+             kv.ToString().CompareTo(m_currentBizObj.KeyValue.ToString()) != 0)) { 
           if (SourceBizObjs != null) { 
             m_currentBizObj = SourceBizObjs.search(
                 SourceBizObjs.objectType.KeyFieldNames, kv, false);
@@ -714,15 +714,14 @@ namespace Swaf.Gui
       }
     }
     public virtual IBizObj createNewBizObj() {
-      // BizObjTypeName reads SourceBizObjs without checking it, so it throws when no list could be
-      // loaded, and the null test never protects against that.
+      // BizObjTypeName is null when no list could be loaded, and no object is then created.
       return BizObjTypeName == null ? null : 
         App.bizObjMgr.create(BizObjTypeName); 
     }
     protected virtual String BizObjTypeName { 
       get { 
         IBizObjList sbobjs = SourceBizObjs; 
-        return sbobjs.objectType.Name; 
+        return sbobjs == null ? null : sbobjs.objectType.Name; 
       }
     }
     public void switchEditMode() {
@@ -832,7 +831,10 @@ namespace Swaf.Gui
           newObjKey = currentBizObj.isNew ? currentBizObj.KeyValue :null; 
 
           if (!refreshOnly) {
-            updateBizObj(currentBizObj);
+            IResults upResults = updateBizObj(currentBizObj);
+            if (upResults != null && upResults.ExceptionInfo != null) {
+              return;
+            }
           }
         }
       }
@@ -886,6 +888,9 @@ namespace Swaf.Gui
             results.CallResults is IBizObj) { 
           m_currentBizObj = (IBizObj)results.CallResults; 
         }
+        if (results.ExceptionInfo != null) { 
+          displayMessageFromBizRuleException("Error-BizRuleSystemError", results.ExceptionInfo); 
+        }
         clearDependentChildBizProcs(); 
       }
       return results; 
@@ -901,7 +906,11 @@ namespace Swaf.Gui
         IResults results = App.ruleMgr.execute(m_deleteBizObjRule, 
             getDeleteRuleParameters(key));               
 
-        // The stored id is cleared whatever the rule returned.
+        if (results.ExceptionInfo != null) { 
+          displayMessageFromBizRuleException("Error-BizRuleSystemError", results.ExceptionInfo); 
+          return; 
+        }
+        // The stored id is cleared once the rule has succeeded.
         m_procState.put("id", null); 
       }
     }
