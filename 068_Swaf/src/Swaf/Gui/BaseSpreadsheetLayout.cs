@@ -73,8 +73,11 @@ namespace Swaf.Gui{public abstract class BaseSpreadsheetLayout : BaseLayoutManag
             setDefaultCellSizes(int.Parse(attrList[0,1]), int.Parse(attrList[1,1]));
             
             // create cells in spreadsheet (rowinfo and colinfo must appear in m_origionalTemplate before cells)
-            foreach(XmlElement cellInfo in m_origionalTemplate.ChildNodes)
+            foreach(XmlNode cellNode in m_origionalTemplate.ChildNodes)
             {
+                XmlElement cellInfo = cellNode as XmlElement;
+                if(cellInfo == null)
+                    continue;
                 if(cellInfo.Name == "Cell")
                     createChildCellFromTemplate(cellInfo);
                 else if(cellInfo.Name == "ColInfo" || cellInfo.Name == "RowInfo")
@@ -120,7 +123,7 @@ namespace Swaf.Gui{public abstract class BaseSpreadsheetLayout : BaseLayoutManag
                  throw new Exception("Bad params in Cell definition: " + cellInfo.OuterXml);
 			SpreadsheetCell cell = addChild(new Rect(x, y, w, h), style, name);
             // create the child
-            XmlElement widgetTemplate = (XmlElement)cellInfo.FirstChild;
+            XmlElement widgetTemplate = cellInfo.SelectSingleNode("*") as XmlElement;
 		    if(widgetTemplate != null)
 			{
                 IGuiWidget widget = Application.currentApp.guiMgr.createWidget(widgetTemplate);
@@ -137,7 +140,7 @@ namespace Swaf.Gui{public abstract class BaseSpreadsheetLayout : BaseLayoutManag
 			        cell.Child = widget;
                 }
                 else
-                    Application.currentApp.Log.println(-1, "Unable to create widget from template '{1}'", widgetTemplate.OuterXml);
+                    Application.currentApp.Log.println(-1, "Unable to create widget from template '{0}'", widgetTemplate.OuterXml);
 			}
 		}
     }
