@@ -196,11 +196,11 @@ namespace Swaf.Gui
 
 			CommandLook look = findLook(mode);
 
-			if(look != null)
+			if(look != null && look.ImageUrl != null && look.ImageUrl.Length > 0)
 			{
-				// An empty image url makes the Uri constructor throw, so callers must only ask for
-				// images on looks that set one.
-				retval = new Uri(look.ImageUrl);
+				// An empty image url makes the Uri constructor throw, so looks without one return
+				// no image.
+				retval = new Uri(look.ImageUrl, UriKind.RelativeOrAbsolute);
 			}
 
 			return retval;
@@ -426,8 +426,11 @@ namespace Swaf.Gui
 
 		protected void processChildCommands(IView view, XmlElement initInfo)
 		{
-			foreach(XmlElement commandNode in initInfo.ChildNodes)
+			foreach(XmlNode childNode in initInfo.ChildNodes)
 			{
+				XmlElement commandNode = childNode as XmlElement;
+				if(commandNode == null)
+					continue;
 				if(commandNode.Name.Equals("Command"))
 				{
 					m_childCommands.Add(new Command(view, commandNode));
