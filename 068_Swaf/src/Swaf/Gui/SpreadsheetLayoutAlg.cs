@@ -324,11 +324,15 @@ namespace Swaf.Gui
                         if (thisreg != lastreg)
                         {
                             lastreg = thisreg;
-                            // Assumes every cell that is reached belongs to some region once
-                            // lastreg is non-null. Switching from a region back to null
-                            // dereferences a null region.
-                            regionOrigin = lastreg.Origin[type];
-                            pos = regionOrigin + gap;
+                            // Cells in a region start from the region origin; cells with no
+                            // region start from the area offset.
+                            if (lastreg != null)
+                            {
+                                regionOrigin = lastreg.Origin[type];
+                                pos = regionOrigin + gap;
+                            }
+                            else
+                                pos = begin + gap;
                         }
                         c.CellRect.Position[type] = (pos + margins.Num1);
                         if (c.SheetRect.Size[type] == 1)
