@@ -63,6 +63,7 @@ namespace Swaf
 		/// </summary>
 		public void shutdown()
 		{
+			((Application)Application.currentApp).OnAppShutdown -= new AppShutdownRequest(this.stop);
 			//unload the newly created AppDomain
 			((IAppManagement)m_helper.App).shutdown();
 			// The app inside the domain is shut down before the domain is unloaded, because calls
