@@ -46,6 +46,7 @@ namespace Swaf.Logging
             {
                 //turn off any error logging
                 Swaf.BaseException.suppressLogging(true);
+                info = new System.Collections.Hashtable(info);
                 if (!info.Contains("date"))
                     info.Add("date", currentDateTime());
 
