@@ -221,6 +221,7 @@ namespace Swaf.Logging
 
 		private void writeToFile(string message, bool newLine)
 		{
+			lock (this)
 			try 
 			{
 				string path = "";
@@ -257,7 +258,7 @@ namespace Swaf.Logging
 					newLine = true;
 
 				// The file is opened and closed on every write, so no handle is held between
-				// entries; writes are not locked.
+				// entries; writes are serialized by the lock.
 				m_log = new StreamWriter(path, appendFile );
 				
 				if (newLine)
