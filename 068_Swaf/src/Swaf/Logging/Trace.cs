@@ -9,11 +9,13 @@ public class Trace : BaseLog, ITrace, ISubject
 {
 	protected int m_defaultLevel;
     /// <summary>
-    /// The defaultLevel and notifyThreshold arguments are not stored, so the threshold stays at 1
-    /// and the default level stays at 0.
+    /// The defaultLevel and notifyThreshold arguments set the default level and the notify threshold.
     /// </summary>
     public Trace(string groupName, int defaultLevel, int notifyThreshold) : base(groupName)
-    { }
+    {
+        m_defaultLevel = defaultLevel;
+        m_notifyThreshold = notifyThreshold;
+    }
 	
 	public int NotifyThreshold 
 	{ 
