@@ -275,7 +275,7 @@ namespace Swaf.Messaging
                     }
                     
                     // Do crypto if specified
-                    if (doingRuleFromMessage && !encryptOption.Equals("none"))
+                    if (!encryptOption.Equals("none"))
                     {
                         sendMsg = "[Encrypted:::" + encryptOption + "]" +
                             ((ICryptoManager)Application.currentApp.appData["sysObjs-Crypto"]).encrypt(encryptOption, sendMsg);
