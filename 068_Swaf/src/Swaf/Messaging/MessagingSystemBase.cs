@@ -220,14 +220,16 @@ namespace Swaf.Messaging
 					IMessage objM = createMessage(resolved, messageProperties);
 
 					publishMessage(objM, destination);
-
-					// close is not in a finally here, so a failure before this line leaves the
-					// connection open.
-					close();
 				}
 				catch (Exception)
 				{
 					throw;
+				}
+				finally
+				{
+					// close is in a finally here, so a failure during the send still closes the
+					// connection.
+					close();
 				}
 			}
 		}
@@ -270,24 +272,35 @@ namespace Swaf.Messaging
                     IMessage objM = createMessage(resolved, messageProperties);
 
 					publishMessage(objM, connectionInfo.QueueName);
-
-					close();
 				}
 				catch (Exception)
 				{
 					throw;
 				}
+				finally
+				{
+					close();
+				}
 			}
 		}
 
 		/// <summary>
-		/// No lock and no encryption here; the message is published exactly as given.
+		/// No encryption here; the message is published exactly as given.
 		/// </summary>
 		public void send(IMessage msg, IMessagingConnectionInfo connectionInfo)
 		{
-			open(connectionInfo);
-			publishMessage(connectionInfo, msg, connectionInfo.QueueName);
-			close();
+			lock (this)
+			{
+				open(connectionInfo);
+				try
+				{
+					publishMessage(connectionInfo, msg, connectionInfo.QueueName);
+				}
+				finally
+				{
+					close();
+				}
+			}
 		}
 		#endregion
 		
