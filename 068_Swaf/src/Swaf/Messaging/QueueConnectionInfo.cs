@@ -101,6 +101,10 @@ namespace Swaf.Messaging
 			ci.m_retryInterval=m_retryInterval;
 			ci.m_useTransactions=m_useTransactions;
 			ci.m_messagingSystemId = m_messagingSystemId;
+			ci.m_scheduleInterval = m_scheduleInterval;
+			ci.m_maxThreads = m_maxThreads;
+			ci.m_minThreads = m_minThreads;
+			ci.m_outputOnly = m_outputOnly;
 			return (ci);
 		}
 		#endregion
