@@ -172,6 +172,14 @@ namespace Swaf.Security
 		public IBizObjList getBizObjList()
 		{
 			IBizObjList newList = null;
+			if(!isPopulated)
+				{
+				populateResources();
+				}
+			if(this.m_resources == null)
+				{
+				return(newList);
+				}
 			foreach(IResource resource in (FlexiMap)this.m_resources)
 				{
 				IBizObj bizObj = resource.bizObj;
