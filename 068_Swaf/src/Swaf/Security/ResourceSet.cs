@@ -320,10 +320,16 @@ namespace Swaf.Security {
         /// </summary>
         public IBizObjList getBizObjList() {
             IBizObjList list = null;
-            FlexiMap m = (FlexiMap)m_resources;
+            IEnumerable m = m_resources as IEnumerable;
+            if(m == null) {
+                return null;
+            }
 
-            foreach(DictionaryEntry entry in m) {
-                IResource res = (IResource)entry.Value;
+            foreach(object entry in m) {
+                IResource res = ((entry is DictionaryEntry) ? ((DictionaryEntry)entry).Value : entry) as IResource;
+                if(res == null) {
+                    continue;
+                }
                 IBizObj obj = res.bizObj;
                 if(obj != null) {
                     if(list == null) {
