@@ -34,7 +34,7 @@ namespace Swaf.Security
 		}
 
 		/// <summary>
-		/// Results are cached per resource name for the principal's lifetime, so later changes to
+		/// Results are cached per resource name and fallback flag for the principal's lifetime, so later changes to
 		/// its resource sets are not seen.
 		/// </summary>
 		public override Privileges getPrivilege(string resourceName, bool useDefaultIfNeeded)
@@ -43,16 +43,16 @@ namespace Swaf.Security
 
 			// Contains followed by Add is not atomic; two threads can miss at once and the second
 			// Add may throw on the duplicate key.
-			if (m_cache.Contains(resourceName))
+			string cacheKey = (useDefaultIfNeeded ? "1:" : "0:") + resourceName;
+			if (m_cache.Contains(cacheKey))
 			{
-				p = (Privileges)m_cache[resourceName];
+				p = (Privileges)m_cache[cacheKey];
 			}
 			else
 			{
-				// The cache key ignores useDefaultIfNeeded, so the first call's flag decides the
-				// cached result for both.
+				// The cache key includes useDefaultIfNeeded, so each flag keeps its own result.
 				p = (Privileges)m_resourceSets.get(resourceName, useDefaultIfNeeded);
-				m_cache.Add(resourceName, p);
+				m_cache.Add(cacheKey, p);
 			}
 			return p;
 		}
