@@ -275,11 +275,11 @@ namespace Swaf.Security
 		{
 			StringBuilder sb = new StringBuilder();
 			
-			// Values are inserted without XML escaping, so a quote in userName changes the markup.
+			// Attribute values are XML escaped before they are inserted.
 			sb.Append(string.Format("<{0} userName='{1}' instanceId='{2}'>", 
 				m_xmlNodeName, 
-				m_userName,
-				m_instanceId));
+				System.Security.SecurityElement.Escape(m_userName),
+				System.Security.SecurityElement.Escape(m_instanceId)));
 			
 			if (m_additionalInfo != null)
 				sb.Append(string.Format("\t<AdditionalInfo>{0}</AdditionalInfo>", 
@@ -325,6 +325,7 @@ namespace Swaf.Security
 		{
 			m_instanceId = info.GetString("id");
 			m_userName = info.GetString("user");
+			m_xmlNodeName = "SecurityPrincipal";
 			m_roles = (FlexiMap)info.GetValue("roles", typeof(FlexiMap));
 			m_resourceSets = (FlexiMap)info.GetValue("resources", typeof(FlexiMap));
 			string addInfoType = null;
