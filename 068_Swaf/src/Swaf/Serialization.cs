@@ -150,7 +150,7 @@ namespace Swaf
 
 			// if it's a BizObjCursor or BizObjList, get the source, and get the 
 			// actual object/list
-			if (theObjType.Equals("IBizObj") || theObjType.Equals("IBizObjList"))
+			if (theObjType.Equals("IBizObj") || theObjType.Equals("IBizObjList") || theObjType.Equals("IBizObjCursor"))
 			{
 				Swaf.BizObj.IBizObjSource sourceCursor = app.bizObjMgr.createSource(SourceType.xml, data, extraInfo);
 				if (theObjType.Equals("IBizObj"))
