@@ -267,7 +267,7 @@ namespace Swaf
 		// Simple thread that just continually (within reason, of course) 
 		protected void checkForMissingBlocks()
 		{
-			while (true)
+			while (m_multiCast != null)
 			{
 				Thread.Sleep(250);		// Sleep 1/4 second between checks
 
@@ -319,13 +319,18 @@ namespace Swaf
 											byte[] outBuffer = new byte[blockInfo.Length];
 											System.Text.Encoding.UTF8.GetBytes(blockInfo.ToString(), 0, blockInfo.Length, outBuffer, 0);
 
-											m_multiCast.Send(outBuffer, outBuffer.Length, message.SourceIP);
+											AdvUdpClient client = m_multiCast;
+											if (client != null)
+												client.Send(outBuffer, outBuffer.Length, message.SourceIP);
 
 										} // for (int pointer = missingBlockPointer; ...)
 									}
 
 									missingBlock = block.BlockNum + 1;
 								} // foreach (BlockInfo block in message.Blocks)
+
+								for (int pointer = missingBlock; pointer < message.TotalBlocks; pointer++)
+									requestBlockResend(message, pointer);
 							} // if (timeSinceLastMessage.Seconds > 5)
 						} // if (message.Blocks.Count < message.TotalBlocks)
 
@@ -333,6 +338,19 @@ namespace Swaf
 				}
 			} // while (true)
 		} // protected void checkForMissingBlocks()
+
+		// Asks the sender of a message to resend a single block
+		private void requestBlockResend(MessageBlocks message, int missingBlockNum)
+		{
+			StringBuilder blockInfo = new StringBuilder(1000);
+			blockInfo.Append(m_identity).Append(":").Append(s_resendBlockMsg).Append(":S");
+			blockInfo.Append(message.MessageId).Append(":").Append(missingBlockNum).Append(":");
+
+			byte[] outBuffer = System.Text.Encoding.UTF8.GetBytes(blockInfo.ToString());
+			AdvUdpClient client = m_multiCast;
+			if (client != null)
+				client.Send(outBuffer, outBuffer.Length, message.SourceIP);
+		}
 
 		// This is the thread that listens for broadcast packets
 		protected void listener()
@@ -382,7 +400,7 @@ namespace Swaf
 									{
 										// Only requests from servers with our identity are handled
 										if (messageInfo.MsgId == m_identity)
-											processReceivedMessage(receivedData, source);
+											resend(System.Text.Encoding.UTF8.GetString(receivedData, pointer + 2, receivedData.Length - pointer - 2), source);
 
 										resendRequest = true;
 										break;
@@ -444,6 +462,20 @@ namespace Swaf
 					catch (System.Net.Sockets.SocketException)
 					{
 						// UDP net errors we simply ignore and assume it will work next time....	
+					}
+					catch (FormatException)
+					{
+						// Datagrams that don't follow our block format are ignored
+					}
+					catch (OverflowException)
+					{
+						// Datagrams that don't follow our block format are ignored
+					}
+					catch (NullReferenceException)
+					{
+						if (m_multiCast == null)
+							throw;
+						Application.globalApp.Log.write("Server state manager id '{0}' hit a null reference while processing a received message", m_identity);
 					}
 				}
 			}
