@@ -17,7 +17,7 @@ namespace Swaf{
             // IE Version
             try
             {
-                m_ieVersion = float.Parse(Regex.Match(agentInfo, "MSIE\\s+([^;]+);").Groups[1].ToString());
+                m_ieVersion = float.Parse(Regex.Match(agentInfo, "MSIE\\s+([^;]+);").Groups[1].ToString(), System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (System.Exception e)
             { }
@@ -31,7 +31,7 @@ namespace Swaf{
                 {
                     // Only the first numeric run after "NT" is parsed. For example, "NT 5.1" gives
                     // 5.1.
-                    float v = float.Parse(System.Text.RegularExpressions.Regex.Match(winVersion, "([\\d.]+)").Groups[1].ToString());
+                    float v = float.Parse(System.Text.RegularExpressions.Regex.Match(winVersion, "([\\d.]+)").Groups[1].ToString(), System.Globalization.CultureInfo.InvariantCulture);
                     if (v >= 5.1f) 
                         m_winVersion = "XP";
                     else if (v == 5.0f) 
