@@ -120,9 +120,9 @@ namespace Swaf.Versioning{[Serializable] public abstract class BaseVersioningDic
     public object this[object key]
     {
         get	{ return getValue((string)key); }
-        // Writes go only to the source. Cached entries for other keys that fell back to this one
-        // are not refreshed.
-        set	{ writeToSource((string)key, value, null); }
+        // Writes go to the source, and the whole cache is cleared because any cached full key may
+        // have resolved to this one through fallback.
+        set	{ writeToSource((string)key, value, null); m_Cache.Clear(); }
     }
 		
     public virtual void Remove(object key)
