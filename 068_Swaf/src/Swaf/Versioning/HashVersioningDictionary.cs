@@ -205,7 +205,15 @@ namespace Swaf.Versioning
 			// Source lock is always taken before the cache lock and released in reverse, keeping
 			// the lock order the same in every method.
 			sourceLock.AcquireWriterLock(TIMEOUT);
-			cacheLock.AcquireWriterLock(TIMEOUT);
+			try
+			{
+				cacheLock.AcquireWriterLock(TIMEOUT);
+			}
+			catch
+			{
+				sourceLock.ReleaseWriterLock();
+				throw;
+			}
 			try
 			{
 				m_Source.Remove((IComparable)key);
@@ -232,7 +240,15 @@ namespace Swaf.Versioning
 		public override bool Contains(object key)
 		{
 			sourceLock.AcquireReaderLock(TIMEOUT);
-			cacheLock.AcquireReaderLock(TIMEOUT);
+			try
+			{
+				cacheLock.AcquireReaderLock(TIMEOUT);
+			}
+			catch
+			{
+				sourceLock.ReleaseReaderLock();
+				throw;
+			}
 			try
 			{
 				// True when the key is in either the source or the cache.
@@ -256,7 +272,15 @@ namespace Swaf.Versioning
 		public override void Clear()
 		{
 			sourceLock.AcquireWriterLock(TIMEOUT);
-			cacheLock.AcquireWriterLock(TIMEOUT);
+			try
+			{
+				cacheLock.AcquireWriterLock(TIMEOUT);
+			}
+			catch
+			{
+				sourceLock.ReleaseWriterLock();
+				throw;
+			}
 			try
 			{
 				m_Source.Clear();
@@ -414,11 +438,13 @@ namespace Swaf.Versioning
         public void put(string nameAddress, object val, object extraInfo)
         {
             writeToSource(nameAddress, val, extraInfo);
+            m_Cache.Clear();
         }
 
         void INameAddressSupport.put(string name, object newValue)
         {
             writeToSource(name, newValue, null);
+            m_Cache.Clear();
         }
 
         public string getXml(string options)
