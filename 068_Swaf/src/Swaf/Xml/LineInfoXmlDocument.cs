@@ -42,7 +42,7 @@ namespace Swaf.Xml
 
 		protected LineInfoXmlElement loadElement (XmlTextReader reader)
 		{
-			LineInfoXmlElement n = new LineInfoXmlElement(reader.Prefix, reader.Name, reader.NamespaceURI, this);
+			LineInfoXmlElement n = new LineInfoXmlElement(reader.Prefix, reader.LocalName, reader.NamespaceURI, this);
 			n.SetLineInfo(reader.LineNumber, reader.LinePosition);
 			int count = reader.AttributeCount;
 			if (count > 0) 
