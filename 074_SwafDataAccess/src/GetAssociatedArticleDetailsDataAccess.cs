@@ -187,7 +187,7 @@ namespace Swaf.DataAccess
 			if(dl >= DetailLevel.Medium)
 			sb.Append(@"
 						a.summary AS baseSummary, a.keyword, a.dateUpdated, a.dateCreated,
-						u.lastName AS ounts_author_lastNamee, u.id AS counts_author_id, u.firstName AS counts_author_firstName, u.userName AS counts_author_username, 
+						u.lastName AS counts_author_lastName, u.id AS counts_author_id, u.firstName AS counts_author_firstName, u.userName AS counts_author_username, 
 						p.id AS primaryPictureId,
 						p.name AS primaryPictureName, p.fileName AS primaryPictureFileName, p.caption AS primaryPictureCaption, 
 					");
