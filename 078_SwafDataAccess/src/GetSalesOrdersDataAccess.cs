@@ -186,6 +186,8 @@ namespace Swaf.DataAccess{
 			if (crit != null)
 			{
 				IBizObjList critFilters = (crit ["filterOptions"]) as IBizObjList;
+				int filterStart = sqlBuilder.Length;
+				bool filterAdded = false;
 				
 				if ((critFilters != null) && (critFilters.numElements > 0))
 					sqlBuilder.Append(" AND (");
@@ -198,8 +200,9 @@ namespace Swaf.DataAccess{
 					// each of these turns the operator into like. For example, "c" with the value
 					// abc binds %abc% to @filterN.
 					op = critFilters[i]["criteria"] as string;
-					// startComp and endComp are set once and never cleared, so after one s, e or c
-					// filter every later filter also uses like with the same wildcards.
+					// startComp and endComp are cleared for each filter, so only an s, e or c
+					// filter uses like with wildcards.
+					startComp = endComp = "";
 					if (string.Compare((string)op, "s", true) == 0) startComp = "%";
 					else if (string.Compare((string)op, "e", true) == 0) endComp = "%";
 					else if (string.Compare((string)op, "c", true) == 0) 
@@ -213,18 +216,21 @@ namespace Swaf.DataAccess{
 						// Parameter names use the filter index, so they stay unique even when
 						// filters are skipped: @filter0, @filter2 and so on.
 						string paramName = "@filter" + i;
+						// The joiner is chosen by filterIsAnd, which must equal boolean true to
+						// give AND; anything else gives OR. It is added before every filter
+						// written after the first, so the last filter is followed by none.
+						if (filterAdded)
+							sqlBuilder.Append(crit["filterIsAnd"].Equals(true) ? " AND " : "  OR ");
 						sqlBuilder.AppendFormat(" {0} {1} {2}", critFilters[i]["field"], op, paramName);
 						cmd.Parameters.AddWithValue(paramName, startComp + critFilters[i]["value"] + endComp);
-						// The joiner is chosen by filterIsAnd, which must equal boolean true to
-						// give AND; anything else gives OR. It is added only when more filters
-						// follow, so the last filter adds none.
-						if (i < critFilters.numElements - 1)
-							sqlBuilder.Append(crit["filterIsAnd"].Equals(true) ? " AND " : "  OR ");
+						filterAdded = true;
 					}
 				}
 				
-				if ((critFilters != null) && (critFilters.numElements > 0))
+				if (filterAdded)
 					sqlBuilder.Append(" )");
+				else
+					sqlBuilder.Length = filterStart;
 			}
 			
 			sqlBuilder.Append(@"
