@@ -44,14 +44,15 @@ namespace Swaf.Gui.AspNet2
 		
 		public ActionButton()
 		{
-			// Only the parameterless constructor wires Click, so a button built from an
-			// ActiveWidget does not run actions when clicked.
+			// Both constructors wire Click, so a button built from an ActiveWidget also
+			// runs actions when clicked.
 			Click += new System.EventHandler(this.ActionButton_Click);
 		}
 		
 		public ActionButton(ActiveWidget widget)
 		{
 			ID = widget.State.Id;
+			Click += new System.EventHandler(this.ActionButton_Click);
 		}
 
 		protected override void OnLoad(EventArgs e)
@@ -280,9 +281,9 @@ namespace Swaf.Gui.AspNet2
 				string clientScript = ClientClick;
 				if (PopupPage != null)
 				{
-                    // Uses the raw fields, not the offline-backed properties, so values restored
-                    // only into offline state are not used here.
-                    clientScript = string.Format(s_popupScript, m_popupPage, m_popupWidth , m_popupHeight , m_popupTitle , clientScript, m_popupParam);
+                    // Uses the offline-backed properties, so values restored only into offline
+                    // state are used here.
+                    clientScript = string.Format(s_popupScript, PopupPage, PopupWidth , PopupHeight , PopupTitle , clientScript, PopupParam);
 				    // The popup text replaces ClientClick and is wrapped again on each prerender
 				    // that reaches this point.
 				    ClientClick = clientScript;
