@@ -33,14 +33,14 @@ namespace Swaf.Gui.AspNet2
 
         public ActionCheckBox()
         {
-            // Only the parameterless constructor wires CheckedChanged, so a box built from an
-            // ActiveWidget never triggers its actions on toggle.
+            // Each constructor wires CheckedChanged, so toggling the box triggers its actions.
             CheckedChanged += new EventHandler(ActionCheckBox_Checked);
         }
 
         public ActionCheckBox(ActiveWidget widget)
 		{
 			ID = widget.State.Id;
+			CheckedChanged += new EventHandler(ActionCheckBox_Checked);
 		}
 		
 		protected override void OnLoad(EventArgs e)
