@@ -175,7 +175,8 @@ namespace Swaf.Gui.AspNet2
             }
             set
             {
-                State.State.put("Visible", value);
+                if (State != null && State.State != null)
+                    State.State.put("Visible", value);
                 base.Visible = value;
             }
         }
