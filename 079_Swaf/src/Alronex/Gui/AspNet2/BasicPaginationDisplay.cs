@@ -164,9 +164,14 @@ namespace Swaf.Gui.AspNet2
         {
             int newPage = m_currentPage;
             // With GroupSize 10 and page 13, NG goes to page 20 and PG goes to page 0; the next
-            // group is not capped at the last page.
+            // group is capped at the last page shown by setupPagination (saved under NP, since the
+            // totals are set only after load).
             if (action == "NG")//next group
+            {
                 newPage = (calcGroup(m_currentPage) + 1) * m_groupSize;
+                if ((State.State)["NP"] is int)
+                    newPage = Math.Min(newPage, (int)(State.State)["NP"] - 1);
+            }
             else if (action == "PG")//previous group
                 newPage = (calcGroup(m_currentPage) - 1) * m_groupSize;
             else
@@ -274,6 +279,7 @@ namespace Swaf.Gui.AspNet2
         {
             m_totalElements = totalElements;
             m_elementsPerPage = elementsPerPage;
+            (State.State)["NP"] = NumPages;
             (State.State)["CP"] = m_currentPage = currentPage;
         }
 
