@@ -81,9 +81,12 @@ namespace Swaf.Gui.AspNet2
             if (valueToCheck != null && valueToCheck is INameAddressSupport && !NameAddress.isSingleAddress(m_condition[0]))
                 valueToCheck = ((INameAddressSupport)valueToCheck).get( NameAddress.getRemainingAddress( m_condition[0] ) );
 
+            if (valueToCheck == null)
+                valueToCheck = "null";
+
             //here we have object with nameAdress support to get property and then compare with the search value.
             //all we need is to convert it to the proper type...
-            HtmlBlock block = parentBlock.Context["_currentBlock"] as HtmlBlock;
+            HtmlBlock block = parentBlock != null ? parentBlock.Context["_currentBlock"] as HtmlBlock : null;
             object convertedVal = null;
 
             // The right side is converted to the type of the value; if that fails, both sides are
@@ -103,14 +106,16 @@ namespace Swaf.Gui.AspNet2
             {
                 // The outcome is saved on the current block so rendering shows children only when
                 // the condition held during creation.
-                block.BlockContext[this] = true;
+                if (block != null)
+                    block.BlockContext[this] = true;
 
                 foreach (IHtmlControlContent content in m_content)
                     content.createControls(app, parent, postFixId, parentBlock, controlsCreated);
             }
             else
             {
-                block.BlockContext[this] = false;
+                if (block != null)
+                    block.BlockContext[this] = false;
             }
         }
 
