@@ -109,13 +109,16 @@ namespace Swaf.Gui.AspNet2 {
 							currentContent.Append(tag);
 						
 					} else if (tag.StartsWith("<%JumpToHtmlBlock")) {
-							// Unlike HtmlBlock and Conditional there is no null check here, so a
-							// jump inside a control's inner text needs pageContent set.
+						// As with HtmlBlock and Conditional, a jump inside a control's inner
+						// text is kept as text.
+						if (pageContent != null) {
 							SimpleHtmlPageContent sc = new SimpleHtmlPageContent(currentContent.ToString());
 							pageContent.addContent(sc);
 							currentContent = new StringBuilder(2000);
 							JumpToHtmlBlockContent jh = new JumpToHtmlBlockContent(this, tag);
 							pageContent.addContent(jh);
+						} else
+							currentContent.Append(tag);
 					} else if (tag.StartsWith("<%Conditional")) {
 						if (pageContent != null) {
 							SimpleHtmlPageContent sc = new SimpleHtmlPageContent(currentContent.ToString());
@@ -128,7 +131,7 @@ namespace Swaf.Gui.AspNet2 {
 						} else
 							currentContent.Append(tag);
 						
-					} else if (tag.Contains("<%=")) {
+					} else if (pageContent != null && tag.Contains("<%=")) {
 						// we have a method call
 						SimpleHtmlPageContent sc = new SimpleHtmlPageContent(currentContent.ToString());
 						pageContent.addContent(sc);
@@ -149,7 +152,7 @@ namespace Swaf.Gui.AspNet2 {
 							m = new MethodCallPageContent(this, tag.Substring(pos, pos2 - pos + 2));
 							pageContent.addContent(m);
 						}
-					} else if (tag.Contains("<%!=")) {
+					} else if (pageContent != null && tag.Contains("<%!=")) {
 						// we have a method call
 						SimpleHtmlPageContent sc = new SimpleHtmlPageContent(currentContent.ToString());
 						pageContent.addContent(sc);
@@ -196,7 +199,7 @@ namespace Swaf.Gui.AspNet2 {
 									// without an id yields -1 for both.
 									string id = parseId(tag, out pos, out len);
 									pageContent.addContent(new ServerControlPageContent(new string[] {
-										getServerControlTagPrefix(), tag.Substring(0, pos), id, tag.Substring(pos + len) }));
+										getServerControlTagPrefix(), pos < 0 ? tag : tag.Substring(0, pos), pos < 0 ? "" : id, pos < 0 ? "" : tag.Substring(pos + len) }));
 								} else
 									currentContent.Append(tag);
 
@@ -215,7 +218,7 @@ namespace Swaf.Gui.AspNet2 {
                                 int pos, len;
                                 string id = parseId(tag, out pos, out len);
 								pageContent.addContent(new ServerControlPageContent(new string[] {
-									getServerControlTagPrefix(), tag.Substring(0, pos), id, tag.Substring(pos + len) }));
+									getServerControlTagPrefix(), pos < 0 ? tag : tag.Substring(0, pos), pos < 0 ? "" : id, pos < 0 ? "" : tag.Substring(pos + len) }));
 							} else
 								currentContent.Append(tag);
 						} else if (!handled && endTag != null && tag.StartsWith(endTag)) {
