@@ -35,7 +35,9 @@ namespace Swaf.Gui.AspNet2
             if (!parentBlock.IsRootContent)
             {
                 HtmlBlock block = parentBlock.Context["_currentBlock"] as HtmlBlock;
-                block.BlockContext[this] = call(parent, null, typeof(TextWriter));
+                StringWriter captured = new StringWriter();
+                object callResult = call(parent, captured, typeof(TextWriter));
+                block.BlockContext[this] = captured.ToString() + (callResult != null ? callResult.ToString() : string.Empty);
             }
         }
 
