@@ -135,8 +135,8 @@ namespace Swaf.Gui.AspNet2
 			set
 			{
 				m_rawHtml = value;
-				// Drops created content so the new HTML is used. The static cache still keys on
-				// ContentName, not on this HTML.
+				// Drops created content so the new HTML is used. HTML set here is not kept in the
+				// static cache, which keys on ContentName.
 				m_content = null;
 			}
 		}
@@ -153,7 +153,7 @@ namespace Swaf.Gui.AspNet2
 				createControls();
 		
 			// Restores a CssClass saved by Render on an earlier request.
-			if (!Cmn.IsEmpty(State.State.get("CssClass")))
+			if (State != null && !Cmn.IsEmpty(State.State.get("CssClass")))
 				CssClass = (string) State.State.get("CssClass");
 		}
 	
@@ -167,7 +167,8 @@ namespace Swaf.Gui.AspNet2
 		protected override void Render(HtmlTextWriter writer)
 		{
 			base.Render(writer);
-			State.State.put("CssClass", CssClass);
+			if (State != null)
+				State.State.put("CssClass", CssClass);
 		}
 		
 		// ----------------------------------------
@@ -177,16 +178,15 @@ namespace Swaf.Gui.AspNet2
 		
 		protected virtual bool ShouldCacheStructure
 		{
-			get {return true; }
+			get {return RawHtml == null && m_templateBizRule == null; }
 		}
 		
 		public HtmlBlockContent getPageAndRenderIfNeeded()
 		{
 			HtmlBlockContent content = null;
-			string cacheKey = null;
+			string cacheKey = createCacheKey();
 			if(ShouldCacheStructure)
 			{
-				cacheKey = createCacheKey();
 				if (cacheKey != null)
 					content = (HtmlBlockContent) s_content[cacheKey];
 			}
@@ -194,8 +194,7 @@ namespace Swaf.Gui.AspNet2
 			if (content == null && cacheKey != null)
 			{
 				// Double-checked lookup under a per-type lock, so the template is parsed once per
-				// key. The entry is published before processContent fills it, so others may see it
-				// while it is partly filled.
+				// key. The entry is published only after processContent has filled it.
 				lock(GetType())
 				{
 					// A cache hit here needs no further work.
@@ -208,9 +207,9 @@ namespace Swaf.Gui.AspNet2
 						if (reader != null)
 						{
 							content = new HtmlBlockContent();
+							new HtmlControlHelper(Page, this).processContent(content, reader, null);
 							if (ShouldCacheStructure)
 								s_content[cacheKey] = content;
-							new HtmlControlHelper(Page, this).processContent(content, reader, null);
 						}
 					}
 				}
