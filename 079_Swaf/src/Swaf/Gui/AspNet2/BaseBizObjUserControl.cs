@@ -122,8 +122,9 @@ namespace Swaf.Gui.AspNet2 {
 
             // Values already kept in the widget state win over field defaults, so settings carry
             // across postbacks.
-            foo = localState.State["editPriv"] is Privileges;
-            if (foo) m_editPriv = (Privileges)localState.State["editPriv"];
+            foo = localState.State["m_editPriv"] is Privileges;
+            if (foo) m_editPriv = (Privileges)localState.State["m_editPriv"];
+            else localState.State["m_editPriv"] = m_editPriv;
 
             foo = localState.State["m_editTemplate"] != null;
             if (!foo) localState.State["m_editTemplate"] = m_editTemplate;
@@ -355,6 +356,11 @@ namespace Swaf.Gui.AspNet2 {
             return ctl.Controls.Count > 0;
         }
 
+        private static string collapseDoubleSlashes(string url) {
+            if (url.StartsWith("http:/", StringComparison.CurrentCultureIgnoreCase) || url.StartsWith("https:/", StringComparison.CurrentCultureIgnoreCase)) return url;
+            return url.Replace("//", "/");
+        }
+
         protected virtual string getProperBizObjFieldName(string fieldName) {
             // Control IDs cannot hold spaces or "$", so "___" stands for a space and "__" for "$";
             // e.g. "a__x_b" becomes "a$x_b", is resolved as a macro, and then "_" becomes "."
@@ -438,7 +444,7 @@ namespace Swaf.Gui.AspNet2 {
                                 if (Cmn.IsEmpty(fieldVal) || fieldVal.EndsWith("/"))
                                     btn.ImageUrl = "";
                                 else
-                                    btn.ImageUrl = resolve(ctl, "imageurl", fieldVal).Replace("//", "/");
+                                    btn.ImageUrl = collapseDoubleSlashes(resolve(ctl, "imageurl", fieldVal));
                             } else
                                 buttonCtl.Text = resolve(ctl, "text", fieldVal);
 
@@ -450,7 +456,7 @@ namespace Swaf.Gui.AspNet2 {
                             Swaf.Application.currentApp.Log.println(LoggingLevels.Debug, "Image imageUrl starting fieldVal = '{0}'", fieldVal);
                             Image img = (Image)ctl;
                             string imageUrl = resolve(ctl, "imageurl", fieldVal);
-                            if (!imageUrl.StartsWith("http:/", StringComparison.CurrentCultureIgnoreCase)) imageUrl = imageUrl.Replace("//", "/"); // don't do this to http:// references!
+                            imageUrl = collapseDoubleSlashes(imageUrl); // don't do this to http:// references!
                             // A resolved image URL that is empty or ends in "/" (a path whose
                             // macro resolved to nothing) falls back to the blank image rather than
                             // rendering a broken link.
@@ -474,7 +480,7 @@ namespace Swaf.Gui.AspNet2 {
                             if (basePage != null) nav = basePage.processUrl(nav);
                             link.NavigateUrl = nav;
                             string imageUrl = resolve(ctl, "imageurl", link.ImageUrl);
-                            if (!imageUrl.StartsWith("http:/", StringComparison.CurrentCultureIgnoreCase)) imageUrl = imageUrl.Replace("//", "/"); // don't do this to http:// references!
+                            imageUrl = collapseDoubleSlashes(imageUrl); // don't do this to http:// references!
                             link.ImageUrl = imageUrl;
                             if (link.Attributes["onclick"] != null) link.Attributes["onclick"] = m_app.resMgr.resolve(link.Attributes["onclick"], LocalMacros);
                             if (link.ImageUrl.EndsWith("/")) link.ImageUrl = "";
@@ -510,7 +516,7 @@ namespace Swaf.Gui.AspNet2 {
                             link.NavigateUrl = nav;
                             link.Text = m_app.resMgr.resolve(link.Text, LocalMacros);
                             if (link.Attributes["onclick"] != null) link.Attributes["onclick"] = m_app.resMgr.resolve(link.Attributes["onclick"], LocalMacros);
-                            link.ImageUrl = resolve(ctl, "imageurl", link.ImageUrl).Replace("//", "/");
+                            link.ImageUrl = collapseDoubleSlashes(resolve(ctl, "imageurl", link.ImageUrl));
                         } else if (ctl is HtmlButton) {
                             HtmlButton htmlBtn = (HtmlButton)ctl;
                             htmlBtn.Attributes["onclick"] = m_app.resMgr.resolve(htmlBtn.Attributes["onclick"], LocalMacros);
@@ -526,7 +532,7 @@ namespace Swaf.Gui.AspNet2 {
                                 if (fieldVal == null || fieldVal.Length == 0)
                                     img.Visible = false;
                                 else
-                                    img.ImageUrl = resolve(ctl, "imageurl", null).Replace("//", "/");
+                                    img.ImageUrl = collapseDoubleSlashes(resolve(ctl, "imageurl", null));
                             } else
                                 buttonCtl.Text = resolve(ctl, "text", null);
                         } else if (ctl is DivLayers) {
