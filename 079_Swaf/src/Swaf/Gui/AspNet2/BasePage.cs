@@ -45,7 +45,7 @@ namespace Swaf.Gui.AspNet2
             // Without a global application nothing else can run, so every page but the error page
             // itself goes to SystemError.aspx; skipping the error page is what prevents a redirect
             // loop.
-            bool fireException = (Swaf.Application.globalApp == null) && (ViewName.ToLower() != "systemerror");
+            bool fireException = (Swaf.Application.globalApp == null) && !ViewName.ToLower().EndsWith("systemerror.aspx");
             if (fireException)
             {
                 Response.Redirect("SystemError.aspx");
@@ -409,6 +409,7 @@ namespace Swaf.Gui.AspNet2
                 {
                     SecurityAttribute sa = (SecurityAttribute)attrs[0];
                     resourceName = sa.ResourceName;
+                    if (m_requiredAccess == Privileges.INVALID_PRIV) m_requiredAccess = sa.RequiredAccess;
                 }
                 Privileges userAuthLevel = App.securityMgr.currentPrincipal.getPrivilege(App.resMgr.resolve(resourceName));
                 
