@@ -361,7 +361,8 @@ namespace Swaf.Gui.AspNet2
         {
             get
             {
-                int ret = 100 / ColumnElements;
+                int cols = ColumnElements;
+                int ret = (cols != 0) ? 100 / cols : 100;
                 return ret + "%";
             }
         }
