@@ -48,6 +48,7 @@ namespace Swaf.Gui.AspNet2
             sessionData["browserInfo"] = Request.UserAgent;
 
             string sessKey = Session.SessionID + getCurrentCompanyShortName();
+            sessionKeys[sessKey] = true;
             IApplication sApp = ((ISessionAppManagement)gApp).createSessionApplication(sessKey, false, sessionData);
 
             // ATTENTION: don't use 'Session' block as not in thread scope
