@@ -44,7 +44,7 @@ namespace Swaf.Gui.AspNet2 {
             bool UseGoogle = ShouldUseGoogle;
             // The base jQuery script is written first because the UI script and every plugin
             // written after it depend on jQuery being loaded.
-            string jqJs = string.Format(UseGoogle ? "http://ajax.googleapis.com/ajax/libs/jquery/{0}/jquery.min.js" : "/js/jquery-{0}.min.js", JQueryBaseVersion);
+            string jqJs = string.Format(UseGoogle ? "http://ajax.googleapis.com/ajax/libs/jquery/{0}/jquery.min.js" : "{1}/js/jquery-{0}.min.js", JQueryBaseVersion, Page.Request.ApplicationPath.TrimEnd('/'));
             writeScript(writer, jqJs);
 
             // jquery ui include
@@ -52,7 +52,7 @@ namespace Swaf.Gui.AspNet2 {
             if (doit) {
                 // Local UI builds are expected under the ".custom.min.js" name, while the remote
                 // path uses the plain "jquery-ui.min.js" file name.
-                string jqUiJs = string.Format(UseGoogle ? "http://ajax.googleapis.com/ajax/libs/jqueryui/{0}/jquery-ui.min.js" : "/js/jquery-ui-{0}.custom.min.js", JQueryUIVersion);
+                string jqUiJs = string.Format(UseGoogle ? "http://ajax.googleapis.com/ajax/libs/jqueryui/{0}/jquery-ui.min.js" : "{1}/js/jquery-ui-{0}.custom.min.js", JQueryUIVersion, Page.Request.ApplicationPath.TrimEnd('/'));
                 writeScript(writer, jqUiJs);
             }
 
@@ -68,7 +68,7 @@ namespace Swaf.Gui.AspNet2 {
                 if (ShouldUseGoogle)
                     themeLocation = string.Format("http://ajax.googleapis.com/ajax/libs/jqueryui/{0}/themes/{1}/jquery-ui.css", JQueryUIVersion, JQueryThemeName);
                 else
-                    themeLocation = string.Format("/jqueryThemes/{0}/jquery-ui.css", JQueryThemeName);
+                    themeLocation = string.Format("{0}/jqueryThemes/{1}/jquery-ui.css", appPath.TrimEnd('/'), JQueryThemeName);
                 // The theme link is written in the body output after the scripts, so site CSS
                 // meant to override it has to be emitted later than this control.
                 writer.WriteLine("<link href='{0}' rel='stylesheet' type='text/css' ></link>", themeLocation);
