@@ -148,11 +148,10 @@ namespace Swaf.Gui.AspNet2 {
         public static bool TrackLocalizedProperties {
             get {
                 // Once the setter has run, s_setupTracking stays true, so shouldTrack is false
-                // from then on. The first read after tracking is enabled therefore switches it off
-                // again.
+                // from then on and the value set earlier is kept.
                 bool shouldTrack = !s_setupTracking && Cmn.IsTrue(Application.globalApp.resMgr.getMacro("TrackControlLocalization"));
                 if (shouldTrack && !s_trackLocalizedProperties) TrackLocalizedProperties = true;
-                else if (!shouldTrack && s_trackLocalizedProperties) TrackLocalizedProperties = false;
+                else if (!s_setupTracking && !shouldTrack && s_trackLocalizedProperties) TrackLocalizedProperties = false;
                 return s_trackLocalizedProperties;
             }
             set {
@@ -296,7 +295,7 @@ namespace Swaf.Gui.AspNet2 {
 
                     // first get page's fields from a cache.
                     IBizObjList fieldList = null;
-                    if (!s_pages.TryGetValue(pageName, out fieldList)) s_pages[pageName] = fieldList = app.ruleMgr.execute("getUiViewControlFields", pageName).CallResults as IBizObjList;
+                    lock (s_pages) { if (!s_pages.TryGetValue(pageName, out fieldList)) s_pages[pageName] = fieldList = app.ruleMgr.execute("getUiViewControlFields", pageName).CallResults as IBizObjList; }
 
                     // if we found the fields, then use this key to attempt a localized value.
                     string locValue = null;
@@ -373,7 +372,7 @@ namespace Swaf.Gui.AspNet2 {
                     }
 
                     IBizObjList fieldList = null;
-                    if (!s_pages.TryGetValue(pageName, out fieldList)) s_pages[pageName] = fieldList = app.ruleMgr.execute("getUiViewControlFields", pageName).CallResults as IBizObjList;
+                    lock (s_pages) { if (!s_pages.TryGetValue(pageName, out fieldList)) s_pages[pageName] = fieldList = app.ruleMgr.execute("getUiViewControlFields", pageName).CallResults as IBizObjList; }
 
                     // if we found the fields, then use this key to attempt a localized value.
                     string locValue = null;
