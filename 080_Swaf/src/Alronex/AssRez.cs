@@ -84,10 +84,9 @@ namespace Swaf
                                 }
                             }
                         }
-                        // Two resources that map to the same key make Add throw ArgumentException.
-                        // By then the assembly is already recorded, so later calls for it skip the
-                        // remaining resources.
-                        m_resources.Add(strippedName, new AssResource(longName, assname));                        
+                        // When two resources map to the same key, the one registered first is kept.
+                        if (!m_resources.ContainsKey(strippedName))
+                            m_resources.Add(strippedName, new AssResource(longName, assname));
                     }
                 }
             }
