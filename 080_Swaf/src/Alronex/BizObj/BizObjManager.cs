@@ -198,6 +198,10 @@ namespace Swaf.BizObj {
 
             IBizObjDefinition bizObjDef;
             defineBizObjType(type, key, extendsType, injectsType, element, fileName, mapExtraInfo, out bizObjDef);
+            if (bizObjDef != null) {
+                ((IDictionary)BizObjDefinitions)[type] = bizObjDef;
+                m_bizobjTypeNames.Add(type);
+            }
 
             IBizObjList fields = (IBizObjList)defInfo.get("fields");
             // Fields defined this way get no validators, no aggregate setting and a null default.
