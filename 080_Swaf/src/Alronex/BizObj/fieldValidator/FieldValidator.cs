@@ -83,12 +83,15 @@ namespace Swaf.BizObj.fieldValidator
     protected internal static long toLong(string context, object s) {
       long t;
       try {
-        // Only a FormatException becomes a ParseError; an out-of-range value such as
-        // "99999999999999999999" escapes as an OverflowException.
+        // Values beyond long's range, such as "99999999999999999999", are reported as ParseError
+        // too.
         t = long.Parse(s.ToString());
       } catch (FormatException e) {
         // parseError always throws, so this return is never reached; it exists only because the
         // compiler cannot see that and requires t to be assigned.
+        parseError("expected an integer; found \""+s+"\": "+e.Message+": "+context);
+        return 0;
+      } catch (OverflowException e) {
         parseError("expected an integer; found \""+s+"\": "+e.Message+": "+context);
         return 0;
       }
@@ -98,10 +101,12 @@ namespace Swaf.BizObj.fieldValidator
     protected internal static int toInt(string context, object s) {
       int t;
       try {
-        // Values beyond int's range, such as "3000000000", throw OverflowException, not
-        // ParseError.
+        // Values beyond int's range, such as "3000000000", are reported as ParseError too.
         t = int.Parse(s.ToString());
       } catch (FormatException e) {
+        parseError("expected an integer; found \""+s+"\": "+e.Message+": "+context);
+        return 0;
+      } catch (OverflowException e) {
         parseError("expected an integer; found \""+s+"\": "+e.Message+": "+context);
         return 0;
       }
