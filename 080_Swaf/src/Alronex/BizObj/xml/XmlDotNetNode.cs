@@ -58,7 +58,7 @@ public class XmlDotNetNode : INameAddressSupport
                 // A null value removes the attribute or child; when neither exists nothing is
                 // written.
                 if (val == null)
-                    overall.RemoveChild(attKey);
+                    overall.RemoveAttributeNode(attKey);
                 else
                     attKey.Value = val.ToString();
             }
@@ -67,7 +67,7 @@ public class XmlDotNetNode : INameAddressSupport
                 if (val == null)
                     overall.RemoveChild(childKey);
                 else
-                    childKey.Value = val.ToString();
+                    childKey.InnerText = val.ToString();
             }
         }
     }
@@ -117,7 +117,7 @@ public class XmlDotNetNode : INameAddressSupport
             }
             else if (childKey != null)
             {
-                return childKey.Value;
+                return childKey.InnerText;
             }
         }
 
