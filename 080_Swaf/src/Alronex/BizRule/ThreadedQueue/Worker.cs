@@ -147,7 +147,7 @@ namespace Swaf.BizRule.ThreadedQueue
 
             catch (Exception e)
             {
-                string teststring = e.ToString();
+                Application.currentApp.Trace.write(TraceLevels.Verbose, "Unable to execute queued rule element.  Error was {0}", e.ToString());
             }
             
             
