@@ -354,7 +354,7 @@ namespace Swaf.Crypto
 
 							ss = new StringStream(cryptoObj.decryptFileEx(m_encryptedPersistFileName));
 						}
-						else // Initialize from the key file.
+						else if (File.Exists(m_persistFileName)) // Initialize from the key file.
 						{
 							FileInfo fi = new FileInfo(m_persistFileName);
 
@@ -377,7 +377,7 @@ namespace Swaf.Crypto
 						}
 					}
 
-					while (!ss.eof)
+					while (ss != null && !ss.eof)
 					{
 						// Get the short name of the key
 						string name = ss.readString();
