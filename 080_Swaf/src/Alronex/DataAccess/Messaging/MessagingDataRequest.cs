@@ -177,8 +177,11 @@ namespace Swaf.DataAccess.Messaging
 			}
 
 			/** Process Child Xml Elements **/
-			foreach (XmlElement child in el.ChildNodes)
+			foreach (XmlNode node in el.ChildNodes)
 			{
+				XmlElement child = node as XmlElement;
+				if (child == null)
+					continue;
 				if (child.Name.CompareTo("Message") == 0)
 				{
 					/** Get the Message Body **/
