@@ -115,8 +115,9 @@ namespace Swaf.Versioning
 		public object this[object key]
 		{
 			get{ return getValue((string)key); }
-			// Writes go to the source only; cached entries for the same key are not refreshed.
-			set{ writeToSource((string)key,value,null);}
+			// Writes go to the source and clear the cache, since cached entries may hold values
+			// inherited from that key by prefix.
+			set{ writeToSource((string)key,value,null); m_Cache.Clear();}
 		}
 		public virtual void Remove(object key)
 		{
