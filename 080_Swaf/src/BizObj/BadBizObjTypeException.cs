@@ -108,7 +108,7 @@ namespace Swaf.BizObj
         public virtual IBizObj bizObj()       {   return bizObj_ ;    }
 
         /// <summary>Find the string type of the biz object</summary>
-        public virtual string bizObjType()    {   return bizObj_.type.Name ;}
+        public virtual string bizObjType()    {   return bizObj_ == null ? bizObjType_ : bizObj_.type.Name ;}
         
         /// <summary>Find the problem field name</summary>
         public virtual string fieldName()     {   return name_ ;    }
