@@ -222,7 +222,9 @@ namespace Swaf.BizObj
 
 				if(m_displayOption == MasterBaseBizObjListDisplayOption.blended)
 					if(m_areSameTypes || masterObj == null)
-						foundObj = m_baseList.search( m_baseList.objectType.KeyFieldNames, matchValue );
+						foundObj = masterObj == null ?
+							m_baseList.search( fieldList, matchValue, findNearestMatch ) :
+							m_baseList.search( m_baseList.objectType.KeyFieldNames, masterObj.KeyValue );
 					else
 						foundObj = m_baseList.search( m_baseListFieldNameforMaster + "." + masterObj.type.KeyFieldNames, masterObj.KeyValue, false );
 
@@ -254,8 +256,9 @@ namespace Swaf.BizObj
 
 		public override void Clear()
 		{
-			m_baseList = null;
-			m_masterList = null;
+			m_baseList.Clear();
+			if(m_masterList != null)
+				m_masterList.Clear();
 			m_newBaseListTypeBizObj = null;
 		}
 	}
