@@ -125,7 +125,17 @@ namespace Swaf.BizObj.Virtual
 			// see if this item is on the current page:
 
 			int pageNum = (int) Math.Floor((double)(index / m_pageSize)) + 1; 
-			// Inserts landing on a page other than the current one are dropped without notice.
+			// Inserts landing on a page other than the current one load that page first, or
+			// start it empty when nothing comes back.
+			if(pageNum != m_currentPage)
+			{
+				IBizObj loaded = this[index];
+				if(pageNum != m_currentPage)
+				{
+					m_pages[pageNum] = m_pageData = App.bizObjMgr.createList(m_bizObjType.Name);
+					m_currentPage = pageNum;
+				}
+			}
 			if(pageNum == m_currentPage)
 			{
 				m_pageData.Insert(index - ((pageNum - 1) * m_pageSize), value);
@@ -135,6 +145,11 @@ namespace Swaf.BizObj.Virtual
 
 		public override int Add(object value)
 		{
+			// Loading the first page settles a guessed total before the end index is taken.
+			if(m_currentPage == 0 && numElements != 0)
+			{
+				IBizObj first = this[0];
+			}
 			Insert(numElements, value);
 			return numElements;
 		}
