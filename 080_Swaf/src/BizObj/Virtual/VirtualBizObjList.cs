@@ -107,6 +107,7 @@ namespace Swaf.BizObj.Virtual
             if(group!=null)
             {
                 IBizObj newobj = ((IBizObjList)group["children"]).insertNew();
+                group["numChildren"] = (int)group["numChildren"] + 1;
                 return newobj;
             }
             return null;
@@ -118,6 +119,7 @@ namespace Swaf.BizObj.Virtual
             if(group!=null)
             {
                 int res = ((IBizObjList)group["children"]).Add(value);
+                group["numChildren"] = (int)group["numChildren"] + 1;
                 return res;
             }
             return 0;
@@ -147,6 +149,7 @@ namespace Swaf.BizObj.Virtual
             if(group!=null)
             {
                 IBizObj newobj = ((IBizObjList)group["children"]).insertNewMakeCopy(obj);
+                group["numChildren"] = (int)group["numChildren"] + 1;
                 return newobj;
             }
             return null;
