@@ -80,7 +80,7 @@ namespace Swaf.BizObj.basic
     /// <summary>
     /// move the cursor to previous element (-1)
     /// </summary>
-    public void movePrevious() { if (m_cursorPos>0) m_cursorPos--; }
+    public void movePrevious() { if (m_cursorPos>=0) m_cursorPos--; }
     /// <summary>
     /// retrieve the number elements contained
     /// </summary>
