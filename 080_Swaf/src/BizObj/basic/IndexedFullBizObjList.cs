@@ -113,7 +113,8 @@ namespace Swaf.BizObj.basic
                 fieldValue = rval[1] ;
 
                 // Test equal and don't add if not.
-                if ( !obj.get(fieldName).ToString().ToLower().Equals(fieldValue) )
+                object actual = obj.get(fieldName);
+                if ( actual == null || !actual.ToString().ToLower().Equals(fieldValue) )
                     return true ;
             }
             
@@ -295,6 +296,7 @@ namespace Swaf.BizObj.basic
             lock (m_index)
             {
                 m_index.Remove((IComparable)m_sort.createKey((IBizObj)value));
+                m_srcList.Remove(value);
             }
         }
 
