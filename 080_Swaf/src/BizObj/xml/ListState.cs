@@ -27,6 +27,7 @@ namespace Swaf.BizObj.xml
 		{
 			m_name = name;
 			m_parent = parent;
+			refresh();
 		}
 		public ListState(System.Xml.XmlElement baseEl, string xpath)
 			: this(baseEl, xpath, false)
