@@ -144,8 +144,8 @@ namespace Swaf.BizObj.xml
 		/// </summary>
 		public void movePrevious()
 		{
-			// If we are already at the first position, leave us there
-			if (m_cursorPos > 0)
+			// If we are already before the first position, leave us there
+			if (m_cursorPos > -1)
 				m_cursorPos--;
 		}
 
