@@ -8,9 +8,9 @@ namespace Swaf.BizObj.xml
 	{
 		protected XmlDocument m_doc;
 		/// <summary>
-		/// The info string is tried first as XML text, then as a file path or URI. Only an
-		/// XmlException from the second attempt is caught, so other errors, such as I/O failures,
-		/// leave the constructor.
+		/// The info string is tried first as XML text, then as a file path or URI. Any error from
+		/// the second attempt, including an XmlException or an I/O failure, leaves the
+		/// constructor.
 		/// </summary>
 		public XmlBizSource(string info)
 		{
@@ -33,6 +33,7 @@ namespace Swaf.BizObj.xml
 				catch (XmlException e2)
 				{
 					lastException = e2.ToString();
+					throw;
 				}
 			}
 		}
