@@ -17,12 +17,12 @@ namespace Swaf.BizRule
 		}
 
         /// <summary>
-        /// The name takes everything before the opening parenthesis, including separators and
-        /// whitespace left over from the previous entry. The type must be word characters, and the
+        /// The name takes everything before the opening parenthesis, starting at the first character
+        /// that is not a separator or whitespace. The type must be word characters, and the
         /// description runs up to the first closing parenthesis.
         /// </summary>
         protected static System.Text.RegularExpressions.Regex s_paramRegex = 
-            new System.Text.RegularExpressions.Regex(@"(?'name'[^\(]+)\((?'type'\w+),\s*(?'desc'[^\)]*)\)");
+            new System.Text.RegularExpressions.Regex(@"(?'name'[^\(,\s][^\(]*)\((?'type'\w+),\s*(?'desc'[^\)]*)\)");
 
         protected System.Collections.Generic.List<ParamInfo> m_params = new System.Collections.Generic.List<ParamInfo>();
         public System.Collections.Generic.List<ParamInfo> RuleParams { get {return m_params; } }
