@@ -76,28 +76,28 @@ namespace Swaf.BizRule.ThreadedQueue {
                                 foreach (object monO in m_children) 
                                 {
                                     m = (IRuleMonitor)monO;
-                                    m.ruleEnqueued(rci.time, rci.callId, rci.isNewRuleset, rci.ruleName, rci.info);
+                                    try { m.ruleEnqueued(rci.time, rci.callId, rci.isNewRuleset, rci.ruleName, rci.info); } catch (Exception) { }
                                 }
                                 break;
                             case CallType.started:
                                 foreach (object monO in m_children) 
                                 {
                                     m = (IRuleMonitor)monO;
-                                    m.ruleStarted(rci.time, rci.callId, rci.ruleName, rci.info);
+                                    try { m.ruleStarted(rci.time, rci.callId, rci.ruleName, rci.info); } catch (Exception) { }
                                 }
                                 break;
                             case CallType.completed:
                                 foreach (object monO in m_children) 
                                 {
                                     m = (IRuleMonitor)monO;
-                                    m.ruleCompleted(rci.time, rci.callId, rci.ruleName);
+                                    try { m.ruleCompleted(rci.time, rci.callId, rci.ruleName); } catch (Exception) { }
                                 }
                                 break;
                             case CallType.failed:
                                 foreach (object monO in m_children) {
                                     m = (IRuleMonitor)monO;
                                     // For failures, info carries the Exception.
-                                    m.ruleFailed(rci.time, rci.callId, rci.ruleName, (Exception)rci.info);
+                                    try { m.ruleFailed(rci.time, rci.callId, rci.ruleName, (Exception)rci.info); } catch (Exception) { }
                                 }
                                 break;
                             default:
