@@ -125,15 +125,16 @@ namespace Swaf.Call
                 si = Serialization.serialize(o);
             }
 
-            m_msgBody = string.Format(s_callFormat,
+            string msgBody = string.Format(s_callFormat,
                                                a.resMgr.fixupForHttp(m_methodName),
                                                a.resMgr.fixupForHttp(si.SerialObject),
                                                si.TypeName);
 
             //Attempt to create a messaging helper classss object
+            IMessagingSystem helper;
             try
             {
-                m_helper = (Swaf.Messaging.IMessagingSystem)MessagingSystemFactory.createFromNickName(
+                helper = (Swaf.Messaging.IMessagingSystem)MessagingSystemFactory.createFromNickName(
                                                           m_provider);
             }
             catch (Exception e)
@@ -145,11 +146,11 @@ namespace Swaf.Call
             }
 
             if (!m_replyDestination.Equals("") && !m_replyQueueManager.Equals(""))
-                r = m_helper.send(m_msgBody, encryptionAlgorithm,
+                r = helper.send(msgBody, encryptionAlgorithm,
                     m_destination, m_connection, m_format, new FlexiMap(),
                     m_replyDestination, m_replyQueueManager);
             else
-                m_helper.send(m_msgBody, encryptionAlgorithm, m_destination,
+                helper.send(msgBody, encryptionAlgorithm, m_destination,
                     m_connection, m_format, new FlexiMap());
 
             // If response, then is a rulecallsuccessresponse message, which
@@ -187,7 +188,7 @@ namespace Swaf.Call
             {
                 // When the call starts with the application object, the rule
                 // parameters begin at the third element.
-                if (pArray.Length != 0 &&
+                if (pArray.Length != 0 && pArray[0] != null &&
                     pArray[0].GetType () == typeof(Application))
                 {
                     if (pArray.Length == 3)
@@ -208,10 +209,10 @@ namespace Swaf.Call
                 }
                 return p;
             }
-            catch (Exception )
+            catch (Exception e)
             {
-                Debugger.Break();
-                return p;
+                throw new CallException(
+                    "Unable to determine the rule parameters for MessagingRuleMgrCall", e);
             }
         }
 
