@@ -280,9 +280,9 @@ namespace Swaf {
 						null, CallingConventions.Any, paramTypes, null);
 				}
 				catch(Exception){
-					// GetMethod throws on ambiguous overloads; the fallback tries every method
-					// with the same name and argument count, keeps the last one that succeeds, and
-					// ignores failures.
+					if(cl.Name.Equals("__ComObject")) throw ;
+					// GetMethod throws on ambiguous overloads; the fallback tries methods with the
+					// same name and argument count until one succeeds, and ignores failures.
 					MethodInfo[] ma = cl.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
 					for(int i = 0 ; i < ma.Length ; i++){
 						MethodInfo tmp = ma[i] ;
@@ -290,6 +290,7 @@ namespace Swaf {
 							try {
 								retVal = tmp.Invoke(onThis,paramValues);
 								invoked = true ;
+								break ;
 							}
 							catch(Exception){}
 						}
@@ -445,7 +446,7 @@ namespace Swaf {
 				// COM objects are read by late binding; indexerParam is passed as the call
 				// arguments.
 				if(cl.Name.Equals("__ComObject")){
-					return cl.InvokeMember(name,BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic,null,onThis,indexerParam);
+					return cl.InvokeMember(name,BindingFlags.GetProperty | BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic,null,onThis,indexerParam);
 				}
 				
 				pi = cl.GetProperty(name,
@@ -574,12 +575,13 @@ namespace Swaf {
 			}
 			if (l.Count != 0) {
 				l.Sort();
-				StringBuilder sb = new StringBuilder(l2);
+				StringBuilder sb = new StringBuilder(l2 < 0 ? 0 : l2);
 				index = 0;
 				int x;
 				foreach (ReplaceOccurance o in l) {
 					x = o.position-index;
-					// Overlapping matches give a negative x, and Substring then throws.
+					// A match overlapping an earlier one gives a negative x and is skipped.
+					if(x < 0) continue;
 					sb.Append(source.Substring(index,x));;
 					sb.Append(o.replaceText);
 					index += o.paramLen+ x;
