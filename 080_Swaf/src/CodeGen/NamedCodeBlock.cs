@@ -148,7 +148,10 @@ namespace Swaf.CodeGen
       }
       set
       {
-        m_generatedContents = value;
+        if (m_referencedBlock != null)
+          m_referencedBlock.GeneratedContents = value;
+        else
+          m_generatedContents = value;
       }
     }
 
