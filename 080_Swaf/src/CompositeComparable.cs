@@ -128,6 +128,9 @@ namespace Swaf
 				}
 			}
 
+			if ( iValRet == 0 && m_comparables.Count > cc.m_comparables.Count )
+				iValRet = 1;
+
 			return iValRet;
 		}
 
@@ -170,7 +173,7 @@ namespace Swaf
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode ();
+			return CultureInfo.CurrentCulture.CompareInfo.GetSortKey( ToString() ).GetHashCode();
 		}
 
 		public override string ToString()
