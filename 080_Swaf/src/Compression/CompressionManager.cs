@@ -70,13 +70,19 @@ namespace Swaf.Compression
         public string Compress(Stream inputStream)
         {
             //copy arbitrary stream into byte array
-            var inputBytes = new byte[inputStream.Length];
-            // The whole stream is read in one call from its current position. A stream that is not
-            // seekable cannot report Length, and one that returns fewer bytes than its length in a
-            // single Read is rejected, even when more data remains.
-            if (inputStream.Read(inputBytes, 0, inputBytes.Length) != inputBytes.Length)
+            var inputBytes = new byte[inputStream.Length - inputStream.Position];
+            // The rest of the stream is read from its current position, over as many Read calls as
+            // needed. A stream that is not seekable cannot report Length, and one that ends before
+            // its reported length is rejected.
+            int totalRead = 0;
+            while (totalRead < inputBytes.Length)
             {
-                throw new CompressionException(string.Format("Failure processing stream"));
+                int read = inputStream.Read(inputBytes, totalRead, inputBytes.Length - totalRead);
+                if (read == 0)
+                {
+                    throw new CompressionException(string.Format("Failure processing stream"));
+                }
+                totalRead += read;
             }
 
             string compressedData = string.Empty;
