@@ -104,9 +104,9 @@ namespace Swaf.Container
 
 		public void put( string name, object newValue )
 		{
-			// An empty value sets the local current time, not UTC.
+			// An empty value sets the current time in UTC.
 			if( Cmn.IsEmpty( newValue ) )
-				m_innerVal = DateTime.Now;
+				m_innerVal = DateTime.UtcNow;
 			else if( newValue is DateTime )
 				m_innerVal = (DateTime)newValue;
 			else
