@@ -42,18 +42,18 @@ namespace Swaf.Container
 		}
 		/// <summary>
 		/// Group 1 is the rule name and group 2 the cache type. A successful Match always has group
-		/// 0, so a pattern with one capture group gives a count of 2 and sets both fields from the
-		/// same indices.
+		/// 0, so a pattern with one capture group gives a count of 2 and one with two capture groups
+		/// gives a count of 3.
 		/// </summary>
 		public RuleCatalogContainerNode( Match mr, object[] extraInfo )
 		{
-			if ( mr.Groups.Count == 1 || mr.Groups.Count == 2 )
+			if ( mr.Groups.Count == 2 || mr.Groups.Count == 3 )
 			{
 				m_ruleName = mr.Groups[1].Value;
 				m_map = new FlexiMap();
 				// With any other group count no fields are set, leaving the rule name null and
 				// every later get or put running a rule with no name.
-				if ( mr.Groups.Count == 2 )
+				if ( mr.Groups.Count == 3 )
 					m_cacheType = mr.Groups[2].Value;
 			}
 		}
