@@ -43,8 +43,8 @@ namespace Swaf.Container
 
         public IDictionaryEnumerator GetEnumerator()
         {
-            // An empty stack gives null here. Otherwise only the top dictionary is enumerated.
-            return m_stack.Count == 0 ? null : m_stack[0].GetEnumerator();
+            // An empty stack gives an empty enumerator here. Otherwise only the top dictionary is enumerated.
+            return m_stack.Count == 0 ? new Hashtable().GetEnumerator() : m_stack[0].GetEnumerator();
         }
 
         public object this[object key]
