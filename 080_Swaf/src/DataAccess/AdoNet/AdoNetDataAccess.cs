@@ -30,15 +30,14 @@ namespace Swaf.DataAccess.AdoNet
 		{
 			bool needQuote = true;
 			// Quoting is the default; it is only dropped when the field is known and its sample
-			// value is none of the numeric types listed below.
+			// value is one of the numeric types listed below.
 			if(this.Formatter != null && fieldName != null)
 			{
 				try
 				{
 					IBizObjField field = this.Formatter.BizObjType.getField(fieldName.ToString(), false);
-					// The check is inverted: a known numeric field keeps the quote, and a known
-					// non-numeric field drops it.
-					if(field != null && !(field.SampleValue is short) && !(field.SampleValue is int) && !(field.SampleValue is Int64) && !(field.SampleValue is Decimal) && !(field.SampleValue is float))
+					// A known numeric field drops the quote, and a known non-numeric field keeps it.
+					if(field != null && (field.SampleValue is short || field.SampleValue is int || field.SampleValue is Int64 || field.SampleValue is Decimal || field.SampleValue is float))
 						needQuote = false;
 				}
 				catch(Exception){}
