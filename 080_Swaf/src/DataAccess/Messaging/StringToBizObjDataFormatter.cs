@@ -34,11 +34,11 @@ namespace Swaf.DataAccess.Messaging {
         }
         /// <summary>
         /// Parses the response text as XML into a business object list; a formatter built from a
-        /// raw string alone returns null, because parsing only happens when m_resp is set.
+        /// raw string parses that string when no response is set.
         /// </summary>
         public object format() {
             IBizObjList bol = null;
-            if (m_resp != null) {
+            if (m_resp != null || m_rawString != null) {
                 try {
                     if (m_resp != null) 
                         m_rawString = m_resp.ToString();
