@@ -33,7 +33,7 @@ namespace Swaf.DataAccess
             if (securityInfo != null && securityInfo.Length > 0)
             {
                 // A brace marks a placeholder filled from the request at execute time. For
-                // "Orders.{id}.Read" the parts become "Orders.", "id" and "Read".
+                // "Orders.{id}.Read" the parts become "Orders.", "id" and ".Read".
                 int index = securityInfo.IndexOf('{');
                 if (index == -1)
                     m_resourceNameParts = new string[] { securityInfo };
@@ -45,9 +45,9 @@ namespace Swaf.DataAccess
                     m_resourceNameParts = new string[3];
                     m_resourceNameParts[0] = securityInfo.Substring(0, index);
                     m_resourceNameParts[1] = securityInfo.Substring(index + 1, indexClose - index -1);
-                    // Leading dots after the closing brace are stripped, so "A.{x}.B" with x = "7"
-                    // builds "A.7B", not "A.7.B".
-                    m_resourceNameParts[2] = securityInfo.Substring(indexClose + 1).TrimStart(new char[]{'.'});
+                    // Text after the closing brace is kept as is, so "A.{x}.B" with x = "7"
+                    // builds "A.7.B".
+                    m_resourceNameParts[2] = securityInfo.Substring(indexClose + 1);
                 }
             }
             else
