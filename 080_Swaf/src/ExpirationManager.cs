@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Threading;
+using System.Diagnostics;
 
 using Swaf.Container;
 
@@ -48,9 +49,10 @@ namespace Swaf
 				foreach(object expireRef in m_expireItems)
 				{
 					WeakReference expireCon = (WeakReference) expireRef;
-					if(expireCon.IsAlive)
+					IExpireNode node = (IExpireNode)expireCon.Target;
+					if(node != null)
 					{
-						((IExpireNode)expireCon.Target).clear();
+						node.clear();
 						itemsToRemove.Add(expireCon);
 					}
 				}
@@ -79,18 +81,19 @@ namespace Swaf
 
 		protected void workThread()
 		{
-			try
+			// Runs until the process ends; an exception in one sweep is traced and the next sweep
+			// still happens.
+			while(true)
 			{
-				// Runs until the process ends; any exception ends the loop silently and no further
-				// sweeps happen.
-				while(true)
+				try
 				{
 					checkExpirations();
-					Thread.Sleep(m_checkInterval);
 				}
-			}
-			catch(Exception)
-			{
+				catch(Exception e)
+				{
+					Trace.WriteLine("ExpirationManager sweep failed: " + e.ToString());
+				}
+				Thread.Sleep(m_checkInterval);
 			}
 		}
 
@@ -102,14 +105,22 @@ namespace Swaf
 				foreach(object expireRef in m_expireItems)
 				{
 					WeakReference expireCon = (WeakReference) expireRef;
-					if(expireCon.IsAlive)
+					IExpireNode node = (IExpireNode)expireCon.Target;
+					if(node != null)
 					{
-						((IExpireNode)expireCon.Target).check();
-						// Target is read again after check(), so a node collected in between would
-						// make this cast fail and stop the sweeper thread.
-						if(((IExpireNode)expireCon.Target).isExpired)
+						// A node whose check throws stays registered and does not keep the nodes
+						// after it from being checked.
+						try
 						{
-							itemsToRemove.Add(expireCon);
+							node.check();
+							if(node.isExpired)
+							{
+								itemsToRemove.Add(expireCon);
+							}
+						}
+						catch(Exception e)
+						{
+							Trace.WriteLine("ExpirationManager check failed: " + e.ToString());
 						}
 					}
 					else
