@@ -1086,7 +1086,7 @@ namespace Swaf.Gui
             getCurrentBizObj();
             // find the biz object that matches the key
             if (id != null && (m_currentBizObj == null || (!hasMultipleKeys && !m_currentBizObj.KeyValue.Equals(id)) ||
-                    (hasMultipleKeys && id.ToString().CompareTo(m_currentBizObj.KeyValue.ToString()) == 0)))
+                    (hasMultipleKeys && id.ToString().CompareTo(m_currentBizObj.KeyValue.ToString()) != 0)))
                 if (SourceBizObjs != null)
                     m_currentBizObj = SourceBizObjs.search(SourceBizObjs.objectType.KeyFieldNames, id, false);
             m_retrievedCurrentBizObj = true;
@@ -1259,7 +1259,12 @@ namespace Swaf.Gui
                 // retain the type of id key from the current bizObj KeyValue
                 explicitBizObjId = bizObj.isNew ? bizObj.KeyValue : null;
                 if (!refreshOnly)
-                    updateBizObj(bizObj, true);
+                {
+                    IResults rc = updateBizObj(bizObj, true);
+                    // A failed save keeps the user's edits: nothing is cleared or fetched again.
+                    if (rc != null && rc.ExceptionInfo != null)
+                        return;
+                }
             }
 
             // A real save throws away the cached list and current object so that the later
@@ -1443,9 +1448,12 @@ namespace Swaf.Gui
             if (!Cmn.IsEmpty(m_deleteBizObjRule))
             {
                 IResults rc = App.ruleMgr.execute(m_deleteBizObjRule, getDeleteRuleParameters(key));
-                // After a rule-based delete, the id is cleared so the next read picks a new
-                // current object.
-                m_procState.put("id", null);
+                // A failed delete is reported and keeps the id; after a rule-based delete, the id
+                // is cleared so the next read picks a new current object.
+                if (rc.ExceptionInfo != null)
+                    displayMessageFromBizRuleException("Error-BizRuleSystemError", rc.ExceptionInfo);
+                else
+                    m_procState.put("id", null);
             }
             else
             {
