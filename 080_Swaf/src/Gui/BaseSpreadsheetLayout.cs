@@ -99,10 +99,12 @@ namespace Swaf.Gui
 				string[,] info = new string[,]{{"defaultWidth", "5"}, {"defaultHeight", "5"} };
 				Cmn.getAttributes(m_origionalTemplate, info, false);
 				setDefaultCellSizes(Int32.Parse(info[0, 1]), Int32.Parse(info[1, 1]));
-				// Casting each child node to XmlElement throws on comments or text nodes inside
-				// the template.
-				foreach (XmlElement child in m_origionalTemplate.ChildNodes)
+				// Comments or text nodes inside the template are skipped.
+				foreach (XmlNode childNode in m_origionalTemplate.ChildNodes)
 				{
+					XmlElement child = childNode as XmlElement;
+					if (child == null)
+						continue;
 					if (child.Name == "Cell")
 						createChildCellFromTemplate(child);
 					else if (child.Name == "ColInfo" || child.Name == "RowInfo")
@@ -138,9 +140,8 @@ namespace Swaf.Gui
 				if (x <= 0 || y <= 0 || w <= 0 || h <= 0)
 					throw new Exception("Bad params in Cell definition: " + cellInfo.OuterXml);
 				SpreadsheetCell child = addChild(new Rect(x, y, w, h), style, id);
-				// Only the first child node is used as the widget; a non-element first node throws
-				// on cast.
-				XmlElement childItem = (XmlElement)cellInfo.FirstChild;
+				// Only the first child element is used as the widget.
+				XmlElement childItem = cellInfo.SelectSingleNode("*") as XmlElement;
 				if (childItem != null)
 				{
 					IGuiWidget ctl = Application.currentApp.guiMgr.createWidget(childItem);
@@ -154,8 +155,8 @@ namespace Swaf.Gui
 					}
 					else
 					{
-						// The format uses {1} with a single argument.
-						Application.currentApp.Log.println(-1, "Unable to create widget from template '{1}'", childItem.OuterXml);
+						// The format uses {0} with a single argument.
+						Application.currentApp.Log.println(-1, "Unable to create widget from template '{0}'", childItem.OuterXml);
 					}
 				}
 			}
