@@ -110,8 +110,8 @@ namespace Swaf.Gui
 		{
 			System.Uri url = null;
 			CommandLook look = findLook(mode);
-			if (look != null)
-				url = new System.Uri(look.ImageUrl);
+			if (look != null && look.ImageUrl != null && look.ImageUrl.Length > 0)
+				url = new System.Uri(look.ImageUrl, System.UriKind.RelativeOrAbsolute);
 			return url;
 		}
 		
@@ -248,8 +248,11 @@ namespace Swaf.Gui
 		
 		protected void processChildCommands(IView view, System.Xml.XmlElement initInfo)
 		{
-			foreach (System.Xml.XmlElement child in initInfo.ChildNodes)
+			foreach (System.Xml.XmlNode node in initInfo.ChildNodes)
 			{
+				System.Xml.XmlElement child = node as System.Xml.XmlElement;
+				if (child == null)
+					continue;
 				if (child.Name.Equals("Command"))
 				{
 					Command command = new Command( view, child );
