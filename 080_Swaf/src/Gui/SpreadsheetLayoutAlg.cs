@@ -405,12 +405,11 @@ namespace Swaf.Gui
 					foreach (Cell cell in arc.Elements)
 					{
 						CellRegion nextReg = getRegionForCell(cell);
-						// A cell outside any region gives null here, and reading currReg.Origin
-						// would then throw.
+						// A cell outside any region gives null here and is placed from top.
 						if (nextReg != currReg)
 						{
 							currReg = nextReg;
-							origin = currReg.Origin[type];
+							origin = (currReg == null) ? top : currReg.Origin[type];
 							absOffset = origin + intOffset;
 						}
 						cell.CellRect.Position[type] = absOffset + margins.Num1;
