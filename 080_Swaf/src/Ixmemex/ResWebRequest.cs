@@ -48,6 +48,9 @@ namespace Ixmemex
 		[System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint="LockResource")]
 		public static extern string LockResource(int resInfo); 
 
+		[System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint="LockResource")]
+		private static extern IntPtr LockResourcePtr(int resInfo);
+
 		[System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint="SizeofResource")]
 		public static extern int SizeofResource(int module, int resInfo);
 
@@ -107,7 +110,10 @@ namespace Ixmemex
 							 }
 							 else
 							 {
-								byte[] data=System.Text.Encoding.ASCII.GetBytes(LockResource(hResData).ToCharArray());
+								byte[] data = null;
+								IntPtr pData = LockResourcePtr(hResData);
+								if (pData != IntPtr.Zero)
+									data=System.Text.Encoding.ASCII.GetBytes(Marshal.PtrToStringAnsi(pData, SizeofResource(Lib, res)).ToCharArray());
 								if (data==null)
 								{
 								   throw new WebException("Unable to LockResource and retrieve data from " + name);
