@@ -172,7 +172,7 @@ namespace Swaf.Logging
         /// <param name="message"></param>
         /// <param name="newLine"></param>
         private void writeToFile (string message, bool newLine)
-		    {try
+		    {lock (this) {try
 				{string curFileName = "";
                 curFileName = buildLogName();
 
@@ -203,7 +203,7 @@ namespace Swaf.Logging
 
                 m_log.Close();}
 			catch (Exception e)
-				{EventLog.WriteEntry ("Swaf.Logging.FileLogObserver", String.Format( "Error opening log file '{0}'.  Error was: {1}", m_logFileName, e.ToString()), EventLogEntryType.Error);}} // End of writeToFile().
+				{EventLog.WriteEntry ("Swaf.Logging.FileLogObserver", String.Format( "Error opening log file '{0}'.  Error was: {1}", m_logFileName, e.ToString()), EventLogEntryType.Error);}}} // End of writeToFile().
 
         /// <summary>
         /// Formats the current time for a log line.
