@@ -17,6 +17,8 @@ namespace Swaf.Logging
         /// </summary>
 		public Trace(string groupName, int defaultLevel, int notifyThreshold ) : base(groupName)
 		{
+			m_defaultLevel = defaultLevel;
+			m_notifyThreshold = notifyThreshold;
 		}
 		
         /// <summary>
