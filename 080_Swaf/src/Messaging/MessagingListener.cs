@@ -235,10 +235,10 @@ namespace Swaf.Messaging
 					{
 						try
 						{
-							// The last observer whose setting is not "none" decides the value. A
-							// null EncryptResults throws here and is recorded as that observer's
-							// failure.
-							encryptionAlgorithm = info.EncryptResults.Equals("none")?encryptionAlgorithm:info.EncryptResults;
+							// The last observer whose setting is not "none" or empty decides the
+							// value. A null EncryptResults throws here and is recorded as that
+							// observer's failure.
+							encryptionAlgorithm = (info.EncryptResults.Equals("none") || info.EncryptResults.Length == 0)?encryptionAlgorithm:info.EncryptResults;
 							bool ruleMatch = true;
 							// An observer with no pattern matches every message.
 							if(info.MatchPattern != null) ruleMatch = Application.currentApp.resMgr.matches(info.MatchPattern, msgText).Success;
@@ -311,9 +311,9 @@ namespace Swaf.Messaging
 					}
 					else if (mpResults.numberOfResults > 1)
 						replyMsg = mpResults.getXml();
-					// Encryption applies only to rule replies. The output is "[Encrypted:::" plus
+					// Encryption applies to rule and observer replies. The output is "[Encrypted:::" plus
 					// the algorithm name plus "]", then the ciphertext.
-					if(isRuleMessage && !encryptionAlgorithm.Equals("none")) replyMsg = "[Encrypted:::" + encryptionAlgorithm + "]" + ((ICryptoManager)(Application.currentApp.appData["sysObjs-Crypto"])).encrypt(encryptionAlgorithm, replyMsg);
+					if(!encryptionAlgorithm.Equals("none")) replyMsg = "[Encrypted:::" + encryptionAlgorithm + "]" + ((ICryptoManager)(Application.currentApp.appData["sysObjs-Crypto"])).encrypt(encryptionAlgorithm, replyMsg);
 					IMessagingConnectionInfo returnAddress = msg.GetConnectionInfo();
 					// A separate transaction is needed only when the reply goes to a different
 					// queue manager or host. Otherwise the reply rides on the receive transaction
