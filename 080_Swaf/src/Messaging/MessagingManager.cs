@@ -62,7 +62,7 @@ namespace Swaf.Messaging
 				aGroup = new MessagingListenerGroup(theSystem);
 				m_listenerGroups.Add (aGroup);
 			}
-			catch(Exception e) { }
+			catch(Exception) { throw; }
 			return aGroup;
 		}
 		
@@ -79,7 +79,7 @@ namespace Swaf.Messaging
 											   m_app.resMgr.resolve(processingFailureQueue),
 											   m_app.resMgr.resolve(historyQueue));
 			 }
-			 catch(Exception e) { }
+			 catch(Exception) { throw; }
 			 return listener;
 		}
 	}
@@ -170,10 +170,9 @@ namespace Swaf.Messaging
 							}							
 						}
 						
-						// This call sits inside the loop, so the same listener is added once per
-						// child node, text nodes included.
-						group.addListener (aListener);
 					}
+					// The listener is added to its group once, after its handlers are registered.
+					group.addListener (aListener);
 				}
 				else
 					app.Log.println(99999,"No messaging system was defined for the group of listeners this listener is in on line {0} in file {1}", configInfo.LineNumber, configInfo.Context["filename"]);
