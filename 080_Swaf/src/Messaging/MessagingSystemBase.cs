@@ -222,11 +222,14 @@ namespace Swaf.Messaging
 					}
 					IMessage queueMsg = createMessage(msgBodyToReply, messageProperties);
 					publishMessage(queueMsg, destination);
-					close();
 				}
 				catch (Exception)
 				{
 					throw;
+				}
+				finally
+				{
+					close();
 				}
 			}
 		}
@@ -257,19 +260,31 @@ namespace Swaf.Messaging
 					}
 					IMessage queueMsg = createMessage(msgBodyToQueue, messageProperties);
 					publishMessage(queueMsg, connectionInfo.QueueName);
-					close();
 				}
 				catch (Exception)
 				{
 					throw;
 				}
+				finally
+				{
+					close();
+				}
 			}
 		}
 		public void send(IMessage msg, IMessagingConnectionInfo connectionInfo)
 		{
-			open(connectionInfo);
-			publishMessage(connectionInfo, msg, connectionInfo.QueueName);
-			close();
+			lock (this)
+			{
+				open(connectionInfo);
+				try
+				{
+					publishMessage(connectionInfo, msg, connectionInfo.QueueName);
+				}
+				finally
+				{
+					close();
+				}
+			}
 		}
 		#endregion
 		#region Send/Receive methods
