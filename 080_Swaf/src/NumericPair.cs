@@ -48,6 +48,10 @@ namespace Swaf {
       return (pair.m_num1 == m_num1 && pair.m_num2 == m_num2);
     }
 
+    public override int GetHashCode() {
+      return unchecked(m_num1 * 31 + m_num2);
+    }
+
     public int Num1 {
       get { return m_num1; }
       set { m_num1 = value; }
