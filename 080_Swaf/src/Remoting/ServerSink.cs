@@ -98,15 +98,21 @@ namespace Swaf.Remoting
                     responseHeaders = h;
                     h.ContentType = "text/xml; charset=\"utf-8\"";
 
+                    bool createdStream = false;
                     responseStream = sinkStack.GetResponseStream(responseMsg, responseHeaders);
                     if (responseStream == null)
+                    {
                         responseStream = new MemoryStream();
+                        createdStream = true;
+                    }
 
                     selector = new RemotingSurrogateSelector();
                     formatter.SurrogateSelector = selector;
                     selector.UseSoapFormat();
                     ((RemotingSurrogateSelector)(formatter.SurrogateSelector)).SetRootObject(responseMsg);
                     formatter.Serialize(responseStream, responseMsg, GetMessagePropertiesAsSoapHeader(responseMsg));
+                    if (createdStream)
+                        responseStream.Position = 0;
                 }
             }
 
