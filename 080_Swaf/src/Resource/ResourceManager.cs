@@ -502,7 +502,7 @@ namespace Swaf.Resource
 		public virtual string format(DateTime source, DateTimeFormats format)	
 		{
 			// Uses the session culture or the default culture; if neither is set, ToString
-			// receives a null provider and uses the thread's culture.
+			// uses the thread's culture.
 			return source.ToString(s_shortDateTimeFormats[(int)format], UnderlyingCulture.DateTimeFormat);
 		}
 		
@@ -632,7 +632,7 @@ namespace Swaf.Resource
 				if (loc == null)
 					loc = Application.globalApp.appData[ "DefaultCulture" ] as Culture;
 				
-				return loc == null ? null : loc.BaseInfo;
+				return loc == null ? CultureInfo.CurrentCulture : loc.BaseInfo;
 			}
 		}
 	}
