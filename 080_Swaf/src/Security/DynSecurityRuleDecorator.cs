@@ -89,6 +89,8 @@ public class DynSecurityRuleDecorator : IRuleDecorator {
 
 				assertResource = m_resourceNameParts[0]+traversedVal+m_resourceNameParts[2];
 			}
+			else
+				throw new BaseSecurityException("Rule inputs are required to resolve the security resource name");
 			Debug.Assert(null != assertResource);
 			if (null != assertResource) {
 				// The securityLevel decorator is read once, on first execution, and kept for this
