@@ -174,10 +174,12 @@ namespace Swaf.Security
         /// <returns></returns>
         public IBizObjList getBizObjList() {
             IBizObjList secList = null;
-            // Reads the stored set directly, without lazy population; it returns null when no
-            // resource yields a bizobj.
-            FlexiMap sec = (FlexiMap)m_resources;
+            // Loads lazily like the other accessors; it returns null when no resource yields a
+            // bizobj.
+            FlexiMap sec = (FlexiMap)resources;
             IBizObj o;
+            if (sec == null)
+                return secList;
             foreach(IResource value in sec ) {
                 o= value.bizObj;
                 if (o!=null) {
