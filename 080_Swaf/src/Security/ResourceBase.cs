@@ -302,7 +302,7 @@ namespace Swaf.Security {
     /// <param name="options">node name used for the xml parent</param>
     /// <returns>
     /// XML defining this Resource and any children.  It will be in the form:
-    /// <para>&lt;ResourceName name="name" effectivePrivilege="privilege"/&gt;</para>
+    /// <para>&lt;ResourceName name="name" effectivePrivilege="privilege"&gt;</para>
     /// <para>   &lt; -- any child resources -- &gt;</para>
     /// <para>&lt;/ResourceName</para>
     /// </returns>
@@ -311,12 +311,13 @@ namespace Swaf.Security {
     /// </remarks>
     public virtual string getXml(string options) {
       StringBuilder result= new StringBuilder();
-      // The opening element is self-closed and children are appended after it, not inside it.
-      // Values are inserted without escaping.
-      result.AppendFormat("<{0} name='{1}'  effectivePrivilege='{2}'/>",
-                          options, m_name, m_effectivePrivilege.ToString());
+      // Children are appended inside the opening and closing elements.
+      // Attribute values are escaped.
+      result.AppendFormat("<{0} name='{1}'  effectivePrivilege='{2}'>",
+                          options, global::System.Security.SecurityElement.Escape(m_name), m_effectivePrivilege.ToString());
       if (((IMap)children).Count != 0)
         result.Append(children.getXml("parent(Resources)"));
+      result.AppendFormat("</{0}>", options);
       return result.ToString();
     }
     /// <summary>
