@@ -338,7 +338,7 @@ namespace Swaf.Security
 				string s = bo.type.Name;
 				resource = (IResource)factory.createFromNickName(s , new object[]{(IBizObj)bo});
 				addInfoToResource(resource);
-				list.Add(resource.name, resource);
+				list.put(resource.name, resource);
 			}
 			return list;
 		}
@@ -404,10 +404,14 @@ namespace Swaf.Security
 			// The list type comes from the first resource that has a bizObj. The method returns
 			// null when no resource carries one.
 			IBizObjList list = null;
-			FlexiMap myList = (FlexiMap)m_resources;
-			foreach(DictionaryEntry entry in myList)
+			IEnumerable myList = m_resources as IEnumerable;
+			if(myList == null)
+				return null;
+			foreach(object entry in myList)
 			{
-				IResource resource = (IResource)entry.Value;
+				IResource resource = ((entry is DictionaryEntry) ? ((DictionaryEntry)entry).Value : entry) as IResource;
+				if(resource == null)
+					continue;
 				IBizObj bo = resource.bizObj;
 				if(bo != null)
 				{
