@@ -329,9 +329,9 @@ namespace Swaf.Security
 		public virtual string getXml( string options )
 		{
 			StringBuilder retVal = new StringBuilder();
-			// Values are placed inside single quotes without escaping; the XML constructor reads
+			// Values are escaped and placed inside single quotes; the XML constructor reads
 			// back userName and instanceId from these attributes.
-			retVal.Append( string.Format( "<{0} userName='{1}' instanceId='{2}'>", m_xmlNodeName, m_userName, m_instanceId ) );
+			retVal.Append( string.Format( "<{0} userName='{1}' instanceId='{2}'>", m_xmlNodeName, System.Security.SecurityElement.Escape( m_userName ), System.Security.SecurityElement.Escape( m_instanceId ) ) );
 
 			if ( m_additionalInfo != null )
 				retVal.Append( string.Format( "\t<AdditionalInfo>{0}</AdditionalInfo>", m_additionalInfo.Xml ) );
@@ -377,6 +377,7 @@ namespace Swaf.Security
 			// resources, addInfoType and addInfo.
 			m_instanceId = info.GetString( "id" );
 			m_userName = info.GetString( "user" );
+			m_xmlNodeName = "SecurityPrincipal";
 			m_roles = (FlexiMap)info.GetValue( "roles", typeof( FlexiMap ) );
 			m_resourceSets = (FlexiMap)info.GetValue( "resources", typeof( FlexiMap ) );
 
