@@ -95,7 +95,7 @@ namespace Swaf.Crypto
 				{
 					// When set, the result is wrapped as "$Decrypt(class,cipher)$" (or
 					// "$Decrypt(cipher)$" with no class) so that expanding it later decrypts the
-					// value; otherwise the plain value is returned unchanged.
+					// value; otherwise the bare cipher text is returned.
 					if (CryptoManager.EncryptMacroGenDecrypt)
 					{
 						System.Text.StringBuilder b = new System.Text.StringBuilder();
@@ -104,6 +104,10 @@ namespace Swaf.Crypto
 							b.Append(sEncryptionClass).Append(",");
 						b.Append(m_mgr.encrypt(sEncryptionClass, sEncode)).Append(")$");
 						sEncode = b.ToString();
+					}
+					else
+					{
+						sEncode = m_mgr.encrypt(sEncryptionClass, sEncode);
 					}
 				}
 				else
