@@ -36,7 +36,7 @@ public class UserAgent {
     try {
       // Takes the text between "MSIE" and the next ';', e.g. "MSIE 5.5;" gives 5.5. A missing or
       // unparsable version leaves 0.
-      m_ieVersion = Single.Parse(Regex.Match(agentInfo, @"MSIE\s+([^;]+);").Groups[1].ToString());
+      m_ieVersion = Single.Parse(Regex.Match(agentInfo, @"MSIE\s+([^;]+);").Groups[1].ToString(), System.Globalization.CultureInfo.InvariantCulture);
     }
     catch ( Exception ) {
       // Igore an exception
@@ -48,10 +48,10 @@ public class UserAgent {
       String winVersion = Regex.Match(agentInfo, @"windows\s+([^;)]+)[;)]",RegexOptions.IgnoreCase).Groups[1].ToString();
       int pos;
       if ((pos = winVersion.IndexOf("NT")) != -1) {
-        Single versionNum = Single.Parse(Regex.Match(winVersion,@"([\d.]+)").Groups[1].ToString());
+        Single versionNum = Single.Parse(Regex.Match(winVersion,@"([\d.]+)").Groups[1].ToString(), System.Globalization.CultureInfo.InvariantCulture);
         // 5.1 and above map to XP, exactly 5 to 2000, and anything lower to NT; an NT string with
         // no number throws and leaves the value empty.
-        if (versionNum >= 5.1)
+        if (versionNum >= 5.1f)
 					m_winVersion = "XP";
 				else if (versionNum == 5)
 					m_winVersion = "2000";
