@@ -175,7 +175,15 @@ namespace Swaf.Versioning
 			sourceLock.AcquireWriterLock(TIMEOUT);
 			// Lock order is source first, then cache, here and in Contains and Clear. Keeping that
 			// order prevents deadlock between those callers.
-			cacheLock.AcquireWriterLock(TIMEOUT);
+			try
+			{
+				cacheLock.AcquireWriterLock(TIMEOUT);
+			}
+			catch
+			{
+				sourceLock.ReleaseWriterLock();
+				throw;
+			}
 
 			try
 			{
@@ -200,7 +208,15 @@ namespace Swaf.Versioning
 			bool returnVal;
 
 			sourceLock.AcquireReaderLock(TIMEOUT);
-			cacheLock.AcquireReaderLock(TIMEOUT);
+			try
+			{
+				cacheLock.AcquireReaderLock(TIMEOUT);
+			}
+			catch
+			{
+				sourceLock.ReleaseReaderLock();
+				throw;
+			}
 
 			try
 			{
@@ -224,7 +240,15 @@ namespace Swaf.Versioning
 		public override void Clear()
 		{
 			sourceLock.AcquireWriterLock(TIMEOUT);
-			cacheLock.AcquireWriterLock(TIMEOUT);
+			try
+			{
+				cacheLock.AcquireWriterLock(TIMEOUT);
+			}
+			catch
+			{
+				sourceLock.ReleaseWriterLock();
+				throw;
+			}
 
 			try
 			{
@@ -381,6 +405,7 @@ namespace Swaf.Versioning
 		public void put (string nameAddress, object val, Object extraInfo)
 		{
 			writeToSource (nameAddress, val, extraInfo);
+			m_Cache.Clear();
 		}
 		#endregion
 
@@ -388,6 +413,7 @@ namespace Swaf.Versioning
 		void INameAddressSupport.put (string name, object newValue)
 		{
 			writeToSource (name, newValue, null);
+			m_Cache.Clear();
 		}
 
 		public string getXml(string options)
