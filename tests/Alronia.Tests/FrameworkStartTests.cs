@@ -1,5 +1,9 @@
+using System;
+using System.Collections;
+using System.Threading;
 using Swaf;
 using Swaf.BizRule;
+using Swaf.Container;
 using Xunit;
 
 namespace Alronia.Tests
@@ -30,6 +34,52 @@ namespace Alronia.Tests
 			string logFile = TestSite.App.resMgr.resolve("$LogFile$");
 			Assert.Equal(TestSite.SiteRoot + "App_Data/Logs/logInfo.txt", logFile);
 			Assert.Equal("no macro here", TestSite.App.resMgr.resolve("no macro here"));
+		}
+
+		/// <summary>A node whose check always fails.</summary>
+		class FailingNode : IExpireNode
+		{
+			public void clear() {}
+			public void check() { throw new InvalidOperationException("check failed"); }
+			public INameAddressSupport container { get; set; }
+			public bool isExpired { get { return false; } }
+		}
+
+		/// <summary>A node that expires at its first check.</summary>
+		class ExpiringNode : IExpireNode
+		{
+			public int Checks;
+			public void clear() {}
+			public void check() { Interlocked.Increment(ref Checks); }
+			public INameAddressSupport container { get; set; }
+			public bool isExpired { get { return Checks > 0; } }
+		}
+
+		[Fact]
+		public void ExpiringNodesAreCheckedWhenAnEarlierNodeFailsItsCheck()
+		{
+			Assert.NotNull(TestSite.App);
+			Type type = typeof(Cmn).Assembly.GetType("Swaf.ExpirationManager", true);
+			object expirer = Activator.CreateInstance(type, true);
+			FailingNode failing = new FailingNode();
+			ExpiringNode expiring = new ExpiringNode();
+			type.GetMethod("addItem").Invoke(expirer, new object[] { failing });
+			type.GetMethod("addItem").Invoke(expirer, new object[] { expiring });
+			// The sweeper checks once a second.
+			for (int i = 0; i < 50 && expiring.Checks == 0; i++)
+				Thread.Sleep(100);
+			Assert.Equal(1, expiring.Checks);
+			GC.KeepAlive(failing);
+		}
+
+		[Fact]
+		public void ReplacingAKeyThatOverlapsItselfReplacesEachWholeMatch()
+		{
+			Hashtable replacements = new Hashtable();
+			replacements["aa"] = "b";
+			Assert.Equal("ba", Cmn.replace(replacements, "aaa"));
+			replacements["aa"] = "";
+			Assert.Equal("a", Cmn.replace(replacements, "aaa"));
 		}
 	}
 }
