@@ -35,7 +35,9 @@ namespace Swaf.Logging
         // Logging from exceptions is switched off while the entry is written, so a failure inside
         // the write cannot log back into this observer; the finally block switches it back on.
         BaseException.suppressLogging(true);
-        // This adds a "date" key to the caller's dictionary, which changes that dictionary.
+        // The entry is copied first, so the "date" key and the removed "message" do not change
+        // the caller's dictionary that other observers receive too.
+        info = new Hashtable(info);
         if(!info.Contains("date")) info.Add("date", currentDateTime());
         // A business-object message is placed at the bottom of a name/address stack under the
         // remaining fields, so the request can resolve names from both.
