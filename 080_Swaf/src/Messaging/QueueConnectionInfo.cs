@@ -126,8 +126,8 @@ namespace Swaf.Messaging
 			MaxThreads = maxThreads;
 		}
 	/// <summary>
-	/// Field-by-field copy. OutputOnly, the schedule and thread settings and the cached UniqueId
-	/// are not carried over, so the copy gets its own UniqueId on first use.
+	/// Field-by-field copy. The cached UniqueId is not carried over, so the copy gets its own
+	/// UniqueId on first use.
 	/// </summary>
 	public object Clone()
 	{
@@ -160,7 +160,11 @@ namespace Swaf.Messaging
 			m_retryCountBeforeAbort = m_retryCountBeforeAbort,
 			m_retryInterval = m_retryInterval,
 			m_useTransactions = m_useTransactions,
-			m_messagingSystemId = m_messagingSystemId
+			m_messagingSystemId = m_messagingSystemId,
+			m_scheduleInterval = m_scheduleInterval,
+			m_maxThreads = m_maxThreads,
+			m_minThreads = m_minThreads,
+			m_outputOnly = m_outputOnly
 
 		};
 
