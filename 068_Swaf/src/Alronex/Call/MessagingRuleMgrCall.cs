@@ -167,7 +167,7 @@ namespace Alronex.Call
 			try
 			{
 				// Skip the Application and Rule name params
-				if (x.Length != 0 && x[0].GetType() == typeof(Application))
+				if (x.Length != 0 && x[0] != null && x[0].GetType() == typeof(Application))
 				{
 					if (x.Length == 3)
 					{
@@ -185,13 +185,9 @@ namespace Alronex.Call
 					rv = p;
 				}
 			} 
-			catch (Exception) 
+			catch (Exception e) 
 			{
-				if (System.Diagnostics.Debugger.IsAttached)
-				{
-					System.Diagnostics.Debugger.Break();
-				}
-				rv = p;
+				throw new CallException("Unable to determine the rule parameters for MessagingRuleMgrCall", e);
 			}
 			return rv;
 		}
