@@ -156,5 +156,24 @@ namespace Alronia.Tests
 			Scheduler.getTask("checkForUnvalidatedUserLoginIps").fireNow();
 			Assert.Equal(true, TestSite.Query("SELECT ipsValidated FROM UserLogins WHERE sessionId = @p", key));
 		}
+
+		[Fact]
+		public void AMessageRequestWithACommentInItsConfigIsMailed()
+		{
+			string name = fresh("Noted ");
+			var doc = new System.Xml.XmlDocument();
+			doc.LoadXml("<MessagingDataRequest type=\"Email\" provider=\"Smtp\">" +
+				"<!-- a note on this message -->" +
+				"<Message>Commented request for $name$</Message>" +
+				"<Publish type=\"Queue\" connection=\"Smtp\" destination=\"$email$\" format=\"text\" />" +
+				"<Properties><Property name=\"From\">$email$</Property><Property name=\"Subject\">Commented request for $name$</Property></Properties>" +
+				"</MessagingDataRequest>");
+			var request = new Swaf.DataAccess.Messaging.MessagingDataRequest(doc.DocumentElement, "Messages");
+			var info = new Swaf.Container.FlexiMap();
+			info.put("name", name);
+			info.put("email", "admin@localhost");
+			request.execute(info);
+			Assert.NotNull(TestMail.Find("Commented request for " + name));
+		}
 	}
 }
