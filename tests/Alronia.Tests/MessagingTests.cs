@@ -175,5 +175,17 @@ namespace Alronia.Tests
 			request.execute(info);
 			Assert.NotNull(TestMail.Find("Commented request for " + name));
 		}
+
+		[Fact]
+		public void AStringToBizObjFormatterGivenARawStringReadsItsList()
+		{
+			var match = System.Text.RegularExpressions.Regex.Match("Contacts", "(.+)");
+			var formatter = new Swaf.DataAccess.Messaging.StringToBizObjDataFormatter(match,
+				new object[] { "<Contacts><Contact><firstName>Ina</firstName></Contact></Contacts>" });
+			var list = (IBizObjList)formatter.format();
+			Assert.NotNull(list);
+			Assert.Equal(1, list.numElements);
+			Assert.Equal("Ina", list[0].get("firstName"));
+		}
 	}
 }
