@@ -187,5 +187,18 @@ namespace Alronia.Tests
 			Assert.Equal(1, list.numElements);
 			Assert.Equal("Ina", list[0].get("firstName"));
 		}
+
+		[Fact]
+		public void AClonedQueueConnectionKeepsItsScheduleThreadsAndOutputOnly()
+		{
+			var info = new Swaf.Messaging.QueueConnectionInfo("in", "Queue", "", "", "host", "", "1414", "qm",
+				0, 0, 0, "5 min", 7, 2);
+			info.OutputOnly = true;
+			var clone = (Swaf.Messaging.QueueConnectionInfo)info.Clone();
+			Assert.Equal("5 min", clone.ScheduleInterval);
+			Assert.Equal(7, clone.MaxThreads);
+			Assert.Equal(2, clone.MinThreads);
+			Assert.True(clone.OutputOnly);
+		}
 	}
 }
