@@ -200,5 +200,35 @@ namespace Alronia.Tests
 			Assert.Equal(2, clone.MinThreads);
 			Assert.True(clone.OutputOnly);
 		}
+
+		/// <summary>A messaging system whose publishing fails, counting its opens and closes.</summary>
+		class FailingPublishSystem : Swaf.Messaging.MessagingSystemBase
+		{
+			public int Opened, Closed;
+			public override void beginTrans(Swaf.Messaging.IMessagingConnectionInfo connection) { }
+			public override void rollback(Swaf.Messaging.IMessagingConnectionInfo connection) { }
+			public override void commit(Swaf.Messaging.IMessagingConnectionInfo connection) { }
+			protected override Swaf.Messaging.IMessage GetMessage(string source, int timeoutInMS) { return null; }
+			protected override Swaf.Messaging.IMessage GetMessage(string source, object correlationID, int timeoutInMS) { return null; }
+			protected override Swaf.Messaging.IMessage createMessage(string msgBody, System.Collections.IDictionary messageProperties) { return null; }
+			protected override void open(string connectionName) { Opened++; }
+			protected override void open(Swaf.Messaging.IMessagingConnectionInfo connection) { Opened++; }
+			protected override void close() { Closed++; }
+			protected override void publishMessage(Swaf.Messaging.IMessage objMessage, string destination) { throw new InvalidOperationException("queue is down"); }
+			protected override void publishMessage(Swaf.Messaging.IMessage objMessage, string destination, string replyDestination, string replyConnection) { throw new InvalidOperationException("queue is down"); }
+			protected override void publishReply(Swaf.Messaging.IMessage objMessage, string destination, Swaf.Messaging.IMessage originalMessage) { throw new InvalidOperationException("queue is down"); }
+		}
+
+		[Fact]
+		public void AFailedSendClosesTheConnectionItOpened()
+		{
+			var system = new FailingPublishSystem();
+			var info = new Swaf.Messaging.QueueConnectionInfo("out", "Queue", "", "", "host", "", "1414", "qm");
+			Assert.Throws<InvalidOperationException>(() => system.send("body", "none", "out", "Smtp", "text", new Swaf.Container.FlexiMap()));
+			Assert.Throws<InvalidOperationException>(() => system.send("body", "none", info));
+			Assert.Throws<InvalidOperationException>(() => system.send((Swaf.Messaging.IMessage)null, info));
+			Assert.Equal(3, system.Opened);
+			Assert.Equal(3, system.Closed);
+		}
 	}
 }
