@@ -220,12 +220,13 @@ namespace Alronex.Security
 		public virtual string getXml(string options)
 		{
 			StringBuilder sb=new StringBuilder();
-			sb.AppendFormat("<{0} name='{1}'  effectivePrivilege='{2}'/>",options, m_name,m_effectivePrivilege.ToString());
-			// The children are appended after the self-closed element, not nested inside it.
+			sb.AppendFormat("<{0} name='{1}'  effectivePrivilege='{2}'>",options, SecurityElement.Escape(m_name),m_effectivePrivilege.ToString());
+			// The children are appended inside the element.
 			if (((ICollection)(IMap)children).Count!=0)
 			{
 				sb.Append(children.getXml("parent(Resources)"));
 			}
+			sb.AppendFormat("</{0}>",options);
 			
 			return sb.ToString();
 		}
