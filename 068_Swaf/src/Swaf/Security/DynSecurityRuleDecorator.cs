@@ -107,6 +107,10 @@ namespace Swaf.Security
 
 						theResourceName = m_resourceNameParts[0] + preAppObjName + m_resourceNameParts[2];
 					}
+					else
+					{
+						throw new Swaf.BaseSecurityException("Rule inputs are required to resolve the security resource name");
+					}
 				}
 
 				if (theResourceName != null)
