@@ -88,7 +88,7 @@ namespace Swaf {
 				fullType = NameAddress.getFirstAddress(fullType);
 			}
 
-			if (fullType.Equals("IBizObj") || fullType.Equals("IBizObjList"))
+			if (fullType.Equals("IBizObj") || fullType.Equals("IBizObjList") || fullType.Equals("IBizObjCursor"))
 			{
 					IBizObjSource source = app.bizObjMgr.createSource(SourceType.BasicSource, data, extraInfo);
 					if (fullType.Equals("IBizObj"))
