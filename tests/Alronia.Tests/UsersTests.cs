@@ -42,6 +42,74 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void APrincipalsXmlKeepsItsUserNameAlsoAfterABinaryCopy()
+		{
+			IBizObj user = App.bizObjMgr.create("User");
+			user.put("id", new BGuid.Guid("a0000000-0000-4000-8000-000000000001"));
+			user.put("userName", "o'brien");
+			user.put("companyId", Main);
+			user.put("activeCompanyId", Main);
+			ISecurityPrincipal p = App.securityMgr.createPrincipal("o'brien", user, null);
+			ISecurityPrincipal before = App.securityMgr.currentPrincipal;
+			// The resource sets are filled for the current principal when the xml is written.
+			App.securityMgr.currentPrincipal = p;
+			try
+			{
+				System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+				doc.LoadXml(((INameAddressSupport)p).Xml);
+				Assert.Equal("o'brien", doc.DocumentElement.GetAttribute("userName"));
+
+				MemoryStream stream = new MemoryStream();
+				new BinaryFormatter().Serialize(stream, p);
+				stream.Position = 0;
+				ISecurityPrincipal copy = (ISecurityPrincipal)new BinaryFormatter().Deserialize(stream);
+				doc.LoadXml(((INameAddressSupport)copy).Xml);
+				Assert.Equal("SecurityPrincipal", doc.DocumentElement.Name);
+				Assert.Equal("o'brien", doc.DocumentElement.GetAttribute("userName"));
+			}
+			finally
+			{
+				App.securityMgr.currentPrincipal = before;
+			}
+		}
+
+		[Fact]
+		public void AResourcesXmlHoldsItsChildResourcesInsideItsElement()
+		{
+			TestResource parent = new TestResource("Reports", Privileges.ReadOnly);
+			parent.resources.put("Sales", new TestResource("Sales", Privileges.Delete));
+			System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+			doc.LoadXml(parent.Xml);
+			Assert.Equal("Reports", doc.DocumentElement.GetAttribute("name"));
+			Assert.Equal("Resources", doc.DocumentElement.FirstChild.Name);
+		}
+
+		[Fact]
+		public void ARuleWhoseSecurityNamesAnInputIsRefusedWhenCalledWithoutInputs()
+		{
+			DynSecurityRuleDecorator deco = new DynSecurityRuleDecorator("security", "Reports{0}", null);
+			Assert.IsAssignableFrom<BaseSecurityException>(Record.Exception(() => deco.preRuleExecution(new NoInputsRule())));
+		}
+
+		[Serializable]
+		class TestResource : ResourceBase
+		{
+			public TestResource(string name, Privileges privilege) : base(name, privilege) { }
+			protected override IResource newInstance(string name, Privileges privilege) { return new TestResource(name, privilege); }
+		}
+
+		class NoInputsRule : IRunningRule
+		{
+			public long UniqueId { get { return 1; } }
+			public IRuleInfo Info { get { return null; } }
+			public object this[string name] { get { return null; } set { } }
+			public IRunningRule Parent { get { return null; } }
+			public string decoratorValue(string decoratorName) { return null; }
+			public string decoratorValue(string decoratorName, string defaultValue) { return defaultValue; }
+			public object[] inputParams { get { return null; } }
+		}
+
+		[Fact]
 		public void TheCompanyIsFoundByDomainShortNameAndId()
 		{
 			Assert.Equal("main", ((IBizObj)run("getCompany", Main)).get("shortName"));
