@@ -1,7 +1,10 @@
 using System;
 using System.Collections;
+using System.Globalization;
+using System.IO;
 using System.Threading;
 using Swaf;
+using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Container;
 using Xunit;
@@ -80,6 +83,68 @@ namespace Alronia.Tests
 			Assert.Equal("ba", Cmn.replace(replacements, "aaa"));
 			replacements["aa"] = "";
 			Assert.Equal("a", Cmn.replace(replacements, "aaa"));
+		}
+
+		[Fact]
+		public void AUserAgentsVersionsAreReadAlsoUnderACommaDecimalCulture()
+		{
+			Assert.Equal("XP", new UserAgent("Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1)").winVersion);
+			CultureInfo before = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				UserAgent agent = new UserAgent("Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.0)");
+				Assert.Equal(6.0f, agent.ieVersion);
+				Assert.Equal("2000", agent.winVersion);
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = before;
+			}
+		}
+
+		[Fact]
+		public void AVersionedValueReadsItsNewValueAfterItIsWritten()
+		{
+			Swaf.Versioning.HashVersioningDictionary dict = new Swaf.Versioning.HashVersioningDictionary();
+			dict["greeting"] = "hello";
+			Assert.Equal("hello", dict["greeting"]);
+			dict["greeting"] = "welcome";
+			Assert.Equal("welcome", dict["greeting"]);
+			((Swaf.Container.INameAddressSupport)dict).put("greeting", "hi");
+			Assert.Equal("hi", dict["greeting"]);
+		}
+
+		[Fact]
+		public void AConfigFileElementWithANamespacePrefixKeepsItsLocalName()
+		{
+			string file = Path.GetTempFileName();
+			try
+			{
+				File.WriteAllText(file, "<config xmlns:x='urn:test'><x:item name='a'/></config>");
+				Swaf.Xml.LineInfoXmlDocument doc = new Swaf.Xml.LineInfoXmlDocument();
+				doc.Load(file);
+				System.Xml.XmlElement item = (System.Xml.XmlElement)doc.DocumentElement.FirstChild;
+				Assert.Equal("item", item.LocalName);
+				Assert.Equal("x:item", item.Name);
+			}
+			finally
+			{
+				File.Delete(file);
+			}
+		}
+
+		[Fact]
+		public void ASerializedCursorDeserializesToItsList()
+		{
+			IBizObjList users = TestSite.App.bizObjMgr.createList("User");
+			IBizObj user = TestSite.App.bizObjMgr.create("User");
+			user.put("userName", "cursorUser");
+			users.Add(user);
+			Serialization.SerializationInfo info = Serialization.serialize(users.createCursor());
+			IBizObjList back = (IBizObjList)Serialization.deserialize(info.TypeName, info.SerialObject);
+			Assert.Equal(1, back.numElements);
+			Assert.Equal("cursorUser", back[0].get("userName"));
 		}
 	}
 }
