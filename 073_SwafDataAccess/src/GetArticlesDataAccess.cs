@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Data.SqlClient;
 using System.Text;
+using System.Text.RegularExpressions;
 
 using Swaf;
 using Swaf.BizObj;
@@ -139,6 +140,21 @@ namespace Swaf.DataAccess
 			parameter.Value= (o==null? DBNull.Value:o);
 		}
 
+		private static bool isSqlName(string s)
+		{
+			return s!=null && Regex.IsMatch(s,@"^\s*[\w\.\[\]]+\s*$");
+		}
+
+		private static bool isSqlOperator(string s)
+		{
+			return s!=null && Regex.IsMatch(s,@"^\s*(=|<>|!=|<=|>=|<|>|(not\s+)?like)\s*$",RegexOptions.IgnoreCase);
+		}
+
+		private static bool isOrderByList(string s)
+		{
+			return s!=null && Regex.IsMatch(s,@"^\s*[\w\.\[\]]+(\s+(asc|desc))?\s*(,\s*[\w\.\[\]]+(\s+(asc|desc))?\s*)*$",RegexOptions.IgnoreCase);
+		}
+
 		protected string createSql(INameAddressSupport info, SqlCommand cmd)
 		{
 			StringBuilder mySql=new StringBuilder(512);
@@ -182,8 +198,11 @@ namespace Swaf.DataAccess
 						selectOrderBy.Append(orderByKey);
 					}
 				}
+				if(!Cmn.IsEmpty(orderByKey) && !isOrderByList(orderByKey))
+					throw new DataRequestException("Invalid orderBy value.",null);
 				if(!Cmn.IsEmpty(orderByKey))orderBy=orderByKey;
-				if(info.@get("sortDir")!=null)orderBy+=info.@get("sortDir").ToString(); 
+				string sortDir=info.@get("sortDir")==null?null:info.@get("sortDir").ToString().Trim();
+				if(0==string.Compare(sortDir,"ASC",true) || 0==string.Compare(sortDir,"DESC",true))orderBy+=" "+sortDir;
 			}
 			#endregion
 
@@ -297,7 +316,7 @@ namespace Swaf.DataAccess
 				tables.Append(" LEFT OUTER JOIN Users AS lu ON lu.id = nc.lastChildUpdatedByUserId ");
 
 			#region ECommerce Join
-			if(true.Equals(info.@get("includeECom")))
+			if(Cmn.IsTrue(info.@get("includeECom")))
 				tables.Append(@"JOIN eComProducts AS ec ON ec.id = a.id ");
 			#endregion
 
@@ -374,6 +393,7 @@ namespace Swaf.DataAccess
 				whereClause.Append("(");
 				foreach(IBizObj listOption in (IEnumerable)(listOptions.@get("filterOptions") as IBizObjList))
 				{
+					prependChar=appendChar="";
 					criteria=listOption.@get("criteria") as string;
 						if(0==string.Compare(criteria,"s",true))
 							prependChar="%";
@@ -386,6 +406,8 @@ namespace Swaf.DataAccess
 
 					if(listOption.@get("field")!=null && (string)listOption.@get("field")!="")
 					{
+						if(!isSqlName((string)listOption.@get("field")) || !isSqlOperator(criteria))
+							throw new DataRequestException("Invalid filter option.",null);
 						filterSet=true;
 						string filterParamName="@filterValue"+filterIndex++;
 						whereClause.AppendFormat(" {0} {1} {2}",
@@ -412,6 +434,8 @@ namespace Swaf.DataAccess
 				whereClause.Append(" nc.treeName = @treeName ");
 				addParameter(cmd,"objectTreeName","treeName","VarChar",info);
 			}
+			else
+				whereClause.Append(" 1=1 ");
 			#endregion
 
 			if(!(parentIdSet && entireTree))
