@@ -219,6 +219,8 @@ namespace Swaf.DataAccess
         private static string quoteFieldName(object field)
         {
             // Each dotted part is quoted on its own: "c.lastName" becomes [c].[lastName].
+            if (((string)field).IndexOf('$') >= 0)
+                throw new DataRequestException("Unsupported field name: " + field);
             string[] parts = ((string)field).Split('.');
             SqlCommandBuilder builder = new SqlCommandBuilder();
             for (int i = 0; i < parts.Length; i++)
