@@ -292,7 +292,7 @@ namespace Swaf.DataAccess
     // three is no reason to try and loop over additional children if there are none
     while( typeSpec != null && typeSpec.Length > 0)
     {
-     if( (patternMatch = m_app.resMgr.matches(m_bizObjSpecElement,typeSpec)) != null)
+     if( (patternMatch = m_app.resMgr.matches(m_bizObjSpecElement,typeSpec)) != null && patternMatch.Success)
      {
       // second regex group is '{...}' with brackets around it - if it is not there dont add extraneous empty ()'s - crap costs!
       if( patternMatch.Groups[2].Value == null)
@@ -554,11 +554,11 @@ namespace Swaf.DataAccess
 							// only put it if my destination here is saying add it...
 							if( rCellValue != null && rCellValue != System.DBNull.Value && keyNodeInstance != null)
 							{
-								if( field.ExtraInfo == null)
+								if( field.ExtraInfo == null || field.HasDefaultField)
 								{
 									if(field.HasDefaultField)
 									{
-										IBizObj pbo = (IBizObj)field.FieldInfo.SampleValue;
+										IBizObj pbo = (IBizObj)((IBizObj)field.FieldInfo.SampleValue).Clone();
 										pbo.put("", rCellValue);
 										keyNodeInstance.put(field.FieldName, pbo);
 									}
