@@ -326,7 +326,7 @@ namespace Swaf.DataAccess.AdoNet {
 				// comma.
 				while (children != null && children.Length > 0) {
 					mr = app.resMgr.matches(s_bizObjSpecPattern, children);
-					if (mr != null) {
+					if (mr != null && mr.Success) {
 						// Each child is generated recursively with this class as its parent type.
 						// Its full class text is embedded in this one.
 						NewAdoNetBizObjFormatter	frmtr
