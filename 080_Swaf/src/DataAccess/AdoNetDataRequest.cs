@@ -411,6 +411,8 @@ namespace Swaf.DataAccess
 							}
 							catch(Exception ex)
 							{
+								db.release();
+								cmd.Dispose();
 								throw new DataRequestException( m_catalogEntryName, string.Format( "Bad Param element with name '{0}' specified in DAR", param.name  ), ex );
 							}
 
@@ -418,6 +420,8 @@ namespace Swaf.DataAccess
 							// in info, so callers can pass null explicitly.
 							if( ( objVal == null || objVal == DBNull.Value ) && !param.optional && !info.containsField( param.name ) )
 							{
+								db.release();
+								cmd.Dispose();
 								throw new DataRequestException( m_catalogEntryName, string.Format( "Param element named '{0}' specified in DAR, but was not passed as a value to execute.  Make sure you INameAddressSupport is populated with all the needed values such as this one", param.name  ), null );
 							}
 							// Optional params with no value are left off the command, so the
