@@ -209,7 +209,7 @@ namespace Swaf.DataAccess
                 bldNode = new MatchNodeInfo(nodeName, info, isList);
                 while (args != null && args.Length > 0) {
                     m = m_app.resMgr.matches(this.m_bizObjSpecElement, args);
-                    if (m != null) {
+                    if (m != null && m.Success) {
                         if (m.Groups[2].Value == null)
                             bldNode.Children[m.Groups[1].Value] = buildMatchNodeInfo(m.Groups[1].Value, bldNode);
                         else
@@ -429,9 +429,9 @@ namespace Swaf.DataAccess
                             }
 
                             if (readerData != null && readerData != System.DBNull.Value && bizObj != null) {
-                                if (fieldInfo.ExtraInfo == null) {
+                                if (fieldInfo.ExtraInfo == null || fieldInfo.HasDefaultField) {
                                     if (fieldInfo.HasDefaultField) {
-                                        IBizObj userData = (IBizObj)fieldInfo.FieldInfo.SampleValue;
+                                        IBizObj userData = (IBizObj)((IBizObj)fieldInfo.FieldInfo.SampleValue).Clone();
                                         ((INameAddressSupport)userData).put("", readerData);
                                         ((INameAddressSupport)bizObj).put(fieldInfo.FieldName, userData);
                                     }
