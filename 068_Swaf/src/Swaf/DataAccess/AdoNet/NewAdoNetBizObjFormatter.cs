@@ -316,7 +316,7 @@ namespace Swaf.DataAccess.AdoNet
 				while (restOfSpec != null && restOfSpec.Length > 0)
 				{
 					match = app.resMgr.matches(s_bizObjSpecPattern, restOfSpec);
-					if (match != null)
+					if (match != null && match.Success)
 					{
 						// Matched groups are never null, so the child spec always becomes name
 						// plus "(...)", even when there were no arguments.
