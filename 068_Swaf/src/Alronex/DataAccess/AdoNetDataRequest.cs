@@ -280,6 +280,8 @@ namespace Alronex.DataAccess
 							catch(Exception ex)
 							{
 								string msg = string.Format("Bad Param element with name '{0}' specified in DAR", param.name);
+								dbItem.release();
+								cmd.Dispose();
 								throw new DataRequestException(m_catalogEntryName, msg, ex);
 							}
 							if (val == null || val == System.DBNull.Value)
@@ -289,6 +291,8 @@ namespace Alronex.DataAccess
 								if (param.optional == false && info.containsField(param.name) == false)
 								{
 									string msg = string.Format("Param element named '{0}' specified in DAR, but was not passed as a value to execute.  Make sure you INameAddressSupport is populated with all the needed values such as this one", param.name);
+									dbItem.release();
+									cmd.Dispose();
 									throw new DataRequestException(m_catalogEntryName, msg, null);
 								}
 							}
