@@ -32,7 +32,7 @@ namespace Swaf.DataAccess.AdoNet
 		public abstract object execute(INameAddressSupport info);
 
 		/// <summary>
-		/// Defaults to true; it becomes false only for a known field whose sample value is not a
+		/// Defaults to true; it becomes false only for a known field whose sample value is a
 		/// number (Int16, Int32, Int64, decimal or float). Lookup errors keep the default.
 		/// </summary>
 		protected bool needQuote(object fieldName, INameAddressSupport info)
@@ -46,7 +46,7 @@ namespace Swaf.DataAccess.AdoNet
 					IBizObjField fldType = Formatter.BizObjType.getField(fieldName.ToString(), false);
 
 					if (fldType != null &&
-						!((fldType.SampleValue is Int16) ||
+						((fldType.SampleValue is Int16) ||
 							(fldType.SampleValue is Int32) ||
 							(fldType.SampleValue is Int64) ||
 							(fldType.SampleValue is decimal) ||
