@@ -60,7 +60,10 @@ namespace Swaf.DataAccess
             public override void commit()
             {
                   if (m_trans != null)
+                  {
                         m_trans.Commit();
+                        m_trans = null;
+                  }
             }
 
             public override object ConnectionTrans
