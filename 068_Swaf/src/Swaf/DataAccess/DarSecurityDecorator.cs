@@ -30,8 +30,8 @@ namespace Swaf.DataAccess
 
 			if (securityInfo != null  &&  securityInfo.Length > 0)
 			{
-				// A value like "pre{key}.post" is split into "pre", "key" and "post"; the dot
-				// right after the brace is removed.
+				// A value like "pre{key}.post" is split into "pre", "key" and ".post"; the text
+				// after the brace is kept as is.
 				int p = securityInfo.IndexOf ('{');
 				if (p == -1)
 				{
@@ -45,7 +45,7 @@ namespace Swaf.DataAccess
 					m_resourceNameParts = new string[3];
 					m_resourceNameParts[0] = securityInfo.Substring (0, p);
 					m_resourceNameParts[1] = securityInfo.Substring (p+1, c-p-1);
-					m_resourceNameParts[2] = securityInfo.Substring (c+1).TrimStart ('.');
+					m_resourceNameParts[2] = securityInfo.Substring (c+1);
 				}
 			}
 			else
