@@ -116,12 +116,80 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void GetArticlesWithoutATreeNameListsTheChildren()
+		{
+			Guid company = Guid.NewGuid();
+			Guid root = addArticleTree(company, "Root", "Apple", "Apple pie");
+
+			IBizObjList list = (IBizObjList)App.appData.get("DA.Articles.GetArticles", map("companyId", company, "parentId", root,
+				"listDetailLevel", DetailLevel.basicDetails));
+
+			Assert.Equal(2, list.numElements);
+		}
+
+		[Fact]
+		public void GetArticlesUsesWildcardsOnlyForTheFilterThatAsksForThem()
+		{
+			Guid company = Guid.NewGuid();
+			Guid root = addArticleTree(company, "Root", "Apple", "Apple pie", "Big Apple");
+			IBizObj criteria = App.bizObjMgr.create("FilterSortOptions");
+			IBizObj contains = ((IBizObjList)criteria.get("filterOptions")).insertNew();
+			contains.put("field", "a.baseTitle");
+			contains.put("criteria", "c");
+			contains.put("value", "pp");
+			IBizObj exact = ((IBizObjList)criteria.get("filterOptions")).insertNew();
+			exact.put("field", "a.baseTitle");
+			exact.put("criteria", "=");
+			exact.put("value", "Apple");
+
+			IBizObjList list = (IBizObjList)App.appData.get("DA.Articles.GetArticles", map("companyId", company, "parentId", root,
+				"objectTreeName", "Articles", "listDetailLevel", DetailLevel.basicDetails, "criteria", criteria));
+
+			Assert.Equal(1, list.numElements);
+			Assert.Equal("Apple", list[0].get("baseTitle"));
+		}
+
+		[Fact]
+		public void ACommittedTransactionLeavesTheConnectionUsableWithoutIt()
+		{
+			string id = addSessionRow("first");
+			var trans = new Transaction();
+			IConnectionItem conn = (IConnectionItem)App.appData.get("DB.$SessionStateDBConnection$", trans);
+			conn.beginTrans();
+			FlexiMap info = sessionInfo(id, "second", new byte[0]);
+			info.put("_transaction", trans);
+			Assert.Equal(1, App.appData.get("DA.Alronia.UpdateSessionState", info));
+			conn.commit();
+			conn.rollback();
+			FlexiMap read = sessionInfo(id, null, null);
+			read.put("_transaction", trans);
+			Assert.Equal("second", ((IBizObj)App.appData.get("DA.Alronia.GetSessionState", read)).get("userName"));
+			conn.forceClose();
+
+			Assert.Equal("second", ((IBizObj)App.appData.get("DA.Alronia.GetSessionState", sessionInfo(id, null, null))).get("userName"));
+		}
+
+		[Fact]
 		public void ASqlErrorReachesTheCallerAsDataRequestException()
 		{
 			FlexiMap article = map("id", Guid.NewGuid(), "companyId", Guid.NewGuid(), "baseTitle", "twice", "isSystem", false);
 			App.appData.put("DA.ArticlesAdmin.AddArticle", article);
 			var ex = Assert.Throws<DataRequestException>(() => App.appData.put("DA.ArticlesAdmin.AddArticle", article));
 			Assert.IsType<System.Data.SqlClient.SqlException>(ex.GetBaseException());
+		}
+
+		/// <summary>A root article in the Articles tree with one child per title; returns the root id.</summary>
+		static Guid addArticleTree(Guid company, string rootTitle, params string[] childTitles)
+		{
+			Guid root = Guid.NewGuid();
+			for (int i = 0; i <= childTitles.Length; i++)
+			{
+				Guid id = i == 0 ? root : Guid.NewGuid();
+				App.appData.put("DA.ArticlesAdmin.AddArticle", map("id", id, "companyId", company, "baseTitle", i == 0 ? rootTitle : childTitles[i - 1], "isSystem", false));
+				App.appData.put("DA.Alronia.InsertTreeRelationship", map("id", id, "parentId", i == 0 ? null : (object)root, "parentHostId", id, "objectId", id));
+				App.appData.put("DA.Alronia.AddNodeChildCount", map("objectId", id, "rootId", root, "treeName", "Articles", "keyName", "k" + i.ToString("00"), "name", "a" + i, "depth", i == 0 ? 0 : 1));
+			}
+			return root;
 		}
 
 		/// <summary>A session row as AddSessionState would write it.</summary>
