@@ -74,8 +74,7 @@ namespace Swaf.DataAccess {
               return m_formatter.format(info, reader);
           } catch (Exception e) {
             if (e.Message.StartsWith("General network error")) {
-              // The connection item is also released again by the finally block on this path, so
-              // release is called twice for one retried attempt.
+              // Cleared after release, so the finally block does not release it a second time.
               connItem.release();
               connItem = null;
               // retryCount comes from the connection item, so with retryCount 2 the command runs
