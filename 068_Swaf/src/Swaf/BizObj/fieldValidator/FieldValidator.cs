@@ -29,6 +29,8 @@ namespace Swaf.BizObj.fieldValidator
 				return long.Parse (s.ToString ());
 			} catch (FormatException e) {
 				parseError("expected an integer; found \"" + s + "\": " + e.Message + ": " + context);
+			} catch (OverflowException e) {
+				parseError("expected an integer; found \"" + s + "\": " + e.Message + ": " + context);
 			}
 			return 0;
 		}
@@ -38,6 +40,8 @@ namespace Swaf.BizObj.fieldValidator
 			try {
 				return Int32.Parse (s.ToString ());
 			} catch (FormatException e) {
+				parseError("expected an integer; found \"" + s + "\": " + e.Message + ": " + context);
+			} catch (OverflowException e) {
 				parseError("expected an integer; found \"" + s + "\": " + e.Message + ": " + context);
 			}
 			return 0;
