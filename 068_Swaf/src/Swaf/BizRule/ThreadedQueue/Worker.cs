@@ -156,7 +156,7 @@ namespace Swaf.BizRule.ThreadedQueue
 			}
 			catch(Exception err)
 			{
-				err.ToString();
+				Application.currentApp.Trace.write(TraceLevels.Verbose, "Unable to execute queued rule element.  Error was {0}", err.ToString());
 			}
 		}
 
