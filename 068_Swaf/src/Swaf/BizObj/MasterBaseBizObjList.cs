@@ -241,13 +241,14 @@ namespace Swaf.BizObj
 				}
 				if(m_displayOption==	MasterBaseBizObjListDisplayOption.blended)
 				{
-					// With no master match, the base list is searched on its own keys using the
-					// raw match value.
+					// With no master match, the base list is searched by the same fields and value.
 					if (m_areSameTypes || masterMatch == null)
 					{
 						// find the matching record in Base/secondary list,
 						//	assume the keys match
-						rez=m_baseList.search(m_baseList.objectType.KeyFieldNames,matchValue);
+						rez = masterMatch == null ?
+							m_baseList.search(fieldList,matchValue,findNearestMatch) :
+							m_baseList.search(m_baseList.objectType.KeyFieldNames,masterMatch.KeyValue);
 					}
 					else 
 					{
@@ -289,12 +290,13 @@ namespace Swaf.BizObj
 		}
 
 		/// <summary>
-		/// Leaves both lists null; later indexing or counting will fail until new lists are set.
+		/// Empties both lists.
 		/// </summary>
 		public override void Clear()
 		{
-			m_baseList=null;
-			m_masterList=null;
+			m_baseList.Clear();
+			if(m_masterList!=null)
+				m_masterList.Clear();
 			m_newBaseListTypeBizObj=null;
 		}
 	}
