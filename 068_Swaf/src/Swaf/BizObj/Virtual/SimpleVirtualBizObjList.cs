@@ -93,9 +93,9 @@ namespace Swaf.BizObj.Virtual
             }
         }
         /// <summary>
-        /// The insert lands only when its index falls on the loaded page. The total then grows by
-        /// one so numElements stays in step. An empty list gets a new list of the definition's type
-        /// as page 1.
+        /// An insert on a page other than the loaded one loads that page first, or starts it empty
+        /// when nothing comes back. The total then grows by one so numElements stays in step. An
+        /// empty list gets a new list of the definition's type as page 1.
         /// </summary>
         public override void Insert(int index, object value)
         {
@@ -110,6 +110,15 @@ namespace Swaf.BizObj.Virtual
                 IBizObj obj = this[(index < numElements ? index : 0)];
             }
             int page = (int)Math.Floor((double)(index / m_pageSize)) + 1;
+            if (page != m_currentPage)
+            {
+                IBizObj loaded = this[index];
+                if (page != m_currentPage)
+                {
+                    m_pageData = App.bizObjMgr.createList(m_bizObjType.Name);
+                    m_currentPage = page;
+                }
+            }
             if (page == m_currentPage)
             {
                 m_pageData.Insert(index - ((page-1) * m_pageSize), value);
@@ -121,6 +130,11 @@ namespace Swaf.BizObj.Virtual
         /// </summary>
         public override int Add(object value)
         {
+            // Loading the first page settles a guessed total before the end index is taken.
+            if (m_currentPage == 0 && this.numElements != 0)
+            {
+                IBizObj first = this[0];
+            }
             this.Insert(this.numElements, value);
             return this.numElements;
         }
