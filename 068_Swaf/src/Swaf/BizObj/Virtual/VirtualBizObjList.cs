@@ -110,7 +110,9 @@ namespace Swaf.BizObj.Virtual
             if (grp != null)
             {
                 IBizObjList children = (IBizObjList)grp.get("children");
-                return (IBizObj)children.insertNew();
+                IBizObj newObj = (IBizObj)children.insertNew();
+                grp.put("numChildren", (int)grp.get("numChildren") + 1);
+                return newObj;
             }
             else
                 return null;
@@ -122,7 +124,9 @@ namespace Swaf.BizObj.Virtual
             if (grp != null)
             {
                 IBizObjList children = (IBizObjList)grp.get("children");
-                return children.Add(value);
+                int res = children.Add(value);
+                grp.put("numChildren", (int)grp.get("numChildren") + 1);
+                return res;
             }
             else
                 return 0;
@@ -153,7 +157,9 @@ namespace Swaf.BizObj.Virtual
             if (grp != null)
             {
                 IBizObjList children = (IBizObjList)grp.get("children");
-                return children.insertNewMakeCopy(obj);
+                IBizObj newObj = children.insertNewMakeCopy(obj);
+                grp.put("numChildren", (int)grp.get("numChildren") + 1);
+                return newObj;
             }
             else
                 return null;
