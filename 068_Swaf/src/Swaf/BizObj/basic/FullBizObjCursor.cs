@@ -62,8 +62,7 @@ namespace Swaf.BizObj.basic
 				if (numElements == 0)
 					return true;
 
-				// bof needs position -1, which moveNext, movePrevious and moveFirst never set;
-				// only moveTo(-1) reaches it.
+				// bof needs position -1, reached by movePrevious from the first element.
 				if (m_cursorPos == -1)
 					return true;
 
@@ -85,8 +84,8 @@ namespace Swaf.BizObj.basic
 		/// <summary>Move to the previous element in the set.</summary>
 		public void movePrevious()
 		{
-			// Stops at 0 and never steps to -1.
-			if (m_cursorPos > 0)
+			// Stops at -1, the bof position, and goes no further.
+			if (m_cursorPos >= 0)
 				m_cursorPos--;
 		}
 
