@@ -245,8 +245,7 @@ namespace Swaf.BizObj.xml
 				{
 					return true;
 				}
-				// movePrevious and moveFirst stop at 0, so -1 is reached only through moveTo(-1)
-				// or moveLast on an empty list.
+				// movePrevious from the first element reaches -1.
 				if (m_cursorPos == -1)
 				{
 					return true;
@@ -268,7 +267,7 @@ namespace Swaf.BizObj.xml
 
 		public void movePrevious()
 		{
-			if (m_cursorPos > 0)
+			if (m_cursorPos >= 0)
 			{
 				m_cursorPos--;
 			}
