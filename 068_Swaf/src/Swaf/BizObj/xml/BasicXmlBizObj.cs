@@ -287,6 +287,7 @@ namespace Swaf.BizObj.xml
         {
             m_name = name;
             m_parent = parent;
+            this.refresh();
         }
 
         public ListState (XmlElement baseEl, String xpath)
