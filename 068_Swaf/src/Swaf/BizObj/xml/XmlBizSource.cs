@@ -15,7 +15,7 @@ namespace Swaf.BizObj.xml{
         
         /// <summary>
         /// The text is parsed as XML first. If that fails it is treated as a path or URI and loaded
-        /// from there. A second failure is swallowed, which leaves an empty document.
+        /// from there. A second failure leaves the constructor.
         /// </summary>
         public XmlBizSource(string info) {
             try {
@@ -26,6 +26,7 @@ namespace Swaf.BizObj.xml{
                     m_doc.Load(info);
                 } catch ( System.Xml.XmlException xe) {
                     xe.ToString();
+                    throw;
                 }
             }
         }
