@@ -146,5 +146,99 @@ namespace Alronia.Tests
 			Assert.Equal(1, back.numElements);
 			Assert.Equal("cursorUser", back[0].get("userName"));
 		}
+
+		static Swaf.BizObj.IBizObjList DynamicAppFunctions(params string[] idsAndDescriptions)
+		{
+			Swaf.BizObj.IBizObjList list = TestSite.App.bizObjMgr.createList("DynamicAppFunction");
+			for (int i = 0; i < idsAndDescriptions.Length; i += 2)
+			{
+				Swaf.BizObj.IBizObj obj = list.insertNew();
+				obj.put("id", idsAndDescriptions[i]);
+				obj.put("description", idsAndDescriptions[i + 1]);
+			}
+			return list;
+		}
+
+		[Fact]
+		public void ACursorMovedBackFromTheLastElementReachesBof()
+		{
+			Swaf.BizObj.IBizObjList list = DynamicAppFunctions("a", "Alpha", "b", "Beta");
+			var cursor = new Swaf.BizObj.basic.FullBizObjCursor(list);
+			cursor.moveLast();
+			int steps = 0;
+			while (!cursor.bof && steps < 10)
+			{
+				cursor.movePrevious();
+				steps++;
+			}
+			Assert.True(cursor.bof);
+			Assert.Equal(2, steps);
+		}
+
+		[Fact]
+		public void AnIndexedListFiltersNullFieldsAndForgetsRemovedObjects()
+		{
+			Swaf.BizObj.IBizObjList src = DynamicAppFunctions("a", "Alpha", "b", "Beta", "c", "Alpha");
+			src[2].put("description", null);
+			var indexed = new Swaf.BizObj.basic.IndexedFullBizObjList(src, "id", "description=alpha");
+			Swaf.BizObj.IBizObjList asList = indexed;
+			Assert.Equal(1, indexed.numElements);
+			Assert.Equal("a", asList[0].get("id"));
+
+			indexed.Filter = "";
+			Swaf.BizObj.IBizObj b = asList[1];
+			Assert.Equal("b", b.get("id"));
+			indexed.Remove(b);
+			indexed.Sort = "id";
+			Assert.Equal(2, indexed.numElements);
+			Assert.Equal(2, src.numElements);
+			foreach (Swaf.BizObj.IBizObj obj in src)
+				Assert.NotSame(b, obj);
+		}
+
+		[Fact]
+		public void AMasterBaseListFindsTheBaseObjectOfAMasterMatchAndEmptiesOnClear()
+		{
+			Swaf.BizObj.IBizObjList master = DynamicAppFunctions("a", "Alpha", "b", "Beta");
+			Swaf.BizObj.IBizObjList baseList = DynamicAppFunctions("b", "Beta in base");
+			var list = new Swaf.BizObj.MasterBaseBizObjList(Swaf.BizObj.MasterBaseBizObjListDisplayOption.blended,
+				master, baseList, null, null);
+			Assert.Same(baseList[0], list.search("description", "Beta"));
+			Assert.Same(master[0], list.search("description", "Alpha"));
+
+			list.Clear();
+			Assert.Equal(0, list.numElements);
+			Assert.Null(list.search("description", "Beta"));
+		}
+
+		[Fact]
+		public void TheParametersDecoratorNamesEveryListedParameter()
+		{
+			var deco = new BizRuleParamDecorator("parameters", "pageSize(Int, rows a page), name(String, a title)", null);
+			Assert.Equal(2, deco.RuleParams.Count);
+			Assert.Equal("pageSize", deco.RuleParams[0].Name);
+			Assert.Equal("name", deco.RuleParams[1].Name);
+			Assert.Equal("String", deco.RuleParams[1].FactoryType);
+		}
+
+		class ThrowingOnStartMonitor : IRuleMonitor
+		{
+			public readonly System.Threading.ManualResetEvent Completed = new System.Threading.ManualResetEvent(false);
+			public void ruleEnqueued(System.DateTime enqueueTime, int callId, bool isNewRuleset, string ruleName, object callParams) { }
+			public void ruleStarted(System.DateTime startTime, int callId, string ruleName, object callParams) { throw new System.InvalidOperationException("monitor failed"); }
+			public void ruleCompleted(System.DateTime completeTime, int callId, string ruleName) { Completed.Set(); }
+			public void ruleFailed(System.DateTime failTime, int callId, string ruleName, System.Exception errInfo) { }
+		}
+
+		[Fact]
+		public void AMonitorThatThrowsDoesNotStopLaterNotifications()
+		{
+			var monitors = new Swaf.BizRule.ThreadedQueue.ThreadedCompositeMonitor();
+			var monitor = new ThrowingOnStartMonitor();
+			monitors.addMonitor(monitor);
+			monitors.ruleStarted(System.DateTime.Now, 1, "someRule", null);
+			monitors.ruleCompleted(System.DateTime.Now, 1, "someRule");
+			Assert.True(monitor.Completed.WaitOne(5000), "the completion was never delivered");
+		}
 	}
 }
