@@ -3,10 +3,14 @@ using System.Collections;
 using System.Globalization;
 using System.IO;
 using System.Threading;
+using System.IO;
+using System.Linq;
+using System.Web.UI;
 using Swaf;
 using Swaf.BizObj;
 using Swaf.BizRule;
 using Swaf.Container;
+using Swaf.Gui.AspNet2;
 using Xunit;
 
 namespace Alronia.Tests
@@ -239,6 +243,34 @@ namespace Alronia.Tests
 			monitors.ruleStarted(System.DateTime.Now, 1, "someRule", null);
 			monitors.ruleCompleted(System.DateTime.Now, 1, "someRule");
 			Assert.True(monitor.Completed.WaitOne(5000), "the completion was never delivered");
+		}
+
+		static string render(Control c)
+		{
+			var text = new StringWriter();
+			c.RenderControl(new HtmlTextWriter(text));
+			return text.ToString();
+		}
+
+		[Fact]
+		public void ControlsOfOneTypeRenderTheirOwnHtml()
+		{
+			// Two framework controls of one type (so of one content name), each with its own html, on no page.
+			var first = new Swaf.Gui.AspNet2.UserControl { RawHtml = "<p>first</p>" };
+			var second = new Swaf.Gui.AspNet2.UserControl { RawHtml = "<p>second</p>" };
+			Assert.Contains("<p>first</p>", render(first));
+			Assert.Contains("<p>second</p>", render(second));
+		}
+
+		[Fact]
+		public void TemplatesWithAServerControlWithoutIdOrAMethodCallInsideAControlAreParsed()
+		{
+			var content = new HtmlBlockContent();
+			new HtmlControlHelper(null, new Swaf.Gui.AspNet2.UserControl()).processContent(content,
+				new StringReader("<p>a</p><div runat=\"server\">x</div><asp:Label runat=\"server\" id=\"l\"><%=Text%></asp:Label>"), null);
+			// Both server controls are kept, the method call inside the label stays part of it.
+			Assert.Equal(2, content.Content.OfType<ServerControlPageContent>().Count());
+			Assert.Empty(content.Content.OfType<MethodCallPageContent>());
 		}
 	}
 }
