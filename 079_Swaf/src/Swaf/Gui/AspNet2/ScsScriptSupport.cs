@@ -103,17 +103,18 @@ namespace Swaf.Gui.AspNet2 {
             base.Render(writer);
 
             // When this is empty or null, every plugin path below falls back to the site's "/js"
-            // folder, even if remote scripts are enabled.
+            // folder under the application path, even if remote scripts are enabled.
             string scsScriptPath = OtherScsSourceLocation;
+            string localJs = Page.Request.ApplicationPath.TrimEnd('/') + "/js";
 
             // css stuff
             if (IncludeSyntaxHighlight)
-                writer.WriteLine("<link href='{0}/SyntaxHighlighter/Styles/SyntaxHighlighter.css' rel='stylesheet' type='text/css' ></link>", ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath : "/js");
+                writer.WriteLine("<link href='{0}/SyntaxHighlighter/Styles/SyntaxHighlighter.css' rel='stylesheet' type='text/css' ></link>", ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath : localJs);
 
             // The lightbox stylesheet is written in both minified and non-minified modes. Its
             // script, however, is only written when UseScsMinified is false.
             if (IncludeLightbox)
-                writer.WriteLine("<link href='{0}/fancybox/jquery.fancybox-1.3.4.css' rel='stylesheet' type='text/css' ></link>", ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath : "/js");
+                writer.WriteLine("<link href='{0}/fancybox/jquery.fancybox-1.3.4.css' rel='stylesheet' type='text/css' ></link>", ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath : localJs);
 
             // When minified SCS script is used, these individual plugins are all skipped,
             // including the lightbox script and its startup hook. The combined SCS file written at
@@ -121,34 +122,34 @@ namespace Swaf.Gui.AspNet2 {
             if (!UseScsMinified) {
                 // jquery addr lib
                 if (IncludeScriptHistory) {
-                    writeScript(writer, ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath + "/jquery.address-1.3.2.min.js" : "/js/jquery.address-1.3.2.min.js");
+                    writeScript(writer, ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath + "/jquery.address-1.3.2.min.js" : localJs + "/jquery.address-1.3.2.min.js");
                 }
 
                 // include jquery.tmpl
-                if (IncludeTmplPlugin) writeScript(writer, ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath + "/jquery.tmpl.min.js" : "/js/jquery.tmpl.min.js");
+                if (IncludeTmplPlugin) writeScript(writer, ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath + "/jquery.tmpl.min.js" : localJs + "/jquery.tmpl.min.js");
 
-                if (IncludeCKEditor) writeScript(writer, ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath + "/ckeditor/ckeditor.js" : "/js/ckeditor/ckeditor.js");
+                if (IncludeCKEditor) writeScript(writer, ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath + "/ckeditor/ckeditor.js" : localJs + "/ckeditor/ckeditor.js");
 
                 // The Pelvoto files are always local, whatever the remote settings. They are
                 // written in numbered order, starting with the toolkit.
                 if(IncludePelvoto) {
-                    writeScript(writer, "/js/pelvoto.1toolkit.js");
-                    writeScript(writer, "/js/pelvoto.2combo.js");
-                    writeScript(writer, "/js/pelvoto.3calendar.js");
-                    writeScript(writer, "/js/pelvoto.4grid.js");
-                    writeScript(writer, "/js/pelvoto.5extendedGrid.js");
-                    writeScript(writer, "/js/pelvoto.6setup.js");
+                    writeScript(writer, localJs + "/pelvoto.1toolkit.js");
+                    writeScript(writer, localJs + "/pelvoto.2combo.js");
+                    writeScript(writer, localJs + "/pelvoto.3calendar.js");
+                    writeScript(writer, localJs + "/pelvoto.4grid.js");
+                    writeScript(writer, localJs + "/pelvoto.5extendedGrid.js");
+                    writeScript(writer, localJs + "/pelvoto.6setup.js");
                 }
 
                 // common jquery plugins
-                writeScript(writer, ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath + "/jquery.a-tools-1.5.2.min.js" : "/js/jquery.a-tools-1.5.2.min.js");
+                writeScript(writer, ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath + "/jquery.a-tools-1.5.2.min.js" : localJs + "/jquery.a-tools-1.5.2.min.js");
 
                 // lightbox
                 if (IncludeLightbox) {
                     // The startup script binds fancybox once on load and again after each ajax
                     // update, so anchors added later are bound too. It relies on a client-side
                     // bizProcManager object.
-                    writeScript(writer, ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath + "/fancybox/jquery.fancybox-1.3.4.js" : "/js/fancybox/jquery.fancybox-1.3.4.js");
+                    writeScript(writer, ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath + "/fancybox/jquery.fancybox-1.3.4.js" : localJs + "/fancybox/jquery.fancybox-1.3.4.js");
                     // write startup so that child screen grid syrorel-image anchors will show with the fancy box show
                     Page.ClientScript.RegisterStartupScript(typeof(ScsScriptSupport), "lb", "$('a.syrorel-image').fancybox();" + "bizProcManager.addAfterAjaxEventHandler(function (doc, eventInfo) {$('a.syrorel-image').fancybox();});", addScriptTags: true);
                 }
@@ -157,9 +158,9 @@ namespace Swaf.Gui.AspNet2 {
             // syntax hl
             if (IncludeSyntaxHighlight) {
                 // The core script must come before the brush scripts that register with it.
-                writeScript(writer, ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath + "/SyntaxHighlighter/Scripts/shCore.js" : "/js/SyntaxHighlighter/Scripts/shCore.js");
-                writeScript(writer, ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath + "/SyntaxHighlighter/Scripts/shBrushCSharp.js" : "/js/SyntaxHighlighter/Scripts/shBrushCSharp.js");
-                writeScript(writer, ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath + "/SyntaxHighlighter/Scripts/shBrushXml.js" : "/js/SyntaxHighlighter/Scripts/shBrushXml.js");
+                writeScript(writer, ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath + "/SyntaxHighlighter/Scripts/shCore.js" : localJs + "/SyntaxHighlighter/Scripts/shCore.js");
+                writeScript(writer, ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath + "/SyntaxHighlighter/Scripts/shBrushCSharp.js" : localJs + "/SyntaxHighlighter/Scripts/shBrushCSharp.js");
+                writeScript(writer, ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath + "/SyntaxHighlighter/Scripts/shBrushXml.js" : localJs + "/SyntaxHighlighter/Scripts/shBrushXml.js");
             }
 
 
@@ -168,7 +169,7 @@ namespace Swaf.Gui.AspNet2 {
                 // The plugin is chosen by UseScsMinified. For example, locally, with minification
                 // on, the source is "/js/scsjs/melrolin-wFeatures-min-1.0.0-extCombine.js".
                 string theScsJQueryPlugin = UseScsMinified ? "/melrolin-wFeatures-min-1.0.0-extCombine.js" : "/melrolin-wFeatures-1.0.0.js";
-                writeScript(writer, ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath + theScsJQueryPlugin : "/js/scsjs" + theScsJQueryPlugin);
+                writeScript(writer, ShouldUseRemoteScripts && !Cmn.IsEmpty(scsScriptPath) ? scsScriptPath + theScsJQueryPlugin : localJs + "/scsjs" + theScsJQueryPlugin);
             }
         }
 
