@@ -539,7 +539,8 @@ namespace Swaf.Crypto
             {
                 // Tagged files hold the 8-byte prolog start, the key name, then the 8-byte end
                 // marker. Whole 100-byte blocks are appended as text until the end marker shows
-                // up. Bytes past it are ignored because only the marker's position is used.
+                // up; a file that ends before it is rejected. Bytes past it are ignored because
+                // only the marker's position is used.
                 string          sBuffer = readString ;
                 byte[]          inputBytes ;
                 string          inputString ;
@@ -550,7 +551,13 @@ namespace Swaf.Crypto
                 while (true)
                 {
                     inputBytes = new byte[100] ;
-                    readCount  = readCount + sourceStream.Read(inputBytes,0,100) ;
+                    int blockRead = sourceStream.Read(inputBytes,0,100) ;
+                    if (blockRead == 0)
+                    {
+                        sourceStream.Close() ;
+                        throw new CryptoException("Encrypted file prolog is incomplete") ;
+                    }
+                    readCount  = readCount + blockRead ;
                     inputString = Encoding.UTF8.GetString(inputBytes) ;
 
                     sBuffer = sBuffer + inputString ;
@@ -602,14 +609,14 @@ namespace Swaf.Crypto
                 int     read ;
                 byte[]  buffer = new byte[100] ;
 
-                // Stops at the first read that returns fewer than 100 bytes, which is taken as the
+                // Stops at the first read that returns 0 bytes, which is taken as the
                 // end of the plaintext.
                 do
                 {
                     read = cryptoStream.Read(buffer,0,100) ;
                     destStream.Write(buffer,0,read) ;
                 }
-                while (read == 100) ;
+                while (read > 0) ;
 
                 cryptoStream.Close() ;
                 destStream.Close() ;
