@@ -75,7 +75,7 @@ namespace Swaf.Net
                         // Because totalSize is known here, the end is the smaller of bytesWritten
                         // + chunkSize and totalSize. For a 2,500,000 byte file the ranges are
                         // 0-1048576, 1048576-2097152 and 2097152-2500000.
-                        long nextEndPos = calcNextEndPosition(totalSize, bytesWritten, chunkSize);
+                        long nextEndPos = totalSize == 0 ? 0 : calcNextEndPosition(totalSize, bytesWritten, chunkSize);
                         hwr.Headers["Content-Range"] = string.Format("{0}-{1}/{2}", bytesWritten, nextEndPos, totalSize);
                         // ContentLength must equal this count exactly because write buffering is
                         // off; writing a different number of bytes makes the request fail.
@@ -197,6 +197,7 @@ namespace Swaf.Net
             using (System.IO.Stream fileStream = f.Open(FileMode.Create, FileAccess.Write))
             {
 
+                long bytesAtLastFailure = -1;
                 bool keepGoing = false;
                 // Despite its name, keepGoing becomes true only when the download is complete.
                 while (!keepGoing)
@@ -281,8 +282,11 @@ namespace Swaf.Net
                     {
                         // don't let a single exception stop this thread from working, but log it
                         Application.currentApp.Log.println(LoggingLevels.Error, "Failure while downloading file: {0}", ex.Message);
-                        // A failed request is retried from bytesReceived with no limit or delay,
-                        // so a permanent failure loops forever.
+                        // A failed request is retried from bytesReceived; a second failure with no
+                        // bytes received since the previous one is rethrown.
+                        if (bytesReceived == bytesAtLastFailure)
+                            throw;
+                        bytesAtLastFailure = bytesReceived;
                         continue;
 
                     }
