@@ -178,7 +178,13 @@ namespace Swaf.CodeGen
 				getGeneratedContents(buff);
 				return buff.ToString();
 			} 
-			set { m_generatedContents = value; }
+			set
+			{
+				if (m_referencedBlock != null)
+					m_referencedBlock.GeneratedContents = value;
+				else
+					m_generatedContents = value;
+			}
 		}
 		public ICodeBlock getGeneratedContents(StringBuilder buff)
 		{
