@@ -40,15 +40,19 @@ namespace Swaf.Compression
     public string Compress(Stream inputStream)
     {
       //read the whole input stream into a buffer
-      byte[] inBytes = new byte[inputStream.Length];
-      // A single Read may return fewer bytes than were asked for, which is treated as a failure
-      // rather than read again. This needs a seekable stream, because Length is read to size the
-      // buffer.
-      int bytesRead = inputStream.Read(inBytes, 0, inBytes.Length);
-
-      if (bytesRead != inBytes.Length)
+      byte[] inBytes = new byte[inputStream.Length - inputStream.Position];
+      // The rest of the stream is read from its current position, over as many Read calls as
+      // needed. This needs a seekable stream, because Length is read to size the buffer; a stream
+      // that ends before its reported length is rejected.
+      int bytesRead = 0;
+      while (bytesRead < inBytes.Length)
       {
-        throw new CompressionException(string.Format("Failure processing stream", new object[]{}));
+        int read = inputStream.Read(inBytes, bytesRead, inBytes.Length - bytesRead);
+        if (read == 0)
+        {
+          throw new CompressionException(string.Format("Failure processing stream", new object[]{}));
+        }
+        bytesRead += read;
       }
 
       //hold the value of the converted string to return
