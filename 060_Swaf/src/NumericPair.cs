@@ -37,10 +37,6 @@ namespace Swaf
 			}
 		}
 
-		/// <summary>
-		/// Equals is overridden without GetHashCode, so equal pairs can land in different hash
-		/// buckets.
-		/// </summary>
 		public override bool Equals(object obj)
 		{
 			if (!(obj is NumericPair))
@@ -48,6 +44,11 @@ namespace Swaf
 
 			NumericPair np = (NumericPair)obj;
 			return np.m_num1 == m_num1 && np.m_num2 == m_num2;
+		}
+
+		public override int GetHashCode()
+		{
+			return unchecked(m_num1 * 31 + m_num2);
 		}
 
 		public int Num1 { get{return m_num1;} set {m_num1 = value;} }
