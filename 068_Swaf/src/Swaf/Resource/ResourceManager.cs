@@ -743,7 +743,7 @@ namespace Swaf.Resource
 				{
 					return info.BaseInfo;
 				}
-				return null;
+				return CultureInfo.CurrentCulture;
 			}
 		}
 
