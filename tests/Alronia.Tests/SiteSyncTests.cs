@@ -91,6 +91,30 @@ namespace Alronia.Tests
 			Assert.Equal(last, ((IBizObj)remote("getContactDetail", here.get("id"))).get("lastName"));
 		}
 
+		/// <summary>The download of a sync (Swaf.Net.WebClient.downloadFile) of a backup the remote site does not have.</summary>
+		[Fact]
+		public void ADownloadOfAMissingRemoteBackupFailsInsteadOfRetryingForever()
+		{
+			string file = System.IO.Path.GetTempFileName();
+			Exception failure = null;
+			var download = new System.Threading.Thread(() =>
+			{
+				try { Swaf.Net.WebClient.downloadFile("http://" + Host + "/filesys/main/_sitebackups/nosuch" + Guid.NewGuid().ToString("N"), file); }
+				catch (Exception e) { failure = e; }
+			});
+			download.IsBackground = true;
+			try
+			{
+				download.Start();
+				Assert.True(download.Join(60000), "the download still retries after 60 s");
+				Assert.NotNull(failure);
+			}
+			finally
+			{
+				System.IO.File.Delete(file);
+			}
+		}
+
 		/// <summary>Runs SQL on a database of this process's stand-in; the result is the first value of the first row.</summary>
 		static object sql(string db, string text, params object[] values)
 		{
