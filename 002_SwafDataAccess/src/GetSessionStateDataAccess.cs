@@ -244,6 +244,7 @@ namespace Swaf.DataAccess
 							if (reException.Message.StartsWith("General network error"))
 							{
 								connItem.release();		// release the connection
+								connItem = null;
 								retryCounter++;
 								if (retryCounter > retryCount) 
 									throw new DataRequestException(GetType().Name,"General network error executing data command" + sqql, reException);
