@@ -74,6 +74,7 @@ namespace Swaf.DataAccess{
                         // below.
                         if (e.Message.StartsWith("General network error")) {
                             conn.release();
+                            conn = null;
                             // With a configured retryCount of 2, the third network error (retries
                             // becomes 3) ends the loop by throwing; a retryCount of 0 means no
                             // retry at all.
