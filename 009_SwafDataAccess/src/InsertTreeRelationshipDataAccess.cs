@@ -118,6 +118,7 @@ namespace Swaf.DataAccess
 						if (x.Message.StartsWith("General network error"))
 						{
 							conn.release();
+							conn = null;
 							retryCnt++;
 							// The retry limit comes from the connection, so with retryCount 2 the
 							// insert is tried at most three times, and with 0 it is never retried.
