@@ -89,6 +89,7 @@ namespace Swaf.DataAccess
                         if (e.Message.StartsWith("General network error"))
                         {
                             cnctn.release();
+                            cnctn = null;
                             count++;
                             // With a retryCount of 2, the command runs at most three times before
                             // this error is thrown.
