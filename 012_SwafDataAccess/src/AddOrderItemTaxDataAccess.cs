@@ -89,12 +89,13 @@ namespace Swaf.DataAccess
 						// The connection is released before the next pass, which fetches a fresh
 						// IConnectionItem at the top of the loop.
 						DB.release();
+						DB = null;
 						attemptCount+=1;
 						// With retryCount of 2 the insert runs at most three times: the first
 						// attempt plus two retries.
 						if(attemptCount>retryCount) throw new DataRequestException(this.GetType().Name,"General network error executing data command" + sqql,qEx);
 						// The continue passes through the finally block first, so the current
-						// command is disposed and DB released again before the retry.
+						// command is disposed before the retry.
 						continue;
 					}
 					throw new DataRequestException(this.GetType().Name,"Error executing data command" + sqql,qEx);
