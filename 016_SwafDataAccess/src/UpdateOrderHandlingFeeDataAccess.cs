@@ -104,6 +104,7 @@ namespace Swaf.DataAccess
                         if (sqlex.Message.StartsWith("General network error"))
                         { // give it a rest...
                             connectionItem.release();
+                            connectionItem = null;
                             // The failure count survives across attempts, while the limit is
                             // reread from each new connection item. With a limit of 2, the third
                             // network failure ends the loop.
