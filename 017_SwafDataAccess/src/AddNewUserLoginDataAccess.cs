@@ -129,6 +129,7 @@ namespace Swaf.DataAccess
             // not retried.
             if (ex.Message.StartsWith("General network error")) {
               dbInfo.release();
+              dbInfo = null;
 
               // ret counts network failures, so the command runs at most retryCnt + 1 times; with
               // a retry count of 2, the third failure throws.
