@@ -113,6 +113,7 @@ namespace Swaf.DataAccess
                         if (ex.Message.StartsWith("General network error"))
                         {
                             conn.release();
+                            conn = null;
 
                             ++currentCount;
 
