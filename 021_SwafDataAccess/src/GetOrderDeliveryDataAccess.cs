@@ -91,12 +91,13 @@ namespace Swaf.DataAccess
 						if (e.Message.StartsWith("General network error")) 
 						{
 							item.release();
+							item = null;
 							retryAttempts++;
 							if (retryAttempts > retryCount) throw new DataRequestException(GetType().Name,
                                                                                       "General network error executing data command" + sqql,
                                                                                       e);
 							// The finally block below still runs on continue, so the command is
-							// disposed and the item released again before the next pass.
+							// disposed before the next pass.
 							continue;
 						}
 						throw new DataRequestException(GetType().Name,
