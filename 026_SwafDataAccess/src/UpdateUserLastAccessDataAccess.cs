@@ -83,6 +83,7 @@ namespace Swaf.DataAccess {
 						 // check depends on the provider's message wording.
 						 if (execEx.Message.StartsWith("General network error")) {
 							 ici.release();
+							 ici = null;
 							 retryAttempts++;
 							 if (retryAttempts > retryCount) {
 								 throw new DataRequestException(this.GetType().Name, "General network error executing data command" + sqql, execEx);
