@@ -79,6 +79,7 @@ namespace Swaf.DataAccess {
 						// failure is reported.
 						if (e.Message.StartsWith("General network error")) {
 							connItem.release(); // release the connection
+							connItem = null;
 							tries++;
 							if (tries > retries)
 								throw new DataRequestException(GetType().Name, "General network error executing data command" + sqql, e);
