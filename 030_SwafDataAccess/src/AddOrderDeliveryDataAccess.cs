@@ -125,6 +125,7 @@ public class AddOrderDeliveryDataAccess: AdoNetDataAccess {
 					// other wording or a localized message is treated as a non-retryable failure.
 					if (exc.Message.StartsWith("General network error")) {
 						connItemNode.release();
+						connItemNode = null;
 						retrysMade++;
 						// The first run is not counted as a retry, so a retryCount of 2 allows up
 						// to 3 executions before giving up.
