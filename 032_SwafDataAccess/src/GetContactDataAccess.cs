@@ -81,6 +81,7 @@ namespace Swaf.DataAccess
 						if (sqlEx.Message.StartsWith("General network error"))
 						{
 							if (iConn != null) iConn.release();
+							iConn = null;
 					
 							retryRequestCount++;
 							// maxRetryCount comes from the connection item, so with a retryCount
@@ -90,7 +91,7 @@ namespace Swaf.DataAccess
 								throw new DataRequestException(this.GetType().Name, "General network error executing data command" + sqql, sqlEx);                
 						
 							// The finally block runs on continue as well, so the command is
-							// disposed and the connection released again before the next attempt
+							// disposed before the next attempt
 							// fetches a fresh connection.
 							continue;
 						}
