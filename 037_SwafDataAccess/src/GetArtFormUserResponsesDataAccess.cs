@@ -96,6 +96,7 @@ namespace Swaf.DataAccess
 						if (xx.Message.StartsWith("General network error"))
 						{
 							conn.release();
+							conn = null;
 							++cnt;
 							if (cnt > retry) 
 								throw new DataRequestException(this.GetType().Name, "General network error executing data command" + sqql, xx);
