@@ -131,6 +131,7 @@ namespace Swaf.DataAccess
 							// The connection is released before retrying so the next pass fetches
 							// a fresh one.
 							ci.release();
+							ci = null;
 							tryAttempts++;
 							if(tryAttempts > retryCount)
 								throw new DataRequestException(this.GetType().Name,"General network error executing data command" + sqql, e);
