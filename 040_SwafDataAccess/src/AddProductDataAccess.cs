@@ -442,6 +442,7 @@ namespace Swaf.DataAccess {
 													 if(e2.Message.StartsWith("General network error") == true)  {
 														 {
 															 conn.release();
+															 conn = null;
 															 tryCount++;
 															 // tryCount counts failed attempts and retryCount
 															 // comes from the connection item. With retryCount =
