@@ -71,6 +71,7 @@ namespace Swaf.DataAccess
                             // Releasing the connection clears it so the next pass of the loop
                             // fetches a new one from appData.
                             conn.release();
+                            conn = null;
 
                             count++;
                             // With retryCount of 2 the command runs at most three times: the first
