@@ -86,6 +86,7 @@ namespace Swaf.DataAccess
 						if (e.Message.StartsWith("General network error"))
 						{
 							connectionItem.release();
+							connectionItem = null;
 							trys++;
 							if (trys > retryCount)
 								throw new DataRequestException(GetType().Name, "General network error executing data command" + sqql, e);
