@@ -268,6 +268,7 @@ namespace Swaf.DataAccess {
           catch (Exception naken) {
             if (naken.Message.StartsWith("General network error")) {
               ci.release();
+              ci = null;
               ++count;
               if (count > retry)
                 throw new DataRequestException(this.GetType().Name, "General network error " +
