@@ -96,6 +96,7 @@ namespace Swaf.DataAccess
                         if (err.Message.StartsWith("General network error"))
                         {
                             connItem.release();
+                            connItem = null;
                             tryCount++;
                             if (tryCount > maxTry)
                                 throw new DataRequestException(GetType().Name, "General network error executing data command" + sqql, err);
