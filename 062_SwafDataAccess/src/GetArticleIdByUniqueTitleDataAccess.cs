@@ -107,6 +107,7 @@ namespace Swaf.DataAccess
 							// The connection is released before the retry so the next pass fetches
 							// a fresh one from App.appData.
 							conn.release();
+							conn = null;
 							++execCount;
 							if (execCount > retries)
                                 throw new DataRequestException(GetType().Name, "General network error executing data command" + sqql, e);
