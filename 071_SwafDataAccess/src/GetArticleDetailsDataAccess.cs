@@ -104,6 +104,7 @@ namespace Swaf.DataAccess {
 					} catch(System.Exception e) {
 						if(e.Message.StartsWith("General network error")) {
 							connection.release();
+							connection = null;
 							retryCount++;
 							if(retryCount <= retryMax) continue;							
 							
