@@ -83,6 +83,7 @@ namespace Swaf.DataAccess
 						if (ex.Message.StartsWith("General network error"))
 						{
 							conn.release();
+							conn = null;
 							curRetryCount++;
 							if (curRetryCount > retries) throw new DataRequestException(GetType().Name, "General network error executing data command" + sqql, ex);
 							else continue;
