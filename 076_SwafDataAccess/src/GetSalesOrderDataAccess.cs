@@ -85,13 +85,14 @@ namespace Swaf.DataAccess
                         // error is wrapped and thrown on the first failure.
                         if (ex.Message.StartsWith("General network error")) {
                             connection.release();
+                            connection = null;
                             // The first failed attempt makes i equal 1, so with a retryCount of 2
                             // the command runs at most three times before giving up.
                             i++;
                             if (i > retryCount)
                                 throw new DataRequestException(GetType().Name, "General network error executing data command" + sqql, ex);
                             // The continue passes through the finally block, so the command is
-                            // disposed and the connection released again before the next pass
+                            // disposed before the next pass
                             // fetches a fresh connection from App.appData.
                             continue;
                         }
