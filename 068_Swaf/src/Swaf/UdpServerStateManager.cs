@@ -302,28 +302,7 @@ namespace Swaf
 									if (block.BlockNum != missingBlock)
 									{
 										for (int pointer = missingBlock; pointer < block.BlockNum; pointer++)
-										{
-											int missingBlockNum = pointer;
-											StringBuilder blockInfo = new StringBuilder(1000);
-
-											// The messages look like: '{sender-id}:______RSND______:{message-id}:{block-number}'
-											blockInfo.Append(m_identity);
-											blockInfo.Append(":");
-											blockInfo.Append(s_resendBlockMsg);
-
-											// 'S' to indicate a string type
-											blockInfo.Append(":S");
-											blockInfo.Append(message.MessageId).Append(":");
-											blockInfo.Append(missingBlockNum).Append(":");
-
-											byte[] outBuffer = new byte[blockInfo.Length];
-											System.Text.Encoding.UTF8.GetBytes(blockInfo.ToString(), 0, blockInfo.Length, outBuffer, 0);
-
-											AdvUdpClient client = m_multiCast;
-											if (client != null)
-												client.Send(outBuffer, outBuffer.Length, message.SourceIP);
-
-										} // for (int pointer = missingBlockPointer; ...)
+											requestBlockResend(message, pointer);
 									}
 
 									missingBlock = block.BlockNum + 1;
@@ -342,6 +321,8 @@ namespace Swaf
 		// Asks the sender of a message to resend a single block
 		private void requestBlockResend(MessageBlocks message, int missingBlockNum)
 		{
+			// The messages look like: '{sender-id}:______RSND______:{message-id}:{block-number}'
+			// with 'S' to indicate a string type
 			StringBuilder blockInfo = new StringBuilder(1000);
 			blockInfo.Append(m_identity).Append(":").Append(s_resendBlockMsg).Append(":S");
 			blockInfo.Append(message.MessageId).Append(":").Append(missingBlockNum).Append(":");
