@@ -36,6 +36,13 @@ namespace Swaf.Gui.AspNet2 {
         protected bool m_defaultShouldUseGoogle = false;
 
         /// <summary>
+        /// The application path without a trailing slash, which local script and theme links start with.
+        /// </summary>
+        protected string LocalRoot {
+            get { return Page.Request.ApplicationPath.TrimEnd('/'); }
+        }
+
+        /// <summary>
         /// Renders the html for the jquery includes.
         /// </summary>
         /// <param name="writer"></param>
@@ -44,7 +51,7 @@ namespace Swaf.Gui.AspNet2 {
             bool UseGoogle = ShouldUseGoogle;
             // The base jQuery script is written first because the UI script and every plugin
             // written after it depend on jQuery being loaded.
-            string jqJs = string.Format(UseGoogle ? "http://ajax.googleapis.com/ajax/libs/jquery/{0}/jquery.min.js" : "{1}/js/jquery-{0}.min.js", JQueryBaseVersion, Page.Request.ApplicationPath.TrimEnd('/'));
+            string jqJs = string.Format(UseGoogle ? "http://ajax.googleapis.com/ajax/libs/jquery/{0}/jquery.min.js" : "{1}/js/jquery-{0}.min.js", JQueryBaseVersion, LocalRoot);
             writeScript(writer, jqJs);
 
             // jquery ui include
@@ -52,7 +59,7 @@ namespace Swaf.Gui.AspNet2 {
             if (doit) {
                 // Local UI builds are expected under the ".custom.min.js" name, while the remote
                 // path uses the plain "jquery-ui.min.js" file name.
-                string jqUiJs = string.Format(UseGoogle ? "http://ajax.googleapis.com/ajax/libs/jqueryui/{0}/jquery-ui.min.js" : "{1}/js/jquery-ui-{0}.custom.min.js", JQueryUIVersion, Page.Request.ApplicationPath.TrimEnd('/'));
+                string jqUiJs = string.Format(UseGoogle ? "http://ajax.googleapis.com/ajax/libs/jqueryui/{0}/jquery-ui.min.js" : "{1}/js/jquery-ui-{0}.custom.min.js", JQueryUIVersion, LocalRoot);
                 writeScript(writer, jqUiJs);
             }
 
@@ -60,15 +67,13 @@ namespace Swaf.Gui.AspNet2 {
             doit = JQueryThemeName != null;
             // A null theme name writes no stylesheet link, and that is the default.
             if (doit) {
-                HttpRequest request = Page.Request;
-                string appPath = request.ApplicationPath;
                 string themeLocation = null;
                 // The remote theme path also uses JQueryUIVersion, so the theme files must exist
                 // for that UI version.
                 if (ShouldUseGoogle)
                     themeLocation = string.Format("http://ajax.googleapis.com/ajax/libs/jqueryui/{0}/themes/{1}/jquery-ui.css", JQueryUIVersion, JQueryThemeName);
                 else
-                    themeLocation = string.Format("{0}/jqueryThemes/{1}/jquery-ui.css", appPath.TrimEnd('/'), JQueryThemeName);
+                    themeLocation = string.Format("{0}/jqueryThemes/{1}/jquery-ui.css", LocalRoot, JQueryThemeName);
                 // The theme link is written in the body output after the scripts, so site CSS
                 // meant to override it has to be emitted later than this control.
                 writer.WriteLine("<link href='{0}' rel='stylesheet' type='text/css' ></link>", themeLocation);

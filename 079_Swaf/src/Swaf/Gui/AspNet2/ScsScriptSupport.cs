@@ -105,7 +105,7 @@ namespace Swaf.Gui.AspNet2 {
             // When this is empty or null, every plugin path below falls back to the site's "/js"
             // folder under the application path, even if remote scripts are enabled.
             string scsScriptPath = OtherScsSourceLocation;
-            string localJs = Page.Request.ApplicationPath.TrimEnd('/') + "/js";
+            string localJs = LocalRoot + "/js";
 
             // css stuff
             if (IncludeSyntaxHighlight)
