@@ -1,5 +1,5 @@
 // Stand-in for the Amazon ECS query library's model classes (Amazon.ECS.Model), which are not in
-// the repo, apart from one part of ItemAttributes in 066_Alronia/src/Amazon/ECS/Model. Only the
+// the repo, apart from one part of ItemAttributes in src/Amazon/ECS/Model. Only the
 // members UserLogin/Scotsman.cs and that part use; they read the ItemSearch XML reply.
 using System;
 using System.Collections.Generic;
@@ -74,7 +74,7 @@ namespace Amazon.ECS.Model
 	}
 
 	/// <summary>
-	/// The rest of ItemAttributes: the fields behind the properties of its part in 066_Alronia, and
+	/// The rest of ItemAttributes: the fields behind the properties of its part in src/Amazon/ECS/Model, and
 	/// the members Scotsman.cs reads.
 	/// </summary>
 	public partial class ItemAttributes
