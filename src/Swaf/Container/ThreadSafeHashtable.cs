@@ -134,8 +134,7 @@ namespace Swaf.Container
       try
       {
         AccessSem.AcquireReaderLock(-1);
-        bool retVal = m_innerTable.Contains(key);
-        return retVal;
+        return m_innerTable.Contains(key);
       }
       catch (Exception)
       {
@@ -238,8 +237,7 @@ namespace Swaf.Container
         try
         {
           AccessSem.AcquireReaderLock(-1);
-          int retVal = m_innerTable.Count;
-          return retVal;
+          return m_innerTable.Count;
         }
         finally
         {
@@ -307,8 +305,7 @@ namespace Swaf.Container
           try
           {
             m_parent.AccessSem.AcquireReaderLock(-1);
-            object retVal = m_innerEnum.Key;
-            return retVal;
+            return m_innerEnum.Key;
           }
           finally
           {
@@ -324,8 +321,7 @@ namespace Swaf.Container
           try
           {
             m_parent.AccessSem.AcquireReaderLock(-1);
-            object retVal = m_innerEnum.Value;
-            return retVal;
+            return m_innerEnum.Value;
           }
           finally
           {
@@ -341,8 +337,7 @@ namespace Swaf.Container
           try
           {
             m_parent.AccessSem.AcquireReaderLock(-1);
-            DictionaryEntry retVal = m_innerEnum.Entry;
-            return retVal;
+            return m_innerEnum.Entry;
           }
           finally
           {
@@ -365,8 +360,7 @@ namespace Swaf.Container
           try
           {
             m_parent.AccessSem.AcquireReaderLock(-1);
-            object retVal = m_innerEnum.Current;
-            return retVal;
+            return m_innerEnum.Current;
           }
           finally
           {
@@ -414,8 +408,7 @@ namespace Swaf.Container
           try
           {
             m_parentTable.AccessSem.AcquireReaderLock(-1);
-            int retVal = m_myInner.Count;
-            return retVal;
+            return m_myInner.Count;
           }
           finally
           {
