@@ -34,7 +34,7 @@ namespace Swaf.Container
         // The source table is read-locked while its inner table is cloned, so the copy is a
         // consistent snapshot. Only the table is copied; the copy starts writable and gets its own
         // lock on first use.
-        clone.AccessSem.AcquireReaderLock(-1);
+        clone.AccessSem.AcquireReaderLock(Timeout.Infinite);
         m_innerTable = (Hashtable)clone.m_innerTable.Clone();
       }
       finally
@@ -89,7 +89,7 @@ namespace Swaf.Container
         try
         {
           // A timeout of -1 waits forever. A missing key yields null, as with Hashtable.
-          AccessSem.AcquireReaderLock(-1);
+          AccessSem.AcquireReaderLock(Timeout.Infinite);
           result = m_innerTable[key];
           return result;
         }
@@ -103,7 +103,7 @@ namespace Swaf.Container
       {
         try
         {
-          AccessSem.AcquireWriterLock(-1);
+          AccessSem.AcquireWriterLock(Timeout.Infinite);
           m_innerTable[key] = value;
         }
         finally
@@ -117,7 +117,7 @@ namespace Swaf.Container
     {
       try
       {
-        AccessSem.AcquireWriterLock(-1);
+        AccessSem.AcquireWriterLock(Timeout.Infinite);
         m_innerTable.Remove(key);
       }
       finally
@@ -133,7 +133,7 @@ namespace Swaf.Container
     {
       try
       {
-        AccessSem.AcquireReaderLock(-1);
+        AccessSem.AcquireReaderLock(Timeout.Infinite);
         return m_innerTable.Contains(key);
       }
       catch (Exception)
@@ -151,7 +151,7 @@ namespace Swaf.Container
     {
       try
       {
-        AccessSem.AcquireWriterLock(-1);
+        AccessSem.AcquireWriterLock(Timeout.Infinite);
         m_innerTable.Clear();
       }
       finally
@@ -204,7 +204,7 @@ namespace Swaf.Container
     {
       try
       {
-        AccessSem.AcquireWriterLock(-1);
+        AccessSem.AcquireWriterLock(Timeout.Infinite);
         // Add throws on a duplicate key, while the indexer setter overwrites an existing key.
         m_innerTable.Add(key, value);
       }
@@ -236,7 +236,7 @@ namespace Swaf.Container
       {
         try
         {
-          AccessSem.AcquireReaderLock(-1);
+          AccessSem.AcquireReaderLock(Timeout.Infinite);
           return m_innerTable.Count;
         }
         finally
@@ -250,7 +250,7 @@ namespace Swaf.Container
     {
       try
       {
-        AccessSem.AcquireReaderLock(-1);
+        AccessSem.AcquireReaderLock(Timeout.Infinite);
         m_innerTable.CopyTo(array, index);
       }
       finally
@@ -304,7 +304,7 @@ namespace Swaf.Container
         {
           try
           {
-            m_parent.AccessSem.AcquireReaderLock(-1);
+            m_parent.AccessSem.AcquireReaderLock(Timeout.Infinite);
             return m_innerEnum.Key;
           }
           finally
@@ -320,7 +320,7 @@ namespace Swaf.Container
         {
           try
           {
-            m_parent.AccessSem.AcquireReaderLock(-1);
+            m_parent.AccessSem.AcquireReaderLock(Timeout.Infinite);
             return m_innerEnum.Value;
           }
           finally
@@ -336,7 +336,7 @@ namespace Swaf.Container
         {
           try
           {
-            m_parent.AccessSem.AcquireReaderLock(-1);
+            m_parent.AccessSem.AcquireReaderLock(Timeout.Infinite);
             return m_innerEnum.Entry;
           }
           finally
@@ -359,7 +359,7 @@ namespace Swaf.Container
         {
           try
           {
-            m_parent.AccessSem.AcquireReaderLock(-1);
+            m_parent.AccessSem.AcquireReaderLock(Timeout.Infinite);
             return m_innerEnum.Current;
           }
           finally
@@ -407,7 +407,7 @@ namespace Swaf.Container
         {
           try
           {
-            m_parentTable.AccessSem.AcquireReaderLock(-1);
+            m_parentTable.AccessSem.AcquireReaderLock(Timeout.Infinite);
             return m_myInner.Count;
           }
           finally
@@ -421,7 +421,7 @@ namespace Swaf.Container
       {
         try
         {
-          m_parentTable.AccessSem.AcquireReaderLock(-1);
+          m_parentTable.AccessSem.AcquireReaderLock(Timeout.Infinite);
           m_myInner.CopyTo(array, index);
         }
         finally
