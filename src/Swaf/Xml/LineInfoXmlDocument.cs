@@ -10,8 +10,7 @@ namespace Swaf.Xml
 	{
 		public override XmlElement CreateElement(string prefix, string localname, string nsURI)
 		{
-			LineInfoXmlElement x = new LineInfoXmlElement(prefix, localname, nsURI, this);
-			return x;
+			return new LineInfoXmlElement(prefix, localname, nsURI, this);
 		}
 
 		public override void Load(string filename)
