@@ -250,8 +250,7 @@ namespace Swaf.Gui.AspNet2
         {
             // Integer division puts pages 0 to 9 in group 0 and pages 10 to 19 in group 1 when
             // GroupSize is 10.
-            int grp = pageNum == 0 ? 0 : pageNum / GroupSize;
-            return grp;
+            return pageNum == 0 ? 0 : pageNum / GroupSize;
         }
 
         protected int NumGroups { get { return calcTotal(NumPages, GroupSize); } }
