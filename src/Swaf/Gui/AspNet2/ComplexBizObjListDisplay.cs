@@ -375,8 +375,7 @@ namespace Swaf.Gui.AspNet2
         {
             get
             {
-                bool ret = (Index == 0);
-                return ret;
+                return (Index == 0);
             }
         }
 
@@ -429,8 +428,7 @@ namespace Swaf.Gui.AspNet2
         {
             get
             {
-                bool ret = (this.m_bizObjCursor != null && this.m_bizObjCursor.Source.numElements != 0 && this.CurrentBizObj != null && (Index == this.m_bizObjCursor.Source.numElements - 1));
-                return ret;
+                return (this.m_bizObjCursor != null && this.m_bizObjCursor.Source.numElements != 0 && this.CurrentBizObj != null && (Index == this.m_bizObjCursor.Source.numElements - 1));
             }
         }
 
