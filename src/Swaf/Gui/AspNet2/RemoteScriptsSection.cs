@@ -24,8 +24,7 @@ namespace Swaf.Gui.AspNet2 {
                 Configuration config = WebConfigurationManager.OpenWebConfiguration("~");
                 // This returns null when the section is not present, and callers treat null as
                 // "use local scripts".
-                RemoteScriptsSection section = (RemoteScriptsSection)config.GetSection("scs.remoteScriptOptions");
-                return section;
+                return (RemoteScriptsSection)config.GetSection("scs.remoteScriptOptions");
             }
         }
 
