@@ -871,7 +871,7 @@ namespace Swaf {
 				string name = configInfo.getAttribute("name");
 				string val = null;
 				if (val != null) {
-					val = (string)val.Trim();
+					val = val.Trim();
 				}
 
 				// The comparisons ignore case. mutable defaults to true and parsable to false.
@@ -889,7 +889,7 @@ namespace Swaf {
 				Application.currentApp.Log.println(VERBOSE_STARTUP_LOG_LEVEL, "\t\tDefined Classfactory Entry {0} type={1}", name, type);
 				// The nickname is kept so Pattern, Default and Property children can find this
 				// class entry.
-				configInfo.Context["factoryItem"] = (string)cc.nickName;
+				configInfo.Context["factoryItem"] = cc.nickName;
 			}
 
 			public override void executeAfter(IConfigElement configInfo) {
