@@ -37,7 +37,7 @@ namespace Swaf
 					BinaryClientFormatterSinkProvider serverSinkProvider = new BinaryClientFormatterSinkProvider();
 
 					IDictionary properties = new System.Collections.Hashtable();
-					properties["port"] = int.Parse((string)tcpPort);
+					properties["port"] = int.Parse(tcpPort);
 					properties["name"] = "tcp" + name;
 					foreach (string[] sa in additionalRemoteOptions)
 						properties[sa[0]] = sa[1];
@@ -53,7 +53,7 @@ namespace Swaf
 					clientSinkProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
 
 					IDictionary properties = new System.Collections.Hashtable();
-					properties["port"] = int.Parse((string)httpPort);
+					properties["port"] = int.Parse(httpPort);
 					properties["name"] = "http" + name;
 					foreach (string[] sa in additionalRemoteOptions)
 						properties[sa[0]] = sa[1];
@@ -138,7 +138,7 @@ namespace Swaf
 			try
 			{
 				string localUserPrincipalInstanceId = thisInstance.principalInstanceId;
-				string remoteUserPrincipalInstanceId = (string)principalInstanceId;
+				string remoteUserPrincipalInstanceId = principalInstanceId;
 				string localUserName = thisInstance.principalUserName;
 				string remoteUserName = principalUserName;
 
