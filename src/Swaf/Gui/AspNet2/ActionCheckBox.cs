@@ -305,7 +305,7 @@ namespace Swaf.Gui.AspNet2
 
 		public string ParentBizProcIds
 		{
-			get { return (string) Actions; }
+			get { return Actions; }
 			set { Actions = value; }
 		}
 
