@@ -32,9 +32,9 @@ namespace Swaf
 				if (tcpPort != null)
 				{
 					//Create a server channel and register it
-					BinaryServerFormatterSinkProvider clientSinkProvider = new BinaryServerFormatterSinkProvider();
-					clientSinkProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
-					BinaryClientFormatterSinkProvider serverSinkProvider = new BinaryClientFormatterSinkProvider();
+					BinaryServerFormatterSinkProvider serverSinkProvider = new BinaryServerFormatterSinkProvider();
+					serverSinkProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
+					BinaryClientFormatterSinkProvider clientSinkProvider = new BinaryClientFormatterSinkProvider();
 
 					IDictionary properties = new System.Collections.Hashtable();
 					properties["port"] = int.Parse(tcpPort);
@@ -42,15 +42,15 @@ namespace Swaf
 					foreach (string[] sa in additionalRemoteOptions)
 						properties[sa[0]] = sa[1];
 
-					channel = new System.Runtime.Remoting.Channels.Tcp.TcpChannel(properties, serverSinkProvider, clientSinkProvider);
+					channel = new System.Runtime.Remoting.Channels.Tcp.TcpChannel(properties, clientSinkProvider, serverSinkProvider);
 					ChannelServices.RegisterChannel(channel);
 					RemotingConfiguration.RegisterWellKnownServiceType(typeof(ApplicationRemoteAccess), name, WellKnownObjectMode.SingleCall);
 				}
 				if (httpPort != null)
 				{
 					//Create a server channel and register it
-					SoapServerFormatterSinkProvider clientSinkProvider = new SoapServerFormatterSinkProvider();
-					clientSinkProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
+					SoapServerFormatterSinkProvider serverSinkProvider = new SoapServerFormatterSinkProvider();
+					serverSinkProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
 
 					IDictionary properties = new System.Collections.Hashtable();
 					properties["port"] = int.Parse(httpPort);
@@ -58,7 +58,7 @@ namespace Swaf
 					foreach (string[] sa in additionalRemoteOptions)
 						properties[sa[0]] = sa[1];
 
-					channel = new System.Runtime.Remoting.Channels.Http.HttpServerChannel(properties, clientSinkProvider);
+					channel = new System.Runtime.Remoting.Channels.Http.HttpServerChannel(properties, serverSinkProvider);
 					ChannelServices.RegisterChannel(channel);
 					RemotingConfiguration.RegisterWellKnownServiceType(typeof(ApplicationRemoteAccess), "web" + name, WellKnownObjectMode.Singleton);
 				}
