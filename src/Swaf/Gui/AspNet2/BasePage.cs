@@ -112,8 +112,7 @@ namespace Swaf.Gui.AspNet2
         
         public IWidget findWidget(string widgetId)
         {
-            Control ctl = findControl(this, widgetId);
-            return ctl as IWidget;
+            return findControl(this, widgetId) as IWidget;
         }
 
         /// <summary>
