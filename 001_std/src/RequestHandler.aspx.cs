@@ -48,9 +48,7 @@ public partial class AjaxRequestHandler : System.Web.UI.Page, IPelvotoPage {
 	protected global::System.Web.UI.HtmlControls.HtmlForm form1;
 
 	public Swaf.Gui.IWidget findWidget(string widgetId) {
-		Control wdgCtrl = findControl(this, widgetId);
-
-		return wdgCtrl as Swaf.Gui.IWidget;
+		return findControl(this, widgetId) as Swaf.Gui.IWidget;
 	}
 
 	protected Control findControl(Control parent, string id) {
