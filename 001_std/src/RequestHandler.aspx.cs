@@ -145,7 +145,7 @@ public partial class AjaxRequestHandler : System.Web.UI.Page, IPelvotoPage {
 		foreach (BizProcOfflineState state in BPC.PageState.BizProcStates.Values) {
 			foreach (List<ParentBizProcInfo> parentInfo in state.ParentBizProcs.Values) {
 				if (parentInfo[0].ParentId == "_all") {
-					ActiveBizProc activeBizProc = BPC.getActiveBizProc(state.Id) as ActiveBizProc;
+					ActiveBizProc activeBizProc = BPC.getActiveBizProc(state.Id);
 					activeBizProc.BizProc.showData(ForceLevel.Always);
 				}
 			}
