@@ -173,12 +173,12 @@ public partial class AjaxRequestHandler : System.Web.UI.Page, IPelvotoPage {
 			if ( m_eventWidget != null && Cmn.IsEmpty ( m_eventWidget.Widget.ParentBizProcIds ) == false ) {
 				String[] bizProcPaths = m_eventWidget.Widget.ParentBizProcIds.Split ( ',' );
 				String upId = bizProcPaths[0].Split ( '.' )[0];
-				ActiveBizProc pabizProc = BPC.getActiveBizProc ( upId );
-				if ( pabizProc != null ) {
+				ActiveBizProc parentBizProc = BPC.getActiveBizProc ( upId );
+				if ( parentBizProc != null ) {
 
 					// Add current Ids so the parents can be updated
 
-					IBizObj bizObj = pabizProc.BizProc.CurrentBizObj;
+					IBizObj bizObj = parentBizProc.BizProc.CurrentBizObj;
 					if ( bizObj != null ) {
 						String idVal = ( bizObj.KeyValue == null ? "" : bizObj.KeyValue.ToString () );
 						doc.DocumentElement.SetAttribute ( "curId", idVal );
@@ -241,10 +241,10 @@ public partial class AjaxRequestHandler : System.Web.UI.Page, IPelvotoPage {
 	protected void setupWidgetClientXml ( ActiveWidget widget, XmlElement states, bool preRender, string pageHtml ) {
 		if ( widget.Widget is IPelvotoClientControl && widget.CreatedFromPage == false && ((Control)widget.Widget).Page != null ) {
 			if ( preRender == false && ((IPelvotoClientControl)widget.Widget).NeedToGenerateHtmlWithServerControls || preRender && ((IPelvotoClientControl)widget.Widget).NeedToGenerateHtmlWithServerControls == false ) {
-				IPelvotoClientControl ncc = widget.Widget as IPelvotoClientControl;
+				IPelvotoClientControl pelvotoControl = widget.Widget as IPelvotoClientControl;
 				XmlElement wdgState = states.OwnerDocument.CreateElement ( "State" );
-				wdgState.SetAttribute ( "id", ncc.WidgetId );
-				ncc.getState ( wdgState, pageHtml );
+				wdgState.SetAttribute ( "id", pelvotoControl.WidgetId );
+				pelvotoControl.getState ( wdgState, pageHtml );
 				states.AppendChild ( wdgState );
 			}
 		}
@@ -351,14 +351,14 @@ public partial class AjaxRequestHandler : System.Web.UI.Page, IPelvotoPage {
 	public void gotoView ( string name ) {
 		// Make sure we only use https when necessary -- don't use it for aspx pages
 		if ( name.IndexOf ( ':' ) == -1 && ((IRuleManagerEx)Swaf.Application.globalApp.ruleMgr).getRuleInfo ( "isSecurePage", false ) != null ) {
-			Uri zfirstUrl = (Uri)App.sessionData ["firstUrl"];
-			String vhostSlashPort = zfirstUrl.Host + ":443";
-			bool isScureHost =  false;
+			Uri firstUrl = (Uri)App.sessionData ["firstUrl"];
+			String vhostSlashPort = firstUrl.Host + ":443";
+			bool isSecurePage =  false;
 			IResults results = App.ruleMgr.execute ( "isSecurePage", name );
 			if ( results.CallResults is bool ) {
-				isScureHost = (bool)results.CallResults;
+				isSecurePage = (bool)results.CallResults;
 			}
-			if ( isScureHost ) {
+			if ( isSecurePage ) {
 				name = "https://" + vhostSlashPort + name;
 			}
 		}
