@@ -112,9 +112,9 @@ namespace Swaf.Gui.AspNet2 {
             bool createdFromPage = BPC.getWidgetOfflineState(WidgetId) == null;
             WidgetOfflineState localState = State;
 
-            bool foo;
-            foo = widget != null;
-            if (!foo) {
+            bool condition;
+            condition = widget != null;
+            if (!condition) {
                 widget = new ActiveWidget(this, BPC, localState);
                 widget.CreatedFromPage = createdFromPage;
                 BPC.defineActiveWidget(widget);
@@ -122,30 +122,30 @@ namespace Swaf.Gui.AspNet2 {
 
             // Values already kept in the widget state win over field defaults, so settings carry
             // across postbacks.
-            foo = localState.State["m_editPriv"] is Privileges;
-            if (foo) m_editPriv = (Privileges)localState.State["m_editPriv"];
+            condition = localState.State["m_editPriv"] is Privileges;
+            if (condition) m_editPriv = (Privileges)localState.State["m_editPriv"];
             else localState.State["m_editPriv"] = m_editPriv;
 
-            foo = localState.State["m_editTemplate"] != null;
-            if (!foo) localState.State["m_editTemplate"] = m_editTemplate;
+            condition = localState.State["m_editTemplate"] != null;
+            if (!condition) localState.State["m_editTemplate"] = m_editTemplate;
 
-            foo = localState.State["m_readOnlyTemplate"] != null;
-            if (!foo) localState.State["m_readOnlyTemplate"] = m_readOnlyTemplate;
+            condition = localState.State["m_readOnlyTemplate"] != null;
+            if (!condition) localState.State["m_readOnlyTemplate"] = m_readOnlyTemplate;
 
-            foo = localState.State["m_templateBizRule"] != null;
-            if (!foo) localState.State["m_templateBizRule"] = m_templateBizRule;
+            condition = localState.State["m_templateBizRule"] != null;
+            if (!condition) localState.State["m_templateBizRule"] = m_templateBizRule;
 
-            foo = localState.State["m_templateNameBizRule"] != null;
-            if (!foo) localState.State["m_templateNameBizRule"] = m_templateNameBizRule;
+            condition = localState.State["m_templateNameBizRule"] != null;
+            if (!condition) localState.State["m_templateNameBizRule"] = m_templateNameBizRule;
 
             // The base macro map is stored in state once and reused later, with a fresh
             // DictionaryStack built around it.
-            foo = State.State["m_basicLocalMacroValues"] != null;
-            if (!foo) {
-                foo = m_basicLocalMacroValues != null;
-                if (!foo) m_basicLocalMacroValues = new FlexiMap();
-                foo = m_localMacroValues != null;
-                if (!foo) m_localMacroValues = new DictionaryStack(m_basicLocalMacroValues);
+            condition = State.State["m_basicLocalMacroValues"] != null;
+            if (!condition) {
+                condition = m_basicLocalMacroValues != null;
+                if (!condition) m_basicLocalMacroValues = new FlexiMap();
+                condition = m_localMacroValues != null;
+                if (!condition) m_localMacroValues = new DictionaryStack(m_basicLocalMacroValues);
                 State.State["m_basicLocalMacroValues"] = m_basicLocalMacroValues;
             } else {
                 m_basicLocalMacroValues = (IMap)State.State["m_basicLocalMacroValues"];
@@ -207,13 +207,13 @@ namespace Swaf.Gui.AspNet2 {
         /// </summary>
         public IDictionary LocalMacros {
             get {
-                bool foo = m_basicLocalMacroValues != null;
+                bool condition = m_basicLocalMacroValues != null;
                 // Lazily restores the base macro map from offline state, or creates an empty one.
-                if (!foo) m_basicLocalMacroValues = (IMap)getOffline("m_basicLocalMacroValues");
-                foo = m_basicLocalMacroValues != null;
-                if (!foo) m_basicLocalMacroValues = new FlexiMap();
-                foo = m_localMacroValues != null;
-                if (!foo) m_localMacroValues = new DictionaryStack(m_basicLocalMacroValues);
+                if (!condition) m_basicLocalMacroValues = (IMap)getOffline("m_basicLocalMacroValues");
+                condition = m_basicLocalMacroValues != null;
+                if (!condition) m_basicLocalMacroValues = new FlexiMap();
+                condition = m_localMacroValues != null;
+                if (!condition) m_localMacroValues = new DictionaryStack(m_basicLocalMacroValues);
                 return m_localMacroValues;
             }
         }
@@ -223,21 +223,21 @@ namespace Swaf.Gui.AspNet2 {
                 string contentName = null;
                 // The read-only template is used at Read privilege or below, or when no edit
                 // template exists; a null result falls back to the base content name.
-                bool foo = ((int)EditPrivilege <= (int)Privileges.Read) || getOffline("m_editTemplate") == null;
-                if (foo) {
+                bool condition = ((int)EditPrivilege <= (int)Privileges.Read) || getOffline("m_editTemplate") == null;
+                if (condition) {
                     contentName = (string)getOffline("m_readOnlyTemplate");
                     m_usingReadOnlyTemplate = Cmn.IsEmpty(contentName) == false;
                 } else {
                     contentName = (string)getOffline("m_editTemplate");
                 }
 
-                foo = contentName == null;
-                if (foo) contentName = base.ContentName;
+                condition = contentName == null;
+                if (condition) contentName = base.ContentName;
 
-                foo = contentName != null && contentName.Contains("$");
+                condition = contentName != null && contentName.Contains("$");
                 // Names containing "$" are resolved against local macros on each call and are not
                 // cached.
-                if (foo) return m_app.resMgr.resolve(contentName, LocalMacros);
+                if (condition) return m_app.resMgr.resolve(contentName, LocalMacros);
                 return m_contentName = contentName;
             }
         }
@@ -282,27 +282,27 @@ namespace Swaf.Gui.AspNet2 {
                 m_localMacroValues = (DictionaryStack)LocalMacros;
                 m_localMacroValues["_controlId"] = WidgetId;
 
-                bool foo = State == null || State.ParentBizProcIds.Count == 0;
-                if (!foo) LocalMacros["Parent"] = State.ParentBizProcIds[0];
+                bool condition = State == null || State.ParentBizProcIds.Count == 0;
+                if (!condition) LocalMacros["Parent"] = State.ParentBizProcIds[0];
 
                 // Stack slot 1 holds the current bizobj and slot 2 the first parent bizproc; if
                 // those slots already exist they are replaced in place, so setting the bizobj
                 // repeatedly does not grow the stack.
-                foo = State == null || m_localMacroValues.Stack.Count < 2;
-                if (!foo) {
+                condition = State == null || m_localMacroValues.Stack.Count < 2;
+                if (!condition) {
                     m_localMacroValues.Stack[1] = new NameAddressSupportDictionaryWrapper(value);
-                    foo = State.ParentBizProcIds.Count == 0;
-                    if (!foo) {
-                        foo = m_localMacroValues.Stack.Count <= 2;
-                        if (!foo) m_localMacroValues.Stack[2] = new NameAddressSupportDictionaryWrapper(BPC.getActiveBizProc(State.ParentBizProcIds[0]));
+                    condition = State.ParentBizProcIds.Count == 0;
+                    if (!condition) {
+                        condition = m_localMacroValues.Stack.Count <= 2;
+                        if (!condition) m_localMacroValues.Stack[2] = new NameAddressSupportDictionaryWrapper(BPC.getActiveBizProc(State.ParentBizProcIds[0]));
                         else m_localMacroValues.Stack.Add(new NameAddressSupportDictionaryWrapper(BPC.getActiveBizProc(State.ParentBizProcIds[0])));
                     }
                 } else {
                     // First assignment: the bizobj wrapper is pushed, then the parent bizproc
                     // wrapper, giving the slot 1 and slot 2 order relied on above and in OnUnload.
                     m_localMacroValues.Stack.Add(new NameAddressSupportDictionaryWrapper(value));
-                    foo = State == null || State.ParentBizProcIds.Count == 0;
-                    if (!foo) m_localMacroValues.Stack.Add(new NameAddressSupportDictionaryWrapper(BPC.getActiveBizProc(State.ParentBizProcIds[0])));
+                    condition = State == null || State.ParentBizProcIds.Count == 0;
+                    if (!condition) m_localMacroValues.Stack.Add(new NameAddressSupportDictionaryWrapper(BPC.getActiveBizProc(State.ParentBizProcIds[0])));
                 }
             }
         }
@@ -619,9 +619,9 @@ namespace Swaf.Gui.AspNet2 {
 
                 // A multi-part address whose type has no direct definition is looked up on the
                 // bizobj reached by all but the last part.
-                bool foo = NameAddress.isSingleAddress(fieldName);
-                BizObjField fieldDef = foo ? obj.type.getField(fieldName, false) as BizObjField : null;
-                if (fieldDef == null && !foo) {
+                bool isSingleName = NameAddress.isSingleAddress(fieldName);
+                BizObjField fieldDef = isSingleName ? obj.type.getField(fieldName, false) as BizObjField : null;
+                if (fieldDef == null && !isSingleName) {
                     object fieldValue = obj[NameAddress.getAllButLast(fieldName)]; // this is why call oAddress (AddressOfObject) from the naming cotnainer!!
                     if (fieldValue is IBizObj) fieldDef = ((IBizObj)fieldValue).type.getField(NameAddress.getLastAddress(fieldName), false) as BizObjField;
                 }
