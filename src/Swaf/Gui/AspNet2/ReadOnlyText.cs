@@ -37,7 +37,7 @@ namespace Swaf.Gui.AspNet2
         {
             string tagName = this.TagName;
             StringBuilder attrs = new StringBuilder();
-            string nova = "";
+            string anchorAttrs = "";
             string cssClassToUse;
 
             //setup label for if needed
@@ -64,7 +64,7 @@ namespace Swaf.Gui.AspNet2
                 {
                     // With a link, only the anchor gets contentEditable and the CEDit class, so
                     // the outer element keeps the plain CssClass.
-                    nova = " class='CEDit' contentEditable='true'";//the anchor needs the css and ptoperty
+                    anchorAttrs = " class='CEDit' contentEditable='true'";//the anchor needs the css and ptoperty
                 }
             }
 
@@ -77,7 +77,7 @@ namespace Swaf.Gui.AspNet2
                 writer.Write("<{3} id='{0}' {4} class='{2}'><a href=\"{5}\" {6}>{1}</a></{3}>",
                     this.ClientID, HttpUtility.HtmlEncode(this.Text),
                     HttpUtility.HtmlAttributeEncode(this.CssClass), tagName, attrs,
-                    HttpUtility.HtmlAttributeEncode(NavigateUrl), nova);
+                    HttpUtility.HtmlAttributeEncode(NavigateUrl), anchorAttrs);
         }
 
         [Category("Appearance")]
