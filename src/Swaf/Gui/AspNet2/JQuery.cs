@@ -55,8 +55,8 @@ namespace Swaf.Gui.AspNet2 {
             writeScript(writer, jqJs);
 
             // jquery ui include
-            bool doit = SupportLevel == JQuerySupportLevel.BaseAndUI;
-            if (doit) {
+            bool shouldWrite = SupportLevel == JQuerySupportLevel.BaseAndUI;
+            if (shouldWrite) {
                 // Local UI builds are expected under the ".custom.min.js" name, while the remote
                 // path uses the plain "jquery-ui.min.js" file name.
                 string jqUiJs = string.Format(UseGoogle ? "http://ajax.googleapis.com/ajax/libs/jqueryui/{0}/jquery-ui.min.js" : "{1}/js/jquery-ui-{0}.custom.min.js", JQueryUIVersion, LocalRoot);
@@ -64,9 +64,9 @@ namespace Swaf.Gui.AspNet2 {
             }
 
             // theme
-            doit = JQueryThemeName != null;
+            shouldWrite = JQueryThemeName != null;
             // A null theme name writes no stylesheet link, and that is the default.
-            if (doit) {
+            if (shouldWrite) {
                 string themeLocation = null;
                 // The remote theme path also uses JQueryUIVersion, so the theme files must exist
                 // for that UI version.
