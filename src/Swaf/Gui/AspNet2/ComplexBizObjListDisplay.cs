@@ -1106,9 +1106,9 @@ namespace Swaf.Gui.AspNet2
                         // match.
                         if (ctrl.LabelFor.CompareTo(s[1]) == 0)
                         {
-                            Control did = this.FindControl(s[0]);
-                            if (did != null)
-                                ctrl.LabelFor = did.ClientID;
+                            Control boundCtl = this.FindControl(s[0]);
+                            if (boundCtl != null)
+                                ctrl.LabelFor = boundCtl.ClientID;
                             break;
                         }
                     }
