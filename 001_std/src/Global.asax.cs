@@ -58,7 +58,7 @@ public partial class AlroniaGlobal : AspNetGlobal {
 		CompanyDomainInfo domainInfo = results.CallResults as CompanyDomainInfo;
 		IBizObj webSite = domainInfo == null ? null : domainInfo.Company;
 		// If there is a company and a company url to use we will return the url for that company
-		if (webSite != null && Cmn.IsEmpty(webSite["settings.sitePath"]) == false && url != "/AjaxRequestHandler.aspx" && url != "/NitiboLiveStreamHandler.aspx" && url.ToLower().EndsWith(".aspx")) {
+		if (webSite != null && Cmn.IsEmpty(webSite["settings.sitePath"]) == false && url != "/AjaxRequestHandler.aspx" && url != "/PelvotoLiveStreamHandler.aspx" && url.ToLower().EndsWith(".aspx")) {
 			sitePath = webSite["settings.sitePath"].ToString();
 			m_usingCompanyUrl = true;
 		}
