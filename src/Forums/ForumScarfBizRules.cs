@@ -90,7 +90,7 @@ namespace Forums
                     IBizObj forum = setupForumBizObj(context, app.bizObjMgr.create("Article"), scarfInfo,
                                         ""/*extId*/, null/*parentId will be filled in later*/, 0/*depth*/, (string)scarfInfo["id"],
                                         null/*summary*/, null/*body*/, null/*updatedDate*/,
-                                        false, null/*userId*/, (bool)Cmn.IsTrue(scarfInfo["localizeContent"]));					
+                                        false, null/*userId*/, Cmn.IsTrue(scarfInfo["localizeContent"]));					
                     forumId = (Guid)forum["id"];
                 }
                 else
@@ -126,7 +126,7 @@ namespace Forums
                     IBizObj group = setupForumBizObj(context, forums.insertNew(), scarfInfo,
                                         groupType, forumId, 1/*depth*/, groupUniqueExtId,
                                         ""/*summary*/, null/*body*/, null/*updatedDate*/,
-                                        true, null/*userId*/, (bool)Cmn.IsTrue(scarfInfo["localizeContent"]));
+                                        true, null/*userId*/, Cmn.IsTrue(scarfInfo["localizeContent"]));
 
                     MatchCollection forumMatches = forumRegex.Matches(end == -1 ?
                         pageHtml.Substring(start) : pageHtml.Substring(start, end - start));
@@ -169,9 +169,9 @@ namespace Forums
                         IBizObj forum = setupForumBizObj(context, forums.insertNew(), scarfInfo,
                                             forumExtId, group["id"], 2/*depth*/, forumUniqueExtId,
                                             forumDesc/*summary*/, null/*body*/, null/*updatedDate*/,
-                                            true, null/*userId*/, (bool)Cmn.IsTrue(scarfInfo["localizeContent"]));
+                                            true, null/*userId*/, Cmn.IsTrue(scarfInfo["localizeContent"]));
 
-                        if ((bool)Cmn.IsFalse(scarfInfo["useParallel"]))
+                        if (Cmn.IsFalse(scarfInfo["useParallel"]))
                         {
                             app.ruleMgr.execute(context, "fullyScarfForumThreads",
                                                 scarfInfo, forum, forumExtId);
@@ -338,7 +338,7 @@ namespace Forums
             //execute other pages if there are any, if we found new threads on page one or full forum scan, do all other pages
             if (totalPages > 1 && (fullForumScan || foundNewThreads))
             {
-                if ((bool)Cmn.IsFalse(scarfInfo["useParallel"]))
+                if (Cmn.IsFalse(scarfInfo["useParallel"]))
                 {
                     context.RuleGroup.execute(context, "scarfForumThreadPage",
                         scarfInfo, 2, totalPages, forumBizObj, extId);
@@ -431,7 +431,7 @@ namespace Forums
                         doNextPage = true;
                         threadBizObj.isNew = false;//temp hack
                         threadBizObj.clearDirtyFlags();//hack for now to make debugging easier below (before we put the author)
-                        if ((bool)Cmn.IsFalse(scarfInfo["useParallel"]))
+                        if (Cmn.IsFalse(scarfInfo["useParallel"]))
                         {
                             app.ruleMgr.execute(context, "scarfForumThreadPosts",
                                 scarfInfo, threadBizObj, replies + 1);
@@ -478,7 +478,7 @@ namespace Forums
             //do next page?
             if (pageIndex < totalPages && (fullForumScan || foundNewThreads))
             {
-                if ((bool)Cmn.IsFalse(scarfInfo["useParallel"]))
+                if (Cmn.IsFalse(scarfInfo["useParallel"]))
                 {
                     writeTrace(app, scarfInfo, "<ForumScarf id='{0}' event='scarfForumThreadPage-NextPageSequential' forumId='{1}' pageIndex='{2}' totalPages='{3}' />",
                                 scarfInfo["id"], extId, pageIndex, totalPages);
@@ -591,11 +591,11 @@ namespace Forums
                     if (postIndex == 0 && pageIndex == 1)
                         postBizObj = setupForumBizObj(context, postBizObj, scarfInfo,
                                     postId, threadBizObj["parentId"], 3/*depth*/, null/*title*/,
-                                    null/*summary*/, content, postDate, true, author, (bool)Cmn.IsTrue(scarfInfo["localizeContent"]));
+                                    null/*summary*/, content, postDate, true, author, Cmn.IsTrue(scarfInfo["localizeContent"]));
                     else
                         postBizObj = setupForumBizObj(context, postBizObj, scarfInfo,
                                     postId, threadBizObj["id"], 4/*depth*/, title,
-                                    null/*summary*/, content, postDate, false, author, (bool)Cmn.IsTrue(scarfInfo["localizeContent"]));
+                                    null/*summary*/, content, postDate, false, author, Cmn.IsTrue(scarfInfo["localizeContent"]));
 
                     ++postsFound;
                 }
