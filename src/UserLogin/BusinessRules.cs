@@ -480,7 +480,7 @@ namespace UserLogin
                             if ((int)rprivileges.get("privilege") < (int)privilege.get("privilege"))
                             {
                                 rprivileges.put("privilege", (privilege.get("privilege")));
-                                rprivileges.put("depth", (int)1);
+                                rprivileges.put("depth", 1);
                             }
                             priExist = true;
                             break;
@@ -489,7 +489,7 @@ namespace UserLogin
                     if (!priExist)
                     {
                         IBizObj userPri = rvalue.insertNewMakeCopy(privilege);
-                        userPri.put("depth", (int)1);
+                        userPri.put("depth", 1);
                     }
                 }
             }
@@ -765,7 +765,7 @@ namespace UserLogin
         /// <returns></returns>
         public IBizObjList getUserLoginTotals(IApplication app, IRuleContext context, FlexiMap dates)
         {
-            IBizObjList rvalue = (IBizObjList)app.bizObjMgr.createList("UserLoginTotals");
+            IBizObjList rvalue = app.bizObjMgr.createList("UserLoginTotals");
             try
             {
                 IBizObjList logins = app.appData.get("DA.UserLogin.GetUserLogins", dates) as IBizObjList;

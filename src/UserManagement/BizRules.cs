@@ -363,7 +363,7 @@ namespace UserManagement
             {
                 userGroup.put("companyId", ActiveCompanyId);
                 userGroup.put("dateCreated", DateTime.Now.ToUniversalTime());
-                userGroup.put("createdBy", ((IBizObj)CurrentUser).get("id"));
+                userGroup.put("createdBy", CurrentUser.get("id"));
                 if (!userGroup.isFieldSet("id")) userGroup.put("id", Guid.NewGuid());
 
                 // check if the user group name is already in the table for this company
@@ -434,7 +434,7 @@ namespace UserManagement
                     if (userGroup.isDirty())
                     {
                         userGroup.put("dateUpdated", DateTime.Now);
-                        userGroup.put("updatedBy", ((IBizObj)CurrentUser).get("id"));
+                        userGroup.put("updatedBy", CurrentUser.get("id"));
                         app.appData.get("Data.UserManagement.UpdateGroup", userGroup);
                     }
 
@@ -945,7 +945,7 @@ app.Log.println(LoggingLevels.DevelopmentLow, "UU: u7");
                 }
 
                 // update current user
-                if (((Guid)user.get("id")).CompareTo(((IBizObj)BaseBizRules.CurrentUser).get("id")) == 0) ((IBizObj)BaseBizRules.CurrentUser).put("settings", user.get("settings"));
+                if (((Guid)user.get("id")).CompareTo(BaseBizRules.CurrentUser.get("id")) == 0) BaseBizRules.CurrentUser.put("settings", user.get("settings"));
 
             }
             catch (Exception e)
