@@ -386,7 +386,7 @@ namespace eCom
 			SalesOrderEditLevel result = SalesOrderEditLevel.none;
 			IBizObj currentOrder = (IBizObj)context.RuleGroup.execute(context, "getSalesOrderDetails", orderId).CallResults;
 			context.put("salesOrder", currentOrder);
-				Privileges privileges = (Privileges)CurrentPrincipal.getPrivilege("AppFunctions.ManageProducts");
+				Privileges privileges = CurrentPrincipal.getPrivilege("AppFunctions.ManageProducts");
 				if (((IComparable)CurrentUser["id"]).CompareTo(currentOrder["customer.id"]) == 0)
 				{
 					if ((Guid)currentOrder["status.id"] == this.getArticleIdByUniqueTitle("ecom_sysStatus_CheckedOut"))

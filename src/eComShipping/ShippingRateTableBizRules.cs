@@ -124,7 +124,7 @@ namespace eComShipping
 
 					if (!Cmn.IsEmpty(regionCode))
 					{
-						foreach (IBizObj facet in (IBizObjList)rateTableOption.get("facets") as IBizObjList)
+						foreach (IBizObj facet in (IBizObjList)rateTableOption.get("facets"))
 						{
 							// Region codes are compared case-sensitively and exactly.
 							if (regionCode.CompareTo(facet.get("country.regionCode")) == 0 )
@@ -204,7 +204,7 @@ namespace eComShipping
 							double.Parse(warehouseLatitude), double.Parse(warehouseLongitude)));
 						
 						//Compare it to each facet, the options are already in sorted order
-						foreach (IBizObj facet in (IBizObjList)rateTableOption.get("facets") as IBizObjList)
+						foreach (IBizObj facet in (IBizObjList)rateTableOption.get("facets"))
 						{
 							decimal distance = (decimal)facet.get("distance.amount");
 							// A distance exactly equal to the facet's limit still matches that

@@ -36,7 +36,7 @@ namespace eComShipping.Gui
     public override Privileges CurrentEditPrivilege
     {
       // Editing shipping boxes uses the same privilege as managing products.
-      get { return (Privileges)CurrentPrincipal.getPrivilege("AppFunctions.ManageProducts"); }
+      get { return CurrentPrincipal.getPrivilege("AppFunctions.ManageProducts"); }
     }
 
     /// <summary>
