@@ -67,7 +67,7 @@ namespace MediaCache {
 					//return a stream to the contents of the frame0.jpg file.
 					Stream strm = new FileStream(frame0FileName, FileMode.Open, FileAccess.Read);
 					if (myCrypto != null)
-						strm = (Stream)myCrypto.createCryptoStream(strm);
+						strm = myCrypto.createCryptoStream(strm);
 
 					FileInfo fi2 = new FileInfo(frame0FileName);
 					// The relative name is the frame folder plus file name.

@@ -46,7 +46,7 @@ namespace SlideShow.Gui
             bizObj.put("id", new Guid());
             bizObj.put("parentId", parentId);
             // The flag set by addNewCategory or addNewBizObj picks the display type.
-            String suggestedDisplayType = (bool)m_creatingCategory ? "-Category" : "-SlideShowTitle";
+            String suggestedDisplayType = m_creatingCategory ? "-Category" : "-SlideShowTitle";
             bizObj.put("suggestedDisplayType", suggestedDisplayType);
             bizObj.put("treeName", "SlideShow");
             // The current user is recorded as author.
