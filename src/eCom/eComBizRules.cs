@@ -30,8 +30,7 @@ namespace eCom
             FlexiMap input = new FlexiMap();
             input["companyId"] = ActiveCompanyId;
             input["uniqueId"] = "eComSysStore";
-            IBizObjList articles = app.appData["DA.Articles.GetAllCompanyArticleIdTitle", input] as IBizObjList;
-            return articles;
+            return app.appData["DA.Articles.GetAllCompanyArticleIdTitle", input] as IBizObjList;
 		}
 
 		public IBizObjList getEComProductTypes(IApplication app, IRuleContext context)
@@ -147,8 +146,7 @@ namespace eCom
 			map["listDetailLevel"] = DetailLevel.Filler;
 			map["entireTree"] = true;
 			IResults results = context.RuleGroup.execute(context, "getProducts", map, null);
-			IBizObjList result = results.CallResults as IBizObjList;
-			return result;
+			return results.CallResults as IBizObjList;
 		}
 
 		public IBizObjList searchCompanyProducts(IApplication app, IRuleContext context, string searchString)
@@ -159,8 +157,7 @@ namespace eCom
 			map["listDetailLevel"] = DetailLevel.Filler;
 			map["entireTree"] = true;
 			IResults results = context.RuleGroup.execute(context, "getProducts", map, null);
-			IBizObjList result = results.CallResults as IBizObjList;
-			return result;
+			return results.CallResults as IBizObjList;
 		}
 
         public IBizObjList searchCompanyProductsForParent(IApplication app, IRuleContext context, string searchString)
@@ -173,8 +170,7 @@ namespace eCom
             input["maxRows"] = 10;
             input["suggestedDisplayType"] = "-Department";
             input["suggestedDisplayType2"] = "-Options";
-            IBizObjList products = app.appData["DA.Articles.SearchForCompanyArticleIdTitle", input] as IBizObjList;
-            return products;
+            return app.appData["DA.Articles.SearchForCompanyArticleIdTitle", input] as IBizObjList;
         }
 
 		public IBizObjList getProductsForChildParentChoice(IApplication app, IRuleContext context)
@@ -276,8 +272,7 @@ namespace eCom
             if (!Cmn.IsEmpty(search))
                 args["fullTextSearch"] = search;
             IResults results = context.RuleGroup.execute(context, "getProducts", args, null);
-            IBizObjList products = results.CallResults as IBizObjList;
-            return products;
+            return results.CallResults as IBizObjList;
         }
 
         #region getChunkOfProducts
@@ -309,8 +304,7 @@ namespace eCom
             input["partId"] = productPartId;
             input["companyId"] = ActiveCompanyId;
             input["treeName"] = "eComProd";
-            IBizObj result = app.appData["DA.eCom.GetProductDetailsFromPartId", input] as IBizObj;
-            return result;
+            return app.appData["DA.eCom.GetProductDetailsFromPartId", input] as IBizObj;
         }
 
         #region getProductDetail
@@ -407,8 +401,7 @@ namespace eCom
 				FlexiMap input = new FlexiMap();
 				input["criteria"] = criteria;
 				input["customer"] = CurrentUser;
-				IBizObjList orders = app.appData["DA.eCom.GetSalesOrders", input] as IBizObjList;
-				return orders;
+				return app.appData["DA.eCom.GetSalesOrders", input] as IBizObjList;
 			}
 			catch (Exception ex)
 			{
@@ -425,8 +418,7 @@ namespace eCom
 				input["personalOnly"] = true;
 				input["criteria"] = criteria;
 				input["customer"] = CurrentUser;
-				IBizObjList orders = app.appData["DA.eCom.GetSalesOrders", input] as IBizObjList;
-				return orders;
+				return app.appData["DA.eCom.GetSalesOrders", input] as IBizObjList;
 			}
 			catch (Exception ex)
 			{
@@ -442,8 +434,7 @@ namespace eCom
 
         public Guid getCurrentSalesOrderId(IApplication app, IRuleContext context)
         {
-            Guid result = app.sessionData["CurrentOrderId"] as Guid;
-            return result;
+            return app.sessionData["CurrentOrderId"] as Guid;
         }
 
         /// <param name="productId">This would either be the parent of a product
@@ -731,8 +722,7 @@ namespace eCom
 			FlexiMap input = new FlexiMap();
 			input["orderItemId"] = orderItemId;
 			input["itemIndex"] = itemIndex;
-			IBizObj result = app.appData["DA.eCom.GetSalesOrderItemDetail", input] as IBizObj;
-			return result;
+			return app.appData["DA.eCom.GetSalesOrderItemDetail", input] as IBizObj;
 		}
 		//  Method: getNewSalesOrder ******************************************************************************
 		public IBizObjList getNewSalesOrder(IApplication app, IRuleContext context, Guid orderId)
@@ -1225,8 +1215,7 @@ namespace eCom
             {
                 FlexiMap input = new FlexiMap();
                 input["companyId"] = ActiveCompanyId;
-                IBizObjList deliveries = app.appData["DA.eCom.GetDeliveryMethods", input] as IBizObjList;
-                return deliveries;
+                return app.appData["DA.eCom.GetDeliveryMethods", input] as IBizObjList;
             }
             catch (Exception ex)
             {

@@ -343,8 +343,7 @@ namespace eCom
     {
       FlexiMap searchCriteria = new FlexiMap();
       searchCriteria["companyId"] = ActiveCompanyId;
-      IBizObjList rc = app.appData["DA.eCom.GetCompanyDeliveryProviders", searchCriteria] as IBizObjList;
-      return rc;
+      return app.appData["DA.eCom.GetCompanyDeliveryProviders", searchCriteria] as IBizObjList;
     }
   }
 }

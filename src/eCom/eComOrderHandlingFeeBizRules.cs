@@ -20,8 +20,7 @@ namespace eCom
          FlexiMap fiMap = new FlexiMap();
          fiMap["companyId"] = Alronia.BaseBizRules.ActiveCompanyId;
 
-         IBizObjList handlingFees = app.appData.get("DA.eCom.GetOrderHandlingFees", fiMap) as IBizObjList;
-         return handlingFees;
+         return app.appData.get("DA.eCom.GetOrderHandlingFees", fiMap) as IBizObjList;
       }
 
       /// <summary>

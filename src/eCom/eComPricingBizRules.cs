@@ -50,8 +50,7 @@ namespace eCom
 			FlexiMap searchCriteria = new FlexiMap();
 			searchCriteria.put("companyId", companyId == null ? ActiveCompanyId : companyId);
 
-			IBizObjList retVal = app.appData["DA.eCom.GetCompanyCodedDiscounts", searchCriteria] as IBizObjList;
-			return retVal;
+			return app.appData["DA.eCom.GetCompanyCodedDiscounts", searchCriteria] as IBizObjList;
 		}
 
 		public IBizObj getCodedDiscountByName(IApplication app, IRuleContext context, string name)

@@ -22,8 +22,7 @@ namespace eCom
       FlexiMap p = new FlexiMap();
       p["productId"] = productId;
 
-      IBizObjList data = app.appData.get("DA.eCom.GetProductSpecificBoxes", p) as IBizObjList;
-      return data;
+      return app.appData.get("DA.eCom.GetProductSpecificBoxes", p) as IBizObjList;
     }
 
     public void updateProductSpecificShippingBox(Swaf.IApplication app, IRuleContext context, IBizObj productBox)

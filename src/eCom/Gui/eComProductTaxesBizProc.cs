@@ -34,8 +34,7 @@ namespace eCom.Gui
     /// </summary>
     protected override object[] getMasterBizObjListBizRuleParams(object mlpid)
     {
-      object[] parms = new object[1];
-      return parms;
+      return new object[1];
     }
 	}
 }
