@@ -187,8 +187,7 @@ public class PaymentProcessorConfigBizRules : BaseBizRules
 		fm.put("processorId", processorId);
 		fm.put("companyId", ActiveCompanyId);
 		
-		IBizObjList data = (IBizObjList) app.appData["DA.eComPayment.GetProcessorUserGroups", fm];
-		return data;
+		return (IBizObjList) app.appData["DA.eComPayment.GetProcessorUserGroups", fm];
 	}
 	
 	/// <summary>

@@ -84,8 +84,7 @@ namespace eComPayment
       FlexiMap args = new FlexiMap();
       args.put( "companyId", companyId );
 
-      IBizObjList list = app.appData["DA.eCom.GetAllUsersPaymentTerms", args] as IBizObjList;
-      return list;
+      return app.appData["DA.eCom.GetAllUsersPaymentTerms", args] as IBizObjList;
     }
 
 

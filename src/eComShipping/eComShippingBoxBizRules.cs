@@ -27,8 +27,7 @@ namespace eComShipping
       FlexiMap prmContainer = new FlexiMap();
       prmContainer.put("companyId", ActiveCompanyId);
 
-      IBizObjList rc = app.appData["DA.eComShipping.GetShippingBoxes", prmContainer] as IBizObjList;
-      return rc;
+      return app.appData["DA.eComShipping.GetShippingBoxes", prmContainer] as IBizObjList;
     }
 
     /// <summary>
@@ -111,8 +110,7 @@ namespace eComShipping
     /// <returns>  The unit of dimension. </returns>
     public IBizObjList getUnitOfDimension(IApplication app, IRuleContext context)
     {
-      IBizObjList rc = app.appData["UnitOfDimension"] as IBizObjList;
-      return rc;
+      return app.appData["UnitOfDimension"] as IBizObjList;
     }
 
     /// <summary>
@@ -123,8 +121,7 @@ namespace eComShipping
     /// <returns>  The unit of weight. </returns>
     public IBizObjList getUnitOfWeight(IApplication app, IRuleContext context)
     {
-      IBizObjList rc = app.appData["UnitOfWeight"] as IBizObjList;
-      return rc;
+      return app.appData["UnitOfWeight"] as IBizObjList;
     }
 
     /// <summary>
@@ -135,8 +132,7 @@ namespace eComShipping
     /// <returns>  The unit of distance. </returns>
     public IBizObjList getUnitOfDistance(IApplication app, IRuleContext context)
     {
-      IBizObjList rc = app.appData["UnitOfDistance"] as IBizObjList;
-      return rc;
+      return app.appData["UnitOfDistance"] as IBizObjList;
     }
 
     /// <summary>
@@ -202,8 +198,7 @@ namespace eComShipping
       // as a valid Guid.
       criteria.put("orderId", new Guid(soId.ToString()));
 
-      IBizObjList rc = app.appData["DA.eComShipping.GetSOSuggestedShippingBox", criteria] as IBizObjList;
-      return rc;
+      return app.appData["DA.eComShipping.GetSOSuggestedShippingBox", criteria] as IBizObjList;
     }
 
     /// <summary>
@@ -220,8 +215,7 @@ namespace eComShipping
       FlexiMap criteria = new FlexiMap();
       criteria.put("boxId", new Guid(id.ToString()));
 
-      IBizObjList rc = app.appData["DA.eComShipping.GetSuggestedShippingBoxItems", criteria] as IBizObjList;
-      return rc;
+      return app.appData["DA.eComShipping.GetSuggestedShippingBoxItems", criteria] as IBizObjList;
     }
 
     #region Deprecated business rules
@@ -242,8 +236,7 @@ namespace eComShipping
 
       IResults rc = context.RuleGroup.execute("getContacts", criteria, filter);
 
-      IBizObjList rcc = rc.CallResults as IBizObjList;
-      return rcc;
+      return rc.CallResults as IBizObjList;
     }
 
     #endregion
