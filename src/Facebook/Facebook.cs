@@ -25,8 +25,7 @@ namespace Facebook
         public IDictionary getUserInfo()
         {
             string getstr = createFbUrl("https://graph.facebook.com/me");
-            IDictionary rsp = getFbRsp(getstr);
-            return rsp;
+            return getFbRsp(getstr);
         }
 
         public string getAccessToken()
@@ -65,8 +64,7 @@ namespace Facebook
             {
                 string rsp = c.DownloadString(url);
                 Application.globalApp.Log.println(LoggingLevels.DEBUG, "FB: {0} - {1}", logUrl, rsp);
-                IDictionary jsonRsp = JsonMapper.ToObject(rsp) as IDictionary;
-                return jsonRsp;
+                return JsonMapper.ToObject(rsp) as IDictionary;
             }
         }
 

@@ -24,8 +24,7 @@ namespace FilterSort.Gui
         {
             get 
             {
-                Privileges ret = Privileges.View | Privileges.AddChanges;
-                return ret;
+                return Privileges.View | Privileges.AddChanges;
             }
         }
 

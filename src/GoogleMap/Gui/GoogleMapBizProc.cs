@@ -21,8 +21,7 @@ namespace GoogleMap.Gui
         {
             get 
             {
-                Privileges ret = Privileges.View | Privileges.AddChanges;
-                return ret;
+                return Privileges.View | Privileges.AddChanges;
             }
         }
 
