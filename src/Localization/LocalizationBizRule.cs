@@ -25,8 +25,7 @@ namespace Localization
 
         public IBizObjList getCompanyPreferredCountries(IApplication app, IRuleContext context)
         {
-            IBizObjList results = null;
-            return results;
+            return null;
         }
 
         public void setCompanyPreferredCountries(IApplication app, IRuleContext context, IBizObjList countries)
@@ -50,8 +49,7 @@ namespace Localization
 
         public IBizObjList getActiveCultures(IApplication app, IRuleContext context)
         {
-            IBizObjList results = null;
-            return results;
+            return null;
         }
 
         public IBizObj getCultureDetailsWithTranslationText(IApplication app, IRuleContext context, string cultureBrowserCode)
@@ -85,8 +83,7 @@ namespace Localization
                 FlexiMap conditions = new FlexiMap();
                 conditions["companyId"] = BaseBizRules.ActiveCompanyId;
 
-                IBizObjList results = app.appData["DA.Localization.GetCompanyTranslations", conditions] as IBizObjList;
-                return results;
+                return app.appData["DA.Localization.GetCompanyTranslations", conditions] as IBizObjList;
             }
             catch (Exception err)
             {
@@ -155,8 +152,7 @@ namespace Localization
 		{
             FlexiMap conditions = new FlexiMap();
             conditions["id"] = translationId;
-            IBizObjList results = app.appData["DA.Localization.GetTranslationTexts", conditions] as IBizObjList;
-			return results;
+            return app.appData["DA.Localization.GetTranslationTexts", conditions] as IBizObjList;
 		}
 
 		//used when looking at the language editor
@@ -167,8 +163,7 @@ namespace Localization
             // the requested translation.
             conditions.put("baseId", app.appData["BuiltInTranslation.id"]);
             conditions.put("transId", translationId);
-            IBizObjList results = app.appData["DA.Localization.GetTextsForTranslation", conditions] as IBizObjList;
-            return results;
+            return app.appData["DA.Localization.GetTextsForTranslation", conditions] as IBizObjList;
         }
 
 
@@ -182,16 +177,14 @@ namespace Localization
 		{
             FlexiMap conditions = new FlexiMap();
             conditions["id"] = translationId;
-            IBizObjList results = app.appData["DA.Localization.GetUiControlElementsWithTranslation", conditions] as IBizObjList;
-            return results;
+            return app.appData["DA.Localization.GetUiControlElementsWithTranslation", conditions] as IBizObjList;
 		}
 
         public IBizObjList getUiViewControlFields(IApplication app, IRuleContext context, string uiViewName)
         {
             FlexiMap conditions = new FlexiMap();
             conditions.put("viewName", uiViewName);
-            IBizObjList results = app.appData["DA.Localization.GetUiViewControlFields", conditions] as IBizObjList;
-            return results;
+            return app.appData["DA.Localization.GetUiViewControlFields", conditions] as IBizObjList;
         }
 
         /// <summary>
@@ -289,8 +282,7 @@ namespace Localization
 
 		public IBizObjList getAllKnownLanguages( IApplication app, IRuleContext context )
 		{
-            IBizObjList results = app.appData["DA.Localization.GetAllKnownLanguages", new FlexiMap()] as IBizObjList;
-            return results;
+            return app.appData["DA.Localization.GetAllKnownLanguages", new FlexiMap()] as IBizObjList;
 		}
 
 		/**
@@ -302,8 +294,7 @@ namespace Localization
 		{
             FlexiMap conditions = new FlexiMap();
             conditions["companyId"] = BaseBizRules.ActiveCompanyId;
-            IBizObjList results = app.appData["DA.Localization.GetLanguagesWithTranslations", conditions] as IBizObjList;
-			return results;
+            return app.appData["DA.Localization.GetLanguagesWithTranslations", conditions] as IBizObjList;
 		}
 
 
