@@ -85,8 +85,7 @@ namespace ManagedServices
         {
             // A null filter asks for all users of the active company.
             IResults results = context.RuleGroup.execute(context, "getCompanyUserList", ActiveCompanyId, null);   // Gets for host, or company...
-            IBizObjList contacts = results.CallResults as IBizObjList;
-            return contacts;
+            return results.CallResults as IBizObjList;
         }
     }
 }

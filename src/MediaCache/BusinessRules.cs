@@ -39,16 +39,14 @@ namespace MediaCache {
 		public bool isImageInMediaCache(IApplication app, IRuleContext context, string cacheName, string mediaName) {
 			BaseImageCache cache =
 				(BaseImageCache)app.appData["images." + cacheName];
-			bool exists = cache.hasImageWithName(mediaName);
-			return exists;
+			return cache.hasImageWithName(mediaName);
 		}
 
 
 		/// <summary>This business rule retrieves a given image. Name must be a file name with a media cache relative path.</summary>
 		/// <returns>MediaStream</returns>
 		public MediaStream getImage(IApplication app, IRuleContext context, string name) {
-			MediaStream msretVal = (MediaStream)app.appData[name, "asMediaStream"];
-			return msretVal;
+			return (MediaStream)app.appData[name, "asMediaStream"];
 		}
 		
 
@@ -85,8 +83,7 @@ namespace MediaCache {
 
 			try {
 				BaseImageCache cache = (BaseImageCache)app.appData["images." + cacheName];
-				IBizObjList list = cache.getImages(path, listOf, null, DateTime.MinValue, previewSize);
-				return list;
+				return cache.getImages(path, listOf, null, DateTime.MinValue, previewSize);
 			}
 			catch (Exception e) {
 				throw new MediaCacheException("Error executing getMediaItemsFromDirectory bizRule", e);

@@ -219,8 +219,7 @@ namespace MediaCache
         {
             // All arguments are ignored, and every stored image is listed.
             string role = "Data." + (string)m_cacheOptions["getList"];
-            IBizObjList dataList = (IBizObjList)Application.currentApp.appData[role, new FlexiMap()];
-            return dataList;
+            return (IBizObjList)Application.currentApp.appData[role, new FlexiMap()];
         }
 
         public override IBizObjList getImages(string dirPath, ImageListType listOf, string fileFilters, DateTime changedSince, string previewSize)

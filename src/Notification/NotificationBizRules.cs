@@ -95,8 +95,7 @@ namespace Notification
             // Observers are always limited to the active company.
             ht.put("companyId", BaseBizRules.ActiveCompanyId);
 
-            IBizObjList bizObjList = app.appData.get("DA.Notification.GetAllNotificationObservers", ht) as IBizObjList;
-            return bizObjList;
+            return app.appData.get("DA.Notification.GetAllNotificationObservers", ht) as IBizObjList;
         }
 
 
@@ -111,8 +110,7 @@ namespace Notification
             ht.put("companyId", BaseBizRules.ActiveCompanyId);
             ht.put("eventId", notificationEventName);
 
-            IBizObjList bizObjList = app.appData.get("DA.Notification.GetNotificationObservers", ht) as IBizObjList;
-            return bizObjList;
+            return app.appData.get("DA.Notification.GetNotificationObservers", ht) as IBizObjList;
         }
 
 

@@ -38,8 +38,7 @@ namespace ManagedServices.Gui
 
       public override IBizObj createNewBizObj()
       {
-         IBizObj obj = base.createNewBizObj();
-         return obj;
+         return base.createNewBizObj();
       }
 
       public override Privileges CurrentEditPrivilege

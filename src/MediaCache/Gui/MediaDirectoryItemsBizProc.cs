@@ -87,8 +87,7 @@ public class MediaDirectoryItemsBizProc : Swaf.Gui.BaseBusinessProcess
 
         // The order of the parameters must match the getMediaItemsFromDirectory rule: cache name,
         // then list type (files only, no subdirectories), then directory.
-        object[] rtnval = new object[] { cacheName, ImageListType.filesOnly, parentId };
-        return rtnval;
+        return new object[] { cacheName, ImageListType.filesOnly, parentId };
     }
 
     /// <summary>

@@ -35,8 +35,7 @@ namespace Seo.Gui
     {
       // The update rule receives the tag together with the pid held in process state, which ties
       // the tag to its owning item.
-      object[] parameters = new object[] { bizObj, m_procState["pid"] };
-      return parameters;
+      return new object[] { bizObj, m_procState["pid"] };
     }
 
     public override IBizObj createNewBizObj()
