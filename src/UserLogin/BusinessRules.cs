@@ -358,8 +358,7 @@ namespace UserLogin
             parameters.put("companyId", ActiveCompanyId);
             parameters.put("email", email);
 
-            IBizObj user = app.appData.get("DA.UserLogin.GetUserFromEmailAddressOnly", parameters) as IBizObj;
-            return user;
+            return app.appData.get("DA.UserLogin.GetUserFromEmailAddressOnly", parameters) as IBizObj;
         }
 
         public bool isUserNameUnique(IApplication app, IRuleContext context, string userName)
@@ -375,8 +374,7 @@ namespace UserLogin
             parameters.put("companyId", ActiveCompanyId);
             parameters.put("userName", userName);
 
-            IBizObj user = app.appData.get("DA.UserLogin.GetUserByLogin", parameters) as IBizObj;
-            return user;
+            return app.appData.get("DA.UserLogin.GetUserByLogin", parameters) as IBizObj;
         }
 
         public IBizObj getUser(IApplication app, IRuleContext context, BGuid.Guid userId)
@@ -525,8 +523,7 @@ namespace UserLogin
 
         public IBizObjList getSpecificCompanyAppFunctions(IApplication app, IRuleContext context, BGuid.Guid companyId, IBizObj filter)
         {
-            IBizObjList rvalue = BaseBizRules.LoginMgr.getCompanyAppFunctions(companyId);
-            return rvalue;
+            return BaseBizRules.LoginMgr.getCompanyAppFunctions(companyId);
         }
 
         public IBizObj getCompanyByShortName(IApplication app, IRuleContext context, string companyShortName)
@@ -623,8 +620,7 @@ namespace UserLogin
                     }
                 }
 
-                IBizObjList rvalue = app.appData.get(String.Format("Data.UserLogin.{0}", bizRuleStr), search) as IBizObjList;
-                return rvalue;
+                return app.appData.get(String.Format("Data.UserLogin.{0}", bizRuleStr), search) as IBizObjList;
             }
             catch (Exception exception)
             {
@@ -747,8 +743,7 @@ namespace UserLogin
         {
             try
             {
-                IBizObjList rvalue = app.appData.get("Data.UserLogin.GetUserLogins", dates) as IBizObjList;
-                return rvalue;
+                return app.appData.get("Data.UserLogin.GetUserLogins", dates) as IBizObjList;
             }
             catch (Exception ex)
             {
@@ -921,14 +916,12 @@ namespace UserLogin
 
         public IBizObjList getUserSettingsDbFields(IApplication app, IRuleContext context)
         {
-            IBizObjList rvalue = app.bizObjMgr.createList("DataAccessFieldInfo");
-            return rvalue;
+            return app.bizObjMgr.createList("DataAccessFieldInfo");
         }
 
         public IBizObjList getUserLimitsDbFields(IApplication app, IRuleContext context)
         {
-            IBizObjList rvalue = app.bizObjMgr.createList("DataAccessFieldInfo");
-            return rvalue;
+            return app.bizObjMgr.createList("DataAccessFieldInfo");
         }
 
         // Create a principle based on a user

@@ -986,8 +986,7 @@ app.Log.println(LoggingLevels.DevelopmentLow, "UU: u9");
 				FlexiMap param = new FlexiMap();
 				param["userGroupId"] = userGroupId;
 				
-				IBizObj userGroup = app.appData.get("DA.UserManagement.GetUserGroupDetails", param) as IBizObj;
-				return userGroup;
+				return app.appData.get("DA.UserManagement.GetUserGroupDetails", param) as IBizObj;
 			}
 			catch (Exception e) {
 				throw new UserManagementException("Error executing getUseruserGroupList", e);
@@ -1009,8 +1008,7 @@ app.Log.println(LoggingLevels.DevelopmentLow, "UU: u9");
 			FlexiMap param = new FlexiMap();
 			param["companyId"] = companyId;
 				
-			IBizObjList usrGroups = (IBizObjList)app.appData.get("DA.UserManagement.GetCompanyUserGroups", param);
-			return usrGroups;
+			return (IBizObjList)app.appData.get("DA.UserManagement.GetCompanyUserGroups", param);
 		}
         
         public IBizObjList getCompanyUserGroupList(IApplication app, IRuleContext context)
@@ -1032,8 +1030,7 @@ app.Log.println(LoggingLevels.DevelopmentLow, "UU: u9");
             {
                 FlexiMap param = new FlexiMap();
                 param["userId"] = id;
-                IBizObjList userGroups = (IBizObjList)app.appData.get("DA.UserLogin.GetUserUserGroups", param);
-                return userGroups;
+                return (IBizObjList)app.appData.get("DA.UserLogin.GetUserUserGroups", param);
             }
             catch (Exception e)
             {
@@ -1154,8 +1151,7 @@ app.Log.println(LoggingLevels.DevelopmentLow, "UU: u9");
                     }
 
                 }
-                IBizObjList userGrp = (IBizObjList)app.appData.get("Data.UserManagement.GetCompanyUserGroups", param);
-                return userGrp;
+                return (IBizObjList)app.appData.get("Data.UserManagement.GetCompanyUserGroups", param);
             }
             catch (Exception e)
             {

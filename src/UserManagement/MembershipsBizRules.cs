@@ -85,8 +85,7 @@ namespace UserManagement
     {
       FlexiMap map = new FlexiMap();
       map["id"] = membershipId;
-      IBizObjList l = app.appData["DA.CompanyMembership.GetMembershipCosts", map] as IBizObjList;
-      return l;
+      return app.appData["DA.CompanyMembership.GetMembershipCosts", map] as IBizObjList;
     }
 
 

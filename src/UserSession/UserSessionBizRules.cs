@@ -65,8 +65,7 @@ namespace UserSession
             info.put("pageSize", pageSize);
             info.put("currentPage", currentPage);
 
-            IBizObjList retVal = app.appData.get("DA.UserSession.GetUserLogins", info) as IBizObjList;
-            return retVal;
+            return app.appData.get("DA.UserSession.GetUserLogins", info) as IBizObjList;
         }
 
         public IBizObj getUserSessionDetail(IApplication app, IRuleContext context, object sessionId)
@@ -122,8 +121,7 @@ namespace UserSession
                 {
                     FlexiMap info = new FlexiMap();
                     info.put("sessionId", sessionId);
-                    IBizObjList retVal = app.appData.get("DA.UserSession.GetSessionArticleViews", info) as IBizObjList;
-                    return retVal;
+                    return app.appData.get("DA.UserSession.GetSessionArticleViews", info) as IBizObjList;
                 }
                 else
                 {
