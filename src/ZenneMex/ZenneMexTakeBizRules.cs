@@ -65,8 +65,7 @@ namespace ZenneMex
             // Viewing an item while taking a flow does not count as a view.
             opts.IncrementCount = false;
             IResults rc = context.RuleGroup.execute(context, "getArticleDetailsFromInfo", opts);
-            IBizObj item = rc.CallResults as IBizObj;
-            return item;
+            return rc.CallResults as IBizObj;
         }
 
 
@@ -113,8 +112,7 @@ namespace ZenneMex
             qp["questionId"] = questionId;
             IBizObj bizObj = app.appData.get("DA.ZenneMex.GetArtFormIdFromFlowTakeAndQuestionIds", qp) as IBizObj;
             // Returns null when no row matches the take and question ids.
-            Guid artFormId = (bizObj == null) ? null : (Guid)bizObj.get("id");
-            return artFormId;
+            return (bizObj == null) ? null : (Guid)bizObj.get("id");
         }
 
 

@@ -38,8 +38,7 @@ namespace ZenneMex
 			IResults r = context.RuleGroup.execute(context, "getArticles", 
 				new object[2]{opt, app.appData.get("zenneMexCategoriesAndTopsFilter")});
 			
-			IBizObjList l = r.CallResults as IBizObjList;
-			return l;
+			return r.CallResults as IBizObjList;
 		}
 
 		public IBizObjList getZenneMexCategories(IApplication app, IRuleContext context, string flowType)
@@ -52,8 +51,7 @@ namespace ZenneMex
 			IResults r = context.RuleGroup.execute(context, "getArticles", 
 				new object[2]{opt, app.appData.get("zenneMexCategoriesFilter")});
 			
-			IBizObjList l = r.CallResults as IBizObjList;
-			return l;
+			return r.CallResults as IBizObjList;
 		}
 
 		public IBizObj getZenneMex(IApplication app, IRuleContext context, Guid id, bool stripLeading)
@@ -71,8 +69,7 @@ namespace ZenneMex
 			IResults r = context.RuleGroup.execute(context, "getArticleDetailsFromInfo", 
 				new object[1]{opt});
 			
-			IBizObj l = r.CallResults as IBizObj;
-			return l;
+			return r.CallResults as IBizObj;
 		}
 
 		public void updateZenneMex(IApplication app, IRuleContext context, IBizObj flow)
@@ -138,8 +135,7 @@ namespace ZenneMex
 			fm.put("stripLeading", true);
 			fm.put("treeName", bizObjType);
 			fm.put("_maxRows", 25);
-			IBizObjList bizObjCol = app.appData["DA.Articles.SearchForCompanyArticleIdTitle", fm] as IBizObjList;
-			return bizObjCol;
+			return app.appData["DA.Articles.SearchForCompanyArticleIdTitle", fm] as IBizObjList;
 		}
 	}
 }

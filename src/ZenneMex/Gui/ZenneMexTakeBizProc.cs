@@ -80,8 +80,7 @@ namespace ZenneMex.Gui
         }
         protected IZenneMexItemType getFlowItemType(string typeName)
         {
-            IZenneMexItemType type = App.factories["ZenneMexItemTypes"].createFromNickName(typeName) as IZenneMexItemType;
-            return type;
+            return App.factories["ZenneMexItemTypes"].createFromNickName(typeName) as IZenneMexItemType;
         }
 		/// <summary>
 		/// The take id is cached in session under the flow id, and otherwise looked up as the
