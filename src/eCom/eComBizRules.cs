@@ -1101,14 +1101,14 @@ namespace eCom
 				if ((order != null) && (order["items"] != null))
 				{
 					app.appData["DA.eCom.AddSalesOrderDelivery", order] = order;
-					IBizObjList oItemsodProductIds = order["items"] as IBizObjList;
+					IBizObjList orderItems = order["items"] as IBizObjList;
 					FlexiMap input = new FlexiMap();
 
-                    foreach (IBizObj oItems in oItemsodProductIds)
+                    foreach (IBizObj orderItem in orderItems)
                     {
-						input["productId"] = oItems["product.id"];
+						input["productId"] = orderItem["product.id"];
 						input["updateAvailableQty"] = false;
-                        input["quantity"] = (Convert.ToInt32(oItems["quantity"]) * -1);
+                        input["quantity"] = (Convert.ToInt32(orderItem["quantity"]) * -1);
 						app.appData["DA.eCom.UpdateWarehouseItemQty", input] = input;
                     }
 
