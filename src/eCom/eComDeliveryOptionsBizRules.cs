@@ -84,9 +84,9 @@ namespace eCom
             ruleGrp.waitForCompletion(false);
             // A provider result that is not a biz object, or that lacks "options" or "errors", is
             // skipped rather than failing the whole lookup.
-            for (int retnRC = 0; retnRC < ruleGrp.numberOfResults; retnRC++)
+            for (int i = 0; i < ruleGrp.numberOfResults; i++)
             {
-              IBizObj results = ruleGrp.getCallResults(retnRC) as IBizObj;
+              IBizObj results = ruleGrp.getCallResults(i) as IBizObj;
               if (results != null)
               {
                 IBizObjList methods = results["options"] as IBizObjList;
@@ -111,11 +111,11 @@ namespace eCom
             // Only the first option whose name contains "free" (any case) is moved to the end;
             // later free options keep their place. The loop breaks right after the move because
             // removeAt and Add shift the indexes.
-            for (int retnRC = 0; retnRC < deliveryOptions.numElements; retnRC++)
-              if (((String)deliveryOptions[retnRC]["deliveryMethodName"]).ToLower().Contains("free"))
+            for (int i = 0; i < deliveryOptions.numElements; i++)
+              if (((String)deliveryOptions[i]["deliveryMethodName"]).ToLower().Contains("free"))
               {
-                freeMethod = deliveryOptions[retnRC];
-                deliveryOptions.removeAt(retnRC);
+                freeMethod = deliveryOptions[i];
+                deliveryOptions.removeAt(i);
                 deliveryOptions.Add(freeMethod);
                 break;
               }
