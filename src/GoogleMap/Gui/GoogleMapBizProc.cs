@@ -83,7 +83,7 @@ namespace GoogleMap.Gui
                 {
                     // Meta is "filterField[,pageSize]". A missing or bad page size stays -1, which
                     // means the whole list is used.
-                    bool preven = false;
+                    bool skipDataSource = false;
                     int pageSize = -1;
                     string filterField = null;
                     if (!Cmn.IsEmpty(dataSource.Meta))
@@ -94,8 +94,8 @@ namespace GoogleMap.Gui
                             int.TryParse(meta[1], out pageSize);
                     }
                     if (m_filterSortCriteria != null)
-                        preven = !Cmn.IsTrue(m_filterSortCriteria["filterOptions.(field:" + filterField + ").value"]);
-                    if (!preven)
+                        skipDataSource = !Cmn.IsTrue(m_filterSortCriteria["filterOptions.(field:" + filterField + ").value"]);
+                    if (!skipDataSource)
                     {
                         ActiveBizProc bizProc = m_procState.BPC.getActiveBizProc(dataSource.ParentId);
                         IBizObjList bizItems = bizProc.BizProc.SourceBizObjs;
