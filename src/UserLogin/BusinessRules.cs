@@ -860,10 +860,10 @@ namespace UserLogin
                     /// Possible other company url info has been placed in the url.
                     string shortName = null;
                     string urlNoDomain = url.PathAndQuery.Substring(1);
-                    int piCustom2 = urlNoDomain.IndexOf("?pi=");
-                    if (piCustom2 != -1)
+                    int pos = urlNoDomain.IndexOf("?pi=");
+                    if (pos != -1)
                     {
-                        int startValue = piCustom2 + "?pi=".Length;
+                        int startValue = pos + "?pi=".Length;
                         int endValue = urlNoDomain.IndexOf("/", startValue);
 
                         if (endValue == -1)
@@ -876,9 +876,9 @@ namespace UserLogin
                     }
                     else
                     {
-                        piCustom2 = urlNoDomain.IndexOf('/');
-                        if (piCustom2 != -1)
-                            shortName = urlNoDomain.Substring(0, piCustom2);
+                        pos = urlNoDomain.IndexOf('/');
+                        if (pos != -1)
+                            shortName = urlNoDomain.Substring(0, pos);
                     }
 
                     if (shortName != null)
@@ -886,17 +886,17 @@ namespace UserLogin
                         if (shortName.CompareTo("filesys") == 0 ||
                             shortName.CompareTo("img") == 0)
                         {
-                            shortName = urlNoDomain.Substring(piCustom2 + 1,
-                                urlNoDomain.IndexOf('/', piCustom2 + 1) - piCustom2 - 1);
+                            shortName = urlNoDomain.Substring(pos + 1,
+                                urlNoDomain.IndexOf('/', pos + 1) - pos - 1);
                         }
 
                         /// use the global app
-                        IBizObj bizRep = Application.globalApp.ruleMgr.execute("getCompanyByShortName", shortName).CallResults as IBizObj;
+                        IBizObj company = Application.globalApp.ruleMgr.execute("getCompanyByShortName", shortName).CallResults as IBizObj;
 
-                        if (bizRep != null)
+                        if (company != null)
                         {
-                            app.Log.println(LoggingLevels.Debug, "getCompanyFromDomainName: Company: '{0}'  Based on short name '{1}' - Uri: {2}", bizRep.get("name"), shortName, url);
-                            companyId = (BGuid.Guid)bizRep.get("id");
+                            app.Log.println(LoggingLevels.Debug, "getCompanyFromDomainName: Company: '{0}'  Based on short name '{1}' - Uri: {2}", company.get("name"), shortName, url);
+                            companyId = (BGuid.Guid)company.get("id");
                             rvalue.UsingCompanyUrl = false;
                         }
                     }
