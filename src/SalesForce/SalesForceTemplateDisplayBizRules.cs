@@ -29,21 +29,21 @@ namespace SalesForce
         /// </summary>
         public IBizObjList getSalesForceCompanySettingsDbFieldNames(IApplication app, IRuleContext context, object resultValue, object[] inputParams)
         {
-            IBizObjList companySettingsFieldNoms = resultValue as IBizObjList;
+            IBizObjList companySettingsFields = resultValue as IBizObjList;
 
-            IBizObj bo = companySettingsFieldNoms.insertNew();
+            IBizObj bo = companySettingsFields.insertNew();
             bo["dbName"] = "salesForceUserId";
             bo["bizObjName"] = "salesForceUserId";
             bo["aliasName"] = "salesForceUserId";
             bo["dbType"] = "UniCodeVarChar";
 
-            bo = companySettingsFieldNoms.insertNew();
+            bo = companySettingsFields.insertNew();
             bo["dbName"] = "salesForcePassword";
             bo["bizObjName"] = "salesForcePassword";
             bo["aliasName"] = "salesForcePassword";
             bo["dbType"] = "UniCodeVarChar";
 
-            return companySettingsFieldNoms;
+            return companySettingsFields;
         }
     }
 }
