@@ -16,7 +16,7 @@ namespace FilterSort
     public class FilterSortBizRules : BaseBizRules
     {
 
-        public void addUpdateFilterSortSave(IApplication app, IRuleContext contenxt, IBizObj filterSort)
+        public void addUpdateFilterSortSave(IApplication app, IRuleContext context, IBizObj filterSort)
 		{
 			if (filterSort == null) throw new FilterSortException("error executing addUpdateFilterSortSave filterSort IBizObj is null");
 			try
