@@ -81,7 +81,7 @@ namespace MediaCache {
 			return base.retrieveImageStream(name, scaleOptions, imgAdjInfo);
 		}//end method retrieveImageStream
 
-		protected override void processMediaFile(FileInfo fi, IBizObj imgObj, string namePrefix, string previSize) {
+		protected override void processMediaFile(FileInfo fi, IBizObj imgObj, string namePrefix, string previewSize) {
 			// The preview size is always passed as null here.
 			base.processMediaFile(fi, imgObj, namePrefix, null);
 			string previewUrl = String.Format("{0}{1}/{2}", PreviewBaseUrl, imgObj.get("location"), imgObj.get("name"));
