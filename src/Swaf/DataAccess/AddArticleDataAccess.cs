@@ -211,11 +211,11 @@ namespace Swaf.DataAccess
 					{
 						return (localCmd.ExecuteNonQuery());
 					}
-					catch( System.Exception eATP  )
+					catch( System.Exception ex  )
 					{
 						// Only a failure whose message begins with this text is retried; any other
 						// failure is rethrown at once, wrapped with the SQL text.
-						if( eATP.Message.StartsWith( "General network error" ) ) 
+						if( ex.Message.StartsWith( "General network error" ) ) 
 						{
 							// Releasing the connection here lets the next pass fetch a fresh
 							// IConnectionItem, since the loop returns to the top of the try block
@@ -226,13 +226,13 @@ namespace Swaf.DataAccess
 							// With ci.retryCount of 2 the command runs at most three times:
 							// retryTimes reaches 1 and 2 and retries, and on 3 it throws.
 							if( retryTimes > retries )
-								throw new DataRequestException( this.GetType().Name, "General network error executing data command" + sqql, eATP );
+								throw new DataRequestException( this.GetType().Name, "General network error executing data command" + sqql, ex );
 							else
 								continue;
 						}
 						else
 						{
-							throw new DataRequestException( this.GetType().Name, "Error executing data command" + sqql, eATP );
+							throw new DataRequestException( this.GetType().Name, "Error executing data command" + sqql, ex );
 						}
 					}
 				}

@@ -265,13 +265,13 @@ namespace Swaf.DataAccess
 							throw new DataRequestException(GetType().Name, "Error executing data command" + sqql, e);
 					}				
 				}
-				catch (Exception qq)
+				catch (Exception ex)
 				{
 					// Any exception raised inside the inner try, including the
 					// DataRequestException thrown for the statement itself, passes through this
 					// handler and comes out wrapped a second time under a "setting up parameters"
 					// message.
-					throw new DataRequestException(GetType().Name, "Failure setting up parameters for query: " + sqql, qq);
+					throw new DataRequestException(GetType().Name, "Failure setting up parameters for query: " + sqql, ex);
 				}
 				finally
 				{

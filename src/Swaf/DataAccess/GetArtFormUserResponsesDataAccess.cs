@@ -87,32 +87,32 @@ namespace Swaf.DataAccess
 							return m_formatter.format(info,rdr);
 						}
 					}
-					catch (Exception xx)
+					catch (Exception e)
 					{
 						// A network failure is detected only by this message prefix. The
 						// connection is released and the whole setup runs again on a fresh
 						// connection. Any other error is final. With retryCount 2 there are three
 						// attempts in all; the third failure throws.
-						if (xx.Message.StartsWith("General network error"))
+						if (e.Message.StartsWith("General network error"))
 						{
 							conn.release();
 							conn = null;
 							++cnt;
 							if (cnt > retry) 
-								throw new DataRequestException(this.GetType().Name, "General network error executing data command" + sqql, xx);
+								throw new DataRequestException(this.GetType().Name, "General network error executing data command" + sqql, e);
 							// Continuing leaves through the finally block, so the command is
 							// disposed before the next attempt builds a new one.
 							continue; // try again
 						}
 						else
-							throw new DataRequestException(this.GetType().Name,"Error executing data command" + sqql, xx);
+							throw new DataRequestException(this.GetType().Name,"Error executing data command" + sqql, e);
 					}
 				}
-				catch (Exception sx)
+				catch (Exception ex)
 				{
 					// Every failure in setup or execution, including the wrapped errors above,
 					// reaches the caller as a DataRequestException carrying the SQL text.
-					throw new DataRequestException(this.GetType().Name, "Failure setting up parameters for query: " + sqql, sx);
+					throw new DataRequestException(this.GetType().Name, "Failure setting up parameters for query: " + sqql, ex);
 				}
 				finally
 				{

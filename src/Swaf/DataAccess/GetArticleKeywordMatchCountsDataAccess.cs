@@ -91,9 +91,9 @@ namespace Swaf.DataAccess
 						else throw new DataRequestException(GetType().Name, "Error executing data command" + sqql, ex);
 					}
 				}
-				catch (Exception exCrap)
+				catch (Exception ex)
 				{
-					throw new DataRequestException(GetType().Name, "Failure setting up parameters for query: " + sqql, exCrap);
+					throw new DataRequestException(GetType().Name, "Failure setting up parameters for query: " + sqql, ex);
 				}
 				finally
 				{

@@ -99,8 +99,8 @@ namespace Swaf.DataAccess
                          
                         throw new DataRequestException(GetType().Name, "Error executing data command" + sqql, ex);
                     }
-                } catch (Exception exxx) {
-                    throw new DataRequestException(GetType().Name, "Failure setting up parameters for query: " + sqql, exxx);
+                } catch (Exception ex) {
+                    throw new DataRequestException(GetType().Name, "Failure setting up parameters for query: " + sqql, ex);
                 } finally {
                     if (cmd != null)
                         cmd.Dispose();

@@ -265,29 +265,29 @@ namespace Swaf.DataAccess {
             reader = cmd.ExecuteReader();
             return m_formatter.format(info, reader);
           }
-          catch (Exception naken) {
-            if (naken.Message.StartsWith("General network error")) {
+          catch (Exception e) {
+            if (e.Message.StartsWith("General network error")) {
               ci.release();
               ci = null;
               ++count;
               if (count > retry)
                 throw new DataRequestException(this.GetType().Name, "General network error " +
-                "executing data command" + sqql, naken);
+                "executing data command" + sqql, e);
               // Going round again passes through the finally block, so this command is disposed
               // and the connection item released before a fresh one is fetched.
               continue;
             }
             throw new DataRequestException(this.GetType().Name, "Error " +
-                  "executing data command" + sqql, naken);
+                  "executing data command" + sqql, e);
           }
           finally {
             if (reader != null)
               reader.Dispose();
           }
         }
-        catch (Exception naked) {
+        catch (Exception ex) {
           throw new DataRequestException(this.GetType().Name, "Failure " +
-                "setting up parameters for query: " + sqql, naked);
+                "setting up parameters for query: " + sqql, ex);
         }
         finally {
           if (cmd != null)
