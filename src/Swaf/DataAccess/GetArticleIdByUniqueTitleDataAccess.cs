@@ -211,11 +211,11 @@ WHERE        (a.uniqueTitle = @uniqueTitle) AND (a.companyId = @companyId) AND (
                 if (info.containsField("_maxRows"))
                     iMaxRows = (int)info.get("_maxRows");
 
-                bool first = false;
+                bool gotRows = false;
                 int i = 0;
                 while (reader.Read())
                 {
-                    if (!first)
+                    if (!gotRows)
                     {
                         // The column mapping and object creation happen on the first row only,
                         // because the schema is the same for every row.
@@ -224,7 +224,7 @@ WHERE        (a.uniqueTitle = @uniqueTitle) AND (a.companyId = @companyId) AND (
                         m_currentBizObj = createBizObj(info, reader);
                         if (m_bizObjDefinition == null)
                             m_bizObjDefinition = m_currentBizObj.type;
-                        first = true;
+                        gotRows = true;
                     }
 
                     // populateBizObj here always returns true, so the loop ends only when rows run

@@ -231,7 +231,7 @@ namespace Swaf.DataAccess
         if (info.containsField("_maxRows"))
           maxRows = (int)info.get("_maxRows");
 
-        bool first = false;
+        bool gotRows = false;
         // Prepare bizObj for population
         m_list = App.bizObjMgr.createList("MediaCacheAppFunction");
 
@@ -244,10 +244,10 @@ namespace Swaf.DataAccess
         {
           // Field mapping needs the reader's schema and is done once, on the first row; an empty
           // result returns an empty list without mapping.
-          if (!first)
+          if (!gotRows)
           {
             mapFieldsFromDataReader(reader.GetSchemaTable());
-            first = true;
+            gotRows = true;
           }
 
           if (!populateBizObj(reader, false, info))

@@ -150,17 +150,17 @@ namespace Swaf.DataAccess {
 				int maxRows = -1;
 				if (info.containsField("_maxRows")) maxRows = (int)info.get("_maxRows");
 
-				bool first = false;
+				bool gotRows = false;
 				int count = 0;
 				while ( reader.Read() ) {
 					// The column mapping and the business object are set up once, from the first
 					// row. The object's class is chosen by the stored bizObjType column, not by
 					// this formatter.
-					if (!first) {
+					if (!gotRows) {
 						mapFieldsFromDataReader(reader.GetSchemaTable());
 						m_currentBizObj = createBizObj(info, reader);
 						if (m_bizObjDefinition == null)  m_bizObjDefinition = m_currentBizObj.type;
-						first=true;
+						gotRows=true;
 					}
 
 					if (! populateBizObj(reader,false,info) ) break;

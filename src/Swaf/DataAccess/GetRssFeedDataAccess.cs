@@ -198,10 +198,10 @@ namespace Swaf.DataAccess
         if (info.containsField("_maxRows"))
           maxRows = (int) info.get("_maxRows");
 
-        bool first = false;
+        bool gotRows = false;
         int index = 0;
         while (reader.Read()) {
-          if (! first) {
+          if (! gotRows) {
             // The schema is mapped only on the first row, and that row also creates the single
             // feed object that every later row fills in.
             mapFieldsFromDataReader(reader.GetSchemaTable());
@@ -210,7 +210,7 @@ namespace Swaf.DataAccess
             if (m_bizObjDefinition == null)
               m_bizObjDefinition = m_currentBizObj.type;
 
-            first = true;
+            gotRows = true;
           }
 
           if (! populateBizObj(reader,false,info))
@@ -346,17 +346,17 @@ namespace Swaf.DataAccess
           if (info.containsField("_maxRows"))
             maxRows = (int) info.get("_maxRows");
 
-          bool first = false;
+          bool gotRows = false;
           int index = 0;
           while (reader.Read()) {
-            if (! first) {
+            if (! gotRows) {
               mapFieldsFromDataReader(reader.GetSchemaTable());
               m_currentBizObj = createBizObj(info,reader);
               
               if (m_bizObjDefinition == null)
                 m_bizObjDefinition = m_currentBizObj.type;
 
-              first = true;
+              gotRows = true;
             }
 
             if (! populateBizObj(reader,false,info))
@@ -490,17 +490,17 @@ namespace Swaf.DataAccess
             if (info.containsField("_maxRows"))
               maxRows = (int) info.get("_maxRows");
 
-            bool first = false;
+            bool gotRows = false;
             int index = 0;
             while (reader.Read()) {
-              if (! first) {
+              if (! gotRows) {
                 mapFieldsFromDataReader(reader.GetSchemaTable());
                 m_currentBizObj = createBizObj(info,reader);
                 
                 if (m_bizObjDefinition == null)
                   m_bizObjDefinition = m_currentBizObj.type;
 
-                first = true;
+                gotRows = true;
               }
 
               if (! populateBizObj(reader,false,info))

@@ -139,7 +139,7 @@ namespace Swaf.DataAccess
             {
                 int maxRows = -1,  maxRowCount = 0;
 
-                bool isFirst = false;
+                bool gotRows = false;
                 int rows = 0;
 
                 // If "_maxRows" is absent or not positive, there is no row limit. A value of 1
@@ -150,12 +150,12 @@ namespace Swaf.DataAccess
                 {
                     // Schema mapping and object creation happen once, on the first row. Later rows
                     // fill the same object.
-                    if (!isFirst)
+                    if (!gotRows)
                     {
                         mapFieldsFromDataReader(reader.GetSchemaTable());
                         m_currentBizObj = createBizObj(info, reader);
                         if (m_bizObjDefinition == null) m_bizObjDefinition = m_currentBizObj.type;
-                        isFirst = true;
+                        gotRows = true;
                     }
 
                     if (!populateBizObj(reader, false, info)) break;

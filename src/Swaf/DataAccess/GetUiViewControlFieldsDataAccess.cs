@@ -138,17 +138,17 @@ namespace Swaf.DataAccess {
             public object format(INameAddressSupport info, IDataReader reader) {
 				int maxRows = -1;
 				if (info.containsField("_maxRows")) maxRows = (int)info.get("_maxRows");
-				bool isFirst = false;
+				bool gotRows = false;
                 m_list = App.bizObjMgr.createList("UiControlField");
 				if (m_bizObjDefinition == null) m_bizObjDefinition = m_list.objectType;
 
 				int rowCount = 0;
 				while (reader.Read()) {
-					if (!isFirst) {
+					if (!gotRows) {
 						// The schema is mapped once, on the first row, because all rows share the
 						// same columns.
 						mapFieldsFromDataReader(reader.GetSchemaTable());
-						isFirst = true;
+						gotRows = true;
 					}
 					// A false result ends the read early.
 					if (!populateBizObj(reader, false, info))

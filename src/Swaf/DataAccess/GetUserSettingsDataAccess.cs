@@ -150,18 +150,18 @@ public class GetUserSettingsDataAccess : AdoNetDataAccess {
             // -1 means no row limit; only a positive "_maxRows" stops the loop early.
             int maxRows = -1;
             if(info.containsField("_maxRows")) maxRows = (int) info.get("_maxRows");
-            bool first = false;
+            bool gotRows = false;
             int counterx=0;
             while(reader.Read()) {
             
                 // Field mapping and object creation happen once, on the first row, because every
                 // row shares the same schema.
-                if(!first) {
+                if(!gotRows) {
                 
                     mapFieldsFromDataReader(reader.GetSchemaTable());
                     m_currentBizObj = createBizObj(info, reader);
                     if(m_bizObjDefinition==null) m_bizObjDefinition=m_currentBizObj.type;
-                    first=true;
+                    gotRows=true;
                 }
                 if(!populateBizObj(reader,false,info)) break;
                 counterx++;

@@ -191,11 +191,11 @@ namespace Swaf.DataAccess
 
 			if (info.containsField("_maxRows")) maxRows = (int)info.get("_maxRows");
 
-			bool first = false;
+			bool gotRows = false;
 			int count = 0;
 			while (reader.Read())
 			{
-			   if (!first)
+			   if (!gotRows)
 			   {
 				  // Field mapping and creation of the Counter object happen once, on the first
 				  // row, because the schema is the same for every row.
@@ -204,7 +204,7 @@ namespace Swaf.DataAccess
 
 				  if (m_bizObjDefinition == null) m_bizObjDefinition = m_currentBizObj.type;
 
-				  first = true;
+				  gotRows = true;
 			   }
 
 			   if (!populateBizObj(reader, false, info)) break;
