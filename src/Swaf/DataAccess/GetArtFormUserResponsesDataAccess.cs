@@ -130,10 +130,10 @@ namespace Swaf.DataAccess
         {
                     SqlDbType pType = (SqlDbType) App.factories["System.Data.SqlDbType"].createFromNickName(paramTypeStr);
                     IDbDataParameter srcParam = cmd.Parameters.Add("@" + dbName, pType);
-                    var valv = info.get(name, "externalTrusted");
-                    if (valv is IBizObj) valv = ((IBizObj) valv).Xml;
-                    else if (valv is IBizObjList) valv = ((IBizObjList) valv).Xml;
-                    srcParam.Value = valv == null ? (object) DBNull.Value : valv;
+                    var val = info.get(name, "externalTrusted");
+                    if (val is IBizObj) val = ((IBizObj) val).Xml;
+                    else if (val is IBizObjList) val = ((IBizObjList) val).Xml;
+                    srcParam.Value = val == null ? (object) DBNull.Value : val;
                 }
 
                     protected string createSql(INameAddressSupport info, SqlCommand cmd)
@@ -279,13 +279,13 @@ namespace Swaf.DataAccess
 		       
 		        protected IComparable makeNodeKey(IDataReader reader)
 		        {
-                    Object keyv = reader.GetValue(getField("ID").ReaderIndex);
+                    Object key = reader.GetValue(getField("ID").ReaderIndex);
 
 				        // The raw column value is converted to the id field's type so that
 				        // CompareTo compares values of the same type.
-				        keyv = BaseBizObj.BizObjFieldFactory.createFromNickName(getField("ID").FieldType.FactoryType, keyv);
+				        key = BaseBizObj.BizObjFieldFactory.createFromNickName(getField("ID").FieldType.FactoryType, key);
 
-                    return (keyv is DBNull) ? null : (IComparable) keyv;
+                    return (key is DBNull) ? null : (IComparable) key;
 
 		        }   
                 protected override string UpperName 
@@ -416,11 +416,11 @@ namespace Swaf.DataAccess
 		       
 		        protected IComparable makeNodeKey(IDataReader reader)
 		        {
-                    Object keyv = reader.GetValue(getField("ID").ReaderIndex);
+                    Object key = reader.GetValue(getField("ID").ReaderIndex);
 
-				        keyv = BaseBizObj.BizObjFieldFactory.createFromNickName(getField("ID").FieldType.FactoryType, keyv);
+				        key = BaseBizObj.BizObjFieldFactory.createFromNickName(getField("ID").FieldType.FactoryType, key);
 
-                    return (keyv is DBNull) ? null : (IComparable) keyv;
+                    return (key is DBNull) ? null : (IComparable) key;
 
 		        }   
                 protected override string UpperName 
@@ -548,11 +548,11 @@ namespace Swaf.DataAccess
 		       
 		        protected IComparable makeNodeKey(IDataReader reader)
 		        {
-                    Object keyv = reader.GetValue(getField("ID").ReaderIndex);
+                    Object key = reader.GetValue(getField("ID").ReaderIndex);
 
-				        keyv = BaseBizObj.BizObjFieldFactory.createFromNickName(getField("ID").FieldType.FactoryType, keyv);
+				        key = BaseBizObj.BizObjFieldFactory.createFromNickName(getField("ID").FieldType.FactoryType, key);
 
-                    return (keyv is DBNull) ? null : (IComparable) keyv;
+                    return (key is DBNull) ? null : (IComparable) key;
 
 		        }   
                 protected override string UpperName 

@@ -29,7 +29,7 @@ namespace Swaf.DataAccess
 			IConnectionItem conn = null;
 			SqlDbType paramType;
 			IDbDataParameter param;
-			object paramv;
+			object paramValue;
 
 			int retryCount = 0;
 			int tries = 0;
@@ -68,14 +68,14 @@ namespace Swaf.DataAccess
 					// contains the value itself.
 					param = cmd.Parameters.Add("@articleId", paramType, 0);
 
-					paramv = info.get("articleId", "externalTrusted");
+					paramValue = info.get("articleId", "externalTrusted");
 					// Business objects and lists are sent as their XML form.
-					if (paramv is IBizObj)
-						paramv = ((IBizObj)paramv).Xml;
-					else if (paramv is IBizObjList)
-						paramv = ((IBizObjList)paramv).Xml;
+					if (paramValue is IBizObj)
+						paramValue = ((IBizObj)paramValue).Xml;
+					else if (paramValue is IBizObjList)
+						paramValue = ((IBizObjList)paramValue).Xml;
 					// A null article ID is sent as DBNull, so the WHERE clause matches no rows.
-					param.Value = paramv == null ? DBNull.Value : paramv;
+					param.Value = paramValue == null ? DBNull.Value : paramValue;
 
 
 					try
@@ -122,12 +122,12 @@ namespace Swaf.DataAccess
 		{
 			SqlDbType paramType = (SqlDbType)(App.factories["System.Data.SqlDbType"].createFromNickName(paramTypeStr));
 			IDbDataParameter param = cmd.Parameters.Add("@" + dbName, paramType);
-			object paramv = info.get(name, "externalTrusted");
-			if (paramv is IBizObj)
-				paramv = ((IBizObj)paramv).Xml;
-			else if (paramv is IBizObjList)
-				paramv = ((IBizObjList)paramv).Xml;
-			param.Value = paramv == null ? DBNull.Value : paramv;
+			object paramValue = info.get(name, "externalTrusted");
+			if (paramValue is IBizObj)
+				paramValue = ((IBizObj)paramValue).Xml;
+			else if (paramValue is IBizObjList)
+				paramValue = ((IBizObjList)paramValue).Xml;
+			param.Value = paramValue == null ? DBNull.Value : paramValue;
 		}
 
 		protected string createSql(INameAddressSupport info, SqlCommand cmd)

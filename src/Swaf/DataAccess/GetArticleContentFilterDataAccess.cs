@@ -28,7 +28,7 @@ namespace Swaf.DataAccess
         public override object execute(INameAddressSupport info, out string sqql, out System.Data.IDbCommand cmdx)
         {
             IConnectionItem conn = null;
-			SqlDbType sdbtp;
+			SqlDbType paramType;
 			IDbDataParameter parm;
 			object val;
 
@@ -66,8 +66,8 @@ namespace Swaf.DataAccess
                     // "_sqql" entry in info.
                     if(info.containsField("_sqql")) info.put("_sqql",sqql);
                     #region @userGroupId
-						sdbtp = (SqlDbType) App.factories["System.Data.SqlDbType"].createFromNickName("UniqueIdentifier") ;
-						parm = cmd.Parameters.Add("@userGroupId", sdbtp);
+						paramType = (SqlDbType) App.factories["System.Data.SqlDbType"].createFromNickName("UniqueIdentifier") ;
+						parm = cmd.Parameters.Add("@userGroupId", paramType);
 						// Business objects and lists are sent as their XML text, and a null value
 						// becomes DBNull so the parameter is still bound.
 						val = info.get("userGroupId", "externalTrusted");
@@ -85,8 +85,8 @@ namespace Swaf.DataAccess
 						#endregion 
 
 						#region @articleType
-						sdbtp = (SqlDbType) App.factories["System.Data.SqlDbType"].createFromNickName("VarChar") ;
-						parm = cmd.Parameters.Add("@articleType", sdbtp);
+						paramType = (SqlDbType) App.factories["System.Data.SqlDbType"].createFromNickName("VarChar") ;
+						parm = cmd.Parameters.Add("@articleType", paramType);
 						val = info.get("articleType", "externalTrusted");
 						if(val is BizObj.IBizObj)
 						{
@@ -146,12 +146,12 @@ namespace Swaf.DataAccess
 
       	 protected void addParameter(SqlCommand cmd, string name, string dbName, string paramTypeStr, INameAddressSupport info)
 		{
-			SqlDbType sdbtp;
+			SqlDbType paramType;
 			IDbDataParameter parm;
 			object val;
 
-			sdbtp = (SqlDbType)App.factories["System.Data.SqlDbType"].createFromNickName(paramTypeStr) ;
-			parm = cmd.Parameters.Add("@" + dbName, sdbtp);
+			paramType = (SqlDbType)App.factories["System.Data.SqlDbType"].createFromNickName(paramTypeStr) ;
+			parm = cmd.Parameters.Add("@" + dbName, paramType);
 			val = info.get(name, "externalTrusted");
 			if(val is BizObj.IBizObj)
 			{
@@ -285,8 +285,8 @@ namespace Swaf.DataAccess
 				{
 					// Child formatters see every row together with the change flag, so they can
 					// gather their own rows under the same parent.
-					foreach(AdoNetFormatter childAnf in ChildNodes.Values )
-						childAnf.populateBizObj(reader, nkChange, info);
+					foreach(AdoNetFormatter childFormatter in ChildNodes.Values )
+						childFormatter.populateBizObj(reader, nkChange, info);
 				}
 
                 if (nkChange && m_currentBizObj != null)

@@ -572,8 +572,8 @@ namespace Swaf.DataAccess
 						mapFieldsFromDataReader(reader.GetSchemaTable());
 						schemaDone=true;
 					}
-					bool done=populateBizObj(reader,false,info);
-					if(!done)break;
+					bool keepReading=populateBizObj(reader,false,info);
+					if(!keepReading)break;
 					count++;
 					if(maxRows>0 && count>=maxRows)break;
 				}
@@ -742,8 +742,8 @@ namespace Swaf.DataAccess
 								m_bizObjDefinition=m_currentBizObj.type;
 							schemaDone=true;
 						}
-						bool done=populateBizObj(reader,false,info);
-						if(!done)break;
+						bool keepReading=populateBizObj(reader,false,info);
+						if(!keepReading)break;
 						count++;
 						if(maxRows>0 && count>=maxRows)break;
 					}

@@ -264,9 +264,9 @@ sql.Append(@"
 
 				if (m_currentBizObj != null)
 				{
-					foreach(AdoNetFormatter aBinding in this.ChildNodes.Values)
+					foreach(AdoNetFormatter childFormatter in this.ChildNodes.Values)
 					{
-						aBinding.populateBizObj(reader, newNode, info);
+						childFormatter.populateBizObj(reader, newNode, info);
 					}
 				}
 
@@ -416,9 +416,9 @@ sql.Append(@"
 
                     if (m_currentBizObj != null)
                     {
-                        foreach(AdoNetFormatter aBinding in this.ChildNodes.Values)
+                        foreach(AdoNetFormatter childFormatter in this.ChildNodes.Values)
                         {
-                            aBinding.populateBizObj(reader, newNode, info);
+                            childFormatter.populateBizObj(reader, newNode, info);
                         }
                     }
 

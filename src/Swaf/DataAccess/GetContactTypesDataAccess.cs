@@ -214,8 +214,8 @@ namespace Swaf.DataAccess
 
                 if (m_currentBizObj != null)
                 {
-                    foreach (AdoNetFormatter aaf in ChildNodes.Values) {
-                        aaf.populateBizObj(reader, nodeChanged, info);
+                    foreach (AdoNetFormatter childFormatter in ChildNodes.Values) {
+                        childFormatter.populateBizObj(reader, nodeChanged, info);
                     }
                 }
 

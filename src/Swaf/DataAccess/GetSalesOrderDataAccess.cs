@@ -133,14 +133,14 @@ namespace Swaf.DataAccess
         /// </summary>
         protected String createSql(INameAddressSupport info, SqlCommand cmd) {
         
-            StringBuilder pre = new StringBuilder(512);
+            StringBuilder sql = new StringBuilder(512);
             // criteria is read here, but the SQL below never uses it.
             IBizObj criteria = null;
 
             if (info.containsField("criteria")) 
                 criteria = info.get("criteria") as IBizObj;
 
-            pre.Append(@"
+            sql.Append(@"
 		SELECT
 		so.id, so.createdDate, so.statusId, so.seqNumber, so.lastItemChangeDate, so.discountCode,
 		pay.id AS paymentMethodid, pay.bizObjType AS paymentMethodbizObjTypeName,
@@ -160,7 +160,7 @@ namespace Swaf.DataAccess
 	");
            // The text goes through the resource manager with the request fields before it runs, so
            // any $...$ tokens in it would be replaced from info.
-           return this.App.resMgr.resolve(pre.ToString(), new NameAddressSupportDictionaryWrapper(info));
+           return this.App.resMgr.resolve(sql.ToString(), new NameAddressSupportDictionaryWrapper(info));
         }
 	
         /// <summary>

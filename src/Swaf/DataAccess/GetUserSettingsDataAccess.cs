@@ -31,7 +31,7 @@ public class GetUserSettingsDataAccess : AdoNetDataAccess {
         IDbDataParameter param;
         object paramValue;
         int retryCount =0;
-        int retryCounterx=0;
+        int retryCounter=0;
         sqql="";
         SqlCommand cmd = null;
         // Loops only to retry a network failure; a successful read returns from inside, and every
@@ -73,10 +73,10 @@ public class GetUserSettingsDataAccess : AdoNetDataAccess {
                     if(e.Message.StartsWith("General network error")) {
                         connectionItem.release();
                         connectionItem = null;
-                        retryCounterx++;
-                        // retryCounterx counts failed attempts, so with retryCount 2 the command
+                        retryCounter++;
+                        // retryCounter counts failed attempts, so with retryCount 2 the command
                         // runs at most three times before the error is thrown.
-                        if(retryCounterx>retryCount) throw new DataRequestException(GetType().Name,"General network error executing data command" + sqql,e);
+                        if(retryCounter>retryCount) throw new DataRequestException(GetType().Name,"General network error executing data command" + sqql,e);
                     }
                     else throw new DataRequestException(GetType().Name,"Error executing data command" + sqql,e);
                 }
@@ -151,7 +151,7 @@ public class GetUserSettingsDataAccess : AdoNetDataAccess {
             int maxRows = -1;
             if(info.containsField("_maxRows")) maxRows = (int) info.get("_maxRows");
             bool gotRows = false;
-            int counterx=0;
+            int count=0;
             while(reader.Read()) {
             
                 // Field mapping and object creation happen once, on the first row, because every
@@ -164,12 +164,12 @@ public class GetUserSettingsDataAccess : AdoNetDataAccess {
                     gotRows=true;
                 }
                 if(!populateBizObj(reader,false,info)) break;
-                counterx++;
-                if(maxRows > 0 && counterx>=maxRows) break;
+                count++;
+                if(maxRows > 0 && count>=maxRows) break;
             }
             // Returns null when no row matched, otherwise the single UserSettings object filled
             // from the rows.
-            return counterx > 0 ? m_currentBizObj : null;
+            return count > 0 ? m_currentBizObj : null;
         }
         protected override bool RequiresParentName {
         

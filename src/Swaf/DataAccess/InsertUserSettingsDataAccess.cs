@@ -129,13 +129,13 @@ namespace Swaf.DataAccess
 
         protected string createSql(INameAddressSupport info, System.Data.SqlClient.SqlCommand cmd)
         {
-			StringBuilder saa = new StringBuilder(512);
+			StringBuilder sql = new StringBuilder(512);
             IBizObj criteria = null;
 			IBizObjList userSettings;
 
 			if (info.containsField("criteria")) criteria = info.get("criteria") as IBizObj;
 
-			saa.Append(@"
+			sql.Append(@"
 		INSERT INTO UserBasicSettings 		
 		(userId
 		");
@@ -148,11 +148,11 @@ namespace Swaf.DataAccess
             {
                 foreach (IBizObj userSetting in userSettings)
                 {
-                    saa.AppendFormat(",{0}", userSetting["dbName"]);
+                    sql.AppendFormat(",{0}", userSetting["dbName"]);
                     addParameter(cmd, (string)userSetting["bizObjName"], (string)userSetting["dbName"], (string)userSetting["dbType"], info);
                 }
             }
-			saa.Append(@"
+			sql.Append(@"
 		) VALUES(@id
 		");
 
@@ -160,16 +160,16 @@ namespace Swaf.DataAccess
             {
                 foreach (IBizObj userSetting in userSettings)
                 {
-		            saa.AppendFormat(",@{0}", userSetting["dbName"]);
+		            sql.AppendFormat(",@{0}", userSetting["dbName"]);
                 }
             }
 
-			saa.Append(@"
+			sql.Append(@"
 		)");
 
 
             // Placeholders in the built SQL are resolved against the fields of info.
-            return App.resMgr.resolve(saa.ToString(), new NameAddressSupportDictionaryWrapper(info));
+            return App.resMgr.resolve(sql.ToString(), new NameAddressSupportDictionaryWrapper(info));
 
         }
 

@@ -252,8 +252,8 @@ namespace Swaf.DataAccess
 
 				#region Process Children
 				if (m_currentBizObj != null)
-					foreach (AdoNetFormatter nif in ChildNodes.Values)
-						nif.populateBizObj(reader, newNodeKey, info);
+					foreach (AdoNetFormatter childFormatter in ChildNodes.Values)
+						childFormatter.populateBizObj(reader, newNodeKey, info);
 				#endregion
 
 				#region Add or handle BizObj
