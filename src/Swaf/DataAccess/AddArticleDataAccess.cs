@@ -33,13 +33,13 @@ namespace Swaf.DataAccess
 				{
 					// When the request carries "_transaction", that value is passed to the lookup
 					// instead of info, so the insert can share an open transaction's connection.
-					ci = (IConnectionItem) ((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB.$ArticleDBConnection$"), (info.containsField("_transaction"))?info.get("_transaction"):info );
+					ci = (IConnectionItem) App.appData.get(App.resMgr.resolve("DB.$ArticleDBConnection$"), (info.containsField("_transaction"))?info.get("_transaction"):info );
 					if( ci == null )
 						throw new DataRequestException( "Unable to retrieve IConnectionItem DB.$ArticleDBConnection$.", null );
 					// The retry limit comes from the connection item and is read again on every
 					// pass through the loop.
 					retries = ci.retryCount;
-					cmdx = (System.Data.IDbCommand) ( localCmd = ci.Connection.CreateCommand() as System.Data.SqlClient.SqlCommand );
+					cmdx = ( localCmd = ci.Connection.CreateCommand() as System.Data.SqlClient.SqlCommand );
 					// The timeout is in seconds, so a slow insert fails after 10 seconds; a
 					// timeout does not match the network-error text and is not retried.
 					localCmd.CommandTimeout = 10;
@@ -60,7 +60,7 @@ namespace Swaf.DataAccess
 					// A business object or list is sent as its Xml text; this is how the
 					// translated* fields can be passed as objects and stored in Text columns.
 					if( pValue is IBizObj )
-						pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+						pValue = ((IBizObj)pValue).Xml;
 					else if( pValue is IBizObjList )
 						pValue = ((IBizObjList)pValue).Xml;
 					// A missing field becomes DBNull, so the row gets SQL NULL rather than failing
@@ -70,7 +70,7 @@ namespace Swaf.DataAccess
 					param = localCmd.Parameters.Add( "@companyId", paramType );
 					pValue = info.get("companyId", "externalTrusted" );
 					if( pValue is IBizObj )
-						pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+						pValue = ((IBizObj)pValue).Xml;
 					else if( pValue is IBizObjList )
 						pValue = ((IBizObjList)pValue).Xml;
 					param.Value = (pValue==null)?DBNull.Value:pValue;
@@ -78,7 +78,7 @@ namespace Swaf.DataAccess
 					param = localCmd.Parameters.Add( "@baseTitle", paramType );
 					pValue = info.get("baseTitle", "externalTrusted" );
 					if( pValue is IBizObj )
-						pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+						pValue = ((IBizObj)pValue).Xml;
 					else if( pValue is IBizObjList )
 						pValue = ((IBizObjList)pValue).Xml;
 					param.Value = (pValue==null)?DBNull.Value:pValue;
@@ -86,7 +86,7 @@ namespace Swaf.DataAccess
 					param = localCmd.Parameters.Add( "@baseBody", paramType );
 					pValue = info.get("baseBody", "externalTrusted" );
 					if( pValue is IBizObj )
-						pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+						pValue = ((IBizObj)pValue).Xml;
 					else if( pValue is IBizObjList )
 						pValue = ((IBizObjList)pValue).Xml;
 					param.Value = (pValue==null)?DBNull.Value:pValue;
@@ -94,7 +94,7 @@ namespace Swaf.DataAccess
 					param = localCmd.Parameters.Add( "@baseSummary", paramType );
 					pValue = info.get("baseSummary", "externalTrusted" );
 					if( pValue is IBizObj )
-						pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+						pValue = ((IBizObj)pValue).Xml;
 					else if( pValue is IBizObjList )
 						pValue = ((IBizObjList)pValue).Xml;
 					param.Value = (pValue==null)?DBNull.Value:pValue;
@@ -102,7 +102,7 @@ namespace Swaf.DataAccess
 					param = localCmd.Parameters.Add( "@uniqueTitle", paramType );
 					pValue = info.get("uniqueTitle", "externalTrusted" );
 					if( pValue is IBizObj )
-						pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+						pValue = ((IBizObj)pValue).Xml;
 					else if( pValue is IBizObjList )
 						pValue = ((IBizObjList)pValue).Xml;
 					param.Value = (pValue==null)?DBNull.Value:pValue;
@@ -110,7 +110,7 @@ namespace Swaf.DataAccess
 					param = localCmd.Parameters.Add( "@keyword", paramType );
 					pValue = info.get("keyword", "externalTrusted" );
 					if( pValue is IBizObj )
-						pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+						pValue = ((IBizObj)pValue).Xml;
 					else if( pValue is IBizObjList )
 						pValue = ((IBizObjList)pValue).Xml;
 					param.Value = (pValue==null)?DBNull.Value:pValue;
@@ -120,7 +120,7 @@ namespace Swaf.DataAccess
 					param = localCmd.Parameters.Add( "@suggestedDisplayType", paramType );
 					pValue = info.get("suggestedDisplayType", "externalTrusted" );
 					if( pValue is IBizObj )
-						pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+						pValue = ((IBizObj)pValue).Xml;
 					else if( pValue is IBizObjList )
 						pValue = ((IBizObjList)pValue).Xml;
 					param.Value = (pValue==null)?DBNull.Value:pValue;
@@ -128,7 +128,7 @@ namespace Swaf.DataAccess
 					param = localCmd.Parameters.Add( "@publishAuthorName", paramType );
 					pValue = info.get("publishAuthorName", "externalTrusted" );
 					if( pValue is IBizObj )
-						pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+						pValue = ((IBizObj)pValue).Xml;
 					else if( pValue is IBizObjList )
 						pValue = ((IBizObjList)pValue).Xml;
 					param.Value = (pValue==null)?DBNull.Value:pValue;
@@ -136,7 +136,7 @@ namespace Swaf.DataAccess
 					param = localCmd.Parameters.Add( "@readMoreJump", paramType );
 					pValue = info.get("readMoreJump", "externalTrusted" );
 					if( pValue is IBizObj )
-						pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+						pValue = ((IBizObj)pValue).Xml;
 					else if( pValue is IBizObjList )
 						pValue = ((IBizObjList)pValue).Xml;
 					param.Value = (pValue==null)?DBNull.Value:pValue;
@@ -146,7 +146,7 @@ namespace Swaf.DataAccess
 					param = localCmd.Parameters.Add( "@mediaName", paramType );
 					pValue = info.get("primaryPicture.name", "externalTrusted" );
 					if( pValue is IBizObj )
-						pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+						pValue = ((IBizObj)pValue).Xml;
 					else if( pValue is IBizObjList )
 						pValue = ((IBizObjList)pValue).Xml;
 					param.Value = (pValue==null)?DBNull.Value:pValue;
@@ -154,7 +154,7 @@ namespace Swaf.DataAccess
 					param = localCmd.Parameters.Add( "@caption", paramType );
 					pValue = info.get("primaryPicture.caption", "externalTrusted" );
 					if( pValue is IBizObj )
-						pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+						pValue = ((IBizObj)pValue).Xml;
 					else if( pValue is IBizObjList )
 						pValue = ((IBizObjList)pValue).Xml;
 					param.Value = (pValue==null)?DBNull.Value:pValue;
@@ -162,7 +162,7 @@ namespace Swaf.DataAccess
 					param = localCmd.Parameters.Add( "@translatedTitles", paramType );
 					pValue = info.get("translatedTitles", "externalTrusted" );
 					if( pValue is IBizObj )
-						pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+						pValue = ((IBizObj)pValue).Xml;
 					else if( pValue is IBizObjList )
 						pValue = ((IBizObjList)pValue).Xml;
 					param.Value = (pValue==null)?DBNull.Value:pValue;
@@ -170,7 +170,7 @@ namespace Swaf.DataAccess
 					param = localCmd.Parameters.Add( "@translatedSummaries", paramType );
 					pValue = info.get("translatedSummaries", "externalTrusted" );
 					if( pValue is IBizObj )
-						pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+						pValue = ((IBizObj)pValue).Xml;
 					else if( pValue is IBizObjList )
 						pValue = ((IBizObjList)pValue).Xml;
 					param.Value = (pValue==null)?DBNull.Value:pValue;
@@ -178,7 +178,7 @@ namespace Swaf.DataAccess
 					param = localCmd.Parameters.Add( "@translatedBodies", paramType );
 					pValue = info.get("translatedBodies", "externalTrusted" );
 					if( pValue is IBizObj )
-						pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+						pValue = ((IBizObj)pValue).Xml;
 					else if( pValue is IBizObjList )
 						pValue = ((IBizObjList)pValue).Xml;
 					param.Value = (pValue==null)?DBNull.Value:pValue;
@@ -186,7 +186,7 @@ namespace Swaf.DataAccess
 					param = localCmd.Parameters.Add( "@translatedCaptions", paramType );
 					pValue = info.get("translatedCaptions", "externalTrusted" );
 					if( pValue is IBizObj )
-						pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+						pValue = ((IBizObj)pValue).Xml;
 					else if( pValue is IBizObjList )
 						pValue = ((IBizObjList)pValue).Xml;
 					param.Value = (pValue==null)?DBNull.Value:pValue;
@@ -194,7 +194,7 @@ namespace Swaf.DataAccess
 					param = localCmd.Parameters.Add( "@translationDetails", paramType );
 					pValue = info.get("translationDetails", "externalTrusted" );
 					if( pValue is IBizObj )
-						pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+						pValue = ((IBizObj)pValue).Xml;
 					else if( pValue is IBizObjList )
 						pValue = ((IBizObjList)pValue).Xml;
 					param.Value = (pValue==null)?DBNull.Value:pValue;
@@ -202,7 +202,7 @@ namespace Swaf.DataAccess
 					param = localCmd.Parameters.Add( "@isSystem", paramType );
 					pValue = info.get("isSystem", "externalTrusted" );
 					if( pValue is IBizObj )
-						pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+						pValue = ((IBizObj)pValue).Xml;
 					else if( pValue is IBizObjList )
 						pValue = ((IBizObjList)pValue).Xml;
 					param.Value = (pValue==null)?DBNull.Value:pValue;
@@ -267,7 +267,7 @@ namespace Swaf.DataAccess
 			param = cmd.Parameters.Add( "@" + dbName, paramType );
 			pValue = info.get(name, "externalTrusted" );
 			if( pValue is IBizObj )
-				pValue = ((INameAddressSupport)((IBizObj)pValue)).Xml;
+				pValue = ((IBizObj)pValue).Xml;
 			else if( pValue is IBizObjList )
 				pValue = ((IBizObjList)pValue).Xml;
 			param.Value = (pValue==null)?DBNull.Value:pValue;

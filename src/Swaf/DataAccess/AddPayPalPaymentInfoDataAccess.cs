@@ -27,7 +27,7 @@ namespace Swaf.DataAccess
                     // When info carries a "_transaction" field, the connection is looked up
                     // against it rather than against info. This lets the insert join a caller's
                     // transaction.
-                    connItem = (Swaf.DataAccess.IConnectionItem)((Swaf.Container.INameAddressSupport)this.App.appData).get(this.App.resMgr.resolve("DB.$eComDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info);
+                    connItem = (Swaf.DataAccess.IConnectionItem)this.App.appData.get(this.App.resMgr.resolve("DB.$eComDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info);
                     if(connItem == null)
                     {
                         throw new Swaf.DataAccess.DataRequestException("Unable to retrieve IConnectionItem DB.$eComDBConnection$.", (System.Exception)null);
@@ -35,7 +35,7 @@ namespace Swaf.DataAccess
                     // The retry limit is read from each connection item fetched, so it can differ
                     // between passes.
                     retryCount = connItem.retryCount;
-                    cmd = ((System.Data.IDbConnection)connItem.Connection).CreateCommand() as System.Data.SqlClient.SqlCommand;
+                    cmd = connItem.Connection.CreateCommand() as System.Data.SqlClient.SqlCommand;
                     cmdx = cmd;
                     cmd.CommandTimeout = 10;
                     // The command has to carry the connection item's transaction. A command on a

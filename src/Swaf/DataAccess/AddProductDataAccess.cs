@@ -35,7 +35,7 @@ namespace Swaf.DataAccess {
 											 // lets the insert run on the caller's
 											 // transaction-bound connection rather than on one
 											 // resolved from the request itself.
-											 conn = (IConnectionItem)((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB.$ArticleDBConnection$"), info.containsField("_transaction") == true ? info.get("_transaction") : info);
+											 conn = (IConnectionItem)App.appData.get(App.resMgr.resolve("DB.$ArticleDBConnection$"), info.containsField("_transaction") == true ? info.get("_transaction") : info);
 											 if(conn == null == true)  {
 												 {
 													 throw new DataRequestException("Unable to retrieve IConnectionItem DB.$ArticleDBConnection$.", null);
@@ -47,7 +47,7 @@ namespace Swaf.DataAccess {
 											 // limit follows the connection item in use on this
 											 // attempt.
 											 retryCount = conn.retryCount;
-											 sqlCmd = ((IDbConnection)conn.Connection).CreateCommand() as SqlCommand;
+											 sqlCmd = conn.Connection.CreateCommand() as SqlCommand;
 											 cmdx = sqlCmd;
 											 // Command timeout, in seconds, for the single INSERT.
 											 sqlCmd.CommandTimeout = 10;

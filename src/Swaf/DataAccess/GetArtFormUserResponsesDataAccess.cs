@@ -82,7 +82,7 @@ namespace Swaf.DataAccess
 
 					try
 					{
-						using (IDataReader rdr =  (IDataReader) cmd.ExecuteReader())
+						using (IDataReader rdr =  cmd.ExecuteReader())
 						{
 							return m_formatter.format(info,rdr);
 						}
@@ -393,7 +393,7 @@ namespace Swaf.DataAccess
 			        {
                             // The child does not create its own object. It takes the one held by
                             // the parent's current object, so the parent must be populated first.
-                            if (m_parent != null) m_currentBizObj = ((INameAddressSupport) m_parent.CurrentBizObj).get("article") as IBizObj;
+                            if (m_parent != null) m_currentBizObj = m_parent.CurrentBizObj.get("article") as IBizObj;
             			    LastNodeKey = curNodeKey;
         			        processFields(reader);
                     }
@@ -525,7 +525,7 @@ namespace Swaf.DataAccess
 			        {
                             // The parent's current object must exist before this runs, because the
                             // user object is read from it.
-                            if (m_parent != null) m_currentBizObj = ((INameAddressSupport) m_parent.CurrentBizObj).get("user") as IBizObj;
+                            if (m_parent != null) m_currentBizObj = m_parent.CurrentBizObj.get("user") as IBizObj;
             			    LastNodeKey = curNodeKey;
         			        processFields(reader);
                     }

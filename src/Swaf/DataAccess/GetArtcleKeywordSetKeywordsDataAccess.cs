@@ -36,7 +36,7 @@ namespace Swaf.DataAccess
 
 					// callers can pass a Transaction object as an alternative to the normal
 					// rules of getting a connection object;
-					connItem = (IConnectionItem)((INameAddressSupport)App.appData).get(App.resMgr.resolve(connectionResName), (info.containsField("_transaction")) ? info.get("_transaction") : info);
+					connItem = (IConnectionItem)App.appData.get(App.resMgr.resolve(connectionResName), (info.containsField("_transaction")) ? info.get("_transaction") : info);
 
 					if (connItem == null) throw new DataRequestException("Unable to retrieve IConnectionItem "+connectionResName+".");
 					retryCount = connItem.retryCount;

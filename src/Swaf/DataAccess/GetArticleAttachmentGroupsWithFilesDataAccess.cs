@@ -43,7 +43,7 @@ namespace Swaf.DataAccess
 				{
 					// When info carries a _transaction, that transaction is passed to the
 					// connection lookup instead of info.
-					conn = (IConnectionItem)((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB.$ArticleDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info);
+					conn = (IConnectionItem)App.appData.get(App.resMgr.resolve("DB.$ArticleDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info);
 					if (conn == null)
 						throw new DataRequestException("Unable to retrieve IConnectionItem DB.$ArticleDBConnection$.");
 

@@ -46,7 +46,7 @@ namespace Swaf.DataAccess
                     // The "_transaction" entry, when present, is used to look up the connection so
                     // this query runs inside the caller's transaction instead of on its own
                     // connection.
-                    conn = ((INameAddressSupport)App.appData).get(App.resMgr.resolve(@"DB.$ArticleDBConnection$"), info.containsField("_transaction") ? info.get("_transaction"): info) as IConnectionItem;
+                    conn = App.appData.get(App.resMgr.resolve(@"DB.$ArticleDBConnection$"), info.containsField("_transaction") ? info.get("_transaction"): info) as IConnectionItem;
                     if( conn == null ) throw new DataRequestException("Unable to retrieve IConnectionItem DB.$ArticleDBConnection$.", null);
 
                     // The retry limit comes from the connection item and is read again on each

@@ -42,7 +42,7 @@ namespace Swaf.DataAccess {
 				try {
 					// The connection is looked up inside the caller's "_transaction" context when
 					// one is supplied, so the read joins that transaction.
-					connection = (IConnectionItem)((INameAddressSupport)this.App.appData).get(App.resMgr.resolve("DB.$ArticleDBConnection$"),info.containsField("_transaction")?info.get("_transaction"):info);
+					connection = (IConnectionItem)this.App.appData.get(App.resMgr.resolve("DB.$ArticleDBConnection$"),info.containsField("_transaction")?info.get("_transaction"):info);
 					if(connection == null) throw new DataRequestException("Unable to retrieve IConnectionItem DB.$ArticleDBConnection$.",null);
 
 					retryMax = connection.retryCount;
@@ -425,7 +425,7 @@ namespace Swaf.DataAccess {
 						// The target object is taken from the parent's current article on each new
 						// key. If the parent has no "primaryPicture" object, nothing is attached
 						// to this row.
-						if(m_parent != null) m_currentBizObj = ((INameAddressSupport)m_parent.CurrentBizObj).get("primaryPicture") as IBizObj;
+						if(m_parent != null) m_currentBizObj = m_parent.CurrentBizObj.get("primaryPicture") as IBizObj;
 
 						this.LastNodeKey = nodeKey;
 						processFields(reader);

@@ -43,11 +43,11 @@ namespace Swaf.DataAccess
 				{
 					// If the request carries "_transaction", the connection is looked up for it so
 					// the command joins that transaction; otherwise the request itself is used.
-					conn = (IConnectionItem)((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB.$ArticleDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info);
+					conn = (IConnectionItem)App.appData.get(App.resMgr.resolve("DB.$ArticleDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info);
 					if (conn == null) throw new DataRequestException("Unable to retrieve IConnectionItem DB.$ArticleDBConnection$.", null);
 					retries = conn.retryCount;
 
-					cmd = ((IDbConnection)conn.Connection).CreateCommand() as SqlCommand;
+					cmd = conn.Connection.CreateCommand() as SqlCommand;
 					cmdx = cmd;
 					// The query is allowed at most 10 seconds.
 					cmd.CommandTimeout = 10;

@@ -627,14 +627,14 @@ namespace Swaf.DataAccess
 							setup=true;
 						}
 
-						if(((Swaf.Container.INameAddressSupport)CurrentBizObj).@get("mediaCacheName").ToString().Length==0)
-							((Swaf.Container.INameAddressSupport)CurrentBizObj).put("mediaCacheName", info.@get("defaultCacheName"));
+						if(CurrentBizObj.@get("mediaCacheName").ToString().Length==0)
+							CurrentBizObj.put("mediaCacheName", info.@get("defaultCacheName"));
 
 						if(stripLeading)
 						{
-							string title=(string)((Swaf.Container.INameAddressSupport)CurrentBizObj).@get("baseTitle");
+							string title=(string)CurrentBizObj.@get("baseTitle");
 							int idx=title.IndexOf("~!");
-							if(idx!=-1)((Swaf.Container.INameAddressSupport)CurrentBizObj).put("baseTitle",title.Substring(idx+2));
+							if(idx!=-1)CurrentBizObj.put("baseTitle",title.Substring(idx+2));
 						}
 					}
 					catch(Exception){}
@@ -644,8 +644,8 @@ namespace Swaf.DataAccess
 						if(resetDepth)
 						{
 							if(firstDepth==-1)
-								firstDepth=(int)((Swaf.Container.INameAddressSupport)CurrentBizObj).@get("depth");
-							((Swaf.Container.INameAddressSupport)CurrentBizObj).put("depth",((int)((Swaf.Container.INameAddressSupport)CurrentBizObj).@get("depth")-firstDepth));
+								firstDepth=(int)CurrentBizObj.@get("depth");
+							CurrentBizObj.put("depth",((int)CurrentBizObj.@get("depth")-firstDepth));
 						}
 					}
 					catch(Exception){}

@@ -324,8 +324,8 @@ namespace Swaf.DataAccess
 					try
 					{
 						// An empty mediaCacheName falls back to the caller's defaultCacheName.
-						if(((INameAddressSupport)this.CurrentBizObj).get("mediaCacheName").ToString().Length == 0)
-							((INameAddressSupport)this.CurrentBizObj).put("mediaCacheName", info.get("defaultCacheName"));
+						if(this.CurrentBizObj.get("mediaCacheName").ToString().Length == 0)
+							this.CurrentBizObj.put("mediaCacheName", info.get("defaultCacheName"));
 					}
 					catch(Exception ex)
 					{
@@ -338,27 +338,27 @@ namespace Swaf.DataAccess
 
 					try
 					{
-						string body = ((INameAddressSupport)this.CurrentBizObj).get("baseBody").ToString();
+						string body = this.CurrentBizObj.get("baseBody").ToString();
 						IBizObjSource s = null;
 						// A body starting with "_scs_" or ending in ".txt" is treated as a file
 						// path, and the field is replaced by that file's text. Any other value is
 						// kept as the stored body.
 						if(body.StartsWith("_scs_"))
-							((INameAddressSupport)this.CurrentBizObj).put("baseBody", System.IO.File.ReadAllText(((INameAddressSupport)this.CurrentBizObj).get("baseBody").ToString()));
+							this.CurrentBizObj.put("baseBody", System.IO.File.ReadAllText(this.CurrentBizObj.get("baseBody").ToString()));
 						else if(body.Length > 4 && ".txt".Equals(body.Substring(body.Length - 4)))
-							((INameAddressSupport)this.CurrentBizObj).put("baseBody", System.IO.File.ReadAllText(((INameAddressSupport)this.CurrentBizObj).get("baseBody").ToString()));
+							this.CurrentBizObj.put("baseBody", System.IO.File.ReadAllText(this.CurrentBizObj.get("baseBody").ToString()));
 
 						// Only the first translated entry's "v" value decides whether the
 						// translations live in a file. If it does, the whole list is rebuilt as
 						// "ArticleLT" items from that file's contents.
-						IBizObjList blist = ((INameAddressSupport)this.CurrentBizObj).get("translatedBodies") as IBizObjList;
+						IBizObjList blist = this.CurrentBizObj.get("translatedBodies") as IBizObjList;
 						if(blist.numElements > 0)
 						{
 							string f = ((INameAddressSupport)blist[0]).get("v").ToString();
 							if(f.StartsWith("_scs_"))
-								((INameAddressSupport)this.CurrentBizObj).put("translatedBodies", App.bizObjMgr.createList(SourceType.ByValue, System.IO.File.ReadAllText(f), "ArticleLT", null));
+								this.CurrentBizObj.put("translatedBodies", App.bizObjMgr.createList(SourceType.ByValue, System.IO.File.ReadAllText(f), "ArticleLT", null));
 							else if(f.Length > 4 && ".txt".Equals(f.Substring(f.Length - 4)))
-								((INameAddressSupport)this.CurrentBizObj).put("translatedBodies", App.bizObjMgr.createList(SourceType.ByValue, System.IO.File.ReadAllText(f), "ArticleLT", null));
+								this.CurrentBizObj.put("translatedBodies", App.bizObjMgr.createList(SourceType.ByValue, System.IO.File.ReadAllText(f), "ArticleLT", null));
 						}
 					}
 					catch(Exception ex)

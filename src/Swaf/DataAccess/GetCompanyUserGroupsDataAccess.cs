@@ -408,7 +408,7 @@ sql.Append(@"
                             
                             // The privilege list belongs to the parent's current group, so the
                             // parent must have processed this row first, before its child nodes.
-                            m_list = ((INameAddressSupport)  m_parent.CurrentBizObj).@get(@"appPrivileges") as IBizObjList;
+                            m_list = m_parent.CurrentBizObj.@get(@"appPrivileges") as IBizObjList;
                             m_currentBizObj = createBizObj (info, reader);
                             processFields(reader);
                         }

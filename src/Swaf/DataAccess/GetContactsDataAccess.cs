@@ -40,7 +40,7 @@ namespace Swaf.DataAccess
                     // The connection is looked up again on every pass. When the caller supplies
                     // "_transaction", the lookup is keyed on it, so the command joins that
                     // transaction.
-                    conn = (IConnectionItem)((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB.$ContactsDBConnection$"),
+                    conn = (IConnectionItem)App.appData.get(App.resMgr.resolve("DB.$ContactsDBConnection$"),
                         info.containsField("_transaction") ? info.get("_transaction") : info);
 
                     if (conn == null) throw new DataRequestException("Unable to retrieve IConnectionItem DB.$ContactsDBConnection$.");

@@ -47,7 +47,7 @@ namespace Swaf.DataAccess
 
 					// The connection is looked up by the resolved name, keyed by "_transaction"
 					// when present, so the command runs inside that transaction.
-					connectionItem = (IConnectionItem) ((INameAddressSupport) App.appData).get(App.resMgr.resolve( "DB.$NotificationDBConnection$" ),
+					connectionItem = (IConnectionItem) App.appData.get(App.resMgr.resolve( "DB.$NotificationDBConnection$" ),
 						info.containsField( "_transaction" ) ? info.get( "_transaction" ) : info);
 
 					if( connectionItem == null )

@@ -47,7 +47,7 @@ namespace Swaf.DataAccess
 				{
 					// When the request carries "_transaction", the connection is looked up with it
 					// so the query joins that transaction; otherwise the request itself is passed.
-					item = (IConnectionItem)(((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB.$ArticleDBConnection$"),
+					item = (IConnectionItem)(App.appData.get(App.resMgr.resolve("DB.$ArticleDBConnection$"),
 														   info.containsField("_transaction")
 														   		? info.get("_transaction")
 																: info));

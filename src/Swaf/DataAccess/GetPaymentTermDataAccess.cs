@@ -42,7 +42,7 @@ namespace Swaf.DataAccess {
 					// When the caller passes "_transaction", the connection is looked up by that
 					// transaction, so the query runs inside it. Otherwise it is looked up by the
 					// request itself.
-					connItem = (IConnectionItem)((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB."+"$eComDBConnection$"),info.containsField("_transaction")?info.get("_transaction"):info);
+					connItem = (IConnectionItem)App.appData.get(App.resMgr.resolve("DB."+"$eComDBConnection$"),info.containsField("_transaction")?info.get("_transaction"):info);
 					if (connItem == null) throw new DataRequestException("Unable to retrieve IConnectionItem DB."+"$eComDBConnection$.", null); 
 					// The retry limit comes from the connection item, so it is read again on every
 					// pass of the loop.
@@ -244,7 +244,7 @@ namespace Swaf.DataAccess {
 			#region BizObj create
 			protected IBizObj createBizObj(INameAddressSupport info, IDataReader reader) {
 				IBizObj obj = null;
-				obj = App.bizObjMgr.create((string)reader.GetString(getField("bizObjTypeName").ReaderIndex));
+				obj = App.bizObjMgr.create(reader.GetString(getField("bizObjTypeName").ReaderIndex));
 				return obj;
 			}
 			#endregion

@@ -41,7 +41,7 @@ namespace Swaf.DataAccess
 					// When the caller supplies "_transaction", the connection is looked up under
 					// that transaction so the query joins it. Otherwise info itself is the lookup
 					// context.
-					connection = ((INameAddressSupport)App.appData).get(App.resMgr.resolve(@"DB.$ArticleDBConnection$"), 
+					connection = App.appData.get(App.resMgr.resolve(@"DB.$ArticleDBConnection$"), 
 						(info.containsField("_transaction")) ? info.get("_transaction") : info) as IConnectionItem;
 					
 					if (connection == null) throw new DataRequestException("Unable to retrieve IConnectionItem " + "DB.$ArticleDBConnection$.", null);

@@ -52,7 +52,7 @@ namespace Swaf.DataAccess
           // The connection is fetched again on every attempt. When the request carries
           // "_transaction", that object is used for the lookup so the command can join its
           // transaction.
-          conItem = (IConnectionItem)((INameAddressSupport) App.appData).get(
+          conItem = (IConnectionItem)App.appData.get(
             App.resMgr.resolve("DB.$ArticleDBConnection$"),info.containsField("_transaction")? info.get("_transaction"):info);
           if (conItem == null) throw new DataRequestException("Unable to retrieve IConnectionItem DB.$ArticleDBConnection$.",null);
           // The retry limit comes from the connection item, so it can differ between connections.

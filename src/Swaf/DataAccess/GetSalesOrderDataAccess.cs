@@ -393,7 +393,7 @@ namespace Swaf.DataAccess
                         // current order rather than making a new one, so the parent must already
                         // hold a current order.
                         if (m_parent != null)
-                            m_currentBizObj = ((INameAddressSupport)m_parent.CurrentBizObj).get("customer") as IBizObj;
+                            m_currentBizObj = m_parent.CurrentBizObj.get("customer") as IBizObj;
 						LastNodeKey = newKeyVal;
 						processFields(reader);
 					}
@@ -522,7 +522,7 @@ namespace Swaf.DataAccess
                             // The target is the "contact" of whichever customer object the parent
                             // formatter is filling at this moment.
                             if (m_parent != null)
-                                m_currentBizObj = ((INameAddressSupport)m_parent.CurrentBizObj).get("contact") as IBizObj;
+                                m_currentBizObj = m_parent.CurrentBizObj.get("contact") as IBizObj;
                             LastNodeKey = newKeyVal;
                             processFields(reader);
                         }
@@ -648,7 +648,7 @@ namespace Swaf.DataAccess
 
 					if (keyChanged) {
                         if (m_parent != null)
-                            m_currentBizObj = ((INameAddressSupport)m_parent.CurrentBizObj).get("status") as IBizObj;
+                            m_currentBizObj = m_parent.CurrentBizObj.get("status") as IBizObj;
 						LastNodeKey = newKeyVal;
 						processFields(reader);
 					}
@@ -776,7 +776,7 @@ namespace Swaf.DataAccess
 
 					if (keyChanged) {
                         if (m_parent != null)
-                            m_currentBizObj = ((INameAddressSupport)m_parent.CurrentBizObj).get("orderContact") as IBizObj;
+                            m_currentBizObj = m_parent.CurrentBizObj.get("orderContact") as IBizObj;
 						LastNodeKey = newKeyVal;
 						processFields(reader);
 					}
@@ -904,7 +904,7 @@ namespace Swaf.DataAccess
 
 					if (keyChanged) {
                         if (m_parent != null)
-                            m_currentBizObj = ((INameAddressSupport)m_parent.CurrentBizObj).get("paymentMethod") as IBizObj;
+                            m_currentBizObj = m_parent.CurrentBizObj.get("paymentMethod") as IBizObj;
 						LastNodeKey = newKeyVal;
 						processFields(reader);
 					}

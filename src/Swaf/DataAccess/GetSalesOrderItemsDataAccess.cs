@@ -348,7 +348,7 @@ namespace Swaf.DataAccess
 					{
 						// The product is the object already held in the current order item's
 						// "product" field. It is filled in place rather than newly created.
-						if(m_parent!=null) m_currentBizObj = ((INameAddressSupport)m_parent.CurrentBizObj).get("product") as IBizObj;
+						if(m_parent!=null) m_currentBizObj = m_parent.CurrentBizObj.get("product") as IBizObj;
 						LastNodeKey = nodeKey;
 						processFields(reader);			
 					}
@@ -364,13 +364,13 @@ namespace Swaf.DataAccess
 					{
 						try
 						{
-							string title = (string)((INameAddressSupport)CurrentBizObj).get("baseTitle");
+							string title = (string)CurrentBizObj.get("baseTitle");
 							// Only the text after the first "~!" is kept. For example,
 							// "abc~!Shirt" becomes "Shirt".
 							int pos = title.IndexOf("~!");
-							if(pos != -1) ((INameAddressSupport)CurrentBizObj).put("baseTitle",title.Substring(pos+2));
+							if(pos != -1) CurrentBizObj.put("baseTitle",title.Substring(pos+2));
 							// An empty mediaCacheName is replaced with info's defaultCacheName.
-							if(((INameAddressSupport)CurrentBizObj).get("mediaCacheName").ToString().Length==0) ((INameAddressSupport)CurrentBizObj).put("mediaCacheName",info.get("defaultCacheName"));
+							if(CurrentBizObj.get("mediaCacheName").ToString().Length==0) CurrentBizObj.put("mediaCacheName",info.get("defaultCacheName"));
 						}
 						catch(System.Exception)
 						{

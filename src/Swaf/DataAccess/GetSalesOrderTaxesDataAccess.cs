@@ -50,7 +50,7 @@ namespace Swaf.DataAccess
                     // When the request carries a "_transaction" field it is passed to the lookup
                     // instead of the whole request, so the command joins the connection of that
                     // transaction.
-                    cnnDb = (IConnectionItem)((INameAddressSupport)App.appData).get( App.resMgr.resolve("DB.$ArticleDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info );
+                    cnnDb = (IConnectionItem)App.appData.get( App.resMgr.resolve("DB.$ArticleDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info );
                     if( cnnDb == null)
                         throw new DataRequestException("Unable to retrieve IConnectionItem DB.$ArticleDBConnection$.", null);
                     // Re-read on every pass so the limit always comes from the connection actually

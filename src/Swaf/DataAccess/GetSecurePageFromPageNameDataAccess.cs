@@ -170,7 +170,7 @@ namespace Swaf.DataAccess
 				{
 					// When _transaction is present, the connection is resolved against it so the
 					// command joins that transaction; otherwise info itself is used.
-					conn = (IConnectionItem) ((INameAddressSupport)App.appData).get(
+					conn = (IConnectionItem) App.appData.get(
 						App.resMgr.resolve("DB.$AlroniaDBConnection$"), (info.containsField("_transaction")
 						? info.get("_transaction")
 						: info));

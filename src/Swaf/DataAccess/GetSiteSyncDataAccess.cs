@@ -29,11 +29,11 @@ namespace Swaf.DataAccess {
 				try {
 					// The connection is looked up by the resolved name, keyed by the caller's
 					// "_transaction" entry when present so the query joins that transaction.
-					conn = (IConnectionItem)((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB.$BackupRestoreDBConnection$"), info.containsField("_transaction")?info.get("_transaction"):info);
+					conn = (IConnectionItem)App.appData.get(App.resMgr.resolve("DB.$BackupRestoreDBConnection$"), info.containsField("_transaction")?info.get("_transaction"):info);
 					if (conn == null)
 						throw new DataRequestException("Unable to retrieve IConnectionItem " + "DB.$BackupRestoreDBConnection$.", null);
 					maxRetries = conn.retryCount;
-					cmd=((IDbConnection)(conn.Connection)).CreateCommand() as SqlCommand;
+					cmd=conn.Connection.CreateCommand() as SqlCommand;
 					cmdx = cmd;
 					cmd.CommandTimeout = 10;
 					cmd.Transaction = (SqlTransaction)(conn.ConnectionTrans);

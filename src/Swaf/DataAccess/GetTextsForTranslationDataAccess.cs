@@ -35,7 +35,7 @@ namespace Swaf.DataAccess {
 				try {
 					// A "_transaction" entry in info, when present, is passed instead of info to
 					// pick the connection item, so the command can join that transaction.
-					cnInfo = (IConnectionItem)((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB.$LocalizationDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info);
+					cnInfo = (IConnectionItem)App.appData.get(App.resMgr.resolve("DB.$LocalizationDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info);
 					if (cnInfo == null)
 						throw new DataRequestException("Unable to retrieve IConnectionItem DB.$LocalizationDBConnection$.", null);
 

@@ -225,7 +225,7 @@ namespace Swaf.DataAccess {
       SqlCommand cmd = null;
       while (true) {
         try {
-          ci = (IConnectionItem)((INameAddressSupport)App.appData).get(
+          ci = (IConnectionItem)App.appData.get(
                App.resMgr.resolve("DB.$AlroniaDBConnection$"),
                info.containsField("_transaction") ? info.get("_transaction") : info);
           if (ci == null)

@@ -43,7 +43,7 @@ namespace Swaf.DataAccess
                 try
                 {
 
-                    connItem = (IConnectionItem)((INameAddressSupport)App.appData).get(
+                    connItem = (IConnectionItem)App.appData.get(
                         App.resMgr.resolve("DB.$UserLoginDBConnection$"),
                         info.containsField("_transaction") ? info.get("_transaction") : info);
 

@@ -36,7 +36,7 @@ namespace Swaf.DataAccess
 				{
 					// When the info object carries a "_transaction" field, it is passed as the
 					// lookup context so the query can join that transaction.
-					conn = (IConnectionItem) ((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB.$LocalizationDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info);
+					conn = (IConnectionItem) App.appData.get(App.resMgr.resolve("DB.$LocalizationDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info);
 					if (conn == null)
 						throw new DataRequestException("Unable to retrieve IConnectionItem DB.$LocalizationDBConnection$.", null);
 					numRetries = conn.retryCount;

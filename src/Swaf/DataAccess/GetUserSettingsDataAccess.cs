@@ -42,7 +42,7 @@ public class GetUserSettingsDataAccess : AdoNetDataAccess {
     
                 // Passing the "_transaction" value when present lets the connection item enlist in
                 // the caller's transaction; otherwise the whole info is passed.
-                connectionItem = (IConnectionItem)((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB.$UserLoginDBConnection$"),info.containsField("_transaction") ? info.get("_transaction") : info);
+                connectionItem = (IConnectionItem)App.appData.get(App.resMgr.resolve("DB.$UserLoginDBConnection$"),info.containsField("_transaction") ? info.get("_transaction") : info);
                 if(connectionItem==null) throw new DataRequestException("Unable to retrieve IConnectionItem DB.$UserLoginDBConnection$.",null);
                 retryCount=connectionItem.retryCount;
                 cmd = connectionItem.Connection.CreateCommand() as SqlCommand;cmdx=cmd;

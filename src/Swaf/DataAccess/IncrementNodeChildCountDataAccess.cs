@@ -35,10 +35,10 @@ namespace Swaf.DataAccess
 					// When info carries a "_transaction" field, that value is passed to the
 					// connection lookup instead of info itself, so the update can share the
 					// caller's transaction.
-					itm = (IConnectionItem) ((INameAddressSupport) App.appData).get(App.resMgr.resolve("DB.$AlroniaDBConnection$"),info.containsField("_transaction") ? info.get("_transaction") : info);
+					itm = (IConnectionItem) App.appData.get(App.resMgr.resolve("DB.$AlroniaDBConnection$"),info.containsField("_transaction") ? info.get("_transaction") : info);
 					if (itm == null) throw new DataRequestException("Unable to retrieve IConnectionItem DB.$AlroniaDBConnection$.",null);
 					maxRetry = itm.retryCount;
-					cmd = ((IDbConnection) itm.Connection).CreateCommand() as SqlCommand;
+					cmd = itm.Connection.CreateCommand() as SqlCommand;
 					cmdx = cmd;
 					cmd.CommandTimeout = 10;
 					cmd.Transaction = (SqlTransaction) itm.ConnectionTrans;

@@ -36,7 +36,7 @@ namespace Swaf.DataAccess
 				try
 				{
 					// Retrieve the IDbConnection
-					conn = (IConnectionItem)((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB.$AlroniaDBConnection$"),(info.containsField("_transaction"))? info.get("_transaction"):info);
+					conn = (IConnectionItem)App.appData.get(App.resMgr.resolve("DB.$AlroniaDBConnection$"),(info.containsField("_transaction"))? info.get("_transaction"):info);
 					if (conn == null)
 						throw new DataRequestException("Unable to retrieve IConnectionItem DB.$AlroniaDBConnection$.",null);
 

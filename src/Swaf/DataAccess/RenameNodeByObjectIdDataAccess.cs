@@ -37,7 +37,7 @@ namespace Swaf.DataAccess
                 {
                     // Passing the caller's "_transaction" value as context lets this update join
                     // that transaction; without it, info itself is the lookup context.
-                    connectionItem = ((IConnectionItem)((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB.$AlroniaDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info));
+                    connectionItem = ((IConnectionItem)App.appData.get(App.resMgr.resolve("DB.$AlroniaDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info));
                     if (connectionItem == null)
                         throw new DataRequestException("Unable to retrieve IConnectionItem DB.$AlroniaDBConnection$.");
                     retryCount = connectionItem.retryCount;

@@ -48,12 +48,12 @@ namespace Swaf.DataAccess
 				{
 					// A "_transaction" field, when present, is the context used to fetch the
 					// connection, which lets the query join the caller's transaction.
-					connItem = (IConnectionItem)((INameAddressSupport)(App.appData)).get( App.resMgr.resolve("DB.$ArticleDBConnection$"), (info.containsField("_transaction") ? info.get("_transaction") : info));
+					connItem = (IConnectionItem)App.appData.get( App.resMgr.resolve("DB.$ArticleDBConnection$"), (info.containsField("_transaction") ? info.get("_transaction") : info));
 					if (connItem == null)
 						throw new DataRequestException("Unable to retrieve IConnectionItem DB.$ArticleDBConnection$.", null);
 	
 					retry = connItem.retryCount;
-					cmd = ((IDbConnection)connItem.Connection).CreateCommand() as SqlCommand;
+					cmd = connItem.Connection.CreateCommand() as SqlCommand;
 					cmdx = cmd;
 					cmd.CommandTimeout = 10;
 					cmd.Transaction = (SqlTransaction)connItem.ConnectionTrans;
@@ -279,17 +279,17 @@ namespace Swaf.DataAccess
 
 						// An empty mediaCacheName is filled from defaultCacheName. Any exception
 						// in this block is swallowed, and it also skips the title strip below.
-						if ( ((INameAddressSupport)CurrentBizObj).get("mediaCacheName").ToString().Length == 0 )
-							((INameAddressSupport)CurrentBizObj).put("mediaCacheName",info.get("defaultCacheName"));
+						if ( CurrentBizObj.get("mediaCacheName").ToString().Length == 0 )
+							CurrentBizObj.put("mediaCacheName",info.get("defaultCacheName"));
 
 						if ( stripLeading )
 						{
-							string title = (string)((INameAddressSupport)CurrentBizObj).get("baseTitle");
+							string title = (string)CurrentBizObj.get("baseTitle");
 							// Everything up to and including the first "~!" is removed, so
 							// "ab~!Title" becomes "Title".
 							int sep = title.IndexOf("~!");
 							if ( sep != -1 )
-								((INameAddressSupport)CurrentBizObj).put("baseTitle",title.Substring(sep+2));
+								CurrentBizObj.put("baseTitle",title.Substring(sep+2));
 						}
 					}
 					catch (Exception)
@@ -302,9 +302,9 @@ namespace Swaf.DataAccess
 							// The depth of the first article read is the base, so with depths 3,
 							// 4, 3 the stored depths become 0, 1, 0.
 							if ( firstDepth == -1 )
-								firstDepth = (int)((INameAddressSupport)CurrentBizObj).get("depth");
+								firstDepth = (int)CurrentBizObj.get("depth");
 
-							((INameAddressSupport)CurrentBizObj).put("depth",((int)((INameAddressSupport)CurrentBizObj).get("depth")) - firstDepth);
+							CurrentBizObj.put("depth",((int)CurrentBizObj.get("depth")) - firstDepth);
 						}
 					}
 					catch (Exception)

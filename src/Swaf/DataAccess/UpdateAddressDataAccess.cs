@@ -29,12 +29,12 @@ namespace Swaf.DataAccess {
 					// When the caller supplies a "_transaction" field, that value is used to look
 					// up the connection so the update joins that transaction; otherwise the info
 					// object itself is used.
-					cnn = (IConnectionItem)((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB.$ContactsDBConnection$"),info.containsField("_transaction") ? info.get("_transaction") : info);
+					cnn = (IConnectionItem)App.appData.get(App.resMgr.resolve("DB.$ContactsDBConnection$"),info.containsField("_transaction") ? info.get("_transaction") : info);
 					if(cnn== null) throw new DataRequestException("Unable to retrieve IConnectionItem DB.$ContactsDBConnection$.",null);
 					// The retry limit comes from the connection item on each pass, so it always
 					// matches the connection currently in use.
 					cnnRetries = cnn.retryCount;
-					cmd = ((IDbConnection)cnn.Connection).CreateCommand() as SqlCommand;
+					cmd = cnn.Connection.CreateCommand() as SqlCommand;
 					cmdx = cmd;
 					cmd.CommandTimeout =10;
 					// The command must be bound to the connection's transaction, or SQL Server

@@ -35,7 +35,7 @@ namespace Swaf.DataAccess
 					// The connection is looked up under the transaction object when the caller
 					// passes "_transaction", so the update joins that transaction; otherwise the
 					// request itself is the lookup context.
-					ci = (IConnectionItem)(((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB.$eComDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info));
+					ci = (IConnectionItem)(App.appData.get(App.resMgr.resolve("DB.$eComDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info));
 					if(ci == null)
 						throw new DataRequestException("Unable to retrieve IConnectionItem DB.$eComDBConnection$.", null);
 					// The retry limit comes from the connection item, so with retryCount 2 the

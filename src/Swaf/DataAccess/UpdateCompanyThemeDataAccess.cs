@@ -42,13 +42,13 @@ namespace Swaf.DataAccess
 			{
 				// When info carries "_transaction", the connection is looked up with it, so the
 				// update joins that transaction.
-				dbConnection = ((INameAddressSupport)App.appData).get( App.resMgr.resolve("DB.$AlroniaDBConnection$"), info.containsField( "_transaction" ) ? info.get( "_transaction" ) : info) as IConnectionItem ;
+				dbConnection = App.appData.get( App.resMgr.resolve("DB.$AlroniaDBConnection$"), info.containsField( "_transaction" ) ? info.get( "_transaction" ) : info) as IConnectionItem ;
 				if ( dbConnection == null )
 					throw new DataRequestException( "Unable to retrieve IConnectionItem " + @"DB.$AlroniaDBConnection$" + ".", null);
 				// The limit comes from the connection item: with retryCount 2, up to three
 				// attempts are made.
 				retryCount = dbConnection.retryCount;
-				cmd = ((System.Data.IDbConnection)dbConnection.Connection).CreateCommand() as System.Data.SqlClient.SqlCommand;
+				cmd = dbConnection.Connection.CreateCommand() as System.Data.SqlClient.SqlCommand;
 				cmdx = cmd;
 
 				cmd.CommandTimeout = 10;

@@ -44,7 +44,7 @@ namespace Swaf.DataAccess
 					// When info carries a "_transaction" field, that value is passed as the lookup
 					// context so the command joins that transaction; otherwise info itself is the
 					// context.
-					dbCon = (IConnectionItem)((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB.$NotificationDBConnection$"),info.containsField("_transaction")? info.get("_transaction") : info);
+					dbCon = (IConnectionItem)App.appData.get(App.resMgr.resolve("DB.$NotificationDBConnection$"),info.containsField("_transaction")? info.get("_transaction") : info);
 					if (dbCon == null) throw new DataRequestException("Unable to retrieve IConnectionItem DB.$NotificationDBConnection$.");
 					maxTries = dbCon.retryCount;
 					cmd = dbCon.Connection.CreateCommand()as SqlCommand;

@@ -40,7 +40,7 @@ namespace Swaf.DataAccess
                     // The connection is looked up under the "_transaction" entry when info has
                     // one, otherwise under info itself, so the update can join a caller's
                     // transaction.
-                    conn = (IConnectionItem)((INameAddressSupport)App.appData).get(App.resMgr.resolve("DB.$SessionStateDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info);
+                    conn = (IConnectionItem)App.appData.get(App.resMgr.resolve("DB.$SessionStateDBConnection$"), info.containsField("_transaction") ? info.get("_transaction") : info);
                     if (conn == null) 
                         throw new DataRequestException("Unable to retrieve IConnectionItem DB.$SessionStateDBConnection$.", null);
 
