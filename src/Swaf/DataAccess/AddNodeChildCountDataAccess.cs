@@ -235,8 +235,7 @@ namespace Swaf.DataAccess
 					{
 						// The rows-affected count is returned as the result, which is 1 when the
 						// single insert succeeds.
-						int r = cmd.ExecuteNonQuery();										
-						return r; 
+						return cmd.ExecuteNonQuery();
 					}						
 					catch (Exception e)
 					{ 
