@@ -72,7 +72,7 @@ namespace Alronia.Gui.AspNet.Ajax
             get
             {
                 IPage page = Page as IPage;
-                return page is IPage ? ((IPage)page).BPC : null;
+                return page is IPage ? page.BPC : null;
             }
         }
 
