@@ -52,8 +52,8 @@ namespace Alronia.Gui.AspNet.Ajax
 
             // The default visibility is stored only once, so a value already saved in the offline
             // state is kept.
-            if (((INameAddressSupport) State.State).get("m_childVisibility") == null)
-                ((INameAddressSupport) State.State).put("m_childVisibility", m_childVisibility);
+            if (State.State.get("m_childVisibility") == null)
+                State.State.put("m_childVisibility", m_childVisibility);
 		}
         #endregion
 
@@ -163,14 +163,14 @@ namespace Alronia.Gui.AspNet.Ajax
         protected void putOffline (string keyName, object val)
         {
             if (BPC != null)
-                ((INameAddressSupport) State.State).put(keyName, val);
-            Cmn.callPropertySet ((object) this, keyName, val);
+                State.State.put(keyName, val);
+            Cmn.callPropertySet (this, keyName, val);
         }
         protected object getOffline (string keyName)
         {
-            object val = ((BPC == null) ? null : ((INameAddressSupport) State.State).get(keyName));
+            object val = ((BPC == null) ? null : State.State.get(keyName));
             if (val == null)
-                val = Cmn.callPropertyGet ((object) this, keyName);
+                val = Cmn.callPropertyGet (this, keyName);
             return val;
         }
 
