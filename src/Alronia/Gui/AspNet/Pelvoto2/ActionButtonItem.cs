@@ -17,14 +17,14 @@ namespace Alronia.Gui.AspNet.Pelvoto2
     {
       get
       {
-        string actions = (string)((INameAddressSupport)State.State).get("actions");
+        string actions = (string)State.State.get("actions");
         return actions != null ? actions : m_bizprocActions;
       }
       set
       {
         m_bizprocActions = value;
         if(BPC != null)
-          ((INameAddressSupport)State.State).put("actions", value);
+          State.State.put("actions", value);
       }
     }
 
@@ -40,7 +40,7 @@ namespace Alronia.Gui.AspNet.Pelvoto2
         {
           BPC.addWidgetOfflineState(state = new WidgetOfflineState(WidgetId, this.GetType().AssemblyQualifiedName));
           state.BizProcWidgetType = BizProcWidgetType;
-          ((INameAddressSupport)state.State).get("boolSwitch");
+          state.State.get("boolSwitch");
           setupParentBizProcs();
         }
         return state;
