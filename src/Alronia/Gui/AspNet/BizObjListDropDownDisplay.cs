@@ -90,7 +90,7 @@ namespace Alronia.Gui.AspNet
                     // The display text comes from the field named by FieldNameDisplay, so that
                     // name must be set before binding; every record is cast to
                     // INameAddressSupport.
-                    item.Text = ((INameAddressSupport)bizObj).get(m_fldName).ToString(); 
+                    item.Text = bizObj.get(m_fldName).ToString(); 
                     item.Value = bizObj.KeyValue.ToString(); 
                     if(item.Value == selected) item.Selected = true;                        
                     Items.Add(item);
@@ -107,7 +107,7 @@ namespace Alronia.Gui.AspNet
             {
                 ListItem item = new ListItem();
                 item.Value = bizObj.KeyValue.ToString(); 
-                item.Text = ((INameAddressSupport)bizObj).get(m_fldName).ToString(); 
+                item.Text = bizObj.get(m_fldName).ToString(); 
                 Items.Add(item);
             }
         }
@@ -125,7 +125,7 @@ namespace Alronia.Gui.AspNet
                 {
                     // The match is on the "id" field, while items are added by KeyValue, so
                     // removal only finds records whose id text equals their key text.
-                    if(Items[i].Value.Equals(((INameAddressSupport)bizObj).get("id").ToString()))
+                    if(Items[i].Value.Equals(bizObj.get("id").ToString()))
                         Items.RemoveAt(i);
                 }
             }
@@ -186,7 +186,7 @@ namespace Alronia.Gui.AspNet
                     SelectedIndex = i;
                     // The selected item's text is refreshed from the given object, so a renamed
                     // record shows its new name.
-                    SelectedItem.Text = ((INameAddressSupport)obj).get(m_fldName).ToString();
+                    SelectedItem.Text = obj.get(m_fldName).ToString();
                 }
             }
         }
