@@ -510,7 +510,7 @@ namespace Alronia.Gui.AspNet.Ajax
 
         public void showBizObjs(IBusinessProcess bizproc, IBizObjCursor cur, bool inContextOfOwnSelect)
         {
-            IBizObjList src = (IBizObjList)cur.Source;
+            IBizObjList src = cur.Source;
             Data.provider().setDataSource(src);
             // A key set before the data arrived is applied again now that the list is loaded.
             if (m_selectedKeyValue != null)
