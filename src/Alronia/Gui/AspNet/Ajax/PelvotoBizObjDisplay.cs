@@ -486,7 +486,7 @@ namespace Alronia.Gui.AspNet.Ajax
                 combo.ParentBizProcIds = Application.currentApp.resMgr.resolve(combo.ParentBizProcIds, LocalMacros);
                 WidgetOfflineState state = BPC.getWidgetOfflineState(combo.WidgetId);
                 if (state == null)
-                    state = BPC.addWidgetOfflineState(new WidgetOfflineState(combo.WidgetId, ((Object)combo).GetType().AssemblyQualifiedName));
+                    state = BPC.addWidgetOfflineState(new WidgetOfflineState(combo.WidgetId, combo.GetType().AssemblyQualifiedName));
                 state.State.put("ParentControlBizProcIds", State.ParentBizProcIds[0]);
                 }
             return base.processControl(ctl, fieldName);
