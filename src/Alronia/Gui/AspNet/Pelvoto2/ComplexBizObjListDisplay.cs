@@ -381,10 +381,10 @@ var BizObjFieldTypes = [
 							{
 								if (a.Name[0] != '_')
 								{
-									if (string.Compare(a.Value, Convert.ToString(((INameAddressSupport)obj).get(a.Name))) != 0)
+									if (string.Compare(a.Value, Convert.ToString(obj.get(a.Name))) != 0)
 									{
 										modified = true;
-										((INameAddressSupport)obj).put(a.Name, a.Value);
+										obj.put(a.Name, a.Value);
 									}
 								}
 								else if (a.Name.CompareTo("_select") == 0)

@@ -50,7 +50,7 @@ namespace Alronia.Gui.AspNet.Pelvoto2
 			if (((IRuleManagerEx)Swaf.Application.globalApp.ruleMgr).getRuleInfo("isSecurePage", false) != null)
 			{
 				m_checkForSslLinks = true;
-				Uri firstUri = (Uri)((INameAddressSupport)App.sessionData).get("firstUrl");
+				Uri firstUri = (Uri)App.sessionData.get("firstUrl");
 				m_hostUrl = firstUri.Host + ":443";
 				if (Request.Url.Scheme.CompareTo(Uri.UriSchemeHttps) == 0)
 					m_inSslNow = true;
@@ -101,7 +101,7 @@ namespace Alronia.Gui.AspNet.Pelvoto2
 				}
 				else if (!secureUrl && m_inSslNow)
 				{
-					Uri firstUri = (Uri)((INameAddressSupport)App.sessionData).get("firstUrl");
+					Uri firstUri = (Uri)App.sessionData.get("firstUrl");
 					string urlPath = "http://" + firstUri.Host;
 					if (!firstUri.IsDefaultPort)
 						urlPath += ":" + firstUri.Port;

@@ -42,7 +42,7 @@ public class PrisatorXmlDataHandler : XmlDataHandler, IDataProvider
 
 	public override void generateCompressedXml(TextWriter writer, ColumnsEntity columns, object dataSource, int totalRowCount, AjaxGetDataHandlerEventArgs info)
 	{
-		string debugOutDir = (string)((Swaf.Container.INameAddressSupport)App.appData).get("AjaxDebugOutput");
+		string debugOutDir = (string)App.appData.get("AjaxDebugOutput");
 		if(dataSource is IBizObjList && !Swaf.Cmn.IsEmpty(debugOutDir))
 		{
 			string str = ((IBizObjList)dataSource).Xml;
