@@ -539,10 +539,10 @@ namespace Alronia.Gui.AspNet.Ajax
         public virtual void triggerEvent()
         {
             string[] actions = Actions.Split(',');
-            foreach (string ejectAction in actions)
+            foreach (string actionName in actions)
             {
                 object outParam = null;
-                IAction action = BPC.getBizProcAction(ejectAction, ref outParam, true);
+                IAction action = BPC.getBizProcAction(actionName, ref outParam, true);
                 // A parameter from the action lookup takes precedence over the item's own
                 // TriggerParam.
                 if (outParam == null)
@@ -609,11 +609,11 @@ namespace Alronia.Gui.AspNet.Ajax
                 // base handler become double quotes to fit the script.
                 if (m_parent != null && m_items.Count == 0)
                 {
-                    string lNav = base.ClientClick;
-                    if (!Cmn.IsEmpty(lNav))
-                        lNav = lNav.Replace('\'', '"');
+                    string baseClientClick = base.ClientClick;
+                    if (!Cmn.IsEmpty(baseClientClick))
+                        baseClientClick = baseClientClick.Replace('\'', '"');
                     return string.Format(
-                                "{0}{1}BizProc.triggerEvent(\"{2}\",\"{3}\");return false;", lNav, m_parent.BizProc.BizProc.Id, m_parent.WidgetId, EventName);
+                                "{0}{1}BizProc.triggerEvent(\"{2}\",\"{3}\");return false;", baseClientClick, m_parent.BizProc.BizProc.Id, m_parent.WidgetId, EventName);
                 }
                 else
                 {
