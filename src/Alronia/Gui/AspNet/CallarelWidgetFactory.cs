@@ -27,10 +27,10 @@ namespace Alronia.Gui.AspNet
 
 			if (string.Compare(typeName, "editableimage", false) == 0)
 			{
-				EditableImage immy = new EditableImage();
+				EditableImage editableImage = new EditableImage();
 				// Gives the editable image the standard skin so it picks up theme settings.
-				immy.SkinID = "StandardEditableImage";
-				ctrl = immy;
+				editableImage.SkinID = "StandardEditableImage";
+				ctrl = editableImage;
 			}
 			else if (string.Compare(typeName, "ratingcontrol", false) == 0)
 			{
