@@ -18,8 +18,8 @@ namespace Alronia.Gui.AspNet
 		/// <summary>
 		/// These defaults are in pixels and are written into the opening div by Render.
 		/// </summary>
-		protected int s_w = 400;
-		protected int s_h = 450;
+		protected int m_width = 400;
+		protected int m_height = 450;
 		/// <summary>
 		/// The div id is fixed, and init_script looks the box up by this same id.
 		/// </summary>
@@ -31,8 +31,8 @@ namespace Alronia.Gui.AspNet
 		[Category("Appearance")]
 		public int Width
 		{
-			get {return s_w;}
-			set {s_w = value;}
+			get {return m_width;}
+			set {m_width = value;}
 		}
 
 		/// <summary>
@@ -41,8 +41,8 @@ namespace Alronia.Gui.AspNet
 		[Category("Appearance")]
 		public int Height
 		{
-			get {return s_h;}
-			set {s_h = value;}
+			get {return m_height;}
+			set {m_height = value;}
 		}
 
 
