@@ -178,12 +178,12 @@ function getSalDetailsState(stateEl)
 					MatchCollection matches = reg.Matches(inner);
 					int curPos = 0;
 
-					foreach(Match mtmp in matches)
+					foreach(Match scriptMatch in matches)
 					{
-						htmlSb.Append(inner.Substring(curPos, mtmp.Index - curPos));
-						bodyScriptSb.Append(mtmp.Groups[1].Value);
+						htmlSb.Append(inner.Substring(curPos, scriptMatch.Index - curPos));
+						bodyScriptSb.Append(scriptMatch.Groups[1].Value);
 
-						curPos = mtmp.Index + mtmp.Length;
+						curPos = scriptMatch.Index + scriptMatch.Length;
 					}
 
 					htmlSb.Append(inner.Substring(curPos));

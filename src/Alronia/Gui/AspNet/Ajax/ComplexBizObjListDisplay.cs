@@ -177,12 +177,12 @@ namespace Alronia.Gui.AspNet.Ajax
 					MatchCollection matches = reg.Matches(inner);
 					int curPos = 0;
 
-					foreach(Match mtmp in matches)
+					foreach(Match scriptMatch in matches)
 					{
-						htmlSb.Append(inner.Substring(curPos, mtmp.Index - curPos));
-						bodyScriptSb.Append(mtmp.Groups[1].Value);
+						htmlSb.Append(inner.Substring(curPos, scriptMatch.Index - curPos));
+						bodyScriptSb.Append(scriptMatch.Groups[1].Value);
 
-						curPos = mtmp.Index + mtmp.Length;
+						curPos = scriptMatch.Index + scriptMatch.Length;
 					}
 
 					htmlSb.Append(inner.Substring(curPos));
