@@ -14,9 +14,9 @@ namespace Alronia.Gui.AspNet
 		static ServerControlLocalizer()
 		{
 			System.Type menu=null;
-			System.Type mit = typeof(Alronia.IMenuItem);
+			System.Type menuItemType = typeof(Alronia.IMenuItem);
 			menu = typeof(Menu);
-			ControlMap[menu] = new LocalizationInfo(menu, menu.GetProperty("Items"), mit.GetProperty("Text"), mit.GetProperty("Text"), mit.GetProperty("Items"));
+			ControlMap[menu] = new LocalizationInfo(menu, menu.GetProperty("Items"), menuItemType.GetProperty("Text"), menuItemType.GetProperty("Text"), menuItemType.GetProperty("Items"));
 		}	
 		public ServerControlLocalizer() : base() {}
 		public ServerControlLocalizer(string dummy) : base() {}

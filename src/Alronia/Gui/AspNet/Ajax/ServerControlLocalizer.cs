@@ -23,12 +23,12 @@ namespace Alronia.Gui.AspNet.Ajax
         	// Extend the control map with the menu control
 			Type controlType = null;
 
-			Type cType = typeof(IMenuItem);
+			Type menuItemType = typeof(IMenuItem);
 			controlType = typeof(System.Web.UI.WebControls.Menu);
 			// Text is used both as the property to read and as the property to write.
 			ControlMap[controlType] = new LocalizationInfo(controlType, 
 				controlType.GetProperty("Items"), 
-				cType.GetProperty("Text"), cType.GetProperty("Text"), cType.GetProperty("Items"));
+				menuItemType.GetProperty("Text"), menuItemType.GetProperty("Text"), menuItemType.GetProperty("Items"));
 		}
 
 		//---------------------------------------------------------------------
