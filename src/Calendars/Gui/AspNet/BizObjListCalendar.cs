@@ -58,10 +58,10 @@ namespace Calendars.Gui.AspNet
     /// </summary>
     static BizObjListCalendar()
     {
-      System.IO.StreamReader t_reader;
-      t_reader = new System.IO.StreamReader(AssRez.Instance.getResource("Calendars.Gui.AspNet.ClientCalScript.js"));
-      s_clientScript = t_reader.ReadToEnd();
-      t_reader.Close();
+      System.IO.StreamReader reader;
+      reader = new System.IO.StreamReader(AssRez.Instance.getResource("Calendars.Gui.AspNet.ClientCalScript.js"));
+      s_clientScript = reader.ReadToEnd();
+      reader.Close();
     }
 
 
