@@ -212,7 +212,7 @@ namespace GoogleMap.Gui.AspNet
         IBizObj mapPoint = mapPointSrc["location"] as IBizObj;
         if(!preferAddressOverLatLon)
         {
-          String lat = (String)mapPoint["latitude"], lon = (String)mapPoint["longitude"], locLoc = (String)mapPoint["location"];
+          String lat = (String)mapPoint["latitude"], lon = (String)mapPoint["longitude"], address = (String)mapPoint["location"];
           // Coordinates take precedence over the address text. Only this branch sets setsCenter;
           // centering by address is left to the client and still reports false.
           if (!Cmn.IsEmpty(lat) && !Cmn.IsEmpty(lon))
@@ -221,10 +221,10 @@ namespace GoogleMap.Gui.AspNet
             buff.Append(@"gmap.setCenter(new google.maps.LatLng(").Append(jsNumber(lat)).Append(",").Append(jsNumber(lon)).Append("));");
             setsCenter = true;
           }
-          else if (!Cmn.IsEmpty(locLoc))
+          else if (!Cmn.IsEmpty(address))
           {
             preferAddressOverLatLon = true;
-            buff.Append(@"setGMapCenterOnLocation(me,'").Append(HttpUtility.JavaScriptStringEncode(locLoc)).Append("');");
+            buff.Append(@"setGMapCenterOnLocation(me,'").Append(HttpUtility.JavaScriptStringEncode(address)).Append("');");
           }
         }
 
