@@ -133,11 +133,11 @@ namespace Alronia.Gui.AspNet.Ajax
             string getDataUrl = String.Format("/BaseCode/PelvotoLiveStreamHandler.aspx?pi={0}",
                 BPC.PageState.PageId);
 
-            // mhp is 0 outside LinkClient mode, 1 in LinkClient mode, and 2 in LinkClient mode
+            // mustHaveParam is 0 outside LinkClient mode, 1 in LinkClient mode, and 2 in LinkClient mode
             // with a rule parameter.
-            int mhp = (Mode == ComboMode.LinkClient) ? 1 : 0;
-            if (mhp == 1 && DataSourceBizRuleParam != null)
-                mhp = 2;
+            int mustHaveParam = (Mode == ComboMode.LinkClient) ? 1 : 0;
+            if (mustHaveParam == 1 && DataSourceBizRuleParam != null)
+                mustHaveParam = 2;
 
             // The app path is applied before the query parts are added, so only the base URL goes
             // through ApplyAppPathModifier.
@@ -160,8 +160,8 @@ namespace Alronia.Gui.AspNet.Ajax
                         new NameAddressSupportDictionaryWrapper(abp));
             }
 
-            if (mhp != 0)
-                getDataUrl += "&mhp=" + mhp;
+            if (mustHaveParam != 0)
+                getDataUrl += "&mhp=" + mustHaveParam;
 
             GetDataUrl = getDataUrl;
         }
