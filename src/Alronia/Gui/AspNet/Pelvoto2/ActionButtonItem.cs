@@ -53,11 +53,11 @@ namespace Alronia.Gui.AspNet.Pelvoto2
       {
         State.ParentBizProcIds.Clear();
         string[] plist = m_bizprocActions.Split(new char[] { ',' });
-        foreach(string gp in plist)
+        foreach(string bizProc in plist)
         {
-          string[] gp_list = gp.Split(new char[] { '.' });
-          if (gp_list.Length == 2)
-            State.ParentBizProcIds.Add(gp_list[0]);
+          string[] bpPerspPair = bizProc.Split(new char[] { '.' });
+          if (bpPerspPair.Length == 2)
+            State.ParentBizProcIds.Add(bpPerspPair[0]);
           else // Error
             throw new BaseException(string.Format("Invalid ActionButton.Actions property format: {0}", m_bizprocActions));
         }
@@ -68,11 +68,11 @@ namespace Alronia.Gui.AspNet.Pelvoto2
     {
       get
       {
-        object cfg = Page;
-        if (!(cfg is IPage))
+        object page = Page;
+        if (!(page is IPage))
           return null;
 
-        return ((IPage)cfg).BPC;
+        return ((IPage)page).BPC;
       }
     }
 
