@@ -414,11 +414,11 @@ namespace Alronia.Gui.AspNet.Ajax
 							if (bo != null)
 							{
 								bo.clearDirtyFlags();
-								foreach (Pelvoto.Column cc in Columns.Columns)
+								foreach (Pelvoto.Column column in Columns.Columns)
 								{
-									if (cc.getContributesToData() && !bo.isDirty(cc.Name) &&
-										(string.Compare(covertToString(bo.get(cc.Name)), covertToString(row[cc.Name])) != 0))
-										bo.put(cc.Name, row[cc.Name]);
+									if (column.getContributesToData() && !bo.isDirty(column.Name) &&
+										(string.Compare(covertToString(bo.get(column.Name)), covertToString(row[column.Name])) != 0))
+										bo.put(column.Name, row[column.Name]);
 								}
 								bizproc.BizProc.updateBizObj(bo);
 							}
@@ -428,11 +428,11 @@ namespace Alronia.Gui.AspNet.Ajax
 						case UpdateAction.Add :
 						{
 							IBizObj bo = bizproc.BizProc.createNewBizObj();
-							foreach (Pelvoto.Column cc in Columns.Columns)
+							foreach (Pelvoto.Column column in Columns.Columns)
 							{
-								if (cc.getContributesToData() && !bo.isDirty(cc.Name) &&
-									(string.Compare(covertToString(bo.get(cc.Name)), covertToString(row[cc.Name])) != 0))
-									bo.put(cc.Name, row[cc.Name]);
+								if (column.getContributesToData() && !bo.isDirty(column.Name) &&
+									(string.Compare(covertToString(bo.get(column.Name)), covertToString(row[column.Name])) != 0))
+									bo.put(column.Name, row[column.Name]);
 							}
 							bizproc.BizProc.updateBizObj(bo);
 							break;
