@@ -72,8 +72,7 @@ namespace Alronia.Gui.AspNet.Ajax
 
 			//register get data url.
 			ActiveBizProc bp = BPC.getActiveBizProc(State.ParentBizProcIds[0]);
-			string url = String.Format(s_ajaxUrl, BPC.PageState.PageId, bp.OfflineState.Id);
-			GetDataUrl = url;
+			GetDataUrl = String.Format(s_ajaxUrl, BPC.PageState.PageId, bp.OfflineState.Id);
 		}
 
 		protected override string WrapperDivAttributes
@@ -92,8 +91,7 @@ namespace Alronia.Gui.AspNet.Ajax
 
 			if (UpdateOnRowChange)
 			{
-				GridClientEvents ce = ClientEvents;
-				ce.AfterCellEdit += (Cmn.IsEmpty(ClientEvents.AfterCellEdit) ? "" : ";") + "gridCellEditComplete(eventArgs)";
+				ClientEvents.AfterCellEdit += (Cmn.IsEmpty(ClientEvents.AfterCellEdit) ? "" : ";") + "gridCellEditComplete(eventArgs)";
 			}
 
 			// when in an ajax page, this sometimes doesn't get recreated and so, we lose the column edits
@@ -251,9 +249,7 @@ namespace Alronia.Gui.AspNet.Ajax
 			Swaf.BizObj.IBizObjCursor cur,
 			bool inContextOfOwnSelect)
 		{
-			IBizObjList bizObjs = cur.Source;
-			
-			Data.provider().setDataSource(bizObjs); 
+			Data.provider().setDataSource(cur.Source); 
 		}
 		
 		public void updateBizObjs(Swaf.BizObj.IBizObjCursor cur) 	{}
