@@ -93,8 +93,7 @@ cctl.id = '{1}';
           // coordinator, because its offline state id goes into the data URL.
           ActiveBizProc abp = BPC.getActiveBizProc(
    State.ParentBizProcIds[0]);
-    string s = string.Format(s_ajaxUrl, BPC.PageState.PageId, abp.OfflineState.Id);
-    GetDataUrl = s;
+    GetDataUrl = string.Format(s_ajaxUrl, BPC.PageState.PageId, abp.OfflineState.Id);
         }
         #endregion
         #region Properties
