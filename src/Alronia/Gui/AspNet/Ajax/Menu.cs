@@ -201,8 +201,7 @@ namespace Alronia.Gui.AspNet.Ajax
             {
                 renderMenuArea(writer, Items, Orientation, NumLayers, PrimaryCssClass, CssClass, ItemNumLayers, ItemCssClass, ClientID);
 
-                string html = sw.ToString();
-                clientState.SetAttribute("html", html);
+                clientState.SetAttribute("html", sw.ToString());
             }
         }
 
