@@ -183,8 +183,7 @@ namespace Alronia.Gui.AspNet.Ajax
             // The last character is dropped because setupFieldOptions leaves a trailing comma
             // after each entry.
             string options = (fieldOps.Length > 0) ? fieldOps.ToString(0, fieldOps.Length - 1) : "";
-            string jsonOptions = string.Format("{{\"parentBizProc\": \"{0}\", \"fields\": [{1}] }}", ParentBizProcIds, options);
-            Attributes.Add("data-options", jsonOptions);                                                                                
+            Attributes.Add("data-options", string.Format("{{\"parentBizProc\": \"{0}\", \"fields\": [{1}] }}", ParentBizProcIds, options));
 
             bool forPelvoto = Page is IPelvotoPage || (Page is PelvotoBasePage && ((PelvotoBasePage)Page).UsingAjax);
 
