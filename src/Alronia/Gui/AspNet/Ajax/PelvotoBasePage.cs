@@ -40,8 +40,7 @@ public class PelvotoBasePage : Swaf.Gui.AspNet2.BasePage, IPelvotoPage
 		MasterPageFile = s;
 		
 		base.OnPreInit(e);
-		bool b = (((Swaf.BizRule.IRuleManagerEx)Swaf.Application.globalApp.ruleMgr).getRuleInfo("isSecurePage", false) != null);
-		if(b)
+		if(((Swaf.BizRule.IRuleManagerEx)Swaf.Application.globalApp.ruleMgr).getRuleInfo("isSecurePage", false) != null)
 		{
 			m_checkForSslLinks = true;
 			System.Uri firstUrl = (System.Uri)App.sessionData["firstUrl"];
