@@ -34,8 +34,7 @@ namespace Alronia.Gui.AspNet
 			}
 			else if (string.Compare(typeName, "ratingcontrol", false) == 0)
 			{
-				RatingControl r = new RatingControl();
-				ctrl = r;
+				ctrl = new RatingControl();
 			}
 			
 			return ctrl;
