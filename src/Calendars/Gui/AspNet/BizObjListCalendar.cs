@@ -133,8 +133,7 @@ namespace Calendars.Gui.AspNet
 
     public DateTime[] calcRange()
     {
-      DateTime[] retVal = { getFirstDate(), getLastDate() };
-      return retVal;
+      return new DateTime[] { getFirstDate(), getLastDate() };
     }
     
     public DateTime SelectedDate

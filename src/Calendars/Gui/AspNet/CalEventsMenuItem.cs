@@ -79,8 +79,7 @@ namespace Calendars.Gui.AspNet
             IResults results = Application.currentApp.ruleMgr.execute("getCalendarEvents", CalendarId, FilterSortOption.createFilterSortOption(Filter, Sort), DetailLevel.Moderate, false, MaxElements );
             // A result that is not a business object list comes back as null, and the loop in
             // setupMenuItem would then fail.
-            IBizObjList eventList = results.CallResults as IBizObjList;
-            return eventList;
+            return results.CallResults as IBizObjList;
         }
     }
 }

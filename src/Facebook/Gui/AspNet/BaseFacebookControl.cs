@@ -98,8 +98,7 @@ namespace Facebook.Gui.AspNet
 				// The company is looked up each time from the current principal's "companyId" and
 				// the cached company rule; nothing is stored on the control.
 				object companyId = app.securityMgr.currentPrincipal.additionalInfo.get("companyId");
-				IBizObj companyInfo = app.ruleMgr.execute("getCachedCompanyInfo", companyId).CallResults as IBizObj;
-				return companyInfo;
+				return app.ruleMgr.execute("getCachedCompanyInfo", companyId).CallResults as IBizObj;
 			}
 		}
 
