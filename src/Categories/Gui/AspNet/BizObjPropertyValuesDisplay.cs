@@ -34,9 +34,9 @@ namespace Categories.Gui.AspNet {
 			string options = (string)CurrentBizObj.get("propertyOptions");
 
 			string widgetName = CatPropType.EditWidgetName;
-			// Privilege levels 3 and below, or a value flagged isReadOnly, get the type's
+			// Privilege levels ReadOnly and below, or a value flagged isReadOnly, get the type's
 			// read-only widget instead of the edit widget.
-			if ((int)EditPrivilege <= 3 || Swaf.Cmn.IsTrue(CurrentBizObj.get("isReadOnly")))
+			if ((int)EditPrivilege <= (int)Swaf.Security.Privileges.ReadOnly || Swaf.Cmn.IsTrue(CurrentBizObj.get("isReadOnly")))
 				widgetName = CatPropType.ReadOnlyWidgetName;
 
 			IWidgetFactory widgetFact = m_app.factories["WidgetFactories"].createFromNickName(widgetName) as IWidgetFactory;
