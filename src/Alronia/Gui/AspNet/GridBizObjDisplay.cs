@@ -260,8 +260,8 @@ namespace Alronia.Gui.AspNet {
     /// </summary>
     public string getRowId()
     {
-      int cidx = m_currentRowIndex++;
-      int bizIdx = cidx / m_rowsPerBizObj;
+      int rowIndex = m_currentRowIndex++;
+      int bizIdx = rowIndex / m_rowsPerBizObj;
 
       if (bizIdx < m_bizobjs.Count)
         return ((((IBizObj)m_bizobjs[bizIdx]).get("id")))
@@ -276,25 +276,25 @@ namespace Alronia.Gui.AspNet {
     /// </summary>
     public string getRowStyle()
     {
-      int cid = m_currentCellIndex++;
-      int cid2 = cid % m_cellsPerBizObj;
-      int rid = m_currentRowIndex - 1;
+      int cellIndex = m_currentCellIndex++;
+      int cellInGroup = cellIndex % m_cellsPerBizObj;
+      int rowIndex = m_currentRowIndex - 1;
       if (m_rowsPerBizObj == 2)
       {
 
-        int rid2 = rid % m_rowsPerBizObj;
+        int rowInGroup = rowIndex % m_rowsPerBizObj;
         // In two-row mode the second row of each record gets the thick separator; in the first row
         // only cell index 2 of every 4 takes the outer style.
-        if (rid2  % m_rowsPerBizObj != 0)
+        if (rowInGroup  % m_rowsPerBizObj != 0)
           return m_betweenBizObjRowStyle;
         else
-          return (cid2 != 2) ? m_innerCellStyle : m_outerCellStyle;
+          return (cellInGroup != 2) ? m_innerCellStyle : m_outerCellStyle;
       }
       else
       {
         // In one-row mode, the last cell of each group of m_cellsPerBizObj (index 3 with the
         // default 4) gets the outer style, without a right border.
-        return ((cid2 != (m_cellsPerBizObj - 1)) ?
+        return ((cellInGroup != (m_cellsPerBizObj - 1)) ?
                  m_innerCellStyle : m_outerCellStyle);
       }
 
