@@ -67,18 +67,18 @@ namespace Alronia.Gui.AspNet.Pelvoto2 {
 
         protected bool IsVisble {
             get {
-                bool t = true;
+                bool isVisible = true;
                 if (ChildVisibility != BizProcWidgetType.All) {
                     List<string> bizProcIds = State.ParentBizProcIds;
                     foreach (string bpid in bizProcIds) {
                         ActiveBizProc pbizProc = BPC.getActiveBizProc(bpid);
                         if (pbizProc != null)
-                             t = pbizProc.BizProc.IsChildTypeVisible(ChildVisibility);
-                        if (!t)
+                             isVisible = pbizProc.BizProc.IsChildTypeVisible(ChildVisibility);
+                        if (!isVisible)
                             break;
                     }
                 }
-                return t;
+                return isVisible;
             }
         }
 
