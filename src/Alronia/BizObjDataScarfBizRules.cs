@@ -46,11 +46,11 @@ namespace Alronia
                 // execute the information scarfing in parallel.
                 if (rg == null) {
                     rg = app.ruleMgr.executeAsync(
-                        "startBizObjDataScarf", (object)null, "", ruleParams);
+                        "startBizObjDataScarf", null, "", ruleParams);
                 }
                 else {
                     rg.executeAsync(
-                        "startBizObjDataScarf", (object)null, "", ruleParams);
+                        "startBizObjDataScarf", null, "", ruleParams);
                 }
             }
             if (rg != null) rg.waitForCompletion(true);
@@ -342,10 +342,10 @@ namespace Alronia
             Object results = null;
             if ((bool)scarfInfo.get("useParallel")) {
                 if (rg == null) {
-                    rg = app.ruleMgr.executeAsync(ruleName, (object)null, "", ruleParams);
+                    rg = app.ruleMgr.executeAsync(ruleName, null, "", ruleParams);
                 }
                 else {
-                    rg.executeAsync(ruleName, (object)null, "", ruleParams);
+                    rg.executeAsync(ruleName, null, "", ruleParams);
                 }
             }
             else {

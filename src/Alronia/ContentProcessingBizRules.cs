@@ -51,7 +51,7 @@ namespace Alronia
             Match ma = s_ruleCallRegex.Match(iname);
             if (ma.Success)
             {
-              IResults results = callRule(app, (string)ma.Groups["ruleName"].Value, (string)ma.Groups["params"].Value);
+              IResults results = callRule(app, ma.Groups["ruleName"].Value, ma.Groups["params"].Value);
               lst = results.CallResults as IBizObjList;
             }
           }
@@ -67,7 +67,7 @@ namespace Alronia
             {
               // The loop variable is checked before ns, so it hides an ns entry with the same
               // name.
-              pmap[(object)m.Groups["varName"].Value] = (object)bizObj;
+              pmap[m.Groups["varName"].Value] = bizObj;
               DictionaryStack dictStack = new DictionaryStack( new NameAddressSupportDictionaryWrapper(pmap), new NameAddressSupportDictionaryWrapper(ns) );
               bld.Append(app.resMgr.resolve(m.Groups["template"].Value, dictStack));
             }
@@ -85,10 +85,10 @@ namespace Alronia
         FlexiMap vmap = new FlexiMap();
         foreach( Match m in coll )
         {
-          IResults results = callRule(app, (string)m.Groups["ruleName"].Value, (string)m.Groups["params"].Value);
+          IResults results = callRule(app, m.Groups["ruleName"].Value, m.Groups["params"].Value);
           // A null result defines no variable. When a name is repeated, the later directive wins.
           if (results.CallResults != null)
-            vmap[(object)m.Groups["varName"].Value] = results.CallResults;
+            vmap[m.Groups["varName"].Value] = results.CallResults;
         }
         if (vmap.Count > 0)
           body = app.resMgr.resolve(body, new NameAddressSupportDictionaryWrapper(vmap));
@@ -129,9 +129,9 @@ namespace Alronia
         }
       }
       if (paramArr == null)
-        results = ((ISimpleRuleExecutor)app.ruleMgr).execute(ruleName);
+        results = app.ruleMgr.execute(ruleName);
       else
-        results = ((ISimpleRuleExecutor)app.ruleMgr).execute(ruleName, paramArr);
+        results = app.ruleMgr.execute(ruleName, paramArr);
       return results;
     }
   }

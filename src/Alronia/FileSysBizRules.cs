@@ -420,7 +420,7 @@ namespace Alronia
 
                 Binary mc = (Binary)file.get("data");
 
-                Stream content = mc.DataStream as Stream;
+                Stream content = mc.DataStream;
                 byte[] buffer = new byte[4096];
                 int read;
 
