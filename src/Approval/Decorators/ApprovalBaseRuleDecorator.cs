@@ -32,7 +32,7 @@ namespace Approval.Decorators
             // Registration happens in the constructor, keyed by the concrete class name. A second
             // decorator of the same class on one rule makes Decorators.Add act on the existing
             // key.
-            ruleMgr.getRuleInfo(((INameAddressSupport)ruleInfo).get("ruleName").ToString()).Decorators.Add(this.GetType().Name, this);
+            ruleMgr.getRuleInfo(ruleInfo.get("ruleName").ToString()).Decorators.Add(this.GetType().Name, this);
         }
 
         protected virtual void executePostRuleExecution(IRunningRule info, ref object ruleReturn, ref Exception ruleException)

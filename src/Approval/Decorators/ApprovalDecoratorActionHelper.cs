@@ -72,7 +72,7 @@ namespace Approval.Decorators
                                             //verify subordinated type
                                             foreach (IBizObj ai in approvalManager.ApprovalInfos)
                                                 if (ai != null)
-                                                    if (bizObj.type.Name.Equals(((INameAddressSupport)ai).get("set")))
+                                                    if (bizObj.type.Name.Equals(ai.get("set")))
                                                     {
                                                         approvalInfos = ai;
                                                         break;
@@ -90,22 +90,22 @@ namespace Approval.Decorators
                                     // For a set type, the master and every subordinate whose
                                     // parent field is not empty are checked separately. Duplicate
                                     // ids make Dictionary.Add throw.
-                                    if (((INameAddressSupport)approvalInfos).get("set") != null)
+                                    if (approvalInfos.get("set") != null)
                                     {
-                                        type = ((INameAddressSupport)approvalInfos).get("id").ToString();
+                                        type = approvalInfos.get("id").ToString();
 
-                                        IBizObjList subOrdinated = ((INameAddressSupport)bizObj).get(((INameAddressSupport)approvalInfos).get("subs").ToString()) as IBizObjList;
-                                        IBizObj masterBiz = ((INameAddressSupport)bizObj).get(((INameAddressSupport)approvalInfos).get("master").ToString()) as IBizObj;
+                                        IBizObjList subOrdinated = bizObj.get(approvalInfos.get("subs").ToString()) as IBizObjList;
+                                        IBizObj masterBiz = bizObj.get(approvalInfos.get("master").ToString()) as IBizObj;
 
-                                        set.Add(((INameAddressSupport)masterBiz).get("id") as Guid, masterBiz);
+                                        set.Add(masterBiz.get("id") as Guid, masterBiz);
                                         foreach (IBizObj biz in subOrdinated)
-                                            if (!((INameAddressSupport)biz).get(parentFieldName).Equals(Guid.Empty))
-                                                set.Add(((INameAddressSupport)biz).get("id") as Guid, biz);
+                                            if (!biz.get(parentFieldName).Equals(Guid.Empty))
+                                                set.Add(biz.get("id") as Guid, biz);
                                     }
                                     else
                                     {
                                         if (bizObj.containsField(parentFieldName))
-                                            fieldId = ((INameAddressSupport)bizObj).get(parentFieldName) as Guid;
+                                            fieldId = bizObj.get(parentFieldName) as Guid;
                                         // A plain object is keyed by its parent field value. That
                                         // key is null when the field is missing, and
                                         // Dictionary.Add then throws.
@@ -114,7 +114,7 @@ namespace Approval.Decorators
 
                                     foreach (KeyValuePair<Guid, IBizObj> elem in set)
                                     {
-                                        IResults results = app.ruleMgr.execute("getApprovalSet", type, ((INameAddressSupport)elem.Value).get("id") as Guid);
+                                        IResults results = app.ruleMgr.execute("getApprovalSet", type, elem.Value.get("id") as Guid);
                                         if (results.ExceptionInfo == null)
                                         {
                                             if (results.CallResults == null)
@@ -125,7 +125,7 @@ namespace Approval.Decorators
                                                 continue;
                                             }
                                             
-                                            ((INameAddressSupport)ruleContext).put("actionType", actionType);
+                                            ruleContext.put("actionType", actionType);
                                             // setupApprovalData's bool result decides this object.
                                             // A failure or a non-bool result counts as false.
                                             results = app.ruleMgr.execute(ruleContext, "setupApprovalData", m_ruleInfo.Info.Name,
@@ -171,9 +171,9 @@ namespace Approval.Decorators
         {
             if (company != null)
             {
-                if (Convert.ToInt16(((INameAddressSupport)company).get("approvalState")) == (int)CompanyApprovalState.Enable)
+                if (Convert.ToInt16(company.get("approvalState")) == (int)CompanyApprovalState.Enable)
                     return CompanyApprovalState.Enable;
-                else if (Convert.ToInt16(((INameAddressSupport)company).get("approvalState")) == (int)CompanyApprovalState.NotSet)
+                else if (Convert.ToInt16(company.get("approvalState")) == (int)CompanyApprovalState.NotSet)
                     return CompanyApprovalState.NotSet;
             }
             return CompanyApprovalState.Disable;

@@ -41,7 +41,7 @@ namespace Approval.Decorators
 
                     IBizObjList parentList = ruleReturn as IBizObjList;
 
-                    IResults company = ((ISimpleRuleExecutor)Application.currentApp.ruleMgr).execute("checkForCompanyApproval");
+                    IResults company = Application.currentApp.ruleMgr.execute("checkForCompanyApproval");
                     if (company.ExceptionInfo == null)
                         if (company.CallResults is IBizObj)
                         {
@@ -53,7 +53,7 @@ namespace Approval.Decorators
                                     string parentName = parentList.objectType.Name;
                                     // Approval records are looked up by the list's object type
                                     // name, for example "Contact".
-                                    company = ((ISimpleRuleExecutor)app.ruleMgr).execute("getApprovalData", parentName, companyId);
+                                    company = app.ruleMgr.execute("getApprovalData", parentName, companyId);
                                     if (company.ExceptionInfo == null)
                                         if (company.CallResults is IBizObjList)
                                         {

@@ -44,7 +44,7 @@ namespace Approval.Decorators
                     // This flag tells executeApprovalAction that the call is a rollback after a
                     // failed update.
                     ruleContext.put("PostRuleExecutionRollBackCall", 1);
-                    IResults results = ((ISimpleRuleExecutor)app.ruleMgr).execute(
+                    IResults results = app.ruleMgr.execute(
                                             ruleContext, "executeApprovalAction", bizObj, ApprovalActionState.Rollback);
 
                     //there is no need to verify the execution result.
