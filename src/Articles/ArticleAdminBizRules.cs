@@ -435,7 +435,7 @@ namespace Articles
 				{
 					articleMap.put("uniqueTitle", temp);
 
-					articleMap.put("companyId", ( (Guid)ActiveCompanyId) );
+					articleMap.put("companyId", ActiveCompanyId );
 	
                     IBizObj parentPictureObj = app.appData["DA.Articles.GetArticleIdByUniqueTitle", articleMap] as IBizObj;
     				
@@ -640,7 +640,7 @@ namespace Articles
 			{
                 pictureMap.put("uniqueTitle", parentIdTemp);
 
-                pictureMap.put("companyId", ((Guid)ActiveCompanyId));
+                pictureMap.put("companyId", ActiveCompanyId);
 
                 pictureMap.put("listDetailLevel", DetailLevel.minimum);
 

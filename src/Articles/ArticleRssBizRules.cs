@@ -106,30 +106,30 @@ namespace Articles {
                             // an item.
                             if (i == 0) {
                                 // write feed
-                                xw.WriteElementString("title", ((Object)a.get("title")).ToString());
+                                xw.WriteElementString("title", a.get("title").ToString());
                                 xw.WriteElementString("link", href);
-                                xw.WriteElementString("description", ((Object)a.get("summary")).ToString());
+                                xw.WriteElementString("description", a.get("summary").ToString());
                                 // Only one of the two dates needs to be present for this branch;
                                 // the flag picks between them when both exist.
-                                if ((Object)feed.get("rootArticle.counts.dateUpdated") != null || 
-                                    (Object)feed.get("rootArticle.counts.dateCreated") != null)
+                                if (feed.get("rootArticle.counts.dateUpdated") != null || 
+                                    feed.get("rootArticle.counts.dateCreated") != null)
                                 {
-                                    if ((useLastUpdateAsFeedDate && (Object)feed.get("rootArticle.counts.dateUpdated") != null) ||
-                                        (Object)feed.get("rootArticle.counts.dateCreated") == null) xw.WriteElementString("lastBuildDate", 
+                                    if ((useLastUpdateAsFeedDate && feed.get("rootArticle.counts.dateUpdated") != null) ||
+                                        feed.get("rootArticle.counts.dateCreated") == null) xw.WriteElementString("lastBuildDate", 
                                         GetRFC822Date((DateTime)feed.get("rootArticle.counts.dateUpdated")));
                                     else xw.WriteElementString("lastBuildDate", 
                                         GetRFC822Date((DateTime)feed.get("rootArticle.counts.dateCreated")));
                                 } else {
                                     xw.WriteElementString("lastBuildDate", GetRFC822Date(DateTime.Now));
                                     }
-                                if ((Object)feed.get("rootArticle.publishDate") != null) 
+                                if (feed.get("rootArticle.publishDate") != null) 
                                     xw.WriteElementString("pubDate", 
                                     GetRFC822Date((DateTime)feed.get("rootArticle.publishDate")));
                                 string[] keywords = null;
                                 // Keywords are space separated; each one becomes its own category
                                 // element.
-                                if ((Object)a.get("keyword") != null)
-                                    keywords = ((Object)a.get("keyword")).ToString().Split(new char[] {' '});
+                                if (a.get("keyword") != null)
+                                    keywords = a.get("keyword").ToString().Split(new char[] {' '});
                                 if (keywords != null) {
                                     for (int k = 0; k < keywords.Length; k ++)
                                         xw.WriteElementString("category", keywords[k]);
@@ -140,23 +140,23 @@ namespace Articles {
                                 
                                     xw.WriteStartElement("image");
                                         xw.WriteElementString("url", image);
-                                        xw.WriteElementString("title", ((Object)a.get("title")).ToString());
+                                        xw.WriteElementString("title", a.get("title").ToString());
                                         xw.WriteElementString("link", image);
                                     xw.WriteEndElement();
                                     
                                     if (includePodCastTag) {
                                         xw.WriteElementString("itunes:author", 
-                                            ((Object)a.get("publishAuthorName")).ToString());
+                                            a.get("publishAuthorName").ToString());
                                         xw.WriteElementString("itunes:subtitle", 
-                                            ((Object)a.get("title")).ToString());
+                                            a.get("title").ToString());
                                         xw.WriteElementString("itunes:summary", 
-                                            ((Object)a.get("summary")).ToString());
+                                            a.get("summary").ToString());
                                         xw.WriteElementString("itunes:explicit", "No");
                                         xw.WriteStartElement("itunes:owner");
                                             xw.WriteElementString("itunes:name", 
-                                                ((Object)a.get("publishAuthorName")).ToString());
+                                                a.get("publishAuthorName").ToString());
                                             xw.WriteElementString("itunes:email", 
-                                                ((Object)a.get("counts.lastChildUpdatedBy.contact.email")).ToString());
+                                                a.get("counts.lastChildUpdatedBy.contact.email").ToString());
                                         xw.WriteEndElement();                                        
                                         xw.WriteStartElement("itunes:image");
                                             xw.WriteAttributeString("href", image);
@@ -179,8 +179,8 @@ namespace Articles {
                                 // Falls back to now, then to created or updated per the flag when
                                 // both dates exist, and a real publish date always wins.
                                 DateTime articleDate = DateTime.Now;
-                                if ((Object)a.get("counts.dateCreated") != null && 
-                                        (Object)a.get("counts.dateUpdated") != null) 
+                                if (a.get("counts.dateCreated") != null && 
+                                        a.get("counts.dateUpdated") != null) 
                                 {
                                     if (useLastUpdateAsFeedDate) articleDate = 
                                         (DateTime)a.get("counts.dateUpdated"); 
@@ -188,12 +188,12 @@ namespace Articles {
                                         (DateTime)a.get("counts.dateCreated");
                                 }                                
                                 // MinValue is treated as an unset publish date.
-                                if ((Object)a.get("publishDate") != null && (DateTime)a.get("publishDate") != DateTime.MinValue) 
+                                if (a.get("publishDate") != null && (DateTime)a.get("publishDate") != DateTime.MinValue) 
                                     articleDate = (DateTime)a.get("publishDate");
-                                string desc = ((Object)a.get("summary")).ToString();
-                                if (useBodyAsDescription) desc = ((Object)a.get("body")).ToString();
+                                string desc = a.get("summary").ToString();
+                                if (useBodyAsDescription) desc = a.get("body").ToString();
                                 xw.WriteStartElement("item");
-                                    xw.WriteElementString("title", ((Object)a.get("title")).ToString());
+                                    xw.WriteElementString("title", a.get("title").ToString());
                                     xw.WriteElementString("link", link1);
                                     xw.WriteElementString("guid", link1);
                                     xw.WriteElementString("description", desc);
@@ -210,7 +210,7 @@ namespace Articles {
                                         for (int j = 0; j < attachList.numElements; j ++) {
                                             IBizObj file = attachList[j];
                                             // collect attachments and schedule inside <item> element
-                                            mediaType mt = calcMediaType(((Object)file.get("filePathName")).ToString());
+                                            mediaType mt = calcMediaType(file.get("filePathName").ToString());
                                             // Each supported file is written as its own item
                                             // following the article item, not nested inside it.
                                             if (file != null && mt != mediaType.NotSupported) {
@@ -219,10 +219,10 @@ namespace Articles {
                                                     xw.WriteStartElement("enclosure");
                                                         xw.WriteAttributeString("url", string.Format("{0}/{1}", 
                                                             href, 
-                                                            ((Object)file.get("fileUrl")).ToString().Replace("\\", "/")));
+                                                            file.get("fileUrl").ToString().Replace("\\", "/")));
                                                         // The size field is a display string, so it is
                                                         // converted back to bytes for the enclosure length.
-                                                        xw.WriteAttributeString("length", calcLength(((Object)file.get("size")).ToString()));
+                                                        xw.WriteAttributeString("length", calcLength(file.get("size").ToString()));
                                                         xw.WriteAttributeString("type", (
                                                             mt == mediaType.Audio ? "audio/mpeg" : (
                                                             mt == mediaType.Video ? "video/mp4" : 
@@ -231,17 +231,17 @@ namespace Articles {
 
                                                     xw.WriteElementString("category", "Podcasts");
                                                     xw.WriteElementString("itunes:author", 
-                                                        ((Object)a.get("publishAuthorName")).ToString());
+                                                        a.get("publishAuthorName").ToString());
                                                     xw.WriteElementString("itunes:subtitle", 
-                                                        ((Object)a.get("title")).ToString());
+                                                        a.get("title").ToString());
                                                     xw.WriteElementString("itunes:summary", 
-                                                        ((Object)a.get("summary")).ToString());
+                                                        a.get("summary").ToString());
                                                     xw.WriteElementString("itunes:explicit", "No");
                                                     // Duration is derived from the size field's number,
                                                     // not from media metadata.
-                                                    xw.WriteElementString("itunes:duration", calcDuration(((Object)file.get("size")).ToString()));
+                                                    xw.WriteElementString("itunes:duration", calcDuration(file.get("size").ToString()));
                                                     xw.WriteElementString("itunes:keywords", 
-                                                        Convert.ToString((Object)a.get("keyword")));
+                                                        Convert.ToString(a.get("keyword")));
                                                     
                                                 xw.WriteEndElement();
                                                 }

@@ -46,9 +46,9 @@ namespace Articles
                     {
                         // The privilege name is "AppFunctions.FileSysCache-" followed by the
                         // company id and the file's cache name.
-                        if (!((Swaf.Security.ISecurityPrincipal)CurrentPrincipal).hasPrivilege(
+                        if (!CurrentPrincipal.hasPrivilege(
                             new StringBuilder(100).Append("AppFunctions.FileSysCache-").Append(
-                            (Swaf.BGuid.Guid)ActiveCompanyId).Append((string)file.get("fileCacheName")).ToString()))
+                            ActiveCompanyId).Append((string)file.get("fileCacheName")).ToString()))
                             authorized = false;
                         else
                             file.put("authorized", true);
@@ -65,9 +65,9 @@ namespace Articles
                         // uses the whole name.
                         file.put("fileImageUrl",
                             String.Format("/img/{0}/FsSize/FileTypeImages/{1}.image",
-                                ((IBizObj)ActiveCompany).get("settings.defaultMediaCatalogName"),
+                                ActiveCompany.get("settings.defaultMediaCatalogName"),
                                 fileName.Substring(fileName.LastIndexOf('.') + 1)));
-                        string shortName = "/" + (string)((IBizObj)ActiveCompany).get("shortName");
+                        string shortName = "/" + (string)ActiveCompany.get("shortName");
                         file.put("fileUrl", String.Format("/filesys{0}/{1}/{2}",
                             shortName,
                             file.get("fileCacheName"),
@@ -158,7 +158,7 @@ namespace Articles
                 string fileName = (string)file.get("filePathName");
                 file.put("fileImageUrl",
                     String.Format("/img/{0}/FsSize/FileTypeImages/{1}.image",
-                        ((IBizObj)ActiveCompany).get("settings.defaultMediaCatalogName"),
+                        ActiveCompany.get("settings.defaultMediaCatalogName"),
                         fileName.Substring(fileName.LastIndexOf('.') + 1)));
             }
             return list;

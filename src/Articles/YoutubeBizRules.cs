@@ -95,7 +95,7 @@ namespace Articles
               FlexiMap fm = new FlexiMap(m, false);
 
               rg = context.RuleGroup;
-              ((IRuleExecutor)rg).executeAsync(context, "addYoutubeArticle", null, null, fm);
+              rg.executeAsync(context, "addYoutubeArticle", null, null, fm);
             }
           }
         }
@@ -197,7 +197,7 @@ namespace Articles
         fm["baseArticleUniqueName"] = info["baseArticleUniqueName"];
 
         // Page 1 is run first and awaited because its total decides how many more pages to fetch.
-        IRuleGroup rg = app.ruleMgr.executeAsync(context, "getYoutubeResponseDoc", null, (string)null, fm);
+        IRuleGroup rg = app.ruleMgr.executeAsync(context, "getYoutubeResponseDoc", null, null, fm);
         rg.waitForCompletion(true);
 
         responseDoc = rg.CallResults as XmlDocument;
@@ -215,7 +215,7 @@ namespace Articles
           {
             fm["page"] = pc;
             FlexiMap fmx = new FlexiMap(fm, false);
-            ((IRuleExecutor)rg).executeAsync(context, "getYoutubeResponseDoc", null, null, fmx);
+            rg.executeAsync(context, "getYoutubeResponseDoc", null, null, fmx);
           }
         }
         else

@@ -85,7 +85,7 @@ namespace Articles.Gui
                 bool tryCurrentBizObj = m_currentBizObj != null;
 
                 INameAddressSupport funcTree = (INameAddressSupport)CurrentPrincipal.get("AppFunctions");
-                string rootKey = m_currentBizObj == null ? idKey : ((INameAddressSupport)m_currentBizObj).get("id").ToString();
+                string rootKey = m_currentBizObj == null ? idKey : m_currentBizObj.get("id").ToString();
                 if (rootKey != null)
                 {
                     if (funcTree.containsField(rootKey))
@@ -95,11 +95,11 @@ namespace Articles.Gui
                         // The assignment inside the condition reuses rootKey as the key being
                         // tested. After this chain, rootKey holds the last key that was tried, not
                         // necessarily the article's own id.
-                        if (((INameAddressSupport)m_currentBizObj).get("parentId") != null
-                            && funcTree.containsField(rootKey = ((INameAddressSupport)m_currentBizObj).get("parentId").ToString()))
+                        if (m_currentBizObj.get("parentId") != null
+                            && funcTree.containsField(rootKey = m_currentBizObj.get("parentId").ToString()))
                             priv = (Swaf.Security.Privileges)funcTree.get(rootKey);
-                        else if (((INameAddressSupport)m_currentBizObj).get("rootId") != null
-                            && funcTree.containsField(rootKey = ((INameAddressSupport)m_currentBizObj).get("rootId").ToString()))
+                        else if (m_currentBizObj.get("rootId") != null
+                            && funcTree.containsField(rootKey = m_currentBizObj.get("rootId").ToString()))
                             priv = (Swaf.Security.Privileges)funcTree.get(rootKey);
                         else
                             priv = this.CurrentPrincipal.getPrivilege("AppFunctions.ManageArticles");
@@ -176,7 +176,7 @@ namespace Articles.Gui
             if (parentId == null && Cmn.IsEmpty(UseAssociationName))
             {
                 if (CurrentBizObj != null)
-                    parentId = ((INameAddressSupport)CurrentBizObj).get("parentId");
+                    parentId = CurrentBizObj.get("parentId");
             }
             if (parentId is string)
             {
@@ -189,12 +189,12 @@ namespace Articles.Gui
                     parentId = null;
             }
 
-            ((INameAddressSupport)obj).put("parentId", parentId);
-            ((INameAddressSupport)obj).put("id", new Guid());
-            ((INameAddressSupport)obj).put("artId", ((INameAddressSupport)obj).get("id"));
-            ((INameAddressSupport)obj).put("counts.author.id", ((INameAddressSupport)CurrentUser).get("id"));
-            ((INameAddressSupport)obj).put("treeName", ArticleTreeName);
-            ((INameAddressSupport)obj).put("companyId", ActiveCompanyId);
+            obj.put("parentId", parentId);
+            obj.put("id", new Guid());
+            obj.put("artId", obj.get("id"));
+            obj.put("counts.author.id", CurrentUser.get("id"));
+            obj.put("treeName", ArticleTreeName);
+            obj.put("companyId", ActiveCompanyId);
 
             return obj;
         }
@@ -440,7 +440,7 @@ namespace Articles.Gui
             // assigned when it was created.
             string newTreeName = State.State["objectTreeName"] as string;
             if (!Cmn.IsEmpty(newTreeName))
-                ((INameAddressSupport)bizObj).put("treeName", newTreeName);
+                bizObj.put("treeName", newTreeName);
 
             return new object[] { bizObj };
         }
@@ -647,7 +647,7 @@ namespace Articles.Gui
             if (!refreshOnly && m_currentBizObj == null && !Cmn.IsEmpty(UseAssociationName))
                 addNewBizObj();
 
-            if (CurrentBizObj != null && ((INameAddressSupport)CurrentBizObj).get("parentId") == null && !Cmn.IsEmpty(UseAssociationName))
+            if (CurrentBizObj != null && CurrentBizObj.get("parentId") == null && !Cmn.IsEmpty(UseAssociationName))
                 setupAssociatedBizObjParentId(true);
 
             base.updateBizObj(refreshOnly);
@@ -662,7 +662,7 @@ namespace Articles.Gui
         {
             object parentId = getActivePid(true);
 
-            ((INameAddressSupport)CurrentBizObj).put("parentId", parentId);
+            CurrentBizObj.put("parentId", parentId);
 
             if (setupParent)
             {
@@ -693,7 +693,7 @@ namespace Articles.Gui
                     success = false;
                 }
                 else
-                    ((INameAddressSupport)obj).put("parentId", gid);
+                    obj.put("parentId", gid);
             }
 
             string origUnique = (string)obj["uniqueTitle"];
