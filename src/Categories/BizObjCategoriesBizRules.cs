@@ -176,7 +176,7 @@ namespace Categories
       public void deleteCategorySet(IApplication app, IRuleContext context, Guid setId)
       {
          FlexiMap fiMap = new FlexiMap();
-         fiMap.put("setId", (object)setId);
+         fiMap.put("setId", setId);
 
          // delete keyword matches and keywords of the set and then delete the set itself
          int rowsAffected = (int)app.appData.get("DA.FilterSort.DeleteAllArticleKeywordMatchesForKeywordSet", fiMap);

@@ -40,7 +40,7 @@ namespace Contacts
 
                 // Delegates to backupCompanyContacts so the same rule context, and its zipWriter,
                 // is used.
-                IResults results = ((ISimpleRuleExecutor)app.ruleMgr)
+                IResults results = app.ruleMgr
                                 .execute(context, "backupCompanyContacts", backupSince,
                                         data.get("backupCompanies") as IBizObjList, zOut);
             }
@@ -56,7 +56,7 @@ namespace Contacts
             if (BackupHelper.shouldPerform(data, "includeContacts"))
             {
                 ZipFile zipFile = inputParams[3] as ZipFile;
-                IResults results = ((ISimpleRuleExecutor)app.ruleMgr)
+                IResults results = app.ruleMgr
                                 .execute(context, "restoreCompanyContacts", data, zipFile);
             }
         }

@@ -42,11 +42,11 @@ namespace Contacts
                         IDictionary workSet = new NameAddressSupportDictionaryWrapper(contactData);
                         // The body is processed again for every contact, so any per-contact output
                         // of processContent is kept.
-                        results = context.RuleGroup.execute("processContent", info, ((object)valuesToUse["body"]).ToString());
+                        results = context.RuleGroup.execute("processContent", info, valuesToUse["body"].ToString());
                         string contentString = results.CallResults as string;
                         mailData["body"] = app.resMgr.resolve(contentString, workSet);
                         mailData["emailTo"] = contactData["email"];
-                        mailData["subject"] = app.resMgr.resolve(((object)valuesToUse["title"]).ToString(), workSet);
+                        mailData["subject"] = app.resMgr.resolve(valuesToUse["title"].ToString(), workSet);
                         // A failed send for one contact is swallowed so the rest of the list still
                         // gets mail.
                         try

@@ -505,7 +505,7 @@ namespace Contacts
                             IBizObj oldContact = rv.CallResults as IBizObj;
                             if (oldContact != null)
                             {
-                                string oldUniqueTitle = oldContact.get<string>("uniqueTitle") as string;
+                                string oldUniqueTitle = oldContact.get<string>("uniqueTitle");
                                 if (!Cmn.IsEmpty(oldUniqueTitle))
                                 {
                                     //find articles that equal oldUniqueTitle and change to new
@@ -524,7 +524,7 @@ namespace Contacts
                                     {
                                         foreach (IBizObj article in articles)
                                         {
-                                            string aUniqueTitle = article.get<string>("uniqueTitle") as string;
+                                            string aUniqueTitle = article.get<string>("uniqueTitle");
                                             // Articles whose uniqueTitle starts with the old title
                                             // keep their suffix under the new one. With old
                                             // "AcmeCo" and new "AcmeInc", "AcmeCoNews" becomes

@@ -83,7 +83,7 @@ namespace BackupRestoreDeploy.Gui
         public void syncComplete(UserAsyncRuleCall callInfo)
         {
             // Throws if the rule result is not a SyncStatusInfo.
-            SyncStatusInfo si = ((IResults)callInfo.RuleGroup).CallResults as SyncStatusInfo;
+            SyncStatusInfo si = callInfo.RuleGroup.CallResults as SyncStatusInfo;
             FlexiMap param = new FlexiMap();
             param["siteUrl"] = si.SyncSiteUrl;
             displayMessage("Info-SiteSyncCompletedSuccessfully", param);

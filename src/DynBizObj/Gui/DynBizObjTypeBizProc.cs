@@ -35,7 +35,7 @@ namespace DynBizObj.Gui
     public override Privileges CurrentEditPrivilege
     {
       // Editing dynamic object types uses the article management privilege.
-      get { return (Privileges)CurrentPrincipal.getPrivilege("AppFunctions.ManageArticles"); }
+      get { return CurrentPrincipal.getPrivilege("AppFunctions.ManageArticles"); }
     }
 
     protected override void setupRuleNames()
