@@ -81,7 +81,7 @@ namespace Articles.Gui
                 // The -1 sentinel means no privilege has been resolved yet. The lookup tries the
                 // item's id, then its parentId, then its rootId, then the ManageArticles function,
                 // and finally the "pid" state as a last resort.
-                Swaf.Security.Privileges priv = (Swaf.Security.Privileges)(-1);
+                Swaf.Security.Privileges priv = Swaf.Security.Privileges.NotSet;
                 bool tryCurrentBizObj = m_currentBizObj != null;
 
                 INameAddressSupport funcTree = (INameAddressSupport)CurrentPrincipal.get("AppFunctions");
@@ -109,7 +109,7 @@ namespace Articles.Gui
                 // This only runs when there was no id to look up, or when the id lookup failed and
                 // no current object existed to fall back on. It then tries the list's parent "pid"
                 // before the ManageArticles privilege.
-                if ((int)priv == -1)
+                if (priv == Swaf.Security.Privileges.NotSet)
                 {
                     idName = m_procState["pid"];
                     idKey = idName == null ? null : idName.ToString();
@@ -123,7 +123,7 @@ namespace Articles.Gui
                 // Privileges below zero is the "not resolved" marker. When neither the function
                 // tree nor the ManageArticles fallback yields a value, the caller gets 0, so a -1
                 // never leaks out.
-                return (int)priv == -1 ? (Swaf.Security.Privileges)0 : priv;
+                return priv == Swaf.Security.Privileges.NotSet ? Swaf.Security.Privileges.None : priv;
             }
         }
 
