@@ -70,11 +70,11 @@ namespace Alronia {
          setupCookies(resp.Cookies, scarfInfo);
 
          var receiveStream = resp.GetResponseStream();
-         var x = new StreamReader(receiveStream).ReadToEnd();
+         var responseText = new StreamReader(receiveStream).ReadToEnd();
          receiveStream.Close();
          resp.Close();
 
-         return x;
+         return responseText;
       }
 
       protected void setupCookies(CookieCollection curCookies, IBizObj scarfInfo) {

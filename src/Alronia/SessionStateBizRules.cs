@@ -48,14 +48,14 @@ namespace Alronia
 
     protected void findIt(INameAddressSupport i)
     {
-      bool y = false;
+      bool foundControl = false;
       foreach (DictionaryEntry de in i)
       {
         object val = de.Value;
 
         if (val is Control)
         {
-          y = true;
+          foundControl = true;
         }
         else if (val is Swaf.IDescriptive)
         {
