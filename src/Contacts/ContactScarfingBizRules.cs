@@ -386,12 +386,12 @@ namespace Contacts
           }
 
           //Handle elementSegments.
-          IBizObjList twixes = connectorInfo["elementSegments"] as IBizObjList;
-          if (null != twixes)
+          IBizObjList segments = connectorInfo["elementSegments"] as IBizObjList;
+          if (null != segments)
           {
-            foreach (IBizObj twix in twixes)
+            foreach (IBizObj segment in segments)
             {
-              Regex elementRegex = new Regex((string)twix["elementRegex"], RegexOptions.Singleline);
+              Regex elementRegex = new Regex((string)segment["elementRegex"], RegexOptions.Singleline);
               MatchCollection matches = elementRegex.Matches(resultText ?? "");
               if (matches.Count > 0)
               {
@@ -402,7 +402,7 @@ namespace Contacts
 
                 // All matches are joined with ", " and the trailing separator is dropped. For
                 // example, matches a and b give "a, b".
-                conArticle[(string)twix["fieldName"]] = tags.Length == 0 ? "" : tags.ToString(0, tags.Length - 2);
+                conArticle[(string)segment["fieldName"]] = tags.Length == 0 ? "" : tags.ToString(0, tags.Length - 2);
               }
             }
           }
