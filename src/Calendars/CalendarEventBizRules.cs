@@ -336,13 +336,13 @@ namespace Calendars
                     calEvent.put("maxCapacity", 0);
                     calEvent.clearDirtyFlags();
                 }
-                IBizObjList ebl = app.appData.get("DA.Calendar.GetCalendarEventEnrolled", fields)
+                IBizObjList enrolled = app.appData.get("DA.Calendar.GetCalendarEventEnrolled", fields)
                     as IBizObjList;
-                if (ebl is IBizObjList)
+                if (enrolled is IBizObjList)
                 {
-                    calEvent.put("enrolled", ebl);
+                    calEvent.put("enrolled", enrolled);
                     // currentEnrollment is the number of enrolled rows returned.
-                    calEvent.put("currentEnrollment", ebl.numElements);
+                    calEvent.put("currentEnrollment", enrolled.numElements);
                 }
             }
             // An event loaded with a location id already has a stored address, so it is marked not
@@ -361,11 +361,11 @@ namespace Calendars
             FlexiMap fields = new FlexiMap();
             fields.put("eventId", eventId);
             fields.put("userId", userId);
-            IBizObj ebl =
+            IBizObj enrollment =
                 app.appData.get("DA.Calendar.GetIsUserEnrolled", fields) as IBizObj;
 
             // Any returned row means the user is enrolled.
-            return (ebl != null);
+            return (enrollment != null);
         }
 
         /// <summary>
