@@ -15,7 +15,7 @@ namespace Approval.Decorators
     /// </summary>
     public class ApprovalBaseRuleDecorator : IApprovalDecorator
     {
-        protected IBizObj de;
+        protected IBizObj m_approval;
 
         protected IBizObj m_company;
         public IApplication App
@@ -26,7 +26,7 @@ namespace Approval.Decorators
         public ApprovalBaseRuleDecorator(IBizObj ruleInfo, IBizObj approvalInfo)
         {
             if (approvalInfo != null)
-                de = approvalInfo;
+                m_approval = approvalInfo;
 
             IRuleManagerEx ruleMgr = Application.globalApp.ruleMgr as IRuleManagerEx;
             // Registration happens in the constructor, keyed by the concrete class name. A second

@@ -105,9 +105,9 @@ namespace Approval.Decorators
             get
             {
                 string r = "";
-                if (de != null)
-                    if (de.containsField("getListRuleName"))
-                        r = this.de.get("getListRuleName") as string;
+                if (m_approval != null)
+                    if (m_approval.containsField("getListRuleName"))
+                        r = this.m_approval.get("getListRuleName") as string;
                 return r;
             }
         }
