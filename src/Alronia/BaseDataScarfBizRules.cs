@@ -116,8 +116,7 @@ namespace Alronia {
 
       protected string fixupUserName(string rawUserName) {
          // "_5F00_" is turned back into "_"; for example " a_5F00_b " becomes "a_b".
-         string fullUrl = rawUserName.Trim().Replace("_5F00_", "_");
-         return fullUrl;
+         return rawUserName.Trim().Replace("_5F00_", "_");
       }
 
       protected ResponseContent getResponse(string url, IBizObj scarfInfo) {

@@ -15,8 +15,7 @@ namespace Alronia
         {
             FlexiMap fmInParams = new FlexiMap();
             fmInParams.put("companyId", BaseBizRules.ActiveCompanyId);
-            IBizObjList outParams = app.appData.get("DA.FileSys.GetCompanyCaches", fmInParams) as IBizObjList;
-            return outParams;
+            return app.appData.get("DA.FileSys.GetCompanyCaches", fmInParams) as IBizObjList;
         }
 
         public IBizObj getFileSysCacheDetailsFromName(IApplication app, IRuleContext context, string cacheName, bool createIfNotFound)

@@ -29,8 +29,7 @@ namespace Alronia
           // this tags this with the type, so the script doesnt get executed
           content = new System.Text.StringBuilder("<script  type='text/x-jquery-tmpl'>").Append(content).Append("</script>").ToString();
 
-          RestServiceCallResponse res = new RestServiceCallResponse(content);
-          return res;
+          return new RestServiceCallResponse(content);
         }
         catch (Exception e)
         {

@@ -99,8 +99,7 @@ namespace Articles
       p["relatedItemId"] = associatedId;
       p["associationName"] = associationName;
       
-      IBizObjList list = app.appData.get("DA.Articles.GetArticlesAssociateWithIdName", p) as IBizObjList;
-      return list;
+      return app.appData.get("DA.Articles.GetArticlesAssociateWithIdName", p) as IBizObjList;
     }
 
     public Swaf.BizObj.IBizObjList getAllAssociationsToArticle(Swaf.IApplication app, IRuleContext context,

@@ -64,8 +64,7 @@ namespace Articles.Gui
 
             public override IBizObj createNewBizObj()
             {
-                IBizObj obj = base.createNewBizObj();
-                return obj;
+                return base.createNewBizObj();
             }
         }
 }
