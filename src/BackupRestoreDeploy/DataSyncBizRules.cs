@@ -245,8 +245,7 @@ namespace BackupRestoreDeploy
         public IBizObjList getRemoteSiteCompaniesForDataSync(IApplication app, IRuleContext context, string remoteSiteUrl)
         {
             IResults rcRemote = app.ruleMgr.remoteExecute("getLocalCompaniesForDataSync", remoteSiteUrl);
-            IBizObjList boRemote = rcRemote.CallResults as IBizObjList;
-            return boRemote;
+            return rcRemote.CallResults as IBizObjList;
         }
 
         public void uploadClientSyncBackup(IApplication app, IRuleContext context, IBizObj backupInfo)
@@ -371,8 +370,7 @@ namespace BackupRestoreDeploy
         {
             FlexiMap paramsMap = new FlexiMap();
             paramsMap.put("companyId", ActiveCompanyId);
-            IBizObjList syncsInfo = app.appData.get("DA.BackupRestoreDeploy.GetSiteSyncs", paramsMap) as IBizObjList;
-            return syncsInfo;
+            return app.appData.get("DA.BackupRestoreDeploy.GetSiteSyncs", paramsMap) as IBizObjList;
         }
 
         /// <summary>
@@ -437,8 +435,7 @@ namespace BackupRestoreDeploy
         public IBizObjList getLocalCompaniesForDataSync(IApplication app, IRuleContext context)
         {
             IResults rc = context.RuleGroup.execute(context, "getChildCompanies", ActiveCompanyId, true);
-            IBizObjList boChildren = rc.CallResults as IBizObjList;
-            return boChildren;
+            return rc.CallResults as IBizObjList;
         }
 
         /// <summary>

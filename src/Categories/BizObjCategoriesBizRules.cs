@@ -135,16 +135,14 @@ namespace Categories
       {
          FlexiMap fiMap = new FlexiMap();
          fiMap["companyId"] = companyId;
-         IBizObjList obj = app.appData.get("DA.Categories.GetCategorySets", fiMap) as IBizObjList;
-         return obj;
+         return app.appData.get("DA.Categories.GetCategorySets", fiMap) as IBizObjList;
       }
 
       public IBizObj getCategorySetDetailFromBizObjId(IApplication app, IRuleContext context, Guid bizObjId)
       {
          FlexiMap fiMap = new FlexiMap();
          fiMap["bizObjId"] = bizObjId;
-         IBizObj obj = app.appData.get("DA.Categories.GetCategorySetDetailFromBizObjId", fiMap) as IBizObj;
-         return obj;
+         return app.appData.get("DA.Categories.GetCategorySetDetailFromBizObjId", fiMap) as IBizObj;
       }
 
       /// <summary>
@@ -218,16 +216,14 @@ namespace Categories
       {
          FlexiMap fiMap = new FlexiMap();
          fiMap["bizObjId"] = bizObjId;
-         IBizObjList ret = app.appData.get("DA.Categories.GetBizObjCategoryOptions", fiMap) as IBizObjList;
-         return ret;
+         return app.appData.get("DA.Categories.GetBizObjCategoryOptions", fiMap) as IBizObjList;
       }
 
       public IBizObjList getBizObjCategorySetOptions(IApplication app, IRuleContext context, Guid bizObjId)
       {
          FlexiMap fiMap = new FlexiMap();
          fiMap["bizObjId"] = bizObjId;
-         IBizObjList ret = app.appData.get("DA.Categories.GetBizObjCategorySetOptions", fiMap) as IBizObjList;
-         return ret;
+         return app.appData.get("DA.Categories.GetBizObjCategorySetOptions", fiMap) as IBizObjList;
       }
 
       /// <summary>
@@ -253,8 +249,7 @@ namespace Categories
       {
          FlexiMap fiMap = new FlexiMap();
          fiMap["bizObjId"] = bizObjId;
-         IBizObjList ret = app.appData.get("DA.Categories.GetBizObjCategories", fiMap) as IBizObjList;
-         return ret;
+         return app.appData.get("DA.Categories.GetBizObjCategories", fiMap) as IBizObjList;
       }
 
       /// <summary>
@@ -345,8 +340,7 @@ namespace Categories
 
       public IBizObj getCategoryAssociableTypeDetails(IApplication app, IRuleContext context, string bizObjType)
       {
-         IBizObj obj = null;
-         return obj;
+         return null;
       }
 
       public string getCategorySetAssociableBizObjTemplate(IApplication app, IRuleContext context, IBizObj catSet, Privileges editPriv, string parentBPIds, string pageName)

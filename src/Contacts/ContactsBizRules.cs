@@ -114,8 +114,7 @@ namespace Contacts
             FlexiMap data = new FlexiMap();
             data["criteria"] = criteria;
             data["companyId"] = ActiveCompanyId;
-            IBizObjList js = app.appData.get("DA.Contacts.GetContactTypesWithCriteria", data) as IBizObjList;
-            return js;
+            return app.appData.get("DA.Contacts.GetContactTypesWithCriteria", data) as IBizObjList;
         }
 
         public void checkContacTypesUpdateDate(IApplication app, IRuleContext context)
@@ -294,8 +293,7 @@ namespace Contacts
                 criteria = app.appData.get("ManufacturerContactsFilter");
 
             IResults rv = context.RuleGroup.execute(context, "getContacts", info, criteria);
-            IBizObjList contacts = rv.CallResults as IBizObjList;
-            return contacts;
+            return rv.CallResults as IBizObjList;
         }
 
         public IBizObj getContactDetail(IApplication app, IRuleContext context, object conId)
@@ -394,8 +392,7 @@ namespace Contacts
             FlexiMap info = new FlexiMap();
             info.put("extId", extId);
             info.put("companyId", ActiveCompanyId);
-            IBizObj biz = app.appData.get("DA.Contacts.GetContactByExtId", info) as IBizObj;
-            return biz;
+            return app.appData.get("DA.Contacts.GetContactByExtId", info) as IBizObj;
         }
 
         public Guid getContactIdFromCompanyNameAndType(IApplication app, IRuleContext context,

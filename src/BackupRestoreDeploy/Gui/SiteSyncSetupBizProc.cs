@@ -125,8 +125,7 @@ namespace BackupRestoreDeploy.Gui
         {
             get
             {
-                bool result = BizRuleObserverRegistry.Instance.getAsyncRuleCallForUsageId(UsageId) != null;
-                return result;
+                return BizRuleObserverRegistry.Instance.getAsyncRuleCallForUsageId(UsageId) != null;
             }
         }
 

@@ -137,8 +137,7 @@ namespace Contacts.Gui
             get
             {
                 string typeString = "contactOptions.types.(name:" + ContactType + ")";
-                IBizObj result = App.appData[typeString] as IBizObj;
-                return result;
+                return App.appData[typeString] as IBizObj;
             }
         }
 

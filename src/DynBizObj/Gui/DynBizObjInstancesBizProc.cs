@@ -25,8 +25,7 @@ namespace DynBizObj.Gui
     protected override object[] getBizObjListRuleParameters(object parentId, IBizObj filterSort)
     {
       // The list rule takes no arguments beyond the defaults.
-      object[] parameters = new object[] { }; //no additional parameters required.
-      return parameters;
+      return new object[] { }; //no additional parameters required.
     }
 
     public override Privileges CurrentEditPrivilege
