@@ -21,18 +21,16 @@ namespace Alronia
       app.appData.put("DA.Alronia.AddUserValidation", verifyInfo);
 
       // add url params to message for verification
-      string msg = string.Format("vid={0}", verifyInfo["id"].ToString().Replace("-", ""));
 
-      return msg;
+      return string.Format("vid={0}", verifyInfo["id"].ToString().Replace("-", ""));
     }
 
     public IBizObj getUserEmailVerificationInfo(IApplication app, IRuleContext context, Swaf.BGuid.Guid id)
     {
       FlexiMap theParams = new FlexiMap();
       theParams.put("id", id);
-      IBizObj res = app.appData.get("DA.Alronia.GetUserValidation", theParams) as IBizObj;
 
-      return res;
+      return app.appData.get("DA.Alronia.GetUserValidation", theParams) as IBizObj;
     }
 
     public void deleteUserEmailVerification(IApplication app, IRuleContext context, Swaf.BGuid.Guid id)

@@ -106,9 +106,8 @@ namespace Articles
       Swaf.BGuid.Guid articleId
       )
     {
-      IBizObjList list = null;
 
-      return list;
+      return null;
     }
 
     public Swaf.BGuid.Guid getRootAssociatedArticleIdOld(Swaf.IApplication app, IRuleContext context,

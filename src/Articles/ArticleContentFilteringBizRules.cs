@@ -389,9 +389,8 @@ namespace Articles
 
 			args.put("userGroupId", userGroupId);
 
-			IBizObjList list = app.appData["DA.ArticleContentFiltering.GetArticleContentFilters", args] as IBizObjList;
 
-			return list;
+			return app.appData["DA.ArticleContentFiltering.GetArticleContentFilters", args] as IBizObjList;
 		}
 
 		public IBizObj getArticleContentFilter(IApplication app, IRuleContext context, Swaf.BGuid.Guid id)
@@ -400,9 +399,8 @@ namespace Articles
 
 			args.put("id", id);
 
-			IBizObj obj = app.appData["DA.ArticleContentFiltering.GetArticleContentFilter", args] as IBizObj;
 
-			return obj;
+			return app.appData["DA.ArticleContentFiltering.GetArticleContentFilter", args] as IBizObj;
 		}
 
 		public void deleteArticleContentFilter(IApplication app, IRuleContext context, Swaf.BGuid.Guid id)
@@ -424,9 +422,8 @@ namespace Articles
 
 		public IBizObjList getArticleFilterArticleTypes(IApplication app, IRuleContext context)
 		{
-			IBizObjList list = app.appData["AllowableArticleTypesForContentFiltering"] as IBizObjList;
 
-			return list;
+			return app.appData["AllowableArticleTypesForContentFiltering"] as IBizObjList;
 		}
 
 		// Define the regular expression for the match.

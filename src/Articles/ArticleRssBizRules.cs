@@ -25,9 +25,8 @@ namespace Articles {
             // A null company id means the caller wants the channels of the active company.
             if (companyId == null) companyId = ActiveCompanyId;
             parms.put("companyId", companyId);
-            IBizObjList feeds = app.appData.get("DA.Articles.GetCompanyRssChannels", parms) as IBizObjList;
             
-            return feeds;
+            return app.appData.get("DA.Articles.GetCompanyRssChannels", parms) as IBizObjList;
             }       
         
         public void updateCompanyRssChannel(IApplication app, IRuleContext context, IBizObj feed) {

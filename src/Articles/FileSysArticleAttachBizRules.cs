@@ -20,9 +20,8 @@ namespace Articles
             FlexiMap fMap = new FlexiMap();
             fMap.put("articleId", articleId);
 
-            IBizObjList list = app.appData.get("DA.Articles.GetArticleAttachmentGroups", fMap) as IBizObjList;
 
-            return list;
+            return app.appData.get("DA.Articles.GetArticleAttachmentGroups", fMap) as IBizObjList;
         }
 
         public Swaf.BizObj.IBizObjList getArticleAttachmentGroupsWithFiles(Swaf.IApplication app, IRuleContext context,

@@ -44,9 +44,8 @@ namespace BackupRestoreDeploy
 			}
 			// The returned list is keyed and ordered by dateCreated, taken from the file's
 			// creation time.
-			IKeyedBizObjList sortedList = new IndexedFullBizObjList(backups, "dateCreated", null);
 			
-			return sortedList;
+			return new IndexedFullBizObjList(backups, "dateCreated", null);
 		}
 		/// <summary>
 		/// Populates a bizObj with the deployment file that describes the backup.

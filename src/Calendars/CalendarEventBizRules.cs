@@ -445,9 +445,8 @@ namespace Calendars
             fields.put("BizObjType", "Calendar");
 
             IResults results = context.RuleGroup.execute(context, "getArticles", fields, null);
-            IBizObjList calendars = results.CallResults as IBizObjList;
 
-            return calendars;
+            return results.CallResults as IBizObjList;
         }
 
         /// <summary>

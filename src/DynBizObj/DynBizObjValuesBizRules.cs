@@ -20,9 +20,8 @@ namespace DynBizObj
 			args["typeName"] = typeName;
 			args["companyId"] = ActiveCompanyId;
 
-			IBizObjList DynBizObjValues = app.appData.get("DA.DynBizObj.GetDynBizObjInstances", args) as IBizObjList;
 
-			return DynBizObjValues;
+			return app.appData.get("DA.DynBizObj.GetDynBizObjInstances", args) as IBizObjList;
 		}
 
 		/// <summary>
@@ -33,9 +32,8 @@ namespace DynBizObj
 			FlexiMap args = new FlexiMap();
 			args["id"] = id;
 
-			IBizObj DynBizObjValue = app.appData.get("DA.DynBizObj.GetDynBizObjInstance", args) as IBizObj;
 
-			return DynBizObjValue;
+			return app.appData.get("DA.DynBizObj.GetDynBizObjInstance", args) as IBizObj;
 		}
 
 		/// <summary>

@@ -110,9 +110,8 @@ namespace Categories.Gui
       if ( Cmn.IsEmpty( bizObjType ) )
         bizObjType = "Article";
       IResults result = App.ruleMgr.execute( "createNewCategorySetIfNotExist", pid, "Index", true, bizObjType );
-      IBizObj retval = result.CallResults as IBizObj;
 
-      return retval;
+      return result.CallResults as IBizObj;
     }
 
 
