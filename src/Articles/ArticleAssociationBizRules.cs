@@ -117,9 +117,9 @@ namespace Articles
       Guid articleId = null;
       // The unique title is the association name followed directly by the item id, with no
       // separator.
-      string str1 = new StringBuilder(100).Append(associationName).Append(associatedId).ToString();
+      string uniqueTitle = new StringBuilder(100).Append(associationName).Append(associatedId).ToString();
       IResults res = context.RuleGroup.execute(context, "getArticleIdFromUniqueTitle",
-        new object[] { str1, null });
+        new object[] { uniqueTitle, null });
       articleId = res.CallResults as Guid;
 
       if (articleId == null && createdIfNeeded)
@@ -127,21 +127,21 @@ namespace Articles
         Guid rootArticleId = null;
         // Each association name gets one shared root article titled "SysRootCore_" plus the name,
         // created on first use.
-        string str2 = new StringBuilder(100).Append("SysRootCore_").Append(associationName).ToString();
+        string rootUniqueTitle = new StringBuilder(100).Append("SysRootCore_").Append(associationName).ToString();
         res = context.RuleGroup.execute(context, "getArticleIdFromUniqueTitle",
-          new object[] { str2, null });
+          new object[] { rootUniqueTitle, null });
         rootArticleId = res.CallResults as Guid;
         if (rootArticleId == null)
         {
           IBizObj rootArticle = createNewArticleFromTitles(app, context, associationName,
-            str2, "Articles");
+            rootUniqueTitle, "Articles");
           rootArticleId = rootArticle.get("id") as Guid;
         }
         if (rootArticleId != null)
         {
           IBizObj newArticle = createNewArticleFromTitles(app, context,
             new StringBuilder(100).Append(associationName).Append(" ").Append(associatedId).ToString(),
-            str1, rootArticleId, "Articles");
+            uniqueTitle, rootArticleId, "Articles");
           articleId = newArticle.get("id") as Guid;
         }
       }
