@@ -214,8 +214,8 @@ namespace Articles
           for (int pc = 2; pc <= pageCount; pc++)
           {
             fm["page"] = pc;
-            FlexiMap fmx = new FlexiMap(fm, false);
-            rg.executeAsync(context, "getYoutubeResponseDoc", null, null, fmx);
+            FlexiMap pageParams = new FlexiMap(fm, false);
+            rg.executeAsync(context, "getYoutubeResponseDoc", null, null, pageParams);
           }
         }
         else
