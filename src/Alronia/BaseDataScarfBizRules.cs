@@ -369,11 +369,11 @@ namespace Alronia {
                         // when one is given.
                         if (ourImg == null || ourImg.EndsWith("/")) { //intentionally unset or dir only - derive from url
                            string fileName = request.RequestUri.AbsolutePath;
-                           int lastSlk = fileName.LastIndexOf('/');
-                           if (lastSlk != -1) fileName = fileName.Substring(lastSlk + 1);
+                           int cutPos = fileName.LastIndexOf('/');
+                           if (cutPos != -1) fileName = fileName.Substring(cutPos + 1);
 
-                           lastSlk = fileName.IndexOf('?');
-                           if (lastSlk != -1) fileName = fileName.Substring(0, lastSlk);
+                           cutPos = fileName.IndexOf('?');
+                           if (cutPos != -1) fileName = fileName.Substring(0, cutPos);
                            if (ourImg != null)
                               fileName = ourImg + fileName;
 
