@@ -134,11 +134,11 @@ public partial class AjaxRequestHandler : System.Web.UI.Page, IPelvotoPage {
 			initializedBizProcs.Add(activeBizProc);
 		}
 		foreach ( ActiveBizProc activeBizProc in initializedBizProcs ) {
-			activeBizProc.BizProc.showData(ForceLevel.Always);
+			activeBizProc.BizProc.showData(ForceLevel.mustShowForceDataRetrieval);
 		}
 		foreach ( ActiveBizProc activeBizProc in BPC.ActiveBizProcs.Values ) {
 			if ( !initializedBizProcs.Contains ( activeBizProc ) ) {
-				activeBizProc.BizProc.showData ( ForceLevel.Always );
+				activeBizProc.BizProc.showData ( ForceLevel.mustShowForceDataRetrieval );
 			}
 		}
 
@@ -146,7 +146,7 @@ public partial class AjaxRequestHandler : System.Web.UI.Page, IPelvotoPage {
 			foreach (List<ParentBizProcInfo> parentInfo in state.ParentBizProcs.Values) {
 				if (parentInfo[0].ParentId == "_all") {
 					ActiveBizProc activeBizProc = BPC.getActiveBizProc(state.Id);
-					activeBizProc.BizProc.showData(ForceLevel.Always);
+					activeBizProc.BizProc.showData(ForceLevel.mustShowForceDataRetrieval);
 				}
 			}
 		}

@@ -24,7 +24,7 @@ namespace Alronia {
 
       protected void writeTrace(IApplication app, IBizObj scarfInfo, string traceInfo, params object[] p) {
          var v = string.Format(traceInfo, p);
-         app.Trace.write(TraceLevels.Debug, v);
+         app.Trace.write(TraceLevels.Verbose, v);
          // Lock on scarfInfo so concurrent fetches do not interleave trace lines or saves.
          lock (scarfInfo) {
             // The trace log is created the first time it is used, so callers never have to set it

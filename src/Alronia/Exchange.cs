@@ -48,7 +48,7 @@ namespace Alronia
                 // Errors are logged only if a body was already read; failed requests are skipped
                 // without a log entry.
                 if (resp != null)
-                    Swaf.Application.globalApp.Log.println(LoggingLevels.SystemWarnMsg, "Exception on KeepAlive: {0}", new Object[] { exc });
+                    Swaf.Application.globalApp.Log.println(LoggingLevels.High, "Exception on KeepAlive: {0}", new Object[] { exc });
             }
         }
 

@@ -14,7 +14,7 @@ namespace Alronia
             IResults results = Application.currentApp.ruleMgr.execute("getFileSysFiles", new object[] { obj });
             IBizObjList data = results.CallResults as IBizObjList;
             // The number of files in the rule result is returned as success.
-            return new RestServiceCallResponse(data == null ? 0 : data.numElements, RestServiceCallResponse.Result.SUCCESS);
+            return new RestServiceCallResponse(data == null ? 0 : data.numElements, RestServiceCallResponse.Result.success);
         }
         
     }

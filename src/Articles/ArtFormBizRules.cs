@@ -152,7 +152,7 @@ namespace Articles
       fm["parentId"] = null;
       fm["entireTree"] = true;
 
-      fm["listDetailLevel"] = DetailLevel.BasicInfo;
+      fm["listDetailLevel"] = DetailLevel.basicDetails;
       IBizObj filterSortOptions = app.bizObjMgr.create("FilterSortOptions");
       IBizObjList filters = filterSortOptions.get("filterOptions") as IBizObjList;
 

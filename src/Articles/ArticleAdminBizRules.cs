@@ -165,7 +165,7 @@ namespace Articles
 			// An empty tree name lists the parent's tree.
 			if ( "".Equals( options.get( "objectTreeName" ) ) && options.get( "parentId" ) != null )
 			{
-				IBizObj parent = getArticleDetail( app, context, options.get( "parentId" ), null, false, DetailLevel.names, false, false, null );
+				IBizObj parent = getArticleDetail( app, context, options.get( "parentId" ), null, false, DetailLevel.idAndTitle, false, false, null );
 				options.put( "objectTreeName", parent == null ? null : parent[ "treeName" ] );
 			}
 			if ( !( options.get( "objectTreeName" ) is string ) )
@@ -290,7 +290,7 @@ namespace Articles
 								article[ "id" ],
 								article[ "treeName" ],
 								false /* isSearch */,
-								DetailLevel.detail /* detailLevel */ ,
+								DetailLevel.fullDetails /* detailLevel */ ,
 								false /* withRelated */,
 								false /* onlyRelated */,
 								null
@@ -300,18 +300,18 @@ namespace Articles
 
 					if ( articleToMove != null )
 					{
-						app.Log.println(LoggingLevels.FINEST, "moveArticlesToNewParent bizrule - Moving article: {0} - {1}", article[ "id" ], article[ "title" ] );
+						app.Log.println(LoggingLevels.Low, "moveArticlesToNewParent bizrule - Moving article: {0} - {1}", article[ "id" ], article[ "title" ] );
 
 						articleToMove.put( "parentId", tempId );
 					
 						results = app.ruleMgr.execute( context, "moveBizObjInTree", articleToMove, true );
 					}
 					else
-						app.Log.println(LoggingLevels.FINEST, "moveArticlesToNewParent bizrule - Invalid article id: {0}", article[ "id" ] );
+						app.Log.println(LoggingLevels.Low, "moveArticlesToNewParent bizrule - Invalid article id: {0}", article[ "id" ] );
 				}
 			}
 			else
-				app.Log.println(LoggingLevels.FINEST, "moveArticlesToNewParent bizrule - Invalid parent id: {0}", parentId );
+				app.Log.println(LoggingLevels.Low, "moveArticlesToNewParent bizrule - Invalid parent id: {0}", parentId );
 		} // moveArticlesToNewParent
 
         public string updateArticlePictureFromUrl( IApplication app, IRuleContext context, IBizObj article,
@@ -392,7 +392,7 @@ namespace Articles
 			if ( Cmn.IsFalse( article[ "isFullyPopulated" ] ) && !article.isNew )
 			{
 				IResults results = context.RuleGroup.execute( context, "getArticleDetail", article[ "id" ], null,
-					false, DetailLevel.detail /* detailLevel */ , false /* withRelated */,
+					false, DetailLevel.fullDetails /* detailLevel */ , false /* withRelated */,
 					 false /* onlyRelated */, null );
 
 				IBizObj fullArticle = results.CallResults as IBizObj;
@@ -642,7 +642,7 @@ namespace Articles
 
                 pictureMap.put("companyId", ActiveCompanyId);
 
-                pictureMap.put("listDetailLevel", DetailLevel.minimum);
+                pictureMap.put("listDetailLevel", DetailLevel.idOnly);
 
                 pictureMap.put("treeName", s_objectTreeName);
 
@@ -695,7 +695,7 @@ namespace Articles
 			// get the details of the child
 			args.put( "parentId" , parentId );
 			args.put( "includeSelf", true /* includeSelf */ );
-			args.put( "listDetailLevel", DetailLevel.search /* detailLevel */ );
+			args.put( "listDetailLevel", DetailLevel.idAndTitlePlus /* detailLevel */ );
 
 			// The three lookups run together in one asynchronous group. Results are read by call
 			// order: 0 is articles, 1 is files, 2 is subdirectories.
@@ -805,7 +805,7 @@ namespace Articles
 			IResults results = context.RuleGroup.execute( context, "getArticleDetail", articleId,
 				null,
 				false /* isSearch */,
-				DetailLevel.basic /* detailLevel */ ,
+				DetailLevel.basicDetails /* detailLevel */ ,
 				false /* withRelated */,
 				false /* onlyRelated */,
 				null
@@ -863,7 +863,7 @@ namespace Articles
 					articleId,
 					null,
 					false /* isSearch*/,
-					DetailLevel.basic /* detailLevel*/, 
+					DetailLevel.basicDetails /* detailLevel*/, 
 					false , /* withRelated */
 					false /* onlyRelated */,
 					null
@@ -954,7 +954,7 @@ namespace Articles
 			        ArticleListOptions options = new ArticleListOptions();
 			        options.CompanyId = obj[ "id" ] as Guid;
 			        options.ObjectTreeName = treeName;
-			        options.Details = DetailLevel.detail;
+			        options.Details = DetailLevel.fullDetails;
 			        options.StripLeading = false;
 			        options.IncludeTranslations = true;
 					options.DefaultMediaCacheName = (string)obj[ "settings.defaultMediaCache" ];
@@ -1000,7 +1000,7 @@ namespace Articles
 			        {
 			            // do the backup one article at a time
 			            options.EntireTree = false;
-			            options.Details = DetailLevel.minimum;
+			            options.Details = DetailLevel.idOnly;
 
 			            IResults listResults = app.ruleMgr.execute( "getArticles", options, null );
 			            IBizObjList tempList = listResults.CallResults as IBizObjList;
@@ -1009,7 +1009,7 @@ namespace Articles
 			            {
 			                foreach ( IBizObj articleObj in tempList )
 			                {
-			                    options.Details = DetailLevel.detail;
+			                    options.Details = DetailLevel.fullDetails;
 			                    options.ParentId = articleObj[ "id" ];
 			                    options.EntireTree = true;
 
@@ -1165,7 +1165,7 @@ namespace Articles
 			searchMap.put( "keyName", keyName );
 			searchMap.put( "treeName", treeName );
 
-			searchMap.put( "details", DetailLevel.simple );
+			searchMap.put( "details", DetailLevel.idAndTitle );
 
 			IBizObj tempArticle = app.appData[ "DA.Articles.GetArticleDetails", searchMap] as IBizObj; 
 
@@ -1250,7 +1250,7 @@ namespace Articles
 									xml = sr.ReadToEnd();
 								}
 								
-								IBizObjList tempList = app.bizObjMgr.createList( SourceType.xml, xml, "Article", null );
+								IBizObjList tempList = app.bizObjMgr.createList( SourceType.XmlSource, xml, "Article", null );
 								int iCount = 0;
 								foreach ( IBizObj bizObj in tempList )
 								{

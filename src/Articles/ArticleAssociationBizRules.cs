@@ -55,7 +55,7 @@ namespace Articles
       p["companyId"] = ActiveCompanyId;
       p["associationName"] = associationName;
       p["relatedItemId"] = associatedId;
-      p["details"] = DetailLevel.BasicInfo;
+      p["details"] = DetailLevel.basicDetails;
       p["treeName"] = "Articles";
 
       IBizObjList list = app.appData.get("DA.Articles.GetAssociatedArticleDetails", p) as IBizObjList;
@@ -203,7 +203,7 @@ namespace Articles
       object articleId, object associatedId, string associatedName)
     {
       ArticleDetailOptions options = new ArticleDetailOptions();
-      options.Details = DetailLevel.FullDetail;
+      options.Details = DetailLevel.fullDetails;
       options.IncludeCounts = true;
 
       options.ArticleId = articleId;

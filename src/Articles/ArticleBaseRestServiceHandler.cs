@@ -27,7 +27,7 @@ namespace Articles
 			if (req.ListedParams.Count > 0)
 				options.ParentId = req.ListedParams [0];
 
-			options.Details = DetailLevel.Summary;
+			options.Details = DetailLevel.idAndTitlePlus;
 			foreach (string key in req.NamedParams.Keys)
 				Cmn.callPropertySet (options, key, req.NamedParams [key], true, false);
 

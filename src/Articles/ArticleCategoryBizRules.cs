@@ -88,7 +88,7 @@ namespace Articles
              FlexiMap articleCriteria = new FlexiMap();
 
              articleCriteria.put("parentId", categoryId);
-             articleCriteria.put("listDetailLevel", DetailLevel.Keys);
+             articleCriteria.put("listDetailLevel", DetailLevel.idOnly);
              articleCriteria.put("includeSelf", false);
              articleCriteria.put("entireTree", true);
              

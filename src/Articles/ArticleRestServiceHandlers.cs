@@ -55,12 +55,12 @@ namespace Articles
 				IResults results = App.ruleMgr.execute ("getArticleDetail", articleId, treeName, Cmn.IsTrue (withTrans), (DetailLevel)Enum.Parse (typeof (DetailLevel), details), Cmn.IsTrue (incrementCount), Cmn.IsTrue (stripLeading), bizObjType);
 				IBizObj articleObj = results.CallResults as IBizObj;
 				if (articleObj == null)
-					return new RestServiceCallResponse (articleObj, RestServiceCallResponse.Result.Failed);
+					return new RestServiceCallResponse (articleObj, RestServiceCallResponse.Result.generalFailure);
 
 				// The rule returned an article at this point.
 				articleObj ["resourceUrl"] = ResourceUrl;
 
-				return new RestServiceCallResponse (articleObj, RestServiceCallResponse.Result.Success);
+				return new RestServiceCallResponse (articleObj, RestServiceCallResponse.Result.success);
 
 			} catch (Exception e) {
 				throw e;
@@ -92,20 +92,20 @@ namespace Articles
 			if (artIdGuid == null)
 				artIdGuid = App.ruleMgr.execute ("getArticleIdFromUniqueTitle", id, treeName).CallResults as Guid;
 			if (artIdGuid != null)
-				articleBizObj = App.ruleMgr.execute ("getArticleDetail", artIdGuid, treeName, false, DetailLevel.MainObjectWithProperties, false, false, "Article").CallResults as IBizObj;
+				articleBizObj = App.ruleMgr.execute ("getArticleDetail", artIdGuid, treeName, false, DetailLevel.basicDetails, false, false, "Article").CallResults as IBizObj;
 			
 			// When no article is found, one is created using the given id as its unique id, so an
 			// update can also add a new article.
 			if (articleBizObj == null)
 				articleBizObj = App.ruleMgr.execute ("createArticleFromUniqueId", treeName, "", id, "MainContent").CallResults as IBizObj;
 			
-			  RestServiceCallResponse.Result result = RestServiceCallResponse.Result.Failed;
+			  RestServiceCallResponse.Result result = RestServiceCallResponse.Result.generalFailure;
 			if (articleBizObj != null) {
 				updateBizObjFromReq (articleBizObj, req);
 
 				IResults results = App.ruleMgr.execute ("updateArticle", articleBizObj);
 				// Success depends only on the update rule raising no exception.
-				result = results.ExceptionInfo == null ? RestServiceCallResponse.Result.Success : RestServiceCallResponse.Result.Failed;
+				result = results.ExceptionInfo == null ? RestServiceCallResponse.Result.success : RestServiceCallResponse.Result.generalFailure;
 			}
 		  return new RestServiceCallResponse (articleBizObj, result);
 	  }
@@ -135,7 +135,7 @@ namespace Articles
 				IBizObjList cats = results.CallResults as IBizObjList;
 
 				IBizObj returnObj = calcResponseBizObj (cats);
-				return new RestServiceCallResponse (returnObj, RestServiceCallResponse.Result.Success);
+				return new RestServiceCallResponse (returnObj, RestServiceCallResponse.Result.success);
 
 			} catch (Exception e) {
 				throw e;
@@ -160,7 +160,7 @@ namespace Articles
 
 			// The result of the count rule is returned as is, with no check.
 			IResults results = App.ruleMgr.execute ("getArticleCount", options, null);
-			return new RestServiceCallResponse (results.CallResults, RestServiceCallResponse.Result.Success);
+			return new RestServiceCallResponse (results.CallResults, RestServiceCallResponse.Result.success);
 		} //method getResponse
 	} //class ArticlesCountRestServiceHandler
 

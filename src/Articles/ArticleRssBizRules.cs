@@ -90,7 +90,7 @@ namespace Articles {
                     parms.put("entireTree", feed.get("entireTree"));
                     // The body is only loaded at full detail, so the cheaper level is used when
                     // items show only the summary.
-                    parms.put("listDetailLevel", (useBodyAsDescription ? DetailLevel.Full : DetailLevel.Admin));
+                    parms.put("listDetailLevel", (useBodyAsDescription ? DetailLevel.fullDetails : DetailLevel.basicDetails));
                     if (orderByDate) parms.put("orderBy", (useLastUpdateAsFeedDate ? 
                         "nc.dateUpdated DESC" : "nc.dateCreated DESC"));	                                                
                     IResults res = app.ruleMgr.execute("getArticles", parms, null);

@@ -18,7 +18,7 @@ namespace Articles
             if (req.ListedParams.Count > 0)
                 options.CurrentItemId = new Guid(req.ListedParams[0]);
 
-            options.Details = DetailLevel.Container;
+            options.Details = DetailLevel.basicDetails;
             Type aT = options.GetType();
             foreach (string key in req.NamedParams.Keys)
                 Swaf.Cmn.callPropertySet(options, key, req.NamedParams[key], true, false);

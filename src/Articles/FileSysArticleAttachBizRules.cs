@@ -75,7 +75,7 @@ namespace Articles
                     // now let's get the presentation article for this attachment group
                     Swaf.IResults results = context.RuleGroup.execute(context, "getArticleDetail",
                         group.get(authorized ? "authorizedArticleId" : "unauthorizedArticleId"), null,
-                        !app.resMgr.UsingBuiltInCulture, Swaf.DetailLevel.Homepage, true, true, null);
+                        !app.resMgr.UsingBuiltInCulture, Swaf.DetailLevel.fullDetails, true, true, null);
 
                     IBizObj result = results.CallResults as IBizObj;
                     group.put("displayArticle", result);

@@ -181,7 +181,7 @@ namespace Articles
         // getYoutubeResponseDoc and addYoutubeArticle rely on as element 0.
         context["parentId"] = info["baseArticleUniqueName"];
         // better performance
-        context["listDetailLevel"] = Swaf.DetailLevel.Minimum;
+        context["listDetailLevel"] = Swaf.DetailLevel.idOnly;
         context["includeSelf"] = true;
         context["entireTree"] = false;
         IBizObjList articles = app.ruleMgr.execute("getArticles", context, null).CallResults as IBizObjList;

@@ -72,7 +72,7 @@ namespace BackupRestoreDeploy
 					{
 						// The deployment Xml holds a single Deployment element, so the first item
 						// of the parsed list is the backup description.
-						retVal = app.bizObjMgr.createSource(SourceType.String, sr.ReadToEnd()).getList("Deployment", "")[0];
+						retVal = app.bizObjMgr.createSource(SourceType.XmlSource, sr.ReadToEnd()).getList("Deployment", "")[0];
 						// add the origional backup company info to determine if this is an import or overwrite
 						retVal["origionalBackupCompanies"] = ((IBizObjList)retVal["backupCompanies"]).Clone();
 

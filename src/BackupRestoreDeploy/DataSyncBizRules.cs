@@ -250,7 +250,7 @@ namespace BackupRestoreDeploy
 
         public void uploadClientSyncBackup(IApplication app, IRuleContext context, IBizObj backupInfo)
         {
-            app.Log.println(LoggingLevels.AppLevel, "Upload of zip for restore started");
+            app.Log.println(LoggingLevels.Medium, "Upload of zip for restore started");
 
             string dataStoreRoot = app.resMgr.resolve(
                 Cmn.pathCombine(app.resMgr.getMacro("BaseBackupStore"),
@@ -275,13 +275,13 @@ namespace BackupRestoreDeploy
                     }
                     catch (Exception)
                     {
-                        app.Log.println(LoggingLevels.DebugLevel, "Upload of zip for restore: File {0} cannot be opened yet, will wait {1}ms before trying to find it again.",
+                        app.Log.println(LoggingLevels.Low, "Upload of zip for restore: File {0} cannot be opened yet, will wait {1}ms before trying to find it again.",
                             localZipFileName, waitTime);
                     }
                 }
                 else
                 {
-                    app.Log.println(LoggingLevels.DebugLevel, "Upload of zip for restore: File {0} not found yet, will wait {1}ms before trying to find it again.",
+                    app.Log.println(LoggingLevels.Low, "Upload of zip for restore: File {0} not found yet, will wait {1}ms before trying to find it again.",
                             localZipFileName, waitTime);
                 }
                 Thread.Sleep(waitTime);
@@ -294,7 +294,7 @@ namespace BackupRestoreDeploy
             }
             catch (Exception e)
             {
-                app.Log.println(LoggingLevels.AppLevel, "Upload of zip for restore: Exception while trying to open the zip file. Error was: {0}", e.Message);
+                app.Log.println(LoggingLevels.Medium, "Upload of zip for restore: Exception while trying to open the zip file. Error was: {0}", e.Message);
                 return;
             }
             
@@ -310,7 +310,7 @@ namespace BackupRestoreDeploy
                     restoreCompanies.Clear();
                     restoreCompanies.Add(remoteCompany);
 
-                    app.Log.println(LoggingLevels.AppLevel, "Upload of zip for restore: About to do do restore after upload. {0}", 
+                    app.Log.println(LoggingLevels.Medium, "Upload of zip for restore: About to do do restore after upload. {0}", 
                         remoteCompanyId);
 
                     rc = context.RuleGroup.execute("executeCompanyRestoreFromZip", backupInfo, zipFile);
@@ -331,11 +331,11 @@ namespace BackupRestoreDeploy
                 }
                 else
                 {
-                    app.Log.println(LoggingLevels.AppLevel, "Upload of zip for restore: Could not getCompanyInfo to do restore. {0}",
+                    app.Log.println(LoggingLevels.Medium, "Upload of zip for restore: Could not getCompanyInfo to do restore. {0}",
                         remoteCompanyId);
                 }
 
-                app.Log.println(LoggingLevels.AppLevel, "Upload of zip for restore: completed successfully.");
+                app.Log.println(LoggingLevels.Medium, "Upload of zip for restore: completed successfully.");
             }
             finally
             {

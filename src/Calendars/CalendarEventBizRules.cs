@@ -56,7 +56,7 @@ namespace Calendars
             // type to build for each row.
             fields.put("objectTreeName", "CalEventTypes");
             fields.put("includeCalEType", true);
-            fields.put("listDetailLevel", DetailLevel.Detailed);
+            fields.put("listDetailLevel", DetailLevel.fullDetails);
             fields.put("BizObjType", "CalendarEventType");
 
             //  Create the FilterSortOptions value
@@ -159,7 +159,7 @@ namespace Calendars
             FlexiMap dates)
         {
             // Both range rules share getCalEventsInRange and differ only in detail level.
-            return getCalEventsInRange(app, context, DetailLevel.Detailed,
+            return getCalEventsInRange(app, context, DetailLevel.fullDetails,
                 calendarId, dates);
         }
 
@@ -175,7 +175,7 @@ namespace Calendars
             object calendarId,
             FlexiMap dates)
         {
-            return getCalEventsInRange(app, context, DetailLevel.Detailed_Plus,
+            return getCalEventsInRange(app, context, DetailLevel.fullDetails,
                 calendarId, dates);
         }
 
@@ -440,7 +440,7 @@ namespace Calendars
         {
             FlexiMap fields = new FlexiMap();
             fields.put("objectTreeName", "Calendars");
-            fields.put("listDetailLevel", DetailLevel.Detailed);
+            fields.put("listDetailLevel", DetailLevel.fullDetails);
             fields.put("includeCal", true);
             fields.put("BizObjType", "Calendar");
 

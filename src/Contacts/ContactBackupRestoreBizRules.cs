@@ -71,7 +71,7 @@ namespace Contacts
         {
             int pageSize = 200;
             FlexiMap listOptions = new FlexiMap();
-            listOptions["listDetailLevel"] = DetailLevel.Expanded;
+            listOptions["listDetailLevel"] = DetailLevel.fullDetails;
             listOptions["pagesize"] = pageSize;
 
             IBizObj filterSortOptions = null;
@@ -184,7 +184,7 @@ namespace Contacts
                             {
                                 contactsText = reader.ReadToEnd();
                             }
-                            IBizObjList contacts = app.bizObjMgr.createList(SourceType.Xml, contactsText, "Contact", null);
+                            IBizObjList contacts = app.bizObjMgr.createList(SourceType.XmlSource, contactsText, "Contact", null);
                             foreach (IBizObj contact in contacts)
                             {
                                 if (!sameCompanyRestore)
@@ -210,7 +210,7 @@ namespace Contacts
                             {
                                 contactTypeText = reader.ReadToEnd();
                             }
-                            IBizObjList types = app.bizObjMgr.createList(SourceType.Xml, contactTypeText, "ContactType", null);
+                            IBizObjList types = app.bizObjMgr.createList(SourceType.XmlSource, contactTypeText, "ContactType", null);
                             foreach (IBizObj type in types)
                             {
                                 if (!sameCompanyRestore)

@@ -242,7 +242,7 @@ namespace Contacts
 
             // Properties are loaded one contact at a time through a separate rule call, only at
             // the WithProperties level.
-            if (dLevel == DetailLevel.WithProperties)
+            if (dLevel == DetailLevel.withProperties)
             {
                 IResults rv = null;
 
@@ -265,14 +265,14 @@ namespace Contacts
             IBizObj biz = null;
             // When listDetailLevel is not text, counting uses the WithAddresses level. Only levels
             // above WithAddresses count through the addresses query.
-            DetailLevel dLevel = DetailLevel.WithAddresses;
+            DetailLevel dLevel = DetailLevel.basicDetails;
 
             info.put("criteria", criteria);
 
             if (info.get<object>("listDetailLevel") is string)
                 dLevel = (DetailLevel)Enum.Parse(typeof(DetailLevel), info.get<string>("listDetailLevel"));
 
-            if (dLevel <= DetailLevel.WithAddresses)
+            if (dLevel <= DetailLevel.basicDetails)
                 biz = app.appData.get("DA.Contacts.GetContactsCount", info) as IBizObj;
             else
                 biz = app.appData.get("DA.Contacts.GetContactsWithAddressesCount", info) as IBizObj;
@@ -284,7 +284,7 @@ namespace Contacts
         public IBizObjList getContactsOfType(IApplication app, IRuleContext context, string typeName)
         {
             FlexiMap info = new FlexiMap();
-            info["listDetailLevel"] = DetailLevel.WithAll;
+            info["listDetailLevel"] = DetailLevel.fullDetails;
             object criteria = null;
 
             // Only "manufacturer" (matched case-insensitively) has a stored filter; any other type
@@ -512,7 +512,7 @@ namespace Contacts
                                     ArticleListOptions co = new ArticleListOptions();
                                     co.ParentId = parentId;
                                     co.IncludeSelf = true;
-                                    co.Details = DetailLevel.WithProperties;
+                                    co.Details = DetailLevel.withProperties;
                                     co.EntireTree = false;
                                     rv = context.RuleGroup.execute(context, "getArticles", co, null);
                                     IBizObjList articles = rv.CallResults as IBizObjList;
@@ -683,7 +683,7 @@ namespace Contacts
             FlexiMap info = new FlexiMap();
             info.put("objectTreeName", "AddressTypes");
             info.put("includeAdrType", true);
-            info.put("listDetailLevel", DetailLevel.WithAddresses);
+            info.put("listDetailLevel", DetailLevel.basicDetails);
             info.put("BizObjType", "AddressType");
 
             IResults rv = context.RuleGroup.execute(context, "getArticles", info, null);

@@ -209,7 +209,7 @@ namespace EvvoTo
             {
                 // With no series the control reports itself as a list widget; otherwise the first
                 // series alone decides, even when later series are of another kind.
-                Swaf.Gui.BizProcWidgetType bpwType = Swaf.Gui.BizProcWidgetType.BO_LIST;
+                Swaf.Gui.BizProcWidgetType bpwType = Swaf.Gui.BizProcWidgetType.list;
                 if (Series.Count > 0)
                     bpwType = Series[0].BizProcWidgetType;
 
@@ -377,7 +377,7 @@ namespace EvvoTo
 
         public override BizProcWidgetType BizProcWidgetType
         {
-            get { return BizProcWidgetType.BO_SINGLE; }
+            get { return BizProcWidgetType.disp; }
         }
     }
 
@@ -427,7 +427,7 @@ namespace EvvoTo
 
         public override BizProcWidgetType BizProcWidgetType
         {
-            get { return BizProcWidgetType.BO_LIST; }
+            get { return BizProcWidgetType.list; }
         }
     }
 
@@ -447,7 +447,7 @@ namespace EvvoTo
 
         public override BizProcWidgetType BizProcWidgetType
         {
-            get { return BizProcWidgetType.BO_LIST; }
+            get { return BizProcWidgetType.list; }
         }
     }
 

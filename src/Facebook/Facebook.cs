@@ -58,12 +58,12 @@ namespace Facebook
         protected IDictionary getFbRsp(string url)
         {
             string logUrl = url == null ? null : url.Split('?')[0];
-            Application.globalApp.Log.println(LoggingLevels.DEBUG, "getFbRsp: {0}", logUrl);
+            Application.globalApp.Log.println(LoggingLevels.Low, "getFbRsp: {0}", logUrl);
 
             using (WebClient c = new WebClient())
             {
                 string rsp = c.DownloadString(url);
-                Application.globalApp.Log.println(LoggingLevels.DEBUG, "FB: {0} - {1}", logUrl, rsp);
+                Application.globalApp.Log.println(LoggingLevels.Low, "FB: {0} - {1}", logUrl, rsp);
                 return JsonMapper.ToObject(rsp) as IDictionary;
             }
         }

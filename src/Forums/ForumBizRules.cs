@@ -72,7 +72,7 @@ namespace Forums
 			// ids are needed since each article is translated by its own rule call.
 			searchCriteria.put("includeSelf", true);
 			searchCriteria.put("entireTree", true);
-			searchCriteria.put("listDetailLevel", DetailLevel.ARTICLE_IDS_ONLY);
+			searchCriteria.put("listDetailLevel", DetailLevel.idOnly);
 
 			IResults results = context.RuleGroup.execute(context, "getArticles", searchCriteria, null);
 			IBizObjList retVal = results.CallResults as IBizObjList;

@@ -49,7 +49,7 @@ namespace Forums
                 if (File.Exists(lfpfile))
                 {
                     string xmlData = File.ReadAllText(lfpfile);
-                    lfp = app.bizObjMgr.createList(SourceType.Xml, xmlData, "LastForumPostInfo", null);
+                    lfp = app.bizObjMgr.createList(SourceType.XmlSource, xmlData, "LastForumPostInfo", null);
                 }
                 else
                     lfp = app.bizObjMgr.createList("LastForumPostInfo");
@@ -868,7 +868,7 @@ namespace Forums
             pms["companyId"] = Alronia.BaseBizRules.ActiveCompanyId;
             pms["parentId"] = forumId;//the 'dump' forum
             pms["entireTree"] = true;
-            pms["listDetailLevel"] = DetailLevel.Detail;
+            pms["listDetailLevel"] = DetailLevel.fullDetails;
             IResults results = app.ruleMgr.execute("getArticles", pms, null);
             IBizObjList arts = results.CallResults as IBizObjList;
 
@@ -885,7 +885,7 @@ namespace Forums
                                         art["id"], // articleID
                                         null,
                                         false,			// attachTrans
-                                        DetailLevel.Detail,
+                                        DetailLevel.fullDetails,
                                         false, false, null
                                         ).CallResults as IBizObj;
                     fullart.put("body", newBody);

@@ -26,7 +26,7 @@ namespace MediaCache {
 				throw new MediaCacheException("the rootname cannot be null");
 
 			BaseImageCache cache = (BaseImageCache)app.appData["images." + fromRootName];
-			ImageListType listOf = deep ? ImageListType.imageFileInfoDeep : ImageListType.imageFileInfoShallow;
+			ImageListType listOf = deep ? ImageListType.deepFiles : ImageListType.filesOnly;
 			// request the images.
 			IBizObjList images = cache.getImages(null, listOf, null, changedSince);
 

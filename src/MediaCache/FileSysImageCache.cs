@@ -559,7 +559,7 @@ namespace MediaCache
 					}
 					else if (getSizeFromFileName(name).Width == -1)
 					{
-						Swaf.Application.globalApp.Log.println(Swaf.Logging.LoggingLevels.debug100,
+						Swaf.Application.globalApp.Log.println(Swaf.Logging.LoggingLevels.Low,
 							"FileSysImageCache.processMediaFile Could not open file {0} to check size", fi.FullName);
 					}
 				}

@@ -8,8 +8,6 @@ namespace MediaCache
 	{
 		filesOnly,
 		deepFiles,
-		imageFileInfoShallow = filesOnly,
-		imageFileInfoDeep = deepFiles
 	}
 
 	/// <summary>

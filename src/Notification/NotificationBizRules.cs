@@ -33,7 +33,7 @@ namespace Notification
             
             // Lists the article folder "SystemEmails" itself as well as its children. An empty
             // list means the folder is missing.
-            ht.put("listDetailLevel", DetailLevel.Level1);
+            ht.put("listDetailLevel", DetailLevel.idOnly);
             ht.put("includeTranslations", true);
             ht.put("includeSelf", true);
             ht.put("parentId", "SystemEmails");
@@ -180,7 +180,7 @@ namespace Notification
 
                     // The observer's articleId selects the email template article.
                     mr = context.RuleGroup.execute("getArticleDetail",
-                        observer.get("articleId"), null, true, DetailLevel.Level5, false, true, null);
+                        observer.get("articleId"), null, true, DetailLevel.fullDetails, false, true, null);
                     IBizObj email = mr.CallResults as IBizObj;
                     if (email != null) {
 
@@ -208,7 +208,7 @@ namespace Notification
                         // A missing template is only logged, and the loop moves on to the next
                         // observer.
                         String reason = (mr.ExceptionInfo != null) ? mr.ExceptionInfo.ToString() : "No Exception info either";
-                        app.Log.println(LoggingLevels.LOW_LEVEL,
+                        app.Log.println(LoggingLevels.Low,
                             "Cannot get email article for event {0}: {1}", notificationEventName, reason);
                     }
                 }

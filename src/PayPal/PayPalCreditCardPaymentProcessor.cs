@@ -22,7 +22,7 @@ namespace PayPal
 			if ( paymentCallAction != null ) paymentCallAction = paymentCallAction.ToLower();
 			if ( paymentCallAction != null && ( paymentCallAction.CompareTo( "success" ) == 0 || paymentCallAction.CompareTo( "successwithwarning" ) == 0 ) )
 			{
-				m_app.Log.println( LoggingLevels.Info3, "Paypal processed successfully: {0}", paymentCallAction );
+				m_app.Log.println( LoggingLevels.Medium, "Paypal processed successfully: {0}", paymentCallAction );
 
 				paymentControlInfo[ "paymentSuccessful" ] = true;
 
@@ -33,7 +33,7 @@ namespace PayPal
 			}
 			else
 			{
-				m_app.Log.println( LoggingLevels.Info3, "Paypal processing failed: {0}", ( paymentCallAction == null ) ? "'null'" : paymentCallAction );
+				m_app.Log.println( LoggingLevels.Medium, "Paypal processing failed: {0}", ( paymentCallAction == null ) ? "'null'" : paymentCallAction );
 
 				paymentControlInfo[ "error.code" ] = getReplyValue( replyVars, "L_ERRORCODE0" );
 				paymentControlInfo[ "error.shortMessage" ] = getReplyValue( replyVars, "L_SHORTMESSAGE0" );

@@ -115,7 +115,7 @@ namespace SalesForce
                             if (lsr[0].success) {
                                 resultMap["message"] = lsr[0].id;
                                 context.RuleGroup.executeAsync("notifyObservers", null, "", new object[] { "SalesForceUpdateSuccess", resultMap });
-                                app.Log.println(LoggingLevels.Debug, "Sales Force Update Success. Contact fileAs: {0}. Sales Force Code: {1}", contact["fileAs"], resultMap["message"]);
+                                app.Log.println(LoggingLevels.Low, "Sales Force Update Success. Contact fileAs: {0}. Sales Force Code: {1}", contact["fileAs"], resultMap["message"]);
                             } else {
                                 StringBuilder sb = new StringBuilder();
                                 for (int i = 0; i < lsr[0].errors.Length; i++)
@@ -123,18 +123,18 @@ namespace SalesForce
                                 // Stage 1 means the CRM rejected the record; stage 2 means the
                                 // call threw; stage 3 means login failed.
                                 resultMap["message"] = sb.ToString(); resultMap["stage"] = 1;
-                                app.Log.println(LoggingLevels.SystemError, "Sales Force Update Failure. Contact fileAs: {0}. Stage {1}. Message: {2}", contact["fileAs"], resultMap["stage"], resultMap["message"]);
+                                app.Log.println(LoggingLevels.High, "Sales Force Update Failure. Contact fileAs: {0}. Stage {1}. Message: {2}", contact["fileAs"], resultMap["stage"], resultMap["message"]);
                                 context.RuleGroup.executeAsync("notifyObservers", null, "", new object[] { "SalesForceUpdateFailure", resultMap });
                             }
                         }
                     } catch (Exception e) {
                         resultMap["stage"] = 2; resultMap["message"] = e.Message;
-                        app.Log.println(LoggingLevels.SystemError, "Sales Force Update Failure. Contact fileAs: {0}. Stage {1}. Message: {2}", contact["fileAs"], resultMap["stage"], resultMap["message"]);
+                        app.Log.println(LoggingLevels.High, "Sales Force Update Failure. Contact fileAs: {0}. Stage {1}. Message: {2}", contact["fileAs"], resultMap["stage"], resultMap["message"]);
                         context.RuleGroup.executeAsync("notifyObservers", null, "", new object[] { "SalesForceUpdateFailure", resultMap });
                     }
                 } else {
                     resultMap["stage"] = 3; 
-                    app.Log.println(LoggingLevels.SystemError, "Sales Force Update Failure. Contact fileAs: {0}. Stage {1}. Message: {2}", contact["fileAs"], resultMap["stage"], resultMap["message"]);
+                    app.Log.println(LoggingLevels.High, "Sales Force Update Failure. Contact fileAs: {0}. Stage {1}. Message: {2}", contact["fileAs"], resultMap["stage"], resultMap["message"]);
                     context.RuleGroup.executeAsync("notifyObservers", null, "", new object[] { "SalesForceUpdateFailure", resultMap });
                 }
             }

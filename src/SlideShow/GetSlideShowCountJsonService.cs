@@ -13,7 +13,7 @@ namespace SlideShow {
         {
             IResults results = Application.currentApp.ruleMgr.execute("getSlideShows");
             IBizObjList slideShows = results.CallResults as IBizObjList;
-            return new RestServiceCallResponse(results.CallResults, RestServiceCallResponse.Result.OK);
+            return new RestServiceCallResponse(results.CallResults, RestServiceCallResponse.Result.success);
         }
     }
 }

@@ -14,7 +14,7 @@ namespace SlideShow {
             IBizObjList slideShows = results.CallResults as IBizObjList;
             // The list is shaped by calcResponseBizObj before it is returned as JSON.
             IBizObj responseBizObj = calcResponseBizObj(slideShows);
-            return new RestServiceCallResponse(responseBizObj, RestServiceCallResponse.Result.OK);
+            return new RestServiceCallResponse(responseBizObj, RestServiceCallResponse.Result.success);
         }
     }
 }

@@ -34,7 +34,7 @@ namespace SlideShow
             // application value passed as an extra argument to "getArticles".
             Articles.ArticleListOptions options = new Articles.ArticleListOptions();
             options.BizObjType = "SlideShow";
-            options.Details = Swaf.DetailLevel.Full;
+            options.Details = Swaf.DetailLevel.fullDetails;
             options.ObjectTreeName = "SlideShow";
             options.IsPaging = true;
             options.EntireTree = true;
@@ -79,7 +79,7 @@ namespace SlideShow
             options.ArticleId = id;
             options.IncludeTranslations = false;
             options.StripLeading = stripLeading;
-            options.Details = Swaf.DetailLevel.Homepage;
+            options.Details = Swaf.DetailLevel.fullDetails;
             options.BaseArticleType = "SlideShow";
             options.BizObjType = "SlideShow";
             options.IncrementCount = false;
@@ -169,7 +169,7 @@ namespace SlideShow
             Articles.ArticleListOptions options = new Articles.ArticleListOptions();
             options.ParentId = pid;
             options.BizObjType = "SimpleImageSlideShowSlide";
-            options.Details = Swaf.DetailLevel.Full;
+            options.Details = Swaf.DetailLevel.fullDetails;
             options.ObjectTreeName = "SlideShow";
 
             IBizObjList slides = context.RuleGroup.execute(context, "getArticles", options, null).CallResults as IBizObjList;

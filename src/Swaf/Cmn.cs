@@ -735,7 +735,7 @@ namespace Swaf {
 		}
 
 		public static Assembly findAssembly(string assName) {
-			Application.currentApp.Log.println(LoggingLevels.DEBUG,"Will look for assembly {0}",assName) ;
+			Application.currentApp.Log.println(LoggingLevels.Low,"Will look for assembly {0}",assName) ;
 			String assEnd = ".dll";
 			if(assName.EndsWith(".exe",System.StringComparison.CurrentCultureIgnoreCase)) assEnd = ".exe" ; 
 			Assembly result = null ;
@@ -748,16 +748,16 @@ namespace Swaf {
 				assNameShort =  assNameShort.Substring(0,assNameShort.IndexOf(',')) + assEnd;
 				if(assName.StartsWith(assNameShort)) return ass ;
 			}
-			Application.currentApp.Log.println(LoggingLevels.DEBUG,"Couldnt find assembly {0} loaded already",assName) ;
+			Application.currentApp.Log.println(LoggingLevels.Low,"Couldnt find assembly {0} loaded already",assName) ;
 			// Removes a four-character extension, assuming assName has one.
 			assName = assName.Substring(0,assName.Length-4) ;
-			Application.currentApp.Log.println(LoggingLevels.DEBUG,"Will try to load assembly {0} by load",assName) ;
-			Application.currentApp.Log.println(LoggingLevels.DEBUG,"Current directory is {0}",System.IO.Directory.GetCurrentDirectory()) ;
+			Application.currentApp.Log.println(LoggingLevels.Low,"Will try to load assembly {0} by load",assName) ;
+			Application.currentApp.Log.println(LoggingLevels.Low,"Current directory is {0}",System.IO.Directory.GetCurrentDirectory()) ;
 			try {
 				result = System.Reflection.Assembly.Load(assName) ;
 			}
 			catch(Exception e){
-				Application.currentApp.Log.println(LoggingLevels.DEBUG,"Could not load assembly due to: {0}",e) ;
+				Application.currentApp.Log.println(LoggingLevels.Low,"Could not load assembly due to: {0}",e) ;
 			}
 			if(result == null){
 				try {
@@ -767,7 +767,7 @@ namespace Swaf {
 				catch(Exception ){}
 			}
 			if(result == null){
-				Application.currentApp.Log.println(LoggingLevels.DEBUG,"Never could load assembly needed: {0}",assName) ;
+				Application.currentApp.Log.println(LoggingLevels.Low,"Never could load assembly needed: {0}",assName) ;
 			}
 			return result ;
 		}

@@ -152,7 +152,7 @@ namespace Swaf
 			// actual object/list
 			if (theObjType.Equals("IBizObj") || theObjType.Equals("IBizObjList") || theObjType.Equals("IBizObjCursor"))
 			{
-				Swaf.BizObj.IBizObjSource sourceCursor = app.bizObjMgr.createSource(SourceType.xml, data, extraInfo);
+				Swaf.BizObj.IBizObjSource sourceCursor = app.bizObjMgr.createSource(SourceType.XmlSource, data, extraInfo);
 				if (theObjType.Equals("IBizObj"))
 				{
 					result = sourceCursor.getList(addrRemainder, null)[0];

@@ -31,13 +31,13 @@ namespace UserLogin
             {
                 string companyShortName = uiViewParts[0];
                 urlCompany = context.RuleGroup.execute("getCompanyByShortName", companyShortName).CallResults as IBizObj;
-                app.Log.println(LoggingLevels.Debug, "checkCurrentUserAgainstUiViewName-a:{0}:{1},{2}", uiViewName, companyShortName, urlCompany == null);
+                app.Log.println(LoggingLevels.Low, "checkCurrentUserAgainstUiViewName-a:{0}:{1},{2}", uiViewName, companyShortName, urlCompany == null);
             }
             else
             {
                 BGuid.Guid urlCompanyId = (BGuid.Guid)app.appData.get("userLoginOptions.rootCompanyId");
                 urlCompany = context.RuleGroup.execute("getCachedCompanyInfo", urlCompanyId).CallResults as IBizObj;
-                app.Log.println(LoggingLevels.Debug, "checkCurrentUserAgainstUiViewName-b:{0}:{1}", uiViewName, urlCompany == null);
+                app.Log.println(LoggingLevels.Low, "checkCurrentUserAgainstUiViewName-b:{0}:{1}", uiViewName, urlCompany == null);
             }
 
             /// Specify Anonymous User.
@@ -55,7 +55,7 @@ namespace UserLogin
                     {
                         LoginResult login = ((LoginResult)userResults.CallResults);
 
-                        app.Log.println(LoggingLevels.Debug, "checkCurrentUserAgainstUiViewName-c:{0}:{1}:{2}", uiViewName, ActiveCompany.get("shortName"), urlCompany.get("shortName"));
+                        app.Log.println(LoggingLevels.Low, "checkCurrentUserAgainstUiViewName-c:{0}:{1}:{2}", uiViewName, ActiveCompany.get("shortName"), urlCompany.get("shortName"));
                     }
             }
             return rvalue;
@@ -463,7 +463,7 @@ namespace UserLogin
 
         public IBizObjList getUserAppFunctionPrivilages(IApplication app, IRuleContext context, IBizObj user)
         {
-            IBizObjList rvalue = BaseBizRule.App.bizObjMgr.createSource(SourceType.AppMemory, "")
+            IBizObjList rvalue = BaseBizRule.App.bizObjMgr.createSource(SourceType.BasicSource, "")
                 .getList("AppFunction", "");
 
             foreach (IBizObj group in (IBizObjList)user.get("groups"))
@@ -833,7 +833,7 @@ namespace UserLogin
 
                         if (companyInfo != null)
                         {
-                            app.Log.println(LoggingLevels.Debug, "getCompanyFromDomainName: Company: '{0}' Based on Uri: {1}", companyInfo.get("name"), url);
+                            app.Log.println(LoggingLevels.Low, "getCompanyFromDomainName: Company: '{0}' Based on Uri: {1}", companyInfo.get("name"), url);
                             companyId = companyInfo.get("id") as BGuid.Guid;
                         }
 
@@ -895,7 +895,7 @@ namespace UserLogin
 
                         if (company != null)
                         {
-                            app.Log.println(LoggingLevels.Debug, "getCompanyFromDomainName: Company: '{0}'  Based on short name '{1}' - Uri: {2}", company.get("name"), shortName, url);
+                            app.Log.println(LoggingLevels.Low, "getCompanyFromDomainName: Company: '{0}'  Based on short name '{1}' - Uri: {2}", company.get("name"), shortName, url);
                             companyId = (BGuid.Guid)company.get("id");
                             rvalue.UsingCompanyUrl = false;
                         }

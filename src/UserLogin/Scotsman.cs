@@ -63,7 +63,7 @@ namespace AmazonEcs
             incOpts.ParentId = productId;
             // Only ids are needed from this list; each product's full record is loaded one at a
             // time below.
-            incOpts.Details = DetailLevel.IdOnly;
+            incOpts.Details = DetailLevel.idOnly;
             incOpts.IncludeSelf = true;
             incOpts.EntireTree = true;
 
@@ -78,7 +78,7 @@ namespace AmazonEcs
                     try
                     {
 						// need to get full product detail here
-                        res = app.ruleMgr.execute("getProductDetail", p["id"], null, false, DetailLevel.FullDetail, false, true);
+                        res = app.ruleMgr.execute("getProductDetail", p["id"], null, false, DetailLevel.fullDetails, false, true);
                         IBizObj product = res.CallResults as IBizObj;
                         product = this.getAmazonProductInfo(app, context, product, options);
 

@@ -24,7 +24,7 @@ namespace UserManagement
         {
             IBizObjList list = null;
             if (System.IO.File.Exists(FullPathFileName))
-                list = app.bizObjMgr.createSource(SourceType.XML, System.IO.File.ReadAllText(FullPathFileName)).getList("CompanySwitchOptions", "");
+                list = app.bizObjMgr.createSource(SourceType.XmlSource, System.IO.File.ReadAllText(FullPathFileName)).getList("CompanySwitchOptions", "");
             else
                 list = app.bizObjMgr.createList("CompanySwitchOptions");
             return list;

@@ -172,7 +172,7 @@ namespace UserManagement
                                 {
                                     StreamReader sr = new StreamReader(zipFile.GetInputStream(ze));
                                     string xml = sr.ReadToEnd();
-                                    IBizObjList bizObjList = app.bizObjMgr.createList(SourceType.SourceXml, xml, restoreUserGroups ? "UserGroup" : "User", null);
+                                    IBizObjList bizObjList = app.bizObjMgr.createList(SourceType.XmlSource, xml, restoreUserGroups ? "UserGroup" : "User", null);
 
                                     foreach (IBizObj userOrUserGroup in bizObjList)
                                     {
@@ -908,16 +908,16 @@ namespace UserManagement
         /// <returns>Nothing</returns>
         public void updateUserInfo(IApplication app, IRuleContext context, IBizObj user)
         {
-app.Log.println(LoggingLevels.DevelopmentLow, "UU: u0");
+app.Log.println(LoggingLevels.Low, "UU: u0");
             if (user == null) throw new UserManagementException("The user param cannot be null.");
 
             try
             {
-app.Log.println(LoggingLevels.DevelopmentLow, "UU: u1");
+app.Log.println(LoggingLevels.Low, "UU: u1");
                 user.put("dateUpdated", DateTime.Now.ToUniversalTime());
                 if (user.isNew)
                 {
-app.Log.println(LoggingLevels.DevelopmentLow, "UU: u2");
+app.Log.println(LoggingLevels.Low, "UU: u2");
                     if (!user.isFieldSet("id"))
                         user.put("id", Guid.NewGuid());
                     if (!user.isFieldSet("companyId"))
@@ -925,23 +925,23 @@ app.Log.println(LoggingLevels.DevelopmentLow, "UU: u2");
                     if (!user.isDirty("dateCreated"))
                         user.put("dateCreated", DateTime.Now.ToUniversalTime());
 
-app.Log.println(LoggingLevels.DevelopmentLow, "UU: u3");
+app.Log.println(LoggingLevels.Low, "UU: u3");
                     app.appData.put("DA.UserManagement.CreateUser", user);
                 }
                 else
                 {
-app.Log.println(LoggingLevels.DevelopmentLow, "UU: u4");
+app.Log.println(LoggingLevels.Low, "UU: u4");
                     app.appData.put("DA.UserManagement.UpdateUser", user);
                 }
-app.Log.println(LoggingLevels.DevelopmentLow, "UU: u5");
+app.Log.println(LoggingLevels.Low, "UU: u5");
 
                 // update contact information flags
                 if (user.get("contact.id") != null)
                 {
                     IResults res = context.RuleGroup.execute(context, "updateContact", user.get("contact"), false);
-app.Log.println(LoggingLevels.DevelopmentLow, "UU: u6");
+app.Log.println(LoggingLevels.Low, "UU: u6");
                     if (res.ExceptionInfo != null) throw res.ExceptionInfo;
-app.Log.println(LoggingLevels.DevelopmentLow, "UU: u7");
+app.Log.println(LoggingLevels.Low, "UU: u7");
                 }
 
                 // update current user
@@ -950,10 +950,10 @@ app.Log.println(LoggingLevels.DevelopmentLow, "UU: u7");
             }
             catch (Exception e)
             {
-app.Log.println(LoggingLevels.DevelopmentLow, "UU: u8");
+app.Log.println(LoggingLevels.Low, "UU: u8");
                 throw new UserManagementException("Error executing appData.get(Data.Adm-UpdateUser)", e);
             }
-app.Log.println(LoggingLevels.DevelopmentLow, "UU: u9");
+app.Log.println(LoggingLevels.Low, "UU: u9");
         }
 
         /// <summary>
@@ -1090,7 +1090,7 @@ app.Log.println(LoggingLevels.DevelopmentLow, "UU: u9");
             try
             {
                 bool useFullUserInfo = context.get("UserListFullDetails") is bool ? (bool)context.get("UserListFullDetails") : false;
-                DetailLevel detailLevel = useFullUserInfo ? DetailLevel.SetAllDetail : DetailLevel.SetContainerDetail;
+                DetailLevel detailLevel = useFullUserInfo ? DetailLevel.fullDetails : DetailLevel.basicDetails;
 
                 FlexiMap param = new FlexiMap();
                 param["companyId"] = companyId;
@@ -1352,7 +1352,7 @@ app.Log.println(LoggingLevels.DevelopmentLow, "UU: u9");
             {
                 string errMsg = String.Format("An error occurred executing {0}. Error and Stack Message: {1} {2}", 
                     "generateUserId", e.Message, e.StackTrace);
-                BaseBizRule.App.Log.println(LoggingLevels.DevelopmentLow, errMsg);
+                BaseBizRule.App.Log.println(LoggingLevels.Low, errMsg);
                 throw;
             }
 

@@ -27,7 +27,7 @@ namespace UserManagement
       IRuleManager rmgr = app.ruleMgr;
       IResults results = rmgr.execute("getCompanyUserList", cmpyId, null);
 
-      return new RestServiceCallResponse(results.CallResults, RestServiceCallResponse.Result.OK);
+      return new RestServiceCallResponse(results.CallResults, RestServiceCallResponse.Result.success);
     }
   }
 }

@@ -15,7 +15,7 @@ namespace UserManagement
       IRuleManager rmgr = app.ruleMgr;
       IResults results = rmgr.execute("getCompanyUserGroupList");
 
-      return new RestServiceCallResponse(results.CallResults, RestServiceCallResponse.Result.OK);
+      return new RestServiceCallResponse(results.CallResults, RestServiceCallResponse.Result.success);
     }
 	}
 }

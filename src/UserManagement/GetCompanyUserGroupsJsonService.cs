@@ -24,7 +24,7 @@ namespace UserManagement
       
       IBizObjList gl = results.CallResults as IBizObjList;
       IBizObj responseObj = calcResponseBizObj(gl);
-      return new RestServiceCallResponse(responseObj, RestServiceCallResponse.Result.OK);
+      return new RestServiceCallResponse(responseObj, RestServiceCallResponse.Result.success);
     }
    
   }

@@ -29,7 +29,7 @@ namespace UserManagement
       IBizObjList ul = results.CallResults as IBizObjList;
 
       IBizObj responseObj = calcResponseBizObj(ul);
-      return new RestServiceCallResponse(responseObj, RestServiceCallResponse.Result.OK);
+      return new RestServiceCallResponse(responseObj, RestServiceCallResponse.Result.success);
     }
    
   }

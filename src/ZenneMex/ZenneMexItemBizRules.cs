@@ -34,7 +34,7 @@ namespace ZenneMex
             ops.IsPaging = false;
             ops.ResetDepth = true;
 
-            ops.Details = DetailLevel.Summary;
+            ops.Details = DetailLevel.idAndTitlePlus;
             ops.EntireTree = true;
             ops.IncludeSelf = true;
 
@@ -58,7 +58,7 @@ namespace ZenneMex
             ops.ArticleId = id;
             ops.IncludeTranslations = false;
             ops.StripLeading = stripLeading;
-            ops.Details = DetailLevel.Detail;
+            ops.Details = DetailLevel.fullDetails;
 
             // alter to fit in with our bizobj
             ops.BizObjTypeCol = "type";

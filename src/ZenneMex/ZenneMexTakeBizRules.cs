@@ -35,7 +35,7 @@ namespace ZenneMex
             Articles.ArticleListOptions options = new Articles.ArticleListOptions();
             options.ParentId = flowId;
             options.IsPaging = true;
-            options.Details = DetailLevel.UseBizObjectDefinition;
+            options.Details = DetailLevel.fullDetails;
             options.EntireTree = true;
             options.IncludeSelf = true;
             options.BizObjTypeCol = "type";
@@ -58,7 +58,7 @@ namespace ZenneMex
             opts.ArticleId = id;
             opts.IncludeTranslations = false;
             opts.StripLeading = true;
-            opts.Details = DetailLevel.HierarchyStats;
+            opts.Details = DetailLevel.fullDetails;
             opts.BizObjTypeCol = "type";
             opts.BaseArticleType = "ZenneMex";
             opts["includeZenneMexOptions"] = true;

@@ -28,7 +28,7 @@ namespace ZenneMex
 			opt.StripLeading = stripLeading; 
 			opt.ObjectTreeName = flowType;
 			opt.IsPaging = true;
-			opt.Details = DetailLevel.Details1;
+			opt.Details = DetailLevel.basicDetails;
 			opt.EntireTree = true;
 			opt.BizObjTypeCol="type";
 			opt.BaseArticleType = "ZenneMex";
@@ -45,7 +45,7 @@ namespace ZenneMex
 		{
 			ArticleListOptions opt = new ArticleListOptions();
 			opt.ObjectTreeName = flowType;
-			opt.Details = DetailLevel.Details1;
+			opt.Details = DetailLevel.basicDetails;
 			// Uses the categories-only filter, with no paging and no entire-tree option, so it
 			// returns just the category entries.
 			IResults r = context.RuleGroup.execute(context, "getArticles", 
@@ -60,7 +60,7 @@ namespace ZenneMex
 			opt.ArticleId = id; 
 			opt.IncludeTranslations = false;
 			opt.StripLeading = stripLeading; 
-			opt.Details = DetailLevel.Details2;
+			opt.Details = DetailLevel.fullDetails;
 			opt.BizObjTypeCol="type";
 			opt.BaseArticleType = "ZenneMex";
 			opt["includeZenneMexOptions"] = true;

@@ -11,7 +11,7 @@ namespace eCom
     /// <summary>
     /// Ordered from no editing to full editing.
     /// </summary>
-    public enum SalesOrderEditLevel { none, veryLimited, basic, full, None = none, CompleteEdit = full }
+    public enum SalesOrderEditLevel { none, veryLimited, basic, full }
 
     public enum ShippingBoxOption
     {

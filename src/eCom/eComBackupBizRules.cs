@@ -64,7 +64,7 @@ namespace eCom
                     ArticleListOptions options = new ArticleListOptions();
                     options.CompanyId = activeCompany["id"] as Swaf.BGuid.Guid;
                     options.ObjectTreeName = treeName;
-                    options.Details = DetailLevel.AllExtended;
+                    options.Details = DetailLevel.fullDetails;
                     options.StripLeading = false;
                     options.IncludeTranslations = true;
                     options.DefaultMediaCacheName = activeCompany["settings.defaultMediaCache"] as String;

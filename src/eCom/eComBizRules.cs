@@ -44,7 +44,7 @@ namespace eCom
             {
                 IMap map = new FlexiMap();
                 map.put("parentId", "eComStatus");
-                map.put("listDetailLevel", DetailLevel.Title);
+                map.put("listDetailLevel", DetailLevel.idAndTitle);
                 IBizObj filter = null;
                 IResults results = app.ruleMgr.execute(context, "getArticles", map, filter);
                 IBizObjList busObjLi = results.CallResults as IBizObjList;
@@ -105,7 +105,7 @@ namespace eCom
                     && product.isDirty("userFormId"))
                 {
                     result = (int)app.appData["DA.eCom.UpdateOptionsProductUserForm", product];
-                    app.Log.println(Swaf.Logging.LoggingLevels.CriticalInformation,
+                    app.Log.println(Swaf.Logging.LoggingLevels.Critical,
                         "Options product '{0}' user form {1} set on {2} child options",
                         product["title"], product["userFormId"], result);
                 }
@@ -123,7 +123,7 @@ namespace eCom
             if (suggestedDisplayType.CompareTo("-Option") == 0)
             {
                 IResults result = context.RuleGroup.execute(context, "getProductDetail",
-                    product["parentId"], product["treeName"], false, DetailLevel.Header, false, true);
+                    product["parentId"], product["treeName"], false, DetailLevel.idAndTitle, false, true);
                 IBizObj parentDetail = result.CallResults as IBizObj;
                 if (parentDetail != null)
                 {
@@ -143,7 +143,7 @@ namespace eCom
 			IMap map = new FlexiMap();
 			map["fullTextSearch"] = searchString;
 			map["parentId"] = pid;
-			map["listDetailLevel"] = DetailLevel.Filler;
+			map["listDetailLevel"] = DetailLevel.idAndTitle;
 			map["entireTree"] = true;
 			IResults results = context.RuleGroup.execute(context, "getProducts", map, null);
 			return results.CallResults as IBizObjList;
@@ -154,7 +154,7 @@ namespace eCom
 			IMap map = new FlexiMap();
 			map["fullTextSearch"] = searchString;
 			map["parentId"] = null;
-			map["listDetailLevel"] = DetailLevel.Filler;
+			map["listDetailLevel"] = DetailLevel.idAndTitle;
 			map["entireTree"] = true;
 			IResults results = context.RuleGroup.execute(context, "getProducts", map, null);
 			return results.CallResults as IBizObjList;
@@ -268,7 +268,7 @@ namespace eCom
             args["parentId"] = parentId;
             args["entireTree"] = false;
             args["includeSelf"] = false;
-            args["listDetailLevel"] = DetailLevel.Filler;
+            args["listDetailLevel"] = DetailLevel.idAndTitle;
             if (!Cmn.IsEmpty(search))
                 args["fullTextSearch"] = search;
             IResults results = context.RuleGroup.execute(context, "getProducts", args, null);
@@ -348,7 +348,7 @@ namespace eCom
 			try
 			{
 				IResults result = context.RuleGroup.execute(context, "getArticleDetail", productId, null,               
-					false, DetailLevel.Title, false, false, "eComProduct");
+					false, DetailLevel.idAndTitle, false, false, "eComProduct");
 				IBizObj product = result.CallResults as IBizObj;
 				if (product != null)
 				{
@@ -445,7 +445,7 @@ namespace eCom
             aMap["parentId"] = productId;
             aMap["entireTree"] = true;   // we want to check all the leafs to see if they
             aMap["includeSelf"] = true;  // are in the sales order
-            aMap["listDetailLevel"] = DetailLevel.Stub;
+            aMap["listDetailLevel"] = DetailLevel.idAndTitle;
             IResults result = context.RuleGroup.execute(context, "getProducts", aMap, null);
             IBizObjList filteredList = result.CallResults as IBizObjList;
 
@@ -547,7 +547,7 @@ namespace eCom
                      DateTime now = DateTime.Now;
                      DateTime nowUTC = now.ToUniversalTime();
 
-                    app.Log.println(LoggingLevels.VerySpecificInformation, "updateSalesOrder: order {0}", order.Xml);
+                    app.Log.println(LoggingLevels.Low, "updateSalesOrder: order {0}", order.Xml);
 
                     if (((string)order["seqNumber"]).Length == 0)
                         order["seqNumber"] = generateOrderNumber(app, context);
@@ -555,7 +555,7 @@ namespace eCom
                      if (order.isNew)
                      {
                         IResults statusResult = app.ruleMgr.execute(context, "getArticleDetail",
-                            "ecom_sysStatus_Open", null, false, DetailLevel.Stub, false, true, null);
+                            "ecom_sysStatus_Open", null, false, DetailLevel.idAndTitle, false, true, null);
                         if (statusResult.ExceptionInfo != null)
                             throw new eComException("error executing updateSalesOrder.");
                         if(statusResult.CallResults is IBizObj)
@@ -584,7 +584,7 @@ namespace eCom
                  }
                  else
                  {
-                     app.Log.println(LoggingLevels.VerySpecificInformation, "updateSalesOrder: called with null for order param!");
+                     app.Log.println(LoggingLevels.Low, "updateSalesOrder: called with null for order param!");
                  }
             }
             catch (Exception ex)
@@ -627,7 +627,7 @@ namespace eCom
         /// </summary>
         public IBizObj createNewUserShoppingCart(IApplication app, IRuleContext context, IBizObj orderItem)
         {
-            app.Log.println(LoggingLevels.VerySpecificInformation, "createNewUserShoppingCart: reusing order {0}", orderItem);
+            app.Log.println(LoggingLevels.Low, "createNewUserShoppingCart: reusing order {0}", orderItem);
             IBizObj result = app.bizObjMgr.create("eComSalesOrder");
             result["id"] = new Guid();
             result["seqNumber"] = generateOrderNumber(app, context);
@@ -803,8 +803,8 @@ namespace eCom
         #region addOneQuantityOfProductToCurrentSalesOrder
         public void addOneQuantityOfProductToCurrentSalesOrder(IApplication app, IRuleContext context, Guid orderItemId)
         {
-            app.Log.println(LoggingLevels.VerySpecificInformation, "addOneQuantityOfProduct");
-            app.Log.println(LoggingLevels.VerySpecificInformation, "addOneQuantityOfProduct: {0}", orderItemId);
+            app.Log.println(LoggingLevels.Low, "addOneQuantityOfProduct");
+            app.Log.println(LoggingLevels.Low, "addOneQuantityOfProduct: {0}", orderItemId);
             Guid currentOrderId = context.RuleGroup.execute(context, "getCurrentSalesOrderId").CallResults as Guid;
 
             IBizObj salesOrderItem = app.bizObjMgr.create("eComSalesOrderItem");
@@ -860,14 +860,14 @@ namespace eCom
 					FlexiMap keyFields = new FlexiMap();
 					keyFields["id"] = currentOrderId;
 					activeOrder = app.appData["DA.eCom.GetSalesOrderIdById", keyFields] as IBizObj;
-					app.Log.println(LoggingLevels.VerySpecificInformation, "updateSalesOrderItem: reusing order {0}", currentOrderId);
+					app.Log.println(LoggingLevels.Low, "updateSalesOrderItem: reusing order {0}", currentOrderId);
 				}
 				if (currentOrderId == null || activeOrder == null)
 				{
 					result = context.RuleGroup.execute(context, "createNewUserShoppingCart", orderItem);
 					if((activeOrder = result.CallResults as IBizObj) != null)
 						currentOrderId = activeOrder["id"] as Guid;
-					app.Log.println(LoggingLevels.VerySpecificInformation, "updateSalesOrderItem: creating new order {0}", currentOrderId);
+					app.Log.println(LoggingLevels.Low, "updateSalesOrderItem: creating new order {0}", currentOrderId);
 				}
 
 				if(currentOrderId != null && activeOrder != null)
@@ -894,7 +894,7 @@ namespace eCom
                             productId = new Guid(combinedProductPartIdParts[0]);
 
                         result = app.ruleMgr.execute(context, "getProductDetail", productId,
-                            null, false, DetailLevel.Header, false, true); ;
+                            null, false, DetailLevel.idAndTitle, false, true); ;
                         if (result.ExceptionInfo != null || result.CallResults == null)
                             throw new eComException("error processing updateSalesOrderItem. Invalid product id not found.",
                                 result.ExceptionInfo);
@@ -928,7 +928,7 @@ namespace eCom
 				}
 				else
 				{
-					app.Log.println(LoggingLevels.VerySpecificInformation, "updateSalesOrderItem: unable to get orderid {0}", currentOrderId);
+					app.Log.println(LoggingLevels.Low, "updateSalesOrderItem: unable to get orderid {0}", currentOrderId);
 				}
 
 				return orderItem;
@@ -1151,7 +1151,7 @@ namespace eCom
         public void refreshAllProductAssociatedListCaches(IApplication app, IRuleContext context)
         {
             ArticleListOptions options = new ArticleListOptions();
-            options.Details = DetailLevel.Id;
+            options.Details = DetailLevel.idOnly;
             options.EntireTree = true;
             options.ParentId = null;
             IResults results = context.RuleGroup.execute(context, "getProducts", options, null);

@@ -137,7 +137,7 @@ namespace eCom
         {
             wizStepArticleUniqueTitle += "CheckWizardStep";
             IBizObj tmpWizSetpArt = App.ruleMgr.execute("getArticleDetail",
-                wizStepArticleUniqueTitle, null, false, DetailLevel.Header, false, true, null).CallResults as IBizObj;
+                wizStepArticleUniqueTitle, null, false, DetailLevel.idAndTitle, false, true, null).CallResults as IBizObj;
             if (tmpWizSetpArt == null)
                 tmpWizSetpArt = App.ruleMgr.execute("createSystemMessageArticleFromUniqueTitle", wizStepArticleUniqueTitle).CallResults as IBizObj;
             if (tmpWizSetpArt != null)
@@ -158,7 +158,7 @@ namespace eCom
             wizStep["completeOption"] = WizStepOptions.mustCompleteBeforeMoveForward;
 
             IBizObj wizStepArt = app.ruleMgr.execute(context, "getArticleDetail",
-    "InitialCheckoutWizard", null, false, DetailLevel.Header, false, true, null).CallResults as IBizObj;
+    "InitialCheckoutWizard", null, false, DetailLevel.idAndTitle, false, true, null).CallResults as IBizObj;
             if (wizStepArt != null)
             {
                 foreach (string propertyName in s_articleFieldsToCopy)
@@ -188,7 +188,7 @@ namespace eCom
                     wizStep["completeOption"] = WizStepOptions.mustCompleteBeforeMoveForward;
 					wizStep["viewName"] = BaseBizRule.App.resMgr.resolve("$CmpSetting(sitePath)$/std/PaymentInfo.aspx");
                     wizStepArt = app.ruleMgr.execute(context, "getArticleDetail",
-                        "PaymentInfoWizard", null, false, DetailLevel.Header, false, true, null).CallResults as IBizObj;
+                        "PaymentInfoWizard", null, false, DetailLevel.idAndTitle, false, true, null).CallResults as IBizObj;
                     if (wizStepArt != null)
                     {
                         foreach (string propertyName in s_articleFieldsToCopy)
@@ -232,7 +232,7 @@ namespace eCom
                             requireUMAccountProduct = true;
                         if (!viewNameToWizStepArt.TryGetValue(checkoutWizard, out wizStepArt))
                             viewNameToWizStepArt[checkoutWizard] = wizStepArt = app.ruleMgr.execute(context, "getArticleDetail",
-                                checkoutWizard, null, false, DetailLevel.Header, false, true, null).CallResults as IBizObj;
+                                checkoutWizard, null, false, DetailLevel.idAndTitle, false, true, null).CallResults as IBizObj;
                         if (wizStepArt != null)
                         {
                             foreach (string propertyName in s_articleFieldsToCopy)
@@ -266,7 +266,7 @@ namespace eCom
                         if (index != -1)
                             checkoutWizard = checkoutWizard.Substring(index + 1);
                         wizStepArt = app.ruleMgr.execute(context, "getArticleDetail",
-                            checkoutWizard, null, false, DetailLevel.Header, false, true, null).CallResults as IBizObj;
+                            checkoutWizard, null, false, DetailLevel.idAndTitle, false, true, null).CallResults as IBizObj;
                         if (wizStepArt != null)
                         {
                             foreach (string propertyName in s_articleFieldsToCopy)

@@ -78,7 +78,7 @@ public class eComRestoreBizRules : Alronia.BaseBizRules
                                 textData = rd.ReadToEnd();
                             }
                             // Each file is XML text holding a list of eComProduct objects.
-                            IBizObjList rtnList = app.bizObjMgr.createList(SourceType.xmlText, textData, "eComProduct", null);
+                            IBizObjList rtnList = app.bizObjMgr.createList(SourceType.XmlSource, textData, "eComProduct", null);
 
 
                             int idx = 0;
@@ -238,7 +238,7 @@ public class eComRestoreBizRules : Alronia.BaseBizRules
                         {
                             textData = rd.ReadToEnd();
                         }
-                        IBizObjList rtnList = app.bizObjMgr.createList(SourceType.xmlText, textData, "eComCheckoutWizardStep", null);
+                        IBizObjList rtnList = app.bizObjMgr.createList(SourceType.XmlSource, textData, "eComCheckoutWizardStep", null);
 
                         foreach (IBizObj obj in rtnList)
                         {
@@ -319,7 +319,7 @@ public class eComRestoreBizRules : Alronia.BaseBizRules
                         {
                             textData = rd.ReadToEnd();
                         }
-                        IBizObjList rtnList = app.bizObjMgr.createList(SourceType.xmlText, textData, "eComPaymentTerm", null);
+                        IBizObjList rtnList = app.bizObjMgr.createList(SourceType.XmlSource, textData, "eComPaymentTerm", null);
 
                         foreach (IBizObj obj in rtnList)
                         {
@@ -339,7 +339,7 @@ public class eComRestoreBizRules : Alronia.BaseBizRules
                         {
                             textData = rd.ReadToEnd();
                         }
-                        IBizObjList rtnList = app.bizObjMgr.createList(SourceType.xmlText, textData, "eComPaymentTerm", null);
+                        IBizObjList rtnList = app.bizObjMgr.createList(SourceType.XmlSource, textData, "eComPaymentTerm", null);
 
                         foreach (IBizObj obj in rtnList)
                         {

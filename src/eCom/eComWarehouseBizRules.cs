@@ -18,7 +18,7 @@ namespace eCom
             IBizObj warehouseFilter = app.appData["eComWarehouseContactFilter"] as IBizObj;
 
             IFlexiMap warehouseContactListOpts = new FlexiMap();
-            warehouseContactListOpts["listDetailLevel"] = DetailLevel.Name;
+            warehouseContactListOpts["listDetailLevel"] = DetailLevel.idAndTitle;
             warehouseContactListOpts["companyId"] = ActiveCompanyId;
 
             IResults results = context.RuleGroup.execute("getContacts", warehouseContactListOpts, warehouseFilter);

@@ -299,7 +299,7 @@ namespace eComPayment
 		protected virtual bool UsingSandbox { get { return Swaf.Cmn.IsTrue( m_paymentInfo[ "usingSandbox" ] ); } }
 		protected virtual string httpCall( string url, string postBodyContent )
 		{
-			m_app.Log.println( LoggingLevels.Info3, "{0}-OUT: {1}", m_paymentInfo[ "title" ], maskLogContent( postBodyContent ) );
+			m_app.Log.println( LoggingLevels.Medium, "{0}-OUT: {1}", m_paymentInfo[ "title" ], maskLogContent( postBodyContent ) );
 
 			string paymentResultsInfo = "";
 			HttpWebRequest http = ( HttpWebRequest )WebRequest.Create( url );
@@ -320,12 +320,12 @@ namespace eComPayment
 					{
 						paymentResultsInfo = reader.ReadToEnd();
 					}
-					m_app.Log.println( LoggingLevels.Info3, "{0}-IN: {1}", m_paymentInfo[ "title" ], paymentResultsInfo );
+					m_app.Log.println( LoggingLevels.Medium, "{0}-IN: {1}", m_paymentInfo[ "title" ], paymentResultsInfo );
 				}
 			}
 			catch ( Exception e )
 			{
-				m_app.Log.println( LoggingLevels.Info3, "{0}-Exception: {1}\r\n{2}", m_paymentInfo[ "title" ], e.Message, maskLogContent( postBodyContent ) );
+				m_app.Log.println( LoggingLevels.Medium, "{0}-Exception: {1}\r\n{2}", m_paymentInfo[ "title" ], e.Message, maskLogContent( postBodyContent ) );
 			}
 
 			return paymentResultsInfo;
@@ -426,7 +426,7 @@ namespace eComPayment
 			}
 			catch ( Exception )
 			{
-				m_app.Log.println( Swaf.Logging.LoggingLevels.Info3, "Unable to save standard CC info into payment results" );
+				m_app.Log.println( Swaf.Logging.LoggingLevels.Medium, "Unable to save standard CC info into payment results" );
 			}
 		}
 		#endregion

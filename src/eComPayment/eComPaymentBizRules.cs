@@ -139,7 +139,7 @@ namespace eComPayment
           // Load the methods that we use to figure out which methods are enabled.
           INameAddressSupport criteria = new FlexiMap();
           criteria.put( "parentId", "sys_eComPaymentMethods" );
-          criteria.put( "listDetailLevel", DetailLevel.IdTitleDescImageThumb );
+          criteria.put( "listDetailLevel", DetailLevel.idAndTitlePlus );
 
           IBizObj extraCriteria = null;
 

@@ -231,7 +231,7 @@ namespace eComShipping
       IBizObj filter = app.appData["eComShippingCmpContactFilter"] as IBizObj;
 
       FlexiMap criteria = new FlexiMap();
-      criteria.put("listDetailLevel", DetailLevel.ids4Lists);
+      criteria.put("listDetailLevel", DetailLevel.idOnly);
       criteria.put("companyId", ActiveCompanyId);
 
       IResults rc = context.RuleGroup.execute("getContacts", criteria, filter);

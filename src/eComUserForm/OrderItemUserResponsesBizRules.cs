@@ -207,7 +207,7 @@ namespace eComUserForm
 					if (attr.Value.StartsWith(s_prodTag))
 						{
 						Swaf.BGuid.Guid	prodId = new Swaf.BGuid.Guid(attr.Value.Substring(s_prodTag.Length));
-						IResults	r = context.RuleGroup.execute(context, "getProductDetail", prodId, null, false, DetailLevel.SimplifiedProductDetails, false, true);
+						IResults	r = context.RuleGroup.execute(context, "getProductDetail", prodId, null, false, DetailLevel.basicDetails, false, true);
 						IBizObj		product = r.CallResults as IBizObj;
 						offsetAmount += (decimal)product.get("sellPrice");
 						}

@@ -25,7 +25,7 @@ namespace eComUserForm
             criteria["objectTreeName"] = "ProdUserForms";
             criteria["parentId"] = null;
             criteria["entireTree"] = false;
-            criteria["listDetailLevel"] = DetailLevel.Medium;
+            criteria["listDetailLevel"] = DetailLevel.basicDetails;
             IResults results = context.RuleGroup.execute(context,"getArticles",criteria, null);
             IBizObjList list = results.CallResults as IBizObjList;
             IBizObj emptyBizObj = app.bizObjMgr.create("Article");
@@ -51,7 +51,7 @@ namespace eComUserForm
 
                 if (productUserFormQueryResults != null) id = (Guid)productUserFormQueryResults["id"];
             }
-            IResults results = context.RuleGroup.execute(context, "getArticleDetail", id, null, false, DetailLevel.AllPlusRelated, false, false, "ProductUserForm");
+            IResults results = context.RuleGroup.execute(context, "getArticleDetail", id, null, false, DetailLevel.fullDetails, false, false, "ProductUserForm");
 
             IBizObj userForm = results.CallResults as IBizObj;
             if (userForm != null)

@@ -183,7 +183,7 @@ namespace Alronia.Tests
 		{
 			Assert.NotNull(((IBizObjList)run("getCategoryAssociableTypes")).search("bizObjType", "Article"));
 			Assert.Equal("Article", ((IBizObj)run("getCategoryAssociableTypeDetails", "Article")).get("displayName"));
-			Assert.Contains(",Blog.Gui.AspNet.CompanyBlogSettingsDisplay", (string)run("getCompanySettingsDisplayTemplate", null, Privileges.ReadWrite, "", ""));
+			Assert.Contains(",Blog.Gui.AspNet.CompanyBlogSettingsDisplay", (string)run("getCompanySettingsDisplayTemplate", null, Privileges.Edit, "", ""));
 
 			// saving an article matches it to the categories of its auto populated sets
 			IBizObj owner = detail(article(fresh("Zoo"), null).get("id"));
@@ -360,7 +360,7 @@ namespace Alronia.Tests
 			stored.put("cacheName", "docs");
 			stored.put("data", new Binary(new byte[1500]));
 			string path = (string)run("updateFileSysFile", stored);
-			((FlexiMap)App.securityMgr.currentPrincipal.resourceSets.get("AppFunctions")).put("FileSysCache-" + Main + "docs", Privileges.Read);
+			((FlexiMap)App.securityMgr.currentPrincipal.resourceSets.get("AppFunctions")).put("FileSysCache-" + Main + "docs", Privileges.ReadOnly);
 			IBizObj shown = ((IBizObjList)run("getArticleAttachmentGroupsWithFiles", articleId))[0];
 			System.IO.Directory.Delete(System.IO.Path.GetDirectoryName(path), true);
 			Assert.Equal("1.5 KB", shown.get("files.[0].size"));

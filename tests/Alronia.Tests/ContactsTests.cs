@@ -475,7 +475,7 @@ namespace Alronia.Tests
 		public void TheModulesSettingsDisplaysFollowTheCompanySettings()
 		{
 			Assert.EndsWith("SalesForce.Gui.AspNet.CompanySettingsDisplay,GoogleMap.Gui.AspNet.GoogleMapSettingsDisplay,GoogleAnalytics.Gui.AspNet.GoogleAnalyticsDisplay",
-				(string)run("getCompanySettingsDisplayTemplate", null, Privileges.ReadWrite, "", ""));
+				(string)run("getCompanySettingsDisplayTemplate", null, Privileges.Edit, "", ""));
 		}
 
 		[Fact]

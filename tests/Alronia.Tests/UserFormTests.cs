@@ -148,7 +148,7 @@ namespace Alronia.Tests
 			p.isNew = false;
 			run("updateProduct", p);	// a product's maker is stored by its update (AddProduct leaves it out)
 			run("getAmazonInfoForProducts", dept.get("id"));
-			IBizObj back = (IBizObj)run("getProductDetail", p.get("id"), null, false, DetailLevel.FullDetail, false, true);
+			IBizObj back = (IBizObj)run("getProductDetail", p.get("id"), null, false, DetailLevel.fullDetails, false, true);
 			Assert.Contains("<li>Waterproof</li>", (string)back.get("body"));
 			Assert.Equal(4.5m, back.get("weight.amount"));
 			Assert.Equal(5m, back.get("dimensions.length.amount"));

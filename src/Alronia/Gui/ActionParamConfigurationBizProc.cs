@@ -55,7 +55,7 @@ namespace Alronia.Gui
 		{
 			get
 			{
-				return Privileges.FullAccess;
+				return Privileges.Delete;
 			}
 		}
 		protected override void setupRuleNames()

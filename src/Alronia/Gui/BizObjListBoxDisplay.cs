@@ -39,7 +39,7 @@ public class BizObjListBoxDisplay : System.Web.UI.WebControls.WebControl, IBizOb
 		get{return m_parentIds;}
 		set{m_parentIds = value;}
 	}
-	protected Swaf.Gui.BizProcWidgetType m_procWidgetType = BizProcWidgetType.NonBizProcDriven;
+	protected Swaf.Gui.BizProcWidgetType m_procWidgetType = BizProcWidgetType.other;
 	public Swaf.Gui.BizProcWidgetType BizProcWidgetType
 	{
 		get{return m_procWidgetType;}
@@ -220,7 +220,7 @@ public class BizObjListBoxDisplay : System.Web.UI.WebControls.WebControl, IBizOb
 	#region Properties
 	public Privileges EditPrivilege
 	{
-		get { return Privileges.Write; }
+		get { return Privileges.Edit; }
 		set {}
 	}
 

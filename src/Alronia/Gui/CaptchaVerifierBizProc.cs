@@ -78,7 +78,7 @@ namespace Alronia.Gui
                 string captchaKey = (string)State.State[SessionKey];
                 // DELETE privilege is what makes the captcha input show; READ hides it when no key
                 // exists.
-                return   captchaKey == null ? Privileges.READ : Privileges.DELETE;
+                return   captchaKey == null ? Privileges.ReadOnly : Privileges.Delete;
             }
         }
 

@@ -21,7 +21,7 @@ namespace Alronia.Gui
 
 
         public override Privileges CurrentEditPrivilege {
-            get { return Privileges.Update; }
+            get { return Privileges.Edit; }
         }
 
 

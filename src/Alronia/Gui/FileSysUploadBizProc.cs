@@ -27,7 +27,7 @@ namespace Alronia.Gui
         {
             get
             {
-                return Privileges.ModifyPrivilege;
+                return Privileges.Edit;
             }
         }
 

@@ -26,7 +26,7 @@ namespace AmazonEcs.Gui
 
 		public override Privileges CurrentEditPrivilege 
 		{ 
-			get{ return Privileges.View | Privileges.Update; } 
+			get{ return Privileges.ReadOnly | Privileges.Edit; } 
 		}
 
 		public void startProductGatheringProcess()

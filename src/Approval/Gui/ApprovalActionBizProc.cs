@@ -16,10 +16,10 @@ namespace Approval.Gui
 			IBizObj the_biz_obj = CurrentBizObj ;
 			bool has_approval_priv = hasApprovalPriv();
 
-			((GenericAction)Actions["GenerateFromYouTube"]).Availability = CanEdit ? ActionAvailability.EnabledInList : ActionAvailability.Inactive ;
-			((GenericAction)Actions["Approve"]).Availability = has_approval_priv && !HasVoted && ("0".Equals(the_biz_obj.get("state").ToString())) ? ActionAvailability.EnabledInList : ActionAvailability.Inactive;
-			((GenericAction)Actions["Denied"]).Availability = (has_approval_priv && canDeny()) ? ActionAvailability.EnabledInList : ActionAvailability.Inactive;
-			((GenericAction)Actions["RollBack"]).Availability = has_approval_priv ? ActionAvailability.EnabledInList : ActionAvailability.Inactive;
+			((GenericAction)Actions["GenerateFromYouTube"]).Availability = CanEdit ? ActionAvailability.enabled : ActionAvailability.disabled ;
+			((GenericAction)Actions["Approve"]).Availability = has_approval_priv && !HasVoted && ("0".Equals(the_biz_obj.get("state").ToString())) ? ActionAvailability.enabled : ActionAvailability.disabled;
+			((GenericAction)Actions["Denied"]).Availability = (has_approval_priv && canDeny()) ? ActionAvailability.enabled : ActionAvailability.disabled;
+			((GenericAction)Actions["RollBack"]).Availability = has_approval_priv ? ActionAvailability.enabled : ActionAvailability.disabled;
 			}
 
 		protected override object[] getDetailsBizRuleParameters(object keyValue)
@@ -127,7 +127,7 @@ namespace Approval.Gui
 
 		public override Privileges CurrentEditPrivilege
 			{
-			get { return (Privileges.Add | Privileges.Update | Privileges.Delete); }
+			get { return (Privileges.Add | Privileges.Edit | Privileges.Delete); }
 			}
 		protected override void setupRuleNames()
 			{

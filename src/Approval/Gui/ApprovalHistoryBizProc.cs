@@ -29,7 +29,7 @@ namespace Approval.Gui
         public override Privileges CurrentEditPrivilege
         {
             // View, Alter and Create are allowed, but never Delete.
-            get { return Privileges.View | Privileges.Alter | Privileges.Create; }
+            get { return Privileges.ReadOnly | Privileges.Edit | Privileges.Add; }
         }
 
         protected override void setupRuleNames()

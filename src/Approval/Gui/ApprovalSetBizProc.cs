@@ -28,8 +28,8 @@ namespace Approval.Gui
       {
          get
          {
-            return Swaf.Security.Privileges.View | Swaf.Security.Privileges.Add
-               | Swaf.Security.Privileges.Update;
+            return Swaf.Security.Privileges.ReadOnly | Swaf.Security.Privileges.Add
+               | Swaf.Security.Privileges.Edit;
          }
       }
 

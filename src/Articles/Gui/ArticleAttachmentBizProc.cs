@@ -73,7 +73,7 @@ namespace Articles.Gui
 			base.setupActions ();
 			// The action is enabled only for users with some edit right over articles;
 			// updateActionState later hides it when editing is not allowed.
-			Actions.addAction (new GenericAction ("AddAttachment", true, (CurrentEditPrivilege > Privileges.NoAccess), this, new ActionParamTrigger (addArticleAttachment)));
+			Actions.addAction (new GenericAction ("AddAttachment", true, (CurrentEditPrivilege > Privileges.None), this, new ActionParamTrigger (addArticleAttachment)));
 		}
 
 
@@ -82,7 +82,7 @@ namespace Articles.Gui
 			//call the base updateActionState method first so the action list is reset
 		  base.updateActionState ();
 			
-			((GenericAction)Actions ["AddAttachment"]).Availability = CanEdit ? ActionAvailability.Execute : ActionAvailability.Hidden;
+			((GenericAction)Actions ["AddAttachment"]).Availability = CanEdit ? ActionAvailability.enabled : ActionAvailability.none;
 		} //method updateActionState()
 			
 

@@ -344,7 +344,7 @@ namespace Articles.Gui
             // throws. A missing value defaults to Header.
             if (listDetailLevel is string)
                 listDetailLevel = Enum.Parse(typeof(DetailLevel), (string)listDetailLevel);
-            DetailLevel level = listDetailLevel is DetailLevel ? (DetailLevel)listDetailLevel : DetailLevel.Header;
+            DetailLevel level = listDetailLevel is DetailLevel ? (DetailLevel)listDetailLevel : DetailLevel.idAndTitle;
 
             m_options.Details = level;
             m_options.StripLeading = !CanEdit;       // Strip leading should align with the editability given to the user
@@ -414,7 +414,7 @@ namespace Articles.Gui
 
         protected override object[] getDetailsBizRuleParameters(object bizObjKey)
         {
-            DetailLevel details = DetailLevel.DetailsWithHeader;
+            DetailLevel details = DetailLevel.fullDetails;
             if (State.State["displayDetailLevel"] is DetailLevel)
                 details = (DetailLevel)State.State["displayDetailLevel"];
 
@@ -526,7 +526,7 @@ namespace Articles.Gui
 
         public void switchTranslationMode()
         {
-            showData(ForceLevel.Refresh);
+            showData(ForceLevel.mustShowForceDataRetrieval);
         }
 
         public override void deleteBizObj()
@@ -839,25 +839,25 @@ namespace Articles.Gui
 #pragma warning disable 618
 
             // To override the above "you cannot delete this guy" logic..
-            if (((GenericAction)this.Actions["DeleteBizObj"]).Availability == ActionAvailability.Allowed &&
+            if (((GenericAction)this.Actions["DeleteBizObj"]).Availability == ActionAvailability.enabled &&
                 this.CurrentBizObj != null && Cmn.IsTrue(CurrentBizObj["reparentEditLocked"]))
-                    ((GenericAction)this.Actions["DeleteBizObj"]).Availability = ActionAvailability.Unavailable;
+                    ((GenericAction)this.Actions["DeleteBizObj"]).Availability = ActionAvailability.disabled;
 
             bool reallyAdding = State.InProgressAddBizObj != null;
-            ((GenericAction)this.Actions["UndeleteBizObj"]).Availability = (reallyAdding || priv == 0 ? ActionAvailability.Blank : priv >= (Swaf.Security.Privileges)8 ? ActionAvailability.Allowed : ActionAvailability.Unavailable);
-            ((GenericAction)this.Actions["MoveSelectUnderParent"]).Availability = ! CanEdit || reallyAdding || priv == 0 ? ActionAvailability.Blank : priv >= (Swaf.Security.Privileges)8 ? ActionAvailability.Allowed : ActionAvailability.Unavailable;
+            ((GenericAction)this.Actions["UndeleteBizObj"]).Availability = (reallyAdding || priv == 0 ? ActionAvailability.none : priv >= (Swaf.Security.Privileges)8 ? ActionAvailability.enabled : ActionAvailability.disabled);
+            ((GenericAction)this.Actions["MoveSelectUnderParent"]).Availability = ! CanEdit || reallyAdding || priv == 0 ? ActionAvailability.none : priv >= (Swaf.Security.Privileges)8 ? ActionAvailability.enabled : ActionAvailability.disabled;
 
-            ((GenericAction)this.Actions["ClearArticlePicture"]).Availability = CanEdit? ActionAvailability.Allowed : ActionAvailability.Blank;
-            ((GenericAction)this.Actions["GenerateFromYouTube"]).Availability = CanEdit ? ActionAvailability.Allowed : ActionAvailability.Blank;
-            ((GenericAction)this.Actions["SetArticlePicture"]).Availability = CanEdit ? ActionAvailability.Allowed : ActionAvailability.Blank;
-            ((GenericAction)this.Actions["GenerateFromMedia"]).Availability = CanEdit ? ActionAvailability.Allowed : ActionAvailability.Blank;
-            ((GenericAction)this.Actions["SwitchTranslation"]).Availability = CanEdit ? ActionAvailability.Allowed : ActionAvailability.Blank;
-            ((GenericAction)this.Actions["TranslateArticle"]).Availability = CanEdit ? ActionAvailability.Allowed : ActionAvailability.Blank;
+            ((GenericAction)this.Actions["ClearArticlePicture"]).Availability = CanEdit? ActionAvailability.enabled : ActionAvailability.none;
+            ((GenericAction)this.Actions["GenerateFromYouTube"]).Availability = CanEdit ? ActionAvailability.enabled : ActionAvailability.none;
+            ((GenericAction)this.Actions["SetArticlePicture"]).Availability = CanEdit ? ActionAvailability.enabled : ActionAvailability.none;
+            ((GenericAction)this.Actions["GenerateFromMedia"]).Availability = CanEdit ? ActionAvailability.enabled : ActionAvailability.none;
+            ((GenericAction)this.Actions["SwitchTranslation"]).Availability = CanEdit ? ActionAvailability.enabled : ActionAvailability.none;
+            ((GenericAction)this.Actions["TranslateArticle"]).Availability = CanEdit ? ActionAvailability.enabled : ActionAvailability.none;
 
             if (CurrentBizObj != null)
                 ((GenericAction)this.Actions["UpdateArtForm"]).Availability =
                     HasBizObj && string.Compare((string)CurrentBizObj["suggestedDisplayType"], "-ArtForm") == 0
-                        ? ActionAvailability.Allowed : ActionAvailability.Blank;
+                        ? ActionAvailability.enabled : ActionAvailability.none;
 #pragma warning restore 618
         }
 

@@ -28,7 +28,7 @@ namespace Articles.Gui
     /// </summary>
     protected void switchTranslationMode()
     {
-      showData(ForceLevel.OnlyIfNeeded);
+      showData(ForceLevel.mustShowGetAllDataIfNeeded);
     }
 
     protected override void setupRuleNames()
@@ -57,7 +57,7 @@ namespace Articles.Gui
       base.updateActionState();
 
       ((GenericAction)Actions["SwitchTranslation"]).Availability =
-        CanEdit ? ActionAvailability.Normal : ActionAvailability.Hidden;
+        CanEdit ? ActionAvailability.enabled : ActionAvailability.none;
     }
 
     public override Privileges CurrentEditPrivilege

@@ -23,7 +23,7 @@ namespace Articles.Gui
         {
             get
             {
-                return Swaf.Security.Privileges.EditPriv;
+                return Swaf.Security.Privileges.Edit;
             }
         }
 

@@ -36,7 +36,7 @@ namespace BackupRestoreDeploy.Gui
 				// A missing principal or missing additional info means no access, not an
 				// exception.
 				if (CurrentPrincipal == null || CurrentPrincipal.additionalInfo == null)
-					return Privileges.NoAccess;
+					return Privileges.None;
 			  return CurrentPrincipal.getPrivilege ("AppFunctions.ManageCompanyBackupRestore");
 			} //get
 		} //property CurrentEditPrivilege()

@@ -72,7 +72,7 @@ namespace BackupRestoreDeploy.Gui
             BizRuleObserverRegistry.Instance.createAsyncRuleCall(this.UsageId,
                 "doDataSync", this, "syncComplete", null, 
                 new object[] { CurrentBizObj["id"]});
-            showData(ForceLevel.PageLoad);
+            showData(ForceLevel.mustShowGetAllDataIfNeeded);
         }
         public void doPrimarySyncNow()
         {
@@ -87,7 +87,7 @@ namespace BackupRestoreDeploy.Gui
             FlexiMap param = new FlexiMap();
             param["siteUrl"] = si.SyncSiteUrl;
             displayMessage("Info-SiteSyncCompletedSuccessfully", param);
-            showData(ForceLevel.PageLoad);
+            showData(ForceLevel.mustShowGetAllDataIfNeeded);
         }
 
         #endregion
@@ -98,9 +98,9 @@ namespace BackupRestoreDeploy.Gui
             {
                 // Users below Update cannot see the actions; while a sync runs they are shown but
                 // disabled.
-                return CurrentEditPrivilege < Privileges.Update ? ActionAvailability.NotApplicable :
-                       IsSyncActive ? ActionAvailability.AvailableDisabled :
-                       ActionAvailability.AvailableEnabled;
+                return CurrentEditPrivilege < Privileges.Edit ? ActionAvailability.none :
+                       IsSyncActive ? ActionAvailability.disabled :
+                       ActionAvailability.enabled;
             }
         }
         public override void updateActionState()

@@ -43,7 +43,7 @@ namespace Calendars.Gui
     /// </value>
     public override Privileges CurrentEditPrivilege
     {
-      get { return Privileges.reportWrite; }
+      get { return Privileges.Edit; }
     }
 
 

@@ -19,7 +19,7 @@ namespace Calendars.Gui
 		/// <summary>
 		/// This is always Create. No principal lookup is made here.
 		/// </summary>
-		public override Privileges CurrentEditPrivilege {get {return Privileges.Create;}}
+		public override Privileges CurrentEditPrivilege {get {return Privileges.Add;}}
 
         protected override void getBizObjList() {
             base.getBizObjList();

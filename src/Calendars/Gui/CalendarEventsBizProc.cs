@@ -21,7 +21,7 @@ namespace Calendars.Gui
         protected override object[] getBizObjListRuleParameters(object parentId, IBizObj filterSort) {
             bool includeLocations = Cmn.IsTrue(State.State.get("includeLocations"));
             // The order must match the getCalendarEvents rule parameters.
-            return new object[]{parentId, filterSort, DetailLevel.Global, includeLocations, -1};
+            return new object[]{parentId, filterSort, DetailLevel.fullDetails, includeLocations, -1};
         }
 
         public override Privileges CurrentEditPrivilege {
@@ -69,7 +69,7 @@ namespace Calendars.Gui
                 bool enableEnrollmentrefresh = (bool)m_currentBizObj.get("type.allowEnrollment");
                 GenericAction act = (GenericAction)Actions["RefreshEnrollment"];
                 act.CurrentParameterOption = CurrentBizObjKeyValue;
-                act.Availability = enableEnrollmentrefresh ? ActionAvailability.Always : ActionAvailability.Disabled;
+                act.Availability = enableEnrollmentrefresh ? ActionAvailability.enabled : ActionAvailability.disabled;
             }
         }
         protected override void setupActions() {

@@ -80,7 +80,7 @@ namespace Calendars.Gui
 				object bizObjKey = this.CurrentBizObjKeyValue;
 				// With no current key there is no privilege to look up, so editing is forbidden.
 				if( bizObjKey != null ) return this.CurrentPrincipal.getPrivilege("AppFunctions." + bizObjKey);
-				else return Privileges.ForbiddenAccess;
+				else return Privileges.None;
 			}
 		}
 
@@ -258,7 +258,7 @@ namespace Calendars.Gui
 				{
 					foreach( string widgetParentId in offlineState.ParentBizProcIds )
 					{
-						if( offlineState.BizProcWidgetType == BizProcWidgetType.List
+						if( offlineState.BizProcWidgetType == BizProcWidgetType.list
 							&& m_procState.OfflineState.Id.CompareTo(widgetParentId) == 0 )
 						{
 								ret.Add(m_procState.BPC.getActiveWidget(offlineState.Id).Widget as IBizObjListCalendarDisplay);

@@ -27,7 +27,7 @@ namespace Contacts.Gui
 		/// </summary>
 		public override Privileges CurrentEditPrivilege
 		{
-			get{ return Privileges.EditSettings; }
+			get{ return Privileges.Edit; }
 		}
 		#endregion
 

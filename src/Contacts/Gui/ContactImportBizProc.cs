@@ -54,7 +54,7 @@ namespace Contacts.Gui
 		}
 		#endregion
 
-		public override Privileges CurrentEditPrivilege { get { return Privileges.Update; } }
+		public override Privileges CurrentEditPrivilege { get { return Privileges.Edit; } }
 
 		protected override string BizObjTypeName
 		{

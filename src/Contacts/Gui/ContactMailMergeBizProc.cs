@@ -36,7 +36,7 @@ namespace Contacts.Gui
             criteria.put("criteria", crit);
             criteria.put("mail", this.CurrentBizObj);
             // Contacts are loaded at Detail level so the merge has full fields.
-            criteria.put("listDetailLevel", DetailLevel.Detail);
+            criteria.put("listDetailLevel", DetailLevel.fullDetails);
             App.ruleMgr.executeAsync("processMailMerge", null, null, criteria);
         }
 

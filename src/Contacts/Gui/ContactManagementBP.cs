@@ -54,7 +54,7 @@ namespace Contacts.Gui
             object detailObj = State.State["listDetailLevel"];
             if (detailObj is string)
                 detailObj = (DetailLevel)Enum.Parse(typeof(DetailLevel), (string)detailObj);
-            DetailLevel listDetailLevel = (detailObj is DetailLevel) ? (DetailLevel)detailObj : DetailLevel.Min;
+            DetailLevel listDetailLevel = (detailObj is DetailLevel) ? (DetailLevel)detailObj : DetailLevel.idOnly;
             data.put("listDetailLevel", listDetailLevel);
             data.put("includeAddresses", Cmn.IsTrue(State.State["includeAddresses"]));
 

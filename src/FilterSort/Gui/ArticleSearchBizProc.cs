@@ -24,7 +24,7 @@ namespace FilterSort.Gui
         {
             get 
             {
-                return Privileges.View | Privileges.AddChanges;
+                return Privileges.ReadOnly | Privileges.Edit;
             }
         }
 
@@ -60,7 +60,7 @@ namespace FilterSort.Gui
                         string nav = m_procState.get("idNav") as string;
                         if (!Cmn.IsEmpty(nav))
                         {
-                            ret = App.ruleMgr.execute("getProductDetail", id, null, !App.resMgr.UsingBuiltInCulture, DetailLevel.ComplexType, false, true);
+                            ret = App.ruleMgr.execute("getProductDetail", id, null, !App.resMgr.UsingBuiltInCulture, DetailLevel.fullDetails, false, true);
                             IBizObj bo = ret.CallResults as IBizObj;
                             if (bo != null)
                             {
@@ -115,7 +115,7 @@ namespace FilterSort.Gui
         {
             base.updateActionState();
             if (Cmn.IsEmpty(CurrentBizObj["searchTerm"]))
-                ((GenericAction)Actions["CancelEdits"]).Availability = ActionAvailability.Disabled;
+                ((GenericAction)Actions["CancelEdits"]).Availability = ActionAvailability.disabled;
         }
 
         public override IBizObj CurrentBizObj

@@ -66,7 +66,7 @@ namespace FilterSort.Gui
       Privileges currPriv = CurrentEditPrivilege;
       base.setupActions();
       // Save is only allowed when the edit privilege ranks above WRITE.
-      Actions.addAction(new GenericAction("Save", true, (int)currPriv > (int)Privileges.WRITE, this, new ActionParamTrigger(updateBizObj)));
+      Actions.addAction(new GenericAction("Save", true, (int)currPriv > (int)Privileges.Edit, this, new ActionParamTrigger(updateBizObj)));
     }
 
     public override void updateActionState()

@@ -187,16 +187,16 @@ namespace Forums.Gui
 			// Add post action should always be available if allowed to create forum posts
 			if ( priv <= Privileges.ReadOnly && !CanEdit && depth >= 2 &&
 					CurrentPrincipal.getPrivilege( "AppFunctions.CreateForumPosts" ) >= Privileges.Add )
-				((GenericAction)Actions["AddBizObj"]).Availability = ActionAvailability.Enabled;
+				((GenericAction)Actions["AddBizObj"]).Availability = ActionAvailability.enabled;
 			else
 			{
 				// if not already doing add, enable add button
 				if ( priv > Privileges.ReadOnly && priv != Privileges.Edit && State.InProgressAddBizObj == null )
-					((GenericAction)Actions["AddBizObj"]).Availability = ActionAvailability.Enabled;
+					((GenericAction)Actions["AddBizObj"]).Availability = ActionAvailability.enabled;
 
 				// if using as user comments without edit rights, show edit switch but not enabled
 				if ( priv < Privileges.Edit && UsingAsUserComments )
-					((GenericAction)Actions["SwitchEdit"]).Availability = ActionAvailability.Visible;
+					((GenericAction)Actions["SwitchEdit"]).Availability = ActionAvailability.disabled;
 			}
 
 			// Same availability as delete

@@ -25,7 +25,7 @@ namespace Forums.Gui {
 		/// <summary>gets the privilege required to edit/update tasks that aren't handled elsewhere.</summary>
 		public override Privileges CurrentEditPrivilege {
 			get {
-				return Privileges.AllShortNoApprove;
+				return Privileges.Delete;
 			}
 		}
 

@@ -21,7 +21,7 @@ namespace GoogleMap.Gui
         {
             get 
             {
-                return Privileges.View | Privileges.AddChanges;
+                return Privileges.ReadOnly | Privileges.Edit;
             }
         }
 

@@ -26,7 +26,7 @@ namespace Localization.Gui
 		}
 
 		public override Privileges CurrentEditPrivilege
-		{ get { return Privileges.Admin; } }
+		{ get { return Privileges.Delete; } }
 
 		/*
 		 * Override to provide an empty new Translation
@@ -71,7 +71,7 @@ namespace Localization.Gui
 		public override void updateActionState()
 		{
 			base.updateActionState();
-			((GenericAction)Actions["TranslateAllArticles"]).Availability = CanEdit ? ActionAvailability.Enabled : ActionAvailability.Visible;
+			((GenericAction)Actions["TranslateAllArticles"]).Availability = CanEdit ? ActionAvailability.enabled : ActionAvailability.disabled;
 
         }
 	}

@@ -24,7 +24,7 @@ namespace Localization.Gui {
 			return base.getUpdateBizRuleParameters(bizObj);
 		}
 
-        public override Privileges CurrentEditPrivilege { get { return Privileges.ExecuteAdvanced; } }
+        public override Privileges CurrentEditPrivilege { get { return Privileges.Edit; } }
 
 		protected override void setupRuleNames() {
 			m_getBizObjListRule = "getTextsForTranslation";
@@ -45,7 +45,7 @@ namespace Localization.Gui {
 
 		public override void updateActionState() {
 			base.updateActionState();
-			((GenericAction)Actions["TranslateAllTexts"]).Availability = CanEdit ? ActionAvailability.Enabled : ActionAvailability.Invisible;
+			((GenericAction)Actions["TranslateAllTexts"]).Availability = CanEdit ? ActionAvailability.enabled : ActionAvailability.none;
 		}
     }
 }

@@ -18,7 +18,7 @@ namespace MediaCache.Gui
         /// </summary>
         public override Privileges CurrentEditPrivilege
         {
-            get { return Privileges.Update; }
+            get { return Privileges.Edit; }
         }
 
         protected override void getBizObjList()

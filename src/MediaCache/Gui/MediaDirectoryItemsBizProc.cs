@@ -127,7 +127,7 @@ public class MediaDirectoryItemsBizProc : Swaf.Gui.BaseBusinessProcess
             m_checkedImages = null;
             getBizObjList();
             forceParentBizProcUpdates();
-            showData(Swaf.Gui.ForceLevel.all);
+            showData(Swaf.Gui.ForceLevel.mustShowGetAllDataIfNeeded);
         }
     }
     /// <summary>
@@ -154,7 +154,7 @@ public class MediaDirectoryItemsBizProc : Swaf.Gui.BaseBusinessProcess
             m_checkedImages = null;
             getBizObjList();
             forceParentBizProcUpdates();
-            showData(Swaf.Gui.ForceLevel.all);
+            showData(Swaf.Gui.ForceLevel.mustShowGetAllDataIfNeeded);
         }
     }
 
@@ -267,13 +267,13 @@ public class MediaDirectoryItemsBizProc : Swaf.Gui.BaseBusinessProcess
 
         // setup the standard GenericAction actions
         Actions.addAction(new GenericAction("AddToSelected", 
-            true, (CurrentEditPrivilege > Swaf.Security.Privileges.Noaccess), 
+            true, (CurrentEditPrivilege > Swaf.Security.Privileges.None), 
             this, new Swaf.Gui.ActionParamTrigger(this.addToSelected)));
 
         // Move, like AddToSelected, is enabled only for users with more than no access to media
         // cache management.
         Actions.addAction(new GenericAction("Move",
-            true, (CurrentEditPrivilege > Swaf.Security.Privileges.Noaccess),
+            true, (CurrentEditPrivilege > Swaf.Security.Privileges.None),
             this, new Swaf.Gui.ActionParamTrigger(this.moveSelectedToDir)));
 
         // Changing the preview size needs no privilege, because it affects only the display.

@@ -21,8 +21,8 @@ namespace PageEditing.Gui
         {
             get
             {
-                Privileges parentPrivilege = Privileges.NO_PRIVILEGE;
-                Privileges currrentPrivilege = Privileges.NO_PRIVILEGE;
+                Privileges parentPrivilege = Privileges.None;
+                Privileges currrentPrivilege = Privileges.None;
                 // The state value takes precedence; application data is the fallback.
                 string currentPrivString = State.State["GlobalEditAppFunction"] as string;
                 if (Cmn.IsEmpty(currentPrivString))

@@ -171,7 +171,7 @@ namespace Swaf.BizObj
 				bool fIsSingleName = NameAddress.isSingleAddress (name);
 				// Extra arguments reach storage only for a single-segment, non-ArrayList field;
 				// otherwise the plain lookup is used.
-				if (fIsSingleName && field.BizType != BizFieldType.BizArrayList)
+				if (fIsSingleName && field.BizType != BizFieldType.BizObjList)
 					{
 					ret = getSingleName (fieldName, p);
 					}
@@ -614,9 +614,9 @@ namespace Swaf.BizObj
                 // throws.
                 formatter = factory.createFromNickName(df.Value, fld) as IBizObjXmlOutFormatter;
                 optionalFormatter = formatter;
-                if (formatter != null && formatter.FormatterType != BizObjXmlOutFormatterType.fmt)
+                if (formatter != null && formatter.FormatterType != BizObjXmlOutFormatterType.Default)
                     {
-                    if (formatter.FormatterType == BizObjXmlOutFormatterType.raw)
+                    if (formatter.FormatterType == BizObjXmlOutFormatterType.Element)
                         {
                         return BasicFieldWriteOption.element;
                         }
@@ -636,8 +636,8 @@ namespace Swaf.BizObj
 
 		if ((d != null 
 			&& String.Compare ("always", d.Value) == 0) 
-			|| (fld.BizType != BizFieldType.BizArrayList 
-			 || fld.BizType == BizFieldType.BizArrayList && (d != null  && String.Compare ("none", d.Value) != 0))
+			|| (fld.BizType != BizFieldType.BizObjList 
+			 || fld.BizType == BizFieldType.BizObjList && (d != null  && String.Compare ("none", d.Value) != 0))
 			&& (!dirtyOnly ||  dirtyOnly && isDirty (fld.Name))			// filter through parms regardless
 			&& (!setOnly || setOnly && isFieldSet (fld.Name)))
 			{
@@ -652,11 +652,11 @@ namespace Swaf.BizObj
 			if ((!BizObjManager.SuggestAttributesForXML 
 				|| d != null) 
 				&& (d == null || !d.Value.StartsWith("attrib"))
-				|| fld.BizType != BizFieldType.BasicType)
+				|| fld.BizType != BizFieldType.NetClass)
 					{
 					basicPropertyReadWriteOption = BasicFieldWriteOption.element;
 					}
-					else if (fld.BizType == BizFieldType.BasicType)
+					else if (fld.BizType == BizFieldType.NetClass)
 					{
 					basicPropertyReadWriteOption = BasicFieldWriteOption.attrib;
 					}
@@ -1129,7 +1129,7 @@ namespace Swaf.BizObj
 		}
 	public Swaf.Container.XmlSerializationSupport SerializationSupport
 	    {
-	    get { return XmlSerializationSupport.Special; }
+	    get { return XmlSerializationSupport.AsElement; }
 	    }
 
 	public string Xml
@@ -1235,7 +1235,7 @@ namespace Swaf.BizObj
 	protected internal object [] validateAndConvert (BizObjField field, object newValue)
 		{
 		StringBuilder errb = new StringBuilder ();
-		if (field.BizType == BizFieldType.BasicType)
+		if (field.BizType == BizFieldType.NetClass)
 			{
 			if (field.SampleValue != null)
 				{

@@ -261,7 +261,7 @@ namespace Swaf.BizObj
 
         public XmlSerializationSupport SerializationSupport {
             get {
-                return XmlSerializationSupport.Set;
+                return XmlSerializationSupport.AsElement;
             }
         }
 
@@ -577,7 +577,7 @@ namespace Swaf.BizObj
                 // Only the first accessor is considered. When it is a list field, the descriptors
                 // describe the element type of that list's sample value.
                 bizPd =(BizObjPropertyDescriptor) listAccessors[0];
-                if (bizPd.Field.BizType == BizFieldType.IList)
+                if (bizPd.Field.BizType == BizFieldType.BizObjList)
                 {
                     def = ((IBizObjList)bizPd.Field.SampleValue).objectType;
                 }
@@ -585,7 +585,7 @@ namespace Swaf.BizObj
 
             foreach (BizObjField bzf in def.Fields.Values)
             {
-                if (bzf.BizType == BizFieldType.Object)
+                if (bzf.BizType == BizFieldType.BizObj)
                 {
                     foreach (BizObjField tmp in ((IBizObj)bzf.SampleValue).type.Fields.Values)
                         numPds++;
@@ -598,7 +598,7 @@ namespace Swaf.BizObj
             int idx = 0;
             foreach (BizObjField bzf in def.Fields.Values)
             {
-                if (bzf.BizType == BizFieldType.Object)
+                if (bzf.BizType == BizFieldType.BizObj)
                 {
                     IBizObjDefinition subDef = ((IBizObj)bzf.SampleValue).type;
                     foreach (BizObjField bf in subDef.Fields.Values)
@@ -618,7 +618,7 @@ namespace Swaf.BizObj
             if (listAccessors != null && listAccessors.Length > 0)
             {
                 BizObjPropertyDescriptor bizPd =(BizObjPropertyDescriptor) listAccessors[0];
-                if (bizPd.Field.BizType == BizFieldType.IList)
+                if (bizPd.Field.BizType == BizFieldType.BizObjList)
                 {
                     return ((IBizObjList)bizPd.Field.SampleValue).objectType.Name;
                 }

@@ -131,11 +131,11 @@ namespace Swaf.BizObj
 		{
 			if (m_defaultValue != null)
 			{
-				if (m_bizFieldType == BizFieldType.bfObject)
+				if (m_bizFieldType == BizFieldType.BizObj)
 				{
 					return ((IBizObj)m_defaultValue).type.Name;
 				}
-				else if (m_bizFieldType == BizFieldType.bfList)
+				else if (m_bizFieldType == BizFieldType.BizObjList)
 				{
 					return ((IBizObjList)m_defaultValue).objectType.Name;
 				}
@@ -176,7 +176,7 @@ namespace Swaf.BizObj
 		}
         public bool doesUseFullXmlElement()
         {
-            if (m_bizFieldType == BizFieldType.bfAttribute)
+            if (m_bizFieldType == BizFieldType.NetClass)
                 return false;
             if (HasStandInDecorators)
             {

@@ -23,8 +23,6 @@ namespace Swaf.BizObj
         /// default alias.
         /// </summary>
         Default,
-        fmt = Default,
-        raw = Element
     }
 
     /// <summary>

@@ -23,34 +23,6 @@ namespace Swaf.BizObj
         // This type is a call in the current context.  A call to the back end to do some work.  The call needs an object that can opperate.
         // Can also be a one-to-many group where the return is a list of some type and ties to a name value collection
         Method,
-        Basic = NetClass,
-        BasicType = NetClass,
-        SIMPLE = NetClass,
-        Atomic = NetClass,
-        Attribute = NetClass,
-        bfAttribute = NetClass,
-        g_bizstring = NetClass,
-        Object = BizObj,
-        BaseBizObj = BizObj,
-        BIZOBJ = BizObj,
-        single = BizObj,
-        bfObject = BizObj,
-        g_bizbo = BizObj,
-        Reference = BizObj,
-        List = BizObjList,
-        list = BizObjList,
-        IList = BizObjList,
-        ObjList = BizObjList,
-        BizArrayList = BizObjList,
-        BaseBizObjList = BizObjList,
-        BIZOBJLIST = BizObjList,
-        bfList = BizObjList,
-        g_bizobjlist = BizObjList,
-        Collection = BizObjList,
-        // Script-backed boolean fields are called, not stored, like Method fields.
-        g_bizbool = Method,
-        // The compression decorator turns itself off for these, as it does for Method fields.
-        Blob = Method
     }
 
     /// <summary>

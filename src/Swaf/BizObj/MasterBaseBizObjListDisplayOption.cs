@@ -9,7 +9,5 @@ namespace Swaf.BizObj
         mlOnly,
         blOnly,
         blended,
-        masterOnly = mlOnly,
-        baseOnly = blOnly
     }
 }

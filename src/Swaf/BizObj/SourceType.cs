@@ -7,17 +7,5 @@ namespace Swaf.BizObj
         /// </summary>
         XmlSource,
         BasicSource,
-        Xml = XmlSource,
-        XML = XmlSource,
-        xml = XmlSource,
-        xmlText = XmlSource,
-        XmlString = XmlSource,
-        XmlRaw = XmlSource,
-        SourceXml = XmlSource,
-        String = XmlSource,
-        ByValue = XmlSource,
-        Canonical = BasicSource,
-        Results = BasicSource,
-        AppMemory = BasicSource
     }
 }

@@ -14,7 +14,7 @@ namespace Swaf.BizRule
         protected internal bool m_exceptionsOnly = false;
         protected internal string m_name = "trace";
         protected internal bool m_enabled = true;
-        protected internal Swaf.Logging.TraceLevels m_level = Swaf.Logging.TraceLevels.step;
+        protected internal Swaf.Logging.TraceLevels m_level = Swaf.Logging.TraceLevels.Normal;
 
         /// <summary>
         /// The constructor value is the on/off switch for tracing; anything bool.Parse rejects
@@ -41,7 +41,7 @@ namespace Swaf.BizRule
             try
             {
                 // Parsing ignores case, and a missing traceLevel falls back to step.
-                m_level = (Swaf.Logging.TraceLevels ) Enum.Parse(typeof(Swaf.Logging.TraceLevels), info.decoratorValue("traceLevel", Swaf.Logging.TraceLevels.step.ToString()), true);
+                m_level = (Swaf.Logging.TraceLevels ) Enum.Parse(typeof(Swaf.Logging.TraceLevels), info.decoratorValue("traceLevel", Swaf.Logging.TraceLevels.Normal.ToString()), true);
             }
             catch (Exception) 
             {

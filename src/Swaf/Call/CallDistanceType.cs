@@ -15,8 +15,5 @@ namespace Swaf.Call
         /// The farthest distance.
         /// </summary>
         wan,
-        Local = inDomain,
-        local = inDomain,
-        LocalThread = inDomain,
     };
 }

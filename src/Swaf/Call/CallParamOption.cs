@@ -15,10 +15,5 @@ namespace Swaf.Call
         /// Passed parameters may replace stored ones.
         /// </summary>
         overridable,
-        DEFAULT_ONLY = specifiedOnly,
-        PassArrayAsProvided = passedOnly,
-        // LogCall ignores stored parameters and logs what it is passed.
-        nameAddress = passedOnly,
-        PASSED_OR_DEFAULT = overridable
     }
 }

@@ -195,7 +195,7 @@ namespace Swaf.Container
 		{
 			get
 			{
-				return XmlSerializationSupport.NoSupport;
+				return XmlSerializationSupport.None;
 			}
 		}
 

@@ -115,7 +115,7 @@ namespace Swaf.Container
 		{
 			get
 			{
-				return XmlSerializationSupport.BuilderAndVisitor;
+				return XmlSerializationSupport.AsAttribute;
 			}
 		}
 		public string Xml

@@ -105,7 +105,7 @@ namespace Swaf.Container {
 
         #region IXmlSupport Members
         public override XmlSerializationSupport SerializationSupport {
-            get { return XmlSerializationSupport.Nodes; }
+            get { return XmlSerializationSupport.AsElement; }
         }
 
         public override string Xml {

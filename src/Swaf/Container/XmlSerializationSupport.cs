@@ -19,24 +19,5 @@ namespace Swaf.Container
         /// Written as a child element of the parent.
         /// </summary>
         AsElement,
-        none = None,
-        Nothing = None,
-        NoSupport = None,
-        noSupport = None,
-        notSupported = None,
-        SupportsNoSerialization = None,
-        SerializeAsValue = AsAttribute,
-        BuilderAndVisitor = AsAttribute,
-        SerializeAsElement = AsElement,
-        Elements = AsElement,
-        Nodes = AsElement,
-        NodeSupport = AsElement,
-        SaveNode = AsElement,
-        Full = AsElement,
-        CompleteSupport = AsElement,
-        SupportsFullSerialization = AsElement,
-        readWrite = AsElement,
-        Special = AsElement,
-        Set = AsElement
     }
 }

@@ -451,7 +451,7 @@ namespace Swaf.DataAccess
 								// until we make it through cleanly or exceed the number of attempts.
 								db.close();
 								++retryLogic;
-								app.Trace.write(TraceLevels.Warnings, "Error executing request {0}. Error was {1}", new object[]{m_catalogEntryName, ex.ToString() } );
+								app.Trace.write(TraceLevels.Low, "Error executing request {0}. Error was {1}", new object[]{m_catalogEntryName, ex.ToString() } );
 								// With retryCount 2 the command is tried up to three times before
 								// failing.
 								if(retryLogic> retryCount)
@@ -497,7 +497,7 @@ namespace Swaf.DataAccess
 									// until we make it through cleanly or exceed the number of attempts.
 									db.close();
 									++retryLogic;
-									app.Trace.write(TraceLevels.Warnings,"Error executing request {0}. Error was {1}", new object[]{ m_catalogEntryName, ex.ToString() } );
+									app.Trace.write(TraceLevels.Low,"Error executing request {0}. Error was {1}", new object[]{ m_catalogEntryName, ex.ToString() } );
 									if(retryLogic> retryCount)
 									{
 										throw new DataRequestException( m_catalogEntryName, "General network error executing data command", ex );

@@ -152,17 +152,17 @@ namespace Swaf.DataAccess {
 			// DetailLevel is compared with >=, so each level also includes the columns of every
 			// lower level.
 			DetailLevel details = (DetailLevel)info.get("details");
-			if(details >= DetailLevel.names) {
+			if(details >= DetailLevel.idAndTitle) {
 				sbuf.Append(",a.baseTitle,a.uniqueTitle");
 				sbuf.Append(",t.objectId, t.parentId, t.parentHostId, nc.keyName, nc.depth, nc.rootId, nc.treeName");
 			}
 
-			if(details >= DetailLevel.stats) {
+			if(details >= DetailLevel.idAndTitlePlus) {
 				sbuf.Append(",a.readMoreJump,a.isSystem");
 				sbuf.Append(",u.lastName AS counts_author_lastName, u.id AS counts_author_id, u.firstName AS counts_author_firstName, u.userName AS counts_author_username");
 			}
 
-			if(details >= DetailLevel.display) {
+			if(details >= DetailLevel.basicDetails) {
 				// The primary picture columns are aliased from article columns: its id is the
 				// article id and both its name and file name come from primaryMediaName.
 				sbuf.Append(",a.summary AS baseSummary, a.keyword, a.publishAuthorName, a.publishDate, nc.dateUpdated as counts_dateUpdated, nc.dateCreated as counts_dateCreated,a.metaType as suggestedDisplayType");
@@ -176,7 +176,7 @@ namespace Swaf.DataAccess {
 			
 			}
 
-			if(details >= DetailLevel.body) {
+			if(details >= DetailLevel.fullDetails) {
 				// Body level alone does not fetch the body; "includeBody" must also be exactly
 				// true.
 				if(true.Equals(info.get("includeBody"))) {
@@ -192,7 +192,7 @@ namespace Swaf.DataAccess {
 			sbuf.Append("LEFT OUTER JOIN ObjectTreeNodes AS t ON a.id = t.objectId LEFT OUTER JOIN ObjectTreeCounts AS nc on nc.objectId = a.id ");
 
 			// Only stats level selects the author columns, so the Users join is added only then.
-			if(details >= DetailLevel.stats)
+			if(details >= DetailLevel.idAndTitlePlus)
 				sbuf.Append("LEFT OUTER JOIN Users AS u ON u.id = nc.authorId ");
 			
 			// Requiring t.objectId = t.parentHostId keeps only the host tree node, and drops

@@ -182,9 +182,9 @@ namespace Swaf.DataAccess
 			// Detail levels are cumulative: Low adds titles, Medium adds summary, author and
 			// picture columns, and High adds the body. Every optional fragment ends in a comma
 			// because the fixed tree columns always close the select list.
-			if(dl >= DetailLevel.Low)
+			if(dl >= DetailLevel.idAndTitle)
 			sb.Append(@"a.baseTitle,a.uniqueTitle,a.readMoreJump,");
-			if(dl >= DetailLevel.Medium)
+			if(dl >= DetailLevel.basicDetails)
 			sb.Append(@"
 						a.summary AS baseSummary, a.keyword, a.dateUpdated, a.dateCreated,
 						u.lastName AS counts_author_lastName, u.id AS counts_author_id, u.firstName AS counts_author_firstName, u.userName AS counts_author_username, 
@@ -193,9 +193,9 @@ namespace Swaf.DataAccess
 					");
 			// Translation columns are read only when includeTranslations is the boolean true. Any
 			// other value, including null, leaves them out.
-			if(dl >= DetailLevel.Medium && true.Equals(info.get("includeTranslations")))
+			if(dl >= DetailLevel.basicDetails && true.Equals(info.get("includeTranslations")))
 			sb.Append(@"a.translatedTitles,a.translatedSummaries,a.translationDetails,");
-			if(dl >= DetailLevel.High)
+			if(dl >= DetailLevel.fullDetails)
 			{
 			sb.Append(@"a.body as baseBody,");
 				if(true.Equals(info.get("includeTranslations")))
@@ -211,7 +211,7 @@ namespace Swaf.DataAccess
 		");
 			// These joins supply the u and p aliases that the Medium column list uses, so both
 			// must be guarded by the same level.
-			if(dl >= DetailLevel.Medium)
+			if(dl >= DetailLevel.basicDetails)
 			sb.Append(@"
 					LEFT OUTER JOIN ObjectTreeCounts AS nc on nc.objectId = a.id 
 					LEFT OUTER JOIN	Users AS u ON u.id =  nc.authorId 
@@ -356,9 +356,9 @@ namespace Swaf.DataAccess
 						{
 							string f = ((INameAddressSupport)blist[0]).get("v").ToString();
 							if(f.StartsWith("_scs_"))
-								this.CurrentBizObj.put("translatedBodies", App.bizObjMgr.createList(SourceType.ByValue, System.IO.File.ReadAllText(f), "ArticleLT", null));
+								this.CurrentBizObj.put("translatedBodies", App.bizObjMgr.createList(SourceType.XmlSource, System.IO.File.ReadAllText(f), "ArticleLT", null));
 							else if(f.Length > 4 && ".txt".Equals(f.Substring(f.Length - 4)))
-								this.CurrentBizObj.put("translatedBodies", App.bizObjMgr.createList(SourceType.ByValue, System.IO.File.ReadAllText(f), "ArticleLT", null));
+								this.CurrentBizObj.put("translatedBodies", App.bizObjMgr.createList(SourceType.XmlSource, System.IO.File.ReadAllText(f), "ArticleLT", null));
 						}
 					}
 					catch(Exception ex)

@@ -19,6 +19,5 @@ namespace Swaf.DataAccess
         /// A new transaction is always started.
         /// </summary>
         requiresNew,
-        doesNotUse = none
     }
 }

@@ -18,10 +18,5 @@ namespace Swaf.Gui
 
         /// <summary>The action is display toggle state has changed.</summary>
         Availability,
-        Enable = Enabled,
-        Status = Enabled,
-        State = OperationState,
-        Parameter = ParameterOptions,
-        ValidParameterOptions = ParameterOptions,
     }
 }

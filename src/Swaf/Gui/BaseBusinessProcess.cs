@@ -311,7 +311,7 @@ namespace Swaf.Gui
             //
             // see if we have any list displays
             // and also do the getting of the current entity when necessary
-            if ((level != ForceLevel.useExistingOfflineState && level != ForceLevel.mustShowGetDetailsDataIfNeeded) || (level == ForceLevel.useExistingOfflineState && m_bizobjs != null))
+            if ((level != ForceLevel.showIfHasData && level != ForceLevel.mustShowGetDetailsDataIfNeeded) || (level == ForceLevel.showIfHasData && m_bizobjs != null))
             {
                 List<IBizObjListDisplay> listDisplays = m_procState.getListDisplays();
                 if (listDisplays != null && SourceBizObjs != null)
@@ -363,7 +363,7 @@ namespace Swaf.Gui
             }
             // Details are shown for all must-show levels. For useExistingOfflineState they are
             // shown only when there is already a current object or an add in progress.
-            if (level == ForceLevel.mustShowForceDataRetrieval || level == ForceLevel.mustShowGetDetailsDataIfNeeded || level == ForceLevel.mustShowGetAllDataIfNeeded || (level == ForceLevel.useExistingOfflineState && (m_currentBizObj != null || State.InProgressAddBizObj != null)))
+            if (level == ForceLevel.mustShowForceDataRetrieval || level == ForceLevel.mustShowGetDetailsDataIfNeeded || level == ForceLevel.mustShowGetAllDataIfNeeded || (level == ForceLevel.showIfHasData && (m_currentBizObj != null || State.InProgressAddBizObj != null)))
             {
                 List<IBizObjDisplay> detailsDisplays = m_procState.getDetailsDisplays();
                 if (detailsDisplays != null && detailsDisplays.Count > 0)
@@ -917,7 +917,7 @@ namespace Swaf.Gui
             {
                 // Editing needs at least AddOnly. When an edit-mode session key is configured, the
                 // session flag under that key must also be true.
-                bool val = CurrentEditPrivilege >= Privileges.AddOnly;
+                bool val = CurrentEditPrivilege >= Privileges.Edit;
                 if (val && UsingEditModeForEdits)
                     val = Cmn.IsTrue(App.sessionData[State.State.get("EditModeSessionKey")]);
                 return val;
@@ -939,7 +939,7 @@ namespace Swaf.Gui
                                 ActionAvailability.enabled : ActionAvailability.none;
             
             // SwitchEdits is enabled with some kind of edit privileges (ReadWrite versus ReadOnly)
-            ((GenericAction)Actions["SwitchEdit"]).Availability = (CurrentEditPrivilege >= Privileges.AddOnly) ?
+            ((GenericAction)Actions["SwitchEdit"]).Availability = (CurrentEditPrivilege >= Privileges.Edit) ?
                             ActionAvailability.enabled : ActionAvailability.none;
 
             ((GenericAction)Actions["MasterDataOption"]).Availability = MasterDataOption > Gui.MasterDataOption.none ?
@@ -957,17 +957,17 @@ namespace Swaf.Gui
                                 ActionAvailability.none : 
                                 // the difference between temporary and permenantly
                                 // none is whether it disappears or just greys out
-                        (pr >= Privileges.AddUpdateDelete ? ActionAvailability.enabled :
-                                ActionAvailability.temporarilyUnavailable);
+                        (pr >= Privileges.Delete ? ActionAvailability.enabled :
+                                ActionAvailability.disabled);
 
                 // AddBizObj is enabled only if we have the privilege to 
                 // to Add or Update and we are NOT in the middle of adding
                 ((GenericAction)Actions["AddBizObj"]).Availability =
                         (addInProgress || pr == Privileges.None) ?
                         ActionAvailability.none :
-                        ((pr == Privileges.AddOnly || pr >= Privileges.AddUpdate) ?
+                        ((pr == Privileges.Edit || pr >= Privileges.Add) ?
                                 ActionAvailability.enabled :
-                                ActionAvailability.temporarilyUnavailable);
+                                ActionAvailability.disabled);
 
                 // cancelEdits is enabled only in the case where we are in the
                 // middle of an add
@@ -978,9 +978,9 @@ namespace Swaf.Gui
                 // UpdateBizObj available in any case where we have some privilege
                 ((GenericAction)Actions["UpdateBizObj"]).Availability = pr == Privileges.None ?
                                         ActionAvailability.none :
-                                        (pr >= Privileges.UpdateOnly ?
+                                        (pr >= Privileges.Edit ?
                                         ActionAvailability.enabled :
-                                        ActionAvailability.temporarilyUnavailable);
+                                        ActionAvailability.disabled);
             }
             else
             {
@@ -1565,7 +1565,7 @@ namespace Swaf.Gui
                 // The stored display option and the list's visibility are toggled together between
                 // blended and baseOnly.
                 if (MasterDataDisplayOption == MasterBaseBizObjListDisplayOption.blended)
-                    mbl.MasterVisibility = MasterDataDisplayOption = MasterBaseBizObjListDisplayOption.baseOnly;
+                    mbl.MasterVisibility = MasterDataDisplayOption = MasterBaseBizObjListDisplayOption.blOnly;
                 else
                     mbl.MasterVisibility = MasterDataDisplayOption = MasterBaseBizObjListDisplayOption.blended;
             }

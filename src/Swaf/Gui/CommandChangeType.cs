@@ -11,7 +11,5 @@ namespace Swaf.Gui
         /// Text or image changed.
         /// </summary>
         DisplayInfo,
-        Status = Enabled,
-        Children = DisplayInfo,
     }
 }

@@ -12,7 +12,5 @@ namespace Swaf.Gui
         /// The selected mode.
         /// </summary>
         Selected,
-        highlight = Highlighted,
-        select = Selected,
     }
 }

@@ -13,19 +13,5 @@ namespace Swaf.Gui
         /// Always fetches the data again.
         /// </summary>
         mustShowForceDataRetrieval,
-        useExistingOfflineState = showIfHasData,
-        noForce = showIfHasData,
-        None = showIfHasData,
-        topLevel = mustShowGetDetailsDataIfNeeded,
-        bottomLevel = mustShowGetAllDataIfNeeded,
-        all = mustShowGetAllDataIfNeeded,
-        Full = mustShowGetAllDataIfNeeded,
-        PageLoad = mustShowGetAllDataIfNeeded,
-        OnlyIfNeeded = mustShowGetAllDataIfNeeded,
-        ultraLevel = mustShowForceDataRetrieval,
-        Always = mustShowForceDataRetrieval,
-        ForceAll = mustShowForceDataRetrieval,
-        Refresh = mustShowForceDataRetrieval,
-        ForceUpdateFromDisplay = mustShowForceDataRetrieval,
     }
 }

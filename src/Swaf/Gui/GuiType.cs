@@ -24,6 +24,5 @@ namespace Swaf.Gui
         /// ASP.NET.
         /// </summary>
         AspNet,
-        DataDisplay = Unknown,
     }
 }

@@ -25,7 +25,6 @@ namespace Swaf.Gui
 		/// The list comes from a rule.
 		/// </summary>
 		listFromRule,
-		useCombined = listFromRule,
 	}
 
     /// <summary>

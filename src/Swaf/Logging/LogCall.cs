@@ -65,7 +65,7 @@ namespace Swaf.Logging
 			}
 		}
 		
-		public CallParamOption ParamHandling {set{} get{return CallParamOption.nameAddress;}}
+		public CallParamOption ParamHandling {set{} get{return CallParamOption.passedOnly;}}
 		public string Id  {get{return null;}}
 		public string Method {get{return "";}}
 		public bool WorksWithMultiCall { get {return false; }}
@@ -96,6 +96,6 @@ namespace Swaf.Logging
 			
 		}
 		public object[] CallParams {get{return null;} set{}}
-		public CallDistanceType CallDistance { get {return CallDistanceType.local;}}
+		public CallDistanceType CallDistance { get {return CallDistanceType.inDomain;}}
 	}
 }

@@ -294,7 +294,7 @@ namespace Swaf.Messaging
 						string source = msg.MessageSource;
 						string messageText = string.Format("<FailedMessage messageID='{0}' messageSource='{1}'>{2}</FailedMessage>", 
 							messageID, source, msg.MessageText);
-						Application.currentApp.Log.println(LoggingLevels.ExceptionReport, "Exception processing message {0} from {1}. {2}", 
+						Application.currentApp.Log.println(LoggingLevels.High, "Exception processing message {0} from {1}. {2}", 
 							messageID, source, exInfo != null ? exInfo.ToString() : "No observer matched the message");
 						m_msgSys.send(messageText, "none", m_processingFailureQueue, m_connection, "Text", new FlexiMap());
 					}

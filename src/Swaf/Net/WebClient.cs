@@ -57,7 +57,7 @@ namespace Swaf.Net
 
                     totalSize = f.Length;
 
-                    Application.globalApp.Log.println(LoggingLevels.Debug, "Will upload {0} byte file {1} to {2}", totalSize, f.FullName, url);
+                    Application.globalApp.Log.println(LoggingLevels.Low, "Will upload {0} byte file {1} to {2}", totalSize, f.FullName, url);
 
                     int numBytesRead;
                     byte[] buffer = new byte[1024];
@@ -148,7 +148,7 @@ namespace Swaf.Net
             }
             catch (Exception ex)
             {
-                Application.globalApp.Log.println(LoggingLevels.Error, "Exception while uploading a file: {0}", ex.Message);
+                Application.globalApp.Log.println(LoggingLevels.High, "Exception while uploading a file: {0}", ex.Message);
                 throw;
             }
             finally
@@ -159,7 +159,7 @@ namespace Swaf.Net
 
                 // This also runs after a failure, reporting the bytes sent so far. If numSeconds
                 // is zero the rate is infinity or NaN rather than an exception.
-                Application.globalApp.Log.println(LoggingLevels.Debug, "Upload File {0} bytes written in {1} seconds = {2}KB per second", bytesWritten, numSeconds, bytesWritten / 1024 / numSeconds);
+                Application.globalApp.Log.println(LoggingLevels.Low, "Upload File {0} bytes written in {1} seconds = {2}KB per second", bytesWritten, numSeconds, bytesWritten / 1024 / numSeconds);
             }
 
         }
@@ -231,7 +231,7 @@ namespace Swaf.Net
 
                         if (bytesReceived == 0)
                         {
-                            Application.globalApp.Log.println(LoggingLevels.Debug, "Will download {0} byte file {1} from {2}", totalBytes, f.FullName, url);
+                            Application.globalApp.Log.println(LoggingLevels.Low, "Will download {0} byte file {1} from {2}", totalBytes, f.FullName, url);
                         }
 
                         using (System.IO.Stream hwrStream = response.GetResponseStream())
@@ -281,7 +281,7 @@ namespace Swaf.Net
                     catch (Exception ex)
                     {
                         // don't let a single exception stop this thread from working, but log it
-                        Application.currentApp.Log.println(LoggingLevels.Error, "Failure while downloading file: {0}", ex.Message);
+                        Application.currentApp.Log.println(LoggingLevels.High, "Failure while downloading file: {0}", ex.Message);
                         // A failed request is retried from bytesReceived; a second failure with no
                         // bytes received since the previous one is rethrown.
                         if (bytesReceived == bytesAtLastFailure)
@@ -298,7 +298,7 @@ namespace Swaf.Net
             DateTime endTime = DateTime.UtcNow;
             TimeSpan duration = endTime - startTime;
             double numSeconds = duration.TotalSeconds;
-            Application.globalApp.Log.println(LoggingLevels.Debug, "Downloaded File {0} bytes written in {1} seconds = {2}KB per second", bytesReceived, numSeconds, bytesReceived / 1024 / numSeconds);
+            Application.globalApp.Log.println(LoggingLevels.Low, "Downloaded File {0} bytes written in {1} seconds = {2}KB per second", bytesReceived, numSeconds, bytesReceived / 1024 / numSeconds);
 
         }
 

@@ -14,10 +14,6 @@ namespace Swaf.RestServices
             securityFailure,
             generalFailure,
             unknownService,
-            Success = success,
-            SUCCESS = success,
-            OK = success,
-            Failed = generalFailure
         }
 
         public RestServiceCallResponse(object reply) : this (reply, Result.success)

@@ -70,10 +70,10 @@ namespace UserLogin.Gui
             // content are shown.
             base.updateActionState();
 
-            ((GenericAction)Actions["DeleteBizObj"]).Availability = (UserLoggedIn ? ActionAvailability.Enabled : ActionAvailability.HiddenButDisabled);
-            ((GenericAction)Actions["UpdateBizObj"]).Availability = (!UserLoggedIn ? ActionAvailability.Enabled : ActionAvailability.HiddenButDisabled);
+            ((GenericAction)Actions["DeleteBizObj"]).Availability = (UserLoggedIn ? ActionAvailability.enabled : ActionAvailability.none);
+            ((GenericAction)Actions["UpdateBizObj"]).Availability = (!UserLoggedIn ? ActionAvailability.enabled : ActionAvailability.none);
 
-            this.setChildTypeVisibility(BizProcWidgetType.Content, !UserLoggedIn);
+            this.setChildTypeVisibility(BizProcWidgetType.disp, !UserLoggedIn);
         }
 
 
@@ -83,7 +83,7 @@ namespace UserLogin.Gui
         public override IBizObj CurrentBizObj { get { return (this.CurrentUser != null && (bool)this.CurrentUser["authenticated"]) ? this.CurrentUser : base.State.InProgressAddBizObj; } }
 
         //-----------------------------------------------------------------
-        public override Security CurrentEditPrivilege { get { return ((this.UserLoggedIn) ? Security.View : Security.Edit); } }
+        public override Security CurrentEditPrivilege { get { return ((this.UserLoggedIn) ? Security.ReadOnly : Security.Edit); } }
 
         protected override bool UsingEditModeForEdits { get { return false; } }
 

@@ -74,8 +74,8 @@ namespace UserLogin.Gui
             base.updateActionState();
 
             // Update is offered only to authenticated users.
-            ((GenericAction)Actions["UpdateBizObj"]).Availability = UserLoggedIn ? ActionAvailability.Available :
-                ActionAvailability.Unavailable;
+            ((GenericAction)Actions["UpdateBizObj"]).Availability = UserLoggedIn ? ActionAvailability.enabled :
+                ActionAvailability.disabled;
         }
 
         public override Privileges CurrentEditPrivilege

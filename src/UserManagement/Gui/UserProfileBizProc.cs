@@ -113,7 +113,7 @@ namespace UserManagement.Gui
 			{ 
 				// Unauthenticated users get no privileges.
 				return true.Equals(CurrentUser.get("authenticated")) 
-					? Privileges.View | Privileges.Update : Privileges.None; 
+					? Privileges.ReadOnly | Privileges.Edit : Privileges.None; 
 			} 
 		}
 	}

@@ -31,7 +31,7 @@ namespace UserManagement.Gui
 
 
         public override Privileges CurrentEditPrivilege {
-            get { return Privileges.Update; }
+            get { return Privileges.Edit; }
         }
 
 

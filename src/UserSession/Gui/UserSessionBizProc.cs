@@ -37,7 +37,7 @@ namespace UserSession.Gui
             if (detailIdx is string)
                 detailIdx = (DetailLevel)Enum.Parse(typeof(DetailLevel), (string)detailIdx);
             DetailLevel detailLevel = detailIdx is DetailLevel ?
-                                (DetailLevel)detailIdx : DetailLevel.Summary;
+                                (DetailLevel)detailIdx : DetailLevel.idAndTitlePlus;
 
             int pageSize = 25;
             if (m_procState.get("pageSize") != null)

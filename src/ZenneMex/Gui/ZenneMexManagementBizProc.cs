@@ -146,14 +146,14 @@ namespace ZenneMex.Gui
                 = ((Swaf.Gui.GenericAction)this.Actions["AddBizObj"]).Availability;
 			((Swaf.Gui.GenericAction)this.Actions["AddNewTitle"]).Availability
                 = ((Swaf.Gui.GenericAction)this.Actions["AddBizObj"]).Availability;
-			((Swaf.Gui.GenericAction)this.Actions["EditFlowItems"]).Availability = Swaf.Gui.ActionAvailability.Unavailable;
+			((Swaf.Gui.GenericAction)this.Actions["EditFlowItems"]).Availability = Swaf.Gui.ActionAvailability.disabled;
 			// Editing items and reviewing takes are only offered for an actual flow, not a
 			// category.
 			if(CurrentBizObj != null && CurrentBizObj.isKindOf("ZenneMex"))
-				((Swaf.Gui.GenericAction)this.Actions["EditFlowItems"]).Availability = Swaf.Gui.ActionAvailability.Available;
-			((Swaf.Gui.GenericAction)this.Actions["ReviewFlowTakes"]).Availability = Swaf.Gui.ActionAvailability.Unavailable;
+				((Swaf.Gui.GenericAction)this.Actions["EditFlowItems"]).Availability = Swaf.Gui.ActionAvailability.enabled;
+			((Swaf.Gui.GenericAction)this.Actions["ReviewFlowTakes"]).Availability = Swaf.Gui.ActionAvailability.disabled;
 			if(CurrentBizObj != null && CurrentBizObj.isKindOf("ZenneMex"))
-				((Swaf.Gui.GenericAction)this.Actions["ReviewFlowTakes"]).Availability = Swaf.Gui.ActionAvailability.Available;
+				((Swaf.Gui.GenericAction)this.Actions["ReviewFlowTakes"]).Availability = Swaf.Gui.ActionAvailability.enabled;
 		}
 	}
 }

@@ -30,7 +30,7 @@ namespace eCom.Gui
 		{
 			get
 			{
-				return Privileges.Add | Privileges.Update;
+				return Privileges.Add | Privileges.Edit;
 			}
 		}
 		/// <summary>
@@ -114,22 +114,22 @@ namespace eCom.Gui
 			}
 			((Swaf.Gui.GenericAction)this.Actions["StartWizard"]).Availability =
 				(!wizardStarted && CanUserStartCheckout) 
-				? Swaf.Gui.ActionAvailability.Available
-				: Swaf.Gui.ActionAvailability.Invisible;
+				? Swaf.Gui.ActionAvailability.enabled
+				: Swaf.Gui.ActionAvailability.none;
 
 			if(!(wizardStarted && (!onFirstStep || !onPreCheckoutStep)))
-				((Swaf.Gui.GenericAction)this.Actions["MoveNext"]).Availability = Swaf.Gui.ActionAvailability.Invisible;
+				((Swaf.Gui.GenericAction)this.Actions["MoveNext"]).Availability = Swaf.Gui.ActionAvailability.none;
 			else					
 				((Swaf.Gui.GenericAction)this.Actions["MoveNext"]).Availability = (wizardStarted && !onPreCheckoutStep)
-				? Swaf.Gui.ActionAvailability.Available
-				: Swaf.Gui.ActionAvailability.Unavailable;
+				? Swaf.Gui.ActionAvailability.enabled
+				: Swaf.Gui.ActionAvailability.disabled;
 
 			if(onFirstStep || onPreCheckoutStep)
-				((Swaf.Gui.GenericAction)this.Actions["MovePrev"]).Availability = Swaf.Gui.ActionAvailability.Invisible;
+				((Swaf.Gui.GenericAction)this.Actions["MovePrev"]).Availability = Swaf.Gui.ActionAvailability.none;
 			else				
 				((Swaf.Gui.GenericAction)this.Actions["MovePrev"]).Availability = (wizardStarted && !onFirstStep)
-				? Swaf.Gui.ActionAvailability.Available
-				: Swaf.Gui.ActionAvailability.Unavailable;
+				? Swaf.Gui.ActionAvailability.enabled
+				: Swaf.Gui.ActionAvailability.disabled;
 
 
 		}

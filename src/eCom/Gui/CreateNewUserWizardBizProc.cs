@@ -25,7 +25,7 @@ namespace eCom.Gui
 
         public override Privileges CurrentEditPrivilege
         {
-            get { return Privileges.Save; }
+            get { return Privileges.Edit; }
         }
 
         protected IBizObj getRootUserInfo()
@@ -222,7 +222,7 @@ namespace eCom.Gui
 
         public override Privileges CurrentEditPrivilege
         {
-            get { return Privileges.Save; }
+            get { return Privileges.Edit; }
         }
 
         public override IResults updateBizObj(IBizObj obj, Boolean callAfterUpdate)

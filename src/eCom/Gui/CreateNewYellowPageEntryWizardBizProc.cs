@@ -45,7 +45,7 @@ namespace eCom.Gui
 		/// </summary>
 		public override Privileges CurrentEditPrivilege
 		{
-			get { return Privileges.AddOnly; }
+			get { return Privileges.Edit; }
 		}
 
 		/// <summary>

@@ -16,7 +16,7 @@ namespace eCom.Gui {
 		}
 
 		#region property accessors
-		public override Privileges CurrentEditPrivilege { get { return Privileges.Import; } }
+		public override Privileges CurrentEditPrivilege { get { return Privileges.Add; } }
 		protected override string BizObjTypeName { get { return "ProductImport"; } }
 		#endregion
 

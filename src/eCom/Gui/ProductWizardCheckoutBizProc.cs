@@ -27,7 +27,7 @@ namespace eCom.Gui
 
     public override Privileges CurrentEditPrivilege
     {
-      get { return Privileges.WRITE; }
+      get { return Privileges.Edit; }
     }
     public void startWizard()
     {
@@ -88,17 +88,17 @@ namespace eCom.Gui
         if (wizIdx >= ((IBizObjList)wizInfo["preCheckoutSteps"]).numElements && !canUserMoveToCheckout())
           wizCanEnd = true;
       }
-      ((GenericAction)Actions["StartWizard"]).Availability = wizStarted || !canUserMoveToCheckout()? ActionAvailability.INVISIBLE : ActionAvailability.ENABLED;
+      ((GenericAction)Actions["StartWizard"]).Availability = wizStarted || !canUserMoveToCheckout()? ActionAvailability.none : ActionAvailability.enabled;
       // Next and Prev are hidden together when the first step is also the end, which can happen
       // with an empty step list.
       if (!wizStarted || (atFirstStep && wizCanEnd)) 
-        ((GenericAction)Actions["MoveNext"]).Availability = ActionAvailability.INVISIBLE;
+        ((GenericAction)Actions["MoveNext"]).Availability = ActionAvailability.none;
       else
-        ((GenericAction)Actions["MoveNext"]).Availability = wizStarted && !wizCanEnd ? ActionAvailability.ENABLED : ActionAvailability.DISABLED;
+        ((GenericAction)Actions["MoveNext"]).Availability = wizStarted && !wizCanEnd ? ActionAvailability.enabled : ActionAvailability.disabled;
       if (atFirstStep && wizCanEnd) 
-        ((GenericAction)Actions["MovePrev"]).Availability = ActionAvailability.INVISIBLE;
+        ((GenericAction)Actions["MovePrev"]).Availability = ActionAvailability.none;
       else
-        ((GenericAction)Actions["MovePrev"]).Availability = wizStarted && !atFirstStep ? ActionAvailability.ENABLED : ActionAvailability.DISABLED;
+        ((GenericAction)Actions["MovePrev"]).Availability = wizStarted && !atFirstStep ? ActionAvailability.enabled : ActionAvailability.disabled;
     }
 
     protected override void setupActions()

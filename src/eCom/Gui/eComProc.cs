@@ -100,7 +100,7 @@ namespace eCom.Gui
                         "getArticleDetail",
                         "ecom_sysStatus_Open",
                         false,
-                        DetailLevel.Min,
+                        DetailLevel.idOnly,
                         false,
                         true);
                     // A failed lookup shows an error message, but the next line still reads the
@@ -205,7 +205,7 @@ namespace eCom.Gui
             {
                 // Provide a CurrentEditPrivilege of Update 
                 // because merchant needs this to see whether to show statuses, etc.
-                return Privileges.Update;
+                return Privileges.Edit;
             }
         }
         /// <summary>

@@ -14,7 +14,7 @@ namespace eCom.Gui
     public eComProductTaxesBizProc(ActiveBizProc procState) : base(procState)
     {
       // Shows the master list combined with the product's chosen taxes.
-      m_masterDataOption = MasterDataOption.useCombined;
+      m_masterDataOption = MasterDataOption.listFromRule;
     }
 
     protected override void setupRuleNames()

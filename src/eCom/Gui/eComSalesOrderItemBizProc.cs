@@ -59,7 +59,7 @@ namespace eCom.Gui
         pc.put("keyword", m_procState["keyword"]);
         // The detail level falls back to Standard when the state holds no DetailLevel under
         // "listDetailLevel".
-        DetailLevel d = State.State.get("listDetailLevel") is DetailLevel ? (DetailLevel)State.State.get("listDetailLevel") : DetailLevel.Standard;
+        DetailLevel d = State.State.get("listDetailLevel") is DetailLevel ? (DetailLevel)State.State.get("listDetailLevel") : DetailLevel.basicDetails;
         pc.put("listDetailLevel", d);
         NameAddressStack ctxt = new NameAddressStack(State.State, pc);
 
@@ -138,7 +138,7 @@ namespace eCom.Gui
       // source items and cached as the current item.
       if (id == null && !Guid.TryParse(itemId.ToString(), out id))
       {
-        App.Log.println(LoggingLevels.Flow, "addOneToCart: {0}", itemId);
+        App.Log.println(LoggingLevels.Low, "addOneToCart: {0}", itemId);
         // search using uniqueId since this action is usually triggered by a guide like a navigate to URL, which can't pass a guid
         item = m_currentBizObj = SourceBizObjs.search("uniqueId", itemId.ToString(), false);
         m_retrievedCurrentBizObj = true;
@@ -188,7 +188,7 @@ namespace eCom.Gui
       }
       else
       {
-        App.Log.println(LoggingLevels.Flow, "addOneToCart: could not find itemid:{0}", itemId);
+        App.Log.println(LoggingLevels.Low, "addOneToCart: could not find itemid:{0}", itemId);
       }
 
       // unregister from state so that another clone of item can be added
@@ -215,9 +215,9 @@ namespace eCom.Gui
     {
       // With CanEdit always true, AddBizObj is always enabled.
       base.updateActionState();
-      ((GenericAction)Actions["AddBizObj"]).Availability = CanEdit ? ActionAvailability.Enabled : ActionAvailability.Disabled;
+      ((GenericAction)Actions["AddBizObj"]).Availability = CanEdit ? ActionAvailability.enabled : ActionAvailability.disabled;
       // not authenticated you only get to addOne ...no direct edit rights
-      ((GenericAction)Actions["NotAuthAddOne"]).Availability = Cmn.IsFalse(CurrentUser["authenticated"]) ? ActionAvailability.Enabled : ActionAvailability.Disabled;
+      ((GenericAction)Actions["NotAuthAddOne"]).Availability = Cmn.IsFalse(CurrentUser["authenticated"]) ? ActionAvailability.enabled : ActionAvailability.disabled;
     }
     #endregion BizProc overrides
 
@@ -265,7 +265,7 @@ namespace eCom.Gui
     {
       get
       {
-        return Privileges._DELETE;
+        return Privileges.Delete;
       }
     }
     #endregion BaseBusinessProcess overrides

@@ -7,7 +7,7 @@ namespace eComPayment.Gui
     /// <summary>
     /// A cancel is kept apart from a failure so callers can treat the two differently.
     /// </summary>
-    public enum PaymentProcessResults { paymentFailure, paymentCanceled, paymentSuccess, PPR_Default = paymentFailure, Success = paymentSuccess, PPR_Success = paymentSuccess }
+    public enum PaymentProcessResults { paymentFailure, paymentCanceled, paymentSuccess }
 
     public interface IPaymentProcessingBizProc
     {

@@ -27,7 +27,7 @@ namespace eComPayment.Gui
     /// </summary>
     public override Privileges CurrentEditPrivilege
     {
-      get { return Privileges.WRITE; }
+      get { return Privileges.Edit; }
     }
   }
 }

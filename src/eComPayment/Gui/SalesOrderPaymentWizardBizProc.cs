@@ -197,7 +197,7 @@ namespace eComPayment.Gui
         {
             // Pulls the displayed values first, so the selected payment's id is recorded in
             // session.
-            showData( ForceLevel.ForceUpdateFromDisplay );
+            showData( ForceLevel.mustShowForceDataRetrieval );
             if (CurrentBizObj != null)
             {
                 object id = CurrentBizObj["id"];
@@ -210,7 +210,7 @@ namespace eComPayment.Gui
             base.getBizObjList();
             // Turn off the detail view if there are no entries -- note that we have to
             // do this here because it is solely dependent on data showing up in the main view.
-            setChildTypeVisibility( BizProcWidgetType.MiscWidget,
+            setChildTypeVisibility( BizProcWidgetType.disp,
                 m_bizobjs != null && m_bizobjs.numElements != 0 );
         }
 

@@ -33,7 +33,7 @@ namespace eComShipping.Gui
       {
          // Update is forced to always be available, overriding whatever the base state computed.
          base.updateActionState();
-         ((GenericAction)Actions["UpdateBizObj"]).Availability = ActionAvailability.Always;
+         ((GenericAction)Actions["UpdateBizObj"]).Availability = ActionAvailability.enabled;
       }
 
       protected override object[] getUpdateBizRuleParameters(IBizObj bizObj)

@@ -30,10 +30,10 @@ namespace NewGui.std
             {
                 result = proc.completeExternalPaymentProcessing();
             }
-            if (result == PaymentProcessResults.Success && bizObj != null)
+            if (result == PaymentProcessResults.paymentSuccess && bizObj != null)
                 payment.TheBizProc.updateBizObj(bizObj);
 
-            if (result == PaymentProcessResults.Success)
+            if (result == PaymentProcessResults.paymentSuccess)
             {
                 // Set before MoveNext so the payment step is already marked done when the move
                 // runs.

@@ -24,7 +24,7 @@ namespace NewGui.std {
 
 			IPaymentProcessingBizProc pgbizProc = null ;
 			IBizObj extBizObj = null;
-			PaymentProcessResults ppr = PaymentProcessResults.PPR_Default;
+			PaymentProcessResults ppr = PaymentProcessResults.paymentFailure;
 
 			// Check to see what the payment gateway has to say.
 			pgbizProc = paypal.TheBizProc as IPaymentProcessingBizProc;
@@ -34,11 +34,11 @@ namespace NewGui.std {
 			}
 
 			// Now that we have the biz obj from the external payment gateway, we should add it to our payment.
-			if ( ppr == PaymentProcessResults.PPR_Success && extBizObj != null ) {
+			if ( ppr == PaymentProcessResults.paymentSuccess && extBizObj != null ) {
 				payment.TheBizProc.updateBizObj ( extBizObj );
 			}
 
-			if ( ppr == PaymentProcessResults.PPR_Success ) {
+			if ( ppr == PaymentProcessResults.paymentSuccess ) {
 				checkout.TheBizProc.Actions["MoveNextNoNav"].trigger ( );
 				checkout.TheBizProc.CurrentBizObj.put ( "stepCompleted", true );
 			}

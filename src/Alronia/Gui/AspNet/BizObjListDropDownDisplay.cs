@@ -19,7 +19,7 @@ namespace Alronia.Gui.AspNet
 		protected int m_maxElements = 0;		
         protected String m_fldName;
         protected IBizObj m_selectedBizObj;
-		protected BizProcWidgetType m_procWidgetType = BizProcWidgetType.Resource;
+		protected BizProcWidgetType m_procWidgetType = BizProcWidgetType.list;
 		protected bool m_drivenByBizProc = true;
 		protected String m_parentIds;
 
@@ -211,7 +211,7 @@ namespace Alronia.Gui.AspNet
 
 		public Privileges EditPrivilege
 		{
-			get { return Privileges.Update; }
+			get { return Privileges.Edit; }
 			set {}
 		}
 	}

@@ -281,7 +281,7 @@ namespace Alronia.Gui.AspNet
 
 		public Privileges EditPrivilege
 		{
-			get { return Privileges.WRITE | Privileges.READ; }
+			get { return Privileges.Edit | Privileges.ReadOnly; }
 			set { }
 		}
 
@@ -303,7 +303,7 @@ namespace Alronia.Gui.AspNet
 		protected TreeNode m_treeNode;
 
 		protected string m_parentIds = null;
-		protected BizProcWidgetType m_procWidgetType = BizProcWidgetType.PRIMARY;
+		protected BizProcWidgetType m_procWidgetType = BizProcWidgetType.list;
 		protected bool m_drivenByBizProc = true;
 
 		event BizObjSelectedInfo m_bizObjSelectedInfo = null;

@@ -93,11 +93,11 @@ namespace Alronia.Gui.AspNet {
 
       // Nothing is saved below Update privilege; a missing id with Create privilege becomes a
       // fresh record that gets a new guid.
-      if (m_editPrivilege >= Privileges.Update)
+      if (m_editPrivilege >= Privileges.Edit)
       {
         if (upd == null)
         {
-          if(m_editPrivilege >= Privileges.Create)
+          if(m_editPrivilege >= Privileges.Add)
           {
             upd = m_bizobjs.insertNew();
             upd.put("id", new Swaf.BGuid.Guid());
@@ -180,7 +180,7 @@ namespace Alronia.Gui.AspNet {
       if (Page.Request.Form["__EVENTTARGET"] == ID)
       {
         string id = ViewState["CID"] as string;
-        if (id != null && m_editPrivilege >= Privileges.Update)
+        if (id != null && m_editPrivilege >= Privileges.Edit)
           updateBizObj(id);
 
         m_selectedRowId = Page.Request.Form["__EVENTARGUMENT"];
@@ -222,7 +222,7 @@ namespace Alronia.Gui.AspNet {
       {
         // Keeps exactly one blank new record at the end of the list when the user may create, so
         // repeated renders don't pile up empty rows.
-        if (m_editPrivilege >= Privileges.Create && ((m_bizobjs.numElements == 0) ||
+        if (m_editPrivilege >= Privileges.Add && ((m_bizobjs.numElements == 0) ||
             !m_bizobjs[m_bizobjs.Count - 1].isNew))
         {
           IBizObj newobj = m_bizobjs.insertNew();
@@ -243,7 +243,7 @@ namespace Alronia.Gui.AspNet {
               readOnly = false;
             }
             else
-              readOnly = (m_editPrivilege < Privileges.Update ||
+              readOnly = (m_editPrivilege < Privileges.Edit ||
                          (id != m_selectedRowId));
             info.Context["readOnly"] = readOnly;
             info.generateBlock(id);

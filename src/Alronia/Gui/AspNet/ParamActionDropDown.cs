@@ -238,7 +238,7 @@ namespace Alronia.Gui.AspNet
         public string WidgetId { get { return this.ClientID; } }
         public string ParentBizProcIds { get { return Actions; } set { Actions = value; } }
 
-        protected BizProcWidgetType m_procType = BizProcWidgetType.Self;
+        protected BizProcWidgetType m_procType = BizProcWidgetType.button;
         public BizProcWidgetType BizProcWidgetType { get { return m_procType; } set { m_procType = value; } }
 
         /// <summary>

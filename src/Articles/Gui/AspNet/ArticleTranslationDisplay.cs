@@ -73,7 +73,7 @@ namespace Articles.Gui.AspNet
             {
                 // An editor with ReadWrite always clears translation mode, so editors get the
                 // normal content.
-                if (EditPrivilege == Privileges.ReadWrite)
+                if (EditPrivilege == Privileges.Edit)
                     m_app.sessionData["TranslationMode"] = null;
                 if ((m_app.sessionData["TranslationMode"] is bool) && (bool)m_app.sessionData["TranslationMode"])
                     return TranslationTemplate;

@@ -113,12 +113,12 @@ function getSalDetailsState(stateEl)
 		public override BizProcWidgetType BizProcWidgetType
 		{
 			set {}
-			get {return BizProcWidgetType.FunctionOnly;}
+			get {return BizProcWidgetType.disp;}
 		}
 
 		public Privileges EditPrivilege
 		{
-			get {return Privileges.FullAccess;}
+			get {return Privileges.Delete;}
 			set {}
 		}
 

@@ -66,7 +66,7 @@ namespace Calendars.Gui.AspNet
 
 
     public override Swaf.Gui.BizProcWidgetType BizProcWidgetType
-    {get{return BizProcWidgetType.BizProcDynamicParentSpecificChild;} set{}}
+    {get{return BizProcWidgetType.list;} set{}}
 
     public void clearCalData()
     {

@@ -76,7 +76,7 @@ namespace Calendars.Gui.AspNet
         {
             // A MaxElements of -1, the default, is passed through unchanged to the rule as the
             // element limit.
-            IResults results = Application.currentApp.ruleMgr.execute("getCalendarEvents", CalendarId, FilterSortOption.createFilterSortOption(Filter, Sort), DetailLevel.Moderate, false, MaxElements );
+            IResults results = Application.currentApp.ruleMgr.execute("getCalendarEvents", CalendarId, FilterSortOption.createFilterSortOption(Filter, Sort), DetailLevel.basicDetails, false, MaxElements );
             // A result that is not a business object list comes back as null, and the loop in
             // setupMenuItem would then fail.
             return results.CallResults as IBizObjList;

@@ -23,7 +23,7 @@ namespace Facebook.Gui.AspNet {
 		protected IBizObj m_tags;
 
 		protected string m_parentBizProcId = null;
-		protected BizProcWidgetType m_type = BizProcWidgetType.Independent;
+		protected BizProcWidgetType m_type = BizProcWidgetType.other;
 
 		#endregion
 		
@@ -166,7 +166,7 @@ namespace Facebook.Gui.AspNet {
 		}
 
 		public Privileges EditPrivilege {
-			get { return Privileges.Delete | Privileges.Write; }
+			get { return Privileges.Delete | Privileges.Edit; }
 			set {}
 		}
 		#endregion

@@ -36,12 +36,12 @@ namespace GoogleMap.Gui.AspNet
 
         public GoogleMap3BizObjListDisplay() : base()
         {
-            m_baseCtlType = BizProcWidgetType.Unknown;
+            m_baseCtlType = BizProcWidgetType.other;
         }
         public GoogleMap3BizObjListDisplay(ActiveWidget widget)
             : base(widget)
         {
-            m_baseCtlType = BizProcWidgetType.Unknown;
+            m_baseCtlType = BizProcWidgetType.other;
         }
         protected override void OnLoad(EventArgs e)
         {
@@ -151,7 +151,7 @@ namespace GoogleMap.Gui.AspNet
         /// <summary>
         /// By default, editing needs both create and modify rights.
         /// </summary>
-        protected Privileges m_editPriv = Privileges.create | Privileges.modify;
+        protected Privileges m_editPriv = Privileges.Add | Privileges.Edit;
         public bool DrivenByBizProc
         {
             get { return (bool)getOffline("m_drivenByBizProc"); }

@@ -32,8 +32,8 @@ namespace GoogleMap.Gui.AspNet
     protected bool          m_writenMapIconSetupScript = false;
     protected StringBuilder m_mapPointScript = null;
 
-    public GoogleMapBizObjListDisplay() : base() { m_baseCtlType = BizProcWidgetType.BPCCoordinatorWidget; }
-    public GoogleMapBizObjListDisplay(ActiveWidget widget) : base(widget) { m_baseCtlType = BizProcWidgetType.BPCCoordinatorWidget; }
+    public GoogleMapBizObjListDisplay() : base() { m_baseCtlType = BizProcWidgetType.other; }
+    public GoogleMapBizObjListDisplay(ActiveWidget widget) : base(widget) { m_baseCtlType = BizProcWidgetType.other; }
 
     protected override void OnLoad(EventArgs e)
     {

@@ -107,7 +107,7 @@ namespace Seo.Gui.AspNet
 
         public BizProcWidgetType BizProcWidgetType
         {
-            get { return BizProcWidgetType.NotBizProcow; }
+            get { return BizProcWidgetType.other; }
             set { }
         }
 

@@ -97,7 +97,7 @@ namespace Swaf.BizObj.basic {
                     BizObjField f = info.Fields[xml.Name] as BizObjField; // does a name exist for these.
 
                     if ( f != null) {
-                      if ( f.BizType != BizFieldType.g_bizbool ) { // verify the inverse for boolean get{}'s
+                      if ( f.BizType != BizFieldType.Method ) { // verify the inverse for boolean get{}'s
 
                         string val = xml.Value ;
                         putSingleNameProcessed(f,val,decoInfo) ;
@@ -134,7 +134,7 @@ namespace Swaf.BizObj.basic {
                             BizObjField f = info.Fields[eleName] as BizObjField ;
                             
                             if ( f != null ) {
-                              if ( f.BizType != BizFieldType.g_bizbool ) { // verify the inverse for boolean get{}'s
+                              if ( f.BizType != BizFieldType.Method ) { // verify the inverse for boolean get{}'s
                                 object val ;
                                 if ( skipFurtherRead = f.doesUseFullXmlElement() )
                                     val = xml.ReadOuterXml();
@@ -198,7 +198,7 @@ namespace Swaf.BizObj.basic {
                 if (objType != null) {
                     foreach ( DictionaryEntry entry in info.Fields ) {
                         BizObjField field = (BizObjField)entry.Value ;
-                        if ( field.BizType == BizFieldType.g_bizobjlist ) {
+                        if ( field.BizType == BizFieldType.BizObjList ) {
                             IBizObjList parentList = (IBizObjList) @get(field.Name) ;
                             if ( parentList.objectType.Name.Equals(name) ) {
                               parentList.insertNewMakeCopy(createInstance(name,objType,xml));
@@ -212,7 +212,7 @@ namespace Swaf.BizObj.basic {
             catch(Exception ex) {
                 // Failures only go to the trace log, so a bad list item is dropped and loading
                 // carries on.
-                app.Trace.write( Swaf.Logging.TraceLevels.MemberVariables,"Encountered error trying " +
+                app.Trace.write( Swaf.Logging.TraceLevels.Verbose,"Encountered error trying " +
                     "to create bizobj element for ndoe {0} on bizobj {1}.  Error was {2}" ,name,info.Name,ex.ToString());
             }
             return wasAdded;
@@ -337,7 +337,7 @@ namespace Swaf.BizObj.basic {
 
             if ( ifield == null) return false ;
             // Boolean fields are script-computed, so they always count as present.
-            if ( ifield.BizType == Swaf.BizObj.BizFieldType.g_bizbool )
+            if ( ifield.BizType == Swaf.BizObj.BizFieldType.Method )
                 return true ;
             
             return (m_assignedFields != null && m_assignedFields.Contains(singleName)) ;
@@ -399,7 +399,7 @@ namespace Swaf.BizObj.basic {
                 retVal = m_assignedFields[singleName];
             } else {
                 IBizObjField fld = m_bizObjType.getField(singleName,true);
-                if ( fld.BizType == BizFieldType.g_bizbool ) {
+                if ( fld.BizType == BizFieldType.Method ) {
                     // A boolean field has no stored value, so its script getter runs each time.
                     retVal = callScriptMethod(fld,new object[0],true);
                 }
@@ -468,7 +468,7 @@ namespace Swaf.BizObj.basic {
                 retVal = m_assignedFields[singleName];
             } else {
                 IBizObjField fld = m_bizObjType.getField(singleName,true);
-                if ( fld.BizType == BizFieldType.g_bizbool ) {
+                if ( fld.BizType == BizFieldType.Method ) {
                     retVal = callScriptMethod(fld,extra,true);
                 }
                 else {
@@ -509,7 +509,7 @@ namespace Swaf.BizObj.basic {
             f = m_bizObjType.getField(singleName,true) as BizObjField ;
 
             // log if the new value is not the expected type for the bizobj field (do it in put() ?)
-            if ( f.BizType != BizFieldType.g_bizbool ) {
+            if ( f.BizType != BizFieldType.Method ) {
                 if ( shouldValueBeFieldType && val != null && f.PlatformType != val.GetType() && s_logTypeMismatch == true) {
                     Application.globalApp.Log.write(
                         string.Format("Putting a different type into bizobj '{0}.{1}'. Expected type is '{2}', but being put with  '{3}'",
@@ -524,7 +524,7 @@ namespace Swaf.BizObj.basic {
 
         protected override object createPlatformTypeInstance(BizObjField field, object val) {
             try {
-                if ( field.BizType == BizFieldType.g_bizstring) {
+                if ( field.BizType == BizFieldType.NetClass) {
                     if ( val != null ) {
                         // An empty string gets the factory's default instance instead of being
                         // converted.
@@ -533,7 +533,7 @@ namespace Swaf.BizObj.basic {
                         } else
                             val = BizObjFieldFactory.createFromNickName(field.FactoryType,val);
                     }
-                } else if ( field.BizType == BizFieldType.g_bizbo ) {
+                } else if ( field.BizType == BizFieldType.BizObj ) {
                     IBizObjDefinition objInfo = Swaf.Application.globalApp.bizObjMgr.getDefinition(field.FactoryType);
                     if ( objInfo != null ) {
                         XmlTextReader xml = new XmlTextReader(new System.IO.StringReader(val.ToString()));
@@ -541,7 +541,7 @@ namespace Swaf.BizObj.basic {
                         xml.MoveToContent() ;
                         val = createInstance(objInfo.Name,objInfo,xml);
                     }
-                } else if ( field.BizType == BizFieldType.g_bizobjlist ) {
+                } else if ( field.BizType == BizFieldType.BizObjList ) {
                     XmlTextReader xml = new XmlTextReader(new System.IO.StringReader(val.ToString()));
                     xml.XmlResolver = null ;
                     xml.MoveToContent() ;

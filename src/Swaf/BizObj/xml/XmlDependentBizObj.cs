@@ -61,7 +61,7 @@ namespace Swaf.BizObj.xml
             if (fieldInfo != null) {
                 XmlElement thisEl = m_parent.getChildElement(m_name, createIfNeeded);
                 // Attribute fields live on this object's own element, so that element is returned.
-                if (fieldInfo.BizType == BizFieldType.Attribute) {
+                if (fieldInfo.BizType == BizFieldType.NetClass) {
                     return thisEl;
                 }
                 else if (thisEl != null) {

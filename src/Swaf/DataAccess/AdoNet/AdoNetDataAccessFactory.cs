@@ -132,14 +132,14 @@ namespace Swaf.DataAccess.AdoNet
                         object obj = ass.CreateInstance(loadString);
 
                         m_dataAccessType = obj.GetType();
-                        app.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<AdoNetDataAccessReloadDll catalogName='{0}' />", catalogName.CatalogEntryName);
+                        app.Trace.write(Swaf.Logging.TraceLevels.Normal, "<AdoNetDataAccessReloadDll catalogName='{0}' />", catalogName.CatalogEntryName);
                         return;
                     }
                 }
                 else
                     reason = String.Format("dar dll {0} doesnt exist", fi.FullName);
             }
-            app.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<AdoNetDataAccessCreate catalogName='{0}' reason='{1}' />", catalogName.CatalogEntryName, reason);
+            app.Trace.write(Swaf.Logging.TraceLevels.Normal, "<AdoNetDataAccessCreate catalogName='{0}' reason='{1}' />", catalogName.CatalogEntryName, reason);
 
 			
 			// Now try to find the db type, look it up in the db collection content
@@ -358,14 +358,14 @@ namespace Swaf.DataAccess.AdoNet
 					// one self-closing line.
 					bool outputOK = ts.TotalMilliseconds > 30.0;
 					if (!outputOK)
-						Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<AdoNetDataAccessGet name='{0}' time='{1}' />", m_dataAccessType.Name, ts);
+						Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal, "<AdoNetDataAccessGet name='{0}' time='{1}' />", m_dataAccessType.Name, ts);
 					
 					if (outputOK)
 					{
-						Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<AdoNetDataAccessGet name='{0}' time='{1}'>", m_dataAccessType.Name, ts);
-						Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<Sql>{0}</Sql>", sql);
+						Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal, "<AdoNetDataAccessGet name='{0}' time='{1}'>", m_dataAccessType.Name, ts);
+						Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal, "<Sql>{0}</Sql>", sql);
 						foreach (IDbDataParameter param in command.Parameters)
-							Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<Param name='{1}'>{0}</Param>", param.Value, param.ParameterName);
+							Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal, "<Param name='{1}'>{0}</Param>", param.Value, param.ParameterName);
 						Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal, "</AdoNetDataAccessGet>");
 					}
 					return ret;
@@ -403,14 +403,14 @@ namespace Swaf.DataAccess.AdoNet
 				// get.
 				bool outputOK = ts.TotalMilliseconds > 800.0;
 				if (!outputOK)
-					Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<AdoNetDataAccessPut name='{0}' time='{1}' />", m_dataAccessType.Name, ts);
+					Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal, "<AdoNetDataAccessPut name='{0}' time='{1}' />", m_dataAccessType.Name, ts);
 				
 				if (outputOK)
 				{
-					Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<AdoNetDataAccessPut name='{0}' time='{1}'>", m_dataAccessType.Name, ts);
-					Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<Sql>{0}</Sql>", sql);
+					Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal, "<AdoNetDataAccessPut name='{0}' time='{1}'>", m_dataAccessType.Name, ts);
+					Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal, "<Sql>{0}</Sql>", sql);
 					foreach (IDbDataParameter param in command.Parameters)
-						Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal4, "<Param name='{1}'>{0}</Param>", param.Value, param.ParameterName);
+						Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal, "<Param name='{1}'>{0}</Param>", param.Value, param.ParameterName);
 					Application.globalApp.Trace.write(Swaf.Logging.TraceLevels.Normal, "</AdoNetDataAccessPut>");
 				}
 			}

@@ -15,7 +15,5 @@ namespace Swaf.DataAccess.AdoNet
         /// Merge that matches existing rows.
         /// </summary>
         matchMerge,
-        appendMerge = merge,
-        nonMatchMerge = merge,
     }
 }

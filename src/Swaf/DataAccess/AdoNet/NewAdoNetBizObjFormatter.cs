@@ -46,7 +46,7 @@ namespace Swaf.DataAccess.AdoNet {
 				// yields an empty string, which selects appendMerge. Only a value starting with
 				// "match", in any case, selects matchMerge.
 				if (mr.Groups.Count >= 5) {
-					merge = mr.Groups[3].Value.ToLower().StartsWith("match") ? MergeOption.matchMerge : MergeOption.appendMerge;
+					merge = mr.Groups[3].Value.ToLower().StartsWith("match") ? MergeOption.matchMerge : MergeOption.merge;
 
 					mergeName = mr.Groups[4].Value;
 				}

@@ -35,7 +35,7 @@ namespace Swaf.Gui.AspNet2
 		protected string m_popupPage=null;
 		protected bool m_createActiveOnLoad = true;
 		protected string m_specifiedTriggerParam = null;
-		protected BizProcWidgetType m_procType = BizProcWidgetType.ActionButton;
+		protected BizProcWidgetType m_procType = BizProcWidgetType.button;
 		protected bool   m_canceledTrigger = false;
 		protected bool  m_visible = true;
 		protected int  m_numLayers = 0;
@@ -349,13 +349,13 @@ namespace Swaf.Gui.AspNet2
 				IAction action = getActionForAvailability();
 					
 				// Without a resolvable action the button is hidden.
-				ActionAvailability availability = ActionAvailability.Hide;
+				ActionAvailability availability = ActionAvailability.none;
 				if (action != null)
 					availability = action.Availability;
 					
-				if(availability==ActionAvailability.Disable)
+				if(availability==ActionAvailability.disabled)
 					this.Enabled=false;
-				else if (availability==ActionAvailability.Hide)
+				else if (availability==ActionAvailability.none)
 					this.InnerVisible=false;
 				else{
 					// Disable and Hide each change only one flag, so an earlier state of the other

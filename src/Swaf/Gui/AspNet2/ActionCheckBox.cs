@@ -24,7 +24,7 @@ namespace Swaf.Gui.AspNet2
         protected bool m_hideOnDisabled = true;
 		protected string m_bizprocActions = null;
         protected bool m_createActiveOnLoad = true;
-        protected BizProcWidgetType m_procType = BizProcWidgetType.widget;
+        protected BizProcWidgetType m_procType = BizProcWidgetType.button;
         protected bool m_canceledTrigger = false;
 		protected bool m_visible = true;
 		protected int m_numLayers = 0;
@@ -218,15 +218,15 @@ namespace Swaf.Gui.AspNet2
                 IAction action = getActionForAvailability();
 
                 // With no action the box is hidden, because forceHide is the default.
-                ActionAvailability av = ActionAvailability.forceHide;
+                ActionAvailability av = ActionAvailability.none;
                 if (action != null)
                     av = action.Availability;
 
                 // forceDisable only disables and forceHide only hides; neither resets the other
                 // flag, so both can stay set from earlier calls.
-                if (av == ActionAvailability.forceDisable)
+                if (av == ActionAvailability.disabled)
                     Enabled = false;
-                else if (av == ActionAvailability.forceHide)
+                else if (av == ActionAvailability.none)
                     InnerVisible = false;
                 else
                 {

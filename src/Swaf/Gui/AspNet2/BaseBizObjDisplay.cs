@@ -187,7 +187,7 @@ namespace Swaf.Gui.AspNet2
             {
                 // if the bizobj returned has a template contained in the content field pointed to by
                 // TemplateFromBizObjField, then use that as the content name..
-                if (TemplateFromBizObjField != null && CurrentBizObj != null && EditPrivilege == Privileges.Read)
+                if (TemplateFromBizObjField != null && CurrentBizObj != null && EditPrivilege == Privileges.ReadOnly)
                     return (m_contentName = CurrentBizObj.KeyValue.ToString()) ;
                 else
                     return base.ContentName;
@@ -198,7 +198,7 @@ namespace Swaf.Gui.AspNet2
         {
             get
             {
-                if (TemplateFromBizObjField != null && CurrentBizObj != null && EditPrivilege == Privileges.Read)
+                if (TemplateFromBizObjField != null && CurrentBizObj != null && EditPrivilege == Privileges.ReadOnly)
                     return new StringReader(CurrentBizObj.get(TemplateFromBizObjField).ToString());
                 else
                     return base.Html;
@@ -234,7 +234,7 @@ namespace Swaf.Gui.AspNet2
 
         public override BizProcWidgetType BizProcWidgetType
         {
-            get { return BizProcWidgetType.display; }
+            get { return BizProcWidgetType.disp; }
             set { base.BizProcWidgetType = value;  }
         }
 

@@ -26,7 +26,7 @@ namespace Swaf.Gui.AspNet2 {
         private static IClassFactory s_bizObjFieldFactory = null;
         protected bool m_createActiveOnLoad = true; // when this (active content control) is created, should it automatically create AND initialize the biz proc!?
         protected bool m_usingReadOnlyTemplate = false;
-        protected Privileges m_editPriv = Privileges.Read;
+        protected Privileges m_editPriv = Privileges.ReadOnly;
         protected string m_editTemplate = null;
         protected string m_readOnlyTemplate = null;
         protected IDictionary m_styleClassNames = new Hashtable();
@@ -223,7 +223,7 @@ namespace Swaf.Gui.AspNet2 {
                 string contentName = null;
                 // The read-only template is used at Read privilege or below, or when no edit
                 // template exists; a null result falls back to the base content name.
-                bool condition = ((int)EditPrivilege <= (int)Privileges.Read) || getOffline("m_editTemplate") == null;
+                bool condition = ((int)EditPrivilege <= (int)Privileges.ReadOnly) || getOffline("m_editTemplate") == null;
                 if (condition) {
                     contentName = (string)getOffline("m_readOnlyTemplate");
                     m_usingReadOnlyTemplate = Cmn.IsEmpty(contentName) == false;
@@ -315,7 +315,7 @@ namespace Swaf.Gui.AspNet2 {
 
         public virtual bool HasEditPrivilege(string appFunction) {
             // Edit rights need Modify privilege or higher for the given app function.
-            return (int)(m_app.securityMgr.currentPrincipal.getPrivilege(appFunction)) >= (int)Privileges.Modify;
+            return (int)(m_app.securityMgr.currentPrincipal.getPrivilege(appFunction)) >= (int)Privileges.Edit;
         }
 
         public bool IsEmpty(string fieldName) {
@@ -429,8 +429,8 @@ namespace Swaf.Gui.AspNet2 {
                                 // Unless editing is turned off with Never, the editing mode
                                 // follows the edit privilege: above Read it is Editable, otherwise
                                 // Replaceable.
-                                if (txt.ContentEditable != ReadOnlyText.EditOption.Never) txt.ContentEditable = (((int)m_editPriv) > (int)Privileges.Read ?
-                                    ReadOnlyText.EditOption.Editable : ReadOnlyText.EditOption.Replaceable
+                                if (txt.ContentEditable != ReadOnlyText.EditOption.Never) txt.ContentEditable = (((int)m_editPriv) > (int)Privileges.ReadOnly ?
+                                    ReadOnlyText.EditOption.Editable : ReadOnlyText.EditOption.ReadOnly
                                 );
                                 if (Cmn.IsEmpty(txt.NavigateUrl) == false) txt.NavigateUrl = resolve(ctl, "navigateurl", fieldVal);
                             }
@@ -439,7 +439,7 @@ namespace Swaf.Gui.AspNet2 {
                             buttonCtl.Click += new EventHandler(this.BizObjField_Click);
 
                             if (ctl is ImageButton) {
-                                Swaf.Application.currentApp.Log.println(LoggingLevels.Debug, "IButton imageUrl starting fieldVal = '{0}'", fieldVal);
+                                Swaf.Application.currentApp.Log.println(LoggingLevels.Low, "IButton imageUrl starting fieldVal = '{0}'", fieldVal);
                                 ImageButton btn = (ImageButton)ctl;
                                 if (Cmn.IsEmpty(fieldVal) || fieldVal.EndsWith("/"))
                                     btn.ImageUrl = "";
@@ -453,7 +453,7 @@ namespace Swaf.Gui.AspNet2 {
                                 ((ActionButton)buttonCtl).Actions = resolve(ctl, "actions", ((ActionButton)buttonCtl).Actions);
                             }
                         } else if (ctl is Image) {
-                            Swaf.Application.currentApp.Log.println(LoggingLevels.Debug, "Image imageUrl starting fieldVal = '{0}'", fieldVal);
+                            Swaf.Application.currentApp.Log.println(LoggingLevels.Low, "Image imageUrl starting fieldVal = '{0}'", fieldVal);
                             Image img = (Image)ctl;
                             string imageUrl = resolve(ctl, "imageurl", fieldVal);
                             imageUrl = collapseDoubleSlashes(imageUrl); // don't do this to http:// references!
@@ -782,19 +782,19 @@ namespace Swaf.Gui.AspNet2 {
                 // A value already of the field's platform type is returned unchanged; an empty
                 // string on a simple field yields the factory default.
                 if (val != null && val.GetType() == field.PlatformType) return val;
-                if (field.BizType == BizFieldType.SIMPLE) {
+                if (field.BizType == BizFieldType.NetClass) {
                     if (val != null) {
                         if (val is String && ((string)val).Length == 0) val = BizObjFieldFactory.createFromNickName(field.FactoryType);
                         else val = BizObjFieldFactory.createFromNickName(field.FactoryType, val);
                     }
-                } else if (field.BizType == BizFieldType.BIZOBJ) {
+                } else if (field.BizType == BizFieldType.BizObj) {
                     IBizObjDefinition def = Swaf.Application.globalApp.bizObjMgr.getDefinition(field.FactoryType);
                     if (def != null) {
                         XmlTextReader xmlReader = new XmlTextReader(new StringReader(val.ToString()));
                         xmlReader.MoveToContent();
                         val = Swaf.BizObj.basic.FullBizObj.createInstance(def.Name, def, xmlReader);
                     }
-                } else if (field.BizType == BizFieldType.BIZOBJLIST) {
+                } else if (field.BizType == BizFieldType.BizObjList) {
                     XmlTextReader xmlReader = new XmlTextReader(new StringReader(val.ToString()));
                     xmlReader.MoveToContent();
                     val = Swaf.BizObj.basic.FullBizObjList.createInstance(null, null, xmlReader);

@@ -29,7 +29,7 @@ namespace Swaf.Gui.AspNet2
 
         protected BizProcCoordinator m_bpc = null;
         protected string m_securityAppPrivilege = null;
-        protected Privileges m_requiredAccess = Privileges.INVALID_PRIV;
+        protected Privileges m_requiredAccess = Privileges.NotSet;
 
         private static Regex s_bizProcRE = new Regex(@"\$(\w+)\."); 
         
@@ -181,7 +181,7 @@ namespace Swaf.Gui.AspNet2
                     int i = newUrl.IndexOf('/', 1);
                     if (i != -1) newUrl = newUrl.Substring(i);
                 }
-                App.Log.println(LoggingLevels.TRACE, "About to redirect {0}:{1}", new object[] { Request.Url.PathAndQuery, newUrl } );
+                App.Log.println(LoggingLevels.Low, "About to redirect {0}:{1}", new object[] { Request.Url.PathAndQuery, newUrl } );
                 Response.Redirect(newUrl);
             }
             
@@ -265,7 +265,7 @@ namespace Swaf.Gui.AspNet2
         protected Privileges RequiredPrivilegeLevel
         {
             // If no level was set, the required level defaults to READ.
-            get { return m_requiredAccess == Privileges.INVALID_PRIV ? Privileges.READ : m_requiredAccess;  }
+            get { return m_requiredAccess == Privileges.NotSet ? Privileges.ReadOnly : m_requiredAccess;  }
             set { m_requiredAccess =  value; }
         }
 
@@ -302,7 +302,7 @@ namespace Swaf.Gui.AspNet2
         {
             string userName = "!No CurrentUser!";
             if (CurrentUser != null) userName = (string)CurrentUser.get("userName");
-            App.Trace.write(TraceLevels.HIGH, "<PageRequest sessionId='{0}' userId='{1}' viewName='{2}' userIP='{3}' userClient='{4}' />",
+            App.Trace.write(TraceLevels.Low, "<PageRequest sessionId='{0}' userId='{1}' viewName='{2}' userIP='{3}' userClient='{4}' />",
                 App.sessionId, userName, ViewName, Request.UserHostAddress, Request.UserAgent);
 
             // Flush out all active bizProcs that want to show data
@@ -314,7 +314,7 @@ namespace Swaf.Gui.AspNet2
             cloneListAndShowData(tempBPCList); // used for widget BPCs with storefront parents
             cloneListAndShowData(tempBPCList); // temporarily overcome deep nesting problems. 
             
-            // Processes whose first parent is "_all" are shown last with ForceLevel.None, after
+            // Processes whose first parent is "_all" are shown last with ForceLevel.showIfHasData, after
             // every other process has shown data.
             foreach (BizProcOfflineState bpcs in BPC.PageState.BizProcStates.Values)
             {
@@ -323,7 +323,7 @@ namespace Swaf.Gui.AspNet2
                     if (parents[0].ParentId == "_all")
                     {
                         ActiveBizProc abp = BPC.getActiveBizProc(bpcs.Id);
-                        abp.BizProc.showData(ForceLevel.None);
+                        abp.BizProc.showData(ForceLevel.showIfHasData);
                     }
                 }
             }
@@ -363,7 +363,7 @@ namespace Swaf.Gui.AspNet2
                 if ((!bpcs.ContainsKey(abp.BizProc.Id)) && (abp.BizProc.Id != "_all"))
                 {
                     bpcs[abp.BizProc.Id] = abp; 
-                    abp.BizProc.showData(ForceLevel.Full);
+                    abp.BizProc.showData(ForceLevel.mustShowGetAllDataIfNeeded);
                 }
             }
         }
@@ -408,7 +408,7 @@ namespace Swaf.Gui.AspNet2
                 {
                     SecurityAttribute sa = (SecurityAttribute)attrs[0];
                     resourceName = sa.ResourceName;
-                    if (m_requiredAccess == Privileges.INVALID_PRIV) m_requiredAccess = sa.RequiredAccess;
+                    if (m_requiredAccess == Privileges.NotSet) m_requiredAccess = sa.RequiredAccess;
                 }
                 Privileges userAuthLevel = App.securityMgr.currentPrincipal.getPrivilege(App.resMgr.resolve(resourceName));
                 
@@ -571,7 +571,7 @@ namespace Swaf.Gui.AspNet2
         public Privileges currentPrincipalPrivilege(string resourceName)
         {
             // A null resource name gives READ and does not ask the principal.
-            Privileges result = Privileges.READ;
+            Privileges result = Privileges.ReadOnly;
             if (resourceName != null) result = App.securityMgr.currentPrincipal.getPrivilege(resourceName);
             return result;
         }
@@ -628,7 +628,7 @@ namespace Swaf.Gui.AspNet2
     public class SecurityAttribute : Attribute
     {
         public string ResourceName = "";
-        public Privileges RequiredAccess = Privileges.NONE;
+        public Privileges RequiredAccess = Privileges.None;
         public SecurityAttribute(string resourceName, Privileges requiredAccess)
         {
             ResourceName = resourceName;

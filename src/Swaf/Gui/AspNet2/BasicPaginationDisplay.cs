@@ -122,7 +122,7 @@ namespace Swaf.Gui.AspNet2
                 // ajaxrequesthandler_aspx.
                 wv.CreatedFromPage = this.Page.GetType().Name.CompareTo("ajaxrequesthandler_aspx") != 0;
 
-                wv.State.BizProcWidgetType = BizProcWidgetType.paginationActions;
+                wv.State.BizProcWidgetType = BizProcWidgetType.pager;
                 BPC.defineActiveWidget(wv);
 
                 // Each property is read and written back to itself so its current value goes
@@ -293,6 +293,6 @@ namespace Swaf.Gui.AspNet2
             set { m_procWidgetType = value; }
         }
         protected bool m_createActiveOnLoad = true;
-        protected BizProcWidgetType m_procWidgetType = BizProcWidgetType.paginationActions;
+        protected BizProcWidgetType m_procWidgetType = BizProcWidgetType.pager;
     }
 }

@@ -103,7 +103,7 @@ namespace Swaf.Gui.AspNet2
         {
             // Setting the control type to None stops the base class from routing basic bizproc
             // events here.
-            this.m_baseCtlType = BizProcWidgetType.None; // so basic events are not passed on to this widget anymore
+            this.m_baseCtlType = BizProcWidgetType.other; // so basic events are not passed on to this widget anymore
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace Swaf.Gui.AspNet2
         public ComplexBizObjListDisplay(ActiveWidget widget)
             : base(widget)
         {
-            this.m_baseCtlType = BizProcWidgetType.None; // so basic events are not passed on to this widget anymore
+            this.m_baseCtlType = BizProcWidgetType.other; // so basic events are not passed on to this widget anymore
         }
 
         /// <summary>
@@ -195,7 +195,7 @@ namespace Swaf.Gui.AspNet2
         /// <returns>true if priv</returns>
         public virtual bool HasEditPrivilege(string appFunction)
         {
-            return (this.m_app.securityMgr.currentPrincipal.getPrivilege(appFunction) >= Swaf.Security.Privileges.ContentEditable);
+            return (this.m_app.securityMgr.currentPrincipal.getPrivilege(appFunction) >= Swaf.Security.Privileges.Edit);
         }
 
         /// <summary>
@@ -1182,7 +1182,7 @@ namespace Swaf.Gui.AspNet2
                 // Editing is allowed only above ViewAllAllowed. Controls marked Never are left
                 // alone.
                 if (roctl.ContentEditable != ReadOnlyText.EditOption.Never)
-                    roctl.ContentEditable = ((int) m_editPriv > (int)Security.Privileges.ViewAllAllowed ) ? ReadOnlyText.EditOption.Allow : ReadOnlyText.EditOption.Deny;
+                    roctl.ContentEditable = ((int) m_editPriv > (int)Security.Privileges.ReadOnly ) ? ReadOnlyText.EditOption.Editable : ReadOnlyText.EditOption.ReadOnly;
                 // The "$HeaderLevel$" placeholder tag becomes H1, H2 and so on, from
                 // StartingHeaderLevel plus Depth. A level of 0 or less falls back to div.
                 if (String.Compare("$HeaderLevel$", roctl.TagName) == 0)

@@ -156,7 +156,7 @@ namespace Swaf.Gui.AspNet2
                     if (company != null)
                         sessionData["companyId"] = company.get("id");
 
-                    Swaf.Application.globalApp.Log.println(LoggingLevels.DebugRelease, "Starting new session:{0}", sessKey);
+                    Swaf.Application.globalApp.Log.println(LoggingLevels.Low, "Starting new session:{0}", sessKey);
                 }
 
                 // Fetch the session here, cause we need it and also so it stays alive (time wise) longer then

@@ -25,7 +25,7 @@ namespace Swaf.Gui.AspNet2
         protected string m_navigateUrl;
         protected string m_cssName;
         protected string m_labelFor;
-        public enum EditOption { Never, Editable, ReadOnly, NoEdit = Never, Allow = Editable, Deny = ReadOnly, Replaceable = ReadOnly }
+        public enum EditOption { Never, Editable, ReadOnly }
         protected EditOption m_conentEditable = EditOption.ReadOnly;
 
         /// <summary>

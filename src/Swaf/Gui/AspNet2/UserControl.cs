@@ -94,7 +94,7 @@ namespace Swaf.Gui.AspNet2
 		protected bool m_reallyRenderContents = true;
 		protected IHtmlControlContent m_content = null;
 		protected string m_rawHtml = null;
-		protected BizProcWidgetType m_baseCtlType = BizProcWidgetType.Control;
+		protected BizProcWidgetType m_baseCtlType = BizProcWidgetType.other;
 		protected string m_parentBizProcIds = null;
 		protected bool m_useOfflineState = true;
 

@@ -117,7 +117,7 @@ c.id = '{1}';
 			if (action != null)
 			{
 				clientState.SetAttribute("enabled", action.Enabled.ToString());
-				clientState.SetAttribute("visible", (action.Availability != ActionAvailability.Hidden).ToString());
+				clientState.SetAttribute("visible", (action.Availability != ActionAvailability.none).ToString());
 			}
 			else
 			{

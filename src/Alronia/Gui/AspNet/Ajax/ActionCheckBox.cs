@@ -97,7 +97,7 @@ public class ActionCheckBox : Swaf.Gui.AspNet2.ActionCheckBox, IAjaxClientContro
 		if(action != null)
 		{
 			clientState.SetAttribute("enabled", action.Enabled.ToString());
-			clientState.SetAttribute("visible", (action.Availability != ActionAvailability.Never).ToString());
+			clientState.SetAttribute("visible", (action.Availability != ActionAvailability.none).ToString());
 		}
 		else
 		{

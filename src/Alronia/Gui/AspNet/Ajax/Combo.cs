@@ -28,7 +28,7 @@ namespace Alronia.Gui.AspNet.Ajax
 
         protected string m_parentBizProcIds = null;
         protected bool m_createOnLoad = true;
-        protected Privileges m_editPriv = Privileges.DataEdit;
+        protected Privileges m_editPriv = Privileges.Edit;
         protected int m_maxElements = -1;
         protected string m_dataSourceBizRule = null;
         protected string m_dataDetailBizRule = null;
@@ -537,7 +537,7 @@ namespace Alronia.Gui.AspNet.Ajax
 
         public Swaf.Gui.BizProcWidgetType BizProcWidgetType
         {
-            get { return BizProcWidgetType.Normal; }
+            get { return BizProcWidgetType.list; }
             set { return; }
         }
 

@@ -399,7 +399,7 @@ namespace Alronia.Gui.AspNet.Ajax
 		{
 			if(base.processControl(obj, ctl, fldName, ref fldValue))
 			{
-				if(!(ctl is Swaf.Gui.AspNet2.ReadOnlyText && ((Swaf.Gui.AspNet2.ReadOnlyText)ctl).ContentEditable == Swaf.Gui.AspNet2.ReadOnlyText.EditOption.NoEdit))
+				if(!(ctl is Swaf.Gui.AspNet2.ReadOnlyText && ((Swaf.Gui.AspNet2.ReadOnlyText)ctl).ContentEditable == Swaf.Gui.AspNet2.ReadOnlyText.EditOption.Never))
 				{
 					if(ctl is Label && ((Label)ctl).CssClass.Contains("ArtForm"))
 					{

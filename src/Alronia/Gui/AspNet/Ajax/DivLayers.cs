@@ -30,7 +30,7 @@ namespace Alronia.Gui.AspNet.Ajax
         #region IWidget
         protected string m_parentBizProcIds = null;
 
-        protected Swaf.Gui.BizProcWidgetType m_childVisibility = Swaf.Gui.BizProcWidgetType.AMBIGUOUS;
+        protected Swaf.Gui.BizProcWidgetType m_childVisibility = Swaf.Gui.BizProcWidgetType.All;
 
         protected override void OnLoad (EventArgs e)
         {
@@ -100,7 +100,7 @@ namespace Alronia.Gui.AspNet.Ajax
                 bool isVisible = true;
                 // AMBIGUOUS means always visible; otherwise each parent bizproc that exists must
                 // allow the child type, and the loop stops at the first one that refuses.
-                if (ChildVisibility != BizProcWidgetType.AMBIGUOUS)
+                if (ChildVisibility != BizProcWidgetType.All)
                 {
                     foreach (string parentId in State.ParentBizProcIds)
                     {
@@ -143,7 +143,7 @@ namespace Alronia.Gui.AspNet.Ajax
         public Swaf.Gui.BizProcWidgetType BizProcWidgetType
         {
             // Always AMBIGUOUS; set values are ignored.
-            get { return Swaf.Gui.BizProcWidgetType.AMBIGUOUS; }
+            get { return Swaf.Gui.BizProcWidgetType.All; }
             set { }
         }
 

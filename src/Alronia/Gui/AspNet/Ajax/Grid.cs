@@ -180,7 +180,7 @@ namespace Alronia.Gui.AspNet.Ajax
 		protected string	m_dataDetailBizRule = null;
 		protected string	m_dataSourceBizRule = null;
 		protected object	m_dataSourceBizRuleParam = null;
-		protected Privileges m_editPriv = Privileges.Read | Privileges.Write;
+		protected Privileges m_editPriv = Privileges.ReadOnly | Privileges.Edit;
 		protected int		m_maxElements = -1;
 		protected string	m_parentBizProcIds = null;
 		protected bool m_createOnLoad = true;

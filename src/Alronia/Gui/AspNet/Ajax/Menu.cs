@@ -232,7 +232,7 @@ namespace Alronia.Gui.AspNet.Ajax
         }
         public BizProcWidgetType BizProcWidgetType
         {
-            get { return BizProcWidgetType.WhatsMenu; }
+            get { return BizProcWidgetType.other; }
             set { }
         }
 
@@ -260,7 +260,7 @@ namespace Alronia.Gui.AspNet.Ajax
         {
             get
             {
-                return Swaf.Security.Privileges.Normal;
+                return Swaf.Security.Privileges.ReadOnly;
             }
         }
 
@@ -273,7 +273,7 @@ namespace Alronia.Gui.AspNet.Ajax
         {
             // Loaded once per instance; the cast assumes getChildControls returns a List<object>.
             if (m_childCtrls == null)
-                m_childCtrls = (List<object>)m_procState.getChildControls(BizProcWidgetType.WhatsMenu);
+                m_childCtrls = (List<object>)m_procState.getChildControls(BizProcWidgetType.other);
         }
     }
 
@@ -285,7 +285,7 @@ namespace Alronia.Gui.AspNet.Ajax
     public class SecureMenuItem : MenuItem
     {
         protected string m_securityAppFunction = null;
-        protected Swaf.Security.Privileges m_privLevel = Swaf.Security.Privileges.Browse; //default.
+        protected Swaf.Security.Privileges m_privLevel = Swaf.Security.Privileges.ReadOnly; //default.
         protected bool m_mustBeAuthenticated = false;
         protected bool m_authenticatedOptionSet = false;
 
@@ -369,7 +369,7 @@ namespace Alronia.Gui.AspNet.Ajax
         {
             FlexiMap map = new FlexiMap();
             map.put("parentId", ArticleId);
-            map.put("listDetailLevel", DetailLevel.Child);
+            map.put("listDetailLevel", DetailLevel.idAndTitle);
             map.put("includeSelf", IncludeSelf);
             map.put("includeCounts", true);
             map.put("stripLeading", true);
@@ -504,9 +504,9 @@ namespace Alronia.Gui.AspNet.Ajax
 
                     if (action != null)
                     {
-                        ActionAvailability a = ActionAvailability.None;
+                        ActionAvailability a = ActionAvailability.none;
                         a = action.Availability;
-                        ret = (a == ActionAvailability.Available);
+                        ret = (a == ActionAvailability.enabled);
                         // The availability is stored under the item ID so that ajax requests
                         // without a usable action can replay what the client was shown.
                         m_parent.BizProc.OfflineState.State.put(ID, ret);

@@ -18,7 +18,7 @@ namespace Alronia.Gui.AspNet.Ajax
 	/// </summary>
 	public class Tree : Pelvoto.Tree, IBizObjListDisplay2, IAjaxClientControl	, IWidget
 	{
-        protected Privileges m_editPriv = Privileges.Read;
+        protected Privileges m_editPriv = Privileges.ReadOnly;
         protected string m_parentBizProcIds = null;
         protected bool m_ajaxEventOnRowSelect = true;
         protected bool m_mySelectEvent = false;
@@ -215,7 +215,7 @@ cctl.id = '{1}';
         {
           get
           {
-            return BizProcWidgetType.None;
+            return BizProcWidgetType.other;
           }
           set
           {

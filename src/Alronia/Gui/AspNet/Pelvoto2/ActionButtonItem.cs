@@ -76,7 +76,7 @@ namespace Alronia.Gui.AspNet.Pelvoto2
       }
     }
 
-    protected BizProcWidgetType m_procType = BizProcWidgetType.ActionButton;
+    protected BizProcWidgetType m_procType = BizProcWidgetType.button;
     public string WidgetId { get { return ClientID; } }
     public string ParentBizProcIds { get { return Actions; } set { Actions = value; } }
     public BizProcWidgetType BizProcWidgetType { get { return m_procType; } set { m_procType = value; } }
@@ -89,9 +89,9 @@ namespace Alronia.Gui.AspNet.Pelvoto2
       if(BPC == null)
         return;
       System.Collections.Generic.List<IAction> actions = BPC.getBizProcActions(Actions);
-      ActionAvailability a = actions.Count > 0 ? actions[0].Availability : ActionAvailability.Hide;
-      Enabled = a != ActionAvailability.Disable;
-      Visible = a != ActionAvailability.Hide;
+      ActionAvailability a = actions.Count > 0 ? actions[0].Availability : ActionAvailability.none;
+      Enabled = a != ActionAvailability.disabled;
+      Visible = a != ActionAvailability.none;
     }
   }
 }

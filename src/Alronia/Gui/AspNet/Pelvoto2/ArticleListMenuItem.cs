@@ -31,7 +31,7 @@ namespace Alronia.Gui.AspNet.Pelvoto2
         {
             FlexiMap map = new FlexiMap();
             map.put("parentId", ArticleId);
-            map.put("listDetailLevel", DetailLevel.BizObjs);
+            map.put("listDetailLevel", DetailLevel.idAndTitle);
             map.put("includeSelf", true);
             map.put("stripLeading", true);
             map.put("resetDepth", true);

@@ -12,7 +12,7 @@ namespace Alronia.Gui.AspNet.Pelvoto2
 {
 public class Grid : Pelvoto.Grid, Swaf.Gui.IBizObjListDisplay2, Swaf.Gui.IBizObjListDisplay, IPelvotoClientControl, Swaf.Gui.IWidget
 {
-	protected Swaf.Security.Privileges m_editPriv = Swaf.Security.Privileges.ViewAndModify;
+	protected Swaf.Security.Privileges m_editPriv = Swaf.Security.Privileges.Edit;
     protected string m_dataDetailBizRule;
     protected string m_dataSourceBizRule;
     protected object m_dataSourceBizRuleParam;
@@ -299,7 +299,7 @@ public class Grid : Pelvoto.Grid, Swaf.Gui.IBizObjListDisplay2, Swaf.Gui.IBizObj
 
 	public Swaf.Gui.BizProcWidgetType BizProcWidgetType
 	{
-		get	{ return Swaf.Gui.BizProcWidgetType.List;}
+		get	{ return Swaf.Gui.BizProcWidgetType.list;}
 		set {}
 	}
 

@@ -12,7 +12,7 @@ namespace Alronia.Gui.AspNet.Pelvoto2
             get { return m_securityAppFunction; }
             set { m_securityAppFunction = value; }
         }
-        protected Privileges m_privLevel = Privileges.FullAccess;
+        protected Privileges m_privLevel = Privileges.Delete;
         public Privileges PrivilegeLevel
         {
             get { return m_privLevel; }

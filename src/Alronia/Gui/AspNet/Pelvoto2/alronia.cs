@@ -25,7 +25,7 @@ namespace Alronia.Gui.AspNet.Pelvoto2
 		protected string m_dataDetailBizRule;
 		protected object m_dataSourceBizRuleParam;
 	
-		protected Privileges m_editPriv = Privileges.View | Privileges.Edit;
+		protected Privileges m_editPriv = Privileges.ReadOnly | Privileges.Edit;
 		protected int m_maxElements = -1;
 		protected ComboSelectAction m_selectAction = ComboSelectAction.TriggerBizProcSelect;
 		protected bool m_eventNeedsRefresh = false;
@@ -448,7 +448,7 @@ namespace Alronia.Gui.AspNet.Pelvoto2
 		{
 			get
 			{
-				return BizProcWidgetType.None;
+				return BizProcWidgetType.other;
 			}
 			set
 			{
@@ -655,7 +655,7 @@ function getActionButtonState(stateEl)
             if (action != null)
             {
                 clientState.SetAttribute("enabled", action.Enabled.ToString());
-                clientState.SetAttribute("visible", (action.Availability != ActionAvailability.Hide).ToString());
+                clientState.SetAttribute("visible", (action.Availability != ActionAvailability.none).ToString());
             }
             else
             {
