@@ -56,14 +56,14 @@ namespace Alronia.Tests
 			try
 			{
 				System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
-				doc.LoadXml(((INameAddressSupport)p).Xml);
+				doc.LoadXml(p.Xml);
 				Assert.Equal("o'brien", doc.DocumentElement.GetAttribute("userName"));
 
 				MemoryStream stream = new MemoryStream();
 				new BinaryFormatter().Serialize(stream, p);
 				stream.Position = 0;
 				ISecurityPrincipal copy = (ISecurityPrincipal)new BinaryFormatter().Deserialize(stream);
-				doc.LoadXml(((INameAddressSupport)copy).Xml);
+				doc.LoadXml(copy.Xml);
 				Assert.Equal("SecurityPrincipal", doc.DocumentElement.Name);
 				Assert.Equal("o'brien", doc.DocumentElement.GetAttribute("userName"));
 			}
