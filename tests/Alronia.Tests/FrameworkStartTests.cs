@@ -3,7 +3,6 @@ using System.Collections;
 using System.Globalization;
 using System.IO;
 using System.Threading;
-using System.IO;
 using System.Linq;
 using System.Web.UI;
 using Swaf;
