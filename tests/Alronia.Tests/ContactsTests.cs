@@ -131,7 +131,6 @@ namespace Alronia.Tests
 			}
 		}
 
-		/// <summary>Takes the messages the rules send ("Messages.Notification.Basic", ...) in place of the mail queue.</summary>
 		static IBizObj newContact(string first, string last, string city)
 		{
 			IBizObj c = App.bizObjMgr.create("Contact");
