@@ -33,9 +33,9 @@ namespace Swaf.BizObj
                 // reports the raw val argument.
                 m_trimType = (TrimType)Enum.Parse(typeof(TrimType), m_val, true);
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                throw new TrimDecoratorException(string.Format("Invalid value '{0}' specified for trim bizobj field decorator.  Valid values include 'get' and 'true'", val), exe);
+                throw new TrimDecoratorException(string.Format("Invalid value '{0}' specified for trim bizobj field decorator.  Valid values include 'get' and 'true'", val), ex);
             }
         }
 
