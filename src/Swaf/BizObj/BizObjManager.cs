@@ -489,8 +489,8 @@ namespace Swaf.BizObj {
             IList result = new ArrayList();
             string[] splitValidators = validators.Length == 0 ? new string[0] : validators.Split(';');
 
-            foreach (string front in splitValidators) {
-                string vText = front.Trim();
+            foreach (string entry in splitValidators) {
+                string vText = entry.Trim();
 
                 // Use this validator - it's got the longest match
                 FieldValidator val = null;
