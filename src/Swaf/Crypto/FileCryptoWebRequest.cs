@@ -96,16 +96,16 @@ namespace Swaf.Crypto
 								string header=System.Text.Encoding.UTF8.GetString(cryptheader);
 								encheader+=header;
 
-								int crypheader=encheader.IndexOf(FileCryptoWebRequest.END_IDENTIFIER);
+								int endIndex=encheader.IndexOf(FileCryptoWebRequest.END_IDENTIFIER);
 
-								if (crypheader!=-1)
+								if (endIndex!=-1)
 								{							
 									// For example, "KINFO-->abc<--KINFO" gives kinfo "abc" and a
 									// data offset of 19. The offset is a character index, so it
 									// equals the byte offset only while the header is single-byte
 									// UTF-8.
-									kinfo=encheader.Substring(sbeg.Length,crypheader-sbeg.Length);
-									offset=crypheader+FileCryptoWebRequest.END_IDENTIFIER.Length;
+									kinfo=encheader.Substring(sbeg.Length,endIndex-sbeg.Length);
+									offset=endIndex+FileCryptoWebRequest.END_IDENTIFIER.Length;
 									m_readStream.Seek(offset,SeekOrigin.Begin);
 									break;
 								}
