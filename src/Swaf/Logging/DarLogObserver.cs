@@ -44,12 +44,12 @@ namespace Swaf.Logging
         if (info["message"] is INameAddressSupport)
         {
             INameAddressSupport bizobj = (INameAddressSupport)info["message"];
-            NameAddressStack nvqs = new NameAddressStack(bizobj);
+            NameAddressStack stack = new NameAddressStack(bizobj);
             info.Remove("message");
-            nvqs.push(new FlexiMap(info));
+            stack.push(new FlexiMap(info));
             try
             {
-                ((INameAddressSupport)m_app.appData).put("Data." + m_logDarName, nvqs);
+                ((INameAddressSupport)m_app.appData).put("Data." + m_logDarName, stack);
             }
             catch (Exception ex)
             {
