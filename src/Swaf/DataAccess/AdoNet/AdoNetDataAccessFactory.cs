@@ -49,12 +49,12 @@ namespace Swaf.DataAccess.AdoNet
 				// used without a null check.
 				IApplication app = Application.currentApp as IApplication;
 				
-				string setting = app.resMgr.getMacro("GenerateDarDlls");
-				string settings2 = app.resMgr.getMacro("IncludeDebugInfoInDars");
-				if (!Cmn.IsEmpty(settings2))
-					s_includeDebug = Boolean.Parse(settings2);
-				if (!Cmn.IsEmpty(setting))
-					s_createDllsInDir = Boolean.Parse(setting);
+				string generateDarDlls = app.resMgr.getMacro("GenerateDarDlls");
+				string includeDebugInfo = app.resMgr.getMacro("IncludeDebugInfoInDars");
+				if (!Cmn.IsEmpty(includeDebugInfo))
+					s_includeDebug = Boolean.Parse(includeDebugInfo);
+				if (!Cmn.IsEmpty(generateDarDlls))
+					s_createDllsInDir = Boolean.Parse(generateDarDlls);
 			}
 			catch (Exception e)
 			{
