@@ -471,10 +471,10 @@ namespace Swaf.Gui
             try
             {
                 parm = m_procState.get("id");
-                int numButtons = -1;
+                int numElements = -1;
                 // When no id is set, the first list element's key is used. This can trigger a list
                 // load.
-                if (parm == null && CanDefaultToFirstInList && SourceBizObjs != null && (numButtons = SourceBizObjs.numElements) != 0)
+                if (parm == null && CanDefaultToFirstInList && SourceBizObjs != null && (numElements = SourceBizObjs.numElements) != 0)
                 {
                     parm = SourceBizObjs[0].KeyValue;
                 }
