@@ -47,7 +47,7 @@ namespace Swaf.DataAccess.AdoNet
 			{
 				// Needs the application to exist before this type is first touched, since app is
 				// used without a null check.
-				IApplication app = Application.currentApp as IApplication;
+				IApplication app = Application.currentApp;
 				
 				string generateDarDlls = app.resMgr.getMacro("GenerateDarDlls");
 				string includeDebugInfo = app.resMgr.getMacro("IncludeDebugInfoInDars");
@@ -67,7 +67,7 @@ namespace Swaf.DataAccess.AdoNet
 		/// </summary>
 		public AdoNetDataAccessFactory(XmlElement req, XmlCatalogContainerNode.NameInfo catalogName)
 		{
-			IApplication app = Application.currentApp as IApplication;
+			IApplication app = Application.currentApp;
 			IResourceManager resMgr = Application.globalApp.resMgr;
 
 			// Stays "Config" only when dll generation is off; otherwise each branch that skips the
@@ -266,7 +266,7 @@ namespace Swaf.DataAccess.AdoNet
 			{
 				codeClass.CodeBlocks["PutNoResults"].GeneratedContents = "";
 
-				IClassFactory cf = app.factories["NewAdoNetFormatters"] as IClassFactory;
+				IClassFactory cf = app.factories["NewAdoNetFormatters"];
 				// Pattern lookup may return null or a non-formatter object; either case stops
 				// construction.
 				INewDataFormatter formatter = cf.createFromPattern(formatGrabber, req, catalogName, this) as INewDataFormatter;
