@@ -136,8 +136,7 @@ namespace Swaf.BizObj.Virtual
                 int count = 0;
                 foreach(IBizObj group in m_groups)
                 {
-                    int ng = (int)group["numChildren"];
-                    count += ng;
+                    count += (int)group["numChildren"];
                 }
                 return count;
 			}
