@@ -500,7 +500,6 @@ namespace Swaf.BizObj {
                 // For each validator type
                 foreach (FieldValidator type in m_validatorPrototypes) {
                     Regex regx = type.regexp;
-                    string compRegex = regx.ToString();
                     Match match = regx.Match(vText);
                     // If this type matches and has the longest match so far
                     if (match.Success && match.Length >= length) {
