@@ -227,10 +227,9 @@ namespace Swaf.Gui
                 prepareForMasterList(ref masterList, ref baseList);
                 // Replaces m_bizobjs with the merged list. Blank base entries are produced through
                 // createNewBizObj.
-                IBizObjList l = new MasterBaseBizObjList(MasterDataDisplayOption, masterList, baseList,
+                m_bizobjs = new MasterBaseBizObjList(MasterDataDisplayOption, masterList, baseList,
                                     (string)State.State.get("baseListFieldNameforMaster"),
                                     new CreateBlankBase(createNewBizObj));
-                m_bizobjs = l;
             }
         }
 
@@ -719,8 +718,7 @@ namespace Swaf.Gui
                 ParentBizProcInfo info = getCompletlyDependentParent();
                 if (info != null)
                 {
-                    IBizObjList bizObjs = m_procState.get(info.DataId) as IBizObjList;
-                    m_bizobjs = bizObjs;
+                    m_bizobjs = m_procState.get(info.DataId) as IBizObjList;
                 }
                 else if (m_getBizObjListRule != null)
                 {
@@ -906,8 +904,7 @@ namespace Swaf.Gui
         {
             get
             {
-                bool val = !Cmn.IsEmpty(State.State.get("EditModeSessionKey"));
-                return val;
+                return !Cmn.IsEmpty(State.State.get("EditModeSessionKey"));
             }
         }
 
