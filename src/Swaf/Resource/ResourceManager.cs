@@ -265,8 +265,8 @@ namespace Swaf.Resource
 
 		public virtual string getMacro(string name)
 		{
-			IMacro object_value = m_simpleMacros[ name ] as IMacro;
-			return object_value == null ? null : object_value.calcValue( name, "", m_simpleMacros );
+			IMacro macro = m_simpleMacros[ name ] as IMacro;
+			return macro == null ? null : macro.calcValue( name, "", m_simpleMacros );
 		}
 
 		/// <summary>
