@@ -591,18 +591,15 @@ namespace Swaf.BizObj {
 
         #region SharedIteratorMethods
         public IBizObjList createList(string objectType) {
-            IBizObjList outList = createList(SourceType.BasicSource, objectType);
-            return outList;
+            return createList(SourceType.BasicSource, objectType);
         }
         public IBizObjList createList(SourceType srcType, string objectType) {
-            IBizObjList outList = createList(srcType, "", objectType, null);
-            return outList;
+            return createList(srcType, "", objectType, null);
         }
 
         public IBizObjList createList(SourceType srcType, string sourceInfo, string objectType, string listInfo) { 
             IBizObjSource source = createSource(srcType, sourceInfo);
-            IBizObjList outList = source.getList(objectType, listInfo);
-            return outList;
+            return source.getList(objectType, listInfo);
         }
 
         /// <summary>
