@@ -47,8 +47,7 @@ public class MessagingDataResponse : IDataResponse
             throw new DataResponseFormatException(m_defaultFormatter);
         }
 
-        object ret = formatter.format();
-        return ret;
+        return formatter.format();
     }
 
     public string getText()
