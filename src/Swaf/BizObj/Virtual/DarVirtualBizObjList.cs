@@ -48,8 +48,7 @@ namespace Swaf.BizObj.Virtual
             IApplication app = Swaf.Application.currentApp;
             FlexiMap parms = new FlexiMap();
             parms["id"] = id; 
-            IBizObjList groups  = (IBizObjList)((INameAddressSupport)app.appData).get("Data."+m_darBaseName+"GetGroups",parms);
-            return groups;
+            return (IBizObjList)((INameAddressSupport)app.appData).get("Data."+m_darBaseName+"GetGroups",parms);
         }
 
 
@@ -82,8 +81,7 @@ namespace Swaf.BizObj.Virtual
         {
             // The new group is added to the shared group list at once, before any child is
             // inserted.
-            IBizObj group = groups.insertNew();
-            return group;
+            return groups.insertNew();
         }
 
 
