@@ -536,13 +536,13 @@ namespace Swaf.Gui
 			{
 				foundExp = true;
 				// Remainder from integer division is dropped.
-				int spacePerTo = space / eCount;
+				int spacePerExpandable = space / eCount;
 
 				foreach (RowCol rc in rclist)
 				{
 					if (rc.Expandable)
 						if (rc.SheetPos >= rangeStart && rc.SheetPos <= rangeEnd)
-							rc.RowColSize += spacePerTo;
+							rc.RowColSize += spacePerExpandable;
 				}
 			}
 			return foundExp;
