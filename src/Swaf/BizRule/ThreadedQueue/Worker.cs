@@ -93,10 +93,10 @@ namespace Swaf.BizRule.ThreadedQueue
             // The worker and its cache are stored per thread, so code running on this thread can
             // reach them through the slots.
             Thread.SetData(m_parentQueue.WorkerSlot, this);
-            LocalDataStoreSlot cachSlot = Thread.GetNamedDataSlot(BasicExecutor.CACHE_THREAD_SLOT_NAME);
+            LocalDataStoreSlot cacheSlot = Thread.GetNamedDataSlot(BasicExecutor.CACHE_THREAD_SLOT_NAME);
             FlexiMap curCache = new FlexiMap();
             curCache.NodeExpiring += new ExpirationNotification(Worker_NodeExpiring);
-            Thread.SetData(cachSlot, curCache);
+            Thread.SetData(cacheSlot, curCache);
             // The flag is only checked between elements, so a stop without interruption takes
             // effect after the current dequeue and element finish.
             while (m_continueToWork)
