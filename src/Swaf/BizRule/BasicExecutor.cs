@@ -399,8 +399,7 @@ namespace Swaf.BizRule.ThreadedQueue {
 
 
 		protected internal override SingleCallAndResult getRuleInfo(string ruleName) {
-			SingleCallAndResult all = base.getRuleInfo(ruleName);
-			return all;
+			return base.getRuleInfo(ruleName);
 		}
 
 		/// <summary>
