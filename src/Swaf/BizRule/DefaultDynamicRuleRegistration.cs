@@ -53,8 +53,7 @@ namespace Swaf.BizRule
 
 		public BasicRuleInfo defineRule( string ruleName )
 		{
-			BasicRuleInfo ruleInfo = ( (Swaf.Container.INameAddressSupport)Application.currentApp.appData ).get( "BusinessRules." + ruleName ) as BasicRuleInfo;
-			return ruleInfo;
+			return ( (Swaf.Container.INameAddressSupport)Application.currentApp.appData ).get( "BusinessRules." + ruleName ) as BasicRuleInfo;
 		}
   }
 }
