@@ -97,8 +97,7 @@ namespace Swaf.Crypto
             // encrypt the element and all is content
             EncryptedData edElement = encXml.Encrypt(clearElement, certToUse);
 
-            XmlElement encryptedElement = edElement.GetXml();
-            return encryptedElement;
+            return edElement.GetXml();
 
         }
 
@@ -133,8 +132,7 @@ namespace Swaf.Crypto
                 ICertificateInfo certInfo = this.Certificates[subject];
                 // Loads only the file at PublicCertPath, so this certificate can encrypt but
                 // carries no private key of its own.
-                X509Certificate2 cert = new X509Certificate2(certInfo.PublicCertPath);
-                return cert;
+                return new X509Certificate2(certInfo.PublicCertPath);
             }
             else
             {
