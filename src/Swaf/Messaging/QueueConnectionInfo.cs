@@ -479,8 +479,7 @@ namespace Swaf.Messaging
 	/// </summary>
 	public IMessagingConnection createConnection()
 	{
-		IMessagingConnection conn = (IMessagingConnection)Application.globalApp.factories["MessagingConnections"].createFromNickName(MessagingSystemId, this);
-		return conn;
+		return (IMessagingConnection)Application.globalApp.factories["MessagingConnections"].createFromNickName(MessagingSystemId, this);
 	}
 
 	/// <summary>
