@@ -127,8 +127,7 @@ namespace Swaf.Remoting
       {
         // This is the only place that could change the type name before dispatch. It currently
         // returns the inner value as it is.
-        string str = m_inner.TypeName;
-        return str;
+        return m_inner.TypeName;
       }
     }
 
