@@ -17,8 +17,7 @@ namespace Swaf.Remoting {
 		/// </summary>
 		public IServerChannelSink CreateSink(IChannelReceiver channel) {
 			IServerChannelSink next = Next.CreateSink(channel);
-			IServerChannelSink mine = new ServerSink(next, channel);
-			return mine;
+			return new ServerSink(next, channel);
 		}
 
 		public void GetChannelData(IChannelDataStore channelData) {
