@@ -94,8 +94,7 @@ namespace Swaf.Security
         /// <returns></returns>
         public IResourceSet clone()
         {
-            IResourceSet temp = new PartneredResourceSet(this);
-            return temp;
+            return new PartneredResourceSet(this);
         }
 
         /// <summary>
