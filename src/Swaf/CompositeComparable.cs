@@ -76,10 +76,7 @@ namespace Swaf
 
 			if ( m_toStringComparable )
 			{
-				string songThis = this.ToString( );
-				string songParam = cc.ToString( );
-				int iToStringCompare = songThis.CompareTo( songParam );
-					return iToStringCompare;
+				return this.ToString( ).CompareTo( cc.ToString( ) );
 			}
 
 			//Compare composites, if this has less it is less than obj
