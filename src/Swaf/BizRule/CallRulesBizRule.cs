@@ -22,9 +22,9 @@ namespace Swaf.BizRule
 				string[ ] ruleNames = new string[ callInfos.Count];
 				object [ ] ruleParams = new object[ callInfos.Count ];
 				int i = 0;
-				foreach ( Object objth in callInfos )
+				foreach ( Object entry in callInfos )
 				{
-					CallInfo ci = (CallInfo)objth;
+					CallInfo ci = (CallInfo)entry;
 					ruleNames[ i ] = ci.RuleName;
 					ruleParams[ i ] = Serialization.deserialize( ci.ParamType, ci.RuleParam );
 					i++;
