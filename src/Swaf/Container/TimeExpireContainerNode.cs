@@ -56,7 +56,7 @@ namespace Swaf.Container
 		protected long calcTime(double timeLength, string timeType)
 		{
 			long	retVal = 0;
-			int		multVal = 10000000;
+			long	multVal = TimeSpan.TicksPerSecond;
 			IApplication app = Application.currentApp;
 			if (app.resMgr.matches("{sec}", timeType).Success)
 				retVal = (long)(timeLength * multVal);
