@@ -54,7 +54,7 @@ namespace Swaf
             // A named data slot is per thread, so suppression set here only affects exceptions
             // constructed on the calling thread.
             LocalDataStoreSlot slot = System.Threading.Thread.GetNamedDataSlot("suppressLogging");
-            System.Threading.Thread.SetData(slot, (object) suppress);
+            System.Threading.Thread.SetData(slot, suppress);
         }
 
         /// <summary>
