@@ -801,14 +801,14 @@ namespace Swaf {
 				constructor = classType.GetMethod("Parse",new System.Type[] {typeof(System.String)});
 				if(paramValues.Length == 0){
 					//if its one of the core types, return nonempty value by default for parsing
-					if(classType == typeof(int)) return (int)0 ;
+					if(classType == typeof(int)) return 0 ;
 					else if(classType ==  typeof(short)) return (short)0 ;
 					else if(classType == typeof(long)) return (long)0 ;
-					else if(classType == typeof(double)) return (double)0.0 ;
+					else if(classType == typeof(double)) return 0.0 ;
 					else if(classType == typeof(bool)) return false ;
 					else if(classType == typeof(byte)) return (byte)0 ;
 					else if(classType == typeof(System.DateTime)) return new System.DateTime() ;
-					else if(classType == typeof(System.Char)) return (Char)'\0' ;
+					else if(classType == typeof(System.Char)) return '\0' ;
 					paramValues = new object[] {""};
 				}
 				else if(paramValues.Length != 1){
