@@ -131,7 +131,7 @@ namespace Swaf.Container
             { 
                 BTreeEntry  entry = m_iterator.CurrentElement;
                 System.Diagnostics.Debug.Assert (entry != null);
-                return new DictionaryEntry ((object)entry.Key, entry.Value);
+                return new DictionaryEntry (entry.Key, entry.Value);
             }
         }
         /// <summary>
