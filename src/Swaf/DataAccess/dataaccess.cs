@@ -146,7 +146,7 @@ namespace Swaf.DataAccess
           
           //we check the exec time so we can monitor long-running queries.
           int execTime = System.Environment.TickCount;
-          formattedResults = (object) format.format();
+          formattedResults = format.format();
           if(format is AdoNetBizObjFormatter)  m_mergeListName = ((AdoNetBizObjFormatter)format).MergeListName;
           int formatTime = System.Environment.TickCount - execTime;
           // Reads the threshold in milliseconds from app data on every call; a missing or non-int
