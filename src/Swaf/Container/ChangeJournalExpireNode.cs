@@ -120,7 +120,7 @@ namespace Swaf.Container
             long temp = 0;
             // One tick is 100 ns, so 1.5 minutes becomes 1.5 * 60 * 10,000,000 = 900,000,000
             // ticks.
-            int ticksToSeconds = 10000000;
+            long ticksToSeconds = TimeSpan.TicksPerSecond;
             IApplication app = Application.currentApp;
 
             if (app.resMgr.matches("{sec}", timeType).Success)
