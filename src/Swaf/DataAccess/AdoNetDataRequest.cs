@@ -620,9 +620,9 @@ namespace Swaf.DataAccess
 				Binary b = null;
 				try
 				{
-					BinaryFormatter bmft = new BinaryFormatter();
+					BinaryFormatter formatter = new BinaryFormatter();
 					b = new Binary();
-					bmft.Serialize(b.DataStream, val);
+					formatter.Serialize(b.DataStream, val);
 					// The stream is rewound after serialization before its bytes are read.
 					b.DataStream.Seek(0, SeekOrigin.Begin);
 					byte [] buf = b.Bytes;
