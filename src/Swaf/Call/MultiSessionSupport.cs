@@ -31,7 +31,7 @@ namespace Swaf.Call
 			//RemotingRuleMgrCall
 			RemotingRuleMgrCall.SessionTimeout = valSessionTimeout != null && valSessionTimeout != "" ? valSessionTimeout : "expire in 10 minutes";
 			RemotingRuleMgrCall.UseMultiSession = valMultiSession != null && valMultiSession != "" ? Convert.ToBoolean( valMultiSession ) : false;
-			Application.currentApp.Log.println( 99998, "Defined RemotingRuleMgrCall: sessionTimeout={0} and multiSession={1}", valSessionTimeout, valMultiSession );
+			Application.currentApp.Log.println( Application.VERBOSE_STARTUP_LOG_LEVEL, "Defined RemotingRuleMgrCall: sessionTimeout={0} and multiSession={1}", valSessionTimeout, valMultiSession );
     }
     #endregion
 
