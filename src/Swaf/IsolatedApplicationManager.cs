@@ -52,7 +52,7 @@ namespace Swaf {
                 string webConfigHome = configInfo.getAttribute("webConfigHome");
                 if (name != null && configFile != null && binDirectory != null && localConfigHome != null && webConfigHome != null) {
                     m_mgr.addIsolatedApp(name, configFile, binDirectory, localConfigHome, webConfigHome);
-                    Application.currentApp.Log.println(99998, "Read configuration entry for IsolatedApplication: Name={0}, ConfigFile={1}, BinDirectory={2}, LocalConfigHome={3}, WebConfigHome={4}", name, configFile, binDirectory, localConfigHome, webConfigHome);
+                    Application.currentApp.Log.println(Application.VERBOSE_STARTUP_LOG_LEVEL, "Read configuration entry for IsolatedApplication: Name={0}, ConfigFile={1}, BinDirectory={2}, LocalConfigHome={3}, WebConfigHome={4}", name, configFile, binDirectory, localConfigHome, webConfigHome);
                 }
             }
             protected static string[] s_legalAttributes = new string[] {"name", "configFile", "binDirectory", "localConfigHome", "webConfigHome"};
