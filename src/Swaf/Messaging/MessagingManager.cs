@@ -118,7 +118,7 @@ namespace Swaf.Messaging
 						configInfo.getAttribute("processingFailureQueue"),
                         configInfo.getAttribute("historyQueue", ""));
 
-					Application.currentApp.Log.println (99999, "Listening for incoming {0} messages on connection {1}, source {2}.  Failures will be placed in {3}",
+					Application.currentApp.Log.println (Application.NORMAL_STARTUP_LOG_LEVEL, "Listening for incoming {0} messages on connection {1}, source {2}.  Failures will be placed in {3}",
 						msgSys, configInfo.getAttribute("source"), configInfo.getAttribute("connection"), configInfo.getAttribute("processingFailureQueue"));
 
 					foreach(System.Xml.XmlNode childNode in configInfo.Element.ChildNodes)
@@ -136,7 +136,7 @@ namespace Swaf.Messaging
 								}
 								catch (Exception e)
 								{
-									app.Log.println (99999, "Invalid value for 'reply' attribute: {0}.  Should be either 'true' or 'false'.  'false' is the default if not specified",
+									app.Log.println (Application.NORMAL_STARTUP_LOG_LEVEL, "Invalid value for 'reply' attribute: {0}.  Should be either 'true' or 'false'.  'false' is the default if not specified",
 										child.GetAttribute ("reply"));
 								}
 							}
@@ -166,7 +166,7 @@ namespace Swaf.Messaging
 							{
 								aListener.addObserver (theCall, child.GetAttribute("formatter"), reply, matchPattern, child.HasAttribute ("encrypt") ? child.GetAttribute("encrypt") : "none", 
 									defaultListener);
-								Application.currentApp.Log.println(99999,"\t\tRegistered handler for messaging listener: Handler Type={0}, Definition={1}", child.Name, child.OuterXml);
+								Application.currentApp.Log.println(Application.NORMAL_STARTUP_LOG_LEVEL,"\t\tRegistered handler for messaging listener: Handler Type={0}, Definition={1}", child.Name, child.OuterXml);
 							}							
 						}
 						
@@ -175,9 +175,9 @@ namespace Swaf.Messaging
 					group.addListener (aListener);
 				}
 				else
-					app.Log.println(99999,"No messaging system was defined for the group of listeners this listener is in on line {0} in file {1}", configInfo.LineNumber, configInfo.Context["filename"]);
+					app.Log.println(Application.NORMAL_STARTUP_LOG_LEVEL,"No messaging system was defined for the group of listeners this listener is in on line {0} in file {1}", configInfo.LineNumber, configInfo.Context["filename"]);
 			}
-			catch(Exception e) { app.Log.println (99999, "Unable to process message listener: {0}", e); }
+			catch(Exception e) { app.Log.println (Application.NORMAL_STARTUP_LOG_LEVEL, "Unable to process message listener: {0}", e); }
 		}
 
 	}
@@ -212,12 +212,12 @@ namespace Swaf.Messaging
 				}
 				else
 				{
-					app.Log.println(99999,"No MessagingSystem attribute was specified for the MessagingListeners group defined on line {0} in file {1}", configInfo.LineNumber, configInfo.Context["filename"]);
+					app.Log.println(Application.NORMAL_STARTUP_LOG_LEVEL,"No MessagingSystem attribute was specified for the MessagingListeners group defined on line {0} in file {1}", configInfo.LineNumber, configInfo.Context["filename"]);
 				}
 			}
 			catch(Exception e) 
 			{
-				app.Log.println(99999,"Exception {0}, occurred. The stack trace was {1}", e.Message, e.StackTrace.ToString());
+				app.Log.println(Application.NORMAL_STARTUP_LOG_LEVEL,"Exception {0}, occurred. The stack trace was {1}", e.Message, e.StackTrace.ToString());
 			}
 		}
 	}
