@@ -120,17 +120,17 @@ namespace Swaf.Container
             long temp = 0;
             // One tick is 100 ns, so 1.5 minutes becomes 1.5 * 60 * 10,000,000 = 900,000,000
             // ticks.
-            long ticksToSeconds = TimeSpan.TicksPerSecond;
+            long ticksPerSecond = TimeSpan.TicksPerSecond;
             IApplication app = Application.currentApp;
 
             if (app.resMgr.matches("{sec}", timeType).Success)
-                temp = (long)(timeLength * ticksToSeconds);
+                temp = (long)(timeLength * ticksPerSecond);
             else if (app.resMgr.matches("{minute}", timeType).Success)
-                temp = (long)(timeLength * 60 * ticksToSeconds);
+                temp = (long)(timeLength * 60 * ticksPerSecond);
             else if (app.resMgr.matches("{hour}", timeType).Success)
-                temp = (long)(timeLength * 60 * 60 * ticksToSeconds);
+                temp = (long)(timeLength * 60 * 60 * ticksPerSecond);
             else if (app.resMgr.matches("{day}", timeType).Success)
-                temp = (long)(timeLength * 24 * 60 * 60 * ticksToSeconds);
+                temp = (long)(timeLength * 24 * 60 * 60 * ticksPerSecond);
 
             // A unit matching none of the resources yields 0, so the value expires at the first
             // check after construction.
