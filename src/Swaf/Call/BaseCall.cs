@@ -63,9 +63,9 @@ namespace Swaf.Call
                 if (info.HasAttribute("paramHandling"))
                     m_paramHandling = (CallParamOption)Enum.Parse(typeof(CallParamOption), info.GetAttribute("paramHandling"), true);
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                throw new CallException(string.Format("Unknown paramHandling Option: {0}", info.GetAttribute("paramHandling")), exe);
+                throw new CallException(string.Format("Unknown paramHandling Option: {0}", info.GetAttribute("paramHandling")), ex);
             }
 
             try
@@ -74,9 +74,9 @@ namespace Swaf.Call
                 if (info.HasAttribute("multiCallSupport"))
                     m_worksWithMultiCall = bool.Parse(info.GetAttribute("multiCallSupport"));
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                throw new CallException(string.Format("Unknown multiCallSupport Option: {0}", info.GetAttribute("multiCallSupport")), exe);
+                throw new CallException(string.Format("Unknown multiCallSupport Option: {0}", info.GetAttribute("multiCallSupport")), ex);
             }
 
             //give driver a chance to pick up the call distance and do it's magic.
