@@ -145,11 +145,11 @@ namespace Swaf.Compression
                 }
                 return compressedData;
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
                 // Every failure, including CompressionException thrown from the stream overload,
                 // is wrapped again with the file name.
-                throw new CompressionException(string.Format("Unable to compress file [{0}]", fileInfo.FullName), exe);
+                throw new CompressionException(string.Format("Unable to compress file [{0}]", fileInfo.FullName), ex);
             }
         }
 
@@ -270,11 +270,11 @@ namespace Swaf.Compression
                     }
                 }
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
                 // Any failure is reported with this folder-oriented message, even when the target
                 // is an arbitrary stream.
-                throw new CompressionException("Unable to decompress file to folder", exe);
+                throw new CompressionException("Unable to decompress file to folder", ex);
             }
         }
 
