@@ -246,8 +246,7 @@ namespace Swaf.BizRule.ThreadedQueue {
     }
 
     private BaseInitialRequest getNextWantingRequest() {
-      BaseInitialRequest retVal = null;
-      return retVal;
+      return null;
     }
     #endregion performing
 
