@@ -20,7 +20,7 @@ namespace Contacts.Gui
         public override Privileges CurrentEditPrivilege
         {
             // Every privilege level is returned, so any user can submit an inquiry.
-            get { return (Privileges.Edit | Privileges.Edit | Privileges.ReadOnly); }
+            get { return (Privileges.Edit | Privileges.ReadOnly); }
         }
 
         protected override void setupRuleNames()
