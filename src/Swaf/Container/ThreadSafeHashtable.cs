@@ -88,7 +88,7 @@ namespace Swaf.Container
         object result = null;
         try
         {
-          // A timeout of -1 waits forever. A missing key yields null, as with Hashtable.
+          // A missing key yields null, as with Hashtable.
           AccessSem.AcquireReaderLock(Timeout.Infinite);
           result = m_innerTable[key];
           return result;
