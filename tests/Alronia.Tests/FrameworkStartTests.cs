@@ -150,6 +150,32 @@ namespace Alronia.Tests
 			Assert.Equal("cursorUser", back[0].get("userName"));
 		}
 
+		[Fact]
+		public void EachMessageOfATripleDesOrRc2SessionDecryptsInAnotherSessionOfItsKey()
+		{
+			foreach (Swaf.Crypto.ICryptoHandler handler in new Swaf.Crypto.ICryptoHandler[] { new Swaf.Crypto.TripleDESCryptoHandler(), new Swaf.Crypto.RC2CryptoHandler() })
+			{
+				object[] key = handler.generateKey();
+				Swaf.Crypto.ICrypto session = handler.startCryptoSession(key);
+				Swaf.Crypto.ICrypto other = handler.startCryptoSession(key);
+				string first = session.encrypt("the first message");
+				string second = session.encrypt("the second message");
+				Assert.Equal("the second message", other.decrypt(second));
+				Assert.Equal("the first message", other.decrypt(first));
+
+				foreach (string text in new[] { "the first file", "the second file" })
+				{
+					MemoryStream file = new MemoryStream();
+					var writer = (System.Security.Cryptography.CryptoStream)session.createCryptoStream(file);
+					byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
+					writer.Write(bytes, 0, bytes.Length);
+					writer.FlushFinalBlock();
+					Stream reader = other.createCryptoStream(new MemoryStream(file.ToArray(), false));
+					Assert.Equal(text, new StreamReader(reader).ReadToEnd());
+				}
+			}
+		}
+
 		static Swaf.BizObj.IBizObjList DynamicAppFunctions(params string[] idsAndDescriptions)
 		{
 			Swaf.BizObj.IBizObjList list = TestSite.App.bizObjMgr.createList("DynamicAppFunction");

@@ -48,7 +48,9 @@ namespace Swaf.Crypto
 				lock ( m_encryptor )
 				{
 					System.IO.MemoryStream memStream = new System.IO.MemoryStream();
-					CryptoStream encStream = new CryptoStream( memStream, m_encryptor, CryptoStreamMode.Write );
+					// A transform that can't be reused (Mono's) would go on from the last message's final
+					// block instead of the key's IV, so each message then gets a new one.
+					CryptoStream encStream = new CryptoStream( memStream, m_encryptor.CanReuseTransform ? m_encryptor : m_rc2.CreateEncryptor(), CryptoStreamMode.Write );
 					encStream.Write( info, 0, info.Length ); 
 					encStream.FlushFinalBlock();
 					return memStream.ToArray();
@@ -71,7 +73,7 @@ namespace Swaf.Crypto
 				{
 					System.IO.MemoryStream memStream = new System.IO.MemoryStream();
 
-					CryptoStream encStream = new CryptoStream( memStream, m_decryptor, CryptoStreamMode.Write );
+					CryptoStream encStream = new CryptoStream( memStream, m_decryptor.CanReuseTransform ? m_decryptor : m_rc2.CreateDecryptor(), CryptoStreamMode.Write );
 					encStream.Write( info, 0, info.Length ); 
 					encStream.FlushFinalBlock();
 					return memStream.ToArray();
@@ -83,13 +85,13 @@ namespace Swaf.Crypto
 				{
 					if ( m_encryptor == null )
 						m_encryptor = m_rc2.CreateEncryptor();
-					return new CryptoStream( source, m_encryptor, CryptoStreamMode.Write );
+					return new CryptoStream( source, m_encryptor.CanReuseTransform ? m_encryptor : m_rc2.CreateEncryptor(), CryptoStreamMode.Write );
 				}
 				else
 				{
 					if ( m_decryptor == null )
 						m_decryptor = m_rc2.CreateDecryptor();
-					return new CryptoStream( source, m_decryptor, CryptoStreamMode.Read );
+					return new CryptoStream( source, m_decryptor.CanReuseTransform ? m_decryptor : m_rc2.CreateDecryptor(), CryptoStreamMode.Read );
 				}
 			}
 		}

@@ -51,7 +51,9 @@ namespace Swaf.Crypto
 				lock(m_encryptor)
 					{
 					MemoryStream inStream = new MemoryStream();
-					CryptoStream encStream = new CryptoStream(inStream, m_encryptor, CryptoStreamMode.Write);
+					// A transform that can't be reused (Mono's) would go on from the last message's final
+					// block instead of the key's IV, so each message then gets a new one.
+					CryptoStream encStream = new CryptoStream(inStream, m_encryptor.CanReuseTransform ? m_encryptor : m_tdes.CreateEncryptor(), CryptoStreamMode.Write);
 					encStream.Write(info,0,info.Length);
 					encStream.FlushFinalBlock();
 					return inStream.ToArray();
@@ -74,7 +76,7 @@ namespace Swaf.Crypto
 				lock(m_decryptor)
 					{
 					MemoryStream inStream = new MemoryStream();
-					CryptoStream decStream = new CryptoStream(inStream, m_decryptor, CryptoStreamMode.Write);
+					CryptoStream decStream = new CryptoStream(inStream, m_decryptor.CanReuseTransform ? m_decryptor : m_tdes.CreateDecryptor(), CryptoStreamMode.Write);
 					decStream.Write(info,0,info.Length);
 					decStream.FlushFinalBlock();
 					return inStream.ToArray();
@@ -87,12 +89,12 @@ namespace Swaf.Crypto
 					{
 					if (m_encryptor == null)
 						m_encryptor = m_tdes.CreateEncryptor();
-					return new CryptoStream(source, m_encryptor, CryptoStreamMode.Write);
+					return new CryptoStream(source, m_encryptor.CanReuseTransform ? m_encryptor : m_tdes.CreateEncryptor(), CryptoStreamMode.Write);
 					}
 				
 				if (m_decryptor == null)
 					m_decryptor = m_tdes.CreateDecryptor();
-				return new CryptoStream(source, m_decryptor, CryptoStreamMode.Read);
+				return new CryptoStream(source, m_decryptor.CanReuseTransform ? m_decryptor : m_tdes.CreateDecryptor(), CryptoStreamMode.Read);
 				}
 
 			public TripleDesCrypto(TripleDES tdes)
