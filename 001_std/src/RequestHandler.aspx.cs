@@ -115,6 +115,10 @@ public partial class AjaxRequestHandler : System.Web.UI.Page, IPelvotoPage {
 		if ( activeBizProc != null ) {
 			string eventName = m_browserStateDoc.DocumentElement.GetAttribute("event");
 			string value = m_browserStateDoc.DocumentElement.GetAttribute("value");
+			// The client may call only a method that names one of the process's actions.
+			if ( !new List<string> ( activeBizProc.BizProc.Actions.Keys ).Exists ( delegate ( string actionId ) { return String.Compare ( actionId, eventName, true ) == 0; } ) ) {
+				throw new BaseException ( String.Format ( "Event :{0}: names no action of business process :{1}:", eventName, bizProcId ) );
+			}
 			if ( Cmn.IsEmpty ( value ) ) {
 				Cmn.callMethod(activeBizProc.BizProc, eventName, new Type[] { }, new object[] { });
 			} else {

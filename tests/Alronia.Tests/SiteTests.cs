@@ -162,6 +162,8 @@ namespace Alronia.Tests
 			Assert.True(a.Status == 200, a.ToString());
 			Assert.Equal("<AjaxResponse><ControlStates /></AjaxResponse>", a.Body);
 			Assert.Equal(500, m_site.Get("/AjaxRequestHandler.aspx?pi=std/none.aspx", cookies, host, "<Event id=\"checkout\" event=\"startWizard\" />").Status);
+			// A method that names none of the process's actions is not called.
+			Assert.Equal(500, m_site.Get("/AjaxRequestHandler.aspx?pi=std/afterexternalcheckoutpaymentinfo.aspx", cookies, host, "<Event id=\"checkout\" event=\"setupRuleNames\" />").Status);
 		}
 
 		[Fact]
