@@ -121,6 +121,25 @@ namespace Alronia.Tests
 			}
 		}
 
+		/// <summary>The buyer's name and address go to PayPal as entered, an "&amp;" in them too.</summary>
+		[Fact]
+		public void TheBuyersAddressGoesToPayPalAsEntered()
+		{
+			takePayPal();
+			using (var services = new Services(m_site.CommercePort))
+			{
+				Guid orderId, contactId = Guid.NewGuid();
+				CookieContainer cookies = orderSession(out orderId);
+				m_site.Sql("INSERT INTO Contacts (id, companyId, firstName, lastName) VALUES (@p0, @p1, N'Ann', N'Smith & Sons')", contactId, new Guid(NewGui));
+				m_site.Sql("INSERT INTO Addresses (id, contactId, street1, city, stateProvince, zipCode, countryCode, isPrimary) VALUES (@p0, @p1, N'1 Mill & Main St', N'Ely', N'NV', N'89301', 'US', 1)", Guid.NewGuid(), contactId);
+				m_site.Sql("UPDATE eComSalesOrders SET contactId = @p0 WHERE id = @p1", contactId, orderId);
+				payAtPayPal(cookies);
+				var request = System.Web.HttpUtility.ParseQueryString(services.LastPaymentRequest);
+				Assert.Equal("1 Mill & Main St", request["SHIPTOSTREET"]);
+				Assert.Equal("25.00", request["AMT"]);
+			}
+		}
+
 		/// <summary>NewGui/std/AfterExternalPayment.aspx: its "paypal" process completes the payment and the wizard
 		/// goes on from its stored step (the contact step, where the cancel left it; this page is no wizard step).
 		/// Declined: nothing is recorded, the wizard stays on that step. Paid: the one payment is recorded, the
