@@ -71,7 +71,9 @@ namespace BackupRestoreDeploy
             if (Cmn.IsEmpty(syncDirection))
                 syncDirection = "Both";
 
-            string protocol = "http://";
+            // The scheme of every call to the remote site, the upload that carries the user's name and
+            // password among them: macro SiteSyncProtocol ("https://" for a remote site served over TLS), else http.
+            string protocol = app.resMgr.getMacro("SiteSyncProtocol") ?? "http://";
             string remoteBizRuleUri = string.Format("{0}{1}/webrm.rem", protocol, syncInfo["serverUrl"]);
 
             // We assume the server has already fixed with credentials for requests from here,
