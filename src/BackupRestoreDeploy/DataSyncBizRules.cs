@@ -202,21 +202,23 @@ namespace BackupRestoreDeploy
                                 {
                                     ((IBizObjList)downloadCompanyInfo["restoreCompanies"]).Add(localCompanyInfo);
 
-                                    context.RuleGroup.execute(context, "executeCompanyRestoreFromZip", downloadCompanyInfo, zipFile);
+                                    IResults rcRestore = context.RuleGroup.execute(context, "executeCompanyRestoreFromZip", downloadCompanyInfo, zipFile);
+                                    if (rcRestore.ExceptionInfo != null)
+                                        throw rcRestore.ExceptionInfo;
                                 }
                             }
                             finally
                             {
                                 context.RuleGroup.execute(context, "executeLastSetRestoreFromZip", downloadCompanyInfo, zipFile);
 
-                                // Update last good sync date in db
-                                paramsMap.put("lastGoodSync", timeCompleteWithoutExceptionForLastGoodSync);
-                                app.appData.put("DA.BackupRestoreDeploy.SetSiteSyncLastGoodSync", paramsMap);
-
                                 // Cleanup - close and delete
                                 zipFile.Close();
                                 File.Delete(restoreFileName);
                             }
+
+                            // Update last good sync date in db
+                            paramsMap.put("lastGoodSync", timeCompleteWithoutExceptionForLastGoodSync);
+                            app.appData.put("DA.BackupRestoreDeploy.SetSiteSyncLastGoodSync", paramsMap);
                         }
                     }
                 }
