@@ -43,6 +43,17 @@ namespace Alronia.Tests
 			return (IBizObjList)run("getArticles", options, null);
 		}
 
+		/// <summary>The business process the BizProcs factory makes for a page (here none) under the name, with the given state values.</summary>
+		static Swaf.Gui.IBusinessProcess bizProc(string factoryName, params object[] state)
+		{
+			var bpc = new Swaf.Gui.AspNet2.BizProcCoordinator(null, new Swaf.Gui.ViewOfflineState("page"));
+			Swaf.Gui.BizProcOfflineState s = bpc.addBizProcOfflineState(new Swaf.Gui.BizProcOfflineState("bp"));
+			s.FactoryName = factoryName;
+			for (int i = 0; i < state.Length; i += 2)
+				s.State.put((string)state[i], state[i + 1]);
+			return bpc.getActiveBizProc("bp").BizProc;
+		}
+
 		[Fact]
 		public void AnArticleIsCreatedUpdatedAndReadBack()
 		{
@@ -713,6 +724,18 @@ namespace Alronia.Tests
 			Assert.NotNull(item.get("imageProperties"));
 			IBizObj listed = ((IBizObjList)run("getMediaItemsFromDirectory", "media", MediaCache.ImageListType.filesOnly, "")).search("name", name);
 			Assert.NotNull(((IBizObj)run("getImageFileInfo", listed)).get("imageProperties"));
+		}
+
+		[Fact]
+		public void MediaDirectoriesAreEditedOnlyWithMediaManagement()
+		{
+			INameAddressSupport functions = (INameAddressSupport)App.securityMgr.currentPrincipal.resourceSets.get("AppFunctions");
+			functions.put("MediaCacheManagement", Privileges.ReadOnly);
+			Swaf.Gui.IBusinessProcess dirs = bizProc("MediaDirectoryBizProc");
+			Assert.Equal(Swaf.Gui.ActionAvailability.none, dirs.Actions["DeleteBizObj"].Availability);
+			Assert.Equal(Swaf.Gui.ActionAvailability.none, dirs.Actions["UpdateBizObj"].Availability);
+			functions.put("MediaCacheManagement", Privileges.Delete);
+			Assert.Equal(Swaf.Gui.ActionAvailability.enabled, bizProc("MediaDirectoryBizProc").Actions["DeleteBizObj"].Availability);
 		}
 
 		[Fact]

@@ -13,7 +13,7 @@ namespace MediaCache.Gui
         {
             get 
             {
-                return Privileges.Delete;
+                return CurrentPrincipal.getPrivilege("AppFunctions.MediaCacheManagement");
             }
         }
 
