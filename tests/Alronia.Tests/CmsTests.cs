@@ -495,6 +495,28 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void AnItemsCategoriesAreListedAddedAndChosenThroughItsProcess()
+		{
+			object owner = article(fresh("Owner"), null).get("id");
+			IBizObj set = (IBizObj)run("createNewCategorySetIfNotExist", owner, "Index", true, "Article");
+			IBizObj red = App.bizObjMgr.create("Category");
+			red.put("id", new BGuid.Guid());
+			red.put("categorySetId", set.get("id"));
+			red.put("displayName", "Red");
+			red.put("keyword", "red");
+			run("updateCategorySetCategory", set, red, false);
+
+			// The page has no process to push the chosen category to; the list ends with a blank row for a new one.
+			Swaf.Gui.IBusinessProcess cats = bizProc("AutoFindBizObjCategoriesBizProc", "pid", owner);
+			Assert.Equal(2, cats.SourceBizObjs.numElements);
+			IBizObj blue = cats.SourceBizObjs[1];
+			blue.put("displayName", "Blue");
+			blue.put("keyword", "blue");
+			Assert.Null(cats.updateBizObj(blue).ExceptionInfo);
+			Assert.Equal(2, ((IBizObjList)run("getCategorySetCategories", set.get("id"), false)).numElements);
+		}
+
+		[Fact]
 		public void FilterSortCriteriaAreSavedForTheUser()
 		{
 			string group = fresh("Group");

@@ -63,7 +63,7 @@ namespace Categories.Gui
 
     protected override object[] getBizObjListRuleParameters( object parentId, IBizObj filterSort )
     {
-      return new object[] { parentId };
+      return new object[] { parentId, false };
     }
 
 
@@ -118,7 +118,7 @@ namespace Categories.Gui
 
     protected override object[] getUpdateBizRuleParameters( IBizObj bizObj )
     {
-      return new object[] { getCategorySet(), bizObj };
+      return new object[] { getCategorySet(), bizObj, false };
     }
 
 
