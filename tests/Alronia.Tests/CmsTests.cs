@@ -514,6 +514,9 @@ namespace Alronia.Tests
 			blue.put("keyword", "blue");
 			Assert.Null(cats.updateBizObj(blue).ExceptionInfo);
 			Assert.Equal(2, ((IBizObjList)run("getCategorySetCategories", set.get("id"), false)).numElements);
+
+			Assert.Equal(red.get("id"), cats.selectBizObj(red.get("id").ToString(), null).get("id"));
+			Assert.Equal(red.get("id"), cats.CurrentBizObj.get("id"));
 		}
 
 		[Fact]

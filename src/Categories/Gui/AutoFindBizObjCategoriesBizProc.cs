@@ -138,16 +138,14 @@ namespace Categories.Gui
 
     public override IBizObj selectBizObj( object keyValue, object source )
     {
-      IBizObj retval = null;
+      IBizObj retval = base.selectBizObj( keyValue, source );
       ActiveBizProc pushCriteria = m_procState.getParentBizProc( "pushCriteria" );
 
-      // Selections this process makes itself are ignored; a selection from elsewhere pushes a
-      // filter on the chosen category to the parent process and clears its data so it is fetched
-      // again.
+      // The chosen category always becomes current. A selection from elsewhere also pushes a
+      // filter on it to the parent process, when there is one, and clears its data so it is
+      // fetched again; selections this process makes itself push nothing.
       if ( pushCriteria != null && source != this )
       {
-
-        retval = base.selectBizObj( keyValue, source );
 
         IBizObj filterSort = App.bizObjMgr.create( "FilterSortOptions" );
         filterSort["filterIsAnd"] = false;
