@@ -334,8 +334,11 @@ namespace Alronia.Gui.AspNet {
     #region Register Client Script
     protected void registerClientScript()
     {
-      // The script block is registered under one fixed key, so when several grids are on a page
-      // only the first one's ID and field names get into the script.
+      // Each grid notes its ID under the client id of its div, so a row posts back to the grid it
+      // is in. The functions are registered once under one fixed key, so when several grids are on
+      // a page only the first one's field names get into the script.
+      Page.ClientScript.RegisterClientScriptBlock(typeof(string), "GridTimeEntriesDisplay:" + ClientID,
+        "var gridIds = window.gridIds || {}; gridIds['" + ClientID + "'] = '" + ID + "';", true);
       if (!Page.ClientScript.IsClientScriptBlockRegistered(typeof(string),
                                                      "GridTimeEntriesDisplay"))
       {
@@ -350,11 +353,18 @@ function rowSel(event)
   if(currentTarget == null)
     currentTarget = event.srcElement;
 //alert(event);
-  __doPostBack('" + ID + @"', findTR(currentTarget).id);
+  __doPostBack(gridOf(currentTarget), findTR(currentTarget).id);
 }
 
 function editSel(rowId)
 {
+}
+
+function gridOf(el)
+{
+  while(gridIds[el.id] == null)
+    el = el.parentNode;
+  return gridIds[el.id];
 }
 
 function findTR(startEl)
@@ -412,9 +422,9 @@ function checkMoveRow(event)
       //event.returnValue = false;
       var nEl = findNextTR(parent);
       if(nEl != null)
-        __doPostBack('" + ID + @"', nEl.id);
+        __doPostBack(gridOf(currentTarget), nEl.id);
       else
-		__doPostBack('" + ID + @"', 'new');
+		__doPostBack(gridOf(currentTarget), 'new');
     }
   }
   if(piece == 'start' && ((event.keyCode == 9 && event.shiftKey == true) || event.keyCode == 38))
@@ -429,7 +439,7 @@ function checkMoveRow(event)
       {
         //event.returnValue = false;
         //alert(prEl.id + ':' + prEl.tagName);
-        __doPostBack('" + ID + @"', prEl.id);
+        __doPostBack(gridOf(currentTarget), prEl.id);
       }
     }
   }
