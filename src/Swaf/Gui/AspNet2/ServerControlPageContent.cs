@@ -182,9 +182,9 @@ namespace Swaf.Gui.AspNet2
                 if (!Cmn.IsEmpty(ctl.SkinID)) 
                     parent.processChildSkinId(ctl);
 
-                // A postfix already present is kept and stripped off to get the base id; postFixId
-                // is assumed non-null here, since a null would throw.
-                if (!ctl.ID.EndsWith(postFixId))
+                // A postfix already present is kept and stripped off to get the base id; a null
+                // postFixId leaves the plain id as it is.
+                if (postFixId == null || !ctl.ID.EndsWith(postFixId))
                     ctl.ID = ctl.ID + postFixId;
             else
                     id = ctl.ID.Substring(0, ctl.ID.Length - postFixId.Length);
