@@ -27,8 +27,8 @@ namespace Swaf.Logging
 			m_internalCall = internalCall;
 			m_allowStartupLogging = allowStartupLogging;
 			m_defaultOverride = true;
-			// The setter saves the configured threshold and uses the log's current one while
-			// startup is running, but only when startup logging is allowed.
+			// The setter marks the startup override, but only when startup logging is allowed; the
+			// configured threshold set below is the one used, and the one startupComplete puts back.
 			startupLoggingLevel = Application.currentApp.Log.NotifyThreshold;
 			// -1 means no level was configured, so the log's default level applies.
 			if (logThresholdLevel != -1)
@@ -39,6 +39,7 @@ namespace Swaf.Logging
 			{
 				m_notifyThreshold = Application.currentApp.Log.DefaultLevel;
 			}
+			m_tmpNotifyThreshold = m_notifyThreshold;
 		}
 		
 		public int startupLoggingLevel
