@@ -143,12 +143,10 @@ namespace Swaf.Gui {
         public bool AllowsOpenParameters {
             get { return m_allowOpenParams; }
             set {
-                // The notice goes out before the new value is stored, so handlers that read
-                // AllowsOpenParameters still see the old value.
+                m_allowOpenParams = value;
                 if(m_actionChanged != null) {
                     m_actionChanged(this, ActionChangeType.Parameter);
                 }
-                m_allowOpenParams = value;
             }
         }
 
