@@ -297,5 +297,47 @@ namespace Alronia.Tests
 			Assert.Equal(2, content.Content.OfType<ServerControlPageContent>().Count());
 			Assert.Empty(content.Content.OfType<MethodCallPageContent>());
 		}
+
+		/// <summary>A control whose template names a label it builds itself.</summary>
+		class LabelHost : Swaf.Gui.AspNet2.UserControl, IParentCreateControlHelper
+		{
+			public Control createCreate(string elementContent, IDictionary originalProperties) { return new System.Web.UI.WebControls.Label { ID = "title" }; }
+		}
+
+		[Fact]
+		public void AServerControlCreatedWithoutAnIdPostfixKeepsItsPlainId()
+		{
+			var host = new LabelHost();
+			var content = new HtmlBlockContent();
+			new HtmlControlHelper(null, host).processContent(content,
+				new StringReader("<asp:Label runat=\"server\" id=\"title\">x</asp:Label>"), null);
+			content.Content.OfType<ServerControlPageContent>().Single().createControls(TestSite.App, host, null, null, new ArrayList());
+			Assert.Equal("title", host.Controls.OfType<System.Web.UI.WebControls.Label>().Single().ID);
+		}
+
+		/// <summary>An observer that counts the entries it is given.</summary>
+		class CountingCall : Swaf.Call.ICall
+		{
+			public int Calls;
+			public string Id { get { return null; } }
+			public Swaf.Call.CallParamOption ParamHandling { get; set; }
+			public bool WorksWithMultiCall { get { return false; } }
+			public object[] CallParams { get; set; }
+			public Swaf.Call.CallDistanceType CallDistance { get { return Swaf.Call.CallDistanceType.inDomain; } }
+			public string Method { get { return ""; } }
+			public object call(params object[] p) { Calls++; return null; }
+		}
+
+		[Fact]
+		public void ALogObserverKeepsItsConfiguredThresholdOnceStartupIsComplete()
+		{
+			Assert.NotNull(TestSite.App);
+			var observer = new CountingCall();
+			var logCall = new Swaf.Logging.LogCall(observer, 5, true);
+			logCall.startupComplete();
+			logCall.call(new Hashtable { { "isStartup", false }, { "level", 4 } });
+			logCall.call(new Hashtable { { "isStartup", false }, { "level", 5 } });
+			Assert.Equal(1, observer.Calls);
+		}
 	}
 }
