@@ -649,13 +649,15 @@ namespace Contacts
                     && ((IComparable)likeBiz.KeyValue).CompareTo(contact.KeyValue) != 0)
                 {
                     // Numbered variants are tried from 2 to 99. If "Acme" belongs to another
-                    // contact, "Acme2" is used; if that is taken too, "Acme3", and so on. If all
-                    // of them are taken, the bare base is returned.
+                    // contact, "Acme2" is used; if another contact holds that too, "Acme3", and
+                    // so on; one the contact holds itself is kept. If all of them are taken, the
+                    // bare base is returned.
                     int index = 2;
                     while (index < 100)
                     {
                         string newUniqueTitle = fileAs + index.ToString();
-                        if (others.search("uniqueTitle", newUniqueTitle) == null)
+                        IBizObj numbered = others.search("uniqueTitle", newUniqueTitle);
+                        if (numbered == null || ((IComparable)numbered.KeyValue).CompareTo(contact.KeyValue) == 0)
                         {
                             fileAs = newUniqueTitle;
                             break;

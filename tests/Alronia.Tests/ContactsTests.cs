@@ -176,6 +176,24 @@ namespace Alronia.Tests
 			Assert.True(back.isNew);
 			Assert.Equal("", back.get("lastName"));
 		}
+
+		[Fact]
+		public void AContactKeepsItsNumberedTitleWhenSavedAgain()
+		{
+			string last = "Twin" + Guid.NewGuid().ToString("N").Substring(0, 6);
+			run("updateContact", newContact("Ann", last, "Springfield"), false);
+			IBizObj twin = newContact("Ann", last, "Springfield");
+			run("updateContact", twin, false);
+			IBizObj back = (IBizObj)run("getContactDetail", twin.get("id"));
+			Assert.Equal("Ann" + last + "2", back.get("uniqueTitle"));
+			IBizObj page = (IBizObj)run("createArticleFromUniqueId", "Articles", "", "Ann" + last + "2", null);
+			run("updateArticle", page);
+
+			back.put("phone", "555-0100");
+			run("updateContact", back, false);
+			Assert.Equal("Ann" + last + "2", back.get("uniqueTitle"));
+			Assert.Equal(page.get("id"), run("getArticleIdFromUniqueTitle", "Ann" + last + "2", "Articles"));
+		}
 	
 		static string mediaOriginal(string relPath, int width, int height)
 		{
