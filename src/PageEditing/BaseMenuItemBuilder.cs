@@ -240,6 +240,14 @@ namespace PageEditing
                 if(String.Compare(attributeName, "appFunction", true) == 0) {val = "AppFunctions." + val;}
             }
         }
+        /// <summary>
+        /// The appFunction prefix added on write is taken off on read, so "AppFunctions.Admin" is
+        /// read back as "Admin".
+        /// </summary>
+        protected override void processMenuItemValueForBizObj(String attributeName, ref String val) {
+            base.processMenuItemValueForBizObj(attributeName, ref val);
+            if(String.Compare(attributeName, "appFunction", true) == 0 && val.StartsWith("AppFunctions.")) {val = val.Substring("AppFunctions.".Length);}
+        }
     }
 
     public class BizProcMenuItemBuilder : BaseMenuItemBuilder
