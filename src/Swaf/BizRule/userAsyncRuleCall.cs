@@ -93,8 +93,8 @@ namespace Swaf.BizRule
         {
             // The executor calls back by the method name "ruleComplete", so renaming that method
             // breaks completion. The returned rule group is kept for RuleGroup.
-            m_ruleGroup = ((IRuleExecutor)Application.currentApp.ruleMgr).executeAsync(m_ruleName, this, "ruleComplete", m_params);
             m_status.RunningState = AsyncBizRuleStatus.State.running;
+            m_ruleGroup = ((IRuleExecutor)Application.currentApp.ruleMgr).executeAsync(m_ruleName, this, "ruleComplete", m_params);
         }
 
         /// <summary>
