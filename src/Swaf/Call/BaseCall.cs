@@ -11,8 +11,8 @@ namespace Swaf.Call
         protected string m_id, m_className, m_methodName;
         protected object[] m_baseParams;
         /// <summary>
-        /// Parameters from the call site replace the configured defaults only when handling is not
-        /// overridable. See calcCallParams.
+        /// Parameters given at the call site replace the configured defaults unless handling is
+        /// specifiedOnly. See calcCallParams.
         /// </summary>
         protected CallParamOption m_paramHandling = CallParamOption.overridable;
         protected CallDistanceType m_callDistance = CallDistanceType.unknown;
