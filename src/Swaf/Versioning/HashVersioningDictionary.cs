@@ -107,8 +107,8 @@ namespace Swaf.Versioning
 			{
 				if (this.m_expiretype == null && extraInfo == null || !(this.m_Source is INameAddressSupport))
 				{
-					// Add throws on a key that is already present in the source, unlike the cache
-					// path, which overwrites.
+					// FlexiMap's Add overwrites a key that is already present in the source, as the
+					// cache path does.
 					m_Source.Add (key, value);
 				}
 				else

@@ -136,7 +136,7 @@ namespace Swaf.Versioning
 			sourceLock.AcquireWriterLock(TIMEOUT);
 			try
 			{
-                // Add throws on a duplicate key, unlike the cache write, which overwrites.
+                // FlexiMap's Add overwrites a key already present, as the cache write does.
                 if(m_expiretype == null && extraInfo == null || !(m_Source is INameAddressSupport))
                     m_Source.Add(key, value);
                 else
