@@ -56,8 +56,9 @@ namespace BackupRestoreDeploy {
                 String siteSyncUrl = (String)siteInfo["siteSyncUrl"];
                 match = s_urlInfo.Match(siteSyncUrl);
                 if (match.Success) siteInfo.put("siteSyncUrl", match.Groups[1].Value);
-                siteSyncUrl = "http://" + siteInfo["siteSyncUrl"];
-                String protocol = "http://";
+                // The scheme is the one the site sync uses (macro SiteSyncProtocol), as the user's name and password go with it.
+                String protocol = app.resMgr.getMacro("SiteSyncProtocol") ?? "http://";
+                siteSyncUrl = protocol + siteInfo["siteSyncUrl"];
                 String restUrl = String.Format("{0}{1}/webrm.rem", protocol, siteInfo["siteSyncUrl"]);
                 // lets first check that DNS is valid and siteSync setup is valid
                 try {
