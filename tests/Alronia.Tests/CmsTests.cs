@@ -43,6 +43,18 @@ namespace Alronia.Tests
 			return (IBizObjList)run("getArticles", options, null);
 		}
 
+		/// <summary>A category saved in the set, its keyword the name in lower case.</summary>
+		static IBizObj category(IBizObj set, string displayName)
+		{
+			IBizObj c = App.bizObjMgr.create("Category");
+			c.put("id", new BGuid.Guid());
+			c.put("categorySetId", set.get("id"));
+			c.put("displayName", displayName);
+			c.put("keyword", displayName.ToLower());
+			run("updateCategorySetCategory", set, c, false);
+			return c;
+		}
+
 		/// <summary>The business process the BizProcs factory makes for a page (here none) under the name, with the given state values.</summary>
 		static Swaf.Gui.IBusinessProcess bizProc(string factoryName, params object[] state)
 		{
@@ -199,12 +211,7 @@ namespace Alronia.Tests
 			// saving an article matches it to the categories of its auto populated sets
 			IBizObj owner = detail(article(fresh("Zoo"), null).get("id"));
 			IBizObj set = (IBizObj)run("createNewCategorySetIfNotExist", owner.get("id"), "Animals", true, "Article");
-			IBizObj zebra = App.bizObjMgr.create("Category");
-			zebra.put("id", new BGuid.Guid());
-			zebra.put("categorySetId", set.get("id"));
-			zebra.put("displayName", "Zebra");
-			zebra.put("keyword", "zebra");
-			run("updateCategorySetCategory", set, zebra, false);
+			IBizObj zebra = category(set, "Zebra");
 			owner.put("body", "<p>a zebra</p>");
 			run("updateArticle", owner);
 			Assert.Equal(1, ((IBizObjList)run("getCategorySetCategories", set.get("id"), true))[0].get("matchCount"));
@@ -475,12 +482,7 @@ namespace Alronia.Tests
 			IBizObj set = (IBizObj)run("createNewCategorySetIfNotExist", owner, "Colors", false, "Article");
 			Assert.Equal(set.get("id"), ((IBizObj)run("createNewCategorySetIfNotExist", owner, "Colors", false, "Article")).get("id"));
 
-			IBizObj red = App.bizObjMgr.create("Category");
-			red.put("id", new BGuid.Guid());
-			red.put("categorySetId", set.get("id"));
-			red.put("displayName", "Red");
-			red.put("keyword", "red");
-			run("updateCategorySetCategory", set, red, false);
+			IBizObj red = category(set, "Red");
 			Assert.Equal(0, ((IBizObjList)run("getCategorySetCategories", set.get("id"), true)).numElements);
 
 			run("associateBizObjToCategory", owner, red.get("id"), false);
@@ -499,12 +501,7 @@ namespace Alronia.Tests
 		{
 			object owner = article(fresh("Owner"), null).get("id");
 			IBizObj set = (IBizObj)run("createNewCategorySetIfNotExist", owner, "Index", true, "Article");
-			IBizObj red = App.bizObjMgr.create("Category");
-			red.put("id", new BGuid.Guid());
-			red.put("categorySetId", set.get("id"));
-			red.put("displayName", "Red");
-			red.put("keyword", "red");
-			run("updateCategorySetCategory", set, red, false);
+			IBizObj red = category(set, "Red");
 
 			// The page has no process to push the chosen category to; the list ends with a blank row for a new one.
 			Swaf.Gui.IBusinessProcess cats = bizProc("AutoFindBizObjCategoriesBizProc", "pid", owner);
