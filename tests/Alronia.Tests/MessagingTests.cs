@@ -177,6 +177,21 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void AMailReplyGoesToTheOriginalsReplyToFromTheAddressItWasSentTo()
+		{
+			var original = new Swaf.Messaging.EmailMessage();
+			original.To = "desk@localhost";
+			original.ReplyTo = "ina@example.com";
+			original.Body = "<EmailConnection><HostName>$SmtpHost$:$SmtpPort$</HostName></EmailConnection>Question";
+			string answer = fresh("Answer ");
+			new Swaf.Messaging.SmtpMessagingSystem().reply(answer, "", new Swaf.Messaging.EmailMsg(original));
+			string mail = TestMail.Find(answer);
+			Assert.NotNull(mail);
+			Assert.Contains("X-RcptTo: ina@example.com", mail);
+			Assert.Contains("From: desk@localhost", mail);
+		}
+
+		[Fact]
 		public void AStringToBizObjFormatterGivenARawStringReadsItsList()
 		{
 			var match = System.Text.RegularExpressions.Regex.Match("Contacts", "(.+)");

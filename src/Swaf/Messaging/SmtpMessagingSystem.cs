@@ -136,8 +136,11 @@ namespace Swaf.Messaging
 			try
 			{
 				EmailMessage queueMsg = (EmailMessage)objMessage.GetMessage();
-				queueMsg.To = queueMsg.ReplyTo;
-				queueMsg.From = queueMsg.To;
+				// The reply goes to the original's ReplyTo, from the address the original was sent to.
+				// destination is not used: reply takes it from the original's To.
+				EmailMessage originalEmail = (EmailMessage)originalMessage.GetMessage();
+				queueMsg.To = originalEmail.ReplyTo;
+				queueMsg.From = originalEmail.To;
 				SmtpHelper SmtpSender = new SmtpHelper();
 				SmtpSender.SendSmtpMessage(queueMsg);									
 			}
