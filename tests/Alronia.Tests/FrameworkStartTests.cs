@@ -79,6 +79,22 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void AnExpiredChangeJournalNodeLetsGoOfItsFileWatchers()
+		{
+			string file = Path.GetTempFileName();
+			WeakReference node = null;
+			// Made and cleared on a thread of its own, so no stack frame here still holds it.
+			Thread maker = new Thread(() => { var expiring = new ChangeJournalExpireNode(file, "value"); expiring.clear(); node = new WeakReference(expiring); });
+			maker.Start();
+			maker.Join();
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			GC.Collect();
+			Assert.False(node.IsAlive);
+			File.Delete(file);
+		}
+
+		[Fact]
 		public void ReplacingAKeyThatOverlapsItselfReplacesEachWholeMatch()
 		{
 			Hashtable replacements = new Hashtable();

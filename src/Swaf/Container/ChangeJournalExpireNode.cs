@@ -220,6 +220,19 @@ namespace Swaf.Container
             }
         }
 
+        /// <summary>
+        /// Once the value is dropped the node is done, so its watchers are disposed and hold no
+        /// watch handles or event threads. When the container cancels the clear, the node keeps
+        /// its value and its watchers.
+        /// </summary>
+        public override void clear()
+        {
+            base.clear();
+            if (m_isExpired)
+                foreach (FileSystemWatcher monitor in m_monitors)
+                    monitor.Dispose();
+        }
+
         #region file monitor event handlers
         /// <summary>
         /// When any file is changed this is called.

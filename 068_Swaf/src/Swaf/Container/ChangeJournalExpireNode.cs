@@ -144,6 +144,19 @@ public class ChangeJournalExpireNode : ExpireNodeBase {
 	}
 
 	/// <summary>
+	/// Once the value is dropped the node is done, so its watchers are disposed. When the
+	/// container cancels the clear, the node keeps its value and its watchers.
+	/// </summary>
+	public override void clear() {
+		base.clear();
+		if (m_isExpired) {
+			foreach (FileSystemWatcher monitor in m_monitors) {
+				monitor.Dispose();
+			}
+		}
+	}
+
+	/// <summary>
 	/// Any change, create or delete of a watched file clears the cached value; this runs on a
 	/// watcher thread.
 	/// </summary>
