@@ -43,14 +43,14 @@ namespace Swaf.Logging
             {
                 bizObj = Swaf.Application.currentApp.bizObjMgr.create("AuditInfo");
                 idStr = System.String.Empty;
-                // When the map has no "id" field, idStr stays empty and the empty string is stored
-                // as the id; a fresh Guid is only made when the field exists but is null or empty.
+                // A fresh Guid is made when the map has no "id" field or its id is null, empty or
+                // not a string.
                 if (map.containsField("id"))
                 {
                     idStr = map.get("id") as string;
-                    if (idStr == null || idStr == System.String.Empty)
-                        idStr = Guid.NewGuid().ToString();
                 }
+                if (idStr == null || idStr == System.String.Empty)
+                    idStr = Guid.NewGuid().ToString();
 
                 bizObj["id"] = idStr;
                 // Missing eventId becomes an empty string, missing time becomes the current local
