@@ -234,6 +234,43 @@ namespace Alronia.Tests
 			protected override void publishReply(Swaf.Messaging.IMessage objMessage, string destination, Swaf.Messaging.IMessage originalMessage) { throw new InvalidOperationException("queue is down"); }
 		}
 
+		/// <summary>A messaging system that hands out one message and publishes nothing.</summary>
+		class OneMessageSystem : FailingPublishSystem
+		{
+			public Swaf.Messaging.IMessage Message;
+			protected override Swaf.Messaging.IMessage GetMessage(string source, int timeoutInMS) { var message = Message; Message = null; return message; }
+			protected override void publishMessage(Swaf.Messaging.IMessage objMessage, string destination) { }
+		}
+
+		/// <summary>A message observer whose handling always fails.</summary>
+		public class FailingObserver
+		{
+			public int Calls;
+			public object handle(object message) { Calls++; throw new InvalidOperationException("the order is not valid"); }
+		}
+
+		[Fact]
+		public void AnObserverThatFailsOnAMessageRunsOnceForIt()
+		{
+			var message = new Swaf.Messaging.EmailMessage();
+			message.Body = "an order";
+			var system = new OneMessageSystem { Message = new Swaf.Messaging.EmailMsg(message) };
+			var observer = new FailingObserver();
+			var listener = new Swaf.Messaging.MessagingListener(system, "orders", "Smtp", "failed", "");
+			listener.addObserver(new Swaf.Call.ObjectCall(observer, "handle"), "", false, null, "none", false);
+			var connection = (Swaf.Messaging.QueueConnectionInfo)App.appData.get("Messaging.Smtp");
+			string queueName = connection.QueueName;
+			try
+			{
+				Assert.True(listener.processSingleMessage());
+			}
+			finally
+			{
+				connection.QueueName = queueName;
+			}
+			Assert.Equal(1, observer.Calls);
+		}
+
 		[Fact]
 		public void AFailedSendClosesTheConnectionItOpened()
 		{

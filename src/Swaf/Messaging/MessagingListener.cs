@@ -367,16 +367,22 @@ namespace Swaf.Messaging
 			// Call the associated callback
 			object result = null;
 			string msgText = msg.ToString();
-			// The first exception from an IMessage call makes this observer take only the message
-			// text from then on. The observer may therefore run twice for that one message.
+			// An observer that cannot take the IMessage (a reflection failure, also inside the rule
+			// it calls) gets the message text, from then on only the text. Any other exception is
+			// the observer's own failure and is passed on.
 			if(!info.MessageStringOnly)
 			{
 				try
 				{
 					result = info.Observer.call(new object[] {msg});
 				}
-				catch(Exception)
+				catch(Exception e)
 				{
+					Exception cause = e;
+					while(cause != null && !(cause is Cmn.ReflectionException))
+						cause = cause.InnerException;
+					if(cause == null)
+						throw;
 					result = info.Observer.call(new object[] {msgText});
 					info.MessageStringOnly = true;
 				}

@@ -329,8 +329,19 @@ namespace Swaf.Messaging
                 {
                     callResult = info.Observer.call(msg);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    // Only an observer that cannot take the IMessage (a reflection failure, also
+                    // inside the rule it calls) gets the text; its own errors are passed on.
+                    Exception cause = e;
+                    while (cause != null && !(cause is Cmn.ReflectionException))
+                    {
+                        cause = cause.InnerException;
+                    }
+                    if (cause == null)
+                    {
+                        throw;
+                    }
                     callResult = info.Observer.call(msgText); // String only support
                     info.MessageStringOnly = true;
                 }
