@@ -339,5 +339,18 @@ namespace Alronia.Tests
 			logCall.call(new Hashtable { { "isStartup", false }, { "level", 5 } });
 			Assert.Equal(1, observer.Calls);
 		}
+
+		[Fact]
+		public void ACallQueuedTwiceRunsEachTimeWithItsOwnParameters()
+		{
+			Assert.NotNull(TestSite.App);
+			var seen = new ArrayList();
+			var queue = new Swaf.Call.PollingCallbackQueue();
+			var queued = new Swaf.Call.CallbackQueueCall(queue, new Swaf.Call.ObjectCall(seen, "Add"));
+			queued.call("first");
+			queued.call("second");
+			queue.pollQueue(null, EventArgs.Empty);
+			Assert.Equal(new object[] { "first", "second" }, seen.ToArray());
+		}
 	}
 }

@@ -30,8 +30,7 @@ namespace Swaf.Call
  
     public object call(params object[] p)
     {
-      m_call.CallParams = p;
-      m_q.enqueueCall(m_call);
+      m_q.enqueueCall(m_call, p);
 
       return null;
     }

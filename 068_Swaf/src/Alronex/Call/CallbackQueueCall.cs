@@ -55,14 +55,13 @@ namespace Alronex.Call
 		}
 
 		/// <summary>
-		/// Deferred: the parameters are stored on the wrapped call, which is then queued. The
-		/// result is always null, and a null wrapped call throws.
+		/// Deferred: the wrapped call is queued with the parameters given, which it is called with
+		/// later. The result is always null.
 		/// </summary>
 		public object call(params object[] p)
 		{
 			// pass the call the set of params specified
-			m_call.CallParams = p;
-			m_q.enqueueCall(m_call);
+			m_q.enqueueCall(m_call, p);
             return null;
 		}
 
