@@ -42,8 +42,8 @@ namespace Swaf.Call
 
 		/// <summary>
 		/// Tries members from the rotated start. A CallException from a member moves on to the next
-		/// one; any other exception ends the call as a RoundRobinCallException. The loop exits only
-		/// on success, on a member setting bWorkDone, on reaching a disabled member, or after every
+		/// one; any other exception ends the call as a RoundRobinCallException. A disabled member is
+		/// skipped. The loop exits only on success, on a member setting bWorkDone, or after every
 		/// member has been tried once.
 		/// </summary>
 		public override object call(params object[] p)
@@ -61,8 +61,7 @@ namespace Swaf.Call
 
 				//
 				// skip over any disabled call members.  Make sure any one thread does not
-				//   call itself twice ... thus loop until we hit a first call that is
-				//   disabled
+				//   call itself twice ... thus loop until we are back at the first call
 				//
 				while (bInterateCalls && !bWorkDone)
 				{
@@ -85,8 +84,8 @@ namespace Swaf.Call
 						}
 						else
 						{
-							// hit a disabled call member; stop iterating.
-							bInterateCalls = false;
+							// hit a disabled call member; go on to the next one.
+							continue;
 						}
 					}
 					catch (RoundRobinCallException) 
