@@ -91,6 +91,15 @@ namespace Alronia.Tests
 			Assert.Equal(last, ((IBizObj)remote("getContactDetail", here.get("id"))).get("lastName"));
 		}
 
+		/// <summary>A rule this site does not register is still sent to the remote site, whose answer comes back.</summary>
+		[Fact]
+		public void ARuleNotRegisteredHereIsAskedOfTheRemoteSite()
+		{
+			IResults rc = App.ruleMgr.remoteExecute("ruleOnlyOnTheRemoteSite", Remote);
+			// The remote site's own answer: it does not know the rule either.
+			Assert.Contains(Remote, rc.ExceptionInfo.Message);
+		}
+
 		/// <summary>The download of a sync (Swaf.Net.WebClient.downloadFile) of a backup the remote site does not have.</summary>
 		[Fact]
 		public void ADownloadOfAMissingRemoteBackupFailsInsteadOfRetryingForever()

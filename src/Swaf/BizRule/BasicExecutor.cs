@@ -247,12 +247,12 @@ namespace Swaf.BizRule {
 				
 
 				ICallResults results = null;
-				if ( results == null )
-					results = getRuleInfo(ruleName);
-
 				BasicRuleInfo info = new BasicRuleInfo(new RemotingRuleMgrCall(remoteUrl, ruleName, true),
 					                   ruleName, CallDistanceType.wan);
-				return s_ruleQueue.enqueue(info, new SingleCallAndResult(info.CallInfo), createNewContext(),
+				if ( results == null )
+					results = new SingleCallAndResult(info.CallInfo);
+
+				return s_ruleQueue.enqueue(info, results, createNewContext(),
 					   ParentRuleGroup, callbackCall, (object) callParams);
 			}
 			catch (Exception) {
