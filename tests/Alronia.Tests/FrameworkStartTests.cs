@@ -250,6 +250,16 @@ namespace Alronia.Tests
 			Assert.Equal("String", deco.RuleParams[1].FactoryType);
 		}
 
+		[Fact]
+		public void TheBizObjListAddressOfBizObjRulesGivesTheListOfItsRule()
+		{
+			Assert.NotNull(TestSite.App);
+			var doc = new System.Xml.XmlDocument();
+			doc.LoadXml("<BizObjRules getBizObjListRule=\"getMenuTypes\"/>");
+			var list = (IBizObjList)new BizObjRules(doc.DocumentElement).get("bizobjlist");
+			Assert.Equal("MainMenu", list[0].get("id"));
+		}
+
 		class ThrowingOnStartMonitor : IRuleMonitor
 		{
 			public readonly System.Threading.ManualResetEvent Completed = new System.Threading.ManualResetEvent(false);

@@ -258,10 +258,11 @@ namespace Swaf.BizRule
 		/// Returns the node that this name address represents.
 		/// Possible name address forms it will accept are: 
 		/// "bizobj/FIELD_NAME"
+		/// "bizobjlist" and "bizobjlist/ADDRESS_IN_LIST"
 		/// A null or empty name address returns this node.
 		/// </summary>
 		/// <param name="nameAddress">The name address of the item being accessed.</param>
-		/// <returns>The node this name address represents, or null if it is not a bizobj name address.</returns>
+		/// <returns>The node this name address represents, or null if it is not a bizobj or bizobjlist name address.</returns>
 		public object get(string nameAddress)
 		{
 			return get(nameAddress, new object[]{});
@@ -274,9 +275,11 @@ namespace Swaf.BizRule
 			if (nameAddress == null || nameAddress.Length == 0)
 				return this;
 			string curName = NameAddress.getFirstAddress(nameAddress);
-			// Only "bizobj" addresses resolve; "bizobjlist" and anything else give null.
+			// Only "bizobj" and "bizobjlist" addresses resolve; anything else gives null.
 			if (string.Compare(curName, "bizobj", true) == 0)
 				return BizObj.get(NameAddress.getRemainingAddress(nameAddress), infoArgs);
+			else if (string.Compare(curName, "bizobjlist", true) == 0)
+				return NameAddress.isSingleAddress(nameAddress) ? BizObjList : BizObjList.get(NameAddress.getRemainingAddress(nameAddress), infoArgs);
 			else
 				return null;
 		}

@@ -286,10 +286,12 @@ namespace Swaf.BizRule
 				return this;
 
 			string firstAddress = NameAddress.getFirstAddress(nameAddress);
-			// Only "bizobj" addresses are resolved; every other first segment, including
-			// "bizobjlist", yields null.
+			// Only "bizobj" and "bizobjlist" addresses are resolved; every other first segment
+			// yields null.
 			if (string.Compare(firstAddress, "bizobj", true) == 0)
 				return BizObj.get(NameAddress.getRemainingAddress(nameAddress), infoArgs);
+			if (string.Compare(firstAddress, "bizobjlist", true) == 0)
+				return NameAddress.isSingleAddress(nameAddress) ? BizObjList : BizObjList.get(NameAddress.getRemainingAddress(nameAddress), infoArgs);
 
 			return null;
 		}
