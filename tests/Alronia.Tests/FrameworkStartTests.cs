@@ -260,6 +260,17 @@ namespace Alronia.Tests
 			Assert.Equal("MainMenu", list[0].get("id"));
 		}
 
+		[Fact]
+		public void AFieldPutThroughBizObjRulesIsReadBack()
+		{
+			Assert.NotNull(TestSite.App);
+			var doc = new System.Xml.XmlDocument();
+			doc.LoadXml("<BizObjRules getBizObjDetailRule=\"getFilterSortCriteriaFromSearchTerm\"/>");
+			var node = new BizObjRules(doc.DocumentElement) { BizObjDetailRuleParams = new object[] { "term", false } };
+			node.put("bizobj.filterIsAnd", true);
+			Assert.Equal(true, node.get("bizobj.filterIsAnd"));
+		}
+
 		class ThrowingOnStartMonitor : IRuleMonitor
 		{
 			public readonly System.Threading.ManualResetEvent Completed = new System.Threading.ManualResetEvent(false);

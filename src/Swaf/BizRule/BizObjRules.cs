@@ -87,7 +87,7 @@ namespace Swaf.BizRule
 			get
 			{
 				// A detail object already held here wins; otherwise the rule runs again on every
-				// get, as its result is not stored.
+				// get, as its result is stored only by a put.
 				if (m_detailedBizObj != null)
 					return m_detailedBizObj;
 				else
@@ -225,10 +225,14 @@ namespace Swaf.BizRule
 		/// <exception cref="BaseException">the name address does not start with "bizobj".</exception>
 		public void put(string nameAddress, object val)
 		{
-			// Only "bizobj" is writable; "bizobjlist" passes containsField but throws here.
+			// Only "bizobj" is writable; "bizobjlist" passes containsField but throws here. The
+			// bizobj written to is kept, so later gets read the value put.
 			string curName = NameAddress.getFirstAddress(nameAddress);
 			if (string.Compare(curName, "bizobj", true) == 0)
-				BizObj.put(NameAddress.getRemainingAddress(nameAddress), val);
+			{
+				m_detailedBizObj = BizObj;
+				m_detailedBizObj.put(NameAddress.getRemainingAddress(nameAddress), val);
+			}
 			else
 				throw new BaseException(string.Format("Unknown name '{0}'. Valid options are 'bizobj' and 'bizobjlist' only for this node", curName));
 		}
