@@ -85,6 +85,18 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void AResourceKeepsItsBizObjNameThroughABinaryCopy()
+		{
+			Assert.NotNull(App);
+			System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+			doc.LoadXml("<Test name=\"Reports\" bizObj=\"ReportResource\"/>");
+			MemoryStream stream = new MemoryStream();
+			new BinaryFormatter().Serialize(stream, new TestResource(doc.DocumentElement));
+			stream.Position = 0;
+			Assert.Equal("ReportResource", ((TestResource)new BinaryFormatter().Deserialize(stream)).BizObjName);
+		}
+
+		[Fact]
 		public void ARuleWhoseSecurityNamesAnInputIsRefusedWhenCalledWithoutInputs()
 		{
 			DynSecurityRuleDecorator deco = new DynSecurityRuleDecorator("security", "Reports{0}", null);
@@ -95,6 +107,9 @@ namespace Alronia.Tests
 		class TestResource : ResourceBase
 		{
 			public TestResource(string name, Privileges privilege) : base(name, privilege) { }
+			public TestResource(System.Xml.XmlNode node) : base(node) { }
+			TestResource(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context) { }
+			public string BizObjName { get { return bizObjName; } }
 			protected override IResource newInstance(string name, Privileges privilege) { return new TestResource(name, privilege); }
 		}
 

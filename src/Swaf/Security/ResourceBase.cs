@@ -369,10 +369,12 @@ namespace Swaf.Security {
     public ResourceBase(SerializationInfo info, StreamingContext context) {
       m_name = info.GetString("name");
       m_effectivePrivilege = (Privileges)Enum.Parse(typeof(Privileges),info.GetString("privilege"));
-      // The serialized children are expected to be a FlexiMap; m_bizObjName is not serialized and
-      // comes back null.
+      // The serialized children are expected to be a FlexiMap; a form written without bizObj leaves
+      // m_bizObjName null.
       children = (FlexiMap)info.GetValue("children",typeof(FlexiMap));
       m_nodeName = info.GetString("node");
+      foreach (SerializationEntry entry in info)
+        if (entry.Name == "bizObj") m_bizObjName = (String)entry.Value;
     }
 
     /// <summary>
@@ -387,6 +389,7 @@ namespace Swaf.Security {
       info.AddValue("name",m_name);
       info.AddValue("privilege",m_effectivePrivilege.ToString());
       info.AddValue("children", children); info.AddValue("node",m_nodeName);
+      info.AddValue("bizObj",m_bizObjName);
     }
     #endregion ISerializable
 

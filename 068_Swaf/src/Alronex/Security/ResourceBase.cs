@@ -255,8 +255,8 @@ namespace Alronex.Security
 		public virtual string Xml { get { return getXml("Resource"); } }
 
 		/// <summary>
-		/// The business object name is not serialized, so a deserialized resource derives its
-		/// bizObjName from the name.
+		/// A form written without the business object name leaves it null, so the deserialized
+		/// resource derives its bizObjName from the name.
 		/// </summary>
 		public ResourceBase(SerializationInfo info, StreamingContext context)
 		{
@@ -264,6 +264,8 @@ namespace Alronex.Security
 			m_effectivePrivilege=(Privileges)Enum.Parse(typeof(Privileges), info.GetString("privilege"));
 			children=(FlexiMap)info.GetValue("children", typeof(FlexiMap));
 			m_nodeName=info.GetString("node");
+			foreach (SerializationEntry entry in info)
+				if (entry.Name=="bizObj") m_bizObjName=(string)entry.Value;
 		}
 
 		public void GetObjectData(SerializationInfo info, StreamingContext context)
@@ -272,6 +274,7 @@ namespace Alronex.Security
 			info.AddValue("privilege",m_effectivePrivilege.ToString());
 			info.AddValue("children",children);
 			info.AddValue("node",m_nodeName);
+			info.AddValue("bizObj",m_bizObjName);
 		}
 
 
