@@ -266,6 +266,27 @@ namespace Alronia.Tests
 			Assert.Equal("String", deco.RuleParams[1].FactoryType);
 		}
 
+		[Fact]
+		public void TheBizObjListAddressOfBizObjRulesGivesTheListOfItsRule()
+		{
+			Assert.NotNull(TestSite.App);
+			var doc = new System.Xml.XmlDocument();
+			doc.LoadXml("<BizObjRules getBizObjListRule=\"getMenuTypes\"/>");
+			var list = (IBizObjList)new BizObjRules(doc.DocumentElement).get("bizobjlist");
+			Assert.Equal("MainMenu", list[0].get("id"));
+		}
+
+		[Fact]
+		public void AFieldPutThroughBizObjRulesIsReadBack()
+		{
+			Assert.NotNull(TestSite.App);
+			var doc = new System.Xml.XmlDocument();
+			doc.LoadXml("<BizObjRules getBizObjDetailRule=\"getFilterSortCriteriaFromSearchTerm\"/>");
+			var node = new BizObjRules(doc.DocumentElement) { BizObjDetailRuleParams = new object[] { "term", false } };
+			node.put("bizobj.filterIsAnd", true);
+			Assert.Equal(true, node.get("bizobj.filterIsAnd"));
+		}
+
 		class ThrowingOnStartMonitor : IRuleMonitor
 		{
 			public readonly System.Threading.ManualResetEvent Completed = new System.Threading.ManualResetEvent(false);
@@ -354,6 +375,19 @@ namespace Alronia.Tests
 			logCall.call(new Hashtable { { "isStartup", false }, { "level", 4 } });
 			logCall.call(new Hashtable { { "isStartup", false }, { "level", 5 } });
 			Assert.Equal(1, observer.Calls);
+		}
+
+		[Fact]
+		public void ACallQueuedTwiceRunsEachTimeWithItsOwnParameters()
+		{
+			Assert.NotNull(TestSite.App);
+			var seen = new ArrayList();
+			var queue = new Swaf.Call.PollingCallbackQueue();
+			var queued = new Swaf.Call.CallbackQueueCall(queue, new Swaf.Call.ObjectCall(seen, "Add"));
+			queued.call("first");
+			queued.call("second");
+			queue.pollQueue(null, EventArgs.Empty);
+			Assert.Equal(new object[] { "first", "second" }, seen.ToArray());
 		}
 	}
 }

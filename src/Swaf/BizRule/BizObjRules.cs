@@ -87,7 +87,7 @@ namespace Swaf.BizRule
 			get
 			{
 				// A detail object already held here wins; otherwise the rule runs again on every
-				// get, as its result is not stored.
+				// get, as its result is stored only by a put.
 				if (m_detailedBizObj != null)
 					return m_detailedBizObj;
 				else
@@ -225,10 +225,14 @@ namespace Swaf.BizRule
 		/// <exception cref="BaseException">the name address does not start with "bizobj".</exception>
 		public void put(string nameAddress, object val)
 		{
-			// Only "bizobj" is writable; "bizobjlist" passes containsField but throws here.
+			// Only "bizobj" is writable; "bizobjlist" passes containsField but throws here. The
+			// bizobj written to is kept, so later gets read the value put.
 			string curName = NameAddress.getFirstAddress(nameAddress);
 			if (string.Compare(curName, "bizobj", true) == 0)
-				BizObj.put(NameAddress.getRemainingAddress(nameAddress), val);
+			{
+				m_detailedBizObj = BizObj;
+				m_detailedBizObj.put(NameAddress.getRemainingAddress(nameAddress), val);
+			}
 			else
 				throw new BaseException(string.Format("Unknown name '{0}'. Valid options are 'bizobj' and 'bizobjlist' only for this node", curName));
 		}
@@ -258,10 +262,11 @@ namespace Swaf.BizRule
 		/// Returns the node that this name address represents.
 		/// Possible name address forms it will accept are: 
 		/// "bizobj/FIELD_NAME"
+		/// "bizobjlist" and "bizobjlist/ADDRESS_IN_LIST"
 		/// A null or empty name address returns this node.
 		/// </summary>
 		/// <param name="nameAddress">The name address of the item being accessed.</param>
-		/// <returns>The node this name address represents, or null if it is not a bizobj name address.</returns>
+		/// <returns>The node this name address represents, or null if it is not a bizobj or bizobjlist name address.</returns>
 		public object get(string nameAddress)
 		{
 			return get(nameAddress, new object[]{});
@@ -274,9 +279,11 @@ namespace Swaf.BizRule
 			if (nameAddress == null || nameAddress.Length == 0)
 				return this;
 			string curName = NameAddress.getFirstAddress(nameAddress);
-			// Only "bizobj" addresses resolve; "bizobjlist" and anything else give null.
+			// Only "bizobj" and "bizobjlist" addresses resolve; anything else gives null.
 			if (string.Compare(curName, "bizobj", true) == 0)
 				return BizObj.get(NameAddress.getRemainingAddress(nameAddress), infoArgs);
+			else if (string.Compare(curName, "bizobjlist", true) == 0)
+				return NameAddress.isSingleAddress(nameAddress) ? BizObjList : BizObjList.get(NameAddress.getRemainingAddress(nameAddress), infoArgs);
 			else
 				return null;
 		}
