@@ -339,5 +339,16 @@ namespace Alronia.Tests
 			logCall.call(new Hashtable { { "isStartup", false }, { "level", 5 } });
 			Assert.Equal(1, observer.Calls);
 		}
+
+		[Fact]
+		public void AFailingCommandTriggerReachesTheCallerAndRunsOnce()
+		{
+			int runs = 0;
+			var action = new Swaf.Gui.GenericAction("colour", true, false, p => { runs++; throw new InvalidOperationException("trigger failed"); }, "blue");
+			var command = new Swaf.Gui.Command(null, action, "blue", new Hashtable());
+			Assert.Throws<InvalidOperationException>(() => command.triggerSelection());
+			Assert.Equal(1, runs);
+		}
+
 	}
 }

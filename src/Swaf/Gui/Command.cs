@@ -134,8 +134,9 @@ namespace Swaf.Gui
 		}
 		
 		/// <summary>
-		/// First tries the callback with the command parameter; if there is none or that call
-		/// throws, it calls with no arguments. Exceptions from both attempts are swallowed.
+		/// First tries the callback with the command parameter; if there is none or the callback
+		/// takes no such parameter, it calls with no arguments. Only a missing method of either
+		/// form is passed over; a failure of the callback itself reaches the caller.
 		/// </summary>
 		protected void attemptCallback(DynamicCall call)
 		{
@@ -148,7 +149,7 @@ namespace Swaf.Gui
 					called = true;
 				}
 			}
-			catch(Exception) { ; }
+			catch(Swaf.BizRule.BadRuleCallException) { ; }
 			
 			if (!called)
 			{
@@ -156,7 +157,7 @@ namespace Swaf.Gui
 				{
 					call.call();
 				}
-				catch(Exception) { ; }
+				catch(Swaf.BizRule.BadRuleCallException) { ; }
 			}
 		}
 		

@@ -256,15 +256,15 @@ namespace Swaf.Gui
 
 		/// <summary>
 		/// Tries to callback with the first known enumerated parameter if it exists and
-		/// tries to callback without parameters if there isn't.  Doesn't throw exceptions
+		/// tries to callback without parameters if there isn't.  Doesn't throw for a missing method
 		/// because sometimes we might not know which situation we are in...
 		/// </summary>
 		/// <param name="call"></param>
 		protected void attemptCallback(DynamicCall call)
 		{
 			// Tries the call with the command parameter first and falls back to no arguments if
-			// that throws or there is no parameter; every exception is swallowed, so a failing
-			// trigger is silent.
+			// there is no parameter or no method takes it; a failing trigger itself reaches the
+			// caller.
 			bool done = false;
 			try
 			{
@@ -274,7 +274,7 @@ namespace Swaf.Gui
 					done = true;
 				}
 			}
-			catch(Exception)
+			catch(Swaf.BizRule.BadRuleCallException)
 			{
 			}
 
@@ -284,7 +284,7 @@ namespace Swaf.Gui
 				{
 					call.call(new object[0]);
 				}
-				catch(Exception)
+				catch(Swaf.BizRule.BadRuleCallException)
 				{
 				}
 			}
