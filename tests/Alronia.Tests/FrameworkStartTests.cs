@@ -350,5 +350,14 @@ namespace Alronia.Tests
 			Assert.Equal(1, runs);
 		}
 
+		[Fact]
+		public void ADisabledActionButtonRendersADisabledButton()
+		{
+			var page = new Page();
+			var button = new Swaf.Gui.AspNet2.ActionButton { ID = "save", Text = "Save", Enabled = false };
+			page.Controls.Add(button);
+			Assert.Contains("disabled='disabled'", render(button));
+		}
+
 	}
 }

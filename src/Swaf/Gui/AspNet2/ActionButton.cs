@@ -335,9 +335,9 @@ namespace Swaf.Gui.AspNet2
                     cs = cs.Replace("\"", "&quot;") + this.Page.ClientScript.GetPostBackEventReference(this, "");
                 else
                     cs = this.Page.ClientScript.GetPostBackEventReference(this, "");
-                writer.Write("<button id='{0}' class='{1}' type='button' onclick=\"{2}\">{3}</button>",
+                writer.Write("<button id='{0}' class='{1}' type='button' onclick=\"{2}\"{4}>{3}</button>",
                              ClientID,
-                             cssSB, cs, txt);
+                             cssSB, cs, txt, IsEnabled ? "" : " disabled='disabled'");
             }
         }
 
