@@ -359,5 +359,32 @@ namespace Alronia.Tests
 			Assert.Contains("disabled='disabled'", render(button));
 		}
 
+		/// <summary>A layout that lets its cells be removed.</summary>
+		class RemovableCellLayout : Swaf.Gui.SpreadsheetLayoutAlg
+		{
+			public void remove(Swaf.Gui.Cell cell) { removeCell(cell); }
+		}
+
+		/// <summary>A cell in the first row and column with a fixed natural size.</summary>
+		class FixedCell : Swaf.Gui.Cell
+		{
+			readonly NumericPair m_size;
+			public FixedCell(int width, int height) : base(new Rect(1, 1, 1, 1)) { m_size = new NumericPair(width, height); }
+			public override NumericPair MinSize { get { return m_size; } }
+			public override NumericPair MaxSize { get { return m_size; } }
+		}
+
+		[Fact]
+		public void ARemovedCellNoLongerSizesItsRowAndColumn()
+		{
+			var layout = new RemovableCellLayout();
+			var wide = new FixedCell(50, 40);
+			layout.addCell(new FixedCell(10, 20));
+			layout.addCell(wide);
+			layout.remove(wide);
+			layout.recalc(new Rect(0, 0, 100, 100));
+			Assert.Equal(10, layout.getRowCol(Swaf.Gui.RowColType.colType, 1).RowColSize);
+			Assert.Equal(20, layout.getRowCol(Swaf.Gui.RowColType.rowType, 1).RowColSize);
+		}
 	}
 }

@@ -124,7 +124,10 @@ namespace Swaf.Gui
 
 		protected void removeCell(Cell cell)
 		{
-			// The cell stays in its row and column lists, so recalc still sizes and positions it.
+			// The cell leaves every row and column list too, so recalc no longer sizes or positions it.
+			foreach (IList rowCols in m_rowCols)
+				foreach (RowCol rc in rowCols)
+					rc.removeCell(cell);
 			m_elements.Remove(cell);
 		}
 

@@ -89,6 +89,9 @@ namespace Swaf.Gui
 
         protected void removeCell(Cell cell)
         {
+            foreach (System.Collections.IList rowCols in m_rowCols)
+                foreach (RowCol rc in rowCols)
+                    rc.removeCell(cell);
             m_elements.Remove(cell);
         }
 
