@@ -298,6 +298,45 @@ namespace Alronia.Tests
 			Assert.Empty(content.Content.OfType<MethodCallPageContent>());
 		}
 
+		/// <summary>An observer that keeps the messages of the log entries it is given.</summary>
+		class LogMessages : Swaf.Call.ICall
+		{
+			public readonly System.Collections.Concurrent.BlockingCollection<string> Messages = new System.Collections.Concurrent.BlockingCollection<string>();
+			public string Id { get { return null; } }
+			public Swaf.Call.CallParamOption ParamHandling { get; set; }
+			public bool WorksWithMultiCall { get { return false; } }
+			public object[] CallParams { get; set; }
+			public Swaf.Call.CallDistanceType CallDistance { get { return Swaf.Call.CallDistanceType.inDomain; } }
+			public string Method { get { return ""; } }
+			public object call(params object[] p) { Messages.Add("" + ((IDictionary)p[0])["message"]); return null; }
+
+			/// <summary>Whether a message containing the text is logged within five seconds.</summary>
+			public bool logs(string text)
+			{
+				string message;
+				while (Messages.TryTake(out message, 5000))
+					if (message.Contains(text))
+						return true;
+				return false;
+			}
+		}
+
+		static LogMessages logMessages()
+		{
+			var messages = new LogMessages();
+			((Swaf.Logging.BaseLog)TestSite.App.Log).addObserver(messages);
+			return messages;
+		}
+
+		[Fact]
+		public void AControlWhoseTemplateRuleFailsLogsTheFailure()
+		{
+			LogMessages messages = logMessages();
+			var control = new Swaf.Gui.AspNet2.UserControl { ID = "ruled", TemplateBizrule = "noSuchTemplateRule" };
+			render(control);
+			Assert.True(messages.logs("Unable to create the controls of Swaf.Gui.AspNet2.UserControl 'ruled'"));
+		}
+
 		/// <summary>A control whose template names a label it builds itself.</summary>
 		class LabelHost : Swaf.Gui.AspNet2.UserControl, IParentCreateControlHelper
 		{

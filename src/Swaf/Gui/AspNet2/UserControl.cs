@@ -239,7 +239,10 @@ namespace Swaf.Gui.AspNet2
 						m_content = content;
 						return true;
 					}
-			}catch{}
+			}catch(Exception e)
+			{
+				Application.currentApp.Log.write("Unable to create the controls of {0} '{1}': {2}", GetType().FullName, ID, e);
+			}
 			return false;
 		}
 
