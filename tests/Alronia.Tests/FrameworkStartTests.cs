@@ -337,6 +337,23 @@ namespace Alronia.Tests
 			Assert.True(messages.logs("Unable to create the controls of Swaf.Gui.AspNet2.UserControl 'ruled'"));
 		}
 
+		/// <summary>A form of one bizobj whose file field is read from an upload control.</summary>
+		class UploadForm : BaseBizObjUserControl
+		{
+			public IBizObj Edited;
+			protected override IBizObj getBizObjFromControl(Control ctl, ref string baseCtlId) { return Edited; }
+			public void update(Control ctl) { updateBizObjField(ctl); }
+		}
+
+		[Fact]
+		public void AFieldThatCannotTakeItsControlsValueIsLogged()
+		{
+			LogMessages messages = logMessages();
+			// Outside a request the upload control has no posted file to read.
+			new UploadForm { Edited = TestSite.App.bizObjMgr.create("FileSysFile") }.update(new System.Web.UI.HtmlControls.HtmlInputFile { ID = "data" });
+			Assert.True(messages.logs("Unable to update bizobj field 'data' from control 'data'"));
+		}
+
 		/// <summary>A control whose template names a label it builds itself.</summary>
 		class LabelHost : Swaf.Gui.AspNet2.UserControl, IParentCreateControlHelper
 		{

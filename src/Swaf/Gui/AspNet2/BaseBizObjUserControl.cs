@@ -606,6 +606,7 @@ namespace Swaf.Gui.AspNet2 {
         protected void updateBizObjField(Control ctl, string fieldName) {
             if (ctl == null) return;
 
+            BizObjField fieldDef = null;
             try {
                 if (isContainer(ctl)) {
                     foreach (Control child in ctl.Controls)
@@ -620,7 +621,7 @@ namespace Swaf.Gui.AspNet2 {
                 // A multi-part address whose type has no direct definition is looked up on the
                 // bizobj reached by all but the last part.
                 bool isSingleName = NameAddress.isSingleAddress(fieldName);
-                BizObjField fieldDef = isSingleName ? obj.type.getField(fieldName, false) as BizObjField : null;
+                fieldDef = isSingleName ? obj.type.getField(fieldName, false) as BizObjField : null;
                 if (fieldDef == null && !isSingleName) {
                     object fieldValue = obj[NameAddress.getAllButLast(fieldName)]; // this is why call oAddress (AddressOfObject) from the naming cotnainer!!
                     if (fieldValue is IBizObj) fieldDef = ((IBizObj)fieldValue).type.getField(NameAddress.getLastAddress(fieldName), false) as BizObjField;
@@ -634,7 +635,10 @@ namespace Swaf.Gui.AspNet2 {
                     unchanged = newVal.Equals(obj[fieldName]);
                 else unchanged = true;
                 if (!unchanged) updateBizObj(obj, fieldName, newVal);
-            } catch { }
+            } catch (Exception e) {
+                // A control that names no field is passed over; a field that can't take the control's value is logged.
+                if (fieldDef != null) Swaf.Application.globalApp.Log.write("Unable to update bizobj field '{0}' from control '{1}': {2}", fieldName, ctl.ID, e);
+            }
         }
 
         protected virtual void updateBizObj(IBizObj bizObj, string fieldName, object newVal) {
