@@ -335,6 +335,62 @@ namespace Alronia.Tests
 			Assert.Empty(content.Content.OfType<MethodCallPageContent>());
 		}
 
+		/// <summary>An observer that keeps the messages of the log entries it is given.</summary>
+		class LogMessages : Swaf.Call.ICall
+		{
+			public readonly System.Collections.Concurrent.BlockingCollection<string> Messages = new System.Collections.Concurrent.BlockingCollection<string>();
+			public string Id { get { return null; } }
+			public Swaf.Call.CallParamOption ParamHandling { get; set; }
+			public bool WorksWithMultiCall { get { return false; } }
+			public object[] CallParams { get; set; }
+			public Swaf.Call.CallDistanceType CallDistance { get { return Swaf.Call.CallDistanceType.inDomain; } }
+			public string Method { get { return ""; } }
+			public object call(params object[] p) { Messages.Add("" + ((IDictionary)p[0])["message"]); return null; }
+
+			/// <summary>Whether a message containing the text is logged within five seconds.</summary>
+			public bool logs(string text)
+			{
+				string message;
+				while (Messages.TryTake(out message, 5000))
+					if (message.Contains(text))
+						return true;
+				return false;
+			}
+		}
+
+		static LogMessages logMessages()
+		{
+			var messages = new LogMessages();
+			((Swaf.Logging.BaseLog)TestSite.App.Log).addObserver(messages);
+			return messages;
+		}
+
+		[Fact]
+		public void AControlWhoseTemplateRuleFailsLogsTheFailure()
+		{
+			LogMessages messages = logMessages();
+			var control = new Swaf.Gui.AspNet2.UserControl { ID = "ruled", TemplateBizrule = "noSuchTemplateRule" };
+			render(control);
+			Assert.True(messages.logs("Unable to create the controls of Swaf.Gui.AspNet2.UserControl 'ruled'"));
+		}
+
+		/// <summary>A form of one bizobj whose file field is read from an upload control.</summary>
+		class UploadForm : BaseBizObjUserControl
+		{
+			public IBizObj Edited;
+			protected override IBizObj getBizObjFromControl(Control ctl, ref string baseCtlId) { return Edited; }
+			public void update(Control ctl) { updateBizObjField(ctl); }
+		}
+
+		[Fact]
+		public void AFieldThatCannotTakeItsControlsValueIsLogged()
+		{
+			LogMessages messages = logMessages();
+			// Outside a request the upload control has no posted file to read.
+			new UploadForm { Edited = TestSite.App.bizObjMgr.create("FileSysFile") }.update(new System.Web.UI.HtmlControls.HtmlInputFile { ID = "data" });
+			Assert.True(messages.logs("Unable to update bizobj field 'data' from control 'data'"));
+		}
+
 		/// <summary>A control whose template names a label it builds itself.</summary>
 		class LabelHost : Swaf.Gui.AspNet2.UserControl, IParentCreateControlHelper
 		{
@@ -388,6 +444,53 @@ namespace Alronia.Tests
 			queued.call("second");
 			queue.pollQueue(null, EventArgs.Empty);
 			Assert.Equal(new object[] { "first", "second" }, seen.ToArray());
+		}
+
+		[Fact]
+		public void AFailingCommandTriggerReachesTheCallerAndRunsOnce()
+		{
+			int runs = 0;
+			var action = new Swaf.Gui.GenericAction("colour", true, false, p => { runs++; throw new InvalidOperationException("trigger failed"); }, "blue");
+			var command = new Swaf.Gui.Command(null, action, "blue", new Hashtable());
+			Assert.Throws<InvalidOperationException>(() => command.triggerSelection());
+			Assert.Equal(1, runs);
+		}
+
+		[Fact]
+		public void ADisabledActionButtonRendersADisabledButton()
+		{
+			var page = new Page();
+			var button = new Swaf.Gui.AspNet2.ActionButton { ID = "save", Text = "Save", Enabled = false };
+			page.Controls.Add(button);
+			Assert.Contains("disabled='disabled'", render(button));
+		}
+
+		/// <summary>A layout that lets its cells be removed.</summary>
+		class RemovableCellLayout : Swaf.Gui.SpreadsheetLayoutAlg
+		{
+			public void remove(Swaf.Gui.Cell cell) { removeCell(cell); }
+		}
+
+		/// <summary>A cell in the first row and column with a fixed natural size.</summary>
+		class FixedCell : Swaf.Gui.Cell
+		{
+			readonly NumericPair m_size;
+			public FixedCell(int width, int height) : base(new Rect(1, 1, 1, 1)) { m_size = new NumericPair(width, height); }
+			public override NumericPair MinSize { get { return m_size; } }
+			public override NumericPair MaxSize { get { return m_size; } }
+		}
+
+		[Fact]
+		public void ARemovedCellNoLongerSizesItsRowAndColumn()
+		{
+			var layout = new RemovableCellLayout();
+			var wide = new FixedCell(50, 40);
+			layout.addCell(new FixedCell(10, 20));
+			layout.addCell(wide);
+			layout.remove(wide);
+			layout.recalc(new Rect(0, 0, 100, 100));
+			Assert.Equal(10, layout.getRowCol(Swaf.Gui.RowColType.colType, 1).RowColSize);
+			Assert.Equal(20, layout.getRowCol(Swaf.Gui.RowColType.rowType, 1).RowColSize);
 		}
 	}
 }
