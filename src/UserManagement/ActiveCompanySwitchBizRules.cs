@@ -50,6 +50,9 @@ namespace UserManagement
             // option's stored credentials.
             app.ruleMgr.execute("loginAnonymousUser", (Guid)company.get("id"));
             IResults result = app.ruleMgr.execute("loginUser", user);
+            UserLogin.LoginResult login = result.CallResults as UserLogin.LoginResult;
+            if (login == null || login.UserLoginResultInfo != UserLogin.UserLoginResult.ValidUserPassword)
+                throw new UserManagementException("The company switch option's user could not log in.", result.ExceptionInfo);
         }
 
         public void updateActiveCompanyOption(IApplication app, IRuleContext context, IBizObj companyOption)

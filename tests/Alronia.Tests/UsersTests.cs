@@ -558,6 +558,17 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void ASwitchToACompanyWhoseOptionCannotLogInFails()
+		{
+			login("admin@main", "admin");
+			IBizObj option = App.bizObjMgr.create("CompanySwitchOptions");
+			option.put("companyShortName", "main");
+			option.put("userId", "admin");
+			option.put("password", "wrong");
+			Assert.NotNull(App.ruleMgr.execute("setActiveCompanyOption", option).ExceptionInfo);
+		}
+
+		[Fact]
 		public void TheGroupEditorGetsTheModulesAppFunctionsAndThePrivilegeLevels()
 		{
 			login("admin@main", "admin");
