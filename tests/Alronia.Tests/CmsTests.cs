@@ -676,6 +676,21 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void TheDynamicBizObjAdminListShowsTheInstancesOfItsType()
+		{
+			string typeName = fresh("Dyn");
+			IBizObj value = App.bizObjMgr.create("DynamicBizObjValue");
+			value.put("id", new BGuid.Guid());
+			value.put("companyId", Main);
+			value.put("typeName", typeName);
+			value.put("bizObj", App.bizObjMgr.create("StrOptionListOption"));
+			run("updateBizObjInstance", value);
+
+			var instances = (Swaf.Gui.BaseBusinessProcess)bizProc("DynBizObjInstancesBizProc", "bizObjType", typeName);
+			Assert.Equal(value.get("id"), instances.getSourceBizObjsForParent(null)[0].get("id"));
+		}
+
+		[Fact]
 		public void AZenneMexQuizIsKeptAndTakenByAUser()
 		{
 			IBizObj quiz = App.bizObjMgr.create("Test");

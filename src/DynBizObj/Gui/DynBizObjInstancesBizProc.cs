@@ -24,8 +24,8 @@ namespace DynBizObj.Gui
 
     protected override object[] getBizObjListRuleParameters(object parentId, IBizObj filterSort)
     {
-      // The list rule takes no arguments beyond the defaults.
-      return new object[] { }; //no additional parameters required.
+      // The list rule takes the type name the process state names as bizObjType.
+      return new object[] { m_procState["bizObjType"] as string };
     }
 
     public override Privileges CurrentEditPrivilege
