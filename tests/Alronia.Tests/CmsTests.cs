@@ -218,6 +218,13 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void TheBlogUserTemplatesFirstInTheirChainGiveAnEmptyListWhileBlogsAreOff()
+		{
+			Assert.Equal("", run("getBlogUserSettingsTemplate", null, new object[0]));
+			Assert.Equal("", run("getBlogUserLimitsTemplate", null, new object[0]));
+		}
+
+		[Fact]
 		public void ADeletedCompanyTakesItsArticlesWithIt()
 		{
 			BGuid.Guid company = new BGuid.Guid();

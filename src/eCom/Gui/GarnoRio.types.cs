@@ -229,14 +229,14 @@ namespace Blog {
             if (true.Equals(ActiveCompany.get("settings.blogEnabled")) && true.Equals(CurrentUser.get("limits.canEnableBlog")))
                 return Cmn.IsEmpty(resultValue) ? "Blog.Gui.AspNet.UserBlogSettingsDisplay" : resultValue + ",Blog.Gui.AspNet.UserBlogSettingsDisplay";
             else
-                return resultValue.ToString();
+                return Convert.ToString(resultValue);
         }
 
         public System.String getBlogUserLimitsTemplate(IApplication app, IRuleContext context, System.Object resultValue, System.Object[] inputParams) {
             if (true.Equals(ActiveCompany.get("settings.blogEnabled")))
                 return Cmn.IsEmpty(resultValue) ? "Blog.Gui.AspNet.UserBlogLimitsDisplay" : resultValue + ",Blog.Gui.AspNet.UserBlogLimitsDisplay";
             else
-                return resultValue.ToString();
+                return Convert.ToString(resultValue);
         }
 
         public System.String getBlogCompanySettingsTemplate(IApplication app, IRuleContext context, System.Object resultValue, System.Object[] inputParams) {
