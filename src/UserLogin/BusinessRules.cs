@@ -824,12 +824,13 @@ namespace UserLogin
                 /// if not already cached as being a known domain/hostname
                 if (companyId == null)
                 {
-                    hostNames.put("domainName", domainName);
+                    FlexiMap parameters = new FlexiMap();
+                    parameters.put("domainName", domainName);
 
                     try
                     {
                         /// See if there is a company that matches this domain
-                        companyInfo = app.appData.get("DA.UserLogin.GetCompanyFromDomainName", hostNames) as IBizObj;
+                        companyInfo = app.appData.get("DA.UserLogin.GetCompanyFromDomainName", parameters) as IBizObj;
 
                         if (companyInfo != null)
                         {
