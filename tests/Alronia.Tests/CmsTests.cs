@@ -218,6 +218,13 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void TheBlogUserTemplatesFirstInTheirChainGiveAnEmptyListWhileBlogsAreOff()
+		{
+			Assert.Equal("", run("getBlogUserSettingsTemplate", null, new object[0]));
+			Assert.Equal("", run("getBlogUserLimitsTemplate", null, new object[0]));
+		}
+
+		[Fact]
 		public void ADeletedCompanyTakesItsArticlesWithIt()
 		{
 			BGuid.Guid company = new BGuid.Guid();
@@ -673,6 +680,21 @@ namespace Alronia.Tests
 			Assert.Equal(1, ((IBizObjList)run("getDynBizObjInstances", typeName + "2")).numElements);
 			run("deleteBizObjInstance", value.get("id"));
 			Assert.Null(run("getDynBizObjInstance", value.get("id")));
+		}
+
+		[Fact]
+		public void TheDynamicBizObjAdminListShowsTheInstancesOfItsType()
+		{
+			string typeName = fresh("Dyn");
+			IBizObj value = App.bizObjMgr.create("DynamicBizObjValue");
+			value.put("id", new BGuid.Guid());
+			value.put("companyId", Main);
+			value.put("typeName", typeName);
+			value.put("bizObj", App.bizObjMgr.create("StrOptionListOption"));
+			run("updateBizObjInstance", value);
+
+			var instances = (Swaf.Gui.BaseBusinessProcess)bizProc("DynBizObjInstancesBizProc", "bizObjType", typeName);
+			Assert.Equal(value.get("id"), instances.getSourceBizObjsForParent(null)[0].get("id"));
 		}
 
 		[Fact]
