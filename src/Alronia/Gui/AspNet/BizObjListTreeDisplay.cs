@@ -175,15 +175,15 @@ namespace Alronia.Gui.AspNet
 		}
 
 		/// <summary>
-		/// Objects already placed are marked isNew by addChildNode and are skipped, which stops
-		/// duplicates when a parent is added ahead of its turn.
+		/// Objects already placed in the tree are skipped, which stops duplicates when a parent is
+		/// added ahead of its turn.
 		/// </summary>
 		protected void populateTree(IBizObj bo)
 		{
 			TreeNode parentNode = null;
 			TreeNodeCollection nodes = Nodes;
 
-			if (!bo.isNew)
+			if (findParentNode(bo.get("id").ToString(), nodes) == null)
 			{
                 // Objects with no parent, or whose id, parent id and "parentHostId" are all equal,
                 // become top level nodes.
@@ -233,8 +233,6 @@ namespace Alronia.Gui.AspNet
 				Nodes.Add(node); 
 			else
 				parentNode.ChildNodes.Add(node);
-			// Marks the object as already placed in the tree.
-			bo.isNew = true;
 			// Each added node becomes selected, so after a full build the last node added is the
 			// selected one until the first node is selected again.
 			node.Selected = true;
