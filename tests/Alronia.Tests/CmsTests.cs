@@ -201,6 +201,24 @@ namespace Alronia.Tests
 			Assert.Equal(1, System.Text.RegularExpressions.Regex.Matches(html.ToString(), "checked=").Count);
 		}
 
+		/// <summary>The tree display (BizObjListTreeDisplay) shows a record under its listed parent, at the top when its parent is not listed, new records too, and leaves them as stored.</summary>
+		[Fact]
+		public void ATreeDisplayShowsEachRecordUnderItsListedParent()
+		{
+			IBizObj shelf = article(fresh("Shelf"), null), book = article(fresh("Book"), shelf.get("id"));
+			IBizObjList list = children(shelf.get("id"));
+			IBizObj note = list.insertNew();
+			note.put("id", new BGuid.Guid());
+			note.put("title", "Note");
+			note.put("parentId", book.get("id"));
+			var tree = new Alronia.Gui.AspNet.BizObjListTreeDisplay { Page = new System.Web.UI.Page() };
+			tree.setupBaseData("title", "path", "parentId");
+			tree.showBizObjs(null, list.createCursor(), false);
+			Assert.Equal(book.get("title"), tree.Nodes[0].Text);
+			Assert.Equal("Note", tree.Nodes[0].ChildNodes[0].Text);
+			Assert.False(list[0].isNew);
+		}
+
 		[Fact]
 		public void ExtensionsRunAfterTheRulesTheyExtend()
 		{

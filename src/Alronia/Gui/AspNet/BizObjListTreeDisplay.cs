@@ -176,14 +176,14 @@ namespace Alronia.Gui.AspNet
 
 		/// <summary>
 		/// Objects already placed in the tree are skipped, which stops duplicates when a parent is
-		/// added ahead of its turn.
+		/// added ahead of its turn. An object whose parent is not in the list becomes a top level node.
 		/// </summary>
 		protected void populateTree(IBizObj bo)
 		{
 			TreeNode parentNode = null;
 			TreeNodeCollection nodes = Nodes;
 
-			if (findParentNode(bo.get("id").ToString(), nodes) == null)
+			if (bo != null && findParentNode(bo.get("id").ToString(), nodes) == null)
 			{
                 // Objects with no parent, or whose id, parent id and "parentHostId" are all equal,
                 // become top level nodes.
@@ -199,7 +199,7 @@ namespace Alronia.Gui.AspNet
 						populateTree(m_objectList.search("id", bo.get(m_parentId)));
 					if (parentNode == null)
 						parentNode = findParentNode(bo.get(m_parentId).ToString(), nodes);
-					System.Diagnostics.Debug.Assert(parentNode != null);
+					System.Diagnostics.Debug.Assert(parentNode != null || m_objectList.search("id", bo.get(m_parentId)) == null);
 					addChildNode(bo, parentNode);
 				}
 			}
