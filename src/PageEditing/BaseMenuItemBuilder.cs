@@ -35,7 +35,7 @@ namespace PageEditing
                     try {
                         String valFromXml = attrib.Value;
                         // The subclass hook can rewrite the value before validation. The base
-                        // version turns &lt; and &gt; back into < and >.
+                        // version turns &lt;, &gt; and &quot; back into <, > and ".
                         processMenuItemValueForBizObj(attrib.Name, ref valFromXml);
                         obj.putValidated(fieldDef.Name, valFromXml);
                     } catch(System.Exception) {
@@ -69,11 +69,11 @@ namespace PageEditing
         }
 
         /// <summary>
-        /// This reverses processMenuItemValueForMenuItem. Only these two entities are handled, so
-        /// "a &amp;lt;b&amp;gt;" becomes "a &lt;b&gt;".
+        /// This reverses processMenuItemValueForMenuItem. Only &amp;lt;, &amp;gt; and &amp;quot; are
+        /// handled, so "a &amp;lt;b&amp;gt;" becomes "a &lt;b&gt;".
         /// </summary>
         protected virtual void processMenuItemValueForBizObj(String attributeName, ref String val) {
-            val = val.Replace("&lt;", "<").Replace("&gt;", ">");
+            val = val.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"");
         }
 
         /// <summary>
@@ -180,8 +180,8 @@ namespace PageEditing
         }
 
         protected virtual void processMenuItemValueForMenuItem(String attributeName, ref String val) {
-            // Only < and > are escaped. Other characters pass through unchanged.
-            val = val.Replace("<", "&lt;").Replace(">", "&gt;");
+            // Only <, > and " are escaped. Other characters pass through unchanged.
+            val = val.Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
         }
 
         public virtual  string DisplayTemplateName {get {return "";}}
@@ -232,10 +232,11 @@ namespace PageEditing
             return app.bizObjMgr.create("SecureMenuItem");
         }
         /// <summary>
-        /// This replaces the base escaping. A non-empty appFunction gets the "AppFunctions."
+        /// This adds to the base escaping. A non-empty appFunction gets the "AppFunctions."
         /// prefix, so "Admin" is written as "AppFunctions.Admin".
         /// </summary>
         protected override void processMenuItemValueForMenuItem(String attributeName, ref String val) {
+            base.processMenuItemValueForMenuItem(attributeName, ref val);
             if(!Swaf.Cmn.IsEmpty(val)) {
                 if(String.Compare(attributeName, "appFunction", true) == 0) {val = "AppFunctions." + val;}
             }
