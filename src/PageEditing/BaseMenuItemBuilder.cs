@@ -42,7 +42,7 @@ namespace PageEditing
                     }
                 }
                 else if(String.Compare(attrib.Name, "target", true) == 0) {obj.put("reuseWindow", false);}
-                else {obj.put("unknownAttributes." + attrib.Name, attrib.Value);}
+                else {obj.put("unknownAttributes." + attrib.Name, attrib.Value.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\""));}
             }
             // Child nodes are cast to XmlElement, so the menu item must contain only element
             // children, with no text or comment nodes.
@@ -121,9 +121,9 @@ namespace PageEditing
 
             Swaf.Container.FlexiMap map = (Swaf.Container.FlexiMap)userChanges.get("unknownAttributes");
             foreach(System.Collections.DictionaryEntry attribute in map) {
-                // Unknown attributes are written first, as read, without escaping. Empty ones are
+                // Unknown attributes are written first, escaped as fields are. Empty ones are
                 // omitted.
-                if(!Swaf.Cmn.IsEmpty(attribute.Value)) {sb.Append(attribute.Key).Append("=\"").Append(attribute.Value).Append("\" ");}
+                if(!Swaf.Cmn.IsEmpty(attribute.Value)) {sb.Append(attribute.Key).Append("=\"").Append(attribute.Value.ToString().Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;")).Append("\" ");}
             }
 
             foreach(IBizObjField field in userChanges.type.FieldList) {

@@ -798,9 +798,11 @@ namespace Alronia.Tests
 				Assert.Equal(1, items[1].get("depth"));
 
 				items[1].put("unknownAttributes.text", "Stories");
+				items[1].put("unknownAttributes.title", "\"Top\" <stories>");
 				run("updateMenuForEditing", info);
 				IBizObjList back = (IBizObjList)((IBizObjList)((IBizObj)run("getMenuDetailsForEditing", type)).get("menus"))[0].get("menuItems");
 				Assert.Equal("Stories", back[1].get("unknownAttributes.text"));
+				Assert.Equal("\"Top\" <stories>", back[1].get("unknownAttributes.title"));
 				Assert.Equal("Home", back[0].get("unknownAttributes.text"));
 				// the markup around the menu stays
 				Assert.EndsWith("</saj:Menu>\n</div>\n", System.IO.File.ReadAllText(file));
