@@ -692,27 +692,15 @@ namespace Alronia.Tests
 			run("updateBizObjInstance", value);
 
 			Assert.Equal(1, ((IBizObjList)run("getDynBizObjInstances", typeName)).numElements);
+			// the admin list of the type shows it
+			var instances = (Swaf.Gui.BaseBusinessProcess)bizProc("DynBizObjInstancesBizProc", "bizObjType", typeName);
+			Assert.Equal(value.get("id"), instances.getSourceBizObjsForParent(null)[0].get("id"));
 			IBizObj back = (IBizObj)run("getDynBizObjInstance", value.get("id"));
 			back.put("typeName", typeName + "2");
 			run("updateBizObjInstance", back);
 			Assert.Equal(1, ((IBizObjList)run("getDynBizObjInstances", typeName + "2")).numElements);
 			run("deleteBizObjInstance", value.get("id"));
 			Assert.Null(run("getDynBizObjInstance", value.get("id")));
-		}
-
-		[Fact]
-		public void TheDynamicBizObjAdminListShowsTheInstancesOfItsType()
-		{
-			string typeName = fresh("Dyn");
-			IBizObj value = App.bizObjMgr.create("DynamicBizObjValue");
-			value.put("id", new BGuid.Guid());
-			value.put("companyId", Main);
-			value.put("typeName", typeName);
-			value.put("bizObj", App.bizObjMgr.create("StrOptionListOption"));
-			run("updateBizObjInstance", value);
-
-			var instances = (Swaf.Gui.BaseBusinessProcess)bizProc("DynBizObjInstancesBizProc", "bizObjType", typeName);
-			Assert.Equal(value.get("id"), instances.getSourceBizObjsForParent(null)[0].get("id"));
 		}
 
 		[Fact]

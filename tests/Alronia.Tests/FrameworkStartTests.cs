@@ -336,16 +336,10 @@ namespace Alronia.Tests
 		}
 
 		/// <summary>An observer that keeps the messages of the log entries it is given.</summary>
-		class LogMessages : Swaf.Call.ICall
+		class LogMessages : CountingCall
 		{
 			public readonly System.Collections.Concurrent.BlockingCollection<string> Messages = new System.Collections.Concurrent.BlockingCollection<string>();
-			public string Id { get { return null; } }
-			public Swaf.Call.CallParamOption ParamHandling { get; set; }
-			public bool WorksWithMultiCall { get { return false; } }
-			public object[] CallParams { get; set; }
-			public Swaf.Call.CallDistanceType CallDistance { get { return Swaf.Call.CallDistanceType.inDomain; } }
-			public string Method { get { return ""; } }
-			public object call(params object[] p) { Messages.Add("" + ((IDictionary)p[0])["message"]); return null; }
+			public override object call(params object[] p) { Messages.Add("" + ((IDictionary)p[0])["message"]); return null; }
 
 			/// <summary>Whether a message containing the text is logged within five seconds.</summary>
 			public bool logs(string text)
@@ -418,7 +412,7 @@ namespace Alronia.Tests
 			public object[] CallParams { get; set; }
 			public Swaf.Call.CallDistanceType CallDistance { get { return Swaf.Call.CallDistanceType.inDomain; } }
 			public string Method { get { return ""; } }
-			public object call(params object[] p) { Calls++; return null; }
+			public virtual object call(params object[] p) { Calls++; return null; }
 		}
 
 		[Fact]
