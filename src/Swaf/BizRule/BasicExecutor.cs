@@ -246,13 +246,9 @@ namespace Swaf.BizRule {
 				
 				
 
-				ICallResults results = null;
 				BasicRuleInfo info = new BasicRuleInfo(new RemotingRuleMgrCall(remoteUrl, ruleName, true),
 					                   ruleName, CallDistanceType.wan);
-				if ( results == null )
-					results = new SingleCallAndResult(info.CallInfo);
-
-				return s_ruleQueue.enqueue(info, results, createNewContext(),
+				return s_ruleQueue.enqueue(info, new SingleCallAndResult(info.CallInfo), createNewContext(),
 					   ParentRuleGroup, callbackCall, (object) callParams);
 			}
 			catch (Exception) {
