@@ -42,7 +42,7 @@ namespace PageEditing
                     }
                 }
                 else if(String.Compare(attrib.Name, "target", true) == 0) {obj.put("reuseWindow", false);}
-                else {obj.put("unknownAttributes." + attrib.Name, attrib.Value.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\""));}
+                else {obj.put("unknownAttributes." + attrib.Name, unescapeAttribute(attrib.Value));}
             }
             // Child nodes are cast to XmlElement, so the menu item must contain only element
             // children, with no text or comment nodes.
@@ -73,7 +73,11 @@ namespace PageEditing
         /// handled, so "a &amp;lt;b&amp;gt;" becomes "a &lt;b&gt;".
         /// </summary>
         protected virtual void processMenuItemValueForBizObj(String attributeName, ref String val) {
-            val = val.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"");
+            val = unescapeAttribute(val);
+        }
+
+        static String unescapeAttribute(String val) {
+            return val.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"");
         }
 
         /// <summary>
@@ -123,7 +127,7 @@ namespace PageEditing
             foreach(System.Collections.DictionaryEntry attribute in map) {
                 // Unknown attributes are written first, escaped as fields are. Empty ones are
                 // omitted.
-                if(!Swaf.Cmn.IsEmpty(attribute.Value)) {sb.Append(attribute.Key).Append("=\"").Append(attribute.Value.ToString().Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;")).Append("\" ");}
+                if(!Swaf.Cmn.IsEmpty(attribute.Value)) {sb.Append(attribute.Key).Append("=\"").Append(escapeAttribute(attribute.Value.ToString())).Append("\" ");}
             }
 
             foreach(IBizObjField field in userChanges.type.FieldList) {
@@ -180,8 +184,12 @@ namespace PageEditing
         }
 
         protected virtual void processMenuItemValueForMenuItem(String attributeName, ref String val) {
+            val = escapeAttribute(val);
+        }
+
+        static String escapeAttribute(String val) {
             // Only <, > and " are escaped. Other characters pass through unchanged.
-            val = val.Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
+            return val.Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
         }
 
         public virtual  string DisplayTemplateName {get {return "";}}
