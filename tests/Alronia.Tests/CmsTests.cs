@@ -201,7 +201,7 @@ namespace Alronia.Tests
 			Assert.Equal(1, System.Text.RegularExpressions.Regex.Matches(html.ToString(), "checked=").Count);
 		}
 
-		/// <summary>The tree display (BizObjListTreeDisplay) shows a record under its listed parent, at the top when its parent is not listed, new records too, and leaves them as stored.</summary>
+		/// <summary>The tree display (BizObjListTreeDisplay) shows a record under its listed parent, at the top when its parent is not listed, new records too, and leaves them as stored; a removed nested record leaves it.</summary>
 		[Fact]
 		public void ATreeDisplayShowsEachRecordUnderItsListedParent()
 		{
@@ -217,6 +217,9 @@ namespace Alronia.Tests
 			Assert.Equal(book.get("title"), tree.Nodes[0].Text);
 			Assert.Equal("Note", tree.Nodes[0].ChildNodes[0].Text);
 			Assert.False(list[0].isNew);
+			tree.Nodes[0].ChildNodes[0].Selected = true;
+			tree.removeBizObj(note);
+			Assert.Empty(tree.Nodes[0].ChildNodes);
 		}
 
 		[Fact]

@@ -133,7 +133,7 @@ namespace Alronia.Gui.AspNet
 			// Only the selected node is removed, and only when the given object is the selected
 			// one; ids are compared as objects by reference.
 			if (SelectedBizObj.get("id") == bizObj.get("id"))
-				Nodes.Remove(SelectedNode);
+				(SelectedNode.Parent == null ? Nodes : SelectedNode.Parent.ChildNodes).Remove(SelectedNode);
 		}
 
 		public virtual void updateBizObjs( IBizObjCursor cur )
