@@ -222,6 +222,27 @@ namespace Alronia.Tests
 			Assert.Empty(tree.Nodes[0].ChildNodes);
 		}
 
+		/// <summary>An action button on an Ajax page (Ajax.ActionButton) registers its client control and the state functions it uses.</summary>
+		[Fact]
+		public void AnAjaxActionButtonRegistersItsClientControl()
+		{
+			var bpc = new Swaf.Gui.AspNet2.BizProcCoordinator(null, new Swaf.Gui.ViewOfflineState("page"));
+			bpc.addBizProcOfflineState(new Swaf.Gui.BizProcOfflineState("bp")).FactoryName = "ArticleMetaTagBizProc";
+			bpc.getActiveBizProc("bp");
+			var page = new Alronia.Gui.AspNet.Ajax.PelvotoBasePage { BPC = bpc };
+			var button = new PreRenderedActionButton { ID = "del" };
+			page.Controls.Add(button);
+			button.Actions = "bp.DeleteBizObj";
+			button.preRender();
+			Assert.True(page.ClientScript.IsStartupScriptRegistered(typeof(Alronia.Gui.AspNet.Ajax.ActionButton), "ActionGlobal"));
+			Assert.True(page.ClientScript.IsStartupScriptRegistered(typeof(Alronia.Gui.AspNet.Ajax.ActionButton), button.WidgetId));
+		}
+
+		class PreRenderedActionButton : Alronia.Gui.AspNet.Ajax.ActionButton
+		{
+			public void preRender() { OnPreRender(EventArgs.Empty); }
+		}
+
 		[Fact]
 		public void ExtensionsRunAfterTheRulesTheyExtend()
 		{

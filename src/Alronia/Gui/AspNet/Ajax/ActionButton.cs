@@ -23,6 +23,24 @@ c.id = '{1}';
 {2}
 {0}BizProc.addClientControl(c);
 ";
+		protected static string s_globalScript =
+			@"
+function setActionButtonState(stateEl)
+{
+	try
+	{
+	this.dhtmlObj.disabled = stateEl.getAttribute('enabled').toLowerCase() == 'true'?false:true;
+	this.dhtmlObj.style.display = stateEl.getAttribute('visible').toLowerCase() == 'true'?'inline':'none';
+	var label = stateEl.getAttributeNode('label');
+	if(label != null)
+		this.dhtmlObj.innerHTML = label.text;
+	}catch(e){}
+}
+function getActionButtonState(stateEl)
+{
+	try{stateEl.setAttribute('action', this.dhtmlObj.name);}catch(e){}
+}
+";
 
 		//---------------------------------------------------------------------
 		public ActionButton() : base()
@@ -88,6 +106,7 @@ c.id = '{1}';
 						ClientClick = string.Format(
 							"{3}{0}BizProc.triggerEvent(\"{1}\",\"{4}\", {5});{2}",
 							action.ParentProcess.Id, WidgetId, postTrigger, m_clientScript, action.Id, parameter);
+					Page.ClientScript.RegisterStartupScript(typeof(ActionButton), "ActionGlobal", s_globalScript, true);
 				}
 			}
             base.OnPreRender(e);
@@ -97,6 +116,14 @@ c.id = '{1}';
             this.Attributes.Add("data-options", 
                 string.Format("{{\"visible\": {0}, \"parentBizProc\": \"{1}\"}}",
                     InnerVisible ? "true" : "false", ParentBizProcIds));
+			if (used)
+			{
+				// A hidden button is hidden by the client control instead, so its markup is still
+				// rendered for the control to find.
+				Page.ClientScript.RegisterStartupScript(typeof(ActionButton), WidgetId, string.Format(s_setupScript,
+					actions[0].ParentProcess.Id, WidgetId, InnerVisible ? "" : "c.dhtmlObj.style.display = 'none';"), true);
+				InnerVisible = true;
+			}
         }
 
 
