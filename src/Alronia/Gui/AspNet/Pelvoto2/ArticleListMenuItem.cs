@@ -42,7 +42,7 @@ namespace Alronia.Gui.AspNet.Pelvoto2
         /// <summary>
         /// Builds nested items from a depth-ordered list. The first article sets this item's own
         /// Text and NavigateUrl. Each deeper row pushes the current list and descends into the
-        /// previous item, and each shallower row pops one level.
+        /// previous item, and each shallower row pops back to its own level.
         /// </summary>
         protected void setupMenuItems()
         {
@@ -52,6 +52,7 @@ namespace Alronia.Gui.AspNet.Pelvoto2
             int lastDepth = 0;
             IBizObjList albo = getArticles();
             IBizObj prevBo = null;
+            Stack<IBizObj> prevBos = new Stack<IBizObj>();
             for (int i = 0; i < albo.numElements; i++)
             {
                 IBizObj bo = albo[i];
@@ -65,13 +66,18 @@ namespace Alronia.Gui.AspNet.Pelvoto2
                         // Once a deeper level is entered, generated URLs are prefixed with that
                         // parent's uniqueId. For example, parent 7 and child 9 give
                         // "/articles/7_9.aspx".
+                        prevBos.Push(prevBo);
                         prevBo = albo[i - 1];
                     }
                     else if (depth < lastDepth)
                     {
-                        // Only one level is popped per row, so the list is expected to rise by one
-                        // depth level at a time.
-                        curMis = mis.Pop();
+                        // One level, with its parent for the URLs, is popped for each depth level
+                        // the list rises.
+                        for (int d = depth; d < lastDepth; d++)
+                        {
+                            curMis = mis.Pop();
+                            prevBo = prevBos.Pop();
+                        }
                     }
                 }
                 string url = (string) bo["readMoreJump"];
