@@ -470,7 +470,11 @@ namespace MediaCache
 					{
 						try
 						{
-							processMediaFile(fi, list.insertNew(), namePrefix, previewSize);
+							IBizObj imgObj = list.insertNew();
+							processMediaFile(fi, imgObj, namePrefix, previewSize);
+							// processMediaFile drops its own errors, leaving the entry without a name.
+							if (Cmn.IsEmpty(imgObj["name"]))
+								list.removeAt(list.numElements - 1);
 						}
 						catch (Exception) // non media file, ignore
 						{

@@ -210,6 +210,8 @@ namespace Alronia.Tests
 			string dir = "d" + Guid.NewGuid().ToString("N").Substring(0, 6);
 			mediaOriginal(dir + "/one.png", 40, 30);
 			mediaOriginal(dir + "/sub/two.png", 20, 10);
+			// A file the filter takes that is no image is left out of the items.
+			File.WriteAllText(Path.Combine(s_mediaStore, "media", "originals", dir, "sub", "notes.png"), "no image");
 
 			IBizObjList dirs = (IBizObjList)run("getMediaItemDirectories", "media");
 			Assert.Equal("Root", dirs[0].get("name"));
