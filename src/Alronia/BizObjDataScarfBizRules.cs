@@ -125,7 +125,7 @@ namespace Alronia
             foreach (IBizObj connector in connectors) {
                 // Every top-level connector starts at depth 0 on page 1 of the initial start page.
                 this.callRule(app, scarfInfo, ref rg, "processConnectorDataScarf",
-                    initialStart, parentUrl, null, connector, scarfInfo, 0, 1);
+                    initialStart, parentUrl, null, connector, scarfInfo, 0, 1, -1);
             }
             // The logout below must wait until every connector has finished, or it would end the
             // session while pages are still being fetched.
@@ -152,13 +152,13 @@ namespace Alronia
         /// <summary>
         /// Handles one page of a connector's list. A non-null page is the first list page, from
         /// which the page count is read. A null page means a later page, which is fetched through
-        /// specificListPage using pageIndex.
+        /// specificListPage using pageIndex. pageCount is -1 on page 1 and the run's count on later pages.
         /// </summary>
         public void processConnectorDataScarf(IApplication app, IRuleContext context,
             String page, String pageUrl, IBizObj parent, IBizObj connector,
-            IBizObj scarfInfo, int curDepth, int pageIndex) {
+            IBizObj scarfInfo, int curDepth, int pageIndex, int pageCount) {
 
-            int totalPages = -1;
+            int totalPages = pageCount;
 
             if (page != null) {
 
@@ -184,9 +184,9 @@ namespace Alronia
                     connector.put("runtime.totalPages", totalPages = 1);
                 }
             }
-            else {
-                // Later pages use the count stored when page 1 was read; that value is shared on
-                // the connector object.
+            else if (totalPages < 0) {
+                // A run started without a page uses the count stored on the connector. Later pages
+                // get their run's count passed in, as one connector serves many parents at once.
                 totalPages = (int)connector.get("runtime.totalPages");
             }
 
@@ -280,7 +280,7 @@ namespace Alronia
                     // queued above; neither group is awaited here.
                     rg = null;
                     this.callRule(app, scarfInfo, ref rg, "processConnectorDataScarf",
-                        null, null, parent, connector, scarfInfo, curDepth, pageIndex + 1);
+                        null, null, parent, connector, scarfInfo, curDepth, pageIndex + 1, totalPages);
                 }
             }
         }
@@ -409,7 +409,7 @@ namespace Alronia
             // their parent.
             foreach (IBizObj cn in connectors) {
                 this.callRule(app, scarfInfo, ref rg, "processConnectorDataScarf",
-                    page, detailUrl, obj, cn, scarfInfo, curDepth + 1, 1);
+                    page, detailUrl, obj, cn, scarfInfo, curDepth + 1, 1, -1);
             }
         }
 
