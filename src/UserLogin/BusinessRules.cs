@@ -887,8 +887,11 @@ namespace UserLogin
                         if (shortName.CompareTo("filesys") == 0 ||
                             shortName.CompareTo("img") == 0)
                         {
-                            shortName = urlNoDomain.Substring(pos + 1,
-                                urlNoDomain.IndexOf('/', pos + 1) - pos - 1);
+                            /// a file name right after it runs to the end and matches no company
+                            int endValue = urlNoDomain.IndexOf('/', pos + 1);
+                            if (endValue == -1)
+                                endValue = urlNoDomain.Length;
+                            shortName = urlNoDomain.Substring(pos + 1, endValue - pos - 1);
                         }
 
                         /// use the global app

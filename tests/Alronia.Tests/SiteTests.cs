@@ -139,6 +139,8 @@ namespace Alronia.Tests
 			Assert.Contains("Requested URL: /NewGui/std/ArticleView.aspx", m_site.Get("/articles/a1.aspx", host: host).Body);
 			// Any other page path gets the site path in front.
 			Assert.Contains("Requested URL: /NewGui/rss.aspx", m_site.Get("/rss.aspx", host: host).Body);
+			// so does a page right under img, whose name is no company's short name
+			Assert.Contains("Requested URL: /NewGui/img/a.aspx", m_site.Get("/img/a.aspx", host: host).Body);
 		}
 
 		[Fact]
