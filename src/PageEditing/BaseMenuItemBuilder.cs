@@ -44,9 +44,8 @@ namespace PageEditing
                 else if(String.Compare(attrib.Name, "target", true) == 0) {obj.put("reuseWindow", false);}
                 else {obj.put("unknownAttributes." + attrib.Name, unescapeAttribute(attrib.Value));}
             }
-            // Child nodes are cast to XmlElement, so the menu item must contain only element
-            // children, with no text or comment nodes.
-            foreach(XmlElement childElem in menuItem.ChildNodes) {
+            // Only element children are read; text and comment nodes are passed over.
+            foreach(XmlElement childElem in menuItem.SelectNodes("*")) {
                 if(!checkProcessXmlValue(app, obj, childElem.Name, childElem.InnerXml)) {continue;}
 
                 // Prefixed children such as ns:name are skipped entirely. They are not kept in

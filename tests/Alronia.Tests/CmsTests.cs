@@ -799,7 +799,7 @@ namespace Alronia.Tests
 			try
 			{
 				System.IO.File.WriteAllText(file, "<div>\n<saj:Menu id=\"Main\" runat=\"server\"><prisator:MenuItem text=\"Home\" url=\"/\">"
-					+ "<prisator:MenuItem text=\"News\" url=\"/news\" /></prisator:MenuItem></saj:Menu>\n</div>\n");
+					+ "<!-- a comment in an item --><prisator:MenuItem text=\"News\" url=\"/news\" /></prisator:MenuItem></saj:Menu>\n</div>\n");
 				IBizObj info = (IBizObj)run("getMenuDetailsForEditing", type);
 				IBizObj menu = ((IBizObjList)info.get("menus"))[0];
 				IBizObjList items = (IBizObjList)menu.get("menuItems");
