@@ -43,7 +43,7 @@ namespace Swaf.DataAccess.AdoNet {
 				String	mergeName = null;
 
 				// Groups.Count comes from the pattern, not from what matched. An unmatched group 3
-				// yields an empty string, which selects appendMerge. Only a value starting with
+				// yields an empty string, which selects merge. Only a value starting with
 				// "match", in any case, selects matchMerge.
 				if (mr.Groups.Count >= 5) {
 					merge = mr.Groups[3].Value.ToLower().StartsWith("match") ? MergeOption.matchMerge : MergeOption.merge;
@@ -245,7 +245,7 @@ namespace Swaf.DataAccess.AdoNet {
 						
 						m_formatter.CodeBlocks["getBizObjList"].GeneratedContents = "";
 
-						// appendMerge keeps getBizObjList2, matchMerge drops it.
+						// merge keeps getBizObjList2, matchMerge drops it.
 						if (merge == MergeOption.matchMerge)
 							m_formatter.CodeBlocks["getBizObjList2"].GeneratedContents = "";
 					}

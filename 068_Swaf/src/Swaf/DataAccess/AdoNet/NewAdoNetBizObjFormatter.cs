@@ -46,10 +46,10 @@ namespace Swaf.DataAccess.AdoNet
 				string mergeName = null;
 				// Groups.Count reflects the regex's group count, not whether the merge groups
 				// matched. Any value starting with "match" selects matchMerge and everything else
-				// nonMatchMerge.
+				// merge.
 				if (mr.Groups.Count >= 5)
 				{
-					mergeType = (mr.Groups[3].Value.ToLower().StartsWith("match") ? MergeOption.matchMerge : MergeOption.nonMatchMerge);
+					mergeType = (mr.Groups[3].Value.ToLower().StartsWith("match") ? MergeOption.matchMerge : MergeOption.merge);
 					mergeName = mr.Groups[4].Value;
 				}
 				// Double-checked lazy creation of the shared spec regex. setupClass depends on it,
