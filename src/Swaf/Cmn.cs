@@ -811,10 +811,10 @@ namespace Swaf {
 					else if(classType == typeof(System.Char)) return '\0' ;
 					paramValues = new object[] {""};
 				}
+				// A DateTime passed directly is returned as is.
+				else if(classType == typeof(System.DateTime) && paramValues[0] is System.DateTime) return paramValues[0] ;
 				else if(paramValues.Length != 1){
-					if(classType == typeof(System.DateTime) && paramValues[0] is System.DateTime) return paramValues[0] ;
-					// Several arguments reduce to the first one's string form, but a DateTime
-					// passed directly is returned as is.
+					// Several arguments reduce to the first one's string form.
 					paramValues = new object[] {paramValues[0].ToString()};
 				}
 			}
