@@ -55,8 +55,8 @@ public class XmlDotNetNode : INameAddressSupport
 
             if (attKey != null)
             {
-                // A null value removes the attribute or child; when neither exists nothing is
-                // written.
+                // A null value removes the attribute or child; when neither exists the value is
+                // written as an attribute.
                 if (val == null)
                     overall.RemoveAttributeNode(attKey);
                 else
@@ -68,6 +68,10 @@ public class XmlDotNetNode : INameAddressSupport
                     overall.RemoveChild(childKey);
                 else
                     childKey.InnerText = val.ToString();
+            }
+            else if (val != null)
+            {
+                overall.SetAttribute(m_field.Name, val.ToString());
             }
         }
     }
