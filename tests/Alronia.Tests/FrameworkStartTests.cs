@@ -105,6 +105,24 @@ namespace Alronia.Tests
 		}
 
 		[Fact]
+		public void ADateTimeIsMadeFromASingleDateTime()
+		{
+			DateTime when = new DateTime(2024, 5, 6, 7, 8, 9, 123);
+			Assert.Equal(when, Cmn.createType(typeof(DateTime), new Type[] { typeof(DateTime) }, new object[] { when }, true));
+		}
+
+		[Fact]
+		public void AnXmlFieldNotYetWrittenKeepsTheValuePutInIt()
+		{
+			IBizObjDefinition def = TestSite.App.bizObjMgr.getDefinition("Category");
+			var doc = new System.Xml.XmlDocument();
+			doc.LoadXml("<Category/>");
+			var node = new Swaf.BizObj.xml.XmlDotNetNode((IBizObjField)def.Fields["name"], new Swaf.BizObj.xml.XmlBusinessObject(def, doc.DocumentElement));
+			node.put("name", "Teas");
+			Assert.Equal("Teas", node.get("name"));
+		}
+
+		[Fact]
 		public void AUserAgentsVersionsAreReadAlsoUnderACommaDecimalCulture()
 		{
 			Assert.Equal("XP", new UserAgent("Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1)").winVersion);
