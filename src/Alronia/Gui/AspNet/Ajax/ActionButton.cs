@@ -23,24 +23,6 @@ c.id = '{1}';
 {2}
 {0}BizProc.addClientControl(c);
 ";
-		protected static string s_globalScript =
-			@"
-function setActionButtonState(stateEl)
-{
-	try
-	{
-	this.dhtmlObj.disabled = stateEl.getAttribute('enabled').toLowerCase() == 'true'?false:true;
-	this.dhtmlObj.style.display = stateEl.getAttribute('visible').toLowerCase() == 'true'?'inline':'none';
-	var label = stateEl.getAttributeNode('label');
-	if(label != null)
-		this.dhtmlObj.innerHTML = label.text;
-	}catch(e){}
-}
-function getActionButtonState(stateEl)
-{
-	try{stateEl.setAttribute('action', this.dhtmlObj.name);}catch(e){}
-}
-";
 
 		//---------------------------------------------------------------------
 		public ActionButton() : base()
@@ -106,7 +88,7 @@ function getActionButtonState(stateEl)
 						ClientClick = string.Format(
 							"{3}{0}BizProc.triggerEvent(\"{1}\",\"{4}\", {5});{2}",
 							action.ParentProcess.Id, WidgetId, postTrigger, m_clientScript, action.Id, parameter);
-					Page.ClientScript.RegisterStartupScript(typeof(ActionButton), "ActionGlobal", s_globalScript, true);
+					Page.ClientScript.RegisterStartupScript(typeof(ActionButton), "ActionGlobal", ActionCheckBox.s_globalScript, true);
 				}
 			}
             base.OnPreRender(e);

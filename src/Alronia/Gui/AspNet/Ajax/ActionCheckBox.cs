@@ -27,7 +27,7 @@ public class ActionCheckBox : Swaf.Gui.AspNet2.ActionCheckBox, IAjaxClientContro
 
 	protected static string s_setupScript = "\r\nvar c = new ClientControl(document.getElementById('{1}'), setActionButtonState, getActionButtonState);\r\nc.id = '{1}';\r\n{2}\r\n{0}BizProc.addClientControl(c);\r\n";
 
-	protected static string s_globalScript = "\r\nfunction setActionButtonState(stateEl)\r\n{\r\n\ttry\r\n\t{\r\n\tthis.dhtmlObj.disabled = stateEl.getAttribute('enabled').toLowerCase() == 'true'?false:true;\r\n\tthis.dhtmlObj.style.display = stateEl.getAttribute('visible').toLowerCase() == 'true'?'inline':'none';\r\n\tvar label = stateEl.getAttributeNode('label');\r\n\tif(label != null)\r\n\t\tthis.dhtmlObj.innerHTML = label.text;\r\n\t}catch(e){}\r\n}\r\nfunction getActionButtonState(stateEl)\r\n{\r\n\ttry{stateEl.setAttribute('action', this.dhtmlObj.name);}catch(e){}\r\n}\r\n";
+	protected internal static string s_globalScript = "\r\nfunction setActionButtonState(stateEl)\r\n{\r\n\ttry\r\n\t{\r\n\tthis.dhtmlObj.disabled = stateEl.getAttribute('enabled').toLowerCase() == 'true'?false:true;\r\n\tthis.dhtmlObj.style.display = stateEl.getAttribute('visible').toLowerCase() == 'true'?'inline':'none';\r\n\tvar label = stateEl.getAttributeNode('label');\r\n\tif(label != null)\r\n\t\tthis.dhtmlObj.innerHTML = label.text;\r\n\t}catch(e){}\r\n}\r\nfunction getActionButtonState(stateEl)\r\n{\r\n\ttry{stateEl.setAttribute('action', this.dhtmlObj.name);}catch(e){}\r\n}\r\n";
 
 	/// <summary>
 	/// With AJAX and at least one runnable action, the click is rewritten to trigger the first
